@@ -1,0 +1,36 @@
+using TubeWpfControls;
+
+namespace JalbeNix.DigitalInput.UI.Views
+{
+    /// <summary>
+    /// Interaction logic for DistanceConfigView.xaml
+    /// </summary>
+    public partial class DistanceConfigView : NotifyingUserControl, TubeContracts.MVVM.IViewBase
+    {
+        public DistanceConfigView()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// A null context leaves the inherited DataContext in place.
+        /// </summary>
+        public DistanceConfigView(object context)
+            : this()
+        {
+            if (context != null)
+            {
+                this.DataContext = context;
+            }
+        }
+
+        /// <summary>
+        /// An empty title, as this view is embedded in another.
+        /// </summary>
+        public string Title
+        {
+            get { return string.Empty; }
+        }
+
+    }
+}

@@ -1,0 +1,35 @@
+using System;
+
+namespace Brilato.Core.Converter
+{
+    public abstract class PixelToMillimeterConverter<T> : LinearConverter<T, int,double>
+        where T : new()
+    {
+        
+
+        public override IResolution Resolution { get; set; }
+
+        /// <summary>
+        /// For example, 100 pixels at 0.05 mm per pixel give 5.0 mm.
+        /// </summary>
+        public override double Convert(int pixel)
+        {
+            return pixel * Resolution.Value;
+        }
+
+        public override int ConvertBack(double millimeter)
+        {
+            // Rounds half to even and divides by Resolution.Value. A resolution of zero gives
+            // infinity or NaN before the cast to int.
+            return (int) Math.Round(millimeter / Resolution.Value);
+        }
+
+        /// <summary>
+        /// The value is treated as a number as given, without dividing by the resolution.
+        /// </summary>
+        public int ConvertBackNearestOdd(double millimeter)
+        {
+            return NearestOdd(millimeter);
+        }
+    }
+}

@@ -1,0 +1,103 @@
+using TubeRecorder;
+using System.Linq;
+using TubeSystem.Workflow;
+using TubeSystem.Workflow.NetCounters;
+using NLog;
+using static JalbeNix.ServiceRegistry.ServiceExtensions;
+using AuxiliaryFunctions;
+using TubeContracts;
+using TubeContracts.Configuration;
+using TubeContracts.Hardware;
+using TubeContracts.Infrastructure;
+using TubeContracts.IO;
+using TubeContracts.Messaging.Scanning;
+using Brilato.Core.InspectionConfig;
+
+namespace Brilato.Core
+{
+	public static class Core
+	{
+		private static NLog.Logger log = LogManager.GetCurrentClassLogger();
+
+		/// <summary>
+		/// With aCreateProductionData the old production data and the defect file service are
+		/// closed before new instances are made; otherwise only the queued trigger positions are
+		/// cleared.
+		/// </summary>
+		public static void ReInitFromDirectory(bool aCreateProductionData, bool calledFromCalibTool = false)
+		{
+			var directory = StorageService.CurrentJobDirectory;
+			log.Info("Loading job '{0}' from directory '{1}'", StorageService.CurrentJobName, directory);
+			if (aCreateProductionData)
+			{
+				Termination.SafeDispose(ref tsProductionData.Instance);
+
+				// Close defect file service
+				if (Services[ServiceType.IFilesService] is DefectFileService defectFileService)
+					defectFileService.Close();
+
+				// Create new production data
+				Termination.SafeDispose(ref tsTCProductionData.Instance);
+				tsProductionData.Instance = new tsProductionData();
+				// tsTCProductionData wraps the new tsProductionData, so it must be created second.
+				tsTCProductionData.Instance = new tsTCProductionData(tsProductionData.Instance);
+
+				if (Vision.Instance != null)
+				{
+					Vision.Instance.SetLedsParams(true);
+					Vision.Instance.InitializeIlluminationOnFpga();
+				}
+			}
+			else
+			{
+                TubeTraverse.ConcurrentQueueExtensions.Clear(tsTCProductionData.Instance.TriggerAbsolutePositions_lines);
+			}
+			// The handlers are joined with | rather than || so every one runs even after an
+			// earlier one reports a change; the store is saved only if any did.
+			if (HandleObsoleteSettings(directory))
+				StorageService.Save();
+			// load user & system settings
+			StorageService.Load();
+			// update ScanDefect logic
+			if (tsTCProductionData.Instance != null)
+			{
+				var values = ScanModeInspectionSettings.TraversingCameraSyncLedOffsetX;
+				// Compares the first and fourth sync LED X offsets; the array needs at least four
+				// values.
+				tsTCProductionData.Instance.IsLedCodeOnLeftSide = values[0] < values[3];
+			}
+
+			// new statistics
+			var statisticsService = Services[ServiceType.Statistics] as IStatisticsService;
+			statisticsService?.Reset();
+
+			var camInfoService = Services[ServiceType.ICameraInfoService] as ICameraInfoService;
+			camInfoService?.Reset();
+
+			// reset counters
+			((LaneNetCountersSupport) WebNetCountersSupport.CommunicationInstance).Clear();
+
+			// The calibration tool stops here and gets no new roll ticket.
+			if (calledFromCalibTool) 
+				return;
+
+			s_OrderService.GenerateNewRollTicket();
+		}
+
+		private static bool HandleObsoleteSettings(string folderName)
+		{
+			return nqSystemSettings.HandleObsoleteSettings()
+				| nqIlluminationSettings.HandleObsolete(folderName)
+				| nqUserSettings.RemoveObsoleteSettings(folderName)
+				| WebViewingSystemSettings.HandleObsolete()
+				| SelectedWebViewingSettings.HandleObsolete(folderName);
+		}
+
+		private static Brilato.Core.InspectionConfig.ScanModeInspectionSettings ScanModeInspectionSettings => 
+			Settings[SettingsType.ScanMode] as Brilato.Core.InspectionConfig.ScanModeInspectionSettings;
+
+		private static IStorageService StorageService => Services[ServiceType.Storage] as IStorageService;
+
+		private static IOrderService s_OrderService => Services[ServiceType.Order] as IOrderService;
+	}
+}

@@ -1,0 +1,139 @@
+using JalbeNix.ServiceRegistry;
+using TubeSystem.Objects.Orders;
+using TubeSystem.Workflow.NetCounters;
+using NLog;
+using System;
+using System.IO;
+using AuxiliaryFunctions.IO;
+
+namespace Brilato.Core.Services
+{
+    public class StorageEventArgs : IStorageEventArgs
+    {
+        /// <summary>
+        /// The path is stored as given; whether it exists is checked again on every read of
+        /// Directory.
+        /// </summary>
+        public StorageEventArgs(string path)
+        {
+            Directory = path;
+        }
+
+        public string Directory
+        {
+            // Falls back to the assembly directory whenever the stored path is missing or does not
+            // exist, so callers always get an existing folder.
+            get
+            {
+                if (System.IO.Directory.Exists(m_directory))
+                {
+                    return m_directory;
+                }
+                else
+                {
+                    return nqDirectory.AssemblyDirectory;
+                }
+            }
+            private set
+            {
+                m_directory = value;
+            }
+        }
+
+        private string m_directory;
+    }
+
+    public class OrderStorageEventArgs : StorageEventArgs
+    {
+        public OrderStorageEventArgs(string path, IOrder order)
+            : base(path)
+        {
+            Order = order;
+        }
+
+        public string OrderID
+        {
+            get
+            {
+                // Throws if the order passed to the constructor was null.
+                return Order.OrderID;
+            }
+        }
+
+        public IOrder Order
+        {
+            get;
+            private set;
+        }
+    }
+    #region Article Storage Event Args
+
+    public class ArticleStorageEventArgs : StorageEventArgs, IArticleStorageEventArgs
+    {
+        public ArticleStorageEventArgs(string path, string articleID) : base(path)
+        {
+            ArticleID = articleID;
+        }
+
+        public string ArticleID
+        {
+            get;
+            private set;
+        }
+    }
+
+    public class RollStorageEventArgs : ArticleStorageEventArgs
+    {
+        /// <summary>
+        /// The base constructor runs first, so Directory would fall back to the assembly directory
+        /// if the creation below fails.
+        /// </summary>
+        public RollStorageEventArgs(RollTicket rollTicket) : base(rollTicket.AbsoluteDirectory, rollTicket.ArticleID)
+        {
+            // A failure to create the folder is only logged; construction still succeeds.
+            try
+            {
+                // make directory
+                System.IO.Directory.CreateDirectory(rollTicket.AbsoluteDirectory);
+            }
+            catch (Exception e)
+            {
+                log.Warn(e, "Couldn't create roll directory {0}", rollTicket.AbsoluteDirectory);
+            }
+
+            this.rollTicket = rollTicket;
+        }
+
+        public string OrderName
+        {
+            get
+            {
+                return this.rollTicket.OrderID;
+            }
+        }
+
+        public int RollNumber
+        {
+            get
+            {
+                return this.rollTicket.RollNumber;
+            }
+        }
+
+        public string RollName
+        {
+            get
+            {
+                return this.rollTicket.RollID;
+            }
+        }
+
+        public IRollTicket RollTicket => rollTicket;
+
+        private static Logger log = LogManager.GetCurrentClassLogger();
+
+        private RollTicket rollTicket;
+    }
+
+    #endregion
+}

@@ -1,0 +1,12 @@
+namespace Brilato.Core.VDPValidation
+{
+    /// <summary>
+    /// Outcome of adding one scanned code during a validation run.
+    /// </summary>
+    public enum VDPAddResult
+    {
+        Success,
+        UnknownCode,
+        ReadTooOften
+    }
+}

@@ -1,0 +1,12 @@
+namespace JalbeNix.ServiceRegistry
+{
+    /// <summary>
+    /// Current background activity; None means idle.
+    /// </summary>
+    public enum ActivityStatus
+    {
+        None = 0,
+        Saving = 1,
+        Recording = 2
+    }
+}

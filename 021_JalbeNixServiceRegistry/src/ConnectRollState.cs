@@ -1,0 +1,20 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace JalbeNix.ServiceRegistry
+{
+    /// <summary>
+    /// Serialized to JSON by name, so renaming a member changes the wire format.
+    /// </summary>
+    [JsonConverter(typeof(StringEnumConverter))]
+    public enum ConnectRollState
+    {
+        None = 0,
+        InProduction = 1,
+        Pending = 2,
+        Sealed = 3,
+        Skipped = 4,
+        Deleted = 5,
+        Finished = 6
+    }
+}

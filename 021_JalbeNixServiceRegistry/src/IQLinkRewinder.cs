@@ -1,0 +1,34 @@
+using System;
+using TubeContracts.Inspection;
+using TubeContracts.Infrastructure;
+
+namespace JalbeNix.ServiceRegistry
+{
+
+    /// <summary>
+    /// Rewinder synchronized with the inspection repeat count.
+    /// </summary>
+    public interface IQLinkRewinder : IService
+    {
+        event Action<IRepeatConfig, bool> RollLoaded;
+
+        IQLinkRewinderSyncInfo SyncInfo { get; }
+
+        /// <summary>
+        /// Only when synced is SyncInfo meaningful.
+        /// </summary>
+        bool IsSynced();
+    }
+
+    /// <summary>
+    /// Maps the rewinder position to a repeat index of this system.
+    /// </summary>
+    public interface IQLinkRewinderSyncInfo
+    {
+        double RepeatOffset { get; }
+
+        int SyncPosition { get; }
+
+        int TubeScanRepeatIndex { get; }
+    }
+}

@@ -1,0 +1,62 @@
+namespace JalbeNix.ServiceRegistry
+{
+    /// <summary>
+    /// Each IService reports one of these. The last members are not in alphabetical order; add new
+    /// ones at the end so existing values stay the same.
+    /// </summary>
+    public enum ServiceType
+    {
+        AsyncEventQueue,
+        Barcode,
+        CameraInfo,
+        CameraStatus,
+        DefectCategoryFilter,
+        DefectFile,
+        DefectQueue,
+        DeltaE,
+        DeviceLoader,
+        Distortion,
+        DistortionUI,
+        EnhancedZoneInspection,
+        GlowManager,
+        Inspection,
+        IOControl,
+        Lane,
+        Library,
+        License,
+        MeasureLane,
+        MVVM,
+        NumberRecognition,
+        Order,
+        PdfReport,
+        PerformanceMonitoring,
+        Pharma,
+        QLinkConnect,
+        QLinkProduction,
+        QLinkRewinder,
+        QLinkSignals,
+        ReferenceValidation,
+        RollCounter,
+        RollTicketSourceInfo,
+        SerialNumber,
+        Settings,
+        SettingsLogger,
+        SignalConfigurator,
+        SignalOutput,
+        SignalQueue,
+        SnapshotLane,
+        Statistics,
+        StatusMessage,
+        Storage,
+        TicketArchiver,
+        UserControlScale,
+        UserIOConversion,
+        WaitScreen,
+        WasteRemovalDetection,
+        ReferenceImage,
+        VDPDatabase,
+        HotFolderMaster,
+        ZoneMap,
+        Replacement
+    }
+}

@@ -1,0 +1,28 @@
+namespace TubeContracts.Configuration
+{
+  using System.ComponentModel;
+
+  /// <summary>
+  /// IO settings for stripe and encoder timing, with change notification.
+  /// </summary>
+  public interface IIOControlSettings : INotifyPropertyChanged
+  {
+    int StripeHeight { get; set; }
+
+    int StripeAdjust { get; set; }
+
+    int DefectIO1 { get; set; }
+
+    int DefectIO2 { get; set; }
+
+    int DefectIOCount1 { get; set; }
+
+    int DefectIOCount2 { get; set; }
+
+    bool EncoderIsPresent { get; set; }
+
+    bool TriggerWhenStopped { get; set; }
+
+    bool InvertEncoderDirection { get; set; }
+  }
+}

@@ -1,0 +1,64 @@
+using System.ComponentModel;
+using TubeContracts.Converter;
+
+namespace TubeContracts.Enums;
+
+/// <summary>
+/// The Description text is what EnumDescriptionTypeConverter shows, so renaming a member does not
+/// change the displayed name.
+/// </summary>
+[TypeConverter(typeof(EnumDescriptionTypeConverter))]
+public enum Language
+{
+    [Description("German")]
+    nqGerman,
+
+    [Description("English")]
+    nqEnglish,
+
+    [Description("French")]
+    nqFrench,
+
+    [Description("Italian")]
+    nqItalian,
+
+    [Description("Spanish")]
+    nqSpanish,
+
+    [Description("Chinese")]
+    nqChinese,
+
+    [Description("Japanese")]
+    nqJapanese,
+
+    /// <summary>
+    /// The member name says Netherland while the displayed text is Dutch; persisted values use the
+    /// member name.
+    /// </summary>
+    [Description("Dutch")]
+    nqNetherland,
+
+    [Description("Bulgarian")]
+    nqBulgarian,
+
+    [Description("Russian")]
+    nqRussian,
+
+    [Description("Polish")]
+    nqPolish,
+
+    [Description("Korean")]
+    nqKorean,
+
+    [Description("Danish")]
+    nqDanish,
+
+    [Description("Finnish")]
+    nqFinnish,
+
+    [Description("Portuguese")]
+    nqPortuguese,
+
+    [Description("Czech")]
+    nqCzech,
+}

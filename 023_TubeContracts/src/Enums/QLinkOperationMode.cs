@@ -1,0 +1,12 @@
+namespace TubeContracts.Enums;
+
+//Reserviert für entsprechendes additives Flag in (Qlink)IO.Serial.Write.SetOperationModeCommand(TQSOperationModeType OperationModeType).
+public enum QLinkOperationMode
+{
+    /// <summary>
+    /// Numeric values are sent to the controller, so they must not be renumbered.
+    /// </summary>
+    Editor = 0,
+    Rewinder = 1,
+    Viewer = 2 //Liest Editor informatonen aus, im QLink/Machine-Program.
+}

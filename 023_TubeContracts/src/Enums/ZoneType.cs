@@ -1,0 +1,14 @@
+namespace TubeContracts.Enums;
+
+public enum ZoneType
+{
+    /// <summary>
+    /// Mask is the zero default of an uninitialized field.
+    /// </summary>
+    Mask,
+    Matrix,
+    Secondary,
+    Barcode,
+    NumberRecognition,
+    PdfOverlayBoundary,
+}

@@ -1,0 +1,11 @@
+namespace TubeContracts.Infrastructure;
+
+/// <summary>
+/// Application-wide actions that services can trigger.
+/// </summary>
+public interface IApplicationService
+{
+    void Exit();
+
+    void ShowSettingsBackupRestoreWindow();
+}

@@ -1,0 +1,18 @@
+using System.Windows;
+
+namespace TubeContracts.Inspection
+{
+    /// <summary>
+    /// Zone data for Delta-E rectangular area based color result.
+    /// </summary>
+    public interface IDeltaEZoneData
+    {
+        /// <summary>
+        /// Centre of the measured area in image coordinates.
+        /// </summary>
+        Point Center { get; set; }
+
+        string ProcessingColorOnReferenceImage { get; set; }
+
+    }
+}

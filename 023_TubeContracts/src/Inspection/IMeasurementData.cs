@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+using TubeContracts.Enums;
+
+namespace TubeContracts.Inspection
+{
+    /// <summary>
+    /// A distance measurement between reticles, with tolerances above and below the nominal value.
+    /// </summary>
+    public interface IMeasurementData : IShapeData
+    {
+        IList<IReticleData> ReticlesGeneric { get; set; }
+        /// <summary>
+        /// Tolerances are in millimetres.
+        /// </summary>
+        double NegativeToleranceInMillimeter { get; set; }
+        double PositiveToleranceInMillimeter { get; set; }
+        MeasurementOrientation Orientation { get; set; }
+        GrayValueProfileEvaluationMode EvaluationMode { get; set; }
+        DistanceMonitoringProcessingMethod ProcessingMethod { get; set; }
+
+        /// <summary>
+        /// Set only through SetResult, together with the text shown and the repeat index.
+        /// </summary>
+        bool Failed { get; }
+        bool ReferenceFailed { get; set; }
+
+        int EdgeThreshold { get; }
+
+        int IconBasedRegistrationSearchSizeXInPixel { get; }
+        int IconBasedRegistrationSearchSizeYInPixel { get; }
+
+        /// <summary>
+        /// repeatIndex identifies the zone repeat that the result belongs to.
+        /// </summary>
+        void SetResult(bool failed, string displayResult, int repeatIndex);
+    }
+}

@@ -1,0 +1,16 @@
+using System.Drawing;
+
+namespace TubeContracts.Inspection
+{
+    /// <summary>
+    /// A single reticle, with its processing area in pixels around Location.
+    /// </summary>
+    public interface IReticleData : IShapeData
+    {
+        Point Location { get; set; }
+
+        int ProcessingAreaWidth { get; set; }
+
+        int ProcessingAreaHeight { get; set; }
+    }
+}

@@ -1,0 +1,43 @@
+using Native;
+using JalbeNix.ServiceRegistry;
+using TubeContracts.Inspection.Buffers;
+
+namespace Brilato.Core
+{
+    /// <summary>
+    /// A registered repeat whose image rows are held in a native snapshot buffer; position and
+    /// length come from that snapshot.
+    /// </summary>
+    public class SnapshotRegisteredRepeat : RegisteredRepeat
+    {
+        public ExclusiveNativeSnapshootBuffer Snapshot;
+        public ExclusiveNativeBuffer FeatureMap;
+
+        public IExclusiveNativeBuffer ReferenceImage;
+
+        public override long LastLine
+        {
+            get
+            {
+                // Line plus the rows actually filled, so a partly filled snapshot ends early.
+                return this.Line + this.Snapshot.RowsInUse;
+            }
+        }
+
+        public override long TopLine
+        {
+            get
+            {
+                return this.Snapshot.TopLine;
+            }
+        }
+
+        public override int Length
+        {
+            get
+            {
+                return this.Snapshot.RowsInUse;
+            }
+        }
+    }
+}

@@ -1,0 +1,37 @@
+using JalbeNix.ServiceRegistry;
+using TubeContracts.Configuration;
+using TubeContracts.Enums.Extensions;
+using TubeContracts.Pharma;
+using static JalbeNix.ServiceRegistry.ServiceExtensions;
+
+namespace TubeScan
+{
+    public class PharmaReverseWarner
+    {
+        /// <summary>
+        /// Resolved once at construction, unlike the per-access service lookups below.
+        /// </summary>
+        private IInspectionService m_InspectionService = Services[TubeContracts.Infrastructure.ServiceType.Inspection] as IInspectionService;
+        public PharmaReverseWarner()
+        {
+            this.PharmaService.StateChanged += OnPharmaStateChanged;
+        }
+
+        private void OnPharmaStateChanged(object sender, TubeContracts.Pattern.TypedEventArgs<PharmaState> state)
+        {
+            // Settings are read on every event, so a changed rewind-handling mode applies without
+            // re-subscribing.
+            if (IOControlSettings.RewindHandling != RewindHandling.None)
+            {
+                // A Prepare notice is dropped while inspection is off; every other state is still
+                // shown.
+                if (state.Data == PharmaState.Prepare && !m_InspectionService.InspectionEnabled) { return; }
+                StatusMessageService.SetText(state.Data.GetDescription(), 3);
+            }
+        }
+
+        private IPharmaService PharmaService => Services[TubeContracts.Infrastructure.ServiceType.Pharma] as IPharmaService;
+        private IStatusMessageService StatusMessageService => Services[TubeContracts.Infrastructure.ServiceType.StatusMessage] as IStatusMessageService;
+        private IIOControlSettings IOControlSettings => Settings[TubeContracts.Configuration.SettingsType.IOControl] as IIOControlSettings;
+    }
+}

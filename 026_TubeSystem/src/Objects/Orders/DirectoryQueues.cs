@@ -1,0 +1,93 @@
+using AuxiliaryFunctions;
+using AuxiliaryFunctions.IO;
+using AuxiliaryFunctions.WPF;
+using NLog;
+using JalbeNix.ServiceRegistry;
+using System;
+using System.ComponentModel;
+using System.Xml.Serialization;
+using TubeContracts.Enums;
+using TubeSystem;
+using TubeSystem.Objects.Orders;
+using TubeSystem.Workflow.DirectoryQueues;
+
+namespace TubeSystem.Objects.Orders
+{
+    public interface IRollTicket : TubeContracts.Inspection.IRollTicketInfo
+    {
+        bool CountNotInsepctedAsBad { get; }
+        DateTime CreationDate { get; }
+        int DefectCounter { get; }
+        double DefectRate { get; }
+        int InspectionOffCounter { get; }
+        int LastAutoCreatedUserWasteIndex { get; }
+        DateTime CreationTime { get; }
+        DateTime PendingTime { get; }
+        DateTime DeletedTime { get; }
+        DateTime SkippedTime { get; }
+        DateTime SealedTime { get; }
+        DateTime FinishedTime { get; }
+        DateTime ArchivedTime { get; }
+        RepeatConfig RepeatConfig { get; }
+        int RepeatCounter { get; }
+        RollState State { get; }
+        string TemplateName { get; }
+        double TotalLength_m { get; }
+
+        double ToLength_m(double repeatCount);
+        double ToLength_mm(double repeatCount);
+        double ToRepeats(double length_mm);
+        double ToLabels(double repeatCount);
+        double ToImages(double repeatCount);
+
+        string Version { get; }
+
+        RollTicket Clone();
+        void ChangeState(RollState newState);
+        bool IsSameRollAs(IRollTicket other);
+
+        /// <summary>
+        /// Redeclared with new so ToString is part of the interface contract.
+        /// </summary>
+        new string ToString();
+
+        RollTicketUsage AllowedUsage { get; }
+        string RollHash { get; }
+        void FireChangeNotification();
+    }
+
+    public enum RollTicketUsage
+    {
+        None,
+        Viewable,
+        Editable,
+    }
+    [TypeConverter(typeof(TubeContracts.Converter.EnumDescriptionTypeConverter))]
+    public enum RollState
+    {
+        [TubeContracts.Localization.LocalizedDescription("ROLL_STATE_NONE", typeof(TubeResources.UserMessages))]
+        None = 0,
+        /// <summary>
+        /// Numeric values are stored, so keep existing values in place and add new states at the
+        /// end.
+        /// </summary>
+        [TubeContracts.Localization.LocalizedDescription("ROLL_STATE_PRODUCTION", typeof(TubeResources.UserMessages))]
+        InProduction = 1, //States for rolls in production
+        [TubeContracts.Localization.LocalizedDescription("ROLL_STATE_PENDING", typeof(TubeResources.UserMessages))]
+        Pending,
+            [TubeContracts.Localization.LocalizedDescription("ROLL_STATE_SEALED", typeof(TubeResources.UserMessages))]
+        Sealed,
+            [TubeContracts.Localization.LocalizedDescription("ROLL_STATE_SKIPPED", typeof(TubeResources.UserMessages))]
+        Skipped,
+            [TubeContracts.Localization.LocalizedDescription("ROLL_STATE_DELETED", typeof(TubeResources.UserMessages))]
+        Deleted,
+            [TubeContracts.Localization.LocalizedDescription("ROLL_STATE_FINISHED", typeof(TubeResources.UserMessages))]
+        Finished,//States for rolls in inspection
+            [TubeContracts.Localization.LocalizedDescription("ROLL_STATE_ARCHIVED", typeof(TubeResources.UserMessages))]
+        Archived,//States for rolls in archive
+        /// <summary>
+        /// Has no localized description, unlike the other states.
+        /// </summary>
+        BackedUp,//state of backedup rolls only available in mobile view
+    }
+}
