@@ -1,0 +1,14 @@
+using Xunit;
+
+namespace TubeScan.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void ProgramRunsToTheEnd()
+        {
+            var main = typeof(TubeScan.Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            Assert.Equal(0, main.Invoke(null, new object[] { new string[0] }));
+        }
+    }
+}
