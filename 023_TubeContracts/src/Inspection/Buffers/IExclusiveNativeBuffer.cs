@@ -17,6 +17,8 @@ namespace TubeContracts.Inspection.Buffers
 
         int Stride { get; }
 
+        int BytesPerPixel { get; }
+
         int ColumnsInUse { get; }
 
         int RowsInUse { get; }
