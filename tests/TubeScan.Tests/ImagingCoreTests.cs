@@ -1,0 +1,114 @@
+using System;
+using System.Drawing;
+using System.Linq;
+using ImagingCore;
+using ImagingCore.Contracts;
+using Native;
+using TubeSpeedBaseAlgorithms;
+using Xunit;
+
+namespace TubeScan.Tests
+{
+    public unsafe class ImagingCoreTests
+    {
+        /// <summary>A textured gray image: value from a hash of (x, y).</summary>
+        private static byte Texture(int x, int y) => (byte)((x * 73856093 ^ y * 19349663) >> 3);
+
+        [Theory]
+        [InlineData(false, false)]
+        [InlineData(true, false)]
+        [InlineData(false, true)]
+        public void RegistrationFindsAKnownShiftInALiveRing(bool squared, bool easyClimbDown)
+        {
+            // live = reference moved by (3, -2); the live image sits in a ring, starting at line 60 of 64
+            const int w = 40, h = 32;
+            using (var reference = new ExclusiveNativeBuffer("ref", w, h, bpp: 1))
+            using (var ring = new ExclusiveNativeBuffer("ring", w, 64, true, 1))
+            {
+                var live = ring.CreateCircularSnapShot(60, h);
+                for (int y = 0; y < h; y++)
+                    for (int x = 0; x < w; x++)
+                    {
+                        reference.Row(y)[x] = Texture(x, y);
+                        live.Row(y)[x] = Texture(x - 3, y + 2);
+                    }
+                IRegistration registration = squared ? (IRegistration)new SumOfSquaredDifferencesAvx2() : new SumOfAbsoluteDifferencesAvx2();
+                var pattern = new Rectangle(12, 10, 12, 10);
+                registration.InitDownSampling(reference.MemoryPtr, reference.Stride, new Size(w, h), pattern, new Size(5, 5), true, easyClimbDown);
+                registration.Process(live.MemoryPtr, live.Stride, new Size(w, h), pattern, new Size(5, 5), live.TopLine, live.CircularRowsMask, true,
+                    out Point shift, out double quality);
+                Assert.Equal(new Point(3, -2), shift);
+                Assert.Equal(1.0, quality, 6);
+            }
+        }
+
+        [Fact]
+        public void FloodFillStopsAtTheEdgeAndTheBoundsMask()
+        {
+            // source: a dark 4x3 field (columns 1..4) in a bright 6x3 image; bounds forbid column 4
+            const int w = 6, h = 3;
+            byte* src = stackalloc byte[w * h];
+            byte* dst = stackalloc byte[w * h];
+            byte* bounds = stackalloc byte[w * h];
+            for (int i = 0; i < w * h; i++)
+            {
+                int x = i % w;
+                src[i] = (byte)(x >= 1 && x <= 4 ? 10 : 200);
+                dst[i] = 255;
+                bounds[i] = (byte)(x == 4 ? 0 : 255);
+            }
+            new FloodFill().Process((IntPtr)src, w, new Size(w, h), true, (IntPtr)bounds, new Point(2, 1), 20, false, 0, 255, (IntPtr)dst, w);
+            var row = new string(Enumerable.Range(0, w).Select(x => dst[w + x] == 0 ? '#' : '.').ToArray());
+            Assert.Equal(".###..", row);
+        }
+
+        [Fact]
+        public void BinaryMorphologyErodesAndDilatesASquare()
+        {
+            // a 3x3 white square in a 7x7 black image; a 3x3 element erodes it to its centre and
+            // dilates it to 5x5
+            const int n = 7;
+            byte* image = stackalloc byte[n * n];
+            byte* eroded = stackalloc byte[n * n];
+            byte* dilated = stackalloc byte[n * n];
+            for (int i = 0; i < n * n; i++)
+                image[i] = (byte)(i % n >= 2 && i % n <= 4 && i / n >= 2 && i / n <= 4 ? 255 : 0);
+            var morphology = new BinaryMorphology();
+            var all = new Rectangle(0, 0, n, n);
+            morphology.Process((IntPtr)image, n, new Size(n, n), all, (IntPtr)eroded, new Size(3, 3), 255, 0);
+            morphology.Process((IntPtr)image, n, new Size(n, n), all, (IntPtr)dilated, new Size(3, 3), 0, 255);
+            Assert.Equal(1, Enumerable.Range(0, n * n).Count(i => eroded[i] == 255));
+            Assert.Equal(255, eroded[3 * n + 3]);
+            Assert.Equal(25, Enumerable.Range(0, n * n).Count(i => dilated[i] == 255));
+            Assert.Equal(0, dilated[0]);
+        }
+
+        [Fact]
+        public void StripeCopyPlacesCameraStripesSideBySideAtTheirRingRows()
+        {
+            // two cameras, sensor 4 px wide; camera 1 is left of camera 0, one line above it in the ring.
+            // Each uses 2 px after a padding of 1 and skips its first line; pixel = camera * 100 + line * 10 + column
+            const int sensorWidth = 4, lines = 3;
+            var dma = new IntPtr[2];
+            var memory = new uint[2][];
+            var handles = new System.Runtime.InteropServices.GCHandle[2];
+            for (int c = 0; c < 2; c++)
+            {
+                memory[c] = Enumerable.Range(0, sensorWidth * lines).Select(i => (uint)(c * 100 + i / sensorWidth * 10 + i % sensorWidth)).ToArray();
+                handles[c] = System.Runtime.InteropServices.GCHandle.Alloc(memory[c], System.Runtime.InteropServices.GCHandleType.Pinned);
+                dma[c] = handles[c].AddrOfPinnedObject();
+            }
+            using (var ring = new ExclusiveNativeBuffer("ring", 4, 8, true))
+            {
+                nqBaseAlgorithms.CopyStripe(ring.MemoryPtr, new long[] { 7, 6 }, ring.CircularRowsMask, dma, 2, sensorWidth, 4,
+                    new[] { 1, 0 }, new[] { 1, 1 }, new[] { 2, 2 }, 1);
+                // ring row 7 holds camera 1's second line and camera 0's first; camera 0's second wraps to row 0
+                Assert.Equal(new[] { 121, 122, 11, 12 }, Enumerable.Range(0, 4).Select(x => ring.Int32[x, 7]));
+                Assert.Equal(new[] { 111, 112 }, Enumerable.Range(0, 2).Select(x => ring.Int32[x, 6]));
+                Assert.Equal(new[] { 21, 22 }, Enumerable.Range(2, 2).Select(x => ring.Int32[x, 0]));
+            }
+            foreach (var handle in handles)
+                handle.Free();
+        }
+    }
+}
