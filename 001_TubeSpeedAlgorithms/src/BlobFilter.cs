@@ -9,7 +9,7 @@ namespace TubeSpeedAlgorithms
     /// <summary>
     /// This class has the measurement points for profiling the blob filter.
     /// </summary>
-    unsafe public class nqBlobFilterTiming : IDisposable
+    unsafe public partial class nqBlobFilterTiming : IDisposable
     {
         //
         // Measurement points
@@ -93,7 +93,7 @@ namespace TubeSpeedAlgorithms
     /// <summary>
     /// This class provides blob filtering.
     /// </summary>
-    unsafe public class nqBlobFilter : IDisposable
+    unsafe public partial class nqBlobFilter : IDisposable
     {
         /// <summary>
         /// Pointer to unmanaged filter

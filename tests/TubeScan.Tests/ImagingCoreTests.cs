@@ -4,6 +4,7 @@ using System.Linq;
 using ImagingCore;
 using ImagingCore.Contracts;
 using Native;
+using TubeSpeedAlgorithms;
 using TubeSpeedBaseAlgorithms;
 using Xunit;
 
@@ -109,6 +110,84 @@ namespace TubeScan.Tests
             }
             foreach (var handle in handles)
                 handle.Free();
+        }
+
+        /// <summary>A 1-byte mask from rows of '#' (defect) and '.'.</summary>
+        private static ExclusiveNativeBuffer Mask(params string[] rows)
+        {
+            var mask = new ExclusiveNativeBuffer("mask", rows[0].Length, rows.Length, bpp: 1);
+            for (int y = 0; y < rows.Length; y++)
+                for (int x = 0; x < rows[y].Length; x++)
+                    mask.Row(y)[x] = (byte)(rows[y][x] == '#' ? 255 : 0);
+            return mask;
+        }
+
+        [Fact]
+        public void BlobFilterKeepsBlobsOfTheMinimumSizeAndBoundsThem()
+        {
+            using (var mask = Mask(
+                "##......",
+                "##...#..",
+                "......#.",
+                "#.....#.",
+                "........"))
+            {
+                var filter = BlobsFiltering.New();
+                try
+                {
+                    filter->MinBlobWidth = 2;
+                    filter->MinBlobHeight = 3;
+                    int volume = filter->ApplyInPlace(mask.Width, mask.Height, mask.Stride, mask.MemoryPtr.ToPointer(), null, null, null, null, null, false);
+                    // the 2x2 square (wide enough) and the diagonal line (3 high) stay; the single pixel goes
+                    Assert.Equal(2, filter->BlobCount);
+                    Assert.Equal(7, volume);
+                    int l, t, r, b;
+                    Assert.True(filter->GetBlobBounds(2, &l, &t, &r, &b));
+                    Assert.Equal(new[] { 5, 1, 6, 3 }, new[] { l, t, r, b });
+                    Assert.Equal(0, mask.Row(3)[0]);
+                    Assert.Equal(255, mask.Row(1)[5]);
+                }
+                finally
+                {
+                    BlobsFiltering.Delete(filter);
+                }
+            }
+        }
+
+        [Fact]
+        public void DefectStreamWrittenByTheBlobFilterReconstructsTheBlob()
+        {
+            using (var mask = Mask(
+                "......",
+                ".#.#..",
+                "..##..",
+                "......"))
+            using (var live = new ExclusiveNativeBuffer("live", 6, 4))
+            using (var image = new ExclusiveNativeBuffer("image", 6, 4))
+            {
+                for (int y = 0; y < 4; y++)
+                    for (int x = 0; x < 6; x++)
+                        ((uint*)live.Row(y))[x] = (uint)(0x010203 * (y * 6 + x));
+                var filter = BlobsFiltering.New();
+                byte* stream = stackalloc byte[256];
+                try
+                {
+                    filter->ApplyInPlace(6, 4, mask.Stride, mask.MemoryPtr.ToPointer(), null, null, null, null, null, false);
+                    int written = filter->WriteSingleDefectToMemoryStream(stream, live.MemoryPtr.ToPointer(), live.Stride, 0, 1, 0, null);
+                    Assert.Equal(filter->LastRleSize + 4 * 3, written);
+                    image.ReconstructBgrCompressedDefectStream((IntPtr)stream, 1, 1, 3, 2, filter->LastRleBlocks, filter->LastRleSize);
+                }
+                finally
+                {
+                    BlobsFiltering.Delete(filter);
+                }
+                for (int y = 0; y < 4; y++)
+                    for (int x = 0; x < 6; x++)
+                    {
+                        uint expected = mask.Row(y)[x] != 0 ? 0xFF000000u | ((uint*)live.Row(y))[x] : 0u;
+                        Assert.Equal(expected, ((uint*)image.Row(y))[x]);
+                    }
+            }
         }
     }
 }
