@@ -74,8 +74,9 @@ namespace UpdateTask
                 {
                     Console.WriteLine(String.Format("Starting {0}...", startInfo.FileName));
                     var process = Process.Start(startInfo);
-                    // Polls every 300 ms until the started process reports that it is responding.
-                    while (process.Responding == false)
+                    // Polls every 300 ms until the started process reports that it is responding
+                    // or has exited (Mono never reports a process as responding).
+                    while (process.HasExited == false && process.Responding == false)
                     {
                         Thread.Sleep(300);
                     }
