@@ -189,5 +189,39 @@ namespace TubeScan.Tests
                     }
             }
         }
+            [Fact]
+        public void FineInspectionKernelsMarkOutOfBandPixelsAndRemoveSnow()
+        {
+            // live gray 100 everywhere but a 3x3 patch at 200 and a lone pixel at 0; band 90..110
+            using (var live = new ExclusiveNativeBuffer("live", 8, 8))
+            using (var avg = new ExclusiveNativeBufferGrRGBTuple("avg", 8, 8))
+            using (var min = new ExclusiveNativeBufferGrRGBTuple("min", 8, 8))
+            using (var max = new ExclusiveNativeBufferGrRGBTuple("max", 8, 8))
+            using (var defect = new ExclusiveNativeBuffer("defect", 8, 8))
+            using (var prepared = new ExclusiveNativeBuffer("prepared", 8, 8))
+            using (var temp = new ExclusiveNativeBuffer("temp", 8, 8))
+            {
+                live.Fill(100);
+                for (int y = 1; y <= 3; y++)
+                    for (int x = 1; x <= 3; x++)
+                        ((uint*)live.Row(y))[x] = 0xFFC8C8C8;
+                ((uint*)live.Row(6))[6] = 0;
+                min.ColumnsInUse = max.ColumnsInUse = 8;
+                for (int y = 0; y < 8; y++)
+                    for (int x = 0; x < 8; x++)
+                    {
+                        min.Gray.Row(y)[x] = 90 ^ 0x80;
+                        max.Gray.Row(y)[x] = 110 ^ 0x80;
+                    }
+                nqAlgorithms.fastBGRASplitToGrGSignedByte(live, avg, 1 / 3.0, 1 / 3.0, 1 / 3.0);
+                nqAlgorithms.fastLowerOrEqualAndGreaterOrEqualSignedByte(avg.Gray, min.Gray, max.Gray, defect);
+                Assert.Equal(10, Enumerable.Range(0, 64).Count(i => defect.Row(i / 8)[i % 8] == 0xFF));
+                // snow removal: a defect pixel stays with at least 3 of 8 defect neighbours
+                nqAlgorithms.fastShrinkNof8(defect, prepared, temp, 3, 1);
+                Assert.Equal(0, prepared.Row(6)[6]);
+                Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFF }, new[] { prepared.Row(1)[1], prepared.Row(2)[2], prepared.Row(3)[3] });
+                Assert.Equal(0, prepared.Row(1)[0]);
+            }
+        }
     }
 }

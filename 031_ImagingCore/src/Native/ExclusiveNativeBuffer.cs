@@ -445,11 +445,11 @@ namespace Native
         /// The image in use as a bitmap: 8-bit gray (first byte of each pixel) or 32-bit; alpha
         /// is kept with <paramref name="applyMask"/>, else the bitmap is opaque.
         /// </summary>
-        public Bitmap ToBitmap(bool asGray, bool applyMask) => ToBitmap(ColumnsInUse, RowsInUse, asGray, applyMask);
+        public Bitmap ToBitmap(bool asGray, bool applyMask) => ToBitmap(ColumnsInUse, RowsInUse, asGray, applyMask, false);
 
-        public Bitmap ToBitmap(int columns, int rows, bool asGray) => ToBitmap(columns, rows, asGray, false);
+        public Bitmap ToBitmap(int columns, int rows, bool asGray) => ToBitmap(columns, rows, asGray, false, false);
 
-        private Bitmap ToBitmap(int columns, int rows, bool asGray, bool applyMask)
+        private Bitmap ToBitmap(int columns, int rows, bool asGray, bool applyMask, bool bytePlane)
         {
             columns = Math.Max(1, Math.Min(columns, Width));
             rows = Math.Max(1, rows);
@@ -472,7 +472,7 @@ namespace Native
                     {
                         byte* p = s + x * BytesPerPixel;
                         if (asGray)
-                            d[x] = p[0];
+                            d[x] = bytePlane ? s[x] : p[0];
                         else if (BytesPerPixel == 4)
                             ((uint*)d)[x] = applyMask ? *(uint*)p : *(uint*)p | 0xFF000000u;
                         else
@@ -487,8 +487,8 @@ namespace Native
             return bmp;
         }
 
-        /// <summary>The first byte of each pixel as 8-bit gray (byte maps kept in 4-byte pixels).</summary>
-        public Bitmap AsGrayscaleToBitmap(bool fullHeight) => ToBitmap(ColumnsInUse, fullHeight ? Height : RowsInUse, true);
+        /// <summary>A byte plane (one byte a pixel, rows Stride apart, as the byte kernels write it) as 8-bit gray.</summary>
+        public Bitmap AsGrayscaleToBitmap(bool fullHeight) => ToBitmap(ColumnsInUse, fullHeight ? Height : RowsInUse, true, false, true);
 
         /// <summary>Saves the image in use as a bitmap file into <paramref name="directory"/>.</summary>
         public void SaveBuffer(string directory, string fileName)
