@@ -223,5 +223,29 @@ namespace TubeScan.Tests
                 Assert.Equal(0, prepared.Row(1)[0]);
             }
         }
+            [Fact]
+        public void ColumnHistogramsFindTheWebMovementInX()
+        {
+            // a bright column at x = 10 in the reference and at x = 12 in the live ring snapshot
+            using (var reference = new ExclusiveNativeBuffer("ref", 32, 8))
+            using (var ring = new ExclusiveNativeBuffer("ring", 32, 8, true))
+            {
+                var live = ring.CreateCircularSnapShot(5, 8);
+                for (int y = 0; y < 8; y++)
+                {
+                    ((uint*)reference.Row(y))[10] = 0xFFFFFF;
+                    ((uint*)live.Row(y))[12] = 0xFFFFFF;
+                }
+                const int left = 6, width = 10, move = 4;
+                var referenceHistogram = new int[width + 2 * move];
+                var liveHistogram = new int[width + 2 * move];
+                var difference = new long[2 * move];
+                nqBaseAlgorithms.fastCalculateXHistogram(reference, left, width, 0, 0, 8, referenceHistogram);
+                nqBaseAlgorithms.fastCalculateXHistogram(live, left, width, move, 0, 8, liveHistogram);
+                nqBaseAlgorithms.fastCalculateSumOfAbsDiffFromI32ToI64(referenceHistogram, liveHistogram, 2 * move, 0, width, difference);
+                int best = Array.IndexOf(difference, difference.Min());
+                Assert.Equal(2, best - move);
+            }
+        }
     }
 }

@@ -149,6 +149,9 @@ namespace Native
 
         public void Unlock() => Monitor.Exit(m_Lock);
 
+        /// <summary>Takes the lock if it comes free within <paramref name="milliseconds"/>.</summary>
+        public bool TryLock(int milliseconds) => Monitor.TryEnter(m_Lock, milliseconds);
+
         #endregion
 
         #region Rows

@@ -4,7 +4,7 @@ using ImagingCore;
 namespace TubeSpeedBaseAlgorithms
 {
     /// <summary>Base kernels: stripe copy of BGRA cameras into the ring buffer (see <see cref="CameraStripes"/>).</summary>
-    public static class nqBaseAlgorithms
+    public static partial class nqBaseAlgorithms
     {
         public static void CopyStripe(IntPtr ring, long[] topLines, long rowMask, IntPtr[] dmaBuffers, int stripeHeight, int sensorWidth,
             int totalUsedPixels, int[] cameraSequence, int[] leftPaddings, int[] stripeWidths, int skipLines)
