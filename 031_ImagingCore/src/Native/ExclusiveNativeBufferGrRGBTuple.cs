@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Drawing.Imaging;
 
 namespace Native
 {
@@ -99,6 +100,52 @@ namespace Native
             R.Dispose();
             G.Dispose();
             B.Dispose();
+        }
+
+        private static unsafe int Unsigned(ExclusiveNativeBuffer plane, int x, int y) => plane.Row(y)[x] ^ 0x80;
+
+        /// <summary>
+        /// Gray (the mean of the signed byte planes, or with <paramref name="weighted"/> 1 the
+        /// luminance) as one Int32 0..255 a pixel, rows from <paramref name="firstRow"/> on.
+        /// </summary>
+        public static unsafe void CreateInt32GrayscaleFromChannelsSignedByte(ExclusiveNativeBuffer target, int columns, int rows, int firstRow,
+            ExclusiveNativeBuffer r, ExclusiveNativeBuffer g, ExclusiveNativeBuffer b, int weighted = 0)
+        {
+            for (int y = firstRow; y < rows; y++)
+            {
+                int* d = (int*)target.Row(y);
+                for (int x = 0; x < columns; x++)
+                    d[x] = weighted == 1
+                        ? (299 * Unsigned(r, x, y) + 587 * Unsigned(g, x, y) + 114 * Unsigned(b, x, y) + 500) / 1000
+                        : (Unsigned(r, x, y) + Unsigned(g, x, y) + Unsigned(b, x, y) + 1) / 3;
+            }
+            target.ColumnsInUse = columns;
+            target.RowsInUse = rows;
+        }
+
+        /// <summary>Int32 values (clamped to 0..255) as a gray 32-bit bitmap.</summary>
+        public static unsafe Bitmap CreateBitmapFromChannelsInt32(int columns, int rows, int firstRow, ExclusiveNativeBuffer values)
+            => Create(columns, rows, firstRow, (x, y) => { int v = Math.Max(0, Math.Min(255, ((int*)values.Row(y))[x])); return (v, v, v); });
+
+        /// <summary>Signed byte planes as a 32-bit colour bitmap.</summary>
+        public static Bitmap CreateBitmapFromChannelsSignedByte(int columns, int rows, int firstRow, ExclusiveNativeBuffer r, ExclusiveNativeBuffer g, ExclusiveNativeBuffer b)
+            => Create(columns, rows, firstRow, (x, y) => (Unsigned(r, x, y), Unsigned(g, x, y), Unsigned(b, x, y)));
+
+        private static unsafe Bitmap Create(int columns, int rows, int firstRow, Func<int, int, (int r, int g, int b)> pixel)
+        {
+            var bmp = new Bitmap(columns, rows - firstRow, PixelFormat.Format32bppArgb);
+            var data = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+            for (int y = firstRow; y < rows; y++)
+            {
+                uint* d = (uint*)((byte*)data.Scan0 + (long)(y - firstRow) * data.Stride);
+                for (int x = 0; x < columns; x++)
+                {
+                    var (red, green, blue) = pixel(x, y);
+                    d[x] = 0xFF000000u | (uint)(red << 16 | green << 8 | blue);
+                }
+            }
+            bmp.UnlockBits(data);
+            return bmp;
         }
     }
 }
