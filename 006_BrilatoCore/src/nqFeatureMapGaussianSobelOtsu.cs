@@ -1,7 +1,7 @@
 using ImagingCore;
 using System;
 using TubeContracts.Inspection.Buffers;
-using Native = Brilato.Core.Native;
+using Native;
 using System.Drawing;
 
 namespace Brilato.Core

@@ -1,5 +1,5 @@
 using System;
-using Brilato.Core.Native;
+using Native;
 
 namespace Brilato.Core
 {

@@ -247,5 +247,27 @@ namespace TubeScan.Tests
                 Assert.Equal(2, best - move);
             }
         }
+            [Fact]
+        public void FastNccFindsTheShiftOfTheLiveImage()
+        {
+            // the project's NCC fine registration on the luma and summed-area kernels:
+            // live = reference moved right by 2 and up by 3
+            using (var reference = new ExclusiveNativeBuffer("ref", 128, 128))
+            using (var live = new ExclusiveNativeBuffer("live", 128, 128))
+            {
+                for (int y = 0; y < 128; y++)
+                    for (int x = 0; x < 128; x++)
+                    {
+                        ((uint*)reference.Row(y))[x] = Texture(x, y) * 0x010101u;
+                        ((uint*)live.Row(y))[x] = Texture(x - 2, y + 3) * 0x010101u;
+                    }
+                var ncc = new Brilato.Core.nqFastNcc64x64();
+                ncc.SetupTemplateImage(reference, 32, 32);
+                ncc.SetupLiveImage(live, 32, 32);
+                double score = ncc.Registration(false, false, 0, out int x0, out int y0);
+                Assert.Equal(new Point(2, -3), new Point(x0, y0));
+                Assert.True(score > 0.999, score.ToString());
+            }
+        }
     }
 }

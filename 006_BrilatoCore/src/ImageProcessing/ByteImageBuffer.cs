@@ -1,4 +1,4 @@
-using Brilato.Core.Native;
+using Native;
 using System;
 
 namespace Brilato.Core.ImageProcessing
