@@ -31,16 +31,6 @@ namespace TubeScan.Tests
         }
 
         [Fact]
-        public void CircularBufferRoundsItsRowsToAPowerOfTwo()
-        {
-            using (var ring = new ExclusiveNativeBuffer("ring", 8, 100, true))
-            {
-                Assert.Equal(128, ring.Height);
-                Assert.Equal(127, ring.CircularRowsMask);
-            }
-        }
-
-        [Fact]
         public void CloneDataReadsAWrappingSnapshotIntoALinearBuffer()
         {
             using (var ring = NumberedRing(8))

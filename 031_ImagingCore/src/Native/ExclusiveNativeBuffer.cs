@@ -17,9 +17,22 @@ namespace Native
     /// </summary>
     public unsafe partial class ExclusiveNativeBuffer : IExclusiveNativeBuffer
     {
+        /// <summary>The memory; freed by the owner's Dispose, or once neither the owner nor a view holds it.</summary>
         private sealed class Allocation
         {
             public IntPtr Memory;
+
+            ~Allocation()
+            {
+                Free();
+            }
+
+            public void Free()
+            {
+                IntPtr p = Interlocked.Exchange(ref Memory, IntPtr.Zero);
+                if (p != IntPtr.Zero)
+                    Marshal.FreeHGlobal(p);
+            }
         }
 
         private readonly Allocation m_Allocation;
@@ -119,25 +132,11 @@ namespace Native
             RowsInUse = parent.RowsInUse;
         }
 
-        ~ExclusiveNativeBuffer()
-        {
-            Free();
-        }
-
+        /// <summary>The owner frees the memory; a view lets go of it only.</summary>
         public void Dispose()
         {
-            Free();
-            GC.SuppressFinalize(this);
-        }
-
-        private void Free()
-        {
-            if (m_Owner && m_Allocation != null)
-            {
-                IntPtr p = Interlocked.Exchange(ref m_Allocation.Memory, IntPtr.Zero);
-                if (p != IntPtr.Zero)
-                    Marshal.FreeHGlobal(p);
-            }
+            if (m_Owner)
+                m_Allocation.Free();
         }
 
         public override string ToString() => $"{Name} {Width}x{Height}x{BytesPerPixel} ({ColumnsInUse}x{RowsInUse} in use)";
