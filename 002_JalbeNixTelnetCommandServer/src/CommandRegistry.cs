@@ -80,7 +80,7 @@ namespace JalbeNix.TelnetCommandServer
             }
             else
             {
-              cmd.commandDispatcher.Invoke(() => { commandResult = cmd.Execute(cli, split.Command, split.Arguments); });
+              cmd.commandDispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Send, new Action(() => { commandResult = cmd.Execute(cli, split.Command, split.Arguments); }));
             }
 
             // A null from any command ends the session, and output from earlier matches is

@@ -2,11 +2,7 @@ namespace JalbeNix.TelnetCommandServer {
     using System;
     using System.Net.Sockets;
     using NLog;
-    using JalbeNix.ServiceRegistry;
 
-    using TcpDisconnectExceptionType = TubeContracts.DisconnectExceptionType;
-    using TcpDisconnectMessageType = TubeContracts.DisconnectMessageType;
-    using TcpDisconnectConversation = TubeContracts.DisconnectConversation;
 
     #region Enumerations
 

@@ -77,11 +77,12 @@ namespace JalbeNix.TelnetCommandServer
               switch (b)
               {
                 case (byte)'\n':
+                case 0:
                   {
                     // eat LF
                   }
-                  // \r\n yields a single NewLine.
-                  return VT100Command.NewLine;
+                  // \r\n and \r\0 yield a single NewLine, given at the \r.
+                  return VT100Command.Nothing;
                 default:
                   return GetInput(b, out result);
               }
@@ -116,7 +117,7 @@ namespace JalbeNix.TelnetCommandServer
             {
               // could be \r\n, \r only or \r0
               m_State = VT100State.CR;
-              return VT100Command.Nothing;
+              return VT100Command.NewLine;
             }
           case (byte)'\n':
             {
