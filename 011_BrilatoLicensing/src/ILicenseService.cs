@@ -7,7 +7,9 @@ namespace Brilato.Licensing
     {
         Disabled, 
         NeverExpires, 
-        WithExpirationDate
+        WithExpirationDate,
+        Permanent = NeverExpires,
+        SemiTemporary = WithExpirationDate
     }
 
     /// <summary>
@@ -39,7 +41,49 @@ namespace Brilato.Licensing
 		Barcode,
 		NumberRecognition,
         PharmaMode,
-        CustomizedVariableData
+        CustomizedVariableData,
+        // Names the other parts check. Each is a feature of its own, no alias: the signed text
+        // names a feature by ToString(), which is not fixed for a value with two names.
+        FineInspection,
+        DisplayNextRewind,
+        HDRZP,
+        QLink,
+        QLINK,
+        QLinkWorkflow,
+        QLinkEdit,
+        QLinkReview,
+        QLinkREVIEWandEDIT,
+        QLinkLIgntsourcePro,
+        PDF,
+        PdfRollReports,
+        BSM,
+        MANUAL_JOINT,
+        RollTransfer,
+        DataPro,
+        DataProAndNetProduction,
+        WorkflowEditor,
+        WorkflowVerificationModule,
+        InspectionEditor,
+        ManualInspection,
+        OrderEditor,
+        CountBarcodeAsDefect,
+        CountDeltaEAsDefect,
+        MeasurementModuleAvailable,
+        NumberingModuleAvailable,
+        DiameterMeasurment,
+        Documentation,
+        InspectionAutoVisD,
+        InspectionAutoVisF,
+        InspectionAutoVisFj,
+        InspectionAutoVisH,
+        PanelSplit,
+        Sheeting,
+        EnterprisePackage,
+        Automatic,
+        Manual,
+        LicFLEXQLinkManageRoll,
+        LicFLEXQLinkReadRoll,
+        MultiMonitorSupport
     }
 
     public interface ILicenseService
@@ -75,6 +119,16 @@ namespace Brilato.Licensing
         String LicenseID { get; }
 
         /// <summary>
+        /// The licence file read, empty when none was found
+        /// </summary>
+        String FileName { get; }
+
+        /// <summary>
+        /// The licence read
+        /// </summary>
+        ILicense License { get; }
+
+        /// <summary>
         /// If this license service is valid
         /// </summary>
         bool IsValid { get; }
@@ -103,6 +157,6 @@ namespace Brilato.Licensing
         /// <summary>
         /// Enumerates all available licenses
         /// </summary>
-        IEnumerable<(Licenses, DateTime)> AvailableLicenses { get; }
+        IEnumerable<(Licenses license, DateTime expiryDate)> AvailableLicenses { get; }
     }
 }

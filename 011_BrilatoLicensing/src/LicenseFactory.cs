@@ -17,6 +17,8 @@ namespace Brilato.Licensing
 	public static class LicenseFactory
 	{
 		private const String DATE_FORMAT = "yyyy-MM-dd";
+		private const String LICENSE_FILES = "*TubeScan.license";
+		private const String OLD_LICENSE_FILES = "*TubeScan.lic";
 		public static void CreateKeys(String privKeyFile, String pubKeyFile)
 		{
 			var rsa = new RSACryptoServiceProvider(4096);
@@ -90,6 +92,30 @@ namespace Brilato.Licensing
 				return new License(new RSAParameters(), string.Empty); // broken, invalid licence
 			}
 		}
+
+        /// <summary>
+        /// The newest licence file in the directories that is valid for one of the serial numbers,
+        /// else an old licence converted by ReadOldLicense, else an invalid service; never null.
+        /// </summary>
+        public static ILicenseService LoadLicense(IEnumerable<String> serialNumbers, IEnumerable<String> directories)
+        {
+            var sns = serialNumbers.ToArray();
+            var dirs = directories.Where(Directory.Exists).Distinct().ToArray();
+            var files = dirs.SelectMany(d => Directory.EnumerateFiles(d, LICENSE_FILES)).Distinct().OrderByDescending(File.GetLastWriteTime);
+            foreach (var file in files)
+            {
+                var service = new LicenseServiceImpl(ReadLicense(file), sns) { FileName = file };
+                if (service.IsValid)
+                    return service;
+            }
+            foreach (var dir in dirs.Where(d => Directory.EnumerateFiles(d, OLD_LICENSE_FILES).Any()))
+            {
+                var service = new LicenseServiceImpl(ReadOldLicense(dir, sns), sns);
+                if (service.IsValid)
+                    return service;
+            }
+            return new LicenseServiceImpl(new License(new RSAParameters(), string.Empty), sns);
+        }
 
         /// <summary>
         /// Runs LicenseTool.exe from the assembly folder to convert an old licence, signing it with

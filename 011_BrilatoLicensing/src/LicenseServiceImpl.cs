@@ -54,7 +54,11 @@ namespace Brilato.Licensing
 
         public bool IsValid { get; private set; }
 
-        public IEnumerable<(Licenses, DateTime)> AvailableLicenses
+        public String FileName { get; internal set; } = string.Empty;
+
+        public ILicense License => m_License;
+
+        public IEnumerable<(Licenses license, DateTime expiryDate)> AvailableLicenses
         {
             get
             {
