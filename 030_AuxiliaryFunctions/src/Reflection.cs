@@ -1,0 +1,26 @@
+using System.Linq;
+
+namespace AuxiliaryFunctions
+{
+    public static class Reflection
+    {
+        /// <summary>
+        /// Copies every public property of source that target can write under the same name and
+        /// type, except the names given in skip. Indexers are never copied.
+        /// </summary>
+        public static void AssignFromOther(object source, object target, params string[] skip)
+        {
+            var sourceType = source.GetType();
+            foreach (var property in target.GetType().GetProperties())
+            {
+                if (property.GetSetMethod() == null || property.GetIndexParameters().Length > 0 || skip.Contains(property.Name))
+                    continue;
+                var sourceProperty = sourceType.GetProperty(property.Name);
+                if (sourceProperty?.GetGetMethod() == null || sourceProperty.GetIndexParameters().Length > 0
+                    || !property.PropertyType.IsAssignableFrom(sourceProperty.PropertyType))
+                    continue;
+                property.SetValue(target, sourceProperty.GetValue(source));
+            }
+        }
+    }
+}
