@@ -45,6 +45,8 @@ namespace JalbeNix.Vision.Contracts
     /// </summary>
     public interface IAssignableCameraSettings
     {
+        bool MirrorUpDown { get; }
+        bool ApplyMirroringOnCamera { get; }
         IBlackLevelSettings BlackLevelSettings { get; }
         IGainSettings GainSettings { get; }
         void Assign(IAssignableCameraSettings other);
