@@ -103,14 +103,14 @@ namespace JalbeNix.Vision.Services
         #endregion Public Constructors
 
         /// <summary>
-        /// The directory of the entry assembly; the UriBuilder and unescape steps turn CodeBase
-        /// into a file path.
+        /// The directory of the program (TubeScan.exe); the UriBuilder and unescape steps turn
+        /// CodeBase into a file path.
         /// </summary>
         private static string StandardCameraDir
         {
             get
             {
-                var uri = new UriBuilder(Assembly.GetEntryAssembly().CodeBase);
+                var uri = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
                 return Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path));
             }
         }
