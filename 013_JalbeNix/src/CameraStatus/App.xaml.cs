@@ -12,10 +12,10 @@ namespace CameraStatus
     public partial class App : Application
     {
         /// <summary>
-        /// True only when this assembly was loaded from a file ending in ".exe"; the comparison is
-        /// case-sensitive, so ".EXE" yields false.
+        /// True only when the demo program CameraStatus.exe runs (the window is also part of
+        /// TubeScan.exe, where this is false).
         /// </summary>
-        public static bool RunningAsExe => Assembly.GetAssembly(typeof(App)).CodeBase.EndsWith(".exe");
+        public static bool RunningAsExe => Assembly.GetEntryAssembly()?.GetName().Name == nameof(CameraStatus);
 
         private void Application_Startup(object sender, StartupEventArgs e)
         {
