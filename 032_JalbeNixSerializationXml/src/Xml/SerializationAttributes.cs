@@ -1,0 +1,4 @@
+// The member attributes of this format are declared in TubeContracts.Serialization.Attributes;
+// their users name them under JalbeNix.Serialization.Xml, so they are visible project-wide.
+global using StoreAsUserAttribute = TubeContracts.Serialization.Attributes.StoreAsUserAttribute;
+global using XmlSerializeNonPublicAttribute = TubeContracts.Serialization.Attributes.XmlSerializeNonPublicAttribute;
