@@ -14,10 +14,13 @@ namespace Brilato.Core.Services
         /// The path is stored as given; whether it exists is checked again on every read of
         /// Directory.
         /// </summary>
-        public StorageEventArgs(string path)
+        public StorageEventArgs(string path, StoreIn storageType)
         {
             Directory = path;
+            StorageType = storageType;
         }
+
+        public StoreIn StorageType { get; }
 
         public string Directory
         {
@@ -46,7 +49,7 @@ namespace Brilato.Core.Services
     public class OrderStorageEventArgs : StorageEventArgs
     {
         public OrderStorageEventArgs(string path, IOrder order)
-            : base(path)
+            : base(path, StoreIn.Order)
         {
             Order = order;
         }
@@ -70,7 +73,7 @@ namespace Brilato.Core.Services
 
     public class ArticleStorageEventArgs : StorageEventArgs, IArticleStorageEventArgs
     {
-        public ArticleStorageEventArgs(string path, string articleID) : base(path)
+        public ArticleStorageEventArgs(string path, string articleID, StoreIn storageType) : base(path, storageType)
         {
             ArticleID = articleID;
         }
@@ -88,7 +91,7 @@ namespace Brilato.Core.Services
         /// The base constructor runs first, so Directory would fall back to the assembly directory
         /// if the creation below fails.
         /// </summary>
-        public RollStorageEventArgs(RollTicket rollTicket) : base(rollTicket.AbsoluteDirectory, rollTicket.ArticleID)
+        public RollStorageEventArgs(RollTicket rollTicket) : base(rollTicket.AbsoluteDirectory, rollTicket.ArticleID, StoreIn.Roll)
         {
             // A failure to create the folder is only logged; construction still succeeds.
             try

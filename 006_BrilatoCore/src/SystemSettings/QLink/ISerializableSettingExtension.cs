@@ -2,7 +2,7 @@ using NLog;
 using JalbeNix.ServiceRegistry.ServiceContracts;
 using System;
 using System.IO;
-using TubeStorage.Xml;
+using JalbeNix.Serialization.Xml;
 using TubeSystem;
 
 namespace Brilato.Core.SystemSettings.QLink

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using TubeContracts.Configuration;
-using TubeStorage.Xml;
+using JalbeNix.Serialization.Xml;
 
 namespace Brilato.Core.SystemSettings.QLink
 {
