@@ -1,4 +1,3 @@
-using Brilato.Core.Enums;
 using JalbeNix.Serialization;
 using JalbeNix.Serialization.Xml;
 using System;
