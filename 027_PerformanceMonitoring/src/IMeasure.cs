@@ -12,7 +12,22 @@ namespace PerformanceMonitoring
         NumberOfItems = 0x00010100,
         RateOfCountsPerSecond = 0x10410500,
         AverageTimer = 0x30020400,
-        AverageCount = 0x40020500
+        AverageCount = 0x40020500,
+
+        // Names the callers use for the same four kinds: timings in µs, counts, rates, averages.
+        // Count only appears as Timer | Count, which stays an AverageTimer.
+        Time = AverageTimer,
+        Timer = AverageTimer,
+        Count = AverageTimer,
+        AccumulatedTimings = AverageTimer,
+        CalculationTimeMicroSecond = AverageTimer,
+        CyclesOfCurrentMachine = AverageTimer,
+        InspectionMeasure = AverageTimer,
+        PerfMonBase = AverageTimer,
+        ElementCount = NumberOfItems,
+        Scan = RateOfCountsPerSecond,
+        AverageLineLag = AverageCount,
+        StripesArrived_LinesInBuffer_LinesBuffered = AverageCount
     }
 
     public interface IMeasure : IDisposable

@@ -1,5 +1,3 @@
-using JalbeNix.AFunctions.Extensions;
-using JalbeNix.AFunctions.Filters;
 using TubeContracts.Pattern;
 
 namespace JalbeNix.DefectQueue.Graphical.ViewModel
