@@ -1,4 +1,4 @@
-namespace Brilato.Core
+namespace TubeContracts.Structs
 {
     public struct sRegistration
     {

@@ -1,7 +1,6 @@
 using System;
 using TubeContracts.Imaging;
 using TubeContracts.Inspection;
-using TubeContracts.Tube;
 
 namespace JalbeNix.ServiceRegistry
 {

@@ -2,7 +2,6 @@ using System;
 using TubeContracts.Enums;
 using TubeContracts.Inspection;
 using TubeContracts.Pattern;
-using TubeContracts.Pharma;
 
 namespace JalbeNix.ServiceRegistry
 {

@@ -3,10 +3,10 @@ namespace JalbeNix.ServiceRegistry
     using System.Collections.Generic;
     using System.Drawing;
 
+    using TubeContracts.Configuration;
     using TubeContracts.Enums;
     using TubeContracts.Inspection;
     using TubeContracts.Inspection.Features;
-    using TubeContracts.Pharma;
 
     /// <summary>
     /// Base for inspection results; defect geometry, error state and the async wait are supplied by
@@ -27,6 +27,14 @@ namespace JalbeNix.ServiceRegistry
         public uint WasteMask { get; set; }
 
         public bool Inspected { get; set; }
+
+        public bool RunFineInspection { get; set; }
+
+        public bool RunCoarseInspection { get; set; }
+
+        public IAutoWasteSettings AutoWasteSettings { get; set; }
+
+        public IDefectViewEnhancementSettings DefectViewEnhancementSettings { get; set; }
 
         /// <summary>
         /// gets or sets the number of directly consecutive defects 

@@ -66,6 +66,8 @@ namespace JalbeNix.ServiceRegistry
 
         public sRegistration PreviousRegistration;
 
+        public int PreviousRegistrationX;
+
         /// <summary>
         /// StripeInfos may contain more entries than there are lanes. Order is defined by the aggregators.
         /// </summary>

@@ -2,7 +2,6 @@ using System;
 using TubeContracts.Configuration;
 using TubeContracts.Infrastructure;
 using TubeContracts.Inspection;
-using TubeContracts.Tube;
 
 namespace JalbeNix.ServiceRegistry.NullServices
 {

@@ -27,4 +27,14 @@ public enum SignalTypes
     Barcode = 0x800,
     ClearQueue = 0x1000,
     Calibration = 0x2000,
+
+    // Other names callers use for the same signals (PLAN §3).
+    MissingColors = Inspection,
+    Tolerance = DistanceMonitoring,
+    Measurement = DistanceMonitoring,
+    BaseColourDev = DeltaE,
+    A1LateralControl = Barcode,
+    TyveekIdentification = Numbering,
+    NumberRecognition = Numbering,
+    HmaErrorCode = QLink,
 }

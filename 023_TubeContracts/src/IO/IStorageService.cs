@@ -18,7 +18,60 @@ public enum StoreIn
     Roll = 1,
     Order = 2,
     Job = 4,
-    System = 8
+    System = 8,
+
+    /// <summary>
+    /// Saved with the job and with the system.
+    /// </summary>
+    Both = Job | System,
+
+    // Other names callers give the job level (PLAN §3); Job storage is the user part (SaveAs ".User.xml").
+    User = Job,
+    Users = Job,
+    UserSettings = Job,
+    UserStoragePath = Job,
+    Site = Job,
+    RecipeSettings = Job,
+    RecipeSettings_LocalOnly = Job,
+    CoreSettings = Job,
+    File = Job,
+    Files = Job,
+    StripeCam = Job,
+    Lanes = Job,
+    SettingsCollection = Job,
+    Database = Job,
+    VersionControlled = Job,
+    History = Job,
+    Options = Job,
+    Compare = Job,
+
+    // Other names callers give the system level (PLAN §3).
+    Machine = System,
+    MachineSettings = System,
+    MachineStoragePath = System,
+    Configs = System,
+    GlobalConfig = System,
+    AppDataRoaming = System,
+    FileSystem = System,
+    SystemSettings = System,
+    SystemDatabase = System,
+    Service = System,
+    ServiceConfiguration = System,
+    ApplicationSettings = System,
+    CompanyFolder = System,
+    LOCAL_SETTINGS = System,
+    Local = System,
+    LocalDirectory = System,
+    LocalStorage = System,
+    PreferenceDirectory = System,
+    UserDirectoryRoaming = System,
+    UserProgramDataDirectory = System,
+    Education = System,
+    XmlDirectories = System,
+    core = System,
+    ShippingInfo = System,
+    Settings = System,
+    Production = System,
 }
 
 public enum SerializationState

@@ -21,6 +21,34 @@ namespace TubeContracts.Inspection
     QLink = 1 << 5,
     SkipViewing = 1 << 6,
     Unknown = 1 << 7,
-    FeatureDefectMask = MeasurementDefect | DeltaEDefect | BarcodeDefect | OCRDefect
+    FeatureDefectMask = MeasurementDefect | DeltaEDefect | BarcodeDefect | OCRDefect,
+
+    /// <summary>
+    /// The image data of the defect is not available.
+    /// </summary>
+    UnavailableData = 1 << 8,
+
+    // Other names callers use for the same flags (PLAN §3).
+    NoError = NoDefect,
+    None = NoDefect,
+    OK = NoDefect,
+    MissingDetection = InspectionDefect,
+    Measurement = MeasurementDefect,
+    MeasurementError = MeasurementDefect,
+    Distance = MeasurementDefect,
+    DistanceMonitoring = MeasurementDefect,
+    ColorDeviation = DeltaEDefect,
+    DeltaE = DeltaEDefect,
+    DeltaEError = DeltaEDefect,
+    UnreadableCode = BarcodeDefect,
+    Barcode = BarcodeDefect,
+    BarcodeError = BarcodeDefect,
+    VariableData = OCRDefect,
+    OCR = OCRDefect,
+    NumberRecognition = OCRDefect,
+    NumberRecognitionError = OCRDefect,
+    CylinderDetection = QLink,
+    Undefined = Unknown,
+    MissingData = UnavailableData,
   }
 }

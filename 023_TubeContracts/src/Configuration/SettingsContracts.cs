@@ -1,0 +1,23 @@
+using System.ComponentModel;
+
+namespace TubeContracts.Configuration
+{
+    public interface IStripeCameraSettings : INotifyPropertyChanged
+    {
+    }
+
+    public interface IAutoWasteSettings : INotifyPropertyChanged
+    {
+    }
+
+    public interface IDefectViewEnhancementSettings : INotifyPropertyChanged
+    {
+    }
+
+    /// <summary>
+    /// Configuration of one digital input pin.
+    /// </summary>
+    public interface IPinConfig : INotifyPropertyChanged
+    {
+    }
+}

@@ -1,0 +1,12 @@
+namespace TubeContracts.Enums
+{
+    /// <summary>
+    /// Result code of a delta E check; Ok and NoDefects name the same good result as NoError.
+    /// </summary>
+    public enum DeltaEDefectType
+    {
+        NoError = 0,
+        Ok = NoError,
+        NoDefects = NoError,
+    }
+}

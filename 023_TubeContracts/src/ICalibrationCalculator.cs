@@ -1,0 +1,9 @@
+namespace TubeContracts
+{
+    /// <summary>
+    /// Image correction of a calibrated zone.
+    /// </summary>
+    public interface ICalibrationCalculator
+    {
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace TubeContracts.Pattern
+{
+    /// <summary>
+    /// Event data carrying one value.
+    /// </summary>
+    public class TypedEventArgs<T> : EventArgs
+    {
+        public TypedEventArgs(T value)
+        {
+            Value = value;
+        }
+
+        public T Value { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace TubeContracts.PdfReport
+{
+    /// <summary>
+    /// What a PDF report contains.
+    /// </summary>
+    public interface IPdfReportSetup
+    {
+    }
+}
