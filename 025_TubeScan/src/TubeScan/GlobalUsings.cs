@@ -15,3 +15,4 @@ global using IRollTicketInfo = TubeContracts.Inspection.IRollTicketInfo;
 global using sRegistration = TubeContracts.Structs.sRegistration;
 global using StoreAsUserAttribute = TubeContracts.Serialization.Attributes.StoreAsUserAttribute;
 global using VDPAddResult = Brilato.Core.VDPValidation.VDPAddResult;
+global using IRollTicketSourceInfoService = JalbeNix.ServiceRegistry.IQLinkRollTicketSourceService;

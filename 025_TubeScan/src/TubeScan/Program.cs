@@ -1,4 +1,7 @@
 using System;
+using AuxiliaryFunctions.CommandLineParser;
+using JalbeNix.ServiceRegistry;
+using JalbeNix.ServiceRegistry.NullServices;
 
 namespace TubeScan
 {
@@ -10,7 +13,23 @@ namespace TubeScan
         [STAThread]
         private static int Main(string[] args)
         {
+            // The parts read their switches (e.g. /NoSplash) from Arguments.Instance.
+            Arguments.Instance.EvaluateArguments(args);
+            CreateServices();
+            ServiceExtensions.InitializeAll();
             return 0;
+        }
+
+        /// <summary>
+        /// Creates the services; each registers itself. The null services come first, so a real
+        /// service created after them takes their place.
+        /// </summary>
+        private static void CreateServices()
+        {
+            new NullWasteRemovalDetection();
+            new NullEnhancedZoneInspectionService();
+            new NullISnapshotLaneService();
+            new NullRollTicketSourceInfoService();
         }
     }
 }
