@@ -314,12 +314,12 @@ namespace Brilato.Core
 
 			// A missing settings service makes every null-conditional lookup below yield null.
 			// Each pattern match then fails and the method returns false.
-			var settingsService = JalbeNix.ServiceRegistry.ServiceExtensions.Services[TubeContracts.Infrastructure.ServiceType.Settings] as JalbeNix.ServiceRegistry.ISettingsService;
+			var settingsService = JalbeNix.ServiceRegistry.ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.Settings] as JalbeNix.ServiceRegistry.ISettingsService;
 
 			// The stripe camera area is matched here for the pixel widths and paddings. It is
 			// matched again further down for buffers and colour values; both blocks write to
 			// whatever object the lookup returns.
-			if (settingsService?[TubeContracts.Configuration.SettingsType.StripeCameraSettings] is StripeCameraSettings stripeCameraService)
+			if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.StripeCameraSettings] is StripeCameraSettings stripeCameraService)
 			{
 				if (StripeWidthNumberOfUsedPixelsArray != null)
 				{
@@ -340,7 +340,7 @@ namespace Brilato.Core
 			// Several legacy names differ from their targets. UseDefectSignalControl feeds
 			// DefectControlForCurrentModeEnabled, and DefectStopEnabled feeds
 			// OutputSignalsEnabled.
-			if (settingsService?[TubeContracts.Configuration.SettingsType.IOControl] is TubeContracts.Configuration.IIOControlSettings ioControlSettings)
+			if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.IOControl] is TubeContracts.Configuration.IIOControlSettings ioControlSettings)
 			{
 				if (UseDefectSignalControl != null)
 				{
@@ -368,7 +368,7 @@ namespace Brilato.Core
 				}
 			}
 
-			if (settingsService?[TubeContracts.Configuration.SettingsType.StripeCameraSettings] is StripeCameraSettings stripeCameraSettings)
+			if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.StripeCameraSettings] is StripeCameraSettings stripeCameraSettings)
 			{
 				if (NoOfStripeBuffers != null)
 				{
@@ -417,7 +417,7 @@ namespace Brilato.Core
 			// The legacy "instead of" flags map onto plain flags.
 			// UseLabelCountInsteadOfRepeatCount becomes ShowImages, and
 			// ShowGoodCounterInsteadOfDefectiveCounter becomes CountGood.
-			if (settingsService?[TubeContracts.Configuration.SettingsType.RollCounter] is TubeContracts.Configuration.IRollCounterSettings rollCounterSettings)
+			if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.RollCounter] is TubeContracts.Configuration.IRollCounterSettings rollCounterSettings)
 			{
 				if (UseLabelCountInsteadOfRepeatCount != null)
 				{
@@ -463,7 +463,7 @@ namespace Brilato.Core
 				}
 			}
 
-			if (settingsService?[TubeContracts.Configuration.SettingsType.Roll] is TubeContracts.Configuration.IRollSettings rollSettings)
+			if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.Roll] is TubeContracts.Configuration.IRollSettings rollSettings)
 			{
 				if (ImagesPerLane != null)
 				{
@@ -496,14 +496,14 @@ namespace Brilato.Core
 
 			// The value must be present as well as the area. Without a value, nothing is written
 			// and the flag stays unchanged.
-			if (settingsService?[TubeContracts.Configuration.SettingsType.PdfReport] is TubeContracts.Configuration.IPdfReportSettings pdfReportSettings && AskToCreateAndShowPdfReport.HasValue)
+			if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.PdfReport] is TubeContracts.Configuration.IPdfReportSettings pdfReportSettings && AskToCreateAndShowPdfReport.HasValue)
 			{
 				pdfReportSettings.AskToCreateAfterReset = AskToCreateAndShowPdfReport.Value;
 				AskToCreateAndShowPdfReport = null;
 				hasChanged = true;
 			}
 
-			if (settingsService?[TubeContracts.Configuration.SettingsType.Hardware] is SystemSettings.HardwareSettings hardwareSettings)
+			if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.Hardware] is SystemSettings.HardwareSettings hardwareSettings)
 			{
 				if (CameraSerialNumberOfCameraIDMinus1 != null)
 				{
@@ -534,7 +534,7 @@ namespace Brilato.Core
 			}
 
 			// The view key moves only when both the area and a key name exist.
-			if (settingsService?[TubeContracts.Configuration.SettingsType.WebViewingJob] is InspectionConfig.WebViewingSettings webViewingSetting && WebViewingSettingKeyName != null)
+			if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.WebViewingJob] is InspectionConfig.WebViewingSettings webViewingSetting && WebViewingSettingKeyName != null)
 			{
 				webViewingSetting.SelectedSettingsKey = WebViewingSettingKeyName;
 				WebViewingSettingKeyName = null;
@@ -547,17 +547,17 @@ namespace Brilato.Core
 			// window scale. When any one of them is missing, Lanes keeps its value.
 			if (Lanes != null)
 			{
-				if (settingsService?[TubeContracts.Configuration.SettingsType.Lanes] is JalbeNix.ServiceRegistry.ILaneDividerSettings laneDividerSettings)
+				if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.Lanes] is JalbeNix.ServiceRegistry.ILaneDividerSettings laneDividerSettings)
 				{
-					if (JalbeNix.ServiceRegistry.ServiceExtensions.Services[TubeContracts.Infrastructure.ServiceType.Distortion] is JalbeNix.ServiceRegistry.IDistortionService distortionService)
+					if (JalbeNix.ServiceRegistry.ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.Distortion] is JalbeNix.ServiceRegistry.IDistortionService distortionService)
 					{
-						if (settingsService?[TubeContracts.Configuration.SettingsType.WebViewingJob] is TubeContracts.Configuration.IWebViewingSettings webViewingSettings)
+						if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.WebViewingJob] is TubeContracts.Configuration.IWebViewingSettings webViewingSettings)
 						{
-							if (settingsService?[TubeContracts.Configuration.SettingsType.StripeCameraSettings] is StripeCameraSettings stripeCameraSettings1)
+							if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.StripeCameraSettings] is StripeCameraSettings stripeCameraSettings1)
 							{
-								if (settingsService?[TubeContracts.Configuration.SettingsType.Hardware] is SystemSettings.HardwareSettings hardwareSettings1)
+								if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.Hardware] is SystemSettings.HardwareSettings hardwareSettings1)
 								{
-									if (JalbeNix.ServiceRegistry.ServiceExtensions.Services[TubeContracts.Infrastructure.ServiceType.UserControlScale] is JalbeNix.ServiceRegistry.IUserControlScaleService userControlScaleService)
+									if (JalbeNix.ServiceRegistry.ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.UserControlScale] is JalbeNix.ServiceRegistry.IUserControlScaleService userControlScaleService)
 									{
 										// Sums the used pixel width of every expected stripe
 										// camera. Example: two cameras using 2000 px each give
@@ -646,7 +646,7 @@ namespace Brilato.Core
 			// The registration area takes the sample zones, histogram options, tolerance queue
 			// values and synchronisation switches under the same names. The one exception is
 			// HistogramW, which becomes HistogramWidth.
-			if (settingsService?[TubeContracts.Configuration.SettingsType.Registration] is SystemSettings.RegistrationSettings registrationSettings)
+			if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.Registration] is SystemSettings.RegistrationSettings registrationSettings)
 			{
 				if (RegistrationSampleZoneX != null)
 				{
@@ -755,7 +755,7 @@ namespace Brilato.Core
 				{
 					// The hardware area is read here through ServiceExtensions.Settings rather
 					// than the settingsService used elsewhere.
-					if (JalbeNix.ServiceRegistry.ServiceExtensions.Settings[TubeContracts.Configuration.SettingsType.Hardware] is SystemSettings.HardwareSettings hardwareSettingsService)
+					if (JalbeNix.ServiceRegistry.ServiceExtensions.Settings[JalbeNix.ServiceRegistry.SettingsType.Hardware] is SystemSettings.HardwareSettings hardwareSettingsService)
 					{
 						// Legacy pixels become millimetres by multiplying by the stripe camera
 						// resolution in mm per pixel. Example: 40 px * 0.1 mm/px = 4 mm.
@@ -768,7 +768,7 @@ namespace Brilato.Core
 				}
 			}
 
-			if (settingsService?[TubeContracts.Configuration.SettingsType.Placement] is TubeContracts.Configuration.IPlacementSettings placementSettings)
+			if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.Placement] is TubeContracts.Configuration.IPlacementSettings placementSettings)
 			{
 				if (MaxSpeed_mpmin != null)
 				{
@@ -850,7 +850,7 @@ namespace Brilato.Core
 
 			// The HR inspection edge detection values move into the separate edge detection area,
 			// with the HRInspectionEdgeDetection prefix dropped.
-			if (settingsService?[TubeContracts.Configuration.SettingsType.EdgeDetectionSettings] is EdgeDetectionSettings edgeDetectionSettings)
+			if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.EdgeDetectionSettings] is EdgeDetectionSettings edgeDetectionSettings)
 			{
 				if (HRInspectionEdgeDetectionMaxHysteresisThreshold != null)
 				{
@@ -897,14 +897,14 @@ namespace Brilato.Core
 			}
 
 			// Both the area and a value must exist before the flag is written.
-			if (settingsService?[TubeContracts.Configuration.SettingsType.RollMap] is SystemSettings.RollMapSettings rollMapSettings && UseDynamicRollMap != null)
+			if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.RollMap] is SystemSettings.RollMapSettings rollMapSettings && UseDynamicRollMap != null)
 			{
 				rollMapSettings.UseDynamicRollMap = UseDynamicRollMap.Value;
 				UseDynamicRollMap = null;
 				hasChanged = true;
 			}
 
-			if (settingsService?[TubeContracts.Configuration.SettingsType.Inspection] is InspectionSettings inspectionSettings)
+			if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.Inspection] is InspectionSettings inspectionSettings)
 			{
 				if (UseCoarseInspection != null)
 				{
@@ -936,7 +936,7 @@ namespace Brilato.Core
 			// outcome matches the other blocks: the key is kept when its area is unavailable.
 			if (ColorInspectionSettingKeyName != null)
 			{
-				if (settingsService?[TubeContracts.Configuration.SettingsType.LRInspectionColor] is InspectionConfig.LRColorInspectionSettings lrColor)
+				if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.LRInspectionColor] is InspectionConfig.LRColorInspectionSettings lrColor)
 				{
 					lrColor.SelectedSettingsKey = ColorInspectionSettingKeyName;
 					ColorInspectionSettingKeyName = null;
@@ -945,7 +945,7 @@ namespace Brilato.Core
 			}
 			if (LightInspectionSettingKeyName != null)
 			{
-				if (settingsService?[TubeContracts.Configuration.SettingsType.LRInspectionLight] is InspectionConfig.LRLightInspectionSettings lrLight)
+				if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.LRInspectionLight] is InspectionConfig.LRLightInspectionSettings lrLight)
 				{
 					lrLight.SelectedSettingsKey = LightInspectionSettingKeyName;
 					LightInspectionSettingKeyName = null;
@@ -954,7 +954,7 @@ namespace Brilato.Core
 			}
 			if (DefectInspectionSettingKeyName != null)
 			{
-				if (settingsService?[TubeContracts.Configuration.SettingsType.LRInspectionDefect] is InspectionConfig.LRDefectInspectionSettings lrDefect)
+				if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.LRInspectionDefect] is InspectionConfig.LRDefectInspectionSettings lrDefect)
 				{
 					lrDefect.SelectedSettingsKey = DefectInspectionSettingKeyName;
 					DefectInspectionSettingKeyName = null;
@@ -963,7 +963,7 @@ namespace Brilato.Core
 			}
 			if (HRColorInspectionSettingKeyName != null)
 			{
-				if (settingsService?[TubeContracts.Configuration.SettingsType.HRInspectionColor] is InspectionConfig.HRColorInspectionSettings hrColor)
+				if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.HRInspectionColor] is InspectionConfig.HRColorInspectionSettings hrColor)
 				{
 					hrColor.SelectedSettingsKey = HRColorInspectionSettingKeyName;
 					HRColorInspectionSettingKeyName = null;
@@ -972,7 +972,7 @@ namespace Brilato.Core
 			}
 			if (HRLightInspectionSettingKeyName != null)
 			{
-				if (settingsService?[TubeContracts.Configuration.SettingsType.HRInspectionLight] is InspectionConfig.HRLightInspectionSettings hrLight)
+				if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.HRInspectionLight] is InspectionConfig.HRLightInspectionSettings hrLight)
 				{
 					hrLight.SelectedSettingsKey = HRLightInspectionSettingKeyName;
 					HRLightInspectionSettingKeyName = null;
@@ -981,7 +981,7 @@ namespace Brilato.Core
 			}
 			if (HRDefectInspectionSettingKeyName != null)
 			{
-				if (settingsService?[TubeContracts.Configuration.SettingsType.HRInspectionDefect] is InspectionConfig.HRDefectInspectionSettings hrDefect)
+				if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.HRInspectionDefect] is InspectionConfig.HRDefectInspectionSettings hrDefect)
 				{
 					hrDefect.SelectedSettingsKey = HRDefectInspectionSettingKeyName;
 					HRDefectInspectionSettingKeyName = null;
@@ -990,7 +990,7 @@ namespace Brilato.Core
 			}
 			if (HRSecondaryDefectInspectionSettingKeyName != null)
 			{
-				if (settingsService?[TubeContracts.Configuration.SettingsType.HRInspectionSecondary] is InspectionConfig.HRDefectInspectionSecondarySettings hrSecondary)
+				if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.HRInspectionSecondary] is InspectionConfig.HRDefectInspectionSecondarySettings hrSecondary)
 				{
 					hrSecondary.SelectedSettingsKey = HRSecondaryDefectInspectionSettingKeyName;
 					HRSecondaryDefectInspectionSettingKeyName = null;
@@ -999,7 +999,7 @@ namespace Brilato.Core
 			}
 			if (HRMatrixDefectInspectionSettingKeyName != null)
 			{
-				if (settingsService?[TubeContracts.Configuration.SettingsType.HRInspectionMatrix] is InspectionConfig.HRDefectInspectionMatrixSettings hrMatrix)
+				if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.HRInspectionMatrix] is InspectionConfig.HRDefectInspectionMatrixSettings hrMatrix)
 				{
 					hrMatrix.SelectedSettingsKey = HRMatrixDefectInspectionSettingKeyName;
 					HRMatrixDefectInspectionSettingKeyName = null;
@@ -1008,7 +1008,7 @@ namespace Brilato.Core
 			}
 			// The scan mode area takes both the stripe offsets and the selected key. Offsets go
 			// through AssignStripeOffsets rather than a plain assignment.
-			if (settingsService?[TubeContracts.Configuration.SettingsType.ScanModeInspection] is InspectionConfig.ScanModeInspectionSettings scanModeSettings)
+			if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.ScanModeInspection] is InspectionConfig.ScanModeInspectionSettings scanModeSettings)
 			{
 				if (StripeOffsets != null)
 				{
@@ -1026,7 +1026,7 @@ namespace Brilato.Core
 			}
 			if (SharpenVisualSettingKeyName != null)
 			{
-				if (settingsService?[TubeContracts.Configuration.SettingsType.SharpenVisual] is InspectionConfig.SharpenVisualSettings sharpenVisual)
+				if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.SharpenVisual] is InspectionConfig.SharpenVisualSettings sharpenVisual)
 				{
 					sharpenVisual.SelectedSettingsKey = SharpenVisualSettingKeyName;
 					SharpenVisualSettingKeyName = null;
@@ -1035,7 +1035,7 @@ namespace Brilato.Core
 			}
 			if (TraversingCameraSelectedCylinderName != null)
 			{
-				if (settingsService?[TubeContracts.Configuration.SettingsType.Cylinders] is CylindersSettings cylindersSettings)
+				if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.Cylinders] is CylindersSettings cylindersSettings)
 				{
 					cylindersSettings.SelectedSettingsKey = TraversingCameraSelectedCylinderName;
 					TraversingCameraSelectedCylinderName = null;
@@ -1046,7 +1046,7 @@ namespace Brilato.Core
 			// stays set when that area is unavailable.
 			if (CameraIntersectionExclusionRegionRadius != null)
 			{
-				if (settingsService?[TubeContracts.Configuration.SettingsType.Inspection] is InspectionSettings inspectionService)
+				if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.Inspection] is InspectionSettings inspectionService)
 				{
 					inspectionService.CameraIntersectionExclusionRegionRadius = CameraIntersectionExclusionRegionRadius.Value;
 					CameraIntersectionExclusionRegionRadius = null;
@@ -1056,7 +1056,7 @@ namespace Brilato.Core
 
 			if (SettingsDlgCode != null)
 			{
-				if (settingsService?[TubeContracts.Configuration.SettingsType.UI] is TubeContracts.Configuration.IUISettings uiSettings)
+				if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.UI] is TubeContracts.Configuration.IUISettings uiSettings)
 				{
 					uiSettings.SettingsDlgCode = SettingsDlgCode;
 					SettingsDlgCode = null;
@@ -1066,7 +1066,7 @@ namespace Brilato.Core
 
 			// The traversing camera area is matched through its camera image interface. The four
 			// values lose their TraversingCamera prefix and "ForTraversingCamera" suffix.
-			if (settingsService?[TubeContracts.Configuration.SettingsType.TraversingCamera] is TubeContracts.Configuration.EagleView.IEagleViewCameraImage traversingCameraSettings)
+			if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.TraversingCamera] is TubeContracts.Configuration.EagleView.IEagleViewCameraImage traversingCameraSettings)
 			{
 				if (TraversingCameraCameraMasterGainFactor != null)
 				{
@@ -1094,7 +1094,7 @@ namespace Brilato.Core
 				}
 			}
 
-			if (settingsService?[TubeContracts.Configuration.SettingsType.DefectView] is DefectViewSettings defectViewSettings)
+			if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.DefectView] is DefectViewSettings defectViewSettings)
 			{
 				if (DefectsAfterGlowTime != null)
 				{
@@ -1130,7 +1130,7 @@ namespace Brilato.Core
 
 			// Legacy exclusion regions become the no-inspection zones. Every zone list is passed
 			// through the area's setter method rather than assigned directly.
-			if (settingsService?[TubeContracts.Configuration.SettingsType.Zones] is ZoneSettings zonesSettings)
+			if (settingsService?[JalbeNix.ServiceRegistry.SettingsType.Zones] is ZoneSettings zonesSettings)
 			{
 				if (ExclusionRegions != null)
 				{

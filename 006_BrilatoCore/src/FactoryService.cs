@@ -65,7 +65,7 @@ namespace Brilato.Core
         [DllImport("user32.dll", SetLastError = true)]
         static extern IntPtr RemoveProp(IntPtr hWnd, string lpString);
 
-        public TubeContracts.Infrastructure.ServiceType ServiceType => ServiceType.Services_Factory;
+        public JalbeNix.ServiceRegistry.ServiceType ServiceType => ServiceType.Services_Factory;
 
         DispatcherTimer m_Timer = new DispatcherTimer();
         void OnTimer(object sender, EventArgs e)

@@ -121,7 +121,7 @@ namespace Brilato.Core
 
         public static void ArchiveAndClean()
         {
-            var storageSystem = ServiceExtensions.Services[TubeContracts.Infrastructure.ServiceType.StorageService] as TubeContracts.IO.IStorageService;
+            var storageSystem = ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.StorageService] as TubeContracts.IO.IStorageService;
             var archiveDir = Path.Combine(HISTORY_DIRECTORY, storageSystem.CurrentJobName);
             Archive(archiveDir, !storageSystem.JobIsLoaded, null, null, string.Empty, (storageSystem.CurrentJobDirectory, null));
             Task.Run(() => DeleteOldArchives(archiveDir));
@@ -129,7 +129,7 @@ namespace Brilato.Core
 
         public static void ArchiveBeforeSettingsUpdate(Version v, string filePrefix = null)
         {
-            var storageSystem = ServiceExtensions.Services[TubeContracts.Infrastructure.ServiceType.StorageService] as TubeContracts.IO.IStorageService;
+            var storageSystem = ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.StorageService] as TubeContracts.IO.IStorageService;
             Archive(UPDATE_HISTORY_DIRECTORY, true, filePrefix, v, string.Empty, (storageSystem.CurrentJobDirectory, null));
         }
 

@@ -23,7 +23,7 @@ namespace Brilato.Core
     {
         static Brilato.Licensing.ILicenseService LicenseService
         {
-            get { return JalbeNix.ServiceRegistry.ServiceExtensions.Services[TubeContracts.Infrastructure.ServiceType.License] as Brilato.Licensing.ILicenseService; }
+            get { return JalbeNix.ServiceRegistry.ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.License] as Brilato.Licensing.ILicenseService; }
         }
 
         /// <summary>
@@ -112,11 +112,11 @@ namespace Brilato.Core
             //if a value is too high above..this is to override the above logic
             bool bIncorrectPixelResolution = (RealPrimaryMonitor_Y_px_mm > 10 || RealPrimaryMonitor_X_px_mm > 10);
 
-            var aService = JalbeNix.ServiceRegistry.ServiceExtensions.Services[TubeContracts.Infrastructure.ServiceType.Settings] as JalbeNix.ServiceRegistry.ISettingsService;
+            var aService = JalbeNix.ServiceRegistry.ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.Settings] as JalbeNix.ServiceRegistry.ISettingsService;
 
             if (aService != null)
             {
-                HardwareSettings aHardwareSettings = aService[TubeContracts.Configuration.SettingsType.HardwareSettings] as HardwareSettings;
+                HardwareSettings aHardwareSettings = aService[JalbeNix.ServiceRegistry.SettingsType.HardwareSettings] as HardwareSettings;
 
                 if (aHardwareSettings != null)
                 {

@@ -275,7 +275,7 @@ namespace Brilato.Core
         /// </summary>
         public List<nqShape> Multiply(IWebLane[] webLanes)
         {
-            IReferenceImageService referenceImageService = ServiceExtensions.Services[TubeContracts.Infrastructure.ServiceType.ReferenceImageManager] as IReferenceImageService;
+            IReferenceImageService referenceImageService = ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.ReferenceImageManager] as IReferenceImageService;
             double width = webLanes[0].WidthMM;
             // With more than two lanes, the second lane's width is used, since it is an inner
             // lane.
@@ -293,7 +293,7 @@ namespace Brilato.Core
                 return result;
             }
 
-            IDistortionService distortionService = ((IDistortionService)ServiceExtensions.Services[TubeContracts.Infrastructure.ServiceType.DistortionManager]);
+            IDistortionService distortionService = ((IDistortionService)ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.DistortionManager]);
             double max = distortionService.GetAbsolutePositionOutsideMM(riri.ColumnsInUse);
             double min = distortionService.GetAbsolutePositionOutsideMM(0);
             // The pixel-to-mm mapping may decrease, so min and max are put in order before range

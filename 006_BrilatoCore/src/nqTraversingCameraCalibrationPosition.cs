@@ -132,7 +132,7 @@ namespace Brilato.Core
 
 		private static Brilato.Core.SystemSettings.TraversingCameraCalibrationPositions TraversingCameraCalibrationPositions
 		{
-			get => JalbeNix.ServiceRegistry.ServiceExtensions.Settings[TubeContracts.Configuration.SettingsType.nqBLSX502TraversingCameraCalibrationPositions] as Brilato.Core.SystemSettings.TraversingCameraCalibrationPositions;
+			get => JalbeNix.ServiceRegistry.ServiceExtensions.Settings[JalbeNix.ServiceRegistry.SettingsType.nqBLSX502TraversingCameraCalibrationPositions] as Brilato.Core.SystemSettings.TraversingCameraCalibrationPositions;
 		}
 	}
 }

@@ -282,7 +282,7 @@ namespace Brilato.Core.SystemSettings
     {
       // Looked up on every access, unlike the validation service below. It is used without a null
       // check, so the licence service must be registered before these helpers run.
-      get { return ServiceExtensions.Services[TubeContracts.Infrastructure.ServiceType.License] as Brilato.Licensing.ILicenseService; }
+      get { return ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.License] as Brilato.Licensing.ILicenseService; }
     }
 
     #endregion Services
@@ -290,7 +290,7 @@ namespace Brilato.Core.SystemSettings
     /// Resolved once, when the class is first used. A service registered later is not seen, and a
     /// null value stays null.
     /// </summary>
-    static readonly IReferenceValidationService m_ReferenceValidationService = ServiceExtensions.Services[TubeContracts.Infrastructure.ServiceType.Pdfvalidation] as IReferenceValidationService;
+    static readonly IReferenceValidationService m_ReferenceValidationService = ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.Pdfvalidation] as IReferenceValidationService;
 
     /// <summary>Indicates whether [is the pdf comparison enabled].</summary>
     /// <param name="me">The settings object.</param>

@@ -23,12 +23,12 @@ namespace TubeAlgorithms
 
 		private readonly AuxiliaryFunctions.PerformanceTracer tracerFine = new AuxiliaryFunctions.PerformanceTracer("FineInspect", false);
 		private readonly AuxiliaryFunctions.PerformanceTracer tracerBlobTotal = new AuxiliaryFunctions.PerformanceTracer("BlobTotal", false);
-		private readonly Brilato.Core.AveragingSettings mAveragingSettings = (ServiceExtensions.Services [TubeContracts.Infrastructure.ServiceType.Settings] as JalbeNix.ServiceRegistry.ISettingsService) [TubeContracts.Configuration.SettingsType.DefectAveraging] as Brilato.Core.AveragingSettings;
-		private Brilato.Core.IInspectionServiceExclNB m_InspectionService = ServiceExtensions.Services[TubeContracts.Infrastructure.ServiceType.Inspection] as Brilato.Core.IInspectionServiceExclNB;
+		private readonly Brilato.Core.AveragingSettings mAveragingSettings = (ServiceExtensions.Services [JalbeNix.ServiceRegistry.ServiceType.Settings] as JalbeNix.ServiceRegistry.ISettingsService) [JalbeNix.ServiceRegistry.SettingsType.DefectAveraging] as Brilato.Core.AveragingSettings;
+		private Brilato.Core.IInspectionServiceExclNB m_InspectionService = ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.Inspection] as Brilato.Core.IInspectionServiceExclNB;
 
-		private Brilato.Core.SystemSettings.RegistrationSettings m_RegistrationSettings = ServiceExtensions.Settings[TubeContracts.Configuration.SettingsType.EnableRegistration] as Brilato.Core.SystemSettings.RegistrationSettings;
+		private Brilato.Core.SystemSettings.RegistrationSettings m_RegistrationSettings = ServiceExtensions.Settings[JalbeNix.ServiceRegistry.SettingsType.EnableRegistration] as Brilato.Core.SystemSettings.RegistrationSettings;
 
-		Brilato.Core.InspectionSettings m_inspectionSettings = ServiceExtensions.Settings[TubeContracts.Configuration.SettingsType.BasicInspectionSetting] as Brilato.Core.InspectionSettings;
+		Brilato.Core.InspectionSettings m_inspectionSettings = ServiceExtensions.Settings[JalbeNix.ServiceRegistry.SettingsType.BasicInspectionSetting] as Brilato.Core.InspectionSettings;
 
 
 		/// <summary>
@@ -178,10 +178,10 @@ namespace TubeAlgorithms
 		{
 			// All settings come from the repeat settings, so each repeat can carry its own
 			// tolerances; a missing entry gives null and fails on first use.
-			var inspectionSettings = (repeatSettings[TubeContracts.Configuration.SettingsType.BasicInspectionSetting] as TubeContracts.Configuration.IInspectionSettings);
-			var lightInspectionSettings = (repeatSettings[TubeContracts.Configuration.SettingsType.LightInspectionSettings] as TubeContracts.Configuration.ILightInspectionSetting);
-			var colorInspectionSettings = (repeatSettings[TubeContracts.Configuration.SettingsType.ColorInspectionSettings] as TubeContracts.Configuration.IColorInspectionSetting);
-			var hRDefectInspectionSetting = (repeatSettings[TubeContracts.Configuration.SettingsType.DefectSetting] as TubeContracts.Configuration.IHRDefectInspectionSetting);
+			var inspectionSettings = (repeatSettings[JalbeNix.ServiceRegistry.SettingsType.BasicInspectionSetting] as TubeContracts.Configuration.IInspectionSettings);
+			var lightInspectionSettings = (repeatSettings[JalbeNix.ServiceRegistry.SettingsType.LightInspectionSettings] as TubeContracts.Configuration.ILightInspectionSetting);
+			var colorInspectionSettings = (repeatSettings[JalbeNix.ServiceRegistry.SettingsType.ColorInspectionSettings] as TubeContracts.Configuration.IColorInspectionSetting);
+			var hRDefectInspectionSetting = (repeatSettings[JalbeNix.ServiceRegistry.SettingsType.DefectSetting] as TubeContracts.Configuration.IHRDefectInspectionSetting);
 
 			// Checks are combined so the common valid case costs one test; the specific exception
 			// is thrown only once something is wrong.
@@ -1269,7 +1269,7 @@ namespace TubeAlgorithms
 			int erodeRadiusX, int erodeRadiusY, int dilateRadiusX, int dilateRadiusY,
 			double lightToleranceGr, double lightToleranceR, double lightToleranceG, double lightToleranceB, double colorToleranceGr, double colorToleranceR, double colorToleranceG, double colorToleranceB)
 		{
-			var upperSettings = repeatSettings[TubeContracts.Configuration.SettingsType.BasicInspectionSetting] as TubeContracts.Configuration.IInspectionSettings;
+			var upperSettings = repeatSettings[JalbeNix.ServiceRegistry.SettingsType.BasicInspectionSetting] as TubeContracts.Configuration.IInspectionSettings;
 
 			// Negative radii are clamped to 0 and so mean no erosion or dilation.
 			erodeRadiusX = Math.Max(0, erodeRadiusX);
@@ -1350,7 +1350,7 @@ namespace TubeAlgorithms
 				throw new ArgumentNullException("aTempMax");
 			}
 
-			var upperSettings = repeatSettings[TubeContracts.Configuration.SettingsType.BasicInspectionSetting] as TubeContracts.Configuration.IInspectionSettings;
+			var upperSettings = repeatSettings[JalbeNix.ServiceRegistry.SettingsType.BasicInspectionSetting] as TubeContracts.Configuration.IInspectionSettings;
 
 			var textInspectionControl = Brilato.Core.TextInspection.TextInspectionControl.Instance;
 
@@ -1477,7 +1477,7 @@ namespace TubeAlgorithms
 				throw new ArgumentNullException("aTempMax");
 			}
 
-			var upperSettings = repeatSettings[TubeContracts.Configuration.SettingsType.BasicInspectionSetting] as TubeContracts.Configuration.IInspectionSettings;
+			var upperSettings = repeatSettings[JalbeNix.ServiceRegistry.SettingsType.BasicInspectionSetting] as TubeContracts.Configuration.IInspectionSettings;
 
 			var textureInspectionControl = Brilato.Core.TextureInspection.TextureInspectionControl.Instance;
 
@@ -1591,7 +1591,7 @@ namespace TubeAlgorithms
 			Native.ExclusiveNativeBuffer aInput, Native.ExclusiveNativeBufferGrRGBTuple aOutputMin, Native.ExclusiveNativeBufferGrRGBTuple aOutputMax, Native.ExclusiveNativeBufferGrRGBTuple aTempMin, Native.ExclusiveNativeBufferGrRGBTuple aTempMax,
 			int erodeRadiusX, int erodeRadiusY, int dilateRadiusX, int dilateRadiusY, double lightToleranceGray, double lightToleranceG, double colorToleranceGray, double colorToleranceG)
 		{
-			var upperSettings = repeatSettings[TubeContracts.Configuration.SettingsType.BasicInspectionSetting] as TubeContracts.Configuration.IInspectionSettings;
+			var upperSettings = repeatSettings[JalbeNix.ServiceRegistry.SettingsType.BasicInspectionSetting] as TubeContracts.Configuration.IInspectionSettings;
 			
 			erodeRadiusX = Math.Max(0, erodeRadiusX);
 			erodeRadiusY = Math.Max(0, erodeRadiusY);
@@ -1665,7 +1665,7 @@ namespace TubeAlgorithms
 			{
 				throw new ArgumentNullException("aTempMax");
 			}
-			var upperSettings = repeatSettings[TubeContracts.Configuration.SettingsType.BasicInspectionSetting] as TubeContracts.Configuration.IInspectionSettings;
+			var upperSettings = repeatSettings[JalbeNix.ServiceRegistry.SettingsType.BasicInspectionSetting] as TubeContracts.Configuration.IInspectionSettings;
 
 			var textInspectionControl = Brilato.Core.TextInspection.TextInspectionControl.Instance;
 
@@ -1776,7 +1776,7 @@ namespace TubeAlgorithms
 			{
 				throw new ArgumentNullException("aTempMax");
 			}
-			var upperSettings = repeatSettings[TubeContracts.Configuration.SettingsType.BasicInspectionSetting] as TubeContracts.Configuration.IInspectionSettings;
+			var upperSettings = repeatSettings[JalbeNix.ServiceRegistry.SettingsType.BasicInspectionSetting] as TubeContracts.Configuration.IInspectionSettings;
 
 			var textureInspectionControl = Brilato.Core.TextureInspection.TextureInspectionControl.Instance;
 

@@ -17,7 +17,7 @@ namespace JalbeNix.QLink.UI
     /// </summary>
     public partial class OrderNetCountersControl : UserControl
     {
-        private IStorageService m_storageService = ServiceExtensions.Services[TubeContracts.Infrastructure.ServiceType.Storage] as IStorageService;
+        private IStorageService m_storageService = ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.Storage] as IStorageService;
 
         /// <summary>
         /// Текущий заказ. Содержит данные контроля и данные для работы счетчиков метража
@@ -123,6 +123,6 @@ namespace JalbeNix.QLink.UI
         /// <summary>
         /// Looked up on every access; null when no OrderService is registered under this key.
         /// </summary>
-        private static OrderService OrderService => ServiceExtensions.Services[TubeContracts.Infrastructure.ServiceType.Order] as OrderService;
+        private static OrderService OrderService => ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.Order] as OrderService;
     }
 }

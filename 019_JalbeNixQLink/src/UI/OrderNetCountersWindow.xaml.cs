@@ -17,7 +17,7 @@ namespace JalbeNix.QLink.UI
     /// </summary>
     public partial class OrderNetCountersWindow : Window, IDisposable
     {
-        private IStorageService m_storageService = ServiceExtensions.Services[TubeContracts.Infrastructure.ServiceType.Storage] as IStorageService;
+        private IStorageService m_storageService = ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.Storage] as IStorageService;
 
         public OrderNetCountersWindow()
         {

@@ -11,7 +11,7 @@ namespace TubeScan
         /// <summary>
         /// Resolved once at construction, unlike the per-access service lookups below.
         /// </summary>
-        private IInspectionService m_InspectionService = Services[TubeContracts.Infrastructure.ServiceType.Inspection] as IInspectionService;
+        private IInspectionService m_InspectionService = Services[JalbeNix.ServiceRegistry.ServiceType.Inspection] as IInspectionService;
         public PharmaReverseWarner()
         {
             this.PharmaService.StateChanged += OnPharmaStateChanged;
@@ -30,8 +30,8 @@ namespace TubeScan
             }
         }
 
-        private IPharmaService PharmaService => Services[TubeContracts.Infrastructure.ServiceType.Pharma] as IPharmaService;
-        private IStatusMessageService StatusMessageService => Services[TubeContracts.Infrastructure.ServiceType.StatusMessage] as IStatusMessageService;
-        private IIOControlSettings IOControlSettings => Settings[TubeContracts.Configuration.SettingsType.IOControl] as IIOControlSettings;
+        private IPharmaService PharmaService => Services[JalbeNix.ServiceRegistry.ServiceType.Pharma] as IPharmaService;
+        private IStatusMessageService StatusMessageService => Services[JalbeNix.ServiceRegistry.ServiceType.StatusMessage] as IStatusMessageService;
+        private IIOControlSettings IOControlSettings => Settings[JalbeNix.ServiceRegistry.SettingsType.IOControl] as IIOControlSettings;
     }
 }

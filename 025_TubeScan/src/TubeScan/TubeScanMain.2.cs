@@ -422,9 +422,9 @@ namespace TubeScan
 
     private SettingsLogger m_SettingsLoggerService = ServiceExtensions.Services[ServiceType.SettingsLogger] as SettingsLogger;
 
-    private JalbeNix.ServiceRegistry.ILaneDividerSettings m_LaneDividerSettings = (JalbeNix.ServiceRegistry.ILaneDividerSettings)JalbeNix.ServiceRegistry.ServiceExtensions.Settings[TubeContracts.Configuration.SettingsType.LaneDivider];
+    private JalbeNix.ServiceRegistry.ILaneDividerSettings m_LaneDividerSettings = (JalbeNix.ServiceRegistry.ILaneDividerSettings)JalbeNix.ServiceRegistry.ServiceExtensions.Settings[JalbeNix.ServiceRegistry.SettingsType.LaneDivider];
 
-    private IQLinkSettings m_QLinkSettings = (IQLinkSettings)JalbeNix.ServiceRegistry.ServiceExtensions.Settings[TubeContracts.Configuration.SettingsType.QLink];
+    private IQLinkSettings m_QLinkSettings = (IQLinkSettings)JalbeNix.ServiceRegistry.ServiceExtensions.Settings[JalbeNix.ServiceRegistry.SettingsType.QLink];
 
     private PharmaReverseWarner m_ReverseWarner = new PharmaReverseWarner();
 

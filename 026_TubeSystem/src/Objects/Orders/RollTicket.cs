@@ -134,7 +134,7 @@ namespace TubeSystem.Objects.Orders
             }
             else
             {
-                RollNumber = ((IRollCounterRead)(JalbeNix.ServiceRegistry.ServiceExtensions.Services[TubeContracts.Infrastructure.ServiceType.RollCounter3] as IRollCounterReadService)).RollNumber;
+                RollNumber = ((IRollCounterRead)(JalbeNix.ServiceRegistry.ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.RollCounter3] as IRollCounterReadService)).RollNumber;
                 RollID = GetInitialRollID(null);
                 RelativeDirectory = string.Empty;
                 DeserializedFrom = defaultDirectory;
@@ -347,7 +347,7 @@ namespace TubeSystem.Objects.Orders
                 licensed = true;
             }
 
-            if (JalbeNix.ServiceRegistry.ServiceExtensions.Services[TubeContracts.Infrastructure.ServiceType.License] is Brilato.Licensing.ILicenseService licenses)
+            if (JalbeNix.ServiceRegistry.ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.License] is Brilato.Licensing.ILicenseService licenses)
             {
                 switch (explicitUsage)
                 {
