@@ -15,6 +15,19 @@ namespace JalbeNix.ServiceRegistry
         Sealed = 3,
         Skipped = 4,
         Deleted = 5,
-        Finished = 6
+        Finished = 6,
+
+        /// <summary>
+        /// A backup copy of a roll.
+        /// </summary>
+        BACKUP = 7,
+
+        // Other names callers use for the same states (PLAN §3).
+        NONE = None,
+        ACTIVE = InProduction,
+        IN_USE = Pending,
+        SUSPENDED = Skipped,
+        DELETED = Deleted,
+        COMPLETE = Finished,
     }
 }
