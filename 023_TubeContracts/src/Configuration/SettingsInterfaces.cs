@@ -1,0 +1,84 @@
+using System.Collections.Generic;
+using System.ComponentModel;
+using JalbeNix.ServiceRegistry;
+using TubeContracts.Enums;
+
+namespace TubeContracts.Configuration
+{
+    // Settings interfaces with the members their callers read, as the settings classes implement them.
+
+    public interface IRollCounterSettings : INotifyPropertyChanged
+    {
+        bool ShowImages { get; }
+        bool ShowLength { get; }
+        bool CountGood { get; }
+        bool CountNotInspectedAsDefect { get; }
+        bool CountDeltaEAsDefect { get; }
+        bool CountBarcodeAsDefect { get; }
+        bool GoodCountStopEnabled { get; }
+        bool TotalRepeatCountStopEnabled { get; }
+        int TotalRepeatCountStop { get; }
+    }
+
+    public interface IRollMapSettings : INotifyPropertyChanged
+    {
+        string RollmapDirection { get; }
+        bool IconizeOnInspectionOff { get; }
+        bool AutoFullScaleEnabledOnStartUp { get; }
+        int AutoFullScaleMaximumNumberOfDefects { get; }
+        double UserPreferredRepeatWidthInScreenPixel { get; }
+
+        /// <summary>
+        /// Below zero, production tickets left over from a crash are deleted instead of finished.
+        /// </summary>
+        int FlushIntervalSeconds { get; }
+        bool UseDynamicRollMap { get; }
+        bool ShowCameraErrors { get; }
+        bool ShowFeaturesOnDefectLanes { get; }
+        bool MirrorLaneNumbers { get; }
+        bool? Metric { get; }
+    }
+
+    public interface IQLinkRewinderSettings : INotifyPropertyChanged
+    {
+        List<IRollTicketSourceInfo> SourceInfos { get; }
+        long WorkflowDefectOffset { get; }
+        long WorkflowToWasteOffset { get; }
+        long WorkflowToWasteOffset_lines { get; }
+        int WorkflowToWasteOffset_Repeats { get; }
+        bool WasteRewinderEnabled { get; }
+        bool StopForNotInspected { get; }
+        long SynchronizationOffset { get; }
+        System.Windows.Rect DefectImageWindowBounds { get; }
+        bool SteadyWasteSignal { get; }
+        bool CreateAutoWasteSignals { get; }
+    }
+
+    public interface IUserIOSettings : INotifyPropertyChanged
+    {
+        bool Metric { get; }
+        SystemOfMeasurement SystemOfMeasurement { get; }
+        Language CurrentLanguage { get; }
+    }
+
+    public interface IEnvironmentSettings : INotifyPropertyChanged
+    {
+        string ShutDownCommandString { get; }
+
+        /// <summary>
+        /// Time of the last save; the storage service sets it on each save.
+        /// </summary>
+        long SaveTicks { get; set; }
+    }
+
+    public interface IRollManagementSettings : INotifyPropertyChanged
+    {
+        QLinkOperationMode Mode { get; }
+        bool GroupingEnabled { get; }
+        bool FilterEnabled { get; }
+        bool CanSeal { get; }
+        bool AdvancedLaneProcessing { get; }
+        bool ShowContextMenu { get; }
+        bool AllowLoadingWasteLanes { get; }
+    }
+}
