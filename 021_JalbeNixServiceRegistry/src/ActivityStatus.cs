@@ -7,6 +7,10 @@ namespace JalbeNix.ServiceRegistry
     {
         None = 0,
         Saving = 1,
-        Recording = 2
+        Recording = 2,
+
+        // Other names callers use (PLAN §3).
+        Store = Saving,
+        RollRunning = Recording
     }
 }

@@ -61,4 +61,23 @@ public enum Language
 
     [Description("Czech")]
     nqCzech,
+
+    // Other names callers use for the same languages (PLAN §3).
+    German = nqGerman,
+    DE = nqGerman,
+    English = nqEnglish,
+    French = nqFrench,
+    Italian = nqItalian,
+    Spanish = nqSpanish,
+    Chinese = nqChinese,
+    Japanese = nqJapanese,
+    Dutch = nqNetherland,
+    Bulgarian = nqBulgarian,
+    Russian = nqRussian,
+    Polish = nqPolish,
+    Korean = nqKorean,
+    Danish = nqDanish,
+    Finnish = nqFinnish,
+    Portuguese = nqPortuguese,
+    Czech = nqCzech,
 }

@@ -18,6 +18,9 @@ public enum NumberRecognitionErrorId
     EvaluationFailed = 0b_10_0000_0000, // Positions of characters in the recognized string does not match TubeContracts.Inspection.t_Data.
     UnsupportedZoneType = 0b_1000_0000_0000,
     MissingData = 0b_1_0000_0000_0000,
+    NullNumberRecognition = 0b_10_0000_0000_0000, // No number recognition is available.
+    Ok = NoError,
+    NoDefects = NoError,
 
     /// <summary>
     /// Severity bits sit at the same positions as in MeasurementState so the values can be compared

@@ -8,5 +8,10 @@ public enum QLinkOperationMode
     /// </summary>
     Editor = 0,
     Rewinder = 1,
-    Viewer = 2 //Liest Editor informatonen aus, im QLink/Machine-Program.
+    Viewer = 2, //Liest Editor informatonen aus, im QLink/Machine-Program.
+    Deferred = 3,
+    Packaging = 4,
+
+    // Other names callers use (PLAN §3).
+    QLink = Editor,
 }

@@ -8,4 +8,12 @@ public enum SourceKind
     Archive = 0,
     Press = 1,
     Rewinder = 2,
+    File = 3,
+    DbQuery = 4,
+
+    // Other names callers use for the same kinds (PLAN §3).
+    ConnectedPress = Press,
+    LocalOrder = Press,
+    Rewind = Rewinder,
+    Editor = Archive,
 }

@@ -11,4 +11,13 @@ public enum ZoneType
     Barcode,
     NumberRecognition,
     PdfOverlayBoundary,
+
+    /// <summary>
+    /// No zone type chosen.
+    /// </summary>
+    None = -1,
+
+    // Other names callers use (PLAN §3).
+    Fail = None,
+    TraditionalMatrixCodeZone = Matrix,
 }

@@ -21,4 +21,8 @@ public enum StripeInfoType
 
     [Description("Missed camera trigger")]
     MissedTrigger,
+
+    // Other names callers use (PLAN §3).
+    MachineStop = MachineWasStopped,
+    CameraEmergencyError = Error,
 }

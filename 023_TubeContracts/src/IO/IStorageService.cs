@@ -83,7 +83,11 @@ public enum SerializationState
     System = 1,
     Job = 2,
     Order = 3,
-    Roll = 4
+    Roll = 4,
+
+    // Other names callers use (PLAN §3).
+    None = No,
+    NotDeserializing = No,
 }
 
 public interface IStorageService : IInitializableService, IService

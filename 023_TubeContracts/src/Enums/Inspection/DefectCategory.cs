@@ -39,5 +39,15 @@ public enum DefectCategory
     /// QLinkAccepted is the last member; adding one after it keeps the existing values unchanged.
     /// </summary>
     [LocalizedDescription(nameof(Translations.DEFECTCATEGORY_QLINKACCEPTED), typeof(Translations))]
-    QLinkAccepted
+    QLinkAccepted,
+
+    // Categories the roll-map filter names beside these.
+    BlobDef,
+    CopperWire,
+    Diameter,
+    Documentation,
+    FiberOpticWire,
+    PanelSplit,
+    Sheeting,
+    Unknown,
 }
