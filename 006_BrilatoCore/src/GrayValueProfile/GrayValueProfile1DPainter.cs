@@ -2,12 +2,8 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Linq;
-using Brilato.Core.Exceptions;
-using Brilato.Core.Native;
+using Native;
 using JetBrains.Annotations;
-using Brilato.Core.Jobs;
-using Brilato.Core.TubeInspection;
-using Brilato.Core.Diagnostics;
 using TubeContracts.Enums;
 
 namespace Brilato.Core.GrayValueProfile

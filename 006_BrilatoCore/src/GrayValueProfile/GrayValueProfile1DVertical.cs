@@ -31,8 +31,8 @@ namespace Brilato.Core.GrayValueProfile
             var height = bufferRoi.Height;
 
             // TempBuffer must be an RGB tuple buffer at least as wide as the chosen strip, or the
-            // cast or the writes below fail.
-            var rgbBuffer = (Native.ExclusiveNativeBufferRGBTuple)TempBuffer;
+            // writes below fail.
+            var rgbBuffer = TempBuffer;
             var gray = (int*)TempBuffer.Gray.MemoryPtr;
             var red = (int*)rgbBuffer.R.MemoryPtr;
             var green = (int*)rgbBuffer.G.MemoryPtr;

@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using TubeUtilities;
 
 #endregion
 
@@ -52,7 +51,7 @@ namespace Brilato.Core.ImageProcessing
         public override unsafe void Execute(IntPtr sourceImagePointer, IntPtr targetImagePointer, int stride, int width, int height)
         {
           
-            var executionInfo = GetExecutionInfo(stride, width, height, true);
+            var executionInfo = GetExecutionInfo(width, height);
             var roi = executionInfo.Roi;
 
             // Results from an earlier run are cleared so points never accumulate across calls.

@@ -13,6 +13,8 @@ namespace Brilato.Core.ImageProcessing
     /// </summary>
     public abstract class BinaryImageTask : ImageTask
     {
+        public const byte GRAY_VALUE_BACKGROUND = Constants.Background;
+        public const byte GRAY_VALUE_FOREGROUND = Constants.Foreground;
         /// <summary>
         /// A 3x3 kernel with the four corners at 255 and the centre cross at 0. KernelCircle_3
         /// holds the same values.

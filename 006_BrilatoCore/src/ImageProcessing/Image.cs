@@ -406,7 +406,7 @@ namespace Brilato.Core.ImageProcessing
             // Color images compare the full ARGB value passed in grayValue.
             Region region = new Region(bitmapData.Scan0, bitmapData.Stride,
                                         bitmapData.Width, bitmapData.Height,
-                                        grayValue, minSize: 0, maxSize: int.MaxValue, IsGray);
+                                        grayValue, minX: 0, maxX: int.MaxValue, IsGray);
             Unlock(bitmapData);
             return region;
         }

@@ -24,6 +24,7 @@ namespace Brilato.Core.ImageProcessing {
             public unsafe int* GetStartPointer(int* scan0, int width) {
                 return GetLinePointer(scan0, width) + Roi.Left;
             }
+            public unsafe uint* GetStartPointer(uint* scan0, int width) => (uint*)GetStartPointer((int*)scan0, width);
             public unsafe int* GetLinePointer(int* scan0, int width) {
                 // Assumes rows are exactly width times 4 bytes with no padding, e.g. width 100
                 // gives 400 bytes per row.

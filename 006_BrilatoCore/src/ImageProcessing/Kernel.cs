@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.IO;
 using System.Drawing;
-using TubeSpeedAdvancedAlgorithms;
 
 namespace Brilato.Core.ImageProcessing {
     /// <summary>

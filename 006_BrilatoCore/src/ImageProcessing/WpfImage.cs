@@ -174,6 +174,7 @@ namespace Brilato.Core.ImageProcessing
         public PixelFormat PixelFormat => m_writeable.Format;
 
         public WriteableBitmap Writeable => m_writeable;
+        protected WriteableBitmap writeable => m_writeable;
 
         public bool IsGray => false;
 

@@ -1,0 +1,75 @@
+using System;
+using System.Drawing;
+using Brilato.Core.GrayValueProfile;
+using Brilato.Core.TextInspection;
+using Native;
+using TubeContracts.Configuration;
+using TubeContracts.Enums;
+using Xunit;
+using Image = Brilato.Core.ImageProcessing.Image;
+
+namespace TubeScan.Tests
+{
+    public unsafe class InspectionAlgorithmTests
+    {
+        private class EdgeSettings : IEdgeDetectionSettings
+        {
+            public GrayValueProfileFilterType FilterType { get; set; } = GrayValueProfileFilterType.NoFilter;
+            public GrayValueProfileChannelIndex ColorChannel { get; set; } = GrayValueProfileChannelIndex.Gray;
+            public int MinimumGradientPerEdgePixel { get; set; } = 5;
+            public GrayValueProfilePreciseEdgeDetectionMethod EdgeDetectionMethod { get; set; } = GrayValueProfilePreciseEdgeDetectionMethod.LocalMaximumOfGradient;
+        }
+
+        /// <summary>A white BGRA buffer with dark bars; a bar edge inside a pixel gives that pixel the covered share of dark.</summary>
+        private static ExclusiveNativeBuffer PrintBars(int width, int height, params (double left, double right)[] bars)
+        {
+            var buffer = new ExclusiveNativeBuffer("bars", width, height);
+            for (int x = 0; x < width; x++)
+            {
+                double cover = 0;
+                foreach (var (left, right) in bars)
+                    cover += Math.Max(0, Math.Min(x + 1, right) - Math.Max(x, left));
+                byte v = (byte)(255 - 235 * Math.Min(1, cover));
+                for (int y = 0; y < height; y++)
+                    ((uint*)buffer.Row(y))[x] = 0xFF000000u | (uint)(v * 0x010101);
+            }
+            buffer.ColumnsInUse = width;
+            buffer.RowsInUse = height;
+            return buffer;
+        }
+
+        [Fact]
+        public void EdgeDistanceBetweenTwoPrintedBarsIsMeasuredWithinAPixel()
+        {
+            // left edges of the bars at 40 and 120.5: 80.5 px apart
+            using (var buffer = PrintBars(200, 20, (40, 60), (120.5, 140)))
+            using (var first = new GrayValueProfile1DHorizontal(new Rectangle(20, 0, 40, 20)))
+            using (var second = new GrayValueProfile1DHorizontal(new Rectangle(100, 0, 40, 20)))
+            {
+                first.Process(buffer, new EdgeSettings(), GrayValueProfileEvaluationMode.Average, 50, 0, false);
+                second.Process(buffer, new EdgeSettings(), GrayValueProfileEvaluationMode.Average, 50, 1, true);
+                Assert.True(first.BestEdge.IsFalling);
+                double distance = (100 + second.BestEdge.Position) - (20 + first.BestEdge.Position);
+                Assert.InRange(distance, 79.5, 81.5);
+            }
+        }
+
+        [Fact]
+        public void WebBoundaryIsFoundOnASyntheticWeb()
+        {
+            // dark machine left and right, the bright web from column 50 to 149
+            using (var bitmap = new Bitmap(200, 60))
+            {
+                for (int y = 0; y < 60; y++)
+                    for (int x = 0; x < 200; x++)
+                        bitmap.SetPixel(x, y, x >= 50 && x < 150 ? Color.FromArgb(200, 200, 200) : Color.FromArgb(30, 30, 30));
+                using (var image = new Image(bitmap))
+                {
+                    OCV.FindWebBoundary(null, image, new Rectangle(0, 0, 200, 60), out int left, out int right);
+                    Assert.InRange(left, 49, 51);
+                    Assert.InRange(right, 148, 150);
+                }
+            }
+        }
+    }
+}
