@@ -13,8 +13,6 @@ using TubeContracts.Pattern;
 
 using static JalbeNix.ServiceRegistry.ServiceExtensions;
 
-using ILicenseService = Brilato.Licensing.ILicenseService;
-using Licenses = Brilato.Licensing.Licenses;
 
 namespace Brilato.Core.SystemSettings
 {

@@ -20,3 +20,6 @@ global using AutoMatrixState = JalbeNix.ServiceRegistry.AutoMatrixState;
 global using IDefect = TubeContracts.Inspection.IDefect;
 global using IInspectionService = TubeContracts.Inspection.IInspectionService;
 global using ReferenceImageInfo = TubeContracts.Inspection.ReferenceImageInfo;
+global using ILicenseService = Brilato.Licensing.ILicenseService;
+global using Licenses = Brilato.Licensing.Licenses;
+global using LicenseType = Brilato.Licensing.LicenseType;

@@ -26,6 +26,7 @@ namespace TubeScan
         /// </summary>
         private static void CreateServices()
         {
+            new NullInspectionService();
             new NullWasteRemovalDetection();
             new NullEnhancedZoneInspectionService();
             new NullISnapshotLaneService();

@@ -29,7 +29,6 @@ using TubeContracts.Enums;
 using TubeContracts.Hardware;
 using TubeContracts.Infrastructure;
 using TubeSystem;
-using ServiceType = JalbeNix.ServiceRegistry.ServiceType;
 using ServiceRegistry = JalbeNix.ServiceRegistry;
 using Size = System.Drawing.Size;
 

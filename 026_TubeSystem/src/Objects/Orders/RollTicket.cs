@@ -21,7 +21,6 @@ using TubeSystem.Workflow.NetCounters;
 using static AuxiliaryFunctions.IO.Directories;
 using static AuxiliaryFunctions.IO.Files;
 using static TubeSystem.Objects.Orders.RollTicketExtensions;
-using Licenses = Brilato.Licensing.Licenses;
 
 namespace TubeSystem.Objects.Orders
 {
