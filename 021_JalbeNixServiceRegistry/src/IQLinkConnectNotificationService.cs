@@ -1,5 +1,4 @@
 using System;
-using TubeContracts.Licensing;
 
 namespace JalbeNix.ServiceRegistry
 {

@@ -3,7 +3,6 @@ namespace JalbeNix.ServiceRegistry
     using System;
     using System.Collections.Generic;
     using System.Drawing;
-    using TubeContracts.Licensing;
     using TubeContracts.QLink;
 
     /// <summary>

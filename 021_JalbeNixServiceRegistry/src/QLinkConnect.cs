@@ -1,8 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using JalbeNix.ServiceRegistry;
 
-namespace TubeContracts.Licensing
+namespace JalbeNix.ServiceRegistry
 {
     // The messages of the QLink-Connect interface (orders, positions, rolls, system states), as
     // the QLink-Connect service and the hot-folder extension exchange them.

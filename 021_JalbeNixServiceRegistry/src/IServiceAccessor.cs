@@ -1,0 +1,9 @@
+namespace JalbeNix.ServiceRegistry
+{
+    /// <summary>
+    /// Names the registry accessor in the generic lookup ServiceExtensions.Services&lt;IServiceAccessor&gt;(type).
+    /// </summary>
+    public interface IServiceAccessor
+    {
+    }
+}
