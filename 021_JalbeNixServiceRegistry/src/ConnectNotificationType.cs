@@ -18,6 +18,8 @@ namespace JalbeNix.ServiceRegistry
         ProductionStart = 4,
         ProductionStop = 8,
         AutoWasteStart = 16,
-        AutoWasteStop = 32
+        AutoWasteStop = 32,
+        RollCounterUpdate = 64,
+        RollwidthEnded = 128
     }
 }

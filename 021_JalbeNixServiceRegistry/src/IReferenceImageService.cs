@@ -17,7 +17,18 @@ namespace JalbeNix.ServiceRegistry
 
         RunningAutomatrix = 0,
         RunningLabelTop,
-        Done
+        Done,
+
+        /// <summary>
+        /// No detection has run (idle).
+        /// </summary>
+        None,
+
+        // Other names callers use (PLAN §3).
+        Started = RunningAutomatrix,
+        Running = RunningAutomatrix,
+        Completed = Done,
+        Ready = Done
     }
 
     /// <summary>

@@ -12,6 +12,7 @@ namespace JalbeNix.ServiceRegistry
         NoDefectRewinding,       
         DefectFoundRewinding,
         DefectFoundForwardUninspected,
-        WaitingForForward
+        WaitingForForward,
+        Prepare
     }
 }

@@ -7,11 +7,11 @@ namespace TubeContracts.Pattern
     /// </summary>
     public class TypedEventArgs<T> : EventArgs
     {
-        public TypedEventArgs(T value)
+        public TypedEventArgs(T data)
         {
-            Value = value;
+            Data = data;
         }
 
-        public T Value { get; }
+        public T Data { get; }
     }
 }
