@@ -61,6 +61,16 @@ namespace JalbeNix.ServiceRegistry
     }
 
     /// <summary>
+    /// The same registry under the name some callers give it (ServiceRegistry.Services[...]).
+    /// </summary>
+    public static class ServiceRegistry
+    {
+        public static ServiceCollection Services => ServiceExtensions.Services;
+
+        public static SettingsCollection Settings => ServiceExtensions.Settings;
+    }
+
+    /// <summary>
     /// Extension methods that services use on themselves.
     /// </summary>
     public static class ServiceRegistryExtensions
