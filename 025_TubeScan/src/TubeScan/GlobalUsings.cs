@@ -13,6 +13,7 @@ global using IStorageService = TubeContracts.IO.IStorageService;
 global using InspectionResult = JalbeNix.ServiceRegistry.InspectionResult;
 global using IRollTicketInfo = TubeContracts.Inspection.IRollTicketInfo;
 global using sRegistration = TubeContracts.Structs.sRegistration;
+global using StoreAsUserAttribute = TubeContracts.Serialization.Attributes.StoreAsUserAttribute;
 global using VDPAddResult = Brilato.Core.VDPValidation.VDPAddResult;
 global using IRollTicketSourceInfoService = JalbeNix.ServiceRegistry.IQLinkRollTicketSourceService;
 global using RegisteredRepeat = JalbeNix.ServiceRegistry.RegisteredRepeat;
