@@ -24,3 +24,5 @@ global using ReferenceImageInfo = TubeContracts.Inspection.ReferenceImageInfo;
 global using ILicenseService = Brilato.Licensing.ILicenseService;
 global using Licenses = Brilato.Licensing.Licenses;
 global using LicenseType = Brilato.Licensing.LicenseType;
+global using IRollCounterReadService = TubeContracts.Inspection.RollCounter.IRollCounterReadService;
+global using IRollCounterWriteService = TubeContracts.Inspection.RollCounter.IRollCounterWriteService;

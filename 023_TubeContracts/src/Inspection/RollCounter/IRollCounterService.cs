@@ -1,0 +1,18 @@
+namespace TubeContracts.Inspection.RollCounter
+{
+    /// <summary>
+    /// The repeat counters of the current roll.
+    /// </summary>
+    public interface IRollCounterReadService
+    {
+        int RepeatCount { get; }
+        int RepeatIndex { get; }
+    }
+
+    /// <summary>
+    /// The roll counter that the inspection counts its repeats into.
+    /// </summary>
+    public interface IRollCounterWriteService : IRollCounterReadService
+    {
+    }
+}
