@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using TubeContracts.Configuration;
 using TubeContracts.IO;
-using TubeContracts.Inspection;
+using TubeContracts.Inspection.Features.Barcode;
 
 namespace JalbeNix.ServiceRegistry
 {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using TubeContracts.Configuration;
-using TubeContracts.Inspection;
+using TubeContracts.Inspection.Features.OCR;
 
 namespace JalbeNix.ServiceRegistry
 {

@@ -4,7 +4,7 @@ using System.ComponentModel;
 using TubeContracts.Enums;
 using System.Windows;
 
-namespace TubeContracts.Inspection
+namespace TubeContracts.Inspection.Features.Barcode
 {
     /// <summary>
     /// Barcode settings of a zone; the MM members are read-only views of the stored values.

@@ -1,6 +1,6 @@
 using System.Windows;
 
-namespace TubeContracts.Inspection
+namespace TubeContracts.Inspection.Features.DeltaE
 {
     /// <summary>
     /// Zone data for Delta-E rectangular area based color result.

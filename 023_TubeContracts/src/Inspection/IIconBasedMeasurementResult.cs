@@ -1,6 +1,6 @@
 using System.Drawing;
 
-namespace TubeContracts.Inspection
+namespace TubeContracts.Inspection.Features.Measurement
 {
     /// <summary>
     /// Result of one icon-based registration in a single direction.

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using TubeContracts.Enums;
 
-namespace TubeContracts.Inspection
+namespace TubeContracts.Inspection.Features.Measurement
 {
     /// <summary>
     /// A distance measurement between reticles, with tolerances above and below the nominal value.

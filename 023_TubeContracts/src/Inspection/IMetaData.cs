@@ -1,4 +1,4 @@
-namespace TubeContracts.Inspection
+namespace TubeContracts.Inspection.Features.Measurement
 {
     /// <summary>
     /// Links icon results with their zone and repeat.

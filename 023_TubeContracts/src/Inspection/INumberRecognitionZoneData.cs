@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace TubeContracts.Inspection
+namespace TubeContracts.Inspection.Features.OCR
 {
     /// <summary>
     /// Recognition settings of a zone.

@@ -1,6 +1,6 @@
 using System.Drawing;
 
-namespace TubeContracts.Inspection
+namespace TubeContracts.Inspection.Features.Measurement
 {
     /// <summary>
     /// A single reticle, with its processing area in pixels around Location.

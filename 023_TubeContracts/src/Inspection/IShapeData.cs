@@ -1,4 +1,4 @@
-namespace TubeContracts.Inspection
+namespace TubeContracts.Inspection.Features.Measurement
 {
     public interface IShapeData
     {

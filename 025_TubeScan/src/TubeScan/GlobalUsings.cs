@@ -26,3 +26,12 @@ global using Licenses = Brilato.Licensing.Licenses;
 global using LicenseType = Brilato.Licensing.LicenseType;
 global using IRollCounterReadService = TubeContracts.Inspection.RollCounter.IRollCounterReadService;
 global using IRollCounterWriteService = TubeContracts.Inspection.RollCounter.IRollCounterWriteService;
+// Feature contracts that callers look for both in TubeContracts.Inspection and in its Features namespaces.
+global using IShapeData = TubeContracts.Inspection.Features.Measurement.IShapeData;
+global using IMeasurementData = TubeContracts.Inspection.Features.Measurement.IMeasurementData;
+global using IReticleData = TubeContracts.Inspection.Features.Measurement.IReticleData;
+global using IMetaData = TubeContracts.Inspection.Features.Measurement.IMetaData;
+global using IIconBasedMeasurementResult = TubeContracts.Inspection.Features.Measurement.IIconBasedMeasurementResult;
+global using IDeltaEZoneData = TubeContracts.Inspection.Features.DeltaE.IDeltaEZoneData;
+global using IBarcodeZoneData = TubeContracts.Inspection.Features.Barcode.IBarcodeZoneData;
+global using INumberRecognitionZoneData = TubeContracts.Inspection.Features.OCR.INumberRecognitionZoneData;
