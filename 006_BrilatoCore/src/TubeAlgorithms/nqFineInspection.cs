@@ -167,7 +167,7 @@ namespace TubeAlgorithms
 		/// <param name="aCompareMinMaxRefToLive">Use the Min/Max buffer from the reference for comparison</param>
 		/// <returns>true if errors (=defects) are found in the image</returns>
 		[Obsolete("Moved to SingleMatrixComponent.AnalyzeImage")]
-		public bool Signed_FineInspection(TubeContracts.Inspection.IRepeatSettings repeatSettings,
+		public bool Signed_FineInspection(JalbeNix.ServiceRegistry.IRepeatSettings repeatSettings,
 			int[,] lanesLeft, int[] imagesTop, JalbeNix.AuxiliaryInspection.InspectionZonesInfo zoneInfo,
 			Native.ExclusiveNativeBuffer primaryByteBuffer, Native.ExclusiveNativeBuffer iFeatureMapByte, Native.ExclusiveNativeBuffer iFeatureMapDWord,
 			Native.ExclusiveNativeBufferGrRGBTuple iMinRef, Native.ExclusiveNativeBufferGrRGBTuple iMaxRef, Native.ExclusiveNativeBufferGrRGBTuple iAvgRef,
@@ -1263,7 +1263,7 @@ namespace TubeAlgorithms
 
 		}
 
-		public void ProfiledGrRGBCreateMinMaxSigned(TubeContracts.Inspection.IRepeatSettings repeatSettings, TimeProfileCreateMinMax aTimeProfile,
+		public void ProfiledGrRGBCreateMinMaxSigned(JalbeNix.ServiceRegistry.IRepeatSettings repeatSettings, TimeProfileCreateMinMax aTimeProfile,
 			Native.ExclusiveNativeBuffer aInput, Native.ExclusiveNativeBufferGrRGBTuple aOutputMin, Native.ExclusiveNativeBufferGrRGBTuple aOutputMax,
 			Native.ExclusiveNativeBufferGrRGBTuple aTempMin, Native.ExclusiveNativeBufferGrRGBTuple aTempMax,
 			int erodeRadiusX, int erodeRadiusY, int dilateRadiusX, int dilateRadiusY,
@@ -1329,7 +1329,7 @@ namespace TubeAlgorithms
 			}
 		}
 
-		public void ProfiledGrRGBCreateMinMaxSigned(TubeContracts.Inspection.IRepeatSettings repeatSettings, TimeProfileCreateMinMax aTimeProfile,
+		public void ProfiledGrRGBCreateMinMaxSigned(JalbeNix.ServiceRegistry.IRepeatSettings repeatSettings, TimeProfileCreateMinMax aTimeProfile,
 			Native.ExclusiveNativeBuffer aInput, Native.ExclusiveNativeBufferGrRGBTuple aOutputMin, Native.ExclusiveNativeBufferGrRGBTuple aOutputMax, Native.ExclusiveNativeBufferGrRGBTuple aTempMin, Native.ExclusiveNativeBufferGrRGBTuple aTempMax,
 			double lightToleranceGr, double lightToleranceR, double lightToleranceG, double lightToleranceB, double colorToleranceGr, double colorToleranceR, double colorToleranceG, double colorToleranceB)
 		{
@@ -1455,7 +1455,7 @@ namespace TubeAlgorithms
 			}
 		}
 
-		public void ProfiledGrRGBCreateMinMaxSigned<TInstance>(TubeContracts.Inspection.IRepeatSettings repeatSettings, TInstance inspectionControlInstance, TimeProfileCreateMinMax aTimeProfile,
+		public void ProfiledGrRGBCreateMinMaxSigned<TInstance>(JalbeNix.ServiceRegistry.IRepeatSettings repeatSettings, TInstance inspectionControlInstance, TimeProfileCreateMinMax aTimeProfile,
 			Native.ExclusiveNativeBuffer aInput, Native.ExclusiveNativeBufferGrRGBTuple aOutputMin, Native.ExclusiveNativeBufferGrRGBTuple aOutputMax, Native.ExclusiveNativeBufferGrRGBTuple aTempMin, Native.ExclusiveNativeBufferGrRGBTuple aTempMax,
 			double lightToleranceGr, double lightToleranceR, double lightToleranceG, double lightToleranceB, double colorToleranceGr, 
 			double colorToleranceR, double colorToleranceG, double colorToleranceB)
@@ -1587,7 +1587,7 @@ namespace TubeAlgorithms
 			}
 		}
 
-		public void ProfiledGrGCreateMinMaxSigned(TubeContracts.Inspection.IRepeatSettings repeatSettings, TimeProfileCreateMinMax aTimeProfile,
+		public void ProfiledGrGCreateMinMaxSigned(JalbeNix.ServiceRegistry.IRepeatSettings repeatSettings, TimeProfileCreateMinMax aTimeProfile,
 			Native.ExclusiveNativeBuffer aInput, Native.ExclusiveNativeBufferGrRGBTuple aOutputMin, Native.ExclusiveNativeBufferGrRGBTuple aOutputMax, Native.ExclusiveNativeBufferGrRGBTuple aTempMin, Native.ExclusiveNativeBufferGrRGBTuple aTempMax,
 			int erodeRadiusX, int erodeRadiusY, int dilateRadiusX, int dilateRadiusY, double lightToleranceGray, double lightToleranceG, double colorToleranceGray, double colorToleranceG)
 		{
@@ -1643,7 +1643,7 @@ namespace TubeAlgorithms
 			}
 		}
 
-		public void ProfiledGrGCreateMinMaxSigned(TubeContracts.Inspection.IRepeatSettings repeatSettings, TimeProfileCreateMinMax aTimeProfile,
+		public void ProfiledGrGCreateMinMaxSigned(JalbeNix.ServiceRegistry.IRepeatSettings repeatSettings, TimeProfileCreateMinMax aTimeProfile,
 			Native.ExclusiveNativeBuffer aInput, Native.ExclusiveNativeBufferGrRGBTuple aOutputMin, Native.ExclusiveNativeBufferGrRGBTuple aOutputMax, Native.ExclusiveNativeBufferGrRGBTuple aTempMin, Native.ExclusiveNativeBufferGrRGBTuple aTempMax,
 			double lightToleranceGray, double lightToleranceG, double colorToleranceGray, double colorToleranceG)
 		{
@@ -1756,7 +1756,7 @@ namespace TubeAlgorithms
 			}
 		}
 
-		public void ProfiledGrGCreateMinMaxSigned<TInstance>(TubeContracts.Inspection.IRepeatSettings repeatSettings, TInstance inspectionControlInstance, TimeProfileCreateMinMax aTimeProfile,
+		public void ProfiledGrGCreateMinMaxSigned<TInstance>(JalbeNix.ServiceRegistry.IRepeatSettings repeatSettings, TInstance inspectionControlInstance, TimeProfileCreateMinMax aTimeProfile,
 					Native.ExclusiveNativeBuffer aInput, Native.ExclusiveNativeBufferGrRGBTuple aOutputMin, Native.ExclusiveNativeBufferGrRGBTuple aOutputMax, Native.ExclusiveNativeBufferGrRGBTuple aTempMin, Native.ExclusiveNativeBufferGrRGBTuple aTempMax,
 					double lightToleranceGray, double lightToleranceG, double colorToleranceGray, double colorToleranceG)
 		{

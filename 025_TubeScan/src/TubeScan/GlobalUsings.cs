@@ -35,3 +35,4 @@ global using IIconBasedMeasurementResult = TubeContracts.Inspection.Features.Mea
 global using IDeltaEZoneData = TubeContracts.Inspection.Features.DeltaE.IDeltaEZoneData;
 global using IBarcodeZoneData = TubeContracts.Inspection.Features.Barcode.IBarcodeZoneData;
 global using INumberRecognitionZoneData = TubeContracts.Inspection.Features.OCR.INumberRecognitionZoneData;
+global using IRepeatSettings = JalbeNix.ServiceRegistry.IRepeatSettings;

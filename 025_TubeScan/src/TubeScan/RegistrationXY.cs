@@ -145,7 +145,7 @@ namespace TubeScan
             = RegisterRepeat(ref processedLines, stripedBitmapRingBufferSnapshot, repeatSettings);
         }
 
-        private void UpdateRegistrationPos(TubeContracts.Inspection.IRepeatSettings repeatSettings)
+        private void UpdateRegistrationPos(JalbeNix.ServiceRegistry.IRepeatSettings repeatSettings)
         {          
             IReferenceRepeatInfo referenceRepeatInfo = repeatSettings.ReferenceImageInfo;       
           
@@ -265,7 +265,7 @@ namespace TubeScan
             }
         }
 
-        private void InitWebMove(TubeContracts.Inspection.IRepeatSettings repeatSettings)
+        private void InitWebMove(JalbeNix.ServiceRegistry.IRepeatSettings repeatSettings)
         {
             TubeContracts.Configuration.IRegistrationSettings registrationSettings = repeatSettings[SettingsType.Registration] as TubeContracts.Configuration.IRegistrationSettings;
             TubeContracts.Configuration.IRollSettings rollSettings = repeatSettings[SettingsType.Roll] as TubeContracts.Configuration.IRollSettings;
@@ -314,7 +314,7 @@ namespace TubeScan
 
       
 
-        private double fastNCCRegistration(ExclusiveNativeSnapshotBuffer aBuffer, TubeContracts.Inspection.IRepeatSettings repeatSettings, int aShiftX, out int aRelX, out int aRelY)
+        private double fastNCCRegistration(ExclusiveNativeSnapshotBuffer aBuffer, JalbeNix.ServiceRegistry.IRepeatSettings repeatSettings, int aShiftX, out int aRelX, out int aRelY)
         {
             TubeContracts.Configuration.IRegistrationSettings registrationSettings = repeatSettings[SettingsType.Registration] as TubeContracts.Configuration.IRegistrationSettings;
 
@@ -327,7 +327,7 @@ namespace TubeScan
         private sRegistration CalculateHistogramForSnapshotLong4(
                                                                  bool aFirstGoodRegistrationFound, 
                                                                  ExclusiveNativeSnapshotBuffer aBuffer,
-                                                                 TubeContracts.Inspection.IRepeatSettings repeatSettings)
+                                                                 JalbeNix.ServiceRegistry.IRepeatSettings repeatSettings)
         {
             TubeContracts.Configuration.IImageAcquisitionSettings acquisitionSettings = repeatSettings[SettingsType.ImageAcquisition] as TubeContracts.Configuration.IImageAcquisitionSettings;
             TubeContracts.Configuration.IRegistrationSettings registrationSettings = repeatSettings[SettingsType.Registration] as TubeContracts.Configuration.IRegistrationSettings;
