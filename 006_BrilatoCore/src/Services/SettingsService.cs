@@ -10,30 +10,27 @@ namespace Brilato.Core.Services
 {
     public class SettingsService : ISettingsService, IInitializableService, IService
     {
-        /// <summary>
-        /// Static, so every SettingsService instance shares one registry keyed by settings type.
-        /// </summary>
-        private static Dictionary<SettingsType, ISettings> m_registeredSettings = new Dictionary<SettingsType, ISettings>();
-
         private IStorageService m_storageService;
 
         public ServiceType ServiceType { get { return ServiceType.Settings; } }
 
         /// <summary>
-        /// One settings object may be registered under several types, so Distinct keeps it from
-        /// being listed, loaded or saved more than once.
+        /// The registry is ServiceExtensions.Settings, which lists a settings object registered
+        /// under several types once, so it is loaded or saved only once.
         /// </summary>
-        public IEnumerable<ISettings> RegisteredSettings { get { return m_registeredSettings.Values.Distinct(); } }
+        public IEnumerable<ISettings> RegisteredSettings { get { return ServiceExtensions.Settings.All; } }
+
+        public IEnumerable<ISettings> InitializedSettings { get { return ServiceExtensions.Settings.InitializedSettings; } }
         public bool Initialized { get { return m_storageService != null; } }
 
         public ISettings this[SettingsType type] 
         {
             get 
             {
-                ISettings result;
                 // An unknown type only logs a warning and returns null, so callers must check for
                 // null.
-                if (!m_registeredSettings.TryGetValue(type, out result))
+                ISettings result = ServiceExtensions.Settings[type];
+                if (result == null)
                 {
                     logger.Warn("Tried to load unknown settings type {0}", type);
                 }
@@ -44,7 +41,7 @@ namespace Brilato.Core.Services
 
         public bool HasSetting(SettingsType type)
         {
-            return m_registeredSettings.ContainsKey(type);
+            return ServiceExtensions.Settings[type] != null;
         }
 
         public event Action<ISettings> RegisteredEvent = s => { };
@@ -71,7 +68,9 @@ namespace Brilato.Core.Services
                 if (attr.Length > 0)
                 {
                     StoreInAttribute storeAttr = (attr[0] as StoreInAttribute);
-                    if (storeAttr != null && (storeAttr.StoreIn == storeType))
+                    // A level may name several scopes (Both); a splitable setting keeps its user
+                    // part with the job and the rest with the system.
+                    if (storeAttr != null && (storeAttr.StoreIn.HasFlag(storeType) || (it.IsSplitable() && storeType == StoreIn.System)))
                     {
                         yield return it;
                     }
@@ -83,11 +82,11 @@ namespace Brilato.Core.Services
 
         public void Add(ISettings setting)
         {
-            // Each type of the setting is checked on its own: free types are registered and types
-            // already taken are skipped with a warning.
-            foreach (SettingsType type in setting.Type)
+            // The setting is registered (under all its types) when one of its types is free; a type
+            // taken by another setting is reported.
+            foreach (SettingsType type in setting.Types)
             {
-                if (!m_registeredSettings.ContainsKey(type))
+                if (!HasSetting(type))
                 {
                     object[] attr = setting.GetType().GetCustomAttributes(typeof(StoreInAttribute), false);
                     if (attr.Length > 0)
@@ -97,20 +96,18 @@ namespace Brilato.Core.Services
                         {
                             StoreIn sIn = storeAttr.StoreIn;
                             // Options and Machine settings get their stored values loaded straight
-                            // away, so Initialize must have run first; otherwise m_storageService
-                            // is null and this throws.
+                            // away (from the job and the system storage), so Initialize must have
+                            // run first; otherwise m_storageService is null and this throws.
                             if (sIn == StoreIn.Options || sIn == StoreIn.Machine)
                             {
-                                // Runs again for every new type of the same setting, so a setting
-                                // with several types is loaded once for each.
-                                LoadSetting(m_storageService.SystemStorage, setting); 
+                                LoadSetting(sIn == StoreIn.Options ? m_storageService.JobStorage : m_storageService.SystemStorage, setting, sIn); 
                             }
                         }
                     }
 
-                    m_registeredSettings.Add(type, setting);
+                    ServiceExtensions.Settings.Add(setting);
                 }
-                else
+                else if (!ReferenceEquals(ServiceExtensions.Settings[type], setting))
                 {
                     logger.Warn("Tried to add already existing setting {0} to SettingsRegistry, ignoring!", setting);
                 }
@@ -123,12 +120,7 @@ namespace Brilato.Core.Services
 
         public void Remove(ISettings setting)
         {
-            foreach (SettingsType type in setting.Type)
-            {
-                // Removes by type alone, so it also drops another setting registered under a
-                // shared type.
-                m_registeredSettings.Remove(type);
-            }
+            ServiceExtensions.Settings.Remove(setting);
 
             UnregisteredEvent(setting);
         }
@@ -202,9 +194,7 @@ namespace Brilato.Core.Services
         {
             foreach (var it in this.GetStoreableSettings(storeAs))
             {
-                // The version is always 1 here and in LoadSetting, so saving and loading must keep
-                // the same number.
-                sve.Save(it.Name, 1, it);
+                sve.Save(it);
             }
         }
 
@@ -212,15 +202,26 @@ namespace Brilato.Core.Services
         {
             foreach (var it in this.GetStoreableSettings(storeAs))
             {
-                LoadSetting(ld, it);
+                LoadSetting(ld, it, storeAs);
             }
         }
 
-        private static void LoadSetting(IStorage ld, ISettings setting)
+        private static void LoadSetting(IStorage ld, ISettings setting, StoreIn storeAs)
         {
-            Object obj = ld.Load(setting.Name, 1, setting.GetType());
-            // The loaded object is passed to Assign as is, whatever it is, including null.
-            setting.Assign(obj);
+            Object obj = ld.Load(setting.GetType());
+            // With no file yet, the setting keeps its values. A splitable setting takes only its
+            // user part from the job; other settings take every member the file stores.
+            if (obj != null && setting is IAssignableSetting assignable)
+            {
+                assignable.AssignAs(obj, storeAs);
+            }
+            else if (obj is ISettings loaded)
+            {
+                if (storeAs == StoreIn.Options && setting.IsSplitable())
+                    setting.AssignUser(loaded);
+                else
+                    JalbeNix.Serialization.Xml.XmlFormat.CopyMembers(loaded, setting);
+            }
         }
 
 

@@ -89,6 +89,17 @@ namespace JalbeNix.Serialization.Xml
         }
 
         /// <summary>
+        /// Copies the members the format stores from source onto target (of the same type).
+        /// </summary>
+        internal static void CopyMembers(object source, object target)
+        {
+            foreach (var member in GetMembers(target.GetType()))
+            {
+                member.Set(target, member.Get(source));
+            }
+        }
+
+        /// <summary>
         /// Returns the converter for types written as one text, or null for types written as elements.
         /// </summary>
         internal static TypeConverter TextConverter(Type t)
