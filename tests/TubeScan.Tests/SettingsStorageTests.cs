@@ -1,6 +1,12 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using Brilato.Core;
+using Brilato.Core.Services;
+using JalbeNix.ServiceRegistry;
+using TubeContracts.IO;
+using TubeContracts.Serialization.Attributes;
 using Xunit;
 
 namespace TubeScan.Tests
@@ -20,6 +26,13 @@ namespace TubeScan.Tests
 
         private string File(string name) => Path.Combine(dir, name);
 
+        private string[] XmlFiles(string folder)
+        {
+            var names = Array.ConvertAll(Directory.GetFiles(File(folder), "*.xml"), Path.GetFileName);
+            Array.Sort(names);
+            return names;
+        }
+
         [Fact]
         public void BrokenMainFileIsReadFromBackupAndRestored()
         {
@@ -37,6 +50,100 @@ namespace TubeScan.Tests
             System.IO.File.WriteAllText(File("Gains.xml"), "broken");
             System.IO.File.WriteAllText(File("backup/Gains.xml"), "broken");
             Assert.Throws<BackupFileRestoreFailedException>(() => nqSafeSerializationWrapper.DeserializeFromFileOrDefault<Gains>(dir, "Gains.xml", 1));
+        }
+    
+        public abstract class Part : ISettings
+        {
+            public int Value { get; set; }
+            [XmlSerializeNonPublic]
+            public List<string> Names { get; private set; } = new List<string>();
+            public abstract IEnumerable<SettingsType> Types { get; }
+            public event PropertyChangedEventHandler PropertyChanged { add { } remove { } }
+        }
+
+        [StoreIn(StoreIn.Machine)]
+        public class SystemPart : Part { public override IEnumerable<SettingsType> Types => new[] { SettingsType.Simulation }; }
+
+        [StoreIn(StoreIn.Options)]
+        public class JobPart : Part { public override IEnumerable<SettingsType> Types => new[] { SettingsType.SpeedLogger }; }
+
+        [StoreIn(StoreIn.Both)]
+        public class BothPart : Part { public override IEnumerable<SettingsType> Types => new[] { SettingsType.TextureInspection }; }
+
+        /// <summary>
+        /// One folder per scope, files named after the type; stands in for the storage service.
+        /// </summary>
+        private class FolderStorage : IStorage
+        {
+            private readonly string dir;
+            public FolderStorage(string dir) { this.dir = dir; Directory.CreateDirectory(dir); }
+            public bool IsValid => true;
+            public IStorageEventArgs Info => null;
+            public void Save(object toStore) => nqSafeSerializationWrapper.SerializeToFile(toStore, Path.Combine(dir, toStore.GetType().Name + ".xml"), 1, "settings", true);
+            public object Load(Type t, params object[] ctorArgs) => nqSafeSerializationWrapper.DeserializeFromFile(dir, t.Name + ".xml", 1, t, ctorArgs);
+            public void Save(string fileName, object toStore) => throw new NotSupportedException();
+            public T Load<T>(string fileName, params object[] ctorArgs) where T : class => throw new NotSupportedException();
+        }
+
+        private class FolderStorageService : IStorageService
+        {
+            public FolderStorageService(string dir) { SystemStorage = new FolderStorage(Path.Combine(dir, "system")); JobStorage = new FolderStorage(Path.Combine(dir, "job")); }
+            public event Action<IStorage> JobLoad, JobSave, OrderLoad, OrderSave, RollLoad, RollSave, SystemLoad, SystemSave;
+            public event Action<IStorage, IStorage> JobNameChanged, BeforeLoad, AfterLoad, BeforeSave, AfterSave;
+            public void Load() { SystemLoad(SystemStorage); JobLoad(JobStorage); }
+            public void Save() { JobSave(JobStorage); SystemSave(SystemStorage); }
+            public IStorage SystemStorage { get; }
+            public IStorage JobStorage { get; }
+            public IStorage RollStorage => null;
+            public IStorage OrderStorage => null;
+            public SerializationState IsDeserializing => SerializationState.No;
+            public SerializationState IsSerializing => SerializationState.No;
+            public bool ConfigPreinitialized => true;
+            public IStorage GetStorage(string path, string jobName) => null;
+            public void Backup(string folder, string jobName, string jobFolder = null) { }
+            public bool JobIsLoaded => false;
+            public string CurrentJobDirectory => null;
+            public string CurrentJobName { get; set; }
+            public string CurrentDisplayJobName => null;
+            public string CurrentReportJobName => null;
+            public bool UsingDefaultJob => true;
+            public bool Initialized => true;
+            public void Initialize() { }
+            public ServiceType ServiceType => ServiceType.Storage;
+        }
+
+        [Fact]
+        public void RegisteredSettingsAreSavedAndLoadedInTheirScopes()
+        {
+            var storage = new FolderStorageService(dir);
+            ServiceExtensions.Register(storage);
+            var service = new SettingsService();
+            service.Initialize();
+            var parts = new Part[] { new SystemPart { Value = 1 }, new JobPart { Value = 2 }, new BothPart { Value = 3 } };
+            try
+            {
+                foreach (var part in parts)
+                {
+                    part.Names.Add("n" + part.Value);
+                    part.Register();
+                }
+                storage.Save();
+                Assert.Equal(new[] { "BothPart.xml", "SystemPart.xml" }, XmlFiles("system"));
+                Assert.Equal(new[] { "BothPart.xml", "JobPart.xml" }, XmlFiles("job"));
+
+                foreach (var part in parts)
+                {
+                    part.Value = 0;
+                    part.Names.Clear();
+                }
+                storage.Load();
+                Assert.Equal(new[] { 1, 2, 3 }, Array.ConvertAll(parts, p => p.Value));
+                Assert.Equal(new[] { "n1", "n2", "n3" }, Array.ConvertAll(parts, p => string.Join(",", p.Names)));
+            }
+            finally
+            {
+                Array.ForEach(parts, p => p.UnRegister());
+            }
         }
     }
 }

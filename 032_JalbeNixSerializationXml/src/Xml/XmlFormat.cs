@@ -49,12 +49,18 @@ namespace JalbeNix.Serialization.Xml
                 // Collections keep only the members their own (non-framework) types add.
                 bool ownOnly = typeof(IEnumerable).IsAssignableFrom(t);
                 const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-                foreach (var p in t.GetProperties(flags))
+                foreach (var inherited in t.GetProperties(flags))
                 {
+                    if (inherited.GetIndexParameters().Length > 0)
+                    {
+                        continue;
+                    }
+                    // Seen from a derived type, a property hides its private accessors.
+                    var p = inherited.DeclaringType.GetProperty(inherited.Name, flags | BindingFlags.DeclaredOnly);
                     MethodInfo get = p.GetGetMethod(true), set = p.GetSetMethod(true);
                     // The deserializer itself sets ICustomDeserializable.IsDeserializing; it is no setting.
                     bool flag = p.Name == nameof(ICustomDeserializable.IsDeserializing) && typeof(ICustomDeserializable).IsAssignableFrom(t);
-                    if (get == null || set == null || flag || p.GetIndexParameters().Length > 0 || !Wanted(p, get.IsPublic && set.IsPublic, ownOnly))
+                    if (get == null || set == null || flag || !Wanted(p, get.IsPublic && set.IsPublic, ownOnly))
                     {
                         continue;
                     }
