@@ -30,6 +30,8 @@ namespace TubeScan
             new NullEnhancedZoneInspectionService();
             new NullISnapshotLaneService();
             new NullRollTicketSourceInfoService();
+            // Loads and saves the registered settings when the storage service raises its events.
+            new Brilato.Core.Services.SettingsService();
         }
     }
 }
