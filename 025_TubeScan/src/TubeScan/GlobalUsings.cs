@@ -16,3 +16,9 @@ global using sRegistration = TubeContracts.Structs.sRegistration;
 global using StoreAsUserAttribute = TubeContracts.Serialization.Attributes.StoreAsUserAttribute;
 global using VDPAddResult = Brilato.Core.VDPValidation.VDPAddResult;
 global using IRollTicketSourceInfoService = JalbeNix.ServiceRegistry.IQLinkRollTicketSourceService;
+// One licence contract, in Brilato.Licensing (011); most callers name only JalbeNix.ServiceRegistry.
+global using ILicenseService = Brilato.Licensing.ILicenseService;
+global using Licenses = Brilato.Licensing.Licenses;
+global using LicenseType = Brilato.Licensing.LicenseType;
+global using Brilato.Licensing.Extensions;
+global using CommandLineParser = AuxiliaryFunctions.CommandLineParser;

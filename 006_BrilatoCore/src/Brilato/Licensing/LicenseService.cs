@@ -1,6 +1,5 @@
 using System.IO;
 using System.Collections.Generic;
-using TubeUtilities;
 using JalbeNix.ServiceRegistry;
 using TubeContracts.Infrastructure;
 using AuxiliaryFunctions;
