@@ -79,7 +79,8 @@ namespace Brilato.Licensing
                 return LicenseType.Disabled;
             if (m_License.Licenses.TryGetValue(feature, out var date))
             {
-                if (date == DateTime.MaxValue)
+                // The file keeps days only: DateTime.MaxValue reads back as its date.
+                if (date >= DateTime.MaxValue.Date)
                     return LicenseType.NeverExpires;
                 else if (date == DateTime.MinValue)
                     return LicenseType.Disabled;
@@ -96,7 +97,7 @@ namespace Brilato.Licensing
                 return false;
             if (m_License.Licenses.TryGetValue(feature, out var date))
             {
-                if (date == DateTime.MaxValue)
+                if (date >= DateTime.MaxValue.Date)
                     return true;
                 else if (date == DateTime.MinValue)
                     return false;
@@ -111,7 +112,7 @@ namespace Brilato.Licensing
         {
             if (m_License.Licenses.TryGetValue(feature, out var date))
             {
-                if (date == DateTime.MaxValue)
+                if (date >= DateTime.MaxValue.Date)
                     return int.MaxValue;
                 else if (date == DateTime.MinValue)
                     return 0;

@@ -93,6 +93,8 @@ namespace TubeScan.Tests
             var service = new LicenseServiceImpl(LicenseFactory.ReadLicense(Lic, Key + ".public"), new[] { "id1" });
             Assert.True(service.IsValid);
             Assert.True(service.IsLicenseFeatureEnabled(Licenses.PdfComparison));
+            Assert.Equal(LicenseType.NeverExpires, service.GetLicenseType(Licenses.PdfComparison));
+            Assert.Equal(int.MaxValue, service.LicenseFeatureDaysAvailable(Licenses.PdfComparison));
             Assert.False(service.IsLicenseFeatureEnabled(Licenses.DeltaE));
             Assert.True(service.LicenseFeatureDaysAvailable(Licenses.DeltaE) < 0);
             Assert.Equal(LicenseType.WithExpirationDate, service.GetLicenseType(Licenses.DeltaE));
