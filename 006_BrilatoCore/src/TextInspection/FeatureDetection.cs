@@ -15,8 +15,6 @@ using TubeContracts.Inspection.Buffers;
 
 using Brilato.Core.ImageProcessing;
 using Native;
-using Brilato.Core.Exceptions;
-using Brilato.Core.Extensions;
 using Brilato.Core.Inspection;
 
 using JalbeNix.ServiceRegistry;

@@ -1,16 +1,12 @@
-using Brilato.Core.Device;
 using Brilato.Core.ImageProcessing;
 using Brilato.Core.Inspection;
 using JalbeNix.ServiceRegistry;
 using System.Drawing;
 using System.Xml.Serialization;
 using TubeContracts.Configuration;
-using TubeContracts.Configuration.Hardware;
 using TubeContracts.Configuration.Inspection;
-using TubeContracts.Configuration.Streamer;
 using TubeContracts.Inspection;
 using TubeContracts.Inspection.Buffers;
-using TubeContracts.TubeSpeed.Events;
 using TubeResources;
 using TubeSpeedBaseAlgorithms;
 

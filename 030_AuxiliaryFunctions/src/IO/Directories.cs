@@ -15,5 +15,11 @@ namespace AuxiliaryFunctions.IO
         /// them from here.
         /// </summary>
         public static readonly string PathConfigArchive = Path.Combine(PathProg, "ConfigArchive");
+
+        /// <summary>Recorded films (raw films and image series).</summary>
+        public static readonly string PathRecordings = Path.Combine(PathProg, "Recordings");
+
+        /// <summary>Inspection result files (CSV).</summary>
+        public static readonly string PathResults = Path.Combine(PathProg, "Results");
     }
 }

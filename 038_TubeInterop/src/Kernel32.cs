@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using Microsoft.Win32.SafeHandles;
+
+namespace TubeInterop
+{
+    /// <summary>File access in the shape of the Win32 calls the callers were written against,
+    /// done through the runtime's file streams so that it also runs on other systems.</summary>
+    public static class Kernel32
+    {
+        [Flags]
+        public enum EFileAccess : uint
+        {
+            GenericRead = 0x80000000,
+            GenericWrite = 0x40000000,
+        }
+
+        public enum ECreationDisposition : uint
+        {
+            CreateNew = 1,
+            CreateAlways = 2,
+            OpenExisting = 3,
+            OpenAlways = 4,
+            TruncateExisting = 5,
+        }
+
+        [Flags]
+        public enum EFileAttributes : uint
+        {
+            Normal = 0x80,
+        }
+
+        /// <summary>Opens or creates the file; the handle owns it (close by disposing the handle).</summary>
+        public static SafeFileHandle CreateFile(string fileName, EFileAccess access, uint shareMode, IntPtr securityAttributes,
+            ECreationDisposition creationDisposition, EFileAttributes flags, IntPtr templateFile)
+        {
+            FileMode mode = creationDisposition == ECreationDisposition.CreateNew ? FileMode.CreateNew
+                : creationDisposition == ECreationDisposition.CreateAlways ? FileMode.Create
+                : creationDisposition == ECreationDisposition.OpenAlways ? FileMode.OpenOrCreate
+                : creationDisposition == ECreationDisposition.TruncateExisting ? FileMode.Truncate
+                : FileMode.Open;
+            FileAccess fileAccess = (access & EFileAccess.GenericRead) != 0
+                ? ((access & EFileAccess.GenericWrite) != 0 ? FileAccess.ReadWrite : FileAccess.Read)
+                : FileAccess.Write;
+            var stream = new FileStream(fileName, mode, fileAccess, (FileShare)shareMode);
+            // the handle outlives the stream object: it is closed when the caller disposes it
+            GC.SuppressFinalize(stream);
+            return stream.SafeFileHandle;
+        }
+    }
+}
