@@ -55,6 +55,18 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void BinaryClosingFillsASmallHoleInTheForeground()
+        {
+            // 0 is foreground, 255 background; the task copies through the C runtime (dllmap on Mono)
+            const int size = 20;
+            byte[] source = new byte[size * size], target = new byte[size * size];
+            source[10 * size + 10] = 255;
+            fixed (byte* s = source, t = target)
+                new Brilato.Core.ImageProcessing.BinaryClosing(3).Execute((IntPtr)s, (IntPtr)t, size, size, size);
+            Assert.Equal(0, target[10 * size + 10]);
+        }
+
+        [Fact]
         public void WebBoundaryIsFoundOnASyntheticWeb()
         {
             // dark machine left and right, the bright web from column 50 to 149
