@@ -55,7 +55,7 @@ namespace JalbeNix.MV.BlueFox
             // so later lookups of this type find one.
             if (!(ServiceExtensions.Settings[SettingsType.CameraTypeSettings] is IMVCameraSettings))
             {
-                ISettingsExtensions.Register(new MVCameraSettings());
+                ISerializableSettingExtensions.Register(new MVCameraSettings());
             }
 
             CurrentDriverVersion = currentDriverVersion;

@@ -1,5 +1,9 @@
 using System;
+using System.Linq;
 using AuxiliaryFunctions.CommandLineParser;
+using JalbeNix.CameraStatus;
+using JalbeNix.CameraStatus.Configuration;
+using JalbeNix.Vision.Services;
 using JalbeNix.ServiceRegistry;
 using JalbeNix.ServiceRegistry.NullServices;
 
@@ -10,6 +14,8 @@ namespace TubeScan
     /// </summary>
     internal static class Program
     {
+        private static readonly NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
+
         [STAThread]
         private static int Main(string[] args)
         {
@@ -30,6 +36,35 @@ namespace TubeScan
             new NullEnhancedZoneInspectionService();
             new NullISnapshotLaneService();
             new NullRollTicketSourceInfoService();
+            new CameraStatusSettings().Register();
+            ReportCameras(new CameraService());
+            try
+            {
+                CreateWindowServices();
+            }
+            catch (Exception e) when (e is TypeLoadException || e is System.IO.FileNotFoundException)
+            {
+                log.Info("No WPF here, so no camera status window: {0}", e.Message);
+            }
+        }
+
+        /// <summary>
+        /// The services that hold WPF windows; they load only where WPF runs.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void CreateWindowServices()
+        {
+            new CameraStatusService();
+        }
+
+        /// <summary>
+        /// Logs the camera drivers found and the cameras attached to them.
+        /// </summary>
+        private static void ReportCameras(CameraService cameraService)
+        {
+            log.Info("Camera drivers: {0}", string.Join(", ", cameraService.AvailableDrivers.Select(d => $"{d.FileName} {d.FileVersion}")));
+            var cameras = cameraService.GetAttachedDevices().Select(d => $"{d.Model} {d.SerialNumber}").ToList();
+            log.Info(cameras.Count == 0 ? "No camera attached" : "Cameras attached: " + string.Join(", ", cameras));
         }
     }
 }

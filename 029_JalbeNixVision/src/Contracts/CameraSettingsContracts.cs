@@ -90,7 +90,7 @@ namespace JalbeNix.Vision.Contracts
     /// Which error codes of the camera drivers count as error, warning or information, and
     /// which are ignored.
     /// </summary>
-    public interface ICameraStatusSettings
+    public interface ICameraStatusSettings : JalbeNix.ServiceRegistry.ISettings
     {
         System.Collections.Generic.List<string> ErrorEntries { get; set; }
         System.Collections.Generic.List<string> WarningEntries { get; set; }
