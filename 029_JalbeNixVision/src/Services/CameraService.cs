@@ -225,7 +225,7 @@ namespace JalbeNix.Vision.Services
             error.Count++;
             // The status level is the severity plus one, and it only rises; the latest camera to
             // reach or match the worst level becomes WorstCamera.
-            if ((int) ErrorLevel <= (int) severity)
+            if ((int) ErrorLevel <= (int) severity + 1)
             {
                 ErrorLevel = (CameraStatusErrorLevel) ((int) severity + 1);
                 WorstCamera = serial;
