@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using AuxiliaryFunctions.CommandLineParser;
+using Brilato.Core.Services.SerialNumbers;
 using JalbeNix.CameraStatus;
 using JalbeNix.CameraStatus.Configuration;
 using JalbeNix.Vision.Services;
@@ -38,6 +39,7 @@ namespace TubeScan
             new NullRollTicketSourceInfoService();
             new CameraStatusSettings().Register();
             ReportCameras(new CameraService());
+            new SerialNumberService();
             try
             {
                 CreateWindowServices();
