@@ -7,7 +7,7 @@ namespace PerformanceMonitoring
 	/// <summary>
 	/// Use it in a live client. Discards all counters and collects no performance data.
 	/// </summary>
-	public class NullPerformanceMonitoringService : IPerformanceMonitoringService
+	public class NullPerformanceMonitoringService : IPerformanceMonitoringService, IService
 	{
 		public event EventHandler<EventArgs> ReadersUpdated = (e, r) => { } ;
 

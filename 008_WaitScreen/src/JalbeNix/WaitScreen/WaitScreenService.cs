@@ -67,6 +67,14 @@ namespace JalbeNix.WaitScreen
         }
 
         /// <summary>
+        /// Registers a wait screen with the default message.
+        /// </summary>
+        public int RegisterHourGlass()
+        {
+            return CreateWaitScreen(Translations.DEFAULT_MESSAGE);
+        }
+
+        /// <summary>
         /// Reports the progress.
         /// </summary>
         /// <param name="id">The ID.</param>
