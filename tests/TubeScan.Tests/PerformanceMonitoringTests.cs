@@ -17,5 +17,13 @@ namespace TubeScan.Tests
             Assert.Equal(2, measure.Count);
             Assert.True(measure.TotalTicks >= 5);
         }
+
+        [Fact]
+        public void NullServiceHandsOutNullMeasures()
+        {
+            var service = new NullPerformanceMonitoringService();
+
+            Assert.IsType<NullMeasure>(service.GetMeasure(MeasureType.AverageTimer, "Items", "µs", 1e6));
+        }
     }
 }

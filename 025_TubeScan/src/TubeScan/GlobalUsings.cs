@@ -16,3 +16,4 @@ global using sRegistration = TubeContracts.Structs.sRegistration;
 global using StoreAsUserAttribute = TubeContracts.Serialization.Attributes.StoreAsUserAttribute;
 global using VDPAddResult = Brilato.Core.VDPValidation.VDPAddResult;
 global using IRollTicketSourceInfoService = JalbeNix.ServiceRegistry.IQLinkRollTicketSourceService;
+global using CommandLineParser = AuxiliaryFunctions.CommandLineParser; // callers write CommandLineParser.Arguments under "using AuxiliaryFunctions;"
