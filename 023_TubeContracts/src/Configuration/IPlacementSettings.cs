@@ -1,0 +1,48 @@
+using System.ComponentModel;
+
+namespace TubeContracts.Configuration
+{
+    /// <summary>
+    /// Members as PlacementSettings implements them.
+    /// </summary>
+    public interface IPlacementSettings : INotifyPropertyChanged
+    {
+        int ImagesPerLane { get; set; }
+        int CameraToDefect { get; set; }
+        long CameraToDefectLines { get; }
+        double CameraToDefectRepeats { get; }
+        int CameraToTarget { get; set; }
+        long CameraToTarget_lines { get; }
+        double CameraToTarget_repeats { get; }
+        double PlacementOffset { get; set; }
+        double QLinkRewinderSyncOffset { get; }
+        double RepeatHeight { get; }
+        int HoldBeforeStop_mm { get; set; }
+        int ResumeAfterStart_mm { get; set; }
+        int ResumeAfterStart_repeats { get; }
+        int DefectSignalDuration_stripes { get; set; }
+        double LineHeight { get; }
+        int AlarmSignalDuration_ms { get; }
+        int AlarmSignalDuration_s { get; set; }
+        int SignalDurationLines { get; }
+        int MinSignalLengthMicros { get; set; }
+        int MaxSpeed_mpmin { get; set; }
+        int DecelTime_s { get; set; }
+        double DecelerationDistance_mm { get; }
+        double SlowDownSpeed_mpmin { get; set; }
+        int SlowDownDistance_mm { get; set; }
+        int StartSlowDownDistance_mm { get; set; }
+        int StartReinspectionBeforeDefect_repeats { get; set; }
+        bool PharmaSlowDownAtFirstDefect { get; set; }
+        bool PharmaStopInspectionAtFirstDefect { get; set; }
+        bool PharmaAccelerateOnReverse { get; set; }
+        int DefectRepeatAccumulation { get; set; }
+        double QLinkDefectOffsetRepeats { get; set; }
+        int FinalStopConfirmationDistanceLimit_mm { get; set; }
+        bool FinalStopConfirmation { get; set; }
+        bool UseBrakingCurve { get; set; }
+        int PharmaForwardReverseRepeats { get; set; }
+        bool ClearSlowDownOnRisingFinalStop { get; set; }
+        void SubscribeToRewinder();
+    }
+}
