@@ -28,6 +28,21 @@ namespace TubeContracts.Inspection
     /// </summary>
     UnavailableData = 1 << 8,
 
+    /// <summary>
+    /// The repeat was skipped and not inspected.
+    /// </summary>
+    NotInspected = 1 << 9,
+
+    /// <summary>
+    /// A splice passed; the defect queue does not count it as rewound.
+    /// </summary>
+    Splice = 1 << 10,
+
+    /// <summary>
+    /// Found by the fast web auto-waste check.
+    /// </summary>
+    WebInspection = 1 << 11,
+
     // Other names callers use for the same flags (PLAN §3).
     NoError = NoDefect,
     None = NoDefect,
@@ -50,5 +65,30 @@ namespace TubeContracts.Inspection
     CylinderDetection = QLink,
     Undefined = Unknown,
     MissingData = UnavailableData,
+    ShowNoRect = SkipViewing,
+    NotLane = FeatureDefectMask,
+
+    // The defect inspection (blobs of the lanes) under the names callers use.
+    Blob = InspectionDefect,
+    Result = InspectionDefect,
+    Print = InspectionDefect,
+    Lane = InspectionDefect,
+    Macro = InspectionDefect,
+    StrobeCam = InspectionDefect,
+    ProcessGrabberRules = InspectionDefect,
+    BrilatoInspection = InspectionDefect,
+    CoarseInspection = InspectionDefect,
+    SevereDefect = InspectionDefect,
+
+    // The feature defects under the names the rewinder signals and the zone colours use.
+    Hole = MeasurementDefect,
+    EagleScan = MeasurementDefect,
+    Object = DeltaEDefect,
+    Pooling = DeltaEDefect,
+    Color = DeltaEDefect,
+    Dirt = BarcodeDefect,
+    InnerSphere = BarcodeDefect,
+    Lamination = OCRDefect,
+    OuterSphere = OCRDefect,
   }
 }
