@@ -30,6 +30,8 @@ namespace JalbeNix.Signaling.Processing
             get { return ProcessingDistance; }
         }
 
+        protected internal override double LookAheadRepeats => DurationDistance;
+
         public BaseBackwardsDistanceSignalStrategy(SignalTypes types, ISignalQueue queue, IIOStrategy pin)
             : base(types, queue, pin) { }
 

@@ -24,5 +24,29 @@ namespace TubeContracts.Configuration
     bool TriggerWhenStopped { get; set; }
 
     bool InvertEncoderDirection { get; set; }
+
+    bool OutputSignalsEnabled { get; }
+
+    bool DefectControlEnabled { get; }
+
+    bool RewinderControlEnabled { get; }
+
+    bool DefectControlForCurrentModeEnabled { get; }
+
+    bool RewinderControlForCurrentModeEnabled { get; }
+
+    bool AlarmControlEnabled { get; }
+
+    bool QueueClearedSignal { get; }
+
+    int DefectControlToggleCounter { get; }
+
+    int SlowDownToggleCounter { get; }
+
+    TubeContracts.Enums.SignalTypes EnabledSignals { get; }
+
+    TubeContracts.Enums.DefectSignalOutputMethod DefectControlMethod { get; }
+
+    TubeContracts.Enums.RewindHandling RewindHandling { get; }
   }
 }

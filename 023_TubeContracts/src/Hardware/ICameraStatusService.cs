@@ -18,6 +18,11 @@ public sealed class CameraStripeInfo(long line, int m, long timeStamp)
     public int Milliseconds => m_Milliseconds;
 
     public long TimeStamp { get; set; } = timeStamp;
+
+    /// <summary>
+    /// Line on the web's signal (encoder) count; equal to Line unless the web ran backwards.
+    /// </summary>
+    public long SignalLine { get; set; } = line;
 }
 
 public interface ICameraInfoService

@@ -8,6 +8,8 @@ namespace TubeContracts.Hardware
   [Flags]
   public enum IOPins : uint
   {
+    None = 0,
+
     /// <summary>
     /// Gets or sets the defect output for soft signaling, drives a PhotoCoupler.
     /// </summary>
@@ -42,6 +44,10 @@ namespace TubeContracts.Hardware
     /// OR logic to the TUBE_TRIGENABLE_0 pins of the cameras, which then disables the
     /// camera trigger for this lane.
     /// </summary>
-    GlobalTriggerDisable = 1 << 5
+    GlobalTriggerDisable = 1 << 5,
+
+    UserOutput1Pin = 1 << 6,
+
+    Sides_Flips = InvertEncoderDirection
   }
 }

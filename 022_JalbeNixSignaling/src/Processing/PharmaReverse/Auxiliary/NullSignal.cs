@@ -11,7 +11,7 @@ namespace JalbeNix.Signaling.Processing.PharmaReverse.Auxiliary
     /// </summary>
     internal class NullSignal : ISignal
     {
-        public uint LaneMask { get; set; }
+        public TubeContracts.Inspection.LaneType LaneMask { get; set; }
         public uint EventMask { get; set; }
 
         public int ID

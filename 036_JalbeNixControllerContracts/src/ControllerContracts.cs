@@ -1,0 +1,34 @@
+namespace JalbeNix.Controller.Contracts
+{
+    /// <summary>
+    /// Works out the timing values the I/O controller accepts.
+    /// </summary>
+    public interface ITimingsCalculator
+    {
+    }
+
+    /// <summary>
+    /// Timing registers of the I/O controller.
+    /// </summary>
+    public enum TimeRegister
+    {
+    }
+
+    /// <summary>
+    /// Connection to the I/O controller's FPGA.
+    /// </summary>
+    public interface ICachedFPGACommunication
+    {
+    }
+
+    /// <summary>
+    /// Raw byte channel to an I2C device.
+    /// </summary>
+    public interface II2CWriter
+    {
+        void Write(byte[] data);
+
+        /// <summary>Returns false when nothing could be read.</summary>
+        bool Read(out byte[] data, int count);
+    }
+}
