@@ -1,5 +1,4 @@
 using Brilato.Core.ImageProcessing;
-using Brilato.Core.InspectionConfig;
 using JalbeNix.ServiceRegistry;
 using System.Collections.Generic;
 using System.ComponentModel;

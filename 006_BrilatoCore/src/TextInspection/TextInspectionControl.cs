@@ -7,7 +7,6 @@ using TubeContracts.Configuration;
 using TubeContracts.Configuration.Inspection;
 using TubeContracts.Inspection;
 using TubeContracts.Inspection.Buffers;
-using TubeResources;
 using TubeSpeedBaseAlgorithms;
 
 namespace Brilato.Core.TextInspection

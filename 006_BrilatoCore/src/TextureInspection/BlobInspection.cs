@@ -25,10 +25,8 @@ namespace Brilato.Core.TextureInspection
     #region Namespace imports
     using Native;
 
-    using PixelGroup = System.Collections.Generic.List<TubeContracts.DataClasses.MergedPoint>;
     using Image = Brilato.Core.ImageProcessing.Image;
     using TubeContracts.Configuration.Inspection;
-    using TubeUtilities;
 
     using Emgu.CV.Util;
     using Emgu.CV;
@@ -57,7 +55,7 @@ namespace Brilato.Core.TextureInspection
     ///     Bitwise And of live and preprocessed reference
     /// </summary>
     //========================================================================================================================================
-    public class BlobInspection : Segmentation
+    public partial class BlobInspection : Segmentation
     {
         #region Constants
         //--------------------------------------------------------------------------------------------------------------------------------
@@ -103,7 +101,7 @@ namespace Brilato.Core.TextureInspection
             // Most of the Init op here; finds Texture Zone ROI and creates images
             base.Initialize(srcBuffer, srcImg, textureRoi, drawImage,false);
 
-            TextureZoneImagePreprocessed = new Image(TextureZone.Width, TextureZone.Height, true, "m_textureZoneImagePreprocessed", releaseUnmanagedOnly: false, setToZero: true);
+            TextureZoneImagePreprocessed = new Image(TextureZone.Width, TextureZone.Height, true, "m_textureZoneImagePreprocessed", fillWithBackground: false, transparentBackground: true);
 
             // Mat headers for multi type access
             BitmapData m_textureZonePreprocessed_BitData = TextureZoneImagePreprocessed.Lock();
@@ -112,20 +110,20 @@ namespace Brilato.Core.TextureInspection
 
             if (m_InspectionSettings.SubsamplingIsEnabled)
             {
-                TextureZoneImagePreprocessedDownsampled = new Image(TextureZoneDownsampled.Width, TextureZoneDownsampled.Height, true, "m_textureZoneImagePreprocessed", releaseUnmanagedOnly: false, setToZero: true);
+                TextureZoneImagePreprocessedDownsampled = new Image(TextureZoneDownsampled.Width, TextureZoneDownsampled.Height, true, "m_textureZoneImagePreprocessed", fillWithBackground: false, transparentBackground: true);
 
                 m_textureZonePreprocessed_BitData = TextureZoneImagePreprocessedDownsampled.Lock();
                 TextureZoneImagePreprocessedDownsampled_mat = new Mat(TextureZoneDownsampled.Height, TextureZoneDownsampled.Width, DepthType.Cv8U, 1, m_textureZonePreprocessed_BitData.Scan0, m_textureZonePreprocessed_BitData.Stride);
                 TextureZoneImagePreprocessedDownsampled.Unlock(m_textureZonePreprocessed_BitData);
 
-                TextureZoneImageLivePreprocessed = new Image(TextureZoneDownsampled.Width, TextureZoneDownsampled.Height, true, "m_textureZoneImageLivePreprocessed", releaseUnmanagedOnly: false, setToZero: true);
+                TextureZoneImageLivePreprocessed = new Image(TextureZoneDownsampled.Width, TextureZoneDownsampled.Height, true, "m_textureZoneImageLivePreprocessed", fillWithBackground: false, transparentBackground: true);
                 m_textureZonePreprocessed_BitData = TextureZoneImageLivePreprocessed.Lock();
                 TextureZoneImageLivePreprocessed_mat = new Mat(TextureZoneDownsampled.Height, TextureZoneDownsampled.Width, DepthType.Cv8U, 1, m_textureZonePreprocessed_BitData.Scan0, m_textureZonePreprocessed_BitData.Stride);
                 TextureZoneImageLivePreprocessed.Unlock(m_textureZonePreprocessed_BitData);
             }
             else
             {
-                TextureZoneImageLivePreprocessed = new Image(TextureZone.Width, TextureZone.Height, true, "m_textureZoneImageLivePreprocessed", releaseUnmanagedOnly: false, setToZero: true);
+                TextureZoneImageLivePreprocessed = new Image(TextureZone.Width, TextureZone.Height, true, "m_textureZoneImageLivePreprocessed", fillWithBackground: false, transparentBackground: true);
 
                 m_textureZonePreprocessed_BitData = TextureZoneImageLivePreprocessed.Lock();
                 TextureZoneImageLivePreprocessed_mat = new Mat(TextureZone.Height, TextureZone.Width, DepthType.Cv8U, 1, m_textureZonePreprocessed_BitData.Scan0, m_textureZonePreprocessed_BitData.Stride);

@@ -16,7 +16,6 @@ using TubeContracts.Configuration;
 using TubeContracts.Configuration.Inspection;
 using TubeContracts.Inspection.Buffers;
 using Native;
-using TubeContracts.Configuration.Tube.Additional;
 using JalbeNix.ServiceRegistry;
 using TubeContracts.Enums.Inspection;
 using Emgu.CV;

@@ -3,7 +3,6 @@ using JalbeNix.ServiceRegistry;
 using TubeContracts.Infrastructure;
 using TubeInterop;
 using PerformanceMonitoring;
-using TubeUtilities;
 using AuxiliaryFunctions;
 
 namespace TubeAlgorithms

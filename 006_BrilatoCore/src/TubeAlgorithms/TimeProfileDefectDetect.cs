@@ -3,7 +3,6 @@ using Native;
 using JalbeNix.ServiceRegistry;
 using TubeContracts.Infrastructure;
 using PerformanceMonitoring;
-using TubeUtilities;
 using AuxiliaryFunctions;
 
 namespace TubeAlgorithms

@@ -8,6 +8,8 @@ namespace ImagingCore
         public static void memcpy(IntPtr dest, IntPtr src, ulong count)
             => Buffer.MemoryCopy(src.ToPointer(), dest.ToPointer(), count, count);
 
+        public static void memcpy(void* dest, void* src, ulong count) => Buffer.MemoryCopy(src, dest, count, count);
+
         public static void memset(void* dest, int value, int count) => memset(dest, value, (long)count);
 
         public static void memset(void* dest, int value, long count)
