@@ -67,6 +67,22 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void AveragingAreaIsTheGridElementWithTheStrongestChangeDownTheWeb()
+        {
+            // a uniform print with one bright 20x20 element at grid position (6, 3)
+            using (var image = new ExclusiveNativeBuffer("camera", 200, 100) { ColumnsInUse = 200, RowsInUse = 100 })
+            {
+                for (int y = 0; y < 100; y++)
+                    for (int x = 0; x < 200; x++)
+                        ((uint*)image.Row(y))[x] = x >= 120 && x < 140 && y >= 60 && y < 80 ? 0xFFFAFAFAu : 0xFF646464u;
+                var averaging = new Brilato.Core.ImageProcessing.AreaDetectAveraging();
+                averaging.Initialize(0, 0, 0, 0, new Size(20, 20), 200, 100, false);
+                averaging.Run(image.MemoryPtr, IntPtr.Zero, image.Stride, image.Width, image.Height);
+                Assert.Equal(new Rectangle(120, 40, 20, 40), averaging.Result.BestMatchingArea);
+            }
+        }
+
+        [Fact]
         public void WebBoundaryIsFoundOnASyntheticWeb()
         {
             // dark machine left and right, the bright web from column 50 to 149

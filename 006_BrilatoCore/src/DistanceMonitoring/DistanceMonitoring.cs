@@ -1,6 +1,5 @@
 using Native;
 using Brilato.Core.Inspection;
-using Brilato.Core.Inspection.PerformanceMonitoring;
 using Brilato.Core.SystemSettings;
 using JalbeNix.ServiceRegistry;
 using JalbeNix.ServiceRegistry.ServiceContracts;

@@ -1,18 +1,12 @@
 using Native;
 using TubeContracts.Inspection;
 using TubeContracts.Inspection.Buffers;
-using TubeUtilities.Helper;
 using Brilato.Core.SystemSettings;
 using System.Windows.Forms;
 using TubeContracts.Inspection.Features;
-using TubeContracts.Inspection.Features.Processing;
-using TubeUtilities.Helper.Drawing;
 using System.Drawing;
-using Point = TubeContracts.Inspection.Point;
-using Rectangle = TubeContracts.Inspection.Rectangle;
 using TubeContracts.Enums;
 using Emgu.CV;
-using DupImage = Emgu.CV.Image<Emgu.CV.Structure.Gray, byte>;
 
 namespace Brilato.Core.DistanceMonitoring
 {

@@ -1,23 +1,11 @@
 using Native;
 using Brilato.Core.ImageProcessing;
-using Brilato.Core.ImageProcessing.Buffer;
-using ImagingCore.Models;
 using TubeContracts.Configuration;
-using TubeContracts.Configuration.DistanceMonitoring;
 using TubeContracts.Configuration.Inspection;
 using TubeContracts.Inspection;
 using TubeContracts.Inspection.Buffers;
 using TubeContracts.Inspection.Features;
-using TubeContracts.ParameterConverter;
-using TubeHardware;
-using TubeHardware.Extension;
-using TubeRecorder;
-using TubeSpeedBaseAlgorithms.RegistrationServices;
-using Brilato.Core.Extensions;
-using TubeSpeedAdvancedAlgorithms;
-using TubeSpeedAdvancedAlgorithms.Wrapper;
 using TubeContracts.Enums;
-using TubeContracts.Core;
 
 namespace Brilato.Core.DistanceMonitoring {
   /// <summary>

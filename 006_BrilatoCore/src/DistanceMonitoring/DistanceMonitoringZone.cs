@@ -1,17 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
-using JalbeNix.Datalogging;
-using JalbeNix.DataPersistence;
 using JalbeNix.ServiceRegistry;
 using ImageUI;
 using Brilato.Core.DistanceMonitoring;
 using Brilato.Core.GrayValueProfile;
 using Brilato.Core.ImageProcessing;
-using Brilato.Core.ImageProcessing.BlobAnalysis;
-using Brilato.Core.Native;
+using Native;
 using Brilato.Core.SystemSettings;
-using JalbeNix.ImagingCore;
 using TubeContracts;
 using TubeContracts.Configuration;
 using TubeContracts.Enums;
@@ -19,7 +15,6 @@ using TubeContracts.Inspection;
 using TubeContracts.Inspection.Features;
 using TubeContracts.Inspection.Features.Measurement;
 using TubeContracts.Inspection.Buffers;
-using TubeContracts.Inspection.Detection;
 using JalbeNix.Lanes;
 
 namespace Brilato.Core.DistanceMonitoring

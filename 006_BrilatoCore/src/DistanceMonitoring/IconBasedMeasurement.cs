@@ -6,16 +6,12 @@ using ImagingCore;
 using ImagingCore.Contracts;
 using Brilato.Core.DistanceMonitoring;
 using Brilato.Core.ImageProcessing;
-using Brilato.Core.Native;
+using Native;
 using Brilato.Core.SystemSettings;
-using JalbeNix.Datalogging;
-using JalbeNix.ImagingCore;
 using JalbeNix.ServiceRegistry;
 using TubeContracts.Configuration;
 using TubeContracts.Enums;
-using IImage = ImagingCore.IImage;
 using Image = Brilato.Core.ImageProcessing.Image;
-using TubeContracts.Inspection.Graphics;
 using TubeContracts.Inspection.Buffers;
 
 namespace Brilato.Core.DistanceMonitoring

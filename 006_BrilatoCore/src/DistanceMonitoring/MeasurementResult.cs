@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
-using Brilato.Core.ImageProcessing.BlobAnalysis;
 using TubeContracts;
 using TubeContracts.Enums;
 using TubeContracts.Inspection;

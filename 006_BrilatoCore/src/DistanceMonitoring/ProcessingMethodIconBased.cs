@@ -11,18 +11,6 @@ using Image = Brilato.Core.ImageProcessing.Image;
 namespace Brilato.Core.DistanceMonitoring
 {
     /// <summary>
-    /// A measuring strategy run first on the reference image and then on live images. It exposes
-    /// the last measured distance.
-    /// </summary>
-    public interface IProcessingMethod
-    {
-        double DistanceMeasured { get; }
-        bool ProcessLive(ProcessingMethodParameters p, out MeasurementFailure result);
-
-        bool ProcessReference(ProcessingMethodParameters p, out MeasurementFailure result);
-    }
-
-    /// <summary>
     /// Measures by registering the upsampled live area against the upsampled reference area. It
     /// owns the two upsample image buffers.
     /// </summary>
@@ -131,21 +119,5 @@ namespace Brilato.Core.DistanceMonitoring
             }
             return MeasurementFailure.IconBasedRegistrationFailed;
         }
-    }
-        
-    public class ProcessingMethodParameters
-    {
-        public Image ReferenceImage { get; set; }
-        public Image LiveImage { get; set; }
-        public Image ReferenceImagePartUpsampled { get; set; }
-        public Image LiveImagePartUpsampled { get; set; }
-        public List<Point> SearchSize { get; set; }
-        public int MinimumRegistrationQuality { get; set; }
-        public EvaluationMode EdgeBasedEvaluationMode { get; set; }
-        public int EdgeBasedEdgeThreshold { get; set; }
-        public int ZoneID { get; set; }
-        public bool IsPartner { get; set; }
-        public bool isVertical { get; set; }
-        public Rectangle Roi { get; set; }
     }
 }

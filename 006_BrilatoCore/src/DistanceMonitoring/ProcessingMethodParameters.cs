@@ -1,5 +1,4 @@
 using Brilato.Core.ImageProcessing;
-using Brilato.Core.ImageProcessing.Buffer;
 using TubeContracts.Enums;
 using System.Drawing;
 using TubeContracts.Inspection.Buffers;
