@@ -294,7 +294,7 @@ namespace Brilato.Core.DistanceMonitoring
             {
                 maskRoi = Rectangle.Union(roi, partner.Roi);
             }
-            LanesMask = maskRoi.ImageMaskFromRectangle();
+            LanesMask = MaskExtensions.ImageMaskFromRectangle(maskRoi);
         }
 
         /// <summary>
