@@ -7,9 +7,7 @@ using JalbeNix.ServiceRegistry;
 using TubeContracts;
 using TubeContracts.Configuration;
 using TubeContracts.IO;
-using TubeContracts.Execution;
 using TubeContracts.Visualization;
-using TubeContracts.Devices.DataConveyor;
 
 namespace Brilato.Core.InspectionConfig
 {

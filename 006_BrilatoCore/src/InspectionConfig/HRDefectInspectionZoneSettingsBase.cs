@@ -8,7 +8,6 @@ using JalbeNix.ServiceRegistry;
 using TubeContracts;
 using TubeContracts.Visualization;
 using TubeContracts.IO;
-using TubeContracts.Devices.DataConveyor;
 using TubeContracts.Configuration;
 using TubeContracts.Infrastructure;
 

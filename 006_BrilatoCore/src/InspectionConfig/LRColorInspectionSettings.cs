@@ -8,8 +8,6 @@ using JalbeNix.ServiceRegistry;
 using TubeContracts;
 using TubeContracts.Configuration;
 using TubeContracts.IO;
-using TubeContracts.Execution;
-using TubeContracts.Devices.DataConveyor;
 
 using AuxiliaryFunctions;
 using System.Xml.Serialization;

@@ -9,8 +9,6 @@ using JalbeNix.ServiceRegistry;
 using TubeContracts;
 using TubeContracts.Configuration;
 using TubeContracts.IO;
-using TubeContracts.Execution;
-using TubeContracts.Devices.DataConveyor;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Threading;

@@ -5,8 +5,6 @@ using JalbeNix.ServiceRegistry;
 using TubeContracts;
 using TubeContracts.Configuration;
 using TubeContracts.IO;
-using TubeContracts.Execution;
-using TubeContracts.Devices.DataConveyor;
 using TubeContracts.Infrastructure;
 
 using AuxiliaryFunctions;
