@@ -190,13 +190,14 @@ namespace JalbeNix.ServiceRegistry
 
     /// <summary>
     /// The settings objects, each under every SettingsType it fills. Changes to a setting mark its
-    /// store level (its StoreIn attribute) as modified until that level is saved or loaded again.
+    /// store levels (its StoreIn attribute) as modified until that level is saved or loaded again;
+    /// a setting without a level is saved nowhere and marks nothing.
     /// </summary>
     public class SettingsCollection : INotifyPropertyChanged
     {
         private readonly object m_Lock = new object();
         private readonly Dictionary<SettingsType, ISettings> m_Settings = new Dictionary<SettingsType, ISettings>();
-        private readonly HashSet<StoreIn> m_Modified = new HashSet<StoreIn>();
+        private StoreIn m_Modified;
         private IStorageService m_Storage;
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -214,17 +215,17 @@ namespace JalbeNix.ServiceRegistry
 
         public bool IsModified
         {
-            get { lock (m_Lock) { return m_Modified.Count > 0; } }
+            get { lock (m_Lock) { return m_Modified != StoreIn.None; } }
         }
 
         public bool IsModifiedJob
         {
-            get { lock (m_Lock) { return m_Modified.Contains(StoreIn.Job); } }
+            get { lock (m_Lock) { return m_Modified.HasFlag(StoreIn.Job); } }
         }
 
         public bool IsModifiedSystem
         {
-            get { lock (m_Lock) { return m_Modified.Contains(StoreIn.System); } }
+            get { lock (m_Lock) { return m_Modified.HasFlag(StoreIn.System); } }
         }
 
         /// <summary>
@@ -315,20 +316,11 @@ namespace JalbeNix.ServiceRegistry
 
         private void SetModified(StoreIn level, bool modified)
         {
-            bool wasModified, wasJob, wasSystem;
+            bool wasModified = IsModified, wasJob = IsModifiedJob, wasSystem = IsModifiedSystem;
             lock (m_Lock)
             {
-                wasModified = m_Modified.Count > 0;
-                wasJob = m_Modified.Contains(StoreIn.Job);
-                wasSystem = m_Modified.Contains(StoreIn.System);
-                if (modified)
-                {
-                    m_Modified.Add(level);
-                }
-                else
-                {
-                    m_Modified.Remove(level);
-                }
+                // Levels are flags: a setting stored in Both marks the job and the system.
+                m_Modified = modified ? m_Modified | level : m_Modified & ~level;
             }
             if (wasJob != IsModifiedJob)
             {

@@ -78,6 +78,18 @@ namespace TubeScan.Tests
             Assert.Equal(new[] { "IsModifiedJob", "IsModified", "IsModifiedSystem" }, changes);
         }
 
+        [Fact]
+        public void SettingStoredInBothMarksJobAndSystem()
+        {
+            var settings = new SettingsCollection();
+            var both = new BothSettings();
+            settings.Add(both);
+
+            both.Change();
+
+            Assert.True(settings.IsModifiedJob && settings.IsModifiedSystem);
+        }
+
         private class Dependency : IInitializableService
         {
             public ServiceType ServiceType => ServiceType.Storage;
@@ -109,6 +121,12 @@ namespace TubeScan.Tests
         private class JobSettings : TestSettings
         {
             public override IEnumerable<SettingsType> Types => new[] { SettingsType.RollMap };
+        }
+
+        [StoreIn(StoreIn.Both)]
+        private class BothSettings : TestSettings
+        {
+            public override IEnumerable<SettingsType> Types => new[] { SettingsType.Environment };
         }
 
         [StoreIn(StoreIn.Machine)]
