@@ -1,6 +1,5 @@
 using AuxiliaryFunctions;
 using JalbeNix.ServiceRegistry;
-using JalbeNix.ServiceRegistry.SettingsAttributes;
 using Brilato.Core.SystemSettings;
 using TubeContracts.Configuration;
 #pragma warning disable CS0618 // Type or member is obsolete

@@ -5,7 +5,6 @@ namespace Brilato.Core.InspectionConfig
     using System.Xml.Serialization;
 
     using JalbeNix.ServiceRegistry;
-    using JalbeNix.ServiceRegistry.Resources;
 
     using AuxiliaryFunctions;
     using AuxiliaryFunctions.Extensions;

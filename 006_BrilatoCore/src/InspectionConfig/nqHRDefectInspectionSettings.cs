@@ -5,7 +5,6 @@ namespace Brilato.Core.InspectionConfig
     using JalbeNix.ServiceRegistry;
     using JalbeNix.ServiceRegistry.Attributes;
     using JalbeNix.ServiceRegistry.PlatformData;
-    using JalbeNix.ServiceRegistry.Resources;
     using AuxiliaryFunctions;
     using TubeContracts.Configuration;
     using TubeContracts.Configuration.Inspection;

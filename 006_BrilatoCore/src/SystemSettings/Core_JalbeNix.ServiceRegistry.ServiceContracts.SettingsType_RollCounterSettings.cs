@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 
-using Brilato.Core.ServiceRegistry;
 
 using JalbeNix.ServiceRegistry;
 

@@ -15,7 +15,6 @@ using Brilato.Core.TextInspection;
 using Brilato.Core.TextureInspection;
 using JalbeNix.AuxiliaryInspection;
 using JalbeNix.ServiceRegistry;
-using JalbeNix.ServiceRegistry.Services;
 using TubeContracts.Configuration;
 using TubeContracts.Configuration.Inspection;
 using TubeContracts.Enums;
