@@ -36,3 +36,6 @@ global using IDeltaEZoneData = TubeContracts.Inspection.Features.DeltaE.IDeltaEZ
 global using IBarcodeZoneData = TubeContracts.Inspection.Features.Barcode.IBarcodeZoneData;
 global using INumberRecognitionZoneData = TubeContracts.Inspection.Features.OCR.INumberRecognitionZoneData;
 global using IRepeatSettings = JalbeNix.ServiceRegistry.IRepeatSettings;
+// One licence contract, in Brilato.Licensing (011); most callers name only JalbeNix.ServiceRegistry.
+global using Brilato.Licensing.Extensions;
+global using CommandLineParser = AuxiliaryFunctions.CommandLineParser;
