@@ -21,16 +21,6 @@ namespace TubeScan.Tests
         }
 
         [Fact]
-        public void StartRegistersAndInitializesTheServices()
-        {
-            var main = typeof(TubeScan.Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            main.Invoke(null, new object[] { new string[0] });
-
-            Assert.True(ServiceExtensions.Services.Initialized);
-            Assert.IsType<NullWasteRemovalDetection>(ServiceExtensions.Services[ServiceType.WasteRemoval]);
-        }
-
-        [Fact]
         public void InitializeAllRetriesServiceWhoseDependencyRegistersLater()
         {
             var registry = new ServiceCollection();

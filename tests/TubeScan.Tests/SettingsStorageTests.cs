@@ -28,7 +28,8 @@ namespace TubeScan.Tests
 
         private string[] XmlFiles(string folder)
         {
-            var names = Array.ConvertAll(Directory.GetFiles(File(folder), "*.xml"), Path.GetFileName);
+            // Only this test's parts: settings the start registered elsewhere may be saved beside them.
+            var names = Array.ConvertAll(Directory.GetFiles(File(folder), "*Part.xml"), Path.GetFileName);
             Array.Sort(names);
             return names;
         }
