@@ -33,10 +33,13 @@ namespace TubeScan
         /// </summary>
         private static void CreateServices()
         {
+            new NullInspectionService();
             new NullWasteRemovalDetection();
             new NullEnhancedZoneInspectionService();
             new NullISnapshotLaneService();
             new NullRollTicketSourceInfoService();
+            // Loads and saves the registered settings when the storage service raises its events.
+            new Brilato.Core.Services.SettingsService();
             new CameraStatusSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
