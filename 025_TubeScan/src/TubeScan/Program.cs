@@ -38,6 +38,7 @@ namespace TubeScan
             new NullEnhancedZoneInspectionService();
             new NullISnapshotLaneService();
             new NullRollTicketSourceInfoService();
+            new JalbeNix.CameraLogic.NullCameraInfoService();
             // Loads and saves the registered settings when the storage service raises its events.
             new Brilato.Core.Services.SettingsService();
             new CameraStatusSettings().Register();
