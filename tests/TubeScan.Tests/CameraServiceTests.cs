@@ -123,9 +123,16 @@ namespace TubeScan.Tests
             File.Copy(typeof(CameraServiceTests).Assembly.Location, Path.Combine(dir, "Test.Camera.dll"));
             File.WriteAllText(Path.Combine(dir, "Broken.Camera.dll"), "no assembly");
 
-            var loaders = new DynamicLoader(dir).DeviceLoaders.ToList();
+            try
+            {
+                var loaders = new DynamicLoader(dir).DeviceLoaders.ToList();
 
-            Assert.Equal(new[] { nameof(InstalledDriver) }, loaders.Select(l => l.Name));
+                Assert.Equal(new[] { nameof(InstalledDriver) }, loaders.Select(l => l.Name));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
         }
 
         public class InstalledDriver : FakeDriver
