@@ -83,6 +83,23 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void StatusWindowModelSplitsTheCountsBySeverityAndResets()
+        {
+            var (service, devices) = LoadCameras("1");
+            devices[0].Raise("I");
+            devices[0].Raise("W");
+            var model = JalbeNix.CameraStatus.UI.ViewModel.Instance;
+            model.AllEntries = service.AllCameraErrors["1"];
+
+            model.UpdateStatus();
+            Assert.Equal((false, true, true), (model.HasErrors, model.HasWarnings, model.HasInformations));
+            Assert.Equal(new[] { "I" }, model.Informations.Select(e => e.ErrorCode));
+
+            model.Reset();
+            Assert.Equal((false, false), (model.HasWarnings, model.HasInformations));
+        }
+
+        [Fact]
         public void NoCameraIsAttachedHereAndTheStartSaysSo()
         {
             var log = new MemoryTarget { Layout = "${message}" };
