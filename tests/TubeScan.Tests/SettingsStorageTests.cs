@@ -28,7 +28,7 @@ namespace TubeScan.Tests
 
         private string[] XmlFiles(string folder)
         {
-            // Only this test's parts: settings the start registered elsewhere may be saved beside them.
+            // Only this test's parts: the start registers settings of its own in the same registry.
             var names = Array.ConvertAll(Directory.GetFiles(File(folder), "*Part.xml"), Path.GetFileName);
             Array.Sort(names);
             return names;
