@@ -59,7 +59,9 @@ namespace HotFolderExtension
             return newFileNamePre;
         }
 
-        public SettingsType[] Types
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+
+        public IEnumerable<SettingsType> Types
         {
             get
             {

@@ -81,7 +81,7 @@ namespace HotFolderExtension
                 m_LaneService.LanesChangeFinalized += OnLanesHaveChanged;
                 m_RollSettings.PropertyChanged += OnRollSettingsChanged;
                 m_InspectionService.ReferenceImageRequested += OnReferenceImageRequested;
-                m_InspectionService.InspectionChanged += OnInspectionChanged;
+                m_InspectionService.InspectionChanged += (s, e) => OnInspectionChanged(e.InspectionEnabled);
                 m_StorageService.JobLoad += OnJobLoad;
                 m_RollCounterService.Reset += OnRollReset;
                 m_CameraInfoService.CameraPaused += OnCameraPaused;
@@ -89,7 +89,7 @@ namespace HotFolderExtension
             }
         }
 
-        private void OnCameraPaused(TubeContracts.Hardware.CameraStripeInfo obj)
+        private void OnCameraPaused(object sender, TubeContracts.Hardware.CameraStripeEventArgs obj)
         {
             // Camera pause and resume send the same request name without overwrite, so each state
             // change is queued separately.
@@ -104,7 +104,7 @@ namespace HotFolderExtension
             Serialize(systemMode, "SystemStateRequest", false);
         }
 
-        private void OnCameraResumed(TubeContracts.Hardware.CameraStripeInfo obj)
+        private void OnCameraResumed(object sender, TubeContracts.Hardware.CameraStripeEventArgs obj)
         {
             var systemMode = new SystemStates()
             {

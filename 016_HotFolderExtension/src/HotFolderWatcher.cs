@@ -1,5 +1,4 @@
 using AuxiliaryFunctions;
-using Grapevine.Interfaces.Shared;
 using Grapevine.Server;
 using Newtonsoft.Json;
 using NLog;

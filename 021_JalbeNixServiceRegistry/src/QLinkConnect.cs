@@ -133,6 +133,10 @@ namespace JalbeNix.ServiceRegistry
         public string OrderID { get; set; }
     }
 
+    public class GetCurrentOrderRequest
+    {
+    }
+
     public class GetOrderResponse
     {
         public ConnectOrder Order { get; set; }
@@ -209,6 +213,7 @@ namespace JalbeNix.ServiceRegistry
 
     public class CounterResetRequest
     {
+        public bool Reset { get; set; }
     }
 
     public class CounterResetResponse

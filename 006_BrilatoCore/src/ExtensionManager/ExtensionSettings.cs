@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using JalbeNix.ServiceRegistry;
-using TubeUtilities;
 
 namespace Brilato.Core.ExtensionManager
 {
@@ -12,7 +11,9 @@ namespace Brilato.Core.ExtensionManager
     {
         public List<string> EnabledExtensions = new List<string>();
 
-        public SettingsType[] Types => new[] { SettingsType.ExtensionSettings };
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+
+        public IEnumerable<SettingsType> Types => new[] { SettingsType.ExtensionSettings };
 
         public void Assign(object other)
         {

@@ -38,6 +38,7 @@ namespace JalbeNix.ServiceRegistry.NullServices
         public event Action<RegisteredRepeat, InspectionResult> RepeatInspected;
         public event Action<object, InspectionChangedEventArgs> InspectionChanged;
         public event Action<object, ReadyForInspectionEventArgs> ReadyForInspection;
+        public event Action ReferenceImageRequested;
 
         public void ActivateInspection(bool keepWindowState = false)
         {

@@ -16,6 +16,8 @@ namespace TubeContracts.Inspection
 
         event Action<object, ReadyForInspectionEventArgs> ReadyForInspection;
 
+        event Action ReferenceImageRequested;
+
         InspectedRepeatInfo LastInspectedRepeat { get; }
 
         RegisteredRepeat PreviouslyRegisteredRepeat { get; }

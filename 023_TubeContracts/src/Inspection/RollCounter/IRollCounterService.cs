@@ -7,6 +7,8 @@ namespace TubeContracts.Inspection.RollCounter
     {
         int RepeatCount { get; }
         int RepeatIndex { get; }
+
+        event System.Action Reset;
     }
 
     /// <summary>
