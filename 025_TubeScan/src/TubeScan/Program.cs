@@ -24,6 +24,9 @@ namespace TubeScan
             Arguments.Instance.EvaluateArguments(args);
             CreateServices();
             ServiceExtensions.InitializeAll();
+            var extensions = new Brilato.Core.ExtensionManager.ExtensionManager(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Extensions"));
+            extensions.OnError += (e, message) => log.Error(e, message);
+            extensions.Initialize();
             return 0;
         }
 
@@ -42,6 +45,7 @@ namespace TubeScan
             // Loads and saves the registered settings when the storage service raises its events.
             new Brilato.Core.Services.SettingsService();
             new CameraStatusSettings().Register();
+            new Brilato.Core.ExtensionManager.ExtensionSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
             try
