@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.Windows.Threading;
 using Automation.BDaq;
 using NLog;
-using JalbeNix.AuxiliaryFunctions.Extensions;
+using AuxiliaryFunctions.Extensions;
 using TubeSystem.Dispositions;
 using JalbeNix.ServiceRegistry;
 using JalbeNix.Serialization.Xml;

@@ -1,8 +1,8 @@
 using JalbeNix.ServiceRegistry;
 using System.Collections.ObjectModel;
 using TubeContracts.Pattern;
-using JalbeNix.AuxiliaryFunctions.Extensions;
-using JalbeNix.AuxiliaryFunctions;
+using AuxiliaryFunctions.Extensions;
+using AuxiliaryFunctions;
 using TubeContracts.Configuration;
 using System.Xml.Serialization;
 
@@ -62,7 +62,7 @@ namespace JalbeNix.DigitalInput
             }
 		}
 
-		public SettingsType[] Types
+		public System.Collections.Generic.IEnumerable<SettingsType> Types
 		{
 			get
 			{

@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using TubeContracts.Configuration;
 using System.Xml.Serialization;
-using JalbeNix.AuxiliaryFunctions;
+using AuxiliaryFunctions;
 
 namespace JalbeNix.DigitalInput
 {

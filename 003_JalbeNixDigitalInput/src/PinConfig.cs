@@ -1,7 +1,7 @@
 using System;
 using TubeContracts.Configuration;
 using System.Xml.Serialization;
-using JalbeNix.AuxiliaryFunctions;
+using AuxiliaryFunctions;
 using TubeContracts.Pattern;
 
 namespace JalbeNix.DigitalInput

@@ -17,6 +17,9 @@ namespace TubeContracts.Configuration
     {
         Red,
         Green,
-        Yellow
+        Yellow,
+        IdColor = Red,
+        KeyColor = Green,
+        CertainColor = Yellow
     }
 }

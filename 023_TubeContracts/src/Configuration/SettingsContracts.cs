@@ -19,5 +19,11 @@ namespace TubeContracts.Configuration
     /// </summary>
     public interface IPinConfig : INotifyPropertyChanged
     {
+        int Channel { get; set; }
+        bool Enabled { get; set; }
+        Triggers Trigger { get; set; }
+        Functions Function { get; set; }
+        string FunctionConfigText { get; set; }
+        IFunctionConfig FunctionConfig { get; }
     }
 }
