@@ -38,10 +38,25 @@ namespace JalbeNix.CameraLogic
         /// None of these events is ever raised, because every Fire method is empty.
         /// </summary>
         public event Action<CameraStripeInfo> AcquiredLine;
-        public event Action<CameraStripeInfo> MachineStopped;
-        public event Action MachineStarted;
-        public event Action<CameraStripeInfo> CameraPaused;
-        public event Action<CameraStripeInfo> CameraResumed;
+        public event Action<object, CameraStripeEventArgs> MachineStopped;
+        public event Action<object, CameraStripeEventArgs> MachineStarted;
+        public event Action<object, CameraStripeEventArgs> CameraPausing;
+        public event Action<object, CameraStripeEventArgs> CameraPaused;
+        public event Action<object, CameraStripeEventArgs> CameraResumed;
+
+        public bool MachineRunning => false;
+
+        public StripeInfo[] GetStripeInfos(long start, long length) => new StripeInfo[0];
+
+        public bool HasStripeInfos(long start, long length, params StripeInfoType[] info) => false;
+
+        public void AddStripeInfos(long startLine, long lineCount, StripeInfo[] infos)
+        {
+        }
+
+        public void FireCameraPausing()
+        {
+        }
 
         public void FireAcquiredLine(int missedTriggers, long timeStamp)
         {
@@ -58,9 +73,9 @@ namespace JalbeNix.CameraLogic
             
         }
 
-        public void FireMachineStopped()
+        public bool FireMachineStopped()
         {
-            
+            return false;
         }
 
         public void PauseCamera()

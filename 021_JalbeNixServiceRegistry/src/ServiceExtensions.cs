@@ -80,6 +80,11 @@ namespace JalbeNix.ServiceRegistry
             ServiceExtensions.Register(me);
         }
 
+        public static void Unregister(this IService me)
+        {
+            ServiceExtensions.Services.Unregister(me);
+        }
+
         public static ServiceCollection GetRegistry(this IService me)
         {
             return ServiceExtensions.Services;
@@ -119,6 +124,20 @@ namespace JalbeNix.ServiceRegistry
                 var found = m_Services.TryGetValue(type, out var s);
                 service = s;
                 return found;
+            }
+        }
+
+        /// <summary>
+        /// Removes service, if it is the one registered under its type.
+        /// </summary>
+        public void Unregister(IService service)
+        {
+            lock (m_Lock)
+            {
+                if (m_Services.TryGetValue(service.ServiceType, out var registered) && registered == service)
+                {
+                    m_Services.Remove(service.ServiceType);
+                }
             }
         }
 
