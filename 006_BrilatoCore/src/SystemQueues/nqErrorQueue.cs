@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using NLog;
-using Brilato.Core.SystemSettings;
-using TubeContracts.Er;
-using TubeInterop.Er;
 
 namespace Brilato.Core.SystemQueues
 {
