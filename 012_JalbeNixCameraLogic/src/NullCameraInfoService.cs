@@ -46,18 +46,6 @@ namespace JalbeNix.CameraLogic
 
         public bool MachineRunning => false;
 
-        public StripeInfo[] GetStripeInfos(long start, long length) => new StripeInfo[0];
-
-        public bool HasStripeInfos(long start, long length, params StripeInfoType[] info) => false;
-
-        public void AddStripeInfos(long startLine, long lineCount, StripeInfo[] infos)
-        {
-        }
-
-        public void FireCameraPausing()
-        {
-        }
-
         public void FireAcquiredLine(int missedTriggers, long timeStamp)
         {
             
@@ -77,6 +65,18 @@ namespace JalbeNix.CameraLogic
         {
             return false;
         }
+
+        public void FireCameraPausing()
+        {
+        }
+
+        public void AddStripeInfos(long startLine, long lineCount, StripeInfo[] infos)
+        {
+        }
+
+        public StripeInfo[] GetStripeInfos(long start, long length) => new StripeInfo[0];
+
+        public bool HasStripeInfos(long start, long length, params StripeInfoType[] info) => false;
 
         public void PauseCamera()
         {
