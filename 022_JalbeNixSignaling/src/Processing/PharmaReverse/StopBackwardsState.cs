@@ -4,7 +4,6 @@ using TubeContracts.Configuration;
 using TubeContracts.Enums;
 using JalbeNix.Signaling.Processing.PharmaReverse.Auxiliary;
 using JalbeNix.Signaling.Interface;
-using TubeContracts.Messages;
 using JalbeNix.Signaling.IO;
 using JalbeNix.Signaling.Signals;
 

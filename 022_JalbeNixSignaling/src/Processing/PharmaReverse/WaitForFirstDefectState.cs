@@ -2,6 +2,8 @@ using JalbeNix.ServiceRegistry;
 using JalbeNix.Signaling.Queue;
 using JalbeNix.Signaling.Signals;
 using TubeContracts.Configuration;
+using TubeContracts.Enums;
+using JalbeNix.Signaling.Interface;
 
 namespace JalbeNix.Signaling.Processing.PharmaReverse
 {

@@ -2,6 +2,7 @@ using JalbeNix.ServiceRegistry;
 using JalbeNix.Signaling.Queue;
 using System;
 using TubeContracts.Enums;
+using TubeContracts.Inspection;
 namespace JalbeNix.Signaling.Processing.PharmaReverse
 {
     using Signals;
