@@ -24,6 +24,10 @@ namespace TubeScan
             Arguments.Instance.EvaluateArguments(args);
             CreateServices();
             ServiceExtensions.InitializeAll();
+            if (ServiceExtensions.Services[ServiceType.SignalConfigurator] is JalbeNix.Signaling.Settings.SignalConfigurator { Initialized: true } signalConfigurator)
+            {
+                signalConfigurator.ReconfigureOutputs();
+            }
             return 0;
         }
 
@@ -44,6 +48,12 @@ namespace TubeScan
             new CameraStatusSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
+            // Signal outputs: the I/O board, the signal queue and its settings, the output, its configurator.
+            new JalbeNix.Controller.IOControlService();
+            new JalbeNix.Signaling.Queue.SignalQueue();
+            new JalbeNix.Signaling.Settings.SignalQueueSettings();
+            new JalbeNix.Signaling.IO.SignalOutputContext();
+            new JalbeNix.Signaling.Settings.SignalConfigurator();
             try
             {
                 CreateWindowServices();

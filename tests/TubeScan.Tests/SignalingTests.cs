@@ -1,0 +1,154 @@
+using System.Linq;
+using JalbeNix.Controller;
+using JalbeNix.ServiceRegistry;
+using JalbeNix.ServiceRegistry.NullServices;
+using JalbeNix.Signaling.Interface;
+using JalbeNix.Signaling.IO;
+using JalbeNix.Signaling.Processing;
+using JalbeNix.Signaling.Processing.PharmaReverse;
+using JalbeNix.Signaling.Queue;
+using JalbeNix.Signaling.Settings;
+using JalbeNix.Signaling.Signals;
+using Moq;
+using TubeContracts.Configuration;
+using TubeContracts.Enums;
+using TubeContracts.Hardware;
+using Xunit;
+
+namespace TubeScan.Tests
+{
+    /// <summary>
+    /// The signal output runs on the process-wide registry, which the start test fills too, so
+    /// these tests run alone.
+    /// </summary>
+    [CollectionDefinition(nameof(SignalingTests), DisableParallelization = true)]
+    public class SignalingCollection
+    {
+    }
+
+    [Collection(nameof(SignalingTests))]
+    public class SignalingTests
+    {
+        private readonly Mock<IPlacementSettings> m_Placement = new Mock<IPlacementSettings>();
+        private readonly Mock<IIOControlSettings> m_IOControl = new Mock<IIOControlSettings>();
+        private readonly IOControlService m_Board;
+        private readonly SignalQueue m_Queue;
+        private readonly SignalOutputContext m_Output;
+
+        /// <summary>
+        /// Repeats of 100 mm in lines of 0.1 mm; the target 5 repeats behind the camera; outputs
+        /// held 3 repeats; slow-down 3 repeats and braking 1 repeat before the stop.
+        /// </summary>
+        public SignalingTests()
+        {
+            m_Placement.Setup(p => p.RepeatHeight).Returns(100);
+            m_Placement.Setup(p => p.LineHeight).Returns(0.1);
+            m_Placement.Setup(p => p.ImagesPerLane).Returns(1);
+            m_Placement.Setup(p => p.CameraToTarget).Returns(500);
+            m_Placement.Setup(p => p.CameraToTarget_repeats).Returns(5);
+            m_Placement.Setup(p => p.SignalDurationLines).Returns(3000);
+            m_Placement.Setup(p => p.DefectSignalDuration_stripes).Returns(1);
+            m_Placement.Setup(p => p.SlowDownDistance_mm).Returns(300);
+            m_Placement.Setup(p => p.DecelerationDistance_mm).Returns(100);
+            m_IOControl.Setup(s => s.OutputSignalsEnabled).Returns(true);
+            m_IOControl.Setup(s => s.EnabledSignals).Returns(SignalTypes.TextureDefect);
+            Register(m_Placement, SettingsType.Placement);
+            Register(m_IOControl, SettingsType.IOControl);
+            new SignalQueueSettings();
+            new Brilato.Core.Services.SettingsService();
+            new NullISnapshotLaneService();
+            m_Board = new IOControlService();
+            m_Queue = new SignalQueue();
+            m_Output = new SignalOutputContext();
+            m_Output.Initialize();
+        }
+
+        private static void Register<T>(Mock<T> settings, SettingsType type) where T : class
+        {
+            settings.As<ISettings>().Setup(s => s.Types).Returns(new[] { type });
+            ServiceExtensions.Settings.Add((ISettings)settings.Object);
+        }
+
+        private void Configure()
+        {
+            var configurator = new SignalConfigurator();
+            configurator.Initialize();
+            configurator.ReconfigureOutputs();
+        }
+
+        [Fact]
+        public void QueuedSignalFiresItsOutputWhenTheWebReachesTheTargetAndNotBefore()
+        {
+            m_IOControl.Setup(s => s.DefectControlForCurrentModeEnabled).Returns(true);
+            Configure();
+            ISignal reached = null;
+            m_Output.SignalReached += s => reached = s;
+            // Repeat 10, the only image: the signal stands at 11 and reaches the target at 16.
+            ISignal signal = m_Queue.CreateSignal(10, 1, SignalTypes.TextureDefect);
+            m_Queue.Add(signal);
+
+            m_Output.Process(15.9);
+            Assert.False(m_Board.Pins.HasFlag(IOPins.DefectIO));
+            Assert.Null(reached);
+
+            m_Output.Process(16);
+            Assert.True(m_Board.Pins.HasFlag(IOPins.DefectIO));
+            Assert.Same(signal, reached);
+
+            m_Output.Process(19);
+            Assert.False(m_Board.Pins.HasFlag(IOPins.DefectIO));
+            Assert.True(m_Queue.IsEmpty);
+        }
+
+        [Fact]
+        public void SlowDownPrecedesFinalStopByTheSlowDownDistance()
+        {
+            m_IOControl.Setup(s => s.RewinderControlForCurrentModeEnabled).Returns(true);
+            Configure();
+            m_Queue.Add(m_Queue.CreateSignal(10, 1, SignalTypes.TextureDefect));
+
+            double slowDown = double.NaN, finalStop = double.NaN, stopEnd = double.NaN;
+            for (int step = 800; step < 1700; step++)
+            {
+                double web = step / 100.0;
+                m_Output.Process(web);
+                if (double.IsNaN(slowDown) && m_Board.Pins.HasFlag(IOPins.SlowDown)) slowDown = web;
+                if (double.IsNaN(finalStop) && m_Board.Pins.HasFlag(IOPins.FinalStop)) finalStop = web;
+                if (!double.IsNaN(finalStop) && double.IsNaN(stopEnd) && !m_Board.Pins.HasFlag(IOPins.FinalStop)) stopEnd = web;
+            }
+
+            Assert.Equal(3, finalStop - slowDown, 1);
+            // The final stop ends the braking distance before the target (16).
+            Assert.Equal(15, stopEnd, 1);
+        }
+
+        [Fact]
+        public void PharmaReverseStepsFromFirstDefectThroughSlowDownAndReverseBackToWaiting()
+        {
+            m_IOControl.Setup(s => s.RewindHandling).Returns(RewindHandling.PharmaReverseEnabled);
+            m_IOControl.Setup(s => s.RewinderControlForCurrentModeEnabled).Returns(true);
+            m_Placement.Setup(p => p.PharmaSlowDownAtFirstDefect).Returns(true);
+            Configure();
+            var pharma = (PharmaReverseStrategy)m_Output.GetStrategies(SignalTypes.DefectFound).Single();
+            m_Queue.Add(new InspectionSignal(10, 1) { Types = SignalTypes.DefectFound });
+
+            m_Output.Process(10.5);
+            Assert.IsType<WaitForFirstDefectState>(pharma.CurrentState);
+
+            m_Output.Process(11);
+            Assert.IsType<SlowingDownState>(pharma.CurrentState);
+            Assert.True(m_Board.Pins.HasFlag(IOPins.SlowDown));
+
+            m_Output.Process(11.5);
+            Assert.IsType<StopBackwardsState>(pharma.CurrentState);
+
+            // Back on the way to the defect: the final stop ramps up, then the defect is reached.
+            m_Output.Process(12);
+            Assert.True(m_Board.Pins.HasFlag(IOPins.FinalStop));
+            m_Output.Process(10);
+            Assert.IsType<WaitForFirstDefectState>(pharma.CurrentState);
+            Assert.Equal(IOPins.None, m_Board.Pins & (IOPins.SlowDown | IOPins.FinalStop));
+            Assert.True(m_Queue.IsEmpty);
+        }
+    }
+}
