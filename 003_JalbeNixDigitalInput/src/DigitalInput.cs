@@ -6,7 +6,6 @@ using System.Windows.Threading;
 using Automation.BDaq;
 using NLog;
 using AuxiliaryFunctions.Extensions;
-using TubeSystem.Dispositions;
 using JalbeNix.ServiceRegistry;
 using JalbeNix.Serialization.Xml;
 using JalbeNix.Signaling.Interface;
@@ -15,8 +14,6 @@ using TubeContracts;
 using TubeContracts.Configuration;
 using TubeContracts.Hardware;
 using TubeContracts.Inspection;
-using TubeContracts.Visualizations;
-using TubeSystem.Utilities;
 using TubeWpfControls;
 using TubeRecorder;
 
