@@ -27,10 +27,6 @@ namespace TubeContracts.Configuration
 
     bool OutputSignalsEnabled { get; }
 
-    bool DefectControlEnabled { get; }
-
-    bool RewinderControlEnabled { get; }
-
     bool DefectControlForCurrentModeEnabled { get; }
 
     bool RewinderControlForCurrentModeEnabled { get; }
