@@ -24,6 +24,10 @@ namespace TubeScan
             Arguments.Instance.EvaluateArguments(args);
             CreateServices();
             ServiceExtensions.InitializeAll();
+            if (ServiceExtensions.Services[ServiceType.SignalConfigurator] is JalbeNix.Signaling.Settings.SignalConfigurator { Initialized: true } signalConfigurator)
+            {
+                signalConfigurator.ReconfigureOutputs();
+            }
             var extensions = new Brilato.Core.ExtensionManager.ExtensionManager(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Extensions"));
             extensions.OnError += (e, message) => log.Error(e, message);
             extensions.Initialize();
@@ -48,6 +52,12 @@ namespace TubeScan
             new Brilato.Core.ExtensionManager.ExtensionSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
+            // Signal outputs: the I/O board, the signal queue and its settings, the output, its configurator.
+            new JalbeNix.Controller.IOControlService();
+            new JalbeNix.Signaling.Queue.SignalQueue();
+            new JalbeNix.Signaling.Settings.SignalQueueSettings();
+            new JalbeNix.Signaling.IO.SignalOutputContext();
+            new JalbeNix.Signaling.Settings.SignalConfigurator();
             try
             {
                 CreateWindowServices();
