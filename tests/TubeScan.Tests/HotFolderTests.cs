@@ -9,7 +9,6 @@ using System.Threading;
 using HotFolderExtension;
 using JalbeNix.ServiceRegistry;
 using Newtonsoft.Json.Linq;
-using TubeContracts.Configuration;
 using Xunit;
 
 namespace TubeScan.Tests
@@ -28,14 +27,14 @@ namespace TubeScan.Tests
     {
         private static readonly string Folder = Path.GetFullPath(new HotFolderExtensionSettings().Folder);
         private readonly List<string> m_Errors = new List<string>();
+        private readonly IService m_Workflow;
 
         public HotFolderTests()
         {
             // The QLink-Connect service is core's; a stand-in with one order answers here.
-            var workflow = Fake.Of<IService>(out var fake);
-            fake.Results["ServiceType"] = ServiceType.QLinkConnect;
-            fake.Results["GetCurrentOrder"] = new GetOrderResponse { Order = new ConnectOrder { OrderID = "4711" } };
-            ServiceExtensions.Register(workflow);
+            m_Workflow = Fake.Of<IService>(("ServiceType", ServiceType.QLinkConnect),
+                ("GetCurrentOrder", new GetOrderResponse { Order = new ConnectOrder { OrderID = "4711" } }));
+            ServiceExtensions.Register(m_Workflow);
             HotFolderWatcher.OnError += OnError;
         }
 
@@ -43,6 +42,7 @@ namespace TubeScan.Tests
         {
             HotFolderWatcher.OnError -= OnError;
             HotFolderWatcher.Uninitialize();
+            ServiceExtensions.Services.Unregister(m_Workflow);
             if (Directory.Exists(Folder))
                 Directory.Delete(Folder, true);
         }
@@ -109,32 +109,36 @@ namespace TubeScan.Tests
             var settings = new HotFolderExtensionSettings { RunAsMaster = true, ClientFolders = clients.ToList() };
             settings.Register();
 
-            var lanes = Fake.Of<ILaneService>(out var laneService);
-            laneService.Results["ServiceType"] = ServiceType.Lane;
-            laneService.Results["GetWebLanes"] = new[] { Lane(10, 50), Lane(60, 70) };
-            ServiceExtensions.Register((IService)lanes);
-            foreach (var type in new[] { ServiceType.Inspection, ServiceType.StatusMessage, ServiceType.CameraInfo, ServiceType.Storage, ServiceType.RollCounter })
-            {
-                var service = Fake.Of<IService>(out var fake);
-                fake.Results["ServiceType"] = type;
-                ServiceExtensions.Register(service);
-            }
-            var rollSettings = Fake.Of<ISettings>(out var roll);
-            roll.Results["Types"] = new[] { SettingsType.Roll };
+            // The services the master follows, as stand-ins; the registry gets its own back afterwards.
+            var types = new[] { ServiceType.Inspection, ServiceType.StatusMessage, ServiceType.CameraInfo, ServiceType.Storage, ServiceType.RollCounter, ServiceType.Lane };
+            var previous = types.Select(t => ServiceExtensions.Services[t]).OfType<IService>().ToList();
+            var fakes = types.Take(5).Select(t => Fake.Of<IService>(("ServiceType", t))).ToList();
+            fakes.Add(Fake.Of<IService>(("ServiceType", ServiceType.Lane), ("GetWebLanes", new[] { Lane(10, 50), Lane(60, 70) })));
+            fakes.ForEach(ServiceExtensions.Register);
+            var rollSettings = Fake.Of<ISettings>(("Types", new[] { SettingsType.Roll }));
             rollSettings.Register();
-
-            var master = new HotFolderMasterService();
-            if (!master.Initialized)
-                master.Initialize();
-            laneService.Raise("LanesChangeFinalized");
-
-            foreach (var c in clients)
+            try
             {
-                var file = Path.Combine(c, "LaneChangeRequest.json");
-                Assert.True(WaitFor(() => File.Exists(file)));
-                var request = JObject.Parse(File.ReadAllText(file));
-                Assert.Equal(10.0, (double)request["LaneOffset"]);
-                Assert.Equal(new[] { 50.0, 70.0 }, request["Lanes"].Select(l => (double)l));
+                var master = new HotFolderMasterService();
+                if (!master.Initialized)
+                    master.Initialize();
+                ((Fake)RemotingServices.GetRealProxy(fakes[5])).Raise("LanesChangeFinalized");
+
+                foreach (var c in clients)
+                {
+                    var file = Path.Combine(c, "LaneChangeRequest.json");
+                    Assert.True(WaitFor(() => File.Exists(file)));
+                    var request = JObject.Parse(File.ReadAllText(file));
+                    Assert.Equal(10.0, (double)request["LaneOffset"]);
+                    Assert.Equal(new[] { 50.0, 70.0 }, request["Lanes"].Select(l => (double)l));
+                }
+            }
+            finally
+            {
+                fakes.ForEach(ServiceExtensions.Services.Unregister);
+                previous.ForEach(ServiceExtensions.Register);
+                rollSettings.UnRegister();
+                settings.UnRegister();
             }
         }
 
@@ -160,15 +164,13 @@ namespace TubeScan.Tests
             finally
             {
                 manager.Uninitialize();
+                enabled.UnRegister();
             }
         }
 
         private static IWebLane Lane(double left, double width)
         {
-            var lane = Fake.Of<IWebLane>(out var fake);
-            fake.Results["LeftMM"] = left;
-            fake.Results["WidthMM"] = width;
-            return lane;
+            return Fake.Of<IWebLane>(("LeftMM", left), ("WidthMM", width));
         }
 
         /// <summary>
@@ -177,16 +179,18 @@ namespace TubeScan.Tests
         /// </summary>
         private class Fake : RealProxy, IRemotingTypeInfo
         {
-            public readonly Dictionary<string, object> Results = new Dictionary<string, object>();
+            private readonly Dictionary<string, object> m_Results = new Dictionary<string, object>();
             private readonly Dictionary<string, Delegate> m_Handlers = new Dictionary<string, Delegate>();
 
             private Fake(Type type) : base(type)
             {
             }
 
-            public static T Of<T>(out Fake fake)
+            public static T Of<T>(params (string member, object result)[] results)
             {
-                fake = new Fake(typeof(T));
+                var fake = new Fake(typeof(T));
+                foreach (var r in results)
+                    fake.m_Results[r.member] = r.result;
                 return (T)fake.GetTransparentProxy();
             }
 
@@ -202,7 +206,7 @@ namespace TubeScan.Tests
                 var returnType = ((System.Reflection.MethodInfo)call.MethodBase).ReturnType;
                 if (name.StartsWith("add_"))
                     m_Handlers[name.Substring(4)] = (Delegate)call.Args[0];
-                if (!Results.TryGetValue(name.StartsWith("get_") ? name.Substring(4) : name, out var result) && returnType.IsValueType && returnType != typeof(void))
+                if (!m_Results.TryGetValue(name.StartsWith("get_") ? name.Substring(4) : name, out var result) && returnType.IsValueType && returnType != typeof(void))
                     result = Activator.CreateInstance(returnType);
                 return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
             }
