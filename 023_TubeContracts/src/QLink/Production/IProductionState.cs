@@ -1,9 +1,13 @@
+using TubeContracts.Enums.QLink;
+using TubeContracts.Pattern.StateMachine;
+
 namespace TubeContracts.QLink.Production
 {
     /// <summary>
     /// A state of the production state machine.
     /// </summary>
-    public interface IProductionState
+    public interface IProductionState : IState<IProductionState>
     {
+        ProductionStateID Id { get; }
     }
 }

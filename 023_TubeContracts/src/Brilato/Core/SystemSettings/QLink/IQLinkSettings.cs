@@ -155,5 +155,15 @@ namespace Brilato.Core.SystemSettings.QLink
         /// Let the operator to kill Editor process after warning if Editor is unavailable and sequence breaks. (main settingsset)
         /// </summary>
         bool AllowUserToKillEditorProcess { get; set; }
+
+        /// <summary>
+        /// A roll ID given during production names the next roll instead of the one in production.
+        /// </summary>
+        bool PrenameRolls { get; set; }
+
+        /// <summary>
+        /// The names of the groups that InputExpression holds.
+        /// </summary>
+        string[] InputGroupNames { get; }
     }
 }
