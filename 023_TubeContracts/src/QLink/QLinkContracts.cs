@@ -45,7 +45,7 @@ namespace TubeContracts.QLink
     /// <summary>
     /// A roll ticket: the settings and the state of one roll.
     /// </summary>
-    public interface IRollTicket : IRollTicketInfo
+    public interface IRollTicket : TubeSystem.Objects.Orders.IRollTicket
     {
     }
 }

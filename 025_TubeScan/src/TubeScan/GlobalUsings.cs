@@ -39,3 +39,7 @@ global using IRepeatSettings = JalbeNix.ServiceRegistry.IRepeatSettings;
 // One licence contract, in Brilato.Licensing (011); most callers name only JalbeNix.ServiceRegistry.
 global using Brilato.Licensing.Extensions;
 global using CommandLineParser = AuxiliaryFunctions.CommandLineParser;
+// TubeStorage.Binary (007) holds the binary base; the same interface in TubeContracts.IO has no user of its own.
+global using IBinaryBase = TubeStorage.Binary.IBinaryBase;
+// The roll-ticket source contract stands in JalbeNix.ServiceRegistry (021); 026 looks for it in TubeContracts.Configuration.
+global using IRollTicketSourceInfo = JalbeNix.ServiceRegistry.IRollTicketSourceInfo;

@@ -9,7 +9,6 @@ using AuxiliaryFunctions.Extensions;
 
 using TubeStorage.Binary;
 using System.Windows.Forms;
-using TubeUtilities.Helper;
 using TubeContracts.Rollmap;
 
 namespace TubeSystem.Objects

@@ -3,8 +3,6 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.IO;
 using AuxiliaryFunctions;
-using Serialization;
-using TubeInterop.Serialization;
 using System.Windows.Forms;
 
 using TubeStorage.Binary;

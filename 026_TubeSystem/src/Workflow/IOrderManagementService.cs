@@ -6,7 +6,7 @@ namespace TubeSystem.Workflow
     /// Current is the active order; Change switches to another by ID and by default stores the
     /// current one first.
     /// </summary>
-    public interface IOrderManagementService
+    public interface IOrderManagementService : IService
     {
         IOrder Current { get; }
         bool HasOrders { get; }

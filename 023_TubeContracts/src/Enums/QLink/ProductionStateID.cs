@@ -9,8 +9,10 @@ namespace TubeContracts.Enums.QLink;
 public enum ProductionStateID
 {
     Undefined = 0, // "Production Terminal Event Code (undefined) from currently setup production terminals"
+    Unknown = Undefined,
     MakeReady = 1,
     InProduction = 2,
+    TubeScanInProduction = InProduction,
     NoWorkflow = 3
 }
 

@@ -1,6 +1,5 @@
 using AuxiliaryFunctions;
 using AuxiliaryFunctions.IO;
-using AuxiliaryFunctions.WPF;
 using NLog;
 using JalbeNix.ServiceRegistry;
 using System;
@@ -21,6 +20,7 @@ namespace TubeSystem.Objects.Orders
         double DefectRate { get; }
         int InspectionOffCounter { get; }
         int LastAutoCreatedUserWasteIndex { get; }
+        TubeContracts.QLink.LaneProcessingState[] LaneStates { get; }
         DateTime CreationTime { get; }
         DateTime PendingTime { get; }
         DateTime DeletedTime { get; }
@@ -28,7 +28,7 @@ namespace TubeSystem.Objects.Orders
         DateTime SealedTime { get; }
         DateTime FinishedTime { get; }
         DateTime ArchivedTime { get; }
-        RepeatConfig RepeatConfig { get; }
+        TubeContracts.Inspection.IRepeatConfig RepeatConfig { get; }
         int RepeatCounter { get; }
         RollState State { get; }
         string TemplateName { get; }
@@ -59,7 +59,9 @@ namespace TubeSystem.Objects.Orders
     public enum RollTicketUsage
     {
         None,
+        Denied = None,
         Viewable,
+        Readable = Viewable,
         Editable,
     }
     [TypeConverter(typeof(TubeContracts.Converter.EnumDescriptionTypeConverter))]

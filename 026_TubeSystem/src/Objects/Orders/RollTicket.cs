@@ -30,6 +30,7 @@ namespace TubeSystem.Objects.Orders
         : IBinaryAccess
         , IBinaryBase
         , IRollTicket
+        , TubeContracts.QLink.IRollTicket
         , IRollTicketInfo
         , JalbeNix.Serialization.Xml.ICustomDeserializable
     {
@@ -736,12 +737,14 @@ namespace TubeSystem.Objects.Orders
             }
         }
 
-        public IRollTicket Clone()
+        public RollTicket Clone()
         {
             RollTicket result = new RollTicket();
             result.SetValues(this);
             return result;
         }
+
+        public void FireChangeNotification() => NotifyRollTicketChanged();
 
         [XmlIgnore]
         public DateTime CreationDate => CreationTime;  

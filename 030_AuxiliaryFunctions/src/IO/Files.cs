@@ -1,0 +1,38 @@
+using System.IO;
+using System.Linq;
+
+namespace AuxiliaryFunctions.IO
+{
+    public static class Files
+    {
+        /// <summary>Time stamp format for file and folder names: sorts by time, no characters a path refuses.</summary>
+        public const string CasualDateTimeFormat = "yyyy-MM-dd_HH-mm-ss";
+
+        /// <summary>
+        /// The name with every character a file name may not hold, and each of the extra ones,
+        /// replaced.
+        /// </summary>
+        public static string MakeSafeFileName(string name, char[] additionalInvalidChars, char replacement)
+        {
+            var invalid = Path.GetInvalidFileNameChars().Concat(additionalInvalidChars ?? new char[0]).Concat(new[] { '\\', '/', ':', '*', '?', '"', '<', '>', '|' });
+            var chars = (name ?? string.Empty).ToCharArray();
+            foreach (var c in invalid)
+            {
+                for (int i = 0; i < chars.Length; i++)
+                {
+                    if (chars[i] == c)
+                        chars[i] = replacement;
+                }
+            }
+            return new string(chars);
+        }
+
+        /// <summary>The bytes the files in the folder and its subfolders take; 0 if it does not exist.</summary>
+        public static long GetDirectoryUsed(string path)
+        {
+            if (string.IsNullOrEmpty(path) || !Directory.Exists(path))
+                return 0;
+            return new DirectoryInfo(path).EnumerateFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);
+        }
+    }
+}
