@@ -7,6 +7,7 @@ namespace Brilato.Core.VDPValidation
     {
         Success,
         UnknownCode,
-        ReadTooOften
+        ReadTooOften,
+        Unknown, // not validated (defect areas that hold no code)
     }
 }

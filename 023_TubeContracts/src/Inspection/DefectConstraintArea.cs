@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using TubeContracts.Inspection.Buffers;
-using TubeContracts.IO.Primitives;
 
 namespace TubeContracts.Inspection;
 
@@ -37,6 +36,10 @@ public struct DefectHeaderV2
     public int NumberOfDefectPixelsStructured;
     public uint  LaneMask;
     public byte  ImageMask;
+
+    public nqDefectBlobFlags DefectFlags => m_DefectFlags;
+    public byte Version => m_Version;
+    public byte HeaderSize => m_HeaderSize;
 }
 
 /// <summary>

@@ -46,5 +46,9 @@ namespace TubeContracts.Inspection
         void SetDifferenceInMillimeter(double differenceInMillimeter);
 
         string ToDisplayString();
+
+        LaneImageMask LaneMask { get; }
+
+        int ID { get; }
     }
 }

@@ -4,7 +4,6 @@ using TubeContracts.Enums;
 using TubeContracts.Inspection;
 using TubeContracts.Inspection.Features.Measurement;
 using TubeContracts.Inspection.VariableData;
-using TubeUtilities;
 
 namespace TubeRecorder.DefectFile
 {

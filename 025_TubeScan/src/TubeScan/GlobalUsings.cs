@@ -43,3 +43,5 @@ global using CommandLineParser = AuxiliaryFunctions.CommandLineParser;
 global using IBinaryBase = TubeStorage.Binary.IBinaryBase;
 // The roll-ticket source contract stands in JalbeNix.ServiceRegistry (021); 026 looks for it in TubeContracts.Configuration.
 global using IRollTicketSourceInfo = JalbeNix.ServiceRegistry.IRollTicketSourceInfo;
+// The blob flags of the defect file stand in TubeRecorder (024); the contracts use them by the simple name.
+global using nqDefectBlobFlags = TubeRecorder.DefectFile.nqDefectBlobFlags;

@@ -41,6 +41,10 @@ namespace TubeScan
             new JalbeNix.CameraLogic.NullCameraInfoService();
             // Loads and saves the registered settings when the storage service raises its events.
             new Brilato.Core.Services.SettingsService();
+            // The roll map follows the roll the storage service loads; orders come from the orders folder.
+            new TubeRecorder.DefectFileService();
+            new TubeRecorder.BookmarksService();
+            new TubeSystem.Workflow.OrderManagementService();
             new CameraStatusSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();

@@ -52,8 +52,8 @@ namespace TubeSystem.Objects.Bookmarks
         /// <summary>The record version: set when read, the current version when written.</summary>
         public short Version { get; private set; } = 1;
 
-        protected static Pen s_DefaultPen => s_Pen ??= CreateDefaultPen();
-        private static Pen s_Pen;
+        protected static Pen s_DefaultPen => (Pen)(s_Pen ??= CreateDefaultPen());
+        private static object s_Pen; // not typed Pen: bookmarks load where WPF doesn't
 
         private static Pen CreateDefaultPen()
         {
@@ -88,14 +88,17 @@ namespace TubeSystem.Objects.Bookmarks
             switch (type)
             {
                 case CustomizableBookmarkType.Flag: return CreateFlag(repeatNumber);
-                case CustomizableBookmarkType.CameraError: return new BookmarkCameraError(repeatNumber);
+                case CustomizableBookmarkType.CameraError: return CreateCameraError(repeatNumber);
                 default: return new BookmarkCustom(type, repeatNumber);
             }
         }
 
-        // apart, so that only a flag loads the WPF colour types
+        // apart, so that only these bookmarks load the WPF pen they override
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static ICustomizableBookmark CreateFlag(int repeatNumber) => new BookmarkColoredFlag(repeatNumber);
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static ICustomizableBookmark CreateCameraError(int repeatNumber) => new BookmarkCameraError(repeatNumber);
     }
 
     /// <summary>

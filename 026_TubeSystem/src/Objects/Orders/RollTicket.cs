@@ -280,6 +280,7 @@ namespace TubeSystem.Objects.Orders
             }
         }
 
+        [XmlSerializeNonPublic]
         public RollState State
         {
             get => m_State;
@@ -531,14 +532,14 @@ namespace TubeSystem.Objects.Orders
             }
         }
 
-        public DateTime CreationTime { get; internal set; }
-        public DateTime PendingTime { get; internal set; }
-        public DateTime SkippedTime { get; internal set; }
-        public DateTime DeletedTime { get; internal set; }
-        public DateTime SealedTime { get; internal set; }
-        public DateTime FinishedTime { get; internal set; }
-        public DateTime ArchivedTime { get; internal set; }
-        public DateTime BackedUpTime { get; internal set; }
+        [XmlSerializeNonPublic] public DateTime CreationTime { get; internal set; }
+        [XmlSerializeNonPublic] public DateTime PendingTime { get; internal set; }
+        [XmlSerializeNonPublic] public DateTime SkippedTime { get; internal set; }
+        [XmlSerializeNonPublic] public DateTime DeletedTime { get; internal set; }
+        [XmlSerializeNonPublic] public DateTime SealedTime { get; internal set; }
+        [XmlSerializeNonPublic] public DateTime FinishedTime { get; internal set; }
+        [XmlSerializeNonPublic] public DateTime ArchivedTime { get; internal set; }
+        [XmlSerializeNonPublic] public DateTime BackedUpTime { get; internal set; }
 
         public DateTime StateTime
         {

@@ -1,0 +1,189 @@
+using System;
+using System.IO;
+using JalbeNix.ServiceRegistry;
+using NLog;
+using TubeContracts.Inspection;
+using TubeRecorder.DefectFile;
+using TubeSystem.Objects;
+using TubeSystem.Objects.Bookmarks;
+
+namespace TubeRecorder
+{
+    /// <summary>
+    /// Records the roll that is loaded: the defect entries into rollmap.tdf, and the roll map
+    /// (DefectsData: lane defects, waste, lane on/off, bookmarks) into rollmap.tdi. Follows the
+    /// storage service: a roll that is saved is closed, a roll that is loaded is opened in its
+    /// folder.
+    /// </summary>
+    public class DefectFileService : IInitializableService
+    {
+        public const string DefectFileName = "rollmap.tdf";
+        public const string RollMapFileName = "rollmap.tdi";
+
+        /// <summary>Lanes the roll map keeps: one bit of a lane mask each.</summary>
+        public const int MaxLanes = 32;
+
+        private static readonly Logger log = LogManager.GetCurrentClassLogger();
+        private readonly object m_Lock = new object();
+        private nqDefectFile m_DefectFile;
+        private IStorageService m_StorageService;
+
+        public DefectFileService()
+        {
+            ServiceExtensions.Register(this);
+        }
+
+        public ServiceType ServiceType => ServiceType.DefectFile;
+
+        public bool Initialized => m_StorageService != null;
+
+        public void Initialize()
+        {
+            if (Initialized)
+                return;
+            m_StorageService = ServiceExtensions.Services[ServiceType.Storage] as IStorageService;
+            if (m_StorageService != null)
+            {
+                m_StorageService.RollSave += storage => Close();
+                m_StorageService.RollLoad += storage =>
+                {
+                    var directory = storage?.Info?.Directory;
+                    if (!string.IsNullOrEmpty(directory))
+                        Open(directory);
+                };
+            }
+        }
+
+        /// <summary>The roll map of the open roll (empty while none is open).</summary>
+        public DefectsData DefectsData { get; private set; } = new DefectsData(MaxLanes);
+
+        public bool IsFileOpen => m_DefectFile != null;
+
+        public bool HasReferenceImage => m_DefectFile?.HasReference ?? false;
+
+        public string Directory { get; private set; }
+
+        /// <summary>Starts the defect file and the roll map of a roll in its folder.</summary>
+        public void Open(string rollDirectory)
+        {
+            lock (m_Lock)
+            {
+                Close();
+                Directory = rollDirectory;
+                m_DefectFile = new nqDefectFile(rollDirectory, DefectFileName, nqDefectFile.nqDefectFileMode.ReadWrite);
+                DefectsData = new DefectsData(MaxLanes);
+                log.Info("Recording roll map in {0}", rollDirectory);
+            }
+        }
+
+        /// <summary>Writes everything recorded so far and closes the files.</summary>
+        public void Close()
+        {
+            lock (m_Lock)
+            {
+                if (m_DefectFile == null)
+                    return;
+                Flush();
+                m_DefectFile.Dispose();
+                m_DefectFile = null;
+            }
+        }
+
+        /// <summary>Writes the defect file's header and the roll map to the disk.</summary>
+        public void Flush()
+        {
+            lock (m_Lock)
+            {
+                if (m_DefectFile == null)
+                    return;
+                m_DefectFile.Flush();
+                WriteDefectsData(Directory, DefectsData);
+            }
+        }
+
+        /// <summary>The reference image entry of the roll.</summary>
+        public void AddReferenceEntry(ulong line, ulong repeatNumber, uint columnsInUse, uint rowsInUse, byte[] image)
+        {
+            Write(new DefectFileEntryData
+            {
+                EntryType = nqDefectFileEntryType.dfeReference,
+                CurrentEntryNumber = line,
+                CurrentRepeatNumber = repeatNumber,
+                AssociatedReferenceColumnsInUse = columnsInUse,
+                AssociatedReferenceRowsInUse = rowsInUse,
+                ImageData = image ?? Array.Empty<byte>(),
+            });
+            DefectsData.Bookmarks.AddNewReferenceBookmark(repeatNumber);
+        }
+
+        /// <summary>The defects of an inspected repeat: their areas and blob records.</summary>
+        public void AddInspectionEntry(ulong line, ulong repeatNumber, int notInspectedRepeats, int regX, int regY,
+            DefectAreaHeader[] defectAreas, InspectionDefectType defectType, byte[] blobData, int numberOfStoredBlobs)
+        {
+            Write(new DefectFileEntryData
+            {
+                EntryType = nqDefectFileEntryType.dfeDefect,
+                CurrentEntryNumber = line,
+                CurrentRepeatNumber = repeatNumber,
+                NotInspectedRepeats = notInspectedRepeats,
+                RegX = regX,
+                RegY = regY,
+                DefectAreas = defectAreas ?? Array.Empty<DefectAreaHeader>(),
+                InspectionDefectType = defectType,
+                BlobsData = blobData ?? Array.Empty<byte>(),
+                NumberOfStoredBlobs = numberOfStoredBlobs,
+            });
+            DefectsData.Position = repeatNumber;
+            DefectsData.Maximum = Math.Max(DefectsData.Maximum, repeatNumber);
+        }
+
+        /// <summary>A defect on a lane (0-based) at the live position of the roll map.</summary>
+        public void AddInspectionDefect(int lane, InspectionDefectType defectType)
+        {
+            DefectsData.AddInspectionDefectOnCurrentPosition(lane, defectType, 1u << lane);
+        }
+
+        public void AddWebWaste() => DefectsData.AddWebWasteOnCurrentPosition();
+
+        /// <summary>Marks where a lane's inspection was turned on or off.</summary>
+        public void AddLaneInspectionBookmark(int lane, bool enabled) => DefectsData.SetLaneEnabled(lane, enabled);
+
+        public void LivePositionIncrementToMaximum() => DefectsData.IncrementCurrentPositionAndMaximum();
+
+        public void AddBookmark(ICustomizableBookmark bookmark) => DefectsData.CustomBookmarks.Add(bookmark);
+
+        public ICustomizableBookmark[] GetBookmarks(int repeatIndex) => DefectsData.CustomBookmarks.GetRepeatRange(repeatIndex, repeatIndex);
+
+        public void RemoveBookmark(ICustomizableBookmark bookmark) => DefectsData.CustomBookmarks.Remove(bookmark.RepeatNumber, bookmark.Type);
+
+        /// <summary>The roll map written in the roll folder, or null if there is none.</summary>
+        public static DefectsData ReadDefectsData(string rollDirectory)
+        {
+            var path = Path.Combine(rollDirectory, RollMapFileName);
+            if (!File.Exists(path))
+                return null;
+            using (var reader = new BinaryReader(File.OpenRead(path)))
+                return nqRegisterKnownBinaryTubeScanTypes.Instance.BinaryRead(reader);
+        }
+
+        private static void WriteDefectsData(string rollDirectory, DefectsData defectsData)
+        {
+            var path = Path.Combine(rollDirectory, RollMapFileName);
+            using (var writer = new BinaryWriter(File.Create(path + ".new")))
+                nqRegisterKnownBinaryTubeScanTypes.Instance.BinaryWrite(writer, defectsData);
+            if (File.Exists(path))
+                File.Delete(path);
+            File.Move(path + ".new", path);
+        }
+
+        private void Write(DefectFileEntryData entry)
+        {
+            lock (m_Lock)
+            {
+                if (m_DefectFile == null)
+                    throw new InvalidOperationException("No roll is open for recording.");
+                m_DefectFile.WriteEntry(entry);
+            }
+        }
+    }
+}
