@@ -63,7 +63,7 @@ namespace TubeRecorder
 
         public string Directory { get; private set; }
 
-        /// <summary>Starts the defect file and the roll map of a roll in its folder.</summary>
+        /// <summary>Starts (or continues) the defect file and the roll map of a roll in its folder.</summary>
         public void Open(string rollDirectory)
         {
             lock (m_Lock)
@@ -71,7 +71,7 @@ namespace TubeRecorder
                 Close();
                 Directory = rollDirectory;
                 m_DefectFile = new nqDefectFile(rollDirectory, DefectFileName, nqDefectFile.nqDefectFileMode.ReadWrite);
-                DefectsData = new DefectsData(MaxLanes);
+                DefectsData = ReadDefectsData(rollDirectory) ?? new DefectsData(MaxLanes);
                 log.Info("Recording roll map in {0}", rollDirectory);
             }
         }

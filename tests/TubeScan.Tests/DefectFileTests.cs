@@ -77,6 +77,23 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void ReopenedRollContinuesItsDefectFileAndRollMap()
+        {
+            var service = new DefectFileService();
+            service.Open(dir);
+            service.AddInspectionEntry(100, 1, 0, 0, 0, null, InspectionDefectType.Hole, null, 0);
+            service.AddBookmark(CustomizableBookmarkFactory.Create(CustomizableBookmarkType.MissedRepeat, 1));
+            service.Close();
+
+            service.Open(dir);
+            service.AddInspectionEntry(200, 2, 0, 0, 0, null, InspectionDefectType.Hole, null, 0);
+            service.Close();
+
+            Assert.Equal(2UL, nqDefectFile.ReadHeader(Path.Combine(dir, "rollmap.tdf")).DefectEntries);
+            Assert.Single(DefectFileService.ReadDefectsData(dir).CustomBookmarks.GetRepeatRange(1, 1));
+        }
+
+        [Fact]
         public void BlobRecordOutsideTheDataIsRefused()
         {
             var entry = new DefectFileEntryData { BlobsData = Blobs() };

@@ -30,7 +30,9 @@ namespace TubeRecorder.DefectFile
         {
         }
 
-        /// <summary>For ReadWrite, starts a new file (an existing one is replaced).</summary>
+        /// <summary>
+        /// For ReadWrite, continues the file of the roll after its last flush, or starts a new one.
+        /// </summary>
         public nqDefectFile(string directory, string fileName, nqDefectFileMode mode)
         {
             FilePath = Path.Combine(directory, fileName);
@@ -38,17 +40,27 @@ namespace TubeRecorder.DefectFile
             if (mode == nqDefectFileMode.ReadWrite)
             {
                 Directory.CreateDirectory(directory);
-                m_Stream = new FileStream(FilePath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
+                m_Stream = new FileStream(FilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
                 m_Writer = new BinaryWriter(m_Stream);
-                m_Header = new DefectFileHeaderStruct
+                if (m_Stream.Length >= HeaderSize)
                 {
-                    FileHeaderSize = HeaderSize,
-                    FileVersion = CurrentFileVersion,
-                    EntryInfoSize = DefectFileEntryData.InfoSize,
-                    UtcTicks = DateTime.UtcNow.Ticks,
-                    MaxDefectAreaSize = (uint)Marshal.SizeOf<DefectAreaHeader>(),
-                };
-                WriteHeader();
+                    // entries written after the last flush are not counted in the header: they go
+                    m_Header = ReadHeader(m_Stream);
+                    m_Stream.SetLength(Math.Max(HeaderSize, m_Header.FileSize));
+                    m_Stream.Seek(0, SeekOrigin.End);
+                }
+                else
+                {
+                    m_Header = new DefectFileHeaderStruct
+                    {
+                        FileHeaderSize = HeaderSize,
+                        FileVersion = CurrentFileVersion,
+                        EntryInfoSize = DefectFileEntryData.InfoSize,
+                        UtcTicks = DateTime.UtcNow.Ticks,
+                        MaxDefectAreaSize = (uint)Marshal.SizeOf<DefectAreaHeader>(),
+                    };
+                }
+                Flush();
             }
             else
             {
