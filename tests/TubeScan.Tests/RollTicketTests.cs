@@ -82,6 +82,28 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void OrderRestoredFromItsFolderCountsTheRollsOfItsPositions()
+        {
+            var orderDir = Path.Combine(dir, "4711");
+            for (int i = 0; i < 2; i++)
+            {
+                var roll = NewRoll(dir);
+                roll.RollNumber = i + 1;
+                roll.RollUniqueID = "SN42_" + i;
+                roll.UpdateCounter(100, 10 * i, 0);
+                Directory.CreateDirectory(Path.Combine(orderDir, "roll" + i));
+                roll.StoreTicket(Path.Combine(orderDir, "roll" + i, roll.FileNameWithoutExt + RollTicket.FileExtension));
+            }
+
+            var order = Order.Restore(new DirectoryInfo(orderDir));
+
+            Assert.Equal("4711", order.OrderID);
+            Assert.Equal(2, order.GetRollCount("Label A"));
+            Assert.Equal(2, order.CurrentPosition.CurrentRollCount);
+            Assert.Equal((200L, 10L), (order.OrderCounter.TotalRepeatCounter, order.OrderCounter.InspectionDefectiveRepeatCounter));
+        }
+
+        [Fact]
         public void SecondWriterOfARollIsRefusedUntilTheFirstLeaves()
         {
             var roll = NewRoll(dir);
