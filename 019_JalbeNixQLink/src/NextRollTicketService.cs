@@ -1,4 +1,3 @@
-using Brilato.Core.Extensions;
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -6,7 +5,6 @@ using TubeContracts.Configuration;
 using TubeContracts.Infrastructure;
 using TubeContracts.IO;
 using TubeContracts.QLink;
-using TubeContracts.QLink.Configs;
 using TubeContracts.QLink.Production;
 using TubeSystem.Objects.Orders;
 using TubeSystem.Workflow;
@@ -186,7 +184,7 @@ namespace JalbeNix.QLink
             }
             m_QLinkProductionService = ServiceExtensions.Services[ServiceType.QlinkProductionService] as IQLinkProductionService;
 
-            if (ServiceExtensions.Settings[SettingsType.ExtensionSettings] is Brilato.Core.Extensions.ExtensionSettings extSettings && m_QLinkProductionService != null)
+            if (ServiceExtensions.Settings[SettingsType.ExtensionSettings] is Brilato.Core.ExtensionManager.ExtensionSettings extSettings && m_QLinkProductionService != null)
             {
                 m_QLinkInterfaceEnbaled = extSettings.EnabledExtensions.Any(s => s.Contains("Workflow") || s.Contains("HotFolder"));
                 Reset();

@@ -533,7 +533,7 @@ namespace JalbeNix.QLink
 
         TubeContracts.Configuration.IRollCounterSettings RollCounterSettings => ServiceExtensions.Settings[SettingsType.PRERECORD] as TubeContracts.Configuration.IRollCounterSettings;
 
-        private TubeContracts.Configuration.IQLinkSettings QLinkSettings => ServiceExtensions.Settings[SettingsType.QLINK] as TubeContracts.Configuration.IQLinkSettings;
+        private IQLinkSettings QLinkSettings => ServiceExtensions.Settings[SettingsType.QLINK] as IQLinkSettings;
 
         private IRollCounterWriteService RollCounter => ServiceExtensions.Services[ServiceType.ROLL_COUNTER] as IRollCounterWriteService;
 

@@ -151,6 +151,7 @@ namespace JalbeNix.ServiceRegistry
         public string ArticleID { get; set; }
         public int Pos { get; set; }
         public string RollID { get; set; }
+        public string RollDescription { get; set; }
         public string InspectionMachineName { get; set; }
     }
 

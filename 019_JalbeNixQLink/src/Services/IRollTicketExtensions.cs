@@ -1,15 +1,13 @@
-using JalbeNix.QLink.Settings;
 using JalbeNix.ServiceRegistry;
 using JalbeNix.ServiceRegistry.ServiceContracts;
 using TubeContracts.Configuration;
 using TubeContracts.Hardware;
 using TubeContracts.Infrastructure;
 using TubeContracts.Inspection;
-using TubeContracts.MaintenanceManagement;
 using TubeContracts.QLink;
-using TubeContracts.Shipping;
 using TubeSystem.Objects;
 using TubeSystem.Objects.Orders;
+using IRollTicket = TubeContracts.QLink.IRollTicket;
 
 namespace JalbeNix.QLink.Services
 {
@@ -57,7 +55,7 @@ namespace JalbeNix.QLink.Services
         /// These are looked up again on every access, so each call picks up the currently
         /// registered settings and services.
         /// </summary>
-        private static IStripeCameraSettings StripeCameraSettings { get { return ServiceExtensions.Settings[SettingsType.StripeCamera] as IStripeCameraSettings; } }
+        private static IScanModeInspectionSetting StripeCameraSettings { get { return ServiceExtensions.Settings[SettingsType.ScanModeInspection] as IScanModeInspectionSetting; } }
 
         private static IImageAcquisitionSettings ImageAcquisitionSettings { get { return ServiceExtensions.Settings[SettingsType.ImageAcquisition] as IImageAcquisitionSettings; } }
 

@@ -3,6 +3,7 @@ namespace TubeContracts.Configuration
     //for viewing logic settings
     public interface IWebViewingSettings
     {
+        bool RotateLiveImage { get; }
         /// <summary>
         /// The serialize flags choose which images and overlays are stored with a capture.
         /// </summary>

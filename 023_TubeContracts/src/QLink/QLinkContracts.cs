@@ -47,5 +47,6 @@ namespace TubeContracts.QLink
     /// </summary>
     public interface IRollTicket : TubeSystem.Objects.Orders.IRollTicket
     {
+        new TubeContracts.Inspection.IRepeatConfig RepeatConfig { get; set; }
     }
 }

@@ -45,3 +45,5 @@ global using IBinaryBase = TubeStorage.Binary.IBinaryBase;
 global using IRollTicketSourceInfo = JalbeNix.ServiceRegistry.IRollTicketSourceInfo;
 // The blob flags of the defect file stand in TubeRecorder (024); the contracts use them by the simple name.
 global using nqDefectBlobFlags = TubeRecorder.DefectFile.nqDefectBlobFlags;
+// The QLink settings contract is built from 023 (the fuller copy); callers look for it in TubeContracts.Configuration too.
+global using IQLinkSettings = Brilato.Core.SystemSettings.QLink.IQLinkSettings;

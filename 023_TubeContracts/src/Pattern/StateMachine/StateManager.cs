@@ -1,18 +1,9 @@
 using System;
 using TubeContracts.Inspection;
+using TubeSystem.StateManager;
 
 namespace TubeContracts.Pattern.StateMachine
 {
-    /// <summary>
-    /// A state that knows its successor and whether it may be left now.
-    /// </summary>
-    public interface IState<T> where T : class
-    {
-        string Name { get; }
-        T Next { get; }
-        bool CanChange { get; }
-    }
-
     /// <summary>
     /// The subscribers of a state change: with the new state alone, or with the new state and the
     /// roll ticket that was current when the state was left.

@@ -1,5 +1,5 @@
 using TubeContracts.Enums.QLink;
-using TubeContracts.Pattern.StateMachine;
+using TubeSystem.StateManager;
 
 namespace TubeContracts.QLink.Production
 {
