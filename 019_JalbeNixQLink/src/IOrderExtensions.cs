@@ -6,7 +6,7 @@ namespace JalbeNix.QLink
 {
     public static class IOrderExtensions
     {
-        public static TubeSystem.Workflow.IOrderPosition FindOrderPosition(this TubeSystem.Workflow.NetCounters.IOrder me, String articleID)
+        public static TubeSystem.Workflow.NetCounters.IOrderPosition FindOrderPosition(this TubeSystem.Workflow.NetCounters.IOrder me, String articleID)
         {
             // Case-insensitive match on article ID; returns null when no position matches, and
             // throws if articleID or a position's ArticleID is null.

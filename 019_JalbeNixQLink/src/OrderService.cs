@@ -1,13 +1,11 @@
 using AuxiliaryFunctions.IO;
 using Brilato.Core;
 using Brilato.Core.Services;
-using Brilato.Core.Workflow;
 using Brilato.Licensing;
 using Brilato.Licensing.Extensions;
 using JalbeNix.QLink.RollManagement;
 using JalbeNix.QLink.Services;
 using JalbeNix.ServiceRegistry;
-using RollMap;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,16 +18,15 @@ using TubeContracts.Infrastructure;
 using TubeContracts.Inspection;
 using TubeContracts.IO;
 using TubeContracts.QLink;
-using TubeContracts.QLink.Extensions;
 using TubeRecorder.DefectFile;
 using TubeResources;
 using TubeSystem;
 using TubeSystem.Objects.Orders;
 using TubeSystem.Workflow;
 using TubeSystem.Workflow.NetCounters;
-using TubeWpfControls.Settings;
-using Application = TubeWpfControls.Application;
+using TubeSystem.Workflow.DirectoryQueues;
 using IOrderService = TubeSystem.Workflow.IOrderService;
+using IRollTicket = TubeContracts.QLink.IRollTicket;
 
 namespace JalbeNix.QLink
 {

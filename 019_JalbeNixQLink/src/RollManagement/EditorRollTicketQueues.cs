@@ -5,6 +5,7 @@ using TubeContracts.Enums;
 using TubeContracts.IO;
 using TubeContracts.QLink;
 using TubeSystem.Workflow.DirectoryQueues;
+using RollState = TubeSystem.Objects.Orders.RollState;
 
 namespace JalbeNix.QLink.RollManagement
 {

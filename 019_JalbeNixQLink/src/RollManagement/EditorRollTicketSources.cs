@@ -9,6 +9,8 @@ using TubeContracts.Infrastructure;
 using TubeContracts.QLink;
 using AuxiliaryFunctions.IO;
 using Brilato.Licensing;
+using TubeSystem.Workflow.DirectoryQueues;
+using TubeSystem.Workflow;
 
 namespace JalbeNix.QLink.RollManagement
 {

@@ -48,5 +48,9 @@ namespace TubeContracts.QLink
     public interface IRollTicket : TubeSystem.Objects.Orders.IRollTicket
     {
         new TubeContracts.Inspection.IRepeatConfig RepeatConfig { get; set; }
+        new int RepeatCounter { get; set; }
+        new int DefectCounter { get; set; }
+        new int InspectionOffCounter { get; set; }
+        new string RollID { get; set; }
     }
 }

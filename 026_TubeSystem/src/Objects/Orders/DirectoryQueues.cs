@@ -75,6 +75,7 @@ namespace TubeSystem.Objects.Orders
         /// </summary>
         [TubeContracts.Localization.LocalizedDescription("ROLL_STATE_PRODUCTION", typeof(TubeResources.UserMessages))]
         InProduction = 1, //States for rolls in production
+        Production = InProduction,
         [TubeContracts.Localization.LocalizedDescription("ROLL_STATE_PENDING", typeof(TubeResources.UserMessages))]
         Pending,
             [TubeContracts.Localization.LocalizedDescription("ROLL_STATE_SEALED", typeof(TubeResources.UserMessages))]
