@@ -52,6 +52,8 @@ namespace TubeScan
             new TubeRecorder.DefectFileService();
             new TubeRecorder.BookmarksService();
             new TubeSystem.Workflow.OrderManagementService();
+            new JalbeNix.QLink.NextRollTicketService();
+            new JalbeNix.QLink.RollTicketService();
             new CameraStatusSettings().Register();
             new Brilato.Core.ExtensionManager.ExtensionSettings().Register();
             ReportCameras(new CameraService());
