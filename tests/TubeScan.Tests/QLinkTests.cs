@@ -1,9 +1,17 @@
 using System;
+using System.Collections.Generic;
+using JalbeNix.QLink.Services;
+using JalbeNix.QLink.UI;
+using JalbeNix.Signaling.Interface;
+using Moq;
+using TubeContracts.Configuration;
+using TubeContracts.Enums;
 using JalbeNix.QLink;
 using JalbeNix.ServiceRegistry;
 using TubeContracts.Inspection;
 using TubeContracts.QLink;
 using TubeContracts.QLink.Production;
+using TubeSystem.Objects;
 using TubeSystem.Objects.Orders;
 using Xunit;
 
@@ -53,6 +61,43 @@ namespace TubeScan.Tests
             Assert.Equal("ROLL-42", next.RollID);
             new RollTicket().RollID = "no number";
             Assert.False(next.IsSet);
+        }
+
+        [Fact]
+        public void RewinderSignalsAreBuiltAtTheDefectPositions()
+        {
+            var created = new List<(int repeat, SignalTypes types)>();
+            var signalQueue = new Mock<ISignalQueue>();
+            signalQueue.As<IService>().Setup(q => q.ServiceType).Returns(ServiceType.SignalQueue);
+            signalQueue.Setup(q => q.CreateSignal(It.IsAny<int>(), It.IsAny<int>(), It.IsAny<SignalTypes>()))
+                .Returns((int repeat, int image, SignalTypes types) => { created.Add((repeat, types)); return Mock.Of<ISignal>(); });
+            var rewinder = new Mock<IQLinkRewinderSettings>();
+            rewinder.As<ISettings>().Setup(s => s.Types).Returns(new[] { SettingsType.QLinkRewindSettings });
+            var roll = new Mock<IRollSettings>();
+            roll.As<ISettings>().Setup(s => s.Types).Returns(new[] { SettingsType.RollSettings });
+            roll.Setup(s => s.ImagesPerLane).Returns(1);
+            ServiceExtensions.Register(signalQueue.As<IService>().Object);
+            ServiceExtensions.Settings.Add(rewinder.As<ISettings>().Object);
+            ServiceExtensions.Settings.Add(roll.As<ISettings>().Object);
+            try
+            {
+                var data = new RewinderDefectsData(2) { Maximum = 100, Position = 10 };
+                data.Defects[1].Add(new LaneError(1, 40, InspectionDefectType.SevereDefect, 2));
+                data.Defects[0].Add(new LaneError(0, 60, InspectionDefectType.Hole, 1) { Accepted = true });
+                data.Defects[0].Add(new LaneError(0, 5, InspectionDefectType.SevereDefect, 1));
+
+                new QLinkSignalQueue(10).PopulateQueue(data, 2);
+
+                // The accepted defect gives no signal, the one behind the rewinder's position none to the queue.
+                Assert.Equal(new[] { (40, SignalTypes.StopAndWaste | SignalTypes.SevereFlagged) }, created);
+                signalQueue.Verify(q => q.Add(It.IsAny<ISignal>()), Times.Once);
+            }
+            finally
+            {
+                ServiceExtensions.Services.Unregister(signalQueue.As<IService>().Object);
+                ServiceExtensions.Settings.Remove(rewinder.As<ISettings>().Object);
+                ServiceExtensions.Settings.Remove(roll.As<ISettings>().Object);
+            }
         }
 
         /// <summary>

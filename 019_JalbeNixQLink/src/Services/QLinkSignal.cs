@@ -1,4 +1,3 @@
-using JalbeNix.Controls.Utility;
 using TubeContracts.Enums;
 using TubeContracts.Inspection.Signals;
 

@@ -1,7 +1,5 @@
-using Brilato.Enums;
 using JalbeNix.QLink.UI;
 using JalbeNix.Signaling.Interface;
-using JalbeNix.Utils;
 using System;
 using System.Collections;
 using System.Collections.Generic;

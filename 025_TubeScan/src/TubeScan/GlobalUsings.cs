@@ -47,3 +47,8 @@ global using IRollTicketSourceInfo = JalbeNix.ServiceRegistry.IRollTicketSourceI
 global using nqDefectBlobFlags = TubeRecorder.DefectFile.nqDefectBlobFlags;
 // The QLink settings contract is built from 023 (the fuller copy); callers look for it in TubeContracts.Configuration too.
 global using IQLinkSettings = Brilato.Core.SystemSettings.QLink.IQLinkSettings;
+// The roll-map records of TubeSystem.Objects (026) carry an nq prefix; the QLink rewinder names them without.
+global using OffOn = TubeSystem.Objects.nqOffOn;
+global using UserWasteZone = TubeSystem.Objects.nqUserWasteZone;
+global using WasteStartStop = TubeSystem.Objects.nqWasteStartStop;
+global using LaneState = TubeSystem.Objects.nqLaneState;

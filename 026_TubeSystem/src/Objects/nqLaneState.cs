@@ -10,6 +10,7 @@ namespace TubeSystem.Objects
     {
         lsNormal = 0,
         lsUserDisabled = 1,
+        Off = lsUserDisabled,
         lsUserSelected = 2,
     }
 }

@@ -1,3 +1,5 @@
+using TubeContracts.Enums;
+
 namespace TubeContracts.Inspection.Signals
 {
     /// <summary>
@@ -5,5 +7,9 @@ namespace TubeContracts.Inspection.Signals
     /// </summary>
     public interface IQLinkSignal
     {
+        int Repeat { get; }
+        uint LaneMask { get; }
+        SignalTypes SignalType { get; }
+        bool Set { get; set; }
     }
 }
