@@ -80,7 +80,10 @@ namespace JalbeNix.TelnetCommandServer
             }
             else
             {
-              cmd.commandDispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Send, new Action(() => { commandResult = cmd.Execute(cli, split.Command, split.Arguments); }));
+              // BeginInvoke and a wait rather than Invoke: Mono's Dispatcher runs a cross-thread Invoke but never returns.
+              var done = new System.Threading.ManualResetEventSlim();
+              cmd.commandDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send, new Action(() => { try { commandResult = cmd.Execute(cli, split.Command, split.Arguments); } finally { done.Set(); } }));
+              done.Wait();
             }
 
             // A null from any command ends the session, and output from earlier matches is

@@ -1,9 +1,15 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using System.Windows.Threading;
+using JalbeNix.ServiceRegistry;
 using JalbeNix.TelnetCommandServer;
+using JalbeNix.TelnetCommandServer.Commands;
 using Xunit;
 
 namespace TubeScan.Tests
@@ -15,9 +21,11 @@ namespace TubeScan.Tests
         /// </summary>
         private sealed class Peer : IDisposable
         {
+            private static readonly Encoding latin1 = Encoding.GetEncoding(28591);
             private readonly TcpClient tcp;
             private readonly NetworkStream stream;
-            public readonly StringBuilder Received = new StringBuilder();
+            private readonly StringBuilder received = new StringBuilder();
+            private int consumed;
 
             public Peer(int port)
             {
@@ -27,25 +35,30 @@ namespace TubeScan.Tests
                 stream = tcp.GetStream();
             }
 
+            public string All => received.ToString();
+
             public void Send(string text)
             {
-                var bytes = Encoding.GetEncoding(28591).GetBytes(text);
+                var bytes = latin1.GetBytes(text);
                 stream.Write(bytes, 0, bytes.Length);
             }
 
-            /// <summary>reads until the text has arrived and returns all read so far</summary>
+            /// <summary>reads until the text arrives; returns what came since the last match, up to its end</summary>
             public string ReadUntil(string text)
             {
                 var buffer = new byte[4096];
-                while (Received.ToString().IndexOf(text, StringComparison.Ordinal) < 0)
+                int at;
+                while ((at = received.ToString().IndexOf(text, consumed, StringComparison.Ordinal)) < 0)
                 {
                     int n;
                     try { n = stream.Read(buffer, 0, buffer.Length); }
-                    catch (IOException) { throw new Exception("no \"" + text + "\" in time; got: " + Received); }
-                    Assert.True(n > 0, "closed before \"" + text + "\" arrived; got: " + Received);
-                    Received.Append(Encoding.GetEncoding(28591).GetString(buffer, 0, n));
+                    catch (IOException) { throw new Exception("no \"" + text + "\" in time; got: " + received); }
+                    Assert.True(n > 0, "closed before \"" + text + "\" arrived; got: " + received);
+                    received.Append(latin1.GetString(buffer, 0, n));
                 }
-                return Received.ToString();
+                string part = received.ToString(consumed, at + text.Length - consumed);
+                consumed = at + text.Length;
+                return part;
             }
 
             /// <summary>true when the server closes the connection</summary>
@@ -54,10 +67,8 @@ namespace TubeScan.Tests
                 try
                 {
                     var buffer = new byte[4096];
-                    int n;
-                    while ((n = stream.Read(buffer, 0, buffer.Length)) > 0)
+                    while (stream.Read(buffer, 0, buffer.Length) > 0)
                     {
-                        Received.Append(Encoding.GetEncoding(28591).GetString(buffer, 0, n));
                     }
                     return true;
                 }
@@ -92,16 +103,14 @@ namespace TubeScan.Tests
             {
                 using (var peer = new Peer(port))
                 {
-                    Assert.StartsWith("\xff\xfb\x01\xff\xfb\x03", peer.ReadUntil("TubeScan Telnet\r\nLogin: "));
-                    peer.Send("echo before login\r\n");
-                    peer.Send("user\r\n");
-                    Assert.DoesNotContain("before login\r\n", peer.ReadUntil("\r\nPassword: "));
+                    Assert.Equal("\xff\xfb\x01\xff\xfb\x03TubeScan Telnet\r\nLogin: ", peer.ReadUntil("Login: "));
+                    peer.Send("echo before login\r\nuser\r\n");
+                    Assert.Equal("echo before loginuser\r\nPassword: ", peer.ReadUntil("Password: "));
                     peer.Send("wrong\r\nsecret\r\n");
-                    peer.ReadUntil("Successfully authenticated.\r\n> ");
-                    Assert.DoesNotContain("secret", peer.Received.ToString());
-                    // typed keys are echoed; a backspace takes the last one back
+                    Assert.Equal("\x1b[2J\x1b[HSuccessfully authenticated.\r\n> ", peer.ReadUntil("> "));
+                    // typed keys are echoed; a backspace takes the last one back; \r\0 ends a line too
                     peer.Send("echo hellx\x7fo\r\0");
-                    Assert.EndsWith("echo hellx\b \bo\r\nhello\r\n> ", peer.ReadUntil("hello\r\n> "));
+                    Assert.Equal("echo hellx\b \bo\r\nhello\r\n> ", peer.ReadUntil("> "));
                 }
             }
             finally
@@ -121,14 +130,14 @@ namespace TubeScan.Tests
                 {
                     Assert.Equal("TubeScan CommandPort\r\n> ", peer.ReadUntil("> "));
                     peer.Send("help\r\n");
-                    string help = peer.ReadUntil("version: prints the version information\r\n> ");
-                    Assert.Contains("Command List:\r\n  help: Usage: help", help);
+                    string help = peer.ReadUntil("\r\n> ");
+                    Assert.StartsWith("\r\nCommand List:\r\n  help: Usage: help", help);
                     Assert.Contains("\r\n  echo: Usage: echo <text>", help);
                     // every line break goes out as \r\n
                     Assert.Equal(help.Split('\n').Length, help.Split(new[] { "\r\n" }, StringSplitOptions.None).Length);
                     peer.Send("help quit\r\nfoo bar\r\n");
-                    peer.ReadUntil("Description for quit:\r\n  closes telnet session\r\n> ");
-                    peer.ReadUntil("invalid command: 'foo bar'\r\n> ");
+                    Assert.Equal("\r\nDescription for quit:\r\n  closes telnet session\r\n> ", peer.ReadUntil("> "));
+                    Assert.Equal("\r\ninvalid command: 'foo bar'\r\n> ", peer.ReadUntil("> "));
                     peer.Send("quit\r\n");
                     Assert.True(peer.Closed());
                 }
@@ -151,6 +160,67 @@ namespace TubeScan.Tests
                 Assert.True(peer.Closed());
             }
             Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, port));
+        }
+
+        [Fact]
+        public void SettingsAreReadWrittenAndChangesPushed()
+        {
+            var settings = new MarkerSettings();
+            ServiceExtensions.Settings.Add(settings);
+            // the settings command runs on the thread that created it, as on the program's UI thread
+            SettingsCommand command = null;
+            Dispatcher dispatcher = null;
+            var ready = new ManualResetEventSlim();
+            var ui = new Thread(() =>
+            {
+                command = new SettingsCommand();
+                dispatcher = Dispatcher.CurrentDispatcher;
+                ready.Set();
+                Dispatcher.Run();
+            });
+            ui.Start();
+            Assert.True(ready.Wait(5000));
+            int port = FreePort();
+            var server = CommandServer.Start(IPAddress.Loopback, port, false);
+            try
+            {
+                using (var peer = new Peer(port))
+                {
+                    peer.ReadUntil("> ");
+                    peer.Send("settings get DifferenceMarker.Offsets\r\n");
+                    Assert.Equal("\r\nresult: { 1, 2 }\r\n> ", peer.ReadUntil("> "));
+                    peer.Send("settings subscribe DifferenceMarker.Offsets\r\n");
+                    Assert.Equal("\r\nresult: True\r\n> ", peer.ReadUntil("> "));
+                    peer.Send("settings set DifferenceMarker.Offsets {3, 4, 5}\r\n");
+                    // the subscription pushes the change before the reply
+                    Assert.StartsWith("DifferenceMarker.Offsets: ", peer.ReadUntil("\r\nresult: { 3, 4, 5 }\r\n> "));
+                    Assert.Equal(new[] { 3, 4, 5 }, settings.Offsets);
+                    peer.Send("settings list DifferenceMarker\r\nsettings get\r\n");
+                    Assert.Equal("\r\nresult: {Types, Offsets}\r\n> ", peer.ReadUntil("> "));
+                    Assert.StartsWith("\r\nUsage: settings (list", peer.ReadUntil("> "));
+                }
+            }
+            finally
+            {
+                server.Stop();
+                command.Dispose();
+                dispatcher.InvokeShutdown();
+                ui.Join(5000);
+                ServiceExtensions.Settings.Remove(settings);
+            }
+        }
+
+        private class MarkerSettings : ISettings
+        {
+            private int[] offsets = { 1, 2 };
+            public event PropertyChangedEventHandler PropertyChanged;
+            public IEnumerable<SettingsType> Types => new[] { SettingsType.DifferenceMarker };
+
+            public int[] Offsets
+            {
+                get { return offsets; }
+                set { offsets = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Offsets))); }
+            }
         }
     }
 }
