@@ -16,3 +16,26 @@ global using sRegistration = TubeContracts.Structs.sRegistration;
 global using StoreAsUserAttribute = TubeContracts.Serialization.Attributes.StoreAsUserAttribute;
 global using VDPAddResult = Brilato.Core.VDPValidation.VDPAddResult;
 global using IRollTicketSourceInfoService = JalbeNix.ServiceRegistry.IQLinkRollTicketSourceService;
+global using RegisteredRepeat = JalbeNix.ServiceRegistry.RegisteredRepeat;
+global using AutoMatrixState = JalbeNix.ServiceRegistry.AutoMatrixState;
+global using IDefect = TubeContracts.Inspection.IDefect;
+global using IInspectionService = TubeContracts.Inspection.IInspectionService;
+global using ReferenceImageInfo = TubeContracts.Inspection.ReferenceImageInfo;
+global using ILicenseService = Brilato.Licensing.ILicenseService;
+global using Licenses = Brilato.Licensing.Licenses;
+global using LicenseType = Brilato.Licensing.LicenseType;
+global using IRollCounterReadService = TubeContracts.Inspection.RollCounter.IRollCounterReadService;
+global using IRollCounterWriteService = TubeContracts.Inspection.RollCounter.IRollCounterWriteService;
+// Feature contracts that callers look for both in TubeContracts.Inspection and in its Features namespaces.
+global using IShapeData = TubeContracts.Inspection.Features.Measurement.IShapeData;
+global using IMeasurementData = TubeContracts.Inspection.Features.Measurement.IMeasurementData;
+global using IReticleData = TubeContracts.Inspection.Features.Measurement.IReticleData;
+global using IMetaData = TubeContracts.Inspection.Features.Measurement.IMetaData;
+global using IIconBasedMeasurementResult = TubeContracts.Inspection.Features.Measurement.IIconBasedMeasurementResult;
+global using IDeltaEZoneData = TubeContracts.Inspection.Features.DeltaE.IDeltaEZoneData;
+global using IBarcodeZoneData = TubeContracts.Inspection.Features.Barcode.IBarcodeZoneData;
+global using INumberRecognitionZoneData = TubeContracts.Inspection.Features.OCR.INumberRecognitionZoneData;
+global using IRepeatSettings = JalbeNix.ServiceRegistry.IRepeatSettings;
+// One licence contract, in Brilato.Licensing (011); most callers name only JalbeNix.ServiceRegistry.
+global using Brilato.Licensing.Extensions;
+global using CommandLineParser = AuxiliaryFunctions.CommandLineParser;
