@@ -177,7 +177,7 @@ namespace TubeScan.Tests
                 dispatcher = Dispatcher.CurrentDispatcher;
                 ready.Set();
                 Dispatcher.Run();
-            });
+            }) { IsBackground = true };
             ui.Start();
             Assert.True(ready.Wait(5000));
             int port = FreePort();
@@ -205,8 +205,33 @@ namespace TubeScan.Tests
                 server.Stop();
                 command.Dispose();
                 dispatcher.InvokeShutdown();
-                ui.Join(5000);
                 ServiceExtensions.Settings.Remove(settings);
+            }
+        }
+
+        [Fact]
+        public void ProgramStartsTheServerFromItsConfigFile()
+        {
+            int port = FreePort();
+            string exe = typeof(TubeScan.Program).Assembly.Location;
+            string config = Path.GetTempFileName();
+            File.WriteAllText(config, "<configuration><appSettings><add key=\"TelnetAddress\" value=\"127.0.0.1\" /><add key=\"TelnetPort\" value=\"" + port + "\" /></appSettings></configuration>");
+            // a domain of its own, where TubeScan.exe is the entry assembly that version reports
+            var domain = AppDomain.CreateDomain("TubeScan", null, new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(exe), ConfigurationFile = config });
+            try
+            {
+                Assert.Equal(0, domain.ExecuteAssembly(exe, new string[0]));
+                using (var peer = new Peer(port))
+                {
+                    peer.ReadUntil("TubeScan Telnet\r\n> ");
+                    peer.Send("version\r\n");
+                    Assert.Contains("\r\nProduct: TubeScan\r\n", peer.ReadUntil("> "));
+                }
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                File.Delete(config);
             }
         }
 

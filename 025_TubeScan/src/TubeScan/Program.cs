@@ -1,5 +1,7 @@
 using System;
+using System.Configuration;
 using System.Linq;
+using System.Net;
 using AuxiliaryFunctions.CommandLineParser;
 using Brilato.Core.Services.SerialNumbers;
 using JalbeNix.CameraStatus;
@@ -7,6 +9,8 @@ using JalbeNix.CameraStatus.Configuration;
 using JalbeNix.Vision.Services;
 using JalbeNix.ServiceRegistry;
 using JalbeNix.ServiceRegistry.NullServices;
+using JalbeNix.TelnetCommandServer;
+using JalbeNix.TelnetCommandServer.Commands;
 
 namespace TubeScan
 {
@@ -24,6 +28,7 @@ namespace TubeScan
             Arguments.Instance.EvaluateArguments(args);
             CreateServices();
             ServiceExtensions.InitializeAll();
+            StartCommandServer(ConfigurationManager.AppSettings["TelnetAddress"]);
             return 0;
         }
 
@@ -51,6 +56,19 @@ namespace TubeScan
             {
                 log.Info("No WPF here, so no camera status window: {0}", e.Message);
             }
+        }
+
+        /// <summary>
+        /// Starts the telnet command server where the config file names an address, with the commands
+        /// nothing else creates; the settings command runs its calls on this thread.
+        /// </summary>
+        private static void StartCommandServer(string address)
+        {
+            if (address == null) return;
+            new SettingsCommand();
+            new LicenseCommand();
+            var settings = ConfigurationManager.AppSettings;
+            CommandServer.Start(IPAddress.Parse(address), int.Parse(settings["TelnetPort"]), true, settings["TelnetLogin"], settings["TelnetPassword"]);
         }
 
         /// <summary>
