@@ -47,7 +47,7 @@ namespace JalbeNix.TelnetCommandServer.Commands
                                     permanent.Add(type.ToString());
                                     break;
                                 case LicenseType.SemiTemporary:
-                                    permanent.Add($"{type}: " + now.AddDays(licenses.LicenseFeatureDaysAvailable(type)).ToString("d"));
+                                    test.Add($"{type}: " + now.AddDays(licenses.LicenseFeatureDaysAvailable(type)).ToString("d"));
                                     break;
                             }
                         }
