@@ -28,6 +28,10 @@ namespace TubeScan
             Arguments.Instance.EvaluateArguments(args);
             CreateServices();
             ServiceExtensions.InitializeAll();
+            if (ServiceExtensions.Services[ServiceType.SignalConfigurator] is JalbeNix.Signaling.Settings.SignalConfigurator { Initialized: true } signalConfigurator)
+            {
+                signalConfigurator.ReconfigureOutputs();
+            }
             StartCommandServer(ConfigurationManager.AppSettings["TelnetAddress"]);
             return 0;
         }
@@ -49,6 +53,12 @@ namespace TubeScan
             new CameraStatusSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
+            // Signal outputs: the I/O board, the signal queue and its settings, the output, its configurator.
+            new JalbeNix.Controller.IOControlService();
+            new JalbeNix.Signaling.Queue.SignalQueue();
+            new JalbeNix.Signaling.Settings.SignalQueueSettings();
+            new JalbeNix.Signaling.IO.SignalOutputContext();
+            new JalbeNix.Signaling.Settings.SignalConfigurator();
             try
             {
                 CreateWindowServices();
