@@ -32,6 +32,9 @@ namespace TubeScan
             {
                 signalConfigurator.ReconfigureOutputs();
             }
+            var extensions = new Brilato.Core.ExtensionManager.ExtensionManager(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Extensions"));
+            extensions.OnError += (e, message) => log.Error(e, message);
+            extensions.Initialize();
             StartCommandServer(ConfigurationManager.AppSettings["TelnetAddress"]);
             return 0;
         }
@@ -50,7 +53,12 @@ namespace TubeScan
             new JalbeNix.CameraLogic.NullCameraInfoService();
             // Loads and saves the registered settings when the storage service raises its events.
             new Brilato.Core.Services.SettingsService();
+            // The roll map follows the roll the storage service loads; orders come from the orders folder.
+            new TubeRecorder.DefectFileService();
+            new TubeRecorder.BookmarksService();
+            new TubeSystem.Workflow.OrderManagementService();
             new CameraStatusSettings().Register();
+            new Brilato.Core.ExtensionManager.ExtensionSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
             // Signal outputs: the I/O board, the signal queue and its settings, the output, its configurator.
