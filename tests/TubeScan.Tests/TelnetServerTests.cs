@@ -235,6 +235,42 @@ namespace TubeScan.Tests
             }
         }
 
+        [Fact]
+        public void LicenseShowsNoFeaturesWithoutALicence()
+        {
+            var licence = new Unlicensed();
+            ServiceExtensions.Services.Register(licence);
+            var command = new LicenseCommand();
+            int port = FreePort();
+            var server = CommandServer.Start(IPAddress.Loopback, port, false);
+            try
+            {
+                using (var peer = new Peer(port))
+                {
+                    peer.ReadUntil("> ");
+                    peer.Send("license features\r\nlicense customer\r\n");
+                    Assert.Equal("\r\nPermanentLicenses:\r\n> ", peer.ReadUntil("> "));
+                    Assert.Equal("\r\nCustomer:\r\n> ", peer.ReadUntil("> "));
+                }
+            }
+            finally
+            {
+                server.Stop();
+                command.Dispose();
+                ServiceExtensions.Services.Unregister(licence);
+            }
+        }
+
+        /// <summary>the licence service as it stands with no licence file</summary>
+        private class Unlicensed : Brilato.Licensing.LicenseServiceImpl, IService
+        {
+            public Unlicensed() : base(Brilato.Licensing.LicenseFactory.ReadLicense(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".lic")))
+            {
+            }
+
+            public ServiceType ServiceType => ServiceType.License;
+        }
+
         private class MarkerSettings : ISettings
         {
             private int[] offsets = { 1, 2 };
