@@ -209,8 +209,8 @@ namespace Brilato.Core.Services
         private static void LoadSetting(IStorage ld, ISettings setting, StoreIn storeAs)
         {
             Object obj = ld.Load(setting.GetType());
-            // With no file yet, the setting keeps its values. A splitable setting takes only its
-            // user part from the job; other settings take every member the file stores.
+            // With no file yet, the setting keeps its values. A splitable setting takes its user
+            // part from the job and the rest from the system; others take every stored member.
             if (obj != null && setting is IAssignableSetting assignable)
             {
                 assignable.AssignAs(obj, storeAs);
@@ -220,7 +220,7 @@ namespace Brilato.Core.Services
                 if (storeAs == StoreIn.Options && setting.IsSplitable())
                     setting.AssignUser(loaded);
                 else
-                    JalbeNix.Serialization.Xml.XmlFormat.CopyMembers(loaded, setting);
+                    JalbeNix.Serialization.Xml.XmlFormat.CopyMembers(loaded, setting, setting.IsSplitable());
             }
         }
 

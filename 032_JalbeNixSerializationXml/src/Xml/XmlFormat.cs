@@ -95,11 +95,12 @@ namespace JalbeNix.Serialization.Xml
         }
 
         /// <summary>
-        /// Copies the members the format stores from source onto target (of the same type).
+        /// Copies the members the format stores from source onto target (of the same type),
+        /// without the [StoreAsUser] ones if systemOnly.
         /// </summary>
-        internal static void CopyMembers(object source, object target)
+        internal static void CopyMembers(object source, object target, bool systemOnly)
         {
-            foreach (var member in GetMembers(target.GetType()))
+            foreach (var member in GetMembers(target.GetType()).Where(m => !(systemOnly && m.IsUser)))
             {
                 member.Set(target, member.Get(source));
             }
