@@ -5,8 +5,7 @@ using System.Diagnostics;
 using System.Windows.Threading;
 using Automation.BDaq;
 using NLog;
-using JalbeNix.AuxiliaryFunctions.Extensions;
-using TubeSystem.Dispositions;
+using AuxiliaryFunctions.Extensions;
 using JalbeNix.ServiceRegistry;
 using JalbeNix.Serialization.Xml;
 using JalbeNix.Signaling.Interface;
@@ -15,8 +14,6 @@ using TubeContracts;
 using TubeContracts.Configuration;
 using TubeContracts.Hardware;
 using TubeContracts.Inspection;
-using TubeContracts.Visualizations;
-using TubeSystem.Utilities;
 using TubeWpfControls;
 using TubeRecorder;
 

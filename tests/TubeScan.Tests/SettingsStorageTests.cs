@@ -28,7 +28,8 @@ namespace TubeScan.Tests
 
         private string[] XmlFiles(string folder)
         {
-            var names = Array.FindAll(Array.ConvertAll(Directory.GetFiles(File(folder), "*.xml"), Path.GetFileName), n => n.EndsWith("Part.xml"));
+            // Only this test's parts: the start registers settings of its own in the same registry.
+            var names = Array.ConvertAll(Directory.GetFiles(File(folder), "*Part.xml"), Path.GetFileName);
             Array.Sort(names);
             return names;
         }
@@ -128,7 +129,6 @@ namespace TubeScan.Tests
                     part.Register();
                 }
                 storage.Save();
-                // Settings other tests left registered are saved too; only these three are looked at.
                 Assert.Equal(new[] { "BothPart.xml", "SystemPart.xml" }, XmlFiles("system"));
                 Assert.Equal(new[] { "BothPart.xml", "JobPart.xml" }, XmlFiles("job"));
 
