@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reflection;
 using TubeContracts.Configuration;
 using TubeContracts.IO;
-using TubeSystem.Objects.Storage;
 using System.IO;
 
 namespace Brilato.Core.Services

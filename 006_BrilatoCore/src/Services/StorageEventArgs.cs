@@ -91,7 +91,7 @@ namespace Brilato.Core.Services
         /// The base constructor runs first, so Directory would fall back to the assembly directory
         /// if the creation below fails.
         /// </summary>
-        public RollStorageEventArgs(RollTicket rollTicket) : base(rollTicket.AbsoluteDirectory, rollTicket.ArticleID, StoreIn.Roll)
+        public RollStorageEventArgs(IRollTicket rollTicket) : base(rollTicket.AbsoluteDirectory, rollTicket.ArticleID, StoreIn.Roll)
         {
             // A failure to create the folder is only logged; construction still succeeds.
             try
@@ -135,7 +135,7 @@ namespace Brilato.Core.Services
 
         private static Logger log = LogManager.GetCurrentClassLogger();
 
-        private RollTicket rollTicket;
+        private IRollTicket rollTicket;
     }
 
     #endregion

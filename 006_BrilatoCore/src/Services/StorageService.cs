@@ -10,8 +10,7 @@ using TubeContracts.IO;
 using TubeContracts.QLink;
 using TubeResources;
 using TubeSystem.Objects.Orders;
-using TubeSystem.Objects.Storage;
-using TubeSystem.Workflow.AssignedPositions;
+using IRollTicket = TubeSystem.Objects.Orders.IRollTicket;
 using TubeSystem.Workflow.NetCounters;
 using static JalbeNix.ServiceRegistry.ServiceExtensions;
 
