@@ -24,10 +24,11 @@ namespace TubeScan.Tests
         public void StartRegistersAndInitializesTheServices()
         {
             var main = typeof(TubeScan.Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            main.Invoke(null, new object[] { new string[0] });
+            main.Invoke(null, new object[] { new[] { "/NoSplash" } });
 
             Assert.True(ServiceExtensions.Services.Initialized);
             Assert.IsType<NullWasteRemovalDetection>(ServiceExtensions.Services[ServiceType.WasteRemoval]);
+            Assert.IsType<JalbeNix.WaitScreen.WaitScreenService>(ServiceExtensions.Services[ServiceType.WaitScreens]);
         }
 
         [Fact]

@@ -8,7 +8,7 @@ namespace TubeScan.Tests
         public void ProgramRunsToTheEnd()
         {
             var main = typeof(TubeScan.Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            Assert.Equal(0, main.Invoke(null, new object[] { new string[0] }));
+            Assert.Equal(0, main.Invoke(null, new object[] { new[] { "/NoSplash" } }));
         }
     }
 }

@@ -26,6 +26,9 @@ namespace TubeScan
         /// </summary>
         private static void CreateServices()
         {
+            // The splash comes first, so it shows while the rest starts (/NoSplash: none).
+            new JalbeNix.WaitScreen.WaitScreenService("TubeScan");
+            new PerformanceMonitoring.PerformanceMonitoringService();
             new NullInspectionService();
             new NullWasteRemovalDetection();
             new NullEnhancedZoneInspectionService();
