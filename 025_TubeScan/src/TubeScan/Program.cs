@@ -24,6 +24,14 @@ namespace TubeScan
             Arguments.Instance.EvaluateArguments(args);
             CreateServices();
             ServiceExtensions.InitializeAll();
+            if (Arguments.Instance["InstallPerformanceCounters"].IsSet)
+            {
+                // Started (elevated) by PerformanceMonitoringService: re-create the counter
+                // category from the loaded settings, then end.
+                var counters = new PerformanceMonitoring.MeasureCreation();
+                counters.Uninstall();
+                counters.Install();
+            }
             return 0;
         }
 
@@ -35,7 +43,12 @@ namespace TubeScan
         {
             // The splash comes first, so it shows while the rest starts (/NoSplash: none).
             new JalbeNix.WaitScreen.WaitScreenService("TubeScan");
-            new PerformanceMonitoring.PerformanceMonitoringService();
+            new PerformanceMonitoring.PerformanceMonitoringSettings().Register();
+            // The counter installation run must not start another one.
+            if (Arguments.Instance["InstallPerformanceCounters"].IsSet)
+                new PerformanceMonitoring.NullPerformanceMonitoringService();
+            else
+                new PerformanceMonitoring.PerformanceMonitoringService();
             new NullInspectionService();
             new NullWasteRemovalDetection();
             new NullEnhancedZoneInspectionService();
