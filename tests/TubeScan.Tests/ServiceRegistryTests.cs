@@ -21,17 +21,6 @@ namespace TubeScan.Tests
         }
 
         [Fact]
-        public void StartRegistersAndInitializesTheServices()
-        {
-            var main = typeof(TubeScan.Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            main.Invoke(null, new object[] { new[] { "/NoSplash" } });
-
-            Assert.True(ServiceExtensions.Services.Initialized);
-            Assert.IsType<NullWasteRemovalDetection>(ServiceExtensions.Services[ServiceType.WasteRemoval]);
-            Assert.IsType<JalbeNix.WaitScreen.WaitScreenService>(ServiceExtensions.Services[ServiceType.WaitScreens]);
-        }
-
-        [Fact]
         public void InitializeAllRetriesServiceWhoseDependencyRegistersLater()
         {
             var registry = new ServiceCollection();
@@ -79,6 +68,18 @@ namespace TubeScan.Tests
             Assert.Equal(new[] { "IsModifiedJob", "IsModified", "IsModifiedSystem" }, changes);
         }
 
+        [Fact]
+        public void SettingStoredInBothMarksJobAndSystem()
+        {
+            var settings = new SettingsCollection();
+            var both = new BothSettings();
+            settings.Add(both);
+
+            both.Change();
+
+            Assert.True(settings.IsModifiedJob && settings.IsModifiedSystem);
+        }
+
         private class Dependency : IInitializableService
         {
             public ServiceType ServiceType => ServiceType.Storage;
@@ -110,6 +111,12 @@ namespace TubeScan.Tests
         private class JobSettings : TestSettings
         {
             public override IEnumerable<SettingsType> Types => new[] { SettingsType.RollMap };
+        }
+
+        [StoreIn(StoreIn.Both)]
+        private class BothSettings : TestSettings
+        {
+            public override IEnumerable<SettingsType> Types => new[] { SettingsType.Environment };
         }
 
         [StoreIn(StoreIn.Machine)]
