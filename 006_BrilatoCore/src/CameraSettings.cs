@@ -2,7 +2,6 @@ using System;
 using TubeContracts.Configuration;
 using TubeContracts.IO;
 using TubeContracts.Pattern;
-using TubeUtilities.Extensions;
 using AuxiliaryFunctions;
 using System.ComponentModel;
 using System.Threading;

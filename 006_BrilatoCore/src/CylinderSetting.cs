@@ -1,4 +1,3 @@
-using Controller;
 using AuxiliaryFunctions;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;

@@ -532,10 +532,10 @@ namespace Brilato.Core
       // Each lookup uses "as", so a missing or mistyped entry leaves its field null and
       // Initialized stays false. Until then the license check in the target view setters is
       // skipped, and InspectionEnabled and StripedBitmapRingBufferLines would throw.
-      m_inspectionService = Services[ServiceType.InspectionService] as IInspectionService;
+      m_inspectionService = ServiceExtensions.Services[ServiceType.InspectionService] as IInspectionService;
       m_zoneProcessingSettings = Settings[SettingsType.ZoneProcessingSettings] as ZoneProcessingSettings;
       m_inspectionSettings = Settings[SettingsType.InspectionSettings] as IInspectionSettings;
-      m_LicenseService = Services[ServiceType.LicenseService] as ILicenseService;
+      m_LicenseService = ServiceExtensions.Services[ServiceType.LicenseService] as ILicenseService;
       m_IOControlSettings = Settings[SettingsType.IOControlSettings] as IIOControlSettings;
     }
 

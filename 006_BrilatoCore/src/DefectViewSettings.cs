@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Xml.Serialization;
 using AuxiliaryFunctions;
-using AuxiliaryFunctions.Reflection;
 using JalbeNix.ServiceRegistry;
 using TubeContracts.Configuration;
 using TubeContracts.IO;

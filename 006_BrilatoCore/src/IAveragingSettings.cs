@@ -1,3 +1,4 @@
+using JalbeNix.ServiceRegistry;
 using System.ComponentModel;
 using System.Drawing;
 using JalbeNix.Serialization.Xml;

@@ -8,6 +8,8 @@ namespace Brilato.Core
     /// </summary>
     public interface IWebViewingSettings : INotifyPropertyChanged
     {
+        string SelectedSettingsKey { get; set; }
+
         bool InvertEncoderDirection { get; set; }
 
         bool MirrorLeftRight { get; set; }

@@ -1,16 +1,11 @@
 using AuxiliaryFunctions;
 using AuxiliaryFunctions.Configuration;
-using AuxiliaryFunctions.InitializerStrategies;
-using AuxiliaryFunctions.Initializers;
 using AuxiliaryFunctions.Interop;
-using AuxiliaryInspection;
 using Newtonsoft.Json;
 using Brilato.Core;
-using Brilato.Core.Configuration;
 using Brilato.Licensing;
 using JalbeNix.Serialization.Xml;
 using JalbeNix.ServiceRegistry;
-using JalbeNix.Utilities.Images;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,10 +1,6 @@
 using AuxiliaryFunctions;
-using Brilato.Core.Controller;
 using Brilato.Core.SystemSettings;
-using Brilato.Core.Util;
 using Brilato.Licensing;
-using BrilatoControls;
-using BrilatoCore.Helper;
 using JalbeNix.ServiceRegistry;
 using JalbeNix.Serialization.Xml;
 using System.Collections.Generic;

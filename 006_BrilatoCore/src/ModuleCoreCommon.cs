@@ -4,36 +4,16 @@ using System.Drawing;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Xml.Serialization;
-using ImageUI;
-using ImageUI.Geometry;
-using ImagingCore.Extensions;
-using ImagingCore.Models;
 using Native;
-using Brilato.Core.Converter;
-using Brilato.Core.Converter.Extensions;
-using Brilato.Core.Converter.Lanes;
-using Brilato.Core.Converter.Post;
-using Brilato.Core.DistanceMonitoring;
-using Brilato.Core.Extensions;
-using Brilato.Core.Helpers.TubeTraverse;
 using Brilato.Core.ImageProcessing;
 using JalbeNix.ServiceRegistry;
-using JalbeNix.TubeServices.TubeBitChipsetAdapter;
 using TubeContracts;
-using TubeContracts.Application;
-using TubeContracts.Core;
 using TubeContracts.Configuration;
-using TubeContracts.Configuration.Append;
-using TubeContracts.Configuration.Core;
 using TubeContracts.Configuration.Inspection;
 using TubeContracts.Inspection;
 using TubeContracts.Inspection.Buffers;
 using TubeContracts.Inspection.Features;
-using TubeContracts.Inspection.Storage;
-using TubeContracts.LiveConfiguration;
-using TubeRecorder;
 using TubeHardware;
-using TubeHardware.Extension;
 
 namespace Brilato.Core {
   /// <summary>

@@ -21,7 +21,7 @@ namespace Brilato.Core
         private const double DigitalGainDefault = 0.0;
         private const char ListSeparator = ';';
 
-		public SettingsType[] Types => new[] { SettingsType.TubeScanMode };
+		public System.Collections.Generic.IEnumerable<SettingsType> Types => new[] { SettingsType.TubeScanMode };
 
 		/// <summary>
 		/// This is a quarter of the stripe encoder resolution. Example: 0.1 mm gives 0.025 mm.

@@ -1,3 +1,4 @@
+using JalbeNix.ServiceRegistry;
 using AuxiliaryFunctions;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -40,7 +40,7 @@ namespace Brilato.Core {
       }
       m_HardwareSettings = Settings[SettingsType.Hardware] as HardwareSettings;
       m_WebViewingSettings = Settings[SettingsType.WebViewing] as IWebViewingSettings;
-      m_SerialNumberService = Services[ServiceType.SerialNumber] as ISerialNumberService;
+      m_SerialNumberService = ServiceExtensions.Services[ServiceType.SerialNumber] as ISerialNumberService;
 
       // Size and sequence are derived only after all dependencies exist, since both read hardware
       // and viewing settings.
@@ -341,7 +341,7 @@ namespace Brilato.Core {
     /// </summary>
     private HardwareSettings m_HardwareSettings = Settings[SettingsType.Hardware] as HardwareSettings;
     private IWebViewingSettings m_WebViewingSettings = Settings[SettingsType.WebViewing] as IWebViewingSettings;
-    private ISerialNumberService m_SerialNumberService = Services[ServiceType.SerialNumber] as ISerialNumberService;
+    private ISerialNumberService m_SerialNumberService = ServiceExtensions.Services[ServiceType.SerialNumber] as ISerialNumberService;
     void OnHardwareSettingsChanged(object sender, PropertyChangedEventArgs e) {
       switch (e.PropertyName) {
         case nameof(HardwareSettings.CameraSerialNumbers):

@@ -26,7 +26,7 @@ namespace Brilato.Core
                 WebViewingSystemSettings obsolete = nqSafeSerializationWrapper.DeserializeFromFileOrDefault<WebViewingSystemSettings>(Directories.PathConfig, "WebViewingSystemSettings.xml", 1);
                 if (obsolete != null)
                 {
-                    WebViewingSettings webViewingSettings = Settings[SettingsType.WebViewing] as WebViewingSettings;
+                    WebViewingSettings webViewingSettings = JalbeNix.ServiceRegistry.ServiceExtensions.Settings[SettingsType.WebViewing] as WebViewingSettings;
                     if (webViewingSettings != null)
                     {
                         // Marks the settings to be stored system-wide before the old values are

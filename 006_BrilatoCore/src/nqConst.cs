@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using TubeResources.Localization;
 
 namespace Brilato.Core
 {
@@ -90,6 +89,7 @@ namespace Brilato.Core
         public const int MinimizedWindowIconWidth = 128;
         public const int MinimizedWindowIconHeight = 64;
         public const int MinimizedWindowIconDistance = 15;
+        public const int MinimizedWindowIconTop = 0;
 
         /// <summary>
         /// LocationIndex of Strobe window within stack of minimized windows.

@@ -1,4 +1,4 @@
-using Brilato.Core.Native;
+using Native;
 using System.Drawing;
 
 namespace Brilato.Core

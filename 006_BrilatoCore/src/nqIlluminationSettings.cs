@@ -5,11 +5,7 @@ using AuxiliaryFunctions;
 using TubeContracts;
 using TubeContracts.Configuration;
 using System.IO;
-using TubeWpfControls.Configuration;
 using System.Xml.Serialization;
-using Brilato.Core.RollMap;
-using AuxiliaryFunctions.WPF;
-using Brilato.ThreadedUI;
 
 namespace Brilato.Core
 {

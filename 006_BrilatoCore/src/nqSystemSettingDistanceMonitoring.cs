@@ -37,7 +37,7 @@ namespace Brilato.Core
 
     public event PropertyChangedEventHandler PropertyChanged = (a, b) => { };
 
-    public SettingsType[] Types
+    public System.Collections.Generic.IEnumerable<SettingsType> Types
     {
       get { return new SettingsType[] { SettingsType.Mechanics }; }
 

@@ -1,4 +1,3 @@
-using Brilato.Core.RollMap;
 using JalbeNix.ServiceRegistry;
 using System;
 using System.ComponentModel;
@@ -6,8 +5,6 @@ using System.Windows.Forms;
 using System.Xml.Serialization;
 using AuxiliaryFunctions;
 using TubeContracts.Configuration;
-using AuxiliaryFunctions.WPF;
-using Brilato.ThreadedUI;
 
 namespace Brilato.Core
 {

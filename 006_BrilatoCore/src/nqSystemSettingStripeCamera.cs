@@ -1,9 +1,6 @@
-using TubeVision.Common.Constants;
 using JalbeNix.ServiceRegistry.ServiceContracts;
 using AuxiliaryFunctions;
 using System.Windows;
-using TubeVision.Stripe.Visualisation.NecaLightProviders;
-using TubeVision.Common.Interfaces;
 namespace Brilato.Core
 {
     /// <summary>

@@ -1,4 +1,3 @@
-using Brilato.DataContracts.SystemSetup;
 using System;
 
 namespace Brilato.Core

@@ -1,5 +1,4 @@
 using AuxiliaryFunctions;
-using Brilato.DataContracts.SystemSetup;
 using System;
 using System.ComponentModel;
 using System.Drawing;

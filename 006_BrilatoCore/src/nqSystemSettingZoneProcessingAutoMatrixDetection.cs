@@ -1,11 +1,8 @@
 using TubeContracts.Configuration;
 using TubeContracts.Enums;
-using TubeVision.Common.Constants;
 using Brilato.Core;
-using TubeVision.Common.Utilities;
 using AuxiliaryFunctions;
 using System.Xml.Serialization;
-using TubeContracts.Messages.Intralogistic;
 
 namespace Brilato.Core
 {

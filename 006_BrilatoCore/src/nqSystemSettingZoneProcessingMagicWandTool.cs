@@ -1,6 +1,4 @@
 using TubeContracts.Configuration;
-using TubeVision.Common.Constants;
-using TubeVision.Common.Utilities;
 using AuxiliaryFunctions;
 
 namespace Brilato.Core

@@ -1,4 +1,3 @@
-using JalbeNix.DefectImages;
 using System;
 using System.ComponentModel;
 using System.Threading;

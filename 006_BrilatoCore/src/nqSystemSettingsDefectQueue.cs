@@ -1,11 +1,7 @@
-using TubeVision.Common.Constants;
-using TubeVision.Common.Utilities;
 using AuxiliaryFunctions;
 using System.Xml.Serialization;
 using JalbeNix.ServiceRegistry.ServiceContracts;
 using TubeContracts.Configuration;
-using TubeContracts.DefectFeedback;
-using TubeContracts.Visualisation;
 
 namespace Brilato.Core
 {

@@ -130,9 +130,9 @@ namespace Brilato.Core
             return newPosition;
         }
 
-		private static Brilato.Core.SystemSettings.TraversingCameraCalibrationPositions TraversingCameraCalibrationPositions
+		private static Brilato.Core.InspectionConfig.TraversingCameraCalibrationPositions TraversingCameraCalibrationPositions
 		{
-			get => JalbeNix.ServiceRegistry.ServiceExtensions.Settings[JalbeNix.ServiceRegistry.SettingsType.nqBLSX502TraversingCameraCalibrationPositions] as Brilato.Core.SystemSettings.TraversingCameraCalibrationPositions;
+			get => JalbeNix.ServiceRegistry.ServiceExtensions.Settings[JalbeNix.ServiceRegistry.SettingsType.nqBLSX502TraversingCameraCalibrationPositions] as Brilato.Core.InspectionConfig.TraversingCameraCalibrationPositions;
 		}
 	}
 }

@@ -22,5 +22,16 @@ namespace AuxiliaryFunctions
                 property.SetValue(target, sourceProperty.GetValue(source));
             }
         }
+
+        /// <summary>
+        /// Copies the one public property of that name from source to target.
+        /// </summary>
+        public static void AssignProperty(object source, object target, string propertyName)
+        {
+            var sourceProperty = source.GetType().GetProperty(propertyName);
+            var targetProperty = target.GetType().GetProperty(propertyName);
+            if (sourceProperty?.GetGetMethod() != null && targetProperty?.GetSetMethod() != null)
+                targetProperty.SetValue(target, sourceProperty.GetValue(source));
+        }
     }
 }

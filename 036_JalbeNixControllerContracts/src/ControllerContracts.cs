@@ -5,6 +5,14 @@ namespace JalbeNix.Controller.Contracts
     /// </summary>
     public interface ITimingsCalculator
     {
+        /// <summary>The flash delay the controller accepts nearest to the given microseconds.</summary>
+        System.TimeSpan GetValidFlashDelay(int microns);
+
+        /// <summary>The flash duration the controller accepts for the given microseconds.</summary>
+        System.TimeSpan GetValidInputDurations(int microns);
+
+        /// <summary>The flash duration step nearest to the given microseconds.</summary>
+        System.TimeSpan GetNearestFlashDuration(int microns);
     }
 
     /// <summary>

@@ -7,7 +7,6 @@ using JalbeNix.ServiceRegistry;
 using TubeContracts;
 using TubeContracts.Configuration;
 using TubeContracts.IO;
-using TubeContracts.Visualization;
 
 namespace Brilato.Core.InspectionConfig
 {

@@ -6,7 +6,6 @@ using JalbeNix.Serialization;
 using JalbeNix.ServiceRegistry;
 
 using TubeContracts;
-using TubeContracts.Visualization;
 using TubeContracts.IO;
 using TubeContracts.Configuration;
 using TubeContracts.Infrastructure;

@@ -4,13 +4,11 @@ using System.ComponentModel;
 using System.Linq;
 using System.Xml.Serialization;
 using AuxiliaryFunctions;
-using Brilato.Contracts.Helpers;
 using Brilato.Core.SystemSettings;
 using JalbeNix.ServiceRegistry;
 using TubeContracts.Configuration;
 using TubeContracts.Infrastructure;
 using TubeContracts.IO;
-using TubeContracts.Path;
 using static JalbeNix.ServiceRegistry.ServiceExtensions;
 
 namespace Brilato.Core.InspectionConfig

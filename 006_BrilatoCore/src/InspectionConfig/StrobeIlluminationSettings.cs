@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Brilato.Core.ImageAcquisition;
 using JalbeNix.ServiceRegistry;
 using TubeContracts.Configuration;
 using TubeContracts.Infrastructure;

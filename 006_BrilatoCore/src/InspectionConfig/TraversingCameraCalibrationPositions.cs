@@ -1,6 +1,5 @@
 using Brilato.Core.InspectionConfig;
 using JalbeNix.ServiceRegistry;
-using JalbeNix.ServiceRegistry.Configuration;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -10,7 +10,7 @@ namespace Brilato.Core.InspectionConfig
     /// <summary>
     /// Implementation of IWebViewingSettings;
     /// </summary>
-    [TubeContracts.IO.StoreIn(TubeContracts.IO.StoreIn.SystemDatabase)]
+    [JalbeNix.ServiceRegistry.StoreIn(TubeContracts.IO.StoreIn.SystemDatabase)]
     public class WebViewingSettings : nqWebViewingSettings, IWebViewingSettings, ICloneable
     {
         /// <summary>

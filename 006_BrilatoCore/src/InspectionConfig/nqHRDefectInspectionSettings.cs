@@ -3,8 +3,6 @@ namespace Brilato.Core.InspectionConfig
     using System;
     using System.Xml.Serialization;
     using JalbeNix.ServiceRegistry;
-    using JalbeNix.ServiceRegistry.Attributes;
-    using JalbeNix.ServiceRegistry.PlatformData;
     using AuxiliaryFunctions;
     using TubeContracts.Configuration;
     using TubeContracts.Configuration.Inspection;

@@ -2,7 +2,6 @@ using System;
 using System.Xml.Serialization;
 using AuxiliaryFunctions;
 using JalbeNix.Controller.Contracts;
-using JalbeNix.Controller.Timing;
 using JalbeNix.ServiceRegistry;
 using TubeContracts.Configuration;
 using TubeContracts.Hardware;

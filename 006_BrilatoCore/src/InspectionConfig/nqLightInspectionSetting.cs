@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using TubeContracts.Configuration;
 using TubeContracts.Hardware;
 using TubeContracts.Infrastructure;
-using TubeContracts.Vision.Inspection;
 
 namespace Brilato.Core.InspectionConfig
 {

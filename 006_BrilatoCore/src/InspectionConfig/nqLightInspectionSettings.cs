@@ -2,7 +2,6 @@ using System.Xml.Serialization;
 using TubeContracts.Infrastructure;
 using TubeContracts.Configuration;
 using TubeContracts.Hardware;
-using TubeContracts.Vision.Inspection;
 using System.Runtime.CompilerServices;
 
 namespace Brilato.Core.InspectionConfig

@@ -1,6 +1,5 @@
 using AuxiliaryFunctions;
 using AuxiliaryFunctions.Parameters;
-using Brilato.Core.Image;
 using Brilato.Core.SystemSettings;
 using JalbeNix.ServiceRegistry;
 using System;

@@ -74,5 +74,7 @@ namespace Brilato.Core.SystemSettings
         public int RelaysCount { get; set; }
 
         public bool HasMirror { get; set; }
+
+        public IOPins[] TenLaneIOPins { get; set; }
     }
 }

@@ -236,7 +236,7 @@ namespace Brilato.Core.SystemSettings
 		{
 			// Initialize may run more than once. Each call looks the service up again and
 			// re-applies the licence limits.
-			m_LicenseService = Services[ServiceType.Licensing] as ILicenseService;
+			m_LicenseService = ServiceExtensions.Services[ServiceType.Licensing] as ILicenseService;
 			if(Initialized)
 			{
 				// A flag can only be cleared here, never set. A stored true survives only while

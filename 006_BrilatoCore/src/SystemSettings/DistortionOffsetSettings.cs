@@ -245,11 +245,11 @@ namespace Brilato.Core.SystemSettings
                 return;
             }
 
-            m_SerialNumberService = ServiceRegistry.ServiceExtensions.Services[ServiceType.SerialNumberService] as ISerialNumberService;
-            m_StripeCameraSettings = ServiceRegistry.ServiceExtensions.Settings[SettingsType.StripeCameraSettings] as StripeCameraSettings;
-            m_HardwareSettings = ServiceRegistry.ServiceExtensions.Settings[SettingsType.HardwareSettings] as HardwareSettings;
-            m_WebViewingSetting = ServiceRegistry.ServiceExtensions.Settings[SettingsType.WebViewingSettings] as IWebViewingSettings;
-            m_ScanModeInspectionSettings = ServiceRegistry.ServiceExtensions.Settings[SettingsType.ScanModeInspectionSettings] as IScanModeInspectionSetting;
+            m_SerialNumberService = ServiceExtensions.Services[ServiceType.SerialNumberService] as ISerialNumberService;
+            m_StripeCameraSettings = ServiceExtensions.Settings[SettingsType.StripeCameraSettings] as StripeCameraSettings;
+            m_HardwareSettings = ServiceExtensions.Settings[SettingsType.HardwareSettings] as HardwareSettings;
+            m_WebViewingSetting = ServiceExtensions.Settings[SettingsType.WebViewingSettings] as IWebViewingSettings;
+            m_ScanModeInspectionSettings = ServiceExtensions.Settings[SettingsType.ScanModeInspectionSettings] as IScanModeInspectionSetting;
             // Handlers are attached only if every lookup succeeded. After a partial failure, a
             // later call retries the lookups.
             if (Initialized)

@@ -9,7 +9,7 @@ namespace Brilato.Core.SystemSettings
     public class EagleViewSyncLedsSettings : NotifyPropertyChanged, IInitializableSettings, ISyncLeds
     {
         public bool Initialized => true;
-        public SettingsType[] Types => new SettingsType[] { SettingsType.EagleViewSyncLeds };
+        public System.Collections.Generic.IEnumerable<SettingsType> Types => new SettingsType[] { SettingsType.EagleViewSyncLeds };
 
         #region SYNC LEDs
 

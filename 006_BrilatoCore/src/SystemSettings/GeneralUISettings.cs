@@ -12,6 +12,7 @@ namespace Brilato.Core.SystemSettings
     [StoreIn(StoreIn.Database)]
     public class GeneralUISettings : ISettings, INotifyPropertyChanged
     {
+        public System.Collections.Generic.IEnumerable<SettingsType> Types => Type;
         public SettingsType[] Type => new SettingsType[] { SettingsType.System_GeneralUISettings};
 
         /// <summary>

@@ -54,28 +54,28 @@ namespace Brilato.Core.SystemSettings
         /// Never null: the setter replaces null with an empty array, and UpdateAvailablePins always
         /// assigns a fresh array.
         /// </summary>
-        private JalbeNix.Controller.Contracts.IOPins[] m_AvailableLaneIOPins = Array.Empty<JalbeNix.Controller.Contracts.IOPins>();
+        private IOPins[] m_AvailableLaneIOPins = Array.Empty<IOPins>();
 
         /// <summary>
         /// Preferred order of pins for lane signals. Only pins the controller is equipped with are
         /// taken, so with 4 relays only those of the first 4 soldering-order pins that appear here
         /// are used, in this order.
         /// </summary>
-        private JalbeNix.Controller.Contracts.IOPins[] m_TenLanePinOrder = new[]
+        private IOPins[] m_TenLanePinOrder = new[]
                                                                                  {
-                                                                                     JalbeNix.Controller.Contracts.IOPins.Relay6,
-                                                                                     JalbeNix.Controller.Contracts.IOPins.Relay7,
-                                                                                     JalbeNix.Controller.Contracts.IOPins.Relay8,
-                                                                                     JalbeNix.Controller.Contracts.IOPins.Relay9,
-                                                                                     JalbeNix.Controller.Contracts.IOPins.Relay10,
-                                                                                     JalbeNix.Controller.Contracts.IOPins.Relay11,
-                                                                                     JalbeNix.Controller.Contracts.IOPins.Output2,
-                                                                                     JalbeNix.Controller.Contracts.IOPins.Output3,
-                                                                                     JalbeNix.Controller.Contracts.IOPins.Output1,
-                                                                                     JalbeNix.Controller.Contracts.IOPins.Output5
+                                                                                     IOPins.Relay6,
+                                                                                     IOPins.Relay7,
+                                                                                     IOPins.Relay8,
+                                                                                     IOPins.Relay9,
+                                                                                     IOPins.Relay10,
+                                                                                     IOPins.Relay11,
+                                                                                     IOPins.Output2,
+                                                                                     IOPins.Output3,
+                                                                                     IOPins.Output1,
+                                                                                     IOPins.Output5
                                                                                  };
 
-        private JalbeNix.Controller.Contracts.IOPins m_InspectionReadyOutput = JalbeNix.Controller.Contracts.IOPins.Undefined;
+        private IOPins m_InspectionReadyOutput = IOPins.Undefined;
 
         public IEnumerable<SettingsType> Types
         {
@@ -647,7 +647,7 @@ namespace Brilato.Core.SystemSettings
 
         [Description("Available IOPins on controller in Order according to TenLaneIOPins")]
         [XmlIgnore]
-        public JalbeNix.Controller.Contracts.IOPins[] AvailableLaneIOPins
+        public IOPins[] AvailableLaneIOPins
         {
             get => m_AvailableLaneIOPins;
             private set
@@ -674,21 +674,21 @@ namespace Brilato.Core.SystemSettings
 
                 if (value == null)
                 {
-                    value = Array.Empty<JalbeNix.Controller.Contracts.IOPins>();
+                    value = Array.Empty<IOPins>();
                 }
 
                 if (ArraysDifferent())
                 {
                     // A copy is stored so that callers cannot change the pin list through an array
                     // they still hold.
-                    m_AvailableLaneIOPins = (JalbeNix.Controller.Contracts.IOPins[])value.Clone();
+                    m_AvailableLaneIOPins = (IOPins[])value.Clone();
                     NotifyPropertyChange();
                 }
             }
         }
 
         [Description("Order of Pins for 10 Lane DefectFoundStrategy, only the equipped ones are taken from this order. See RelaysCount")]
-        public JalbeNix.Controller.Contracts.IOPins[] TenLanePinOrder
+        public IOPins[] TenLanePinOrder
         {
             get => m_TenLanePinOrder;
             set
@@ -697,13 +697,13 @@ namespace Brilato.Core.SystemSettings
                 // reason as in AvailableLaneIOPins.
                 if (value != null && !value.IsEqual(m_TenLanePinOrder))
                 {
-                    m_TenLanePinOrder = (JalbeNix.Controller.Contracts.IOPins[])value.Clone();
+                    m_TenLanePinOrder = (IOPins[])value.Clone();
                     NotifyPropertyChange();
                 }
             }
         }
 
-        public JalbeNix.Controller.Contracts.IOPins InspectionReadyOutput
+        public IOPins InspectionReadyOutput
         {
             get => m_InspectionReadyOutput;
             set
@@ -733,18 +733,18 @@ namespace Brilato.Core.SystemSettings
 
             if (numberOfPins <= 0)
             {
-                AvailableLaneIOPins = Array.Empty<JalbeNix.Controller.Contracts.IOPins>();
+                AvailableLaneIOPins = Array.Empty<IOPins>();
                 return;
             }
 
-            var hashSet = new HashSet<JalbeNix.Controller.Contracts.IOPins>();
+            var hashSet = new HashSet<IOPins>();
 
             for (var i = 0; i < numberOfPins; i++)
             {
                 hashSet.Add(HardwareSettings.s_SolderingOrder[i]);
             }
 
-            var pinList = new List<JalbeNix.Controller.Contracts.IOPins>(numberOfPins);
+            var pinList = new List<IOPins>(numberOfPins);
 
             // Select available IOPins in the order defined by TenLaneIOPins
             foreach (var pin in TenLanePinOrder)
@@ -764,25 +764,25 @@ namespace Brilato.Core.SystemSettings
             // Reserved for special functions, do not send out defect signal
             if (AlarmControlEnabled)
             {
-                pinList.Remove(JalbeNix.Controller.Contracts.IOPins.Output1);
+                pinList.Remove(IOPins.Output1);
             }
 
             // Reserved for special functions, only signal on defect not independent
             if (InspectionActiveControlEnabled)
             {
-                pinList.Remove(JalbeNix.Controller.Contracts.IOPins.Output5);
+                pinList.Remove(IOPins.Output5);
             }
 
             // Reserved for special functions, only signal on defect not independent
             if (RewinderControlForCurrentModeEnabled)
             {
-                pinList.Remove(JalbeNix.Controller.Contracts.IOPins.Output2);
-                pinList.Remove(JalbeNix.Controller.Contracts.IOPins.Output3);
+                pinList.Remove(IOPins.Output2);
+                pinList.Remove(IOPins.Output3);
             }
 
             // Removal happens after ordering, so the list can be shorter than numberOfPins.
             // InspectionReadyOutput changes do not trigger this method themselves.
-            if (InspectionReadyOutput != JalbeNix.Controller.Contracts.IOPins.Undefined)
+            if (InspectionReadyOutput != IOPins.Undefined)
             {
                 pinList.Remove(InspectionReadyOutput);
             }
@@ -797,7 +797,7 @@ namespace Brilato.Core.SystemSettings
         {
             foreach (var pin in AvailableLaneIOPins)
             {
-                if (pin == JalbeNix.Controller.Contracts.IOPins.Output5)
+                if (pin == IOPins.Output5)
                 {
                     return !InspectionActiveControlEnabled;
                 }
@@ -810,7 +810,7 @@ namespace Brilato.Core.SystemSettings
         {
             foreach (var pin in AvailableLaneIOPins)
             {
-                if (pin == JalbeNix.Controller.Contracts.IOPins.Output1)
+                if (pin == IOPins.Output1)
                 {
                     return true;
                 }
@@ -830,7 +830,7 @@ namespace Brilato.Core.SystemSettings
         /// </summary>
         private class IOControlSettingsClone : BaseSettingsClone, IIOControlSettings
         {
-            private JalbeNix.Controller.Contracts.IOPins[] m_availPins = Array.Empty<JalbeNix.Controller.Contracts.IOPins>();
+            private IOPins[] m_availPins = Array.Empty<IOPins>();
 
             public IOControlSettingsClone(IOControlSettings settings)
             {
@@ -838,6 +838,10 @@ namespace Brilato.Core.SystemSettings
             }
 
             public bool OutputSignalsEnabled { get; set; }
+
+            public bool DefectControlEnabled { get; set; }
+
+            public bool RewinderControlEnabled { get; set; }
 
             public bool DefectControlForCurrentModeEnabled { get; set; }
 
@@ -887,15 +891,15 @@ namespace Brilato.Core.SystemSettings
 
             public int SlowDownToggleCounter { get; set; }
 
-            public JalbeNix.Controller.Contracts.IOPins[] AvailableLaneIOPins
+            public IOPins[] AvailableLaneIOPins
             {
                 get => m_availPins;
                 // Copies the array. A null value throws here, unlike the owner's setter, which
                 // replaces null with an empty array.
-                set => m_availPins = (JalbeNix.Controller.Contracts.IOPins[])value.Clone();
+                set => m_availPins = (IOPins[])value.Clone();
             }
 
-            public JalbeNix.Controller.Contracts.IOPins InspectionReadyOutput { get; set; }
+            public IOPins InspectionReadyOutput { get; set; }
         }
     }
 }

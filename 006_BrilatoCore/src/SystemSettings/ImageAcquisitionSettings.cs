@@ -1,3 +1,4 @@
+using JalbeNix.ServiceRegistry;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,3 +1,4 @@
+using JalbeNix.ServiceRegistry;
 using System.Collections.Generic;
 using TubeContracts.Configuration;
 using TubeContracts.IO;

@@ -1,3 +1,4 @@
+using JalbeNix.ServiceRegistry;
 using System;
 using System.Xml.Serialization;
 using JalbeNix.ServiceRegistry.ServiceContracts;
@@ -10,6 +11,7 @@ namespace Brilato.Core.SystemSettings
     [StoreIn(StoreIn.UserProgramDataDirectory)]
     public class WasteRemovalDetectionSettings : ISettings
     {
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>
         /// When set to true the detection algorithm will perform a threshold measurement.
@@ -70,6 +72,7 @@ namespace Brilato.Core.SystemSettings
             }
         }
         /// <inheritdoc/>
+        public System.Collections.Generic.IEnumerable<SettingsType> Types => Type;
         public SettingsType[] Type { get { return new[] { SettingsType.QLinkWasteRemoval }; } }
 
         /// <inheritdoc/>

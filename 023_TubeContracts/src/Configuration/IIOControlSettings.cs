@@ -7,24 +7,6 @@ namespace TubeContracts.Configuration
   /// </summary>
   public interface IIOControlSettings : INotifyPropertyChanged
   {
-    int StripeHeight { get; set; }
-
-    int StripeAdjust { get; set; }
-
-    int DefectIO1 { get; set; }
-
-    int DefectIO2 { get; set; }
-
-    int DefectIOCount1 { get; set; }
-
-    int DefectIOCount2 { get; set; }
-
-    bool EncoderIsPresent { get; set; }
-
-    bool TriggerWhenStopped { get; set; }
-
-    bool InvertEncoderDirection { get; set; }
-
     bool OutputSignalsEnabled { get; }
 
     bool DefectControlEnabled { get; }

@@ -3,6 +3,8 @@ namespace TubeContracts.Configuration
     //for viewing logic settings
     public interface IWebViewingSettings
     {
+        string SelectedSettingsKey { get; set; }
+
         /// <summary>
         /// The serialize flags choose which images and overlays are stored with a capture.
         /// </summary>

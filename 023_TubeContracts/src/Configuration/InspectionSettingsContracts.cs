@@ -14,7 +14,6 @@ namespace TubeContracts.Configuration
         int ImagesPerLane { get; set; }
         int MaxDefectStorageEntriesPerRoll { get; }
         int MaxRepeatsPerRoll { get; set; }
-        int MaxImagesPerLane { get; set; }
         double EagleViewTrackingOffsetMM { get; set; }
         int MaxCameraRepeatHeight_lines { get; }
         int MaximumNumberOfRepeatsOverflowAutoresetSecondes { get; set; }
@@ -84,9 +83,8 @@ namespace TubeContracts.Configuration
     /// </summary>
     public interface IColorInspectionSetting : INotifyPropertyChanged
     {
-        string SelectedSettingsKey { get; set; }
         double ColorToleranceBlue { get; set; }
-        double ColorToleranceGray { get; set; }
+        double ColorToleranceGray { get; }
         double ColorToleranceGreen { get; set; }
         double ColorToleranceRed { get; set; }
     }
@@ -96,9 +94,8 @@ namespace TubeContracts.Configuration
     /// </summary>
     public interface ILightInspectionSetting : INotifyPropertyChanged
     {
-        string SelectedSettingsKey { get; set; }
         double LightToleranceBlue { get; set; }
-        double LightToleranceGray { get; set; }
+        double LightToleranceGray { get; }
         double LightToleranceGreen { get; set; }
         double LightToleranceRed { get; set; }
     }
@@ -112,7 +109,6 @@ namespace TubeContracts.Configuration
         int GridX { get; set; }
         int GridY { get; set; }
         int SearchRadius { get; set; }
-        string SelectedSettingsKey { get; set; }
     }
 
     /// <summary>
@@ -125,7 +121,6 @@ namespace TubeContracts.Configuration
         int SplashLength { get; set; }
         int SplashLengthX { get; set; }
         int MinDensityInPercent { get; set; }
-        string SelectedSettingsKey { get; set; }
         void SetRecipeDefaultValues(string recipeKey);
     }
 }

@@ -48,6 +48,20 @@ namespace TubeContracts.Hardware
 
     UserOutput1Pin = 1 << 6,
 
-    Sides_Flips = InvertEncoderDirection
+    Sides_Flips = InvertEncoderDirection,
+
+    // The same pins by their connector names.
+    Undefined = None,
+    Output1 = DefectIO,
+    Output2 = SlowDown,
+    Output3 = FinalStop,
+    Output4 = InvertEncoderDirection,
+    Output5 = InspectionActive,
+    Relay6 = UserOutput1Pin,
+    Relay7 = 1 << 7,
+    Relay8 = 1 << 8,
+    Relay9 = 1 << 9,
+    Relay10 = 1 << 10,
+    Relay11 = 1 << 11
   }
 }

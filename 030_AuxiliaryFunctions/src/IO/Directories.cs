@@ -6,7 +6,7 @@ namespace AuxiliaryFunctions.IO
     /// <summary>
     /// The program's folders, rooted in the program's folder.
     /// </summary>
-    public static class Directories
+    public static partial class Directories
     {
         public static readonly string PathProg = AppDomain.CurrentDomain.BaseDirectory;
 

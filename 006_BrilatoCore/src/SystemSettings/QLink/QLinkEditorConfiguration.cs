@@ -80,6 +80,7 @@ namespace Brilato.Core.SystemSettings.QLink
         #endregion
         #region Properties
 
+        public System.Collections.Generic.IEnumerable<SettingsType> Types => Type;
         public SettingsType[] Type { get { return new[] { SettingsType.QLinkEditor }; } }
 
         public Settingsgroup Settingsgroup { get { return Settingsgroup.System; } }

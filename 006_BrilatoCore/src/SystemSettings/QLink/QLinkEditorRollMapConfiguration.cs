@@ -1,3 +1,4 @@
+using JalbeNix.ServiceRegistry;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows.Media;
@@ -45,6 +46,7 @@ namespace Brilato.Core.SystemSettings.QLink
         /// One instance serves three settings types, so it also stands in for the string-formatting
         /// and roll-length settings.
         /// </summary>
+        public System.Collections.Generic.IEnumerable<SettingsType> Types => Type;
         public SettingsType[] Type { get { return new[] { SettingsType.QLinkRollMap, SettingsType.StringFormatting, SettingsType.RollLengthVisualizing }; } }
 
         public Settingsgroup Settingsgroup { get { return Settingsgroup.System; } }

@@ -1,0 +1,145 @@
+using System.ComponentModel;
+
+// Contracts of the Brilato.Core settings classes (006 SystemSettings, InspectionConfig and root
+// settings files): each holds the members its callers read through it.
+namespace TubeContracts.Configuration
+{
+    public interface ITraversingCameraConfiguration
+    {
+        double StepperMotorResolution { get; }
+        double StepperMotorCorrectionFactor { get; }
+        bool SwapXPosition { get; }
+        int ReferenceImageWidth { get; }
+    }
+
+    public interface IWebViewingUserSettings { }
+
+    public interface IRollMapColorsConfiguration { }
+
+    public interface IDefectImageViewControllerConfig { }
+
+    public interface IRollLengthVisualizingSettings { }
+
+    public interface IRegistrationZoomToolSettings { }
+
+    public interface IPdfComparisonConfiguration { }
+
+    public interface ILaneZoomToolConfiguration { }
+
+    public interface IStringFormattingSettings { }
+
+    public interface IRollMapColorsSettings { }
+
+    public interface IRollMapBaseSettings { }
+
+    public interface IQLinkRollMapConfiguration { }
+
+    public interface IQLinkEditorConfiguration { }
+
+    public interface IFlashOffDetectionSettings { }
+
+    public interface IDistortionOffsetSettings { }
+
+    public interface IZoneProcessingAutoMatrixDetectionSystemSettings { }
+
+    public interface IZoneProcessingSystemSettings { }
+
+    public interface IDefectQueueSystemSettings { }
+
+    public interface IDefectViewSettings { }
+
+    public interface IDefectQueueSettings
+    {
+        string RepeatColor { get; }
+        string DefectColorOutsideTargetDistance { get; }
+        string DefectColorWithinTargetDistance { get; }
+        System.Windows.Media.Color RewoundColor { get; }
+        System.Windows.Media.Color CameraPositionColor { get; }
+        string TargetPositionColor { get; }
+        string BackgroundColor { get; }
+        string SelectedColor { get; }
+        string DirectionArrowColor { get; }
+        double VisibleWebRange { get; }
+        int ControlLengthInWebDirection { get; }
+        int ControlLengthInLateralDirection { get; }
+        int IntervalInMs { get; }
+        int LastWindowPosLeft { get; }
+        int LastWindowPosTop { get; }
+        int CorrectionThresold { get; }
+        bool Show { get; }
+        bool ShowDefectOnTarget { get; }
+        bool ShowNextDefectToBePlaced { get; }
+        double VisibleWebRangeBeforeCamera { get; }
+        bool ShowRepeatID { get; }
+        bool RemoveRewoundDefects { get; }
+        bool ShowNotFlashedStripesCount { get; }
+    }
+
+    public enum AutoWasteMode
+    {
+        NoAutoWaste,
+        BothDirections,
+        Skipping,
+        WebSkipping,
+        WebManualTrigger,
+        Disabled = NoAutoWaste,
+        Enabled = BothDirections
+    }
+
+    public enum WorkflowEditorMode
+    {
+        None,
+        Full,
+        OnlyRollEditor
+    }
+
+    public enum ScreenSplitting
+    {
+        None
+    }
+
+    public enum GalleryDisplay
+    {
+        None
+    }
+
+    public enum ForegroundOverlay
+    {
+        None
+    }
+
+    public enum BackgroundOverlay
+    {
+        None
+    }
+
+    public enum AutoZoomMode
+    {
+        Off
+    }
+
+    /// <summary>Which defects the defect queue lists.</summary>
+    public enum UsedDefectQueue
+    {
+        LatestDefects,
+        DefectOnTarget
+    }
+
+    public enum FlowDirections
+    {
+        TopToBottom,
+        BottomToTop,
+        LeftToRight,
+        RightToLeft
+    }
+}
+
+namespace TubeContracts.Configuration.EagleView
+{
+    public interface ISyncLeds
+    {
+        bool SyncLedOrientationInvert { get; }
+        bool SyncLedStripeInvert { get; }
+        int SyncLedOffsetAveragingElementCount { get; }
+    }
+}
