@@ -41,6 +41,7 @@ namespace TubeScan
             new JalbeNix.CameraLogic.NullCameraInfoService();
             // Loads and saves the registered settings when the storage service raises its events.
             new Brilato.Core.Services.SettingsService();
+            Brilato.Core.CoreSettings.RegisterAll();
             new CameraStatusSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
