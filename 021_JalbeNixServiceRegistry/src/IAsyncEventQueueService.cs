@@ -6,7 +6,7 @@ namespace JalbeNix.ServiceRegistry
     /// <summary>
     /// Queue of actions run asynchronously; each call reports whether it was accepted.
     /// </summary>
-    public interface IAsyncEventQueueService
+    public interface IAsyncEventQueueService : IService
     {
         bool Enqueue(Action action);
 

@@ -62,7 +62,10 @@ namespace Brilato.Core.Services
             // later Initialize call retries.
             m_UserIOSettings = ((ISettingsService)ServiceExtensions.Services[ServiceType.Configuration_SettingsService])?[SettingsType.UserIOSettings] as IUserIOSettings;
             if (this.Initialized)
+            {
+                currentlyMetric = this.Metric;
                 m_UserIOSettings.PropertyChanged += this.OnFormattingSettingsChanged;
+            }
         }
 
         public string MMToUser(double value, string format = null)

@@ -5,7 +5,6 @@ using TubeContracts.Enums;
 using TubeContracts.Infrastructure;
 using TubeContracts.Inspection;
 using TubeContracts.Inspection.Features.OCR;
-using TubeContracts.Inspection.VariableData;
 
 namespace Brilato.Core.VDPEmulation
 {
@@ -134,7 +133,7 @@ namespace Brilato.Core.VDPEmulation
 
                 // add instance index + repeat count to simulate maintenance of inst index
                 // across a number of "rolls"
-                int rollCounterRepeatCnt = (JalbeNix.ServiceRegistry.ServiceExtensions.Services[ServiceType.RollCounterReadService] as JalbeNix.ServiceRegistry.IRollCounterReadService).RepeatCount;
+                int rollCounterRepeatCnt = (JalbeNix.ServiceRegistry.ServiceExtensions.Services[ServiceType.RollCounterReadService] as IRollCounterReadService).RepeatCount;
                 // The same ID maps to the same row until the repeat count changes. With 4 rows,
                 // repeat count 5 and index 2, the row is (5 + 2) % 4 = 3.
                 int combinedIdx = (rollCounterRepeatCnt + instIdx) % m_Records.Count;

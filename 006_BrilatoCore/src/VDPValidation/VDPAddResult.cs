@@ -1,4 +1,4 @@
-namespace Brilato.Core.VDPValidation
+namespace TubeContracts.Inspection
 {
     /// <summary>
     /// Outcome of adding one scanned code during a validation run.
@@ -7,6 +7,11 @@ namespace Brilato.Core.VDPValidation
     {
         Success,
         UnknownCode,
-        ReadTooOften
+        ReadTooOften,
+
+        // The names the validation database gives the same outcomes.
+        GoodFirst = Success,
+        BadResult = UnknownCode,
+        AlreadyExists = ReadTooOften
     }
 }

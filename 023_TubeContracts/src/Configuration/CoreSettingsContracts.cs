@@ -24,7 +24,7 @@ namespace TubeContracts.Configuration
 
     public interface IPdfComparisonConfiguration { }
 
-    public interface ILaneZoomToolConfiguration { }
+    public interface ILaneZoomToolConfiguration : JalbeNix.ServiceRegistry.ISettings { }
 
     public interface IStringFormattingSettings { }
 
@@ -36,7 +36,7 @@ namespace TubeContracts.Configuration
 
     public interface IQLinkEditorConfiguration { }
 
-    public interface IFlashOffDetectionSettings { }
+    public interface IFlashOffDetectionSettings : JalbeNix.ServiceRegistry.ISettings { }
 
     public interface IDistortionOffsetSettings { }
 

@@ -54,14 +54,14 @@ namespace TubeContracts.Configuration
         bool CreateAutoWasteSignals { get; }
     }
 
-    public interface IUserIOSettings : INotifyPropertyChanged
+    public interface IUserIOSettings : JalbeNix.ServiceRegistry.ISettings
     {
         bool Metric { get; }
         SystemOfMeasurement SystemOfMeasurement { get; }
         Language CurrentLanguage { get; }
     }
 
-    public interface IEnvironmentSettings : INotifyPropertyChanged
+    public interface IEnvironmentSettings : JalbeNix.ServiceRegistry.ISettings
     {
         string ShutDownCommandString { get; }
 

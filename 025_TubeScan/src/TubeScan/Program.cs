@@ -42,6 +42,7 @@ namespace TubeScan
             // Loads and saves the registered settings when the storage service raises its events.
             new Brilato.Core.Services.SettingsService();
             Brilato.Core.CoreSettings.RegisterAll();
+            new Brilato.Core.Services.UserIOConversion();
             new CameraStatusSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();

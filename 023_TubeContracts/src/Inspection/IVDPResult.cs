@@ -1,0 +1,14 @@
+using System;
+
+namespace TubeContracts.Inspection
+{
+    /// <summary>
+    /// A read of variable data (a barcode or a number) that the validation database checks; the
+    /// copy kept per code comes from Clone.
+    /// </summary>
+    public interface IVDPResult : IViewableInspectionResult, ICloneable
+    {
+        /// <summary>The kind of read (barcode, number recognition, ...), counted per code.</summary>
+        string TypeName { get; }
+    }
+}

@@ -1,0 +1,60 @@
+using System;
+using System.IO;
+using Brilato.Core;
+using Brilato.Core.InspectionConfig;
+using Brilato.Core.Services;
+using Brilato.Core.SystemSettings;
+using JalbeNix.ServiceRegistry;
+using TubeContracts.Enums;
+using Xunit;
+
+namespace TubeScan.Tests
+{
+    public class CoreServicesTests
+    {
+        [Fact]
+        public void UnitConversionFollowsTheUserSystemOfMeasurement()
+        {
+            new SettingsService();
+            var settings = new UserIOSettings { SystemOfMeasurement = SystemOfMeasurement.Imperial };
+            settings.Register();
+            var conversion = new UserIOConversion();
+            conversion.Initialize();
+
+            // Imperial before the service starts: values are shown in inch from the first call.
+            Assert.Equal("inch", conversion.UserUnitMM);
+            Assert.Equal("10.00", conversion.MMToUser(254));
+            Assert.Equal(25.4, conversion.UserToMM("1", 0), 6);
+
+            int changes = 0;
+            conversion.UserFormatChanged += () => changes++;
+            settings.SystemOfMeasurement = SystemOfMeasurement.Metric;
+            Assert.Equal(1, changes);
+            Assert.Equal("254.0", conversion.MMToUser(254));
+            Assert.Equal(1, conversion.UserToMM("1", 0), 6);
+        }
+
+        [Fact]
+        public void OldSelectedWebViewingFileIsMigratedIntoTheWebViewingSettingsAndDeleted()
+        {
+            string job = Path.Combine(Path.GetTempPath(), "CoreServicesTests_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(job);
+            try
+            {
+                var webViewing = new WebViewingSettings();
+                webViewing.Register();
+#pragma warning disable CS0618 // the old settings class is what the old file holds
+                nqSafeSerializationWrapper.SerializeToFile(new SelectedWebViewingSettings { CurrentSettingsSet = "ALT1" }, Path.Combine(job, "SelectedWebViewingSettings.xml"), 1, "settings", false);
+
+                Assert.True(SelectedWebViewingSettings.HandleObsolete(job));
+#pragma warning restore CS0618
+                Assert.Equal("ALT1", webViewing.SelectedSettingsKey);
+                Assert.False(File.Exists(Path.Combine(job, "SelectedWebViewingSettings.xml")));
+            }
+            finally
+            {
+                Directory.Delete(job, true);
+            }
+        }
+    }
+}

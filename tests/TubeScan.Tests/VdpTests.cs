@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using AuxiliaryFunctions.CommandLineParser;
+using Brilato.Core.VDPEmulation;
+using Brilato.Core.VDPValidation;
+using TubeContracts.Enums;
+using TubeContracts.Inspection;
+using Xunit;
+
+namespace TubeScan.Tests
+{
+    public class VdpTests : IDisposable
+    {
+        /// <summary>
+        /// An object of interface T that keeps what is set on it (values and results of the
+        /// contracts whose implementers are not in the build).
+        /// </summary>
+        private class Fake<T> : RealProxy
+        {
+            private Dictionary<string, object> m_Values = new Dictionary<string, object>();
+
+            private Fake() : base(typeof(T)) { }
+
+            public static T Create(params (string Name, object Value)[] values)
+            {
+                var fake = new Fake<T>();
+                foreach (var value in values)
+                    fake.m_Values[value.Name] = value.Value;
+                return (T)fake.GetTransparentProxy();
+            }
+
+            public override IMessage Invoke(IMessage msg)
+            {
+                var call = (IMethodCallMessage)msg;
+                var returnType = ((MethodInfo)call.MethodBase).ReturnType;
+                object result = null;
+                if (call.MethodName.StartsWith("set_"))
+                    m_Values[call.MethodName.Substring(4)] = call.Args[0];
+                else if (call.MethodName.StartsWith("get_"))
+                    m_Values.TryGetValue(call.MethodName.Substring(4), out result);
+                else if (call.MethodName == "Clone")
+                    result = new Fake<T> { m_Values = new Dictionary<string, object>(m_Values) }.GetTransparentProxy();
+                if (result == null && returnType.IsValueType && returnType != typeof(void))
+                    result = Activator.CreateInstance(returnType);
+                return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
+            }
+        }
+
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "VdpTests_" + Guid.NewGuid().ToString("N"));
+
+        public VdpTests() => Directory.CreateDirectory(dir);
+
+        public void Dispose() => Directory.Delete(dir, true);
+
+        private static IVDPResult Read(string code) => Fake<IVDPResult>.Create(("Data", code), ("TypeName", "Barcode"), ("ID", 1),
+            ("RollTicket", Fake<IRollTicketInfo>.Create(("RollUniqueID", "R1"))));
+
+        [Fact]
+        public void DatabaseAcceptsAKnownCodeOnceAndFlagsUnknownCodesAndRepeats()
+        {
+            string file = Path.Combine(dir, "codes.csv");
+            File.WriteAllText(file, "Code;Name\nA1;first\nB2;second\n");
+            var database = new VDPRecordDatabase<dynamic>();
+            database.LoadFile(Fake<IDatabaseZoneSetting>.Create(("DatabaseFile", file), ("Delimiter", ";"), ("Escape", ""), ("DataColumn", "Code")));
+            database.RegisterType("Barcode", 1);
+            int defects = 0;
+
+            Assert.Equal(VDPAddResult.Success, database.AddResult(Read("A1"), () => defects++));
+            Assert.Equal(0, defects);
+            Assert.Equal(VDPAddResult.UnknownCode, database.AddResult(Read("ZZ"), () => defects++));
+            Assert.Equal(VDPAddResult.ReadTooOften, database.AddResult(Read("A1"), () => defects++));
+            Assert.Equal(2, defects);
+
+            Assert.Equal(new[] { "B2" }, database.Missing.Select(r => r.CodeValue));
+            Assert.Contains("ZZ", database.BadResults.Select(r => r.CodeValue));
+            Assert.Contains("A1", database.BadResults.Select(r => r.CodeValue));
+        }
+
+        [Fact]
+        public void CsvBarcodeEmulationReplaysItsFileInALoop()
+        {
+            string file = Path.Combine(dir, "barcodes.csv");
+            File.WriteAllText(file, "DetectionErrorId;Data\n0;ABC\n3;DEF\n");
+            Arguments.Instance.EvaluateArguments(new[] { "/NoMIL:" + file });
+            var reader = new CSVBarcodeReader();
+
+            var reads = Enumerable.Range(0, 3).Select(i =>
+            {
+                var result = Fake<IBarcodeInspectionResult>.Create();
+                reader.Process(ref result);
+                return (result.Data, result.DefectCode);
+            }).ToList();
+
+            Assert.Equal(new[] { "ABC", "DEF" }, reads.Take(2).Select(r => r.Data).OrderBy(d => d));
+            Assert.Equal(reads[0], reads[2]);
+            Assert.Equal((BarcodeDetectionErrorId)3, reads.Single(r => r.Data == "DEF").DefectCode);
+        }
+    }
+}
