@@ -9,10 +9,6 @@ namespace TubeContracts.Configuration
   {
     bool OutputSignalsEnabled { get; }
 
-    bool DefectControlEnabled { get; }
-
-    bool RewinderControlEnabled { get; }
-
     bool DefectControlForCurrentModeEnabled { get; }
 
     bool RewinderControlForCurrentModeEnabled { get; }
