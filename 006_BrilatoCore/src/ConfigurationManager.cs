@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Drawing.Imaging;
 using System.Linq;
 using System.Xml.Serialization;
-using TubeUtilities;
 
 namespace Brilato.Core
 {

@@ -1,5 +1,4 @@
 using System.Drawing;
-using Brilato.Core.TableExtraction;
 using System.Runtime.CompilerServices;
 
 

@@ -1,4 +1,3 @@
-using Controller.LogRecords;
 using System;
 using TubeContracts;
 
