@@ -28,6 +28,9 @@ namespace TubeScan
             {
                 signalConfigurator.ReconfigureOutputs();
             }
+            var extensions = new Brilato.Core.ExtensionManager.ExtensionManager(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Extensions"));
+            extensions.OnError += (e, message) => log.Error(e, message);
+            extensions.Initialize();
             return 0;
         }
 
@@ -48,6 +51,7 @@ namespace TubeScan
             Brilato.Core.CoreSettings.RegisterAll();
             new Brilato.Core.Services.UserIOConversion();
             new CameraStatusSettings().Register();
+            new Brilato.Core.ExtensionManager.ExtensionSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
             // Signal outputs: the I/O board, the signal queue and its settings, the output, its configurator.
