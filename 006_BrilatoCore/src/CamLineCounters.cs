@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using Brilato.Core.ImageProcessing;
 using TubeContracts.Hardware;
-using TubeTraverse;
 
 namespace Brilato.Core
 {

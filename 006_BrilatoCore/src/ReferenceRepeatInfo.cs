@@ -11,7 +11,6 @@ using TubeContracts.Infrastructure;
 using TubeContracts.Inspection.ReferenceImage;
 using TubeContracts.Structs;
 using JalbeNix.ServiceRegistry;
-using JalbeNix.AuxiliaryInspection;
 using NLog;
 using static JalbeNix.ServiceRegistry.ServiceExtensions;
 

@@ -268,7 +268,7 @@ namespace Brilato.Core
       if (Initialized)
         return;// already initialized
 
-      m_licenseService = Services[ServiceType.LicenseService] as ILicenseService;
+      m_licenseService = ServiceExtensions.Services[ServiceType.LicenseService] as ILicenseService;
     }
 
   }

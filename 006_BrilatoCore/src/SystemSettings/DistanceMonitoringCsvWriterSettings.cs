@@ -34,7 +34,7 @@ namespace Brilato.Core.SystemSettings
         /// </summary>
         public DistanceMonitoringCsvWriterSettings()
         {
-            m_distanceMonitoringSettings = ServiceRegistry.ServiceExtensions.Settings[SettingsType.DistanceMonitoringSettings] as IDistanceMonitoringSettings;
+            m_distanceMonitoringSettings = JalbeNix.ServiceRegistry.ServiceExtensions.Settings[SettingsType.DistanceMonitoringSettings] as IDistanceMonitoringSettings;
             (m_distanceMonitoringSettings as DistanceMonitoringSettings).PropertyChanged += OnDistanceMonitoringSettingsPropertyChanged;
         }
 

@@ -4,6 +4,7 @@ namespace TubeContracts.Configuration
 {
     public interface IStripeCameraSettings : INotifyPropertyChanged
     {
+        int StripeCameraSensorWidthPX { get; }
     }
 
     public interface IAutoWasteSettings : INotifyPropertyChanged
