@@ -5,6 +5,7 @@ using TubeContracts.Enums;
 using TubeContracts.Infrastructure;
 using TubeContracts.Inspection;
 using TubeContracts.Inspection.Features.OCR;
+using TubeContracts.Inspection.VariableData;
 
 namespace Brilato.Core.VDPEmulation
 {

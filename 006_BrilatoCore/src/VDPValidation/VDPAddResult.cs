@@ -8,6 +8,7 @@ namespace TubeContracts.Inspection
         Success,
         UnknownCode,
         ReadTooOften,
+        Unknown, // not validated (defect areas that hold no code)
 
         // The names the validation database gives the same outcomes.
         GoodFirst = Success,

@@ -50,6 +50,10 @@ namespace TubeScan
             new Brilato.Core.Services.SettingsService();
             Brilato.Core.CoreSettings.RegisterAll();
             new Brilato.Core.Services.UserIOConversion();
+            // The roll map follows the roll the storage service loads; orders come from the orders folder.
+            new TubeRecorder.DefectFileService();
+            new TubeRecorder.BookmarksService();
+            new TubeSystem.Workflow.OrderManagementService();
             new CameraStatusSettings().Register();
             new Brilato.Core.ExtensionManager.ExtensionSettings().Register();
             ReportCameras(new CameraService());
