@@ -9,6 +9,9 @@ namespace JalbeNix.ServiceRegistry
     public enum MessageHandle
     {
         None = 0,
+
+        // Other name callers use (PLAN §3).
+        Null = None,
     }
 
     /// <summary>

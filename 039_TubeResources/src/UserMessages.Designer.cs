@@ -41,5 +41,29 @@ namespace TubeResources
 
         /// <summary>"Archived"</summary>
         public static string ROLL_STATE_ARCHIVED => ResourceManager.GetString("ROLL_STATE_ARCHIVED", Culture);
+
+        /// <summary>"Please set the knives to the lane positions and confirm."</summary>
+        public static string ASK_FOR_SETTING_LANES => ResourceManager.GetString("ASK_FOR_SETTING_LANES", Culture);
+
+        /// <summary>"A lane is narrower than 14 mm. Please correct the knife positions."</summary>
+        public static string BOUNDARIES_TOO_NARROW => ResourceManager.GetString("BOUNDARIES_TOO_NARROW", Culture);
+
+        /// <summary>"Do you really want to confirm these knife positions?"</summary>
+        public static string REALLY_CONFIRM_FASTCUT => ResourceManager.GetString("REALLY_CONFIRM_FASTCUT", Culture);
+
+        /// <summary>"Do you really want to cancel setting the lanes?"</summary>
+        public static string REALLY_CANCEL_FASTCUT => ResourceManager.GetString("REALLY_CANCEL_FASTCUT", Culture);
+
+        /// <summary>"Daughter roll widths:"</summary>
+        public static string DOUGHTER_ROLL_WIDTH => ResourceManager.GetString("DOUGHTER_ROLL_WIDTH", Culture);
+
+        /// <summary>"unknown (trim knife off)"</summary>
+        public static string UNKNOWN_TRIM_KNIFE_OFF => ResourceManager.GetString("UNKNOWN_TRIM_KNIFE_OFF", Culture);
+
+        /// <summary>"Trim knives:"</summary>
+        public static string TRIM_KNIFE => ResourceManager.GetString("TRIM_KNIFE", Culture);
+
+        /// <summary>"Knives:"</summary>
+        public static string KNIFE => ResourceManager.GetString("KNIFE", Culture);
     }
 }

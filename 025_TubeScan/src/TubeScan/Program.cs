@@ -50,6 +50,7 @@ namespace TubeScan
             new Brilato.Core.Services.SettingsService();
             Brilato.Core.CoreSettings.RegisterAll();
             new Brilato.Core.Services.UserIOConversion();
+            new Brilato.Core.Services.Lanes.MeasuredLanesService();
             // The roll map follows the roll the storage service loads; orders come from the orders folder.
             new TubeRecorder.DefectFileService();
             new TubeRecorder.BookmarksService();
