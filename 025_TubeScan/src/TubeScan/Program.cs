@@ -70,6 +70,9 @@ namespace TubeScan
             new JalbeNix.CameraLogic.NullCameraInfoService();
             // Loads and saves the registered settings when the storage service raises its events.
             new Brilato.Core.Services.SettingsService();
+            Brilato.Core.CoreSettings.RegisterAll();
+            new Brilato.Core.Services.UserIOConversion();
+            new Brilato.Core.Services.Lanes.MeasuredLanesService();
             // The roll map follows the roll the storage service loads; orders come from the orders folder.
             new TubeRecorder.DefectFileService();
             new TubeRecorder.BookmarksService();
