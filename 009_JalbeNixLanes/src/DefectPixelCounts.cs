@@ -49,8 +49,8 @@ namespace JalbeNix.Lanes
                     {
                         int key = kvp.Key;
                         // Reverses CalcKey: the high part is the lane and the low 8 bits the
-                        // image, yet they are returned in the img and lane slots in that order.
-                        yield return (key >> 8, key & 255, kvp.Value);
+                        // image.
+                        yield return (key & 255, key >> 8, kvp.Value);
                     }
                 }
             }

@@ -10,7 +10,7 @@ namespace JalbeNix.Lanes
     /// API for lanes, dividers and scaling between WPF coordinates and camera pixel coordinates
     /// </summary>
     [DebuggerDisplay("Index={Index}, LeftMM={LeftMM}, WidthMM={WidthMM}, LeftCam={LeftCam}, WidthCam={WidthCam}")]
-    public class Lane : TubeContracts.Inspection.IWebLane, TubeContracts.Inspection.ILane
+    public class Lane : IWebLane, ILane
     {
         private readonly LaneService m_Owner;
 

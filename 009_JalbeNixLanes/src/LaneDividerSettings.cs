@@ -15,7 +15,7 @@ namespace JalbeNix.Lanes
     [StoreIn(StoreIn.Lanes)]
     public class LaneDividerSettings : ILaneDividerSettings
     {
-        private IStripeCameraSettings m_StripeCameraSettings;
+        private IScanModeInspectionSetting m_StripeCameraSettings;
         private IDistortionService m_DistortionService;
         private IUserControlScaleService m_UserControlScaleService;
 
@@ -172,7 +172,7 @@ namespace JalbeNix.Lanes
                 return;
             }
 
-            m_StripeCameraSettings = Settings[SettingsType.StripeCameraSettings] as IStripeCameraSettings;
+            m_StripeCameraSettings = Settings[SettingsType.ScanModeInspection] as IScanModeInspectionSetting;
             m_DistortionService = Services[ServiceType.DistortionService] as IDistortionService;
             m_UserControlScaleService = Services[ServiceType.UserControlScaleService] as IUserControlScaleService;
         }

@@ -398,14 +398,16 @@ namespace JalbeNix.Lanes
         }
 
         // rotated is whether positionsView is reference to the screen (rotated == false) or camera (rotated == true)
-        public void SetLanes(IEnumerable<int> positionsView, bool rotated)
+        // Positions outside the web (webLeft to webRight, same coordinates) are clipped onto its edge.
+        public void SetLanes(IEnumerable<int> positionsView, bool rotated = false, int webLeft = 0, int webRight = int.MaxValue)
         {
             // In camera coordinates the pixel axis is reversed, so p maps to right - p before
             // conversion. The boundaries are then sorted because that reversal inverts their
             // order.
             var right = m_LaneDividerSettings.StripeWidthTotalNumberOfUsedPixels;
 
-            var newLanePositions = positionsView.Select(p => m_DistortionService.GetAbsolutePositionOutsideMM(rotated ? right - p : p));
+            var newLanePositions = positionsView.Select(p => Math.Min(Math.Max(p, webLeft), webRight)).Distinct()
+                .Select(p => m_DistortionService.GetAbsolutePositionOutsideMM(rotated ? right - p : p));
 
             CreateLanesEquidistant(newLanePositions.OrderBy(x => x));
         }

@@ -35,7 +35,7 @@ namespace JalbeNix.Lanes
             s_Lanes = s_SnapshotLaneService.SnapshotInspectionLanes;
         }
 
-        public static void FromInspectionResults(int[,] inspectionResults, out DefectMask defectMask,
+        public static void FromInspectionResults(this int[,] inspectionResults, out DefectMask defectMask,
             out DefectPixelCounts pixelCounts)
         {
             defectMask = default;

@@ -33,7 +33,7 @@ namespace JalbeNix.Lanes
 
         #endregion Constructor
 
-        public IWebLane[] SnapshotLanes => m_SnapshotLanes;
+        public IWebLane[] SnapshotWebLanes => m_SnapshotLanes;
         public ILane[] SnapshotInspectionLanes => m_SnapshotInspectionLanes;
         public bool[] SnapshotLanesEnabled => m_SnapshotLanesEnabled;
 

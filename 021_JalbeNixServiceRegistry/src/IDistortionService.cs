@@ -45,6 +45,11 @@ namespace JalbeNix.ServiceRegistry
 
         double GetAbsolutePositionOutsidePX(double posMM);
 
+        /// <summary>
+        /// The distance in mm between two camera pixels.
+        /// </summary>
+        double GetDistanceMM(int posPX1, int posPX2);
+
         Bitmap MultiplyMask(Bitmap zoneMap, IWebLane[] lanes);
 
         double DeviceMiddlePX { get; }

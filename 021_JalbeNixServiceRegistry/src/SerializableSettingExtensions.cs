@@ -77,6 +77,9 @@ namespace JalbeNix.ServiceRegistry
 		int LeftScreen { get; }
 		int RightScreen { get; }
 		int WidthScreen { get; }
+		int UndistortedLeftCam { get; }
+		int UndistortedRightCam { get; }
+		int UndistortedWidthCam { get; }
 		bool Enabled { get; set; }
 		
 	}

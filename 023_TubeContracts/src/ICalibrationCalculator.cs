@@ -1,3 +1,5 @@
+using System.Windows;
+
 namespace TubeContracts
 {
     /// <summary>
@@ -5,5 +7,12 @@ namespace TubeContracts
     /// </summary>
     public interface ICalibrationCalculator
     {
+        Point ToCalibrated(Point unCalibrated);
+
+        Point FromCalibrated(Point calibrated);
+
+        double UncalibratedXToMillimeter(double x);
+
+        double UncalibratedYToMillimeter(double y);
     }
 }

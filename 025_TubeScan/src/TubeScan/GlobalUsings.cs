@@ -36,6 +36,9 @@ global using IDeltaEZoneData = TubeContracts.Inspection.Features.DeltaE.IDeltaEZ
 global using IBarcodeZoneData = TubeContracts.Inspection.Features.Barcode.IBarcodeZoneData;
 global using INumberRecognitionZoneData = TubeContracts.Inspection.Features.OCR.INumberRecognitionZoneData;
 global using IRepeatSettings = JalbeNix.ServiceRegistry.IRepeatSettings;
+// The lanes: one contract in JalbeNix.ServiceRegistry (021); the lane part (009) looks for it in TubeContracts.Inspection.
+global using ILane = JalbeNix.ServiceRegistry.ILane;
+global using IWebLane = JalbeNix.ServiceRegistry.IWebLane;
 // One licence contract, in Brilato.Licensing (011); most callers name only JalbeNix.ServiceRegistry.
 global using Brilato.Licensing.Extensions;
 global using CommandLineParser = AuxiliaryFunctions.CommandLineParser;
