@@ -13,7 +13,7 @@ namespace JalbeNix.Lanes
     /// Settings container for LaneDivider.
     /// </summary>
     [StoreIn(StoreIn.Lanes)]
-    public class LaneDividerSettings : ILaneDividerSettings
+    public class LaneDividerSettings : ILaneDividerSettings, IInitializableSettings, IAssignableSetting
     {
         private IScanModeInspectionSetting m_StripeCameraSettings;
         private IDistortionService m_DistortionService;

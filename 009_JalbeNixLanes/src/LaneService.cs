@@ -7,6 +7,7 @@ using TubeContracts.Inspection;
 using TubeContracts.Configuration;
 using JalbeNix.ServiceRegistry;
 using System.ComponentModel;
+using IWebViewingSettings = Brilato.Core.IWebViewingSettings;
 
 namespace JalbeNix.Lanes
 {

@@ -63,6 +63,14 @@ namespace JalbeNix.Lanes
             return me.GetLaneMask(rect.Left, rect.Right);
         }
 
+        /// <summary>
+        /// Bit n is set for each disabled lane of Index n.
+        /// </summary>
+        public static uint GetDisabledLanesMask(this ILane[] me)
+        {
+            return me.Where(l => !l.Enabled).Aggregate(0u, (mask, l) => mask | 1u << l.Index);
+        }
+
         public static int GetLeftLaneBoundary(this ILane[] me)
         {
             return me.First().LeftCam;
