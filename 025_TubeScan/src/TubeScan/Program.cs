@@ -28,6 +28,9 @@ namespace TubeScan
             {
                 signalConfigurator.ReconfigureOutputs();
             }
+            var extensions = new Brilato.Core.ExtensionManager.ExtensionManager(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Extensions"));
+            extensions.OnError += (e, message) => log.Error(e, message);
+            extensions.Initialize();
             return 0;
         }
 
@@ -46,6 +49,7 @@ namespace TubeScan
             // Loads and saves the registered settings when the storage service raises its events.
             new Brilato.Core.Services.SettingsService();
             new CameraStatusSettings().Register();
+            new Brilato.Core.ExtensionManager.ExtensionSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
             // Signal outputs: the I/O board, the signal queue and its settings, the output, its configurator.
