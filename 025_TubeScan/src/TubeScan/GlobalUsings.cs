@@ -39,6 +39,7 @@ global using IRepeatSettings = JalbeNix.ServiceRegistry.IRepeatSettings;
 // The lanes: one contract in JalbeNix.ServiceRegistry (021); the lane part (009) looks for it in TubeContracts.Inspection.
 global using ILane = JalbeNix.ServiceRegistry.ILane;
 global using IWebLane = JalbeNix.ServiceRegistry.IWebLane;
+global using DefectPixelCounts = JalbeNix.Lanes.DefectPixelCounts;
 // One licence contract, in Brilato.Licensing (011); most callers name only JalbeNix.ServiceRegistry.
 global using Brilato.Licensing.Extensions;
 global using CommandLineParser = AuxiliaryFunctions.CommandLineParser;
