@@ -407,7 +407,7 @@ namespace JalbeNix.Lanes
             // order.
             var right = m_LaneDividerSettings.StripeWidthTotalNumberOfUsedPixels;
 
-            var newLanePositions = positionsView.Select(p => Math.Min(Math.Max(p, webLeft), webRight)).Distinct()
+            var newLanePositions = positionsView.Select(p => Math.Min(Math.Max(p, webLeft), webRight))
                 .Select(p => m_DistortionService.GetAbsolutePositionOutsideMM(rotated ? right - p : p));
 
             CreateLanesEquidistant(newLanePositions.OrderBy(x => x));
