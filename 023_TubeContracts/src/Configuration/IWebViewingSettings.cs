@@ -5,6 +5,7 @@ namespace TubeContracts.Configuration
     {
         string SelectedSettingsKey { get; set; }
 
+        bool RotateLiveImage { get; }
         /// <summary>
         /// The serialize flags choose which images and overlays are stored with a capture.
         /// </summary>
