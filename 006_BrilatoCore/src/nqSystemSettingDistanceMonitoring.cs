@@ -37,7 +37,7 @@ namespace Brilato.Core
 
     public event PropertyChangedEventHandler PropertyChanged = (a, b) => { };
 
-    public SettingsType[] Types
+    public System.Collections.Generic.IEnumerable<SettingsType> Types
     {
       get { return new SettingsType[] { SettingsType.Mechanics }; }
 
@@ -268,7 +268,7 @@ namespace Brilato.Core
       if (Initialized)
         return;// already initialized
 
-      m_licenseService = Services[ServiceType.LicenseService] as ILicenseService;
+      m_licenseService = ServiceExtensions.Services[ServiceType.LicenseService] as ILicenseService;
     }
 
   }

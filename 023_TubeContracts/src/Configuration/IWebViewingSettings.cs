@@ -3,6 +3,8 @@ namespace TubeContracts.Configuration
     //for viewing logic settings
     public interface IWebViewingSettings
     {
+        string SelectedSettingsKey { get; set; }
+
         bool RotateLiveImage { get; }
         /// <summary>
         /// The serialize flags choose which images and overlays are stored with a capture.
