@@ -1,10 +1,10 @@
 using System;
+using AuxiliaryFunctions;
 using System.Collections;
 using System.Collections.Generic;
 using TubeContracts.Configuration;
 using TubeContracts.IO;
 using TubeContracts.Pattern;
-using JalbeNix.AuxiliaryFunctions;
 using System.ComponentModel;
 using System.Xml.Serialization;
 using JalbeNix.Serialization.Xml;

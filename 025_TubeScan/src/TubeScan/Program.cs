@@ -79,6 +79,7 @@ namespace TubeScan
             new TubeSystem.Workflow.OrderManagementService();
             new JalbeNix.QLink.NextRollTicketService();
             new JalbeNix.QLink.RollTicketService();
+            new JalbeNix.RollMap.Settings.AutoWasteSettings().Register();
             new CameraStatusSettings().Register();
             new Brilato.Core.ExtensionManager.ExtensionSettings().Register();
             ReportCameras(new CameraService());
@@ -119,6 +120,9 @@ namespace TubeScan
         private static void CreateWindowServices()
         {
             new CameraStatusService();
+            // The roll-map defect filter holds WPF colours.
+            new JalbeNix.RollMap.Settings.DefectCategoryFilterSettings(true).Register();
+            new JalbeNix.RollMap.Services.DefectCategoryFilterService();
         }
 
         /// <summary>
