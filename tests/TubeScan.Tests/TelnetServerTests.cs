@@ -121,7 +121,7 @@ namespace TubeScan.Tests
                 {
                     Assert.Equal("TubeScan CommandPort\r\n> ", peer.ReadUntil("> "));
                     peer.Send("help\r\n");
-                    string help = peer.ReadUntil("version: prints the version information\r\n> ");
+                    string help = peer.ReadUntil("version: prints the version information\r\n"); // commands the start registers may follow
                     Assert.Contains("Command List:\r\n  help: Usage: help", help);
                     Assert.Contains("\r\n  echo: Usage: echo <text>", help);
                     // every line break goes out as \r\n

@@ -1,7 +1,7 @@
 using JalbeNix.ServiceRegistry;
 using TubeContracts.Configuration;
+using TubeContracts.Enums;
 using TubeContracts.Enums.Extensions;
-using TubeContracts.Pharma;
 using static JalbeNix.ServiceRegistry.ServiceExtensions;
 
 namespace TubeScan

@@ -62,6 +62,8 @@ namespace TubeScan
             new JalbeNix.Signaling.Settings.SignalQueueSettings();
             new JalbeNix.Signaling.IO.SignalOutputContext();
             new JalbeNix.Signaling.Settings.SignalConfigurator();
+            // Telnet command "defect add|clear": test defects painted into the repeats.
+            new TubeScan.Commands.AddDefectCommand();
             try
             {
                 CreateWindowServices();
