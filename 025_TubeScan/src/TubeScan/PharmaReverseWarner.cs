@@ -11,7 +11,7 @@ namespace TubeScan
         /// <summary>
         /// Resolved once at construction, unlike the per-access service lookups below.
         /// </summary>
-        private IInspectionService m_InspectionService = Services[JalbeNix.ServiceRegistry.ServiceType.Inspection] as IInspectionService;
+        private IInspectionService m_InspectionService = ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.Inspection] as IInspectionService;
         public PharmaReverseWarner()
         {
             this.PharmaService.StateChanged += OnPharmaStateChanged;
@@ -30,8 +30,8 @@ namespace TubeScan
             }
         }
 
-        private IPharmaService PharmaService => Services[JalbeNix.ServiceRegistry.ServiceType.Pharma] as IPharmaService;
-        private IStatusMessageService StatusMessageService => Services[JalbeNix.ServiceRegistry.ServiceType.StatusMessage] as IStatusMessageService;
-        private IIOControlSettings IOControlSettings => Settings[JalbeNix.ServiceRegistry.SettingsType.IOControl] as IIOControlSettings;
+        private IPharmaService PharmaService => ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.Pharma] as IPharmaService;
+        private IStatusMessageService StatusMessageService => ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.StatusMessage] as IStatusMessageService;
+        private IIOControlSettings IOControlSettings => ServiceExtensions.Settings[JalbeNix.ServiceRegistry.SettingsType.IOControl] as IIOControlSettings;
     }
 }

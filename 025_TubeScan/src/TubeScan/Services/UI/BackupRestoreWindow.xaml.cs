@@ -23,7 +23,7 @@ namespace TubeScan.Services.UI
 
         public void Refresh()
         {
-            var configs = SettingsControl.GetBackupConfigs("C:\\RENLATIXBackup");
+            var configs = SettingsControl.GetBackupConfigs(Directories.PathConfigArchive);
             dataGrid.ItemsSource = configs;
         }
 
