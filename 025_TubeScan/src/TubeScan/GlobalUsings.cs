@@ -45,3 +45,5 @@ global using IBinaryBase = TubeStorage.Binary.IBinaryBase;
 global using IRollTicketSourceInfo = JalbeNix.ServiceRegistry.IRollTicketSourceInfo;
 // The blob flags of the defect file stand in TubeRecorder (024); the contracts use them by the simple name.
 global using nqDefectBlobFlags = TubeRecorder.DefectFile.nqDefectBlobFlags;
+// Settings contracts: one ISettings, in JalbeNix.ServiceRegistry (021); callers look for it in TubeContracts.Configuration too.
+global using ISettings = JalbeNix.ServiceRegistry.ISettings;

@@ -107,7 +107,7 @@ namespace TubeScan
             CsvConfiguration conf = new CsvConfiguration(CultureInfo.InvariantCulture)
             {
                 SanitizeForInjection = false,
-                ShouldQuote = (args) =>
+                ShouldQuote = (field, context) =>
                 {
                     return true;
                 },
@@ -117,7 +117,7 @@ namespace TubeScan
 
             m_SettingsCSVWriter = new CsvWriter(writer, conf);
 
-            m_SettingsCSVWriter.Context.RegisterClassMap<RecordMap>();
+            m_SettingsCSVWriter.Configuration.RegisterClassMap<RecordMap>();
 
             // Header and start comment are written only for new files; appending to an existing
             // file keeps its single header.
