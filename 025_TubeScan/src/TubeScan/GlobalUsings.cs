@@ -51,3 +51,5 @@ global using IRollTicketSourceInfo = JalbeNix.ServiceRegistry.IRollTicketSourceI
 global using nqDefectBlobFlags = TubeRecorder.DefectFile.nqDefectBlobFlags;
 // The QLink settings contract is built from 023 (the fuller copy); callers look for it in TubeContracts.Configuration too.
 global using IQLinkSettings = Brilato.Core.SystemSettings.QLink.IQLinkSettings;
+// Settings contracts: one ISettings, in JalbeNix.ServiceRegistry (021); callers look for it in TubeContracts.Configuration too.
+global using ISettings = JalbeNix.ServiceRegistry.ISettings;
