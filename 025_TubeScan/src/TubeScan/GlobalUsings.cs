@@ -36,5 +36,6 @@ global using IDeltaEZoneData = TubeContracts.Inspection.Features.DeltaE.IDeltaEZ
 global using IBarcodeZoneData = TubeContracts.Inspection.Features.Barcode.IBarcodeZoneData;
 global using INumberRecognitionZoneData = TubeContracts.Inspection.Features.OCR.INumberRecognitionZoneData;
 global using IRepeatSettings = JalbeNix.ServiceRegistry.IRepeatSettings;
-global using Brilato.Licensing.Extensions; // the licence service extensions (011)
-global using CommandLineParser = AuxiliaryFunctions.CommandLineParser; // callers write CommandLineParser.Arguments
+// One licence contract, in Brilato.Licensing (011); most callers name only JalbeNix.ServiceRegistry.
+global using Brilato.Licensing.Extensions;
+global using CommandLineParser = AuxiliaryFunctions.CommandLineParser;
