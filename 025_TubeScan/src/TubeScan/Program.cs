@@ -24,6 +24,13 @@ namespace TubeScan
             Arguments.Instance.EvaluateArguments(args);
             CreateServices();
             ServiceExtensions.InitializeAll();
+            if (ServiceExtensions.Services[ServiceType.SignalConfigurator] is JalbeNix.Signaling.Settings.SignalConfigurator { Initialized: true } signalConfigurator)
+            {
+                signalConfigurator.ReconfigureOutputs();
+            }
+            var extensions = new Brilato.Core.ExtensionManager.ExtensionManager(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Extensions"));
+            extensions.OnError += (e, message) => log.Error(e, message);
+            extensions.Initialize();
             return 0;
         }
 
@@ -38,11 +45,19 @@ namespace TubeScan
             new NullEnhancedZoneInspectionService();
             new NullISnapshotLaneService();
             new NullRollTicketSourceInfoService();
+            new JalbeNix.CameraLogic.NullCameraInfoService();
             // Loads and saves the registered settings when the storage service raises its events.
             new Brilato.Core.Services.SettingsService();
             new CameraStatusSettings().Register();
+            new Brilato.Core.ExtensionManager.ExtensionSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
+            // Signal outputs: the I/O board, the signal queue and its settings, the output, its configurator.
+            new JalbeNix.Controller.IOControlService();
+            new JalbeNix.Signaling.Queue.SignalQueue();
+            new JalbeNix.Signaling.Settings.SignalQueueSettings();
+            new JalbeNix.Signaling.IO.SignalOutputContext();
+            new JalbeNix.Signaling.Settings.SignalConfigurator();
             try
             {
                 CreateWindowServices();
