@@ -130,7 +130,7 @@ namespace TubeScan.Tests
                 {
                     Assert.Equal("TubeScan CommandPort\r\n> ", peer.ReadUntil("> "));
                     peer.Send("help\r\n");
-                    string help = peer.ReadUntil("version: prints the version information\r\n"); // commands the start registers may follow
+                    string help = peer.ReadUntil("\r\n> "); // commands the start registers may follow
                     Assert.Contains("Command List:\r\n  help: Usage: help", help);
                     Assert.Contains("\r\n  echo: Usage: echo <text>", help);
                     // every line break goes out as \r\n
@@ -220,7 +220,7 @@ namespace TubeScan.Tests
             var domain = AppDomain.CreateDomain("TubeScan", null, new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(exe), ConfigurationFile = config });
             try
             {
-                Assert.Equal(0, domain.ExecuteAssembly(exe, new string[0]));
+                Assert.Equal(0, domain.ExecuteAssembly(exe, new[] { "/NoSplash" }));
                 using (var peer = new Peer(port))
                 {
                     peer.ReadUntil("TubeScan Telnet\r\n> ");
