@@ -130,11 +130,23 @@ namespace TubeScan.Tests
         [Fact]
         public void ProgramWithoutItsKeyIsUnlicensed()
         {
-            CreateLicense("/AddLicenses DeltaE");
-            var service = LicenseFactory.LoadLicense(new[] { "ID1" }, new[] { m_Dir });
-            Assert.False(service.IsValid);
-            Assert.False(service.IsLicenseFeatureEnabled(Licenses.DeltaE));
-            Assert.Equal(LicenseType.Disabled, service.GetLicenseType(Licenses.DeltaE));
+            // A licence for this machine beside the program, signed with a key the program doesn't hold.
+            var lic = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "testTubeScan.license");
+            Assert.Equal(0, Run($"/CreateLicense /KeyFile {Key}.private /LicenseFile {lic} /LicenseIDs {nqCpuID.SystemID} /AddLicenses DeltaE").exitCode);
+            Assert.True(new LicenseServiceImpl(LicenseFactory.ReadLicense(lic, Key + ".public"), new[] { nqCpuID.SystemID }).IsValid);
+            try
+            {
+                var main = typeof(TubeScan.Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                main.Invoke(null, new object[] { new[] { "/NoSplash" } });
+                var service = (ILicenseService)JalbeNix.ServiceRegistry.ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.License];
+                Assert.False(service.IsValid);
+                Assert.False(service.IsLicenseFeatureEnabled(Licenses.DeltaE));
+                Assert.Equal(LicenseType.Disabled, service.GetLicenseType(Licenses.DeltaE));
+            }
+            finally
+            {
+                File.Delete(lic);
+            }
         }
     }
 }

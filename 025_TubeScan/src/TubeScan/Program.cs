@@ -83,6 +83,9 @@ namespace TubeScan
             new Brilato.Core.ExtensionManager.ExtensionSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
+            // Binds the licence to the camera serials and the system ID; without a valid licence the
+            // program runs unlicensed.
+            new Brilato.Licensing.LicenseService();
             // Signal outputs: the I/O board, the signal queue and its settings, the output, its configurator.
             new JalbeNix.Controller.IOControlService();
             new JalbeNix.Signaling.Queue.SignalQueue();
