@@ -56,3 +56,5 @@ global using OffOn = TubeSystem.Objects.nqOffOn;
 global using UserWasteZone = TubeSystem.Objects.nqUserWasteZone;
 global using WasteStartStop = TubeSystem.Objects.nqWasteStartStop;
 global using LaneState = TubeSystem.Objects.nqLaneState;
+// Settings contracts: one ISettings, in JalbeNix.ServiceRegistry (021); callers look for it in TubeContracts.Configuration too.
+global using ISettings = JalbeNix.ServiceRegistry.ISettings;

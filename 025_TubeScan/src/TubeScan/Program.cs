@@ -84,12 +84,17 @@ namespace TubeScan
             new Brilato.Core.ExtensionManager.ExtensionSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
+            // Binds the licence to the camera serials and the system ID; without a valid licence the
+            // program runs unlicensed.
+            new Brilato.Licensing.LicenseService();
             // Signal outputs: the I/O board, the signal queue and its settings, the output, its configurator.
             new JalbeNix.Controller.IOControlService();
             new JalbeNix.Signaling.Queue.SignalQueue();
             new JalbeNix.Signaling.Settings.SignalQueueSettings();
             new JalbeNix.Signaling.IO.SignalOutputContext();
             new JalbeNix.Signaling.Settings.SignalConfigurator();
+            // Telnet command "defect add|clear": test defects painted into the repeats.
+            new TubeScan.Commands.AddDefectCommand();
             try
             {
                 CreateWindowServices();
