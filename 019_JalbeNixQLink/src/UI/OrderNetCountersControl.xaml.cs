@@ -1,12 +1,10 @@
 using JalbeNix.ServiceRegistry;
-using JalbeNix.Utils;
 using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using TubeContracts.IO;
-using TubeSystem.Objects.Storage;
 using TubeSystem.Workflow.NetCounters;
 using TubeWpfControls.Extensions;
 

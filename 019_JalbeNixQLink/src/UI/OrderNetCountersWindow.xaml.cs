@@ -1,12 +1,10 @@
 using JalbeNix.ServiceRegistry;
-using JalbeNix.Utils;
 using System;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
 using TubeContracts.IO;
-using TubeSystem.Objects.Storage;
 using TubeSystem.Workflow.NetCounters;
 using TubeWpfControls.Extensions;
 

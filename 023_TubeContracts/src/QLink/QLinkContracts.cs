@@ -52,5 +52,7 @@ namespace TubeContracts.QLink
         new int DefectCounter { get; set; }
         new int InspectionOffCounter { get; set; }
         new string RollID { get; set; }
+        event System.Action<int, LaneProcessingState, LaneProcessingState> LanesStateChanged;
+        void ChangeLaneState(int lane, LaneProcessingState state);
     }
 }

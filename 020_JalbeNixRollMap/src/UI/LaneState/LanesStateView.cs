@@ -10,6 +10,7 @@ using TubeContracts.Infrastructure;
 using TubeContracts.Pattern;
 using TubeContracts.QLink;
 using TubeSystem.Objects.Orders;
+using IRollTicket = TubeContracts.QLink.IRollTicket;
 using TubeSystem.Workflow;
 using TubeWpfControls;
 

@@ -7,6 +7,7 @@ using TubeContracts.Infrastructure;
 using TubeContracts.Pattern;
 using TubeContracts.QLink;
 using TubeSystem.Objects.Orders;
+using IRollTicket = TubeContracts.QLink.IRollTicket;
 using TubeSystem.Workflow;
 
 namespace JalbeNix.RollMap.UI.LaneState
