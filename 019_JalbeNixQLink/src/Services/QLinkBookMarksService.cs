@@ -2,9 +2,6 @@ using System.Collections.Generic;
 using TubeSystem.Objects.Bookmarks;
 using TubeSystem.Objects;
 using TubeRecorder;
-using TubeRecorder.Objects;
-using TubeRecorder.Events.Product;
-using TubeSystem.Events;
 using JalbeNix.ServiceRegistry;
 
 namespace JalbeNix.QLink.Services
