@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using TubeContracts.MVVM;
-using TubeRecorder.Services;
 using TubeResources;
 using TubeWpfControls;
 using TubeContracts;

@@ -1,8 +1,5 @@
 using System.Windows.Controls;
-using JalbeNix.QLink.Networking;
-using TubeSystem.Events;
 using TubeSystem.Workflow;
-using JalbeNix.QLink.Orders.NetCounters.Common;
 using System.ComponentModel;
 using System.Windows.Media;
 using TubeContracts.Configuration;
