@@ -1,5 +1,4 @@
 using Brilato.Licensing;
-using JalbeNix.Infrastructure;
 using JalbeNix.QLink.Services;
 using JalbeNix.ServiceRegistry;
 using JalbeNix.Serialization;
@@ -17,7 +16,6 @@ using TubeContracts.MVVM;
 using TubeContracts.Pattern;
 using TubeContracts.QLink;
 using AuxiliaryFunctions;
-using Serialization;
 
 namespace JalbeNix.QLink.Settings
 {

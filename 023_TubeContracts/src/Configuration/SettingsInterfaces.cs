@@ -71,7 +71,7 @@ namespace TubeContracts.Configuration
         long SaveTicks { get; set; }
     }
 
-    public interface IRollManagementSettings : INotifyPropertyChanged
+    public interface IRollManagementSettings : INotifyPropertyChanged, TubeContracts.MVVM.IViewModelBase
     {
         QLinkOperationMode Mode { get; }
         bool GroupingEnabled { get; }

@@ -80,6 +80,7 @@ namespace TubeScan
             new JalbeNix.QLink.NextRollTicketService();
             new JalbeNix.QLink.RollTicketService();
             new JalbeNix.RollMap.Settings.AutoWasteSettings().Register();
+            new JalbeNix.QLink.Settings.RollManagementSettings().Register();
             new CameraStatusSettings().Register();
             new Brilato.Core.ExtensionManager.ExtensionSettings().Register();
             ReportCameras(new CameraService());
