@@ -38,9 +38,19 @@ namespace TubeContracts.Configuration
 
     public interface IFlashOffDetectionSettings : JalbeNix.ServiceRegistry.ISettings { }
 
-    public interface IDistortionOffsetSettings { }
+    public interface IDistortionOffsetSettings : System.ComponentModel.INotifyPropertyChanged
+    {
+        double WebOffsetMM { get; set; }
 
-    public interface IZoneProcessingAutoMatrixDetectionSystemSettings { }
+        bool AllowWebMovement { get; }
+    }
+
+    public interface IZoneProcessingAutoMatrixDetectionSystemSettings
+    {
+        double EquidistanceLaneTolerance { get; }
+
+        bool BoundaryDetectionEnabled { get; }
+    }
 
     public interface IZoneProcessingSystemSettings { }
 

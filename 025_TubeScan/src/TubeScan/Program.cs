@@ -89,6 +89,11 @@ namespace TubeScan
             new JalbeNix.Signaling.Settings.SignalQueueSettings();
             new JalbeNix.Signaling.IO.SignalOutputContext();
             new JalbeNix.Signaling.Settings.SignalConfigurator();
+            // Lanes: their settings, the lane service and the snapshot the inspection reads; the Delta-E zones.
+            new JalbeNix.Lanes.LaneDividerSettings().Register();
+            new JalbeNix.Lanes.LaneService();
+            new JalbeNix.Lanes.SnapshotLaneService();
+            new JalbeNix.DeltaE.Configuration.DeltaEZoneSettings().Register();
             // Telnet command "defect add|clear": test defects painted into the repeats.
             new TubeScan.Commands.AddDefectCommand();
             try
