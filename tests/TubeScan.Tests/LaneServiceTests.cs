@@ -167,6 +167,8 @@ namespace TubeScan.Tests
         {
             m_Lanes.SetLanes(4);
             m_Lanes.GetWebLanes()[3].Enabled = false;
+            // MaskExtensions takes the snapshot service and roll settings once, at its first use:
+            // this is the only test that uses it.
             var snapshot = new SnapshotLaneService();
             m_Registered.Add(snapshot);
             snapshot.Initialize();
