@@ -65,5 +65,8 @@ namespace TubeResources
 
         /// <summary>"Knives:"</summary>
         public static string KNIFE => ResourceManager.GetString("KNIFE", Culture);
+
+        /// <summary>"Default job": the job name shown for the settings kept outside any job.</summary>
+        public static string DEFAULT_JOB => ResourceManager.GetString("DEFAULT_JOB", Culture);
     }
 }
