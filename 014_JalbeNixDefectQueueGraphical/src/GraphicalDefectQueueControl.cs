@@ -494,7 +494,7 @@ namespace JalbeNix.DefectQueue.Graphical
                 // during this pass.
                 m_RepeatSelection.ValidateIteration();
 
-                IRegisteredRepeat previousRepeat = m_InspectionInfoService.PreviouslyRegisteredRepeat;
+                RegisteredRepeat previousRepeat = m_InspectionInfoService.PreviouslyRegisteredRepeat;
                 if (previousRepeat != null)
                 {
                     long linesBeforeInspection = previousRepeat.CameraSignalLineBeforeInspection - previousRepeat.SignalLine;
