@@ -10,6 +10,15 @@ using Xunit;
 
 namespace TubeScan.Tests
 {
+    /// <summary>
+    /// These tests use the process-wide registry and command line, so they run while no other test runs.
+    /// </summary>
+    [CollectionDefinition(nameof(CoreServicesTests), DisableParallelization = true)]
+    public class CoreServicesCollection
+    {
+    }
+
+    [Collection(nameof(CoreServicesTests))]
     public class CoreServicesTests
     {
         [Fact]

@@ -14,6 +14,7 @@ using Xunit;
 
 namespace TubeScan.Tests
 {
+    [Collection(nameof(CoreServicesTests))]
     public class VdpTests : IDisposable
     {
         /// <summary>
