@@ -36,6 +36,10 @@ global using IDeltaEZoneData = TubeContracts.Inspection.Features.DeltaE.IDeltaEZ
 global using IBarcodeZoneData = TubeContracts.Inspection.Features.Barcode.IBarcodeZoneData;
 global using INumberRecognitionZoneData = TubeContracts.Inspection.Features.OCR.INumberRecognitionZoneData;
 global using IRepeatSettings = JalbeNix.ServiceRegistry.IRepeatSettings;
+// The lanes: one contract in JalbeNix.ServiceRegistry (021); the lane part (009) looks for it in TubeContracts.Inspection.
+global using ILane = JalbeNix.ServiceRegistry.ILane;
+global using IWebLane = JalbeNix.ServiceRegistry.IWebLane;
+global using DefectPixelCounts = JalbeNix.Lanes.DefectPixelCounts;
 // One licence contract, in Brilato.Licensing (011); most callers name only JalbeNix.ServiceRegistry.
 global using Brilato.Licensing.Extensions;
 global using CommandLineParser = AuxiliaryFunctions.CommandLineParser;
@@ -45,3 +49,7 @@ global using IBinaryBase = TubeStorage.Binary.IBinaryBase;
 global using IRollTicketSourceInfo = JalbeNix.ServiceRegistry.IRollTicketSourceInfo;
 // The blob flags of the defect file stand in TubeRecorder (024); the contracts use them by the simple name.
 global using nqDefectBlobFlags = TubeRecorder.DefectFile.nqDefectBlobFlags;
+// The QLink settings contract is built from 023 (the fuller copy); callers look for it in TubeContracts.Configuration too.
+global using IQLinkSettings = Brilato.Core.SystemSettings.QLink.IQLinkSettings;
+// Settings contracts: one ISettings, in JalbeNix.ServiceRegistry (021); callers look for it in TubeContracts.Configuration too.
+global using ISettings = JalbeNix.ServiceRegistry.ISettings;
