@@ -5,6 +5,7 @@ using TubeContracts.Configuration;
 using TubeContracts.Hardware;
 using TubeContracts.Infrastructure;
 using TubeContracts;
+using TubeContracts.Enums;
 using JalbeNix.ServiceRegistry;
 using static JalbeNix.ServiceRegistry.ServiceExtensions;
 
@@ -76,10 +77,10 @@ namespace Brilato.Core
 
         public void Initialize()
         {
-            m_CameraInfo = Services[ServiceType.CameraInfoService] as ICameraInfoService;
-            m_ReferenceImageService = Services[ServiceType.ReferenceImageService] as IReferenceImageService;
+            m_CameraInfo = ServiceExtensions.Services[ServiceType.CameraInfoService] as ICameraInfoService;
+            m_ReferenceImageService = ServiceExtensions.Services[ServiceType.ReferenceImageService] as IReferenceImageService;
 
-            ISettingsService settings = Services[ServiceType.SettingsService] as ISettingsService;
+            ISettingsService settings = ServiceExtensions.Services[ServiceType.SettingsService] as ISettingsService;
             if (settings != null)
             {
                 m_FlashOffDetectionSettings = settings[SettingsType.FlashOffDetection] as FlashOffDetectionSettings;
@@ -108,7 +109,7 @@ namespace Brilato.Core
         {
             switch (e.PropertyName)
             {
-                case nameof(IIOControlSettings.WorkflowToWasteOffset):
+                case nameof(IQLinkRewinderSettings.WorkflowToWasteOffset):
                 case nameof(IIOControlSettings.RewindHandling):
                     ValidateEnabled();
                     break;

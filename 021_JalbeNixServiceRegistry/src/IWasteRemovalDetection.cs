@@ -5,7 +5,7 @@ namespace JalbeNix.ServiceRegistry
     /// <summary>
     /// Finds waste (spliced or removed web) from the registration of each repeat.
     /// </summary>
-    public interface IWasteRemovalDetection
+    public interface IWasteRemovalDetection : IInitializableService
     {
         bool Enabled { get; set; }
         bool InWaste { get; }

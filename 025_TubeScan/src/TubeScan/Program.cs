@@ -73,6 +73,7 @@ namespace TubeScan
             Brilato.Core.CoreSettings.RegisterAll();
             new Brilato.Core.Services.UserIOConversion();
             new Brilato.Core.Services.Lanes.MeasuredLanesService();
+            new Brilato.Core.WasteRemovalDetection();
             // The roll map follows the roll the storage service loads; orders come from the orders folder.
             new TubeRecorder.DefectFileService();
             new TubeRecorder.BookmarksService();
