@@ -44,6 +44,31 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void CoreSettingsAreSavedAndLoadedThroughTheSettingsService()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "CoreServicesTests_" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                var storage = new SettingsStorageTests.FolderStorageService(dir);
+                ServiceExtensions.Register(storage);
+                new SettingsService().Initialize();
+                var roll = new RollSettings { PhysicalRepeatHeight_mm = 123.5 };
+                roll.Register();
+
+                storage.Save();
+                Assert.True(File.Exists(Path.Combine(dir, "system", "RollSettings.xml")));
+                roll.PhysicalRepeatHeight_mm = 50;
+                storage.Load();
+
+                Assert.Equal(123.5, roll.PhysicalRepeatHeight_mm);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
         public void OldSelectedWebViewingFileIsMigratedIntoTheWebViewingSettingsAndDeleted()
         {
             string job = Path.Combine(Path.GetTempPath(), "CoreServicesTests_" + Guid.NewGuid().ToString("N"));

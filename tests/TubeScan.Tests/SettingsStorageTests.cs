@@ -74,7 +74,7 @@ namespace TubeScan.Tests
         /// <summary>
         /// One folder per scope, files named after the type; stands in for the storage service.
         /// </summary>
-        private class FolderStorage : IStorage
+        internal class FolderStorage : IStorage
         {
             private readonly string dir;
             public FolderStorage(string dir) { this.dir = dir; Directory.CreateDirectory(dir); }
@@ -86,7 +86,7 @@ namespace TubeScan.Tests
             public T Load<T>(string fileName, params object[] ctorArgs) where T : class => throw new NotSupportedException();
         }
 
-        private class FolderStorageService : IStorageService
+        internal class FolderStorageService : IStorageService
         {
             public FolderStorageService(string dir) { SystemStorage = new FolderStorage(Path.Combine(dir, "system")); JobStorage = new FolderStorage(Path.Combine(dir, "job")); }
             public event Action<IStorage> JobLoad, JobSave, OrderLoad, OrderSave, RollLoad, RollSave, SystemLoad, SystemSave;
