@@ -1,4 +1,4 @@
-namespace Brilato.Core.VDPValidation
+namespace TubeContracts.Inspection
 {
     /// <summary>
     /// Outcome of adding one scanned code during a validation run.
@@ -9,5 +9,10 @@ namespace Brilato.Core.VDPValidation
         UnknownCode,
         ReadTooOften,
         Unknown, // not validated (defect areas that hold no code)
+
+        // The names the validation database gives the same outcomes.
+        GoodFirst = Success,
+        BadResult = UnknownCode,
+        AlreadyExists = ReadTooOften
     }
 }

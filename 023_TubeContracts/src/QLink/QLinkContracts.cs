@@ -47,5 +47,10 @@ namespace TubeContracts.QLink
     /// </summary>
     public interface IRollTicket : TubeSystem.Objects.Orders.IRollTicket
     {
+        new TubeContracts.Inspection.IRepeatConfig RepeatConfig { get; set; }
+        new int RepeatCounter { get; set; }
+        new int DefectCounter { get; set; }
+        new int InspectionOffCounter { get; set; }
+        new string RollID { get; set; }
     }
 }

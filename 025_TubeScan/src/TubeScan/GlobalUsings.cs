@@ -14,7 +14,7 @@ global using InspectionResult = JalbeNix.ServiceRegistry.InspectionResult;
 global using IRollTicketInfo = TubeContracts.Inspection.IRollTicketInfo;
 global using sRegistration = TubeContracts.Structs.sRegistration;
 global using StoreAsUserAttribute = TubeContracts.Serialization.Attributes.StoreAsUserAttribute;
-global using VDPAddResult = Brilato.Core.VDPValidation.VDPAddResult;
+global using VDPAddResult = TubeContracts.Inspection.VDPAddResult;
 global using IRollTicketSourceInfoService = JalbeNix.ServiceRegistry.IQLinkRollTicketSourceService;
 global using RegisteredRepeat = JalbeNix.ServiceRegistry.RegisteredRepeat;
 global using AutoMatrixState = JalbeNix.ServiceRegistry.AutoMatrixState;
@@ -36,6 +36,10 @@ global using IDeltaEZoneData = TubeContracts.Inspection.Features.DeltaE.IDeltaEZ
 global using IBarcodeZoneData = TubeContracts.Inspection.Features.Barcode.IBarcodeZoneData;
 global using INumberRecognitionZoneData = TubeContracts.Inspection.Features.OCR.INumberRecognitionZoneData;
 global using IRepeatSettings = JalbeNix.ServiceRegistry.IRepeatSettings;
+// The lanes: one contract in JalbeNix.ServiceRegistry (021); the lane part (009) looks for it in TubeContracts.Inspection.
+global using ILane = JalbeNix.ServiceRegistry.ILane;
+global using IWebLane = JalbeNix.ServiceRegistry.IWebLane;
+global using DefectPixelCounts = JalbeNix.Lanes.DefectPixelCounts;
 // One licence contract, in Brilato.Licensing (011); most callers name only JalbeNix.ServiceRegistry.
 global using Brilato.Licensing.Extensions;
 global using CommandLineParser = AuxiliaryFunctions.CommandLineParser;
@@ -47,3 +51,5 @@ global using IRollTicketSourceInfo = JalbeNix.ServiceRegistry.IRollTicketSourceI
 global using nqDefectBlobFlags = TubeRecorder.DefectFile.nqDefectBlobFlags;
 // Settings contracts: one ISettings, in JalbeNix.ServiceRegistry (021); callers look for it in TubeContracts.Configuration too.
 global using ISettings = JalbeNix.ServiceRegistry.ISettings;
+// The QLink settings contract is built from 023 (the fuller copy); callers look for it in TubeContracts.Configuration too.
+global using IQLinkSettings = Brilato.Core.SystemSettings.QLink.IQLinkSettings;

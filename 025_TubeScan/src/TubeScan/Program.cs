@@ -1,5 +1,7 @@
 using System;
+using System.Configuration;
 using System.Linq;
+using System.Net;
 using AuxiliaryFunctions.CommandLineParser;
 using Brilato.Core.Services.SerialNumbers;
 using JalbeNix.CameraStatus;
@@ -7,6 +9,8 @@ using JalbeNix.CameraStatus.Configuration;
 using JalbeNix.Vision.Services;
 using JalbeNix.ServiceRegistry;
 using JalbeNix.ServiceRegistry.NullServices;
+using JalbeNix.TelnetCommandServer;
+using JalbeNix.TelnetCommandServer.Commands;
 
 namespace TubeScan
 {
@@ -24,6 +28,15 @@ namespace TubeScan
             Arguments.Instance.EvaluateArguments(args);
             CreateServices();
             ServiceExtensions.InitializeAll();
+            if (Arguments.Instance["InstallPerformanceCounters"].IsSet)
+            {
+                // Started (elevated) by PerformanceMonitoringService: re-create the counter
+                // category from the loaded settings, then end.
+                var counters = new PerformanceMonitoring.MeasureCreation();
+                counters.Uninstall();
+                counters.Install();
+                return 0;
+            }
             if (ServiceExtensions.Services[ServiceType.SignalConfigurator] is JalbeNix.Signaling.Settings.SignalConfigurator { Initialized: true } signalConfigurator)
             {
                 signalConfigurator.ReconfigureOutputs();
@@ -31,6 +44,7 @@ namespace TubeScan
             var extensions = new Brilato.Core.ExtensionManager.ExtensionManager(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Extensions"));
             extensions.OnError += (e, message) => log.Error(e, message);
             extensions.Initialize();
+            StartCommandServer(ConfigurationManager.AppSettings["TelnetAddress"]);
             return 0;
         }
 
@@ -40,6 +54,14 @@ namespace TubeScan
         /// </summary>
         private static void CreateServices()
         {
+            // The splash comes first, so it shows while the rest starts (/NoSplash: none).
+            new JalbeNix.WaitScreen.WaitScreenService("TubeScan");
+            new PerformanceMonitoring.PerformanceMonitoringSettings().Register();
+            // The counter installation run must not start another one.
+            if (Arguments.Instance["InstallPerformanceCounters"].IsSet)
+                new PerformanceMonitoring.NullPerformanceMonitoringService();
+            else
+                new PerformanceMonitoring.PerformanceMonitoringService();
             new NullInspectionService();
             new NullWasteRemovalDetection();
             new NullEnhancedZoneInspectionService();
@@ -48,10 +70,15 @@ namespace TubeScan
             new JalbeNix.CameraLogic.NullCameraInfoService();
             // Loads and saves the registered settings when the storage service raises its events.
             new Brilato.Core.Services.SettingsService();
+            Brilato.Core.CoreSettings.RegisterAll();
+            new Brilato.Core.Services.UserIOConversion();
+            new Brilato.Core.Services.Lanes.MeasuredLanesService();
             // The roll map follows the roll the storage service loads; orders come from the orders folder.
             new TubeRecorder.DefectFileService();
             new TubeRecorder.BookmarksService();
             new TubeSystem.Workflow.OrderManagementService();
+            new JalbeNix.QLink.NextRollTicketService();
+            new JalbeNix.QLink.RollTicketService();
             new CameraStatusSettings().Register();
             new Brilato.Core.ExtensionManager.ExtensionSettings().Register();
             ReportCameras(new CameraService());
@@ -72,6 +99,19 @@ namespace TubeScan
             {
                 log.Info("No WPF here, so no camera status window: {0}", e.Message);
             }
+        }
+
+        /// <summary>
+        /// Starts the telnet command server where the config file names an address, with the commands
+        /// nothing else creates; the settings command runs its calls on this thread.
+        /// </summary>
+        private static void StartCommandServer(string address)
+        {
+            if (address == null) return;
+            new SettingsCommand();
+            new LicenseCommand();
+            var settings = ConfigurationManager.AppSettings;
+            CommandServer.Start(IPAddress.Parse(address), int.Parse(settings["TelnetPort"]), true, settings["TelnetLogin"], settings["TelnetPassword"]);
         }
 
         /// <summary>
