@@ -20,7 +20,7 @@ namespace JalbeNix.ServiceRegistry
         /// <summary>
         /// Gets the reference image to be used for reference view calculation (i.e. image subtraction).
         /// </summary>
-        ReferenceImageInfo ReferenceImageInfo { get; }
+        TubeContracts.Inspection.ReferenceImage.IReferenceRepeatInfo ReferenceImageInfo { get; }
 
         /// <summary>
         /// information that is available for this moment

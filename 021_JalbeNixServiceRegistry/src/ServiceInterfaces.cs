@@ -70,6 +70,7 @@ namespace JalbeNix.ServiceRegistry
     public interface ISettingsService : IInitializableService
     {
         ISettings this[SettingsType type] { get; }
+        IEnumerable<ISettings> InitializedSettings { get; }
         event Action<ISettings> RegisteredEvent;
         event Action<ISettings> UnregisteredEvent;
         bool HasSetting(SettingsType type);

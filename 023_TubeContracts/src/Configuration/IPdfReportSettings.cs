@@ -8,5 +8,6 @@ namespace TubeContracts.Configuration
     public interface IPdfReportSettings
     {
         IList<string> RecentOperators { get; }
+        string CurrentOperator { get; }
     }
 }

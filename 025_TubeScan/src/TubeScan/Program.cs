@@ -28,6 +28,10 @@ namespace TubeScan
             Arguments.Instance.EvaluateArguments(args);
             CreateServices();
             ServiceExtensions.InitializeAll();
+            if (ServiceExtensions.Services[ServiceType.SettingsLogger] is SettingsLogger { Initialized: true } settingsLogger)
+            {
+                settingsLogger.Start();
+            }
             if (Arguments.Instance["InstallPerformanceCounters"].IsSet)
             {
                 // Started (elevated) by PerformanceMonitoringService: re-create the counter
@@ -91,6 +95,8 @@ namespace TubeScan
             new JalbeNix.Signaling.Settings.SignalConfigurator();
             // Telnet command "defect add|clear": test defects painted into the repeats.
             new TubeScan.Commands.AddDefectCommand();
+            // Logs every settings change (SettingsLog.csv files) and hands out the per-repeat settings copies.
+            new SettingsLogger();
             try
             {
                 CreateWindowServices();

@@ -80,12 +80,12 @@ namespace TubeScan
         {
             if (Initialized) return;
 
-            m_SettingsService = Services[ServiceType.SettingsService] as ISettingsService;
-            m_RollCounterService = Services[ServiceType.RollCounterReadService] as IRollCounterReadService;
-            m_QLinkProductionService = Services[ServiceType.QLinkProductionService] as IQLinkProductionService;
+            m_SettingsService = ServiceExtensions.Services[ServiceType.SettingsService] as ISettingsService;
+            m_RollCounterService = ServiceExtensions.Services[ServiceType.RollCounterReadService] as IRollCounterReadService;
+            m_QLinkProductionService = ServiceExtensions.Services[ServiceType.QLinkProductionService] as IQLinkProductionService;
             m_ReportSettings = ServiceExtensions.Settings[SettingsType.ReportSettings] as IPdfReportSettings;
-            m_StorageService = Services[ServiceType.StorageService] as IStorageService;
-            m_OrderService = Services[ServiceType.OrderService] as IOrderService;
+            m_StorageService = ServiceExtensions.Services[ServiceType.StorageService] as IStorageService;
+            m_OrderService = ServiceExtensions.Services[ServiceType.OrderService] as IOrderService;
 
             // Log files and event subscriptions are set up only once all services exist, so the
             // handlers never see a null service.
@@ -174,7 +174,7 @@ namespace TubeScan
                     Regex.Escape("ZonePixelMap.png")+@"$",
                     RegexOptions.IgnoreCase);
 
-                SettingsArchiver.Archive(m_StorageService.RollStorage.Info.Directory, false, "Settings", null,
+                SettingsArchiver.Archive(m_StorageService.RollStorage.Info.Directory, false, "Settings", null, string.Empty,
                     (settingsSystemBackupDirectory, regex),
                     (settingsUserBackupDirectory, null)
                 );
@@ -269,7 +269,7 @@ namespace TubeScan
 
             // Only INotifyPropertyChanged settings carrying StoreInAttribute are logged, and
             // SimulationSettings never are.
-            if (obj is INotifyPropertyChanged notifyMe && obj.GetType().GetCustomAttributes<StoreInAttribute>().Any() && obj.GetType() != typeof(SimulationSettings))
+            if (obj is INotifyPropertyChanged notifyMe && obj.GetType().GetCustomAttributes<StoreInAttribute>().Any() && obj.GetMainType() != SettingsType.Simulation)
             {
                 //Create Logger for the setting
                 Logger settingsLogger = LogManager.GetLogger(typeof(SettingsLogger).FullName + "." + obj.GetType().Name);
@@ -497,7 +497,7 @@ namespace TubeScan
                 PropertyName = prop.Name,
                 SelectedSettingsKey = GetKey(propertyOwner),
                 StoreType = prop.GetStoreType(propertyOwner),
-                RepeatCount = m_RollCounterService.GetRepeatCount(),
+                RepeatCount = m_RollCounterService.RepeatCount,
                 RollID = m_OrderService?.CurrentRollTicket?.RollID ?? string.Empty,
                 Operator = m_ReportSettings.CurrentOperator,
                 Description = prop.GetDescription(),

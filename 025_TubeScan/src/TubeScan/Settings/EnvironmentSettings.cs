@@ -47,7 +47,7 @@ namespace TubeScan.Settings
 
 		#region ISettings
 
-		public SettingsType[] Types
+		public System.Collections.Generic.IEnumerable<SettingsType> Types
 		{
 			get
 			{
