@@ -121,5 +121,34 @@ namespace TubeScan.Tests
                 }
             }
         }
+
+        /// <summary>A textured BGRA print with a dark 10x10 mark whose top-left corner is at (mx, my).</summary>
+        private static ExclusiveNativeBuffer PrintMark(int mx, int my)
+        {
+            var buffer = new ExclusiveNativeBuffer("mark", 120, 80) { ColumnsInUse = 120, RowsInUse = 80 };
+            for (int y = 0; y < 80; y++)
+                for (int x = 0; x < 120; x++)
+                {
+                    uint v = x >= mx && x < mx + 10 && y >= my && y < my + 10 ? 20u : 200u + (uint)((x * 7 + y * 13) % 40);
+                    ((uint*)buffer.Row(y))[x] = 0xFF000000u | v * 0x010101u;
+                }
+            return buffer;
+        }
+
+        [Fact]
+        public void IconBasedOffsetOfAShiftedMarkIsFound()
+        {
+            if (JalbeNix.ServiceRegistry.ServiceExtensions.Settings[JalbeNix.ServiceRegistry.SettingsType.Hardware] == null)
+                JalbeNix.ServiceRegistry.ServiceExtensions.Settings.Add(new Brilato.Core.SystemSettings.HardwareSettings());
+            using (var reference = PrintMark(40, 30))
+            using (var live = PrintMark(43, 32))
+            {
+                var result = new Brilato.Core.DistanceMonitoring.IconBasedMeasurementResult();
+                double offset = Brilato.Core.DistanceMonitoring.IconBasedMeasurement.Instance.ProcessLiveRegistration(reference, live, null, null,
+                    new Rectangle(35, 25, 20, 20), new Size(8, 8), new Size(2, 2), 1, 1, false, 0.5, ref result);
+                Assert.Equal(3, offset);
+                Assert.True(result.RegistrationOffsetOK && result.RegistrationQualityOK);
+            }
+        }
     }
 }

@@ -7,7 +7,6 @@ using System.Drawing;
 using TubeContracts.Configuration;
 using TubeContracts.Enums;
 using TubeContracts.Inspection.Features.Measurement;
-using TubeUtilities.NamedPipes;
 
 namespace Brilato.Core.DistanceMonitoring
 {
@@ -64,7 +63,7 @@ namespace Brilato.Core.DistanceMonitoring
             {
                 // The reference profile is passed in as the position reference for the best live
                 // edge, so the reference has to be processed first.
-                profileLiveImage.Process(p.LiveImage, settings, p.EdgeBasedEvaluationMode, p.EdgeBasedEdgeThreshold, p.ZoneID, p.IsPartner, relativeZoneRoi: p.Roi, bestEdgePositionReference: this.ReferenceImageProfile);
+                profileLiveImage.Process(p.LiveImage, settings, p.EdgeBasedEvaluationMode, p.EdgeBasedEdgeThreshold, p.ZoneID, p.IsPartner, liveRoi: p.Roi, referenceProfile: this.ReferenceImageProfile);
             }
             else
             {

@@ -26,10 +26,10 @@ namespace Brilato.Core.Inspection
 	/// </summary>
 	public class CsvFileWriter : IDisposable
 	{
-		private static readonly IRollCounterReadService s_rollCounterService = Services[ServiceType.RollCounter] as IRollCounterReadService;
+		private static readonly IRollCounterReadService s_rollCounterService = ServiceExtensions.Services[ServiceType.RollCounter] as IRollCounterReadService;
 		private static readonly IGlobalInspectionFeatureSettings s_globalSettings = Settings[SettingsType.GlobalInspectionFeature] as IGlobalInspectionFeatureSettings;
-		private static readonly IQLinkProductionService m_QLinkProductionService = Services[ServiceType.QLinkProduction] as IQLinkProductionService;
-		private static readonly IRollTicketService m_CurrentRollTicketService = Services[ServiceType.RollTicketService] as IRollTicketService;
+		private static readonly IQLinkProductionService m_QLinkProductionService = ServiceExtensions.Services[ServiceType.QLinkProduction] as IQLinkProductionService;
+		private static readonly IRollTicketService m_CurrentRollTicketService = ServiceExtensions.Services[ServiceType.RollTicketService] as IRollTicketService;
 		private static readonly NLog.Logger s_logger = NLog.LogManager.GetCurrentClassLogger();
 		private const string Extension = ".csv";
 		public const char Separator = ';';
@@ -44,7 +44,7 @@ namespace Brilato.Core.Inspection
 		private readonly int m_numberOfRepetions;
 		private InspectionResultFileEntryFrequency m_CurrentFrequency;
 
-		private static IStorageService StorageService => Services[ServiceType.StorageService] as IStorageService;
+		private static IStorageService StorageService => ServiceExtensions.Services[ServiceType.StorageService] as IStorageService;
 		private readonly object m_lock = new object();
 		private static NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
 

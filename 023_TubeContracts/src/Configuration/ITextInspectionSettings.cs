@@ -7,7 +7,7 @@ namespace TubeContracts.Configuration
     /// Text inspection settings. Change notification lets bound views and consumers react when a
     /// value is edited.
     /// </summary>
-    public interface ITextInspectionSettings : INotifyPropertyChanged
+    public interface ITextInspectionSettings : Inspection.IZoneInspectionSettingsGeneration0
     {
         bool IsEnabled { get; set; }
 

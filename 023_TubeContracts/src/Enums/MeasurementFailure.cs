@@ -11,6 +11,10 @@ public enum MeasurementFailure
     /// Flags; zero means success with no failure bits set.
     /// </summary>
     Success = 0,
+    NoFailure = Success,
+    NoError = Success,
+    Ok = Success,
+    none = Success,
 
     //Old error types deprecated now due to usage of MeasurementState instead (introduced to differ between Soft- and Hardfails)
     [XmlIgnore]
@@ -40,6 +44,12 @@ public enum MeasurementFailure
     Incomplete                  = 1 << 6, //sync to Enums.MeasurementState
     IconBasedRegistrationFailed = 1 << 7, //sync to Enums.MeasurementState
     IconBasedRegistrationQualityTooBad = 1 << 8, //sync to Enums.MeasurementState
+    ToleranceExceeded = OutOfTolerance,
+    IconBasedRegistrationQualityFailed = IconBasedRegistrationQualityTooBad,
+    FailureOnlyLabel = EdgesNotFound,
+    FailureOnlyPartner = PartnerEdgesNotFound,
+    LaneFindingFailed = 1 << 9,
+    MeasurementNotYetPerformed = 1 << 10,
 
     /// <summary>
     /// Severity bits match the same positions as in MeasurementState and NumberRecognitionErrorId.

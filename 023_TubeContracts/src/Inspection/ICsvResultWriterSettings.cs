@@ -12,4 +12,5 @@ public interface ICsvResultWriterSettings : INotifyPropertyChanged
 
     string CsvTag { get; }
     int CsvMaximumNumberOfZones { get; }
+    bool FlushEachLine { get; }
 }

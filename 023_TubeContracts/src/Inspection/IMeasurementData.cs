@@ -8,7 +8,7 @@ namespace TubeContracts.Inspection.Features.Measurement
     /// </summary>
     public interface IMeasurementData : IShapeData
     {
-        IList<IReticleData> ReticlesGeneric { get; set; }
+        IList<IReticleData> ReticlesGeneric { get; }
         /// <summary>
         /// Tolerances are in millimetres.
         /// </summary>
@@ -19,19 +19,16 @@ namespace TubeContracts.Inspection.Features.Measurement
         DistanceMonitoringProcessingMethod ProcessingMethod { get; set; }
 
         /// <summary>
-        /// Set only through SetResult, together with the text shown and the repeat index.
+        /// Set only through SetResult, together with the text shown.
         /// </summary>
         bool Failed { get; }
         bool ReferenceFailed { get; set; }
 
         int EdgeThreshold { get; }
 
-        int IconBasedRegistrationSearchSizeXInPixel { get; }
-        int IconBasedRegistrationSearchSizeYInPixel { get; }
+        int IconBasedRegistrationSearchSizeXInPixel(double resolution);
+        int IconBasedRegistrationSearchSizeYInPixel(double resolution);
 
-        /// <summary>
-        /// repeatIndex identifies the zone repeat that the result belongs to.
-        /// </summary>
-        void SetResult(bool failed, string displayResult, int repeatIndex);
+        void SetResult(bool failed, string displayResult);
     }
 }

@@ -37,15 +37,15 @@ namespace TubeContracts.Inspection
         /// <summary>
         /// Builds CsvString from the current values; call it after the result is complete.
         /// </summary>
-        void CreateCsvString(int zoneId, double processingTimeInMilliseconds);
+        void CreateCsvString(int zoneId, bool isAbsolute = false);
 
         /// <summary>
         /// The difference can only be set through this method and is read through
         /// DifferenceInMillimeter.
         /// </summary>
-        void SetDifferenceInMillimeter(double differenceInMillimeter);
+        void SetDifferenceInMillimeter(double differenceInMillimeter, double evaluationDelta = 0);
 
-        string ToDisplayString();
+        string ToDisplayString(bool isAbsolute = false);
 
         LaneImageMask LaneMask { get; }
 

@@ -61,5 +61,6 @@ namespace TubeContracts.Inspection.Features
     /// </summary>
     public interface IFeatureInspectionResults
     {
+        void SetZoneResults<T>(object result, int zoneCount, FlagedMasks<T> defectMask) where T : System.Enum;
     }
 }

@@ -18,7 +18,7 @@ namespace TubeContracts.Inspection
     }
 
     /// <summary>Per failure flag, the lanes and images where it occurred.</summary>
-    public class FlagedMasks<T> where T : struct, Enum
+    public class FlagedMasks<T> where T : Enum
     {
         private readonly Dictionary<T, LaneImageMask> m_masks = new Dictionary<T, LaneImageMask>();
 

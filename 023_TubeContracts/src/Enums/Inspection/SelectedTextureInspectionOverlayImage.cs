@@ -10,5 +10,8 @@ public enum SelectedTextureInspectionOverlayImage
     FirstErosionOrDilation,
     SecondDilationOrErosion,
     Edges,
-    Diff
+    Diff,
+    Blur = Blurred,
+    Edge = Edges,
+    Original = None
 }

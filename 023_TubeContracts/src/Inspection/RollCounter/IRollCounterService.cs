@@ -3,7 +3,7 @@ namespace TubeContracts.Inspection.RollCounter
     /// <summary>
     /// The repeat counters of the current roll.
     /// </summary>
-    public interface IRollCounterReadService
+    public interface IRollCounterReadService : IRollCounterRead
     {
         int RepeatCount { get; }
         int RepeatIndex { get; }
