@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using JalbeNix.QLink.Services;
 using JalbeNix.QLink.UI;
 using JalbeNix.Signaling.Interface;
@@ -25,6 +26,7 @@ namespace TubeScan.Tests
     {
         private readonly InProduction m_Production = new InProduction();
         private readonly Brilato.Core.ExtensionManager.ExtensionSettings m_Extensions = new Brilato.Core.ExtensionManager.ExtensionSettings();
+        private readonly ISettings m_FormerExtensions = ServiceExtensions.Settings[SettingsType.ExtensionSettings];
 
         public QLinkTests()
         {
@@ -32,10 +34,15 @@ namespace TubeScan.Tests
             m_Extensions.Register();
         }
 
+        /// <summary>
+        /// Gives the registry back what it held before.
+        /// </summary>
         public void Dispose()
         {
             ServiceExtensions.Services.Unregister(m_Production);
             m_Extensions.UnRegister();
+            if (m_FormerExtensions != null)
+                ServiceExtensions.Settings.Add(m_FormerExtensions);
         }
 
         [Fact]
@@ -76,6 +83,8 @@ namespace TubeScan.Tests
             var roll = new Mock<IRollSettings>();
             roll.As<ISettings>().Setup(s => s.Types).Returns(new[] { SettingsType.RollSettings });
             roll.Setup(s => s.ImagesPerLane).Returns(1);
+            var formerQueue = ServiceExtensions.Services[ServiceType.SignalQueue] as IService;
+            var formerSettings = new[] { ServiceExtensions.Settings[SettingsType.QLinkRewindSettings], ServiceExtensions.Settings[SettingsType.RollSettings] };
             ServiceExtensions.Register(signalQueue.As<IService>().Object);
             ServiceExtensions.Settings.Add(rewinder.As<ISettings>().Object);
             ServiceExtensions.Settings.Add(roll.As<ISettings>().Object);
@@ -97,6 +106,10 @@ namespace TubeScan.Tests
                 ServiceExtensions.Services.Unregister(signalQueue.As<IService>().Object);
                 ServiceExtensions.Settings.Remove(rewinder.As<ISettings>().Object);
                 ServiceExtensions.Settings.Remove(roll.As<ISettings>().Object);
+                if (formerQueue != null)
+                    ServiceExtensions.Register(formerQueue);
+                foreach (var settings in formerSettings.Where(f => f != null))
+                    ServiceExtensions.Settings.Add(settings);
             }
         }
 
