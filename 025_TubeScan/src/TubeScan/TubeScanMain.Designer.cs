@@ -323,6 +323,7 @@ namespace TubeScan
             this.Name = "TubeScanMain";
             this.Text = "TubeScan";
             this.Activated += new System.EventHandler(this.TubeScanMain_Activated);
+            this.Load += new System.EventHandler(this.TubeScanMain_Load);
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.TubeScanMain_FormClosing);
             this.Layout += new System.Windows.Forms.LayoutEventHandler(this.TubeScanMain_Layout);
             ((System.ComponentModel.ISupportInitialize)(this.pictureBoxStripeCameraErrorsVision)).EndInit();

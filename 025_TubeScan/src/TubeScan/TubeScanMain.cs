@@ -120,7 +120,7 @@ namespace TubeScan
             var imageSettings = repeatSettings[SettingsType.ImageAcquisitionSettings] as IImageAcquisitionSettings;
             Debug.Assert(imageSettings != null);
 
-            var snapshot = tsMemory.Instance.StripedBitmapRingBuffer.CreateCircularSnapShot(nextUsedLine, imageSettings.LiveSnapshotHeight);
+            var snapshot = tsMemory.Instance.StripedBitmapRingBuffer.CreateCircularSnapShot(nextLine, imageSettings.LiveSnapshotHeight);
 
             // Cleared on every repeat; a machine stop is detected again below from the stripe
             // infos of this repeat.

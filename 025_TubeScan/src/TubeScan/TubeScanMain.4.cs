@@ -1,0 +1,392 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Drawing;
+using System.Threading;
+using System.Windows.Forms;
+using AuxiliaryFunctions.WinAPI;
+using Brilato.Core;
+using Brilato.Licensing;
+using JalbeNix.RollMap;
+using JalbeNix.ServiceRegistry;
+using NLog;
+using PerformanceMonitoring;
+using TubeWpfControls.Utilities;
+
+namespace TubeScan
+{
+    /// <summary>
+    /// The members of the main window that its other parts use and declare nowhere: fields,
+    /// form-level handlers, window helpers and the wiring of the listeners (on Load).
+    /// </summary>
+    public partial class TubeScanMain
+    {
+        private static readonly Logger log = LogManager.GetCurrentClassLogger();
+
+        /// <summary>The one main window; set first thing in the constructor.</summary>
+        public static TubeScanMain Instance { get; private set; }
+
+        private static readonly ILicenseService s_licenseService =
+            ServiceExtensions.Services[ServiceType.LicenseService] as ILicenseService;
+
+        // The bare names Settings/Services would bind to the namespaces TubeScan.Settings and
+        // TubeScan.Services inside this class.
+        private static SettingsCollection Settings => ServiceExtensions.Settings;
+        private static ServiceCollection Services => ServiceExtensions.Services;
+
+        /// <summary>The message 004 (TubeScanShutDown) broadcasts when the power line is down.</summary>
+        private static int WM_MY_TUBESCANCLOSE => s_wmTubeScanClose.Value;
+        private static readonly Lazy<int> s_wmTubeScanClose = new Lazy<int>(() => WinAPI.RegisterWindowMessage("WM_MY_TUBESCANCLOSE"));
+        private const int WM_QUERYENDSESSION = 0x0011;
+
+        private const string DYNAMIC_ROLLMAP_READER = "TubeScanInspection";
+
+        /// <summary>The stripe cameras come through the Vision driver plug-ins (029), not uEye.</summary>
+        private const bool VISION = true;
+
+        private const int RepeatZoneTop = 290;
+        private const int RepeatZoneBottom = 590;
+
+        private FeatureControl m_featureControl;
+        private AveragingMinMaxCreator mAveragingMinMaxCreator;
+        internal RepeatRegistration m_RepeatRegistration;
+        internal RepeatInspection m_RepeatInspection;
+        private RepeatReferenceHandling m_RepeatReferenceHandling;
+        private uEyeScanThreadClass mEyeThreadClassObject;
+
+        private PerformanceCounter performanceCounterCpuUsage;
+        private int m_QueueCounterRight;
+        private int machineStopRepeat;
+        private int emergencyErrorCount;
+        private bool m_suppressRefreshReference;
+        private bool m_suppressDataOverrunHandling;
+        private bool m_OrderDirectoryFull;
+        private bool m_RepeatCounterForDefectAlreadyTrigged;
+        private bool m_RepeatCounterForFinalStopAlreadyTrigged;
+        private bool repeatOverflowReached;
+        private bool shouldOnlyClose;
+
+        /// <summary>Read by the start after the window closed: shut the machine down.</summary>
+        public bool ShouldShutdownSystem { get; private set; }
+
+        /// <summary>The close came from the shutdown tool because the power line is down.</summary>
+        public bool PowerLineDown { get; private set; }
+
+        private ExternalApplication m_TableRewinderController;
+        private Form m_TableRewinderKeyboard;
+        private Point m_TableRewinderKeyboardLocation;
+        private IQLinkRewinder m_QLinkRewinder = ServiceExtensions.Services[ServiceType.QLinkRewinder] as IQLinkRewinder;
+
+        private LaneConfigurationViewModel m_LaneConfigurationViewModel;
+        private Form settingsWindow;
+        private VisualSettingsWindow visualSettingsWindow;
+        private System.Windows.Window traversingCameraWindowWPF;
+        private TraversingCameraControlWindow traversingCameraControlWindow;
+        private nqTotalCountWindow totalCountWindow;
+        private nqRepeatOverflowWindow repeatOverflowWindow;
+        private Form createReportWindow;
+        private DispatcherWindowThread<nqWPFRollMapWindow> dynamicRollMapWindow;
+        private nqDynamicRollMapProcessingClass dynamicRollMapProcessingClassObject;
+        private nqSnapshotRecordingClass snapshotRecordingClassObject;
+
+        private static IPerformanceMonitoringService PerfMonService =>
+            (IPerformanceMonitoringService)ServiceExtensions.Services[ServiceType.PerformanceMonitoringService];
+
+        private static TubeScan.Services.ApplicationService ApplicationService => (TubeScan.Services.ApplicationService)ServiceExtensions.Services[ServiceType.Application];
+
+        private static JalbeNix.Vision.Services.CameraService CameraService =>
+            (JalbeNix.Vision.Services.CameraService)ServiceExtensions.Services[ServiceType.CameraService];
+
+        /// <summary>Inspection can be switched on once a reference is there and a licence allows it.</summary>
+        private bool CurrentInspectionEnabledStatus =>
+            m_ReferenceImageService.ReferenceImagePresent &&
+            (s_licenseService.IsLicenseFeatureEnabled(Licenses.Automatic) || s_licenseService.IsLicenseFeatureEnabled(Licenses.Manual));
+
+        private bool IsDynamicRollMap => tsProductionData.Instance.RunDynamicRollMap;
+
+        /// <summary>A lane divider is still being dragged while the mouse button is down.</summary>
+        private static bool IsLaneMoving => (Control.MouseButtons & MouseButtons.Left) != 0;
+
+        #region form events
+
+        private void TubeScanMain_Load(object sender, EventArgs e)
+        {
+            m_UISettings.PropertyChanged += OnUISettingsChanged;
+            m_RollSettings.PropertyChanged += OnRollSettingsChanged;
+            m_HardwareSettings.PropertyChanged += OnHardwareSettingsChanged;
+            m_RegistrationSettings.PropertyChanged += OnRegistrationChanged;
+            m_ImageAcquisitionSettings.PropertyChanged += OnImageAcquisitionSettingsChanged;
+            m_ScanModeInspectionSettings.PropertyChanged += OnScanModeInspectionSettingsChanged;
+            m_DefectQueueSettings.PropertyChanged += OnDefectQueueSettingsPropertyChanged;
+            m_RollMapSettings.PropertyChanged += OnRollMapSettingsPropertyChanged;
+            m_DefectViewEnhancementSettings.PropertyChanged += OnDefectViewEnhancementSettingsChanged;
+            m_ClearLabelInspectionSettings.PropertyChanged += OnClearLabelInspectionSettingsPropertyChanged;
+            m_WebViewingSetting.PropertyChanged += OnWebViewingSettingsChanged;
+            m_ZoneSettings.PropertyChanged += OnZoneSettingsChanged;
+            m_InspectionSettings.PropertyChanged += OnInspectionSettingsChanged;
+            m_StorageService.JobSave += OnJobSave;
+            m_LaneService.LanesChanged += OnLanesChanged;
+            ((IMeasuredLanesService)Services[ServiceType.MeasureLane]).ReferenceImageRequested += LaneService_ReferenceImageRequested;
+            m_ReferenceImageService.ReferenceImagePresentChanged += OnReferenceImagePresentChanged;
+            m_ReferenceImageService.AutoMatrixChanged += OnAutoMatrixChanged;
+            m_DefectQueueService.Released += OnDefectQueueServiceReleased;
+            m_DefectQueueService.DefectSelected += OnDefectSelected;
+            m_QLinkProductionService.StateChanged += ProductionStateManager_StateChanged;
+            m_cameraInfoService.CameraPaused += OnCameraPausedResumed;
+            m_cameraInfoService.CameraResumed += OnCameraPausedResumed;
+            tsProductionData.MachineStoppedStateChanged += Production_MachineStoppedStateChanged;
+            SystemProvider.Instance.RequestProductionStateChangeEvent += OnProductionStateChangeRequest;
+            SystemProvider.Instance.MeasurementZoneSettingsChangedEvent += SystemProvider_MeasurementZoneSettingsChangedEvent;
+            SystemProvider.Instance.GrabNewReferenceImageEvent += GrabNewReferenceImage;
+            SystemProvider.Instance.GrabNewReferenceImageSequenceEvent += GrabNewReferenceImageSequence;
+
+            HandleCameraErrorStatusVisibility();
+            OnRepeatLengthChanged();
+            AttachServiceUIHandler();
+            m_featureControl.OnAfterMainWindowShown();
+            GuiUpdateTimer.Start();
+        }
+
+        private void TubeScanMain_Layout(object sender, LayoutEventArgs e)
+        {
+            if (m_suppressRefreshReference)
+            {
+                return;
+            }
+            AdjustRepeatZone();
+            RefreshLaneDividers();
+        }
+
+        private void button_Inspection_Click(object sender, EventArgs e)
+        {
+            if (m_InspectionService.InspectionEnabled)
+            {
+                DeactivateInspection();
+            }
+            else if (CurrentInspectionEnabledStatus)
+            {
+                ActivateInspection();
+            }
+        }
+
+        private void butLiveView_Click(object sender, EventArgs e)
+        {
+            ToggleCameraAcquisition();
+        }
+
+        /// <summary>Closes the window again after the save-job question (ApplicationService calls it, too).</summary>
+        internal void exitWindow_CloseProgram()
+        {
+            BeginInvoke(new Action(Close));
+        }
+
+        #endregion
+
+        #region reference image and zones
+
+        private void AdjustRepeatZone()
+        {
+            // The repeat zone takes the height the reference picture got from the scale service.
+            panel_RepeatZone.Top = RepeatZoneTop;
+            panel_RepeatZone.Height = pictureBox_ReferenceImage.Height;
+            panel_RepeatZone.Invalidate();
+        }
+
+        private void RefreshLaneDividers()
+        {
+            panel_LaneButtonsExtended.Refresh();
+            pictureBox_ReferenceImageOverlay.Refresh();
+        }
+
+        private void LaneControlsSetEnabledState(bool enabled)
+        {
+            butSetNoOfLanes.Enabled = enabled && !m_InspectionService.InspectionEnabled;
+            butImagesPerLane.Enabled = enabled && !m_InspectionService.InspectionEnabled;
+            panel_LaneButtonsExtended.Enabled = enabled;
+        }
+
+        /// <summary>
+        /// The search offsets of the NCC registration, as nqFastNcc64x64 builds them: row 0 holds x,
+        /// row 1 holds y, (2x+1)(2y+1) columns scanned row by row from (-x, -y).
+        /// </summary>
+        private static int[,] FillOffsets(int xDistance, int yDistance)
+        {
+            var offsets = new int[2, (xDistance * 2 + 1) * (yDistance * 2 + 1)];
+            var count = 0;
+            for (var y = -yDistance; y <= yDistance; y++)
+            {
+                for (var x = -xDistance; x <= xDistance; x++)
+                {
+                    offsets[0, count] = x;
+                    offsets[1, count] = y;
+                    count++;
+                }
+            }
+            return offsets;
+        }
+
+        #endregion
+
+        #region invoked UI updates
+
+        private void _inv_HideDefectQueue()
+        {
+            if (InvokeRequired)
+            {
+                BeginInvoke(new Action(_inv_HideDefectQueue));
+                return;
+            }
+            m_DefectQueueService?.Hide();
+        }
+
+        private void _inv_SetControlPanelEnabledState(bool enabled)
+        {
+            if (InvokeRequired)
+            {
+                BeginInvoke(new Action(() => _inv_SetControlPanelEnabledState(enabled)));
+                return;
+            }
+            butReference.Enabled = enabled;
+            butSetup.Enabled = enabled;
+            butSetRepeatLength.Enabled = enabled;
+            butRepeatLengthUnitSelect.Enabled = enabled;
+            LaneControlsSetEnabledState(enabled && m_ReferenceImageService.ReferenceImagePresent);
+        }
+
+        private void _inv_ShowTotalCountWindow()
+        {
+            if (InvokeRequired)
+            {
+                BeginInvoke(new Action(_inv_ShowTotalCountWindow));
+                return;
+            }
+            ShowTotalCountWindow();
+        }
+
+        #endregion
+
+        #region roll reset, report and counters
+
+        private void totalCountWindow_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            totalCountWindow = null;
+        }
+
+        private void repeatOverflowWindow_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            repeatOverflowWindow = null;
+            button_Inspection.Enabled = CurrentInspectionEnabledStatus;
+        }
+
+        private void OnRepeatLengthChanged()
+        {
+            UpdateRepeatInfo();
+            RefreshLaneDividers();
+        }
+
+        #endregion
+
+        #region dynamic roll map and recording
+
+        private void StopDynamicRollMapProcessingThread()
+        {
+            dynamicRollMapProcessingClassObject?.Dispose();
+            dynamicRollMapProcessingClassObject = null;
+        }
+
+        private void CreateAndStartSnapshotRecordingThread()
+        {
+            StopSnapshotRecordingThread();
+            snapshotRecordingClassObject = new nqSnapshotRecordingClass(tsMemory.Instance.StripedBitmapRingBuffer, m_StorageService.CurrentJobName);
+        }
+
+        private void StopSnapshotRecordingThread()
+        {
+            snapshotRecordingClassObject?.Dispose();
+            snapshotRecordingClassObject = null;
+        }
+
+        private void MinimizeDynamicRollMapWindow()
+        {
+            dynamicRollMapWindow?.Window.Dispatcher.InvokeAsync(() => dynamicRollMapWindow?.Window.VisualMinimize());
+        }
+
+        private void MinimizeDynamicWindows()
+        {
+            MinimizeDynamicRollMapWindow();
+            m_DefectQueueService?.Minimize();
+        }
+
+        private void dynamicRollMap_DefectSelected(ISelectedDefect selected)
+        {
+            if (selected == null || dynamicRollMapProcessingClassObject == null)
+            {
+                return;
+            }
+            dynamicRollMapProcessingClassObject.SelectStorageIndicies(selected, m_DefectFileService.GetWasteMask(selected.DefectPosition));
+        }
+
+        private void dynamicRollMap_EvtRelease()
+        {
+            UnfreezeResultWindows();
+        }
+
+        private void dynamicRollMapWindow_CollapsingOrClosing(object sender, CancelEventArgs e)
+        {
+            // Only an explicit close (DestroyDynamicRollMapWindow) ends the window; otherwise it is iconized.
+            if (dynamicRollMapWindow.Window.CloseAction != CloseAction.Close)
+            {
+                e.Cancel = true;
+                dynamicRollMapWindow.Window.VisualMinimize();
+                return;
+            }
+            dynamicRollMapWindow = null;
+        }
+
+        private void StopOffline()
+        {
+            m_featureControl.StopOffline();
+        }
+
+        #endregion
+
+        #region closing
+
+        private void StopCameraThread(bool resetAllActiveSignals)
+        {
+            mEyeThreadClassObject?.StopCameraThread(out _, out _, resetAllActiveSignals);
+        }
+
+        private void ToggleCameraAcquisition()
+        {
+            tsProductionData.Instance.CameraAcquisitionEnabled = !tsProductionData.Instance.CameraAcquisitionEnabled;
+        }
+
+        private void FinishBackgroundWorkers()
+        {
+            StopDynamicRollMapProcessingThread();
+            StopSnapshotRecordingThread();
+        }
+
+        private void FinishDynamicWindows()
+        {
+            DestroyDynamicRollMapWindow();
+            settingsWindow?.Dispose();
+        }
+
+        /// <summary>Ends the process if the shutdown steps hang.</summary>
+        private void StartExitWatchdog()
+        {
+            var watchdog = new Thread(() =>
+            {
+                Thread.Sleep(TimeSpan.FromMinutes(1));
+                log.Error("Shutdown did not finish within a minute; the process is ended.");
+                LogManager.Flush();
+                Environment.Exit(1);
+            }) { IsBackground = true, Name = "ExitWatchdog" };
+            watchdog.Start();
+        }
+
+        #endregion
+    }
+}
