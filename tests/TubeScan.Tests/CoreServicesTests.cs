@@ -54,6 +54,9 @@ namespace TubeScan.Tests
                 new SettingsService().Initialize();
                 var roll = new RollSettings { PhysicalRepeatHeight_mm = 123.5 };
                 roll.Register();
+                // the start (run by other tests) registers the lane dividers, which load only after the distortion service initialized them
+                if (ServiceExtensions.Settings[SettingsType.LaneDividerSettings] is ISettings dividers)
+                    ServiceExtensions.Settings.Remove(dividers);
 
                 storage.Save();
                 Assert.True(File.Exists(Path.Combine(dir, "system", "RollSettings.xml")));
