@@ -150,5 +150,15 @@ namespace TubeScan.Tests
                 Assert.True(result.RegistrationOffsetOK && result.RegistrationQualityOK);
             }
         }
+        [Fact]
+        public void MeasuredDifferenceIsJudgedAgainstTheTolerancesAfterTakingOutTheExpectedOffset()
+        {
+            var result = new Brilato.Core.DistanceMonitoring.MeasurementResult(-1, 1, true);
+            Assert.True(result.Failed); // not yet measured
+            result.SetDifferenceInMillimeter(1.3, 0.5);
+            Assert.True(result.Succeeded);
+            result.SetDifferenceInMillimeter(1.3);
+            Assert.Equal(MeasurementFailure.ToleranceExceeded, result.MeasurementError);
+        }
     }
 }
