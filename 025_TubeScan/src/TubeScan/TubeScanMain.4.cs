@@ -11,6 +11,7 @@ using JalbeNix.RollMap;
 using JalbeNix.ServiceRegistry;
 using NLog;
 using PerformanceMonitoring;
+using TubeContracts.Inspection.ReferenceImage;
 using TubeWpfControls.Utilities;
 
 namespace TubeScan
@@ -190,6 +191,26 @@ namespace TubeScan
             panel_RepeatZone.Top = RepeatZoneTop;
             panel_RepeatZone.Height = pictureBox_ReferenceImage.Height;
             panel_RepeatZone.Invalidate();
+        }
+
+        /// <summary>Shows the new reference in the repeat zone (the setter crops and turns it).</summary>
+        private void UpdateReferenceImage(IReferenceRepeatInfo refInfo)
+        {
+            ReferenceImage = refInfo.CurrentSelection.ToBitmap(refInfo.ColumnsInUse, refInfo.RowsInUse, false);
+        }
+
+        /// <summary>Brings back what discarding the reference hid.</summary>
+        private void UpdateReferenceImageControls()
+        {
+            panel_RegistrationSampleZone.Visible = true;
+            LaneControlsSetEnabledState(true);
+            pictureBox_ReferenceImageOverlay.Refresh();
+        }
+
+        /// <summary>The measurement results are drawn on the reference overlay.</summary>
+        private void RefreshMeasurementData()
+        {
+            pictureBox_ReferenceImageOverlay.Refresh();
         }
 
         private void RefreshLaneDividers()
