@@ -28,6 +28,10 @@ namespace TubeScan
             Arguments.Instance.EvaluateArguments(args);
             CreateServices();
             ServiceExtensions.InitializeAll();
+            if (ServiceExtensions.Services[ServiceType.SettingsLogger] is SettingsLogger { Initialized: true } settingsLogger)
+            {
+                settingsLogger.Start();
+            }
             if (Arguments.Instance["InstallPerformanceCounters"].IsSet)
             {
                 // Started (elevated) by PerformanceMonitoringService: re-create the counter
@@ -80,6 +84,7 @@ namespace TubeScan
             new TubeSystem.Workflow.OrderManagementService();
             new JalbeNix.QLink.NextRollTicketService();
             new JalbeNix.QLink.RollTicketService();
+            new JalbeNix.RollMap.Settings.AutoWasteSettings().Register();
             new CameraStatusSettings().Register();
             new Brilato.Core.ExtensionManager.ExtensionSettings().Register();
             ReportCameras(new CameraService());
@@ -93,8 +98,15 @@ namespace TubeScan
             new JalbeNix.Signaling.Settings.SignalQueueSettings();
             new JalbeNix.Signaling.IO.SignalOutputContext();
             new JalbeNix.Signaling.Settings.SignalConfigurator();
+            // Lanes: their settings, the lane service and the snapshot the inspection reads; the Delta-E zones.
+            new JalbeNix.Lanes.LaneDividerSettings().Register();
+            new JalbeNix.Lanes.LaneService();
+            new JalbeNix.Lanes.SnapshotLaneService();
+            new JalbeNix.DeltaE.Configuration.DeltaEZoneSettings().Register();
             // Telnet command "defect add|clear": test defects painted into the repeats.
             new TubeScan.Commands.AddDefectCommand();
+            // Logs every settings change (SettingsLog.csv files) and hands out the per-repeat settings copies.
+            new SettingsLogger();
             try
             {
                 CreateWindowServices();
@@ -125,6 +137,9 @@ namespace TubeScan
         private static void CreateWindowServices()
         {
             new CameraStatusService();
+            // The roll-map defect filter holds WPF colours.
+            new JalbeNix.RollMap.Settings.DefectCategoryFilterSettings(true).Register();
+            new JalbeNix.RollMap.Services.DefectCategoryFilterService();
         }
 
         /// <summary>
