@@ -18,8 +18,6 @@ namespace TubeResources
         /// <summary>"No_Order"</summary>
         public static string NO_ORDER => ResourceManager.GetString("NO_ORDER", Culture);
 
-        public static string DEFAULT_JOB => ResourceManager.GetString("DEFAULT_JOB", Culture);
-
         /// <summary>"None"</summary>
         public static string ROLL_STATE_NONE => ResourceManager.GetString("ROLL_STATE_NONE", Culture);
 

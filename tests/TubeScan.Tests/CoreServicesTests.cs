@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Brilato.Core;
 using Brilato.Core.InspectionConfig;
 using Brilato.Core.Services;
@@ -47,6 +48,9 @@ namespace TubeScan.Tests
         public void CoreSettingsAreSavedAndLoadedThroughTheSettingsService()
         {
             string dir = Path.Combine(Path.GetTempPath(), "CoreServicesTests_" + Guid.NewGuid().ToString("N"));
+            // Only this test's setting is saved; the others come back afterwards.
+            var others = ServiceExtensions.Settings.All.ToList();
+            others.ForEach(o => o.UnRegister());
             try
             {
                 var storage = new SettingsStorageTests.FolderStorageService(dir);
@@ -61,9 +65,11 @@ namespace TubeScan.Tests
                 storage.Load();
 
                 Assert.Equal(123.5, roll.PhysicalRepeatHeight_mm);
+                roll.UnRegister();
             }
             finally
             {
+                others.ForEach(o => o.Register());
                 Directory.Delete(dir, true);
             }
         }
