@@ -1,12 +1,35 @@
 using System.IO;
 using System.Linq;
+using Brilato.Core.SystemSettings;
+using JalbeNix.ServiceRegistry;
 using TubeContracts.IO;
+using TubeScan.Commands;
 using Xunit;
 
 namespace TubeScan.Tests
 {
     public class TubeScanTests
     {
+        [Fact]
+        public void DefectCommandAddsTestDefectsInPixelsAndClearsThem()
+        {
+            new HardwareSettings { StripeCameraResolutionMM = 0.3 }.Register();
+            var command = new AddDefectCommand();
+            try
+            {
+                Assert.StartsWith("result: Defect: Lane: 2, Image: 1, Mod: 3, Offset: 1, Width: 4px, Height: 2px", command.Execute(null, "defect", "add 2 1 1.0 0.5 3 1"));
+                Assert.Contains("Usage: defect add", command.Execute(null, "defect", "add 2 4 1.0 0.5 3"));
+                Assert.Single(AddDefectCommand.Defects.GetDefects());
+                command.Execute(null, "defect", "clear");
+                Assert.True(AddDefectCommand.Defects.IsEmpty);
+            }
+            finally
+            {
+                command.Dispose();
+                AddDefectCommand.Defects.Clear();
+            }
+        }
+
         [Fact]
         public void SettingsLogWritesItsHeaderOnceAndOneQuotedLinePerChange()
         {
