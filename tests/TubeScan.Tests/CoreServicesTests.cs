@@ -10,6 +10,15 @@ using Xunit;
 
 namespace TubeScan.Tests
 {
+    /// <summary>
+    /// These tests use the process-wide registry and command line, so they run while no other test runs.
+    /// </summary>
+    [CollectionDefinition(nameof(CoreServicesTests), DisableParallelization = true)]
+    public class CoreServicesCollection
+    {
+    }
+
+    [Collection(nameof(CoreServicesTests))]
     public class CoreServicesTests
     {
         [Fact]
@@ -32,6 +41,31 @@ namespace TubeScan.Tests
             Assert.Equal(1, changes);
             Assert.Equal("254.0", conversion.MMToUser(254));
             Assert.Equal(1, conversion.UserToMM("1", 0), 6);
+        }
+
+        [Fact]
+        public void CoreSettingsAreSavedAndLoadedThroughTheSettingsService()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "CoreServicesTests_" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                var storage = new SettingsStorageTests.FolderStorageService(dir);
+                ServiceExtensions.Register(storage);
+                new SettingsService().Initialize();
+                var roll = new RollSettings { PhysicalRepeatHeight_mm = 123.5 };
+                roll.Register();
+
+                storage.Save();
+                Assert.True(File.Exists(Path.Combine(dir, "system", "RollSettings.xml")));
+                roll.PhysicalRepeatHeight_mm = 50;
+                storage.Load();
+
+                Assert.Equal(123.5, roll.PhysicalRepeatHeight_mm);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
         }
 
         [Fact]
