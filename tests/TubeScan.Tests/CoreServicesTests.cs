@@ -47,6 +47,7 @@ namespace TubeScan.Tests
         [Fact]
         public void CoreSettingsAreSavedAndLoadedThroughTheSettingsService()
         {
+            using var isolation = new SettingsIsolation();
             string dir = Path.Combine(Path.GetTempPath(), "CoreServicesTests_" + Guid.NewGuid().ToString("N"));
             // Only this test's setting is saved; the others come back afterwards.
             var others = ServiceExtensions.Settings.All.ToList();
@@ -58,9 +59,6 @@ namespace TubeScan.Tests
                 new SettingsService().Initialize();
                 var roll = new RollSettings { PhysicalRepeatHeight_mm = 123.5 };
                 roll.Register();
-                // the start (run by other tests) registers the lane dividers, which load only after the distortion service initialized them
-                if (ServiceExtensions.Settings[SettingsType.LaneDividerSettings] is ISettings dividers)
-                    ServiceExtensions.Settings.Remove(dividers);
 
                 storage.Save();
                 Assert.True(File.Exists(Path.Combine(dir, "system", "RollSettings.xml")));

@@ -116,6 +116,7 @@ namespace TubeScan.Tests
         [Fact]
         public void RegisteredSettingsAreSavedAndLoadedInTheirScopes()
         {
+            using var isolation = new SettingsIsolation();
             var storage = new FolderStorageService(dir);
             ServiceExtensions.Register(storage);
             var service = new SettingsService();

@@ -213,7 +213,7 @@ namespace TubeScan.Tests
         public void ProgramStartsTheServerFromItsConfigFile()
         {
             int port = FreePort();
-            string exe = typeof(TubeScan.Program).Assembly.Location;
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TubeScan.exe"); // beside its libraries, not a shadow copy
             string config = Path.GetTempFileName();
             File.WriteAllText(config, "<configuration><appSettings><add key=\"TelnetAddress\" value=\"127.0.0.1\" /><add key=\"TelnetPort\" value=\"" + port + "\" /></appSettings></configuration>");
             // a domain of its own, where TubeScan.exe is the entry assembly that version reports
