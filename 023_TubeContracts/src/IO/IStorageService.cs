@@ -30,7 +30,6 @@ public enum StoreIn
     Users = Job,
     UserSettings = Job,
     UserStoragePath = Job,
-    Site = Job,
     RecipeSettings = Job,
     RecipeSettings_LocalOnly = Job,
     CoreSettings = Job,
@@ -46,6 +45,7 @@ public enum StoreIn
     Compare = Job,
 
     // Other names callers give the system level (PLAN §3).
+    Site = System,
     Machine = System,
     MachineSettings = System,
     MachineStoragePath = System,
