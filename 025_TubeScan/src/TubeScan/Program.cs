@@ -87,7 +87,6 @@ namespace TubeScan
             new JalbeNix.RollMap.Settings.AutoWasteSettings().Register();
             new JalbeNix.QLink.Settings.RollManagementSettings().Register();
             new CameraStatusSettings().Register();
-            new Brilato.Core.ExtensionManager.ExtensionSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
             // Binds the licence to the camera serials and the system ID; without a valid licence the
