@@ -8,12 +8,10 @@ using NLog;
 
 using AuxiliaryFunctions;
 using AuxiliaryFunctions.IO;
-using AuxiliaryInspection;
 using Brilato;
 using Brilato.Core;
 using Brilato.Core.TextInspection;
 using Brilato.Core.TextureInspection;
-using JalbeNix.AuxiliaryInspection;
 using JalbeNix.ServiceRegistry;
 using TubeContracts.Configuration;
 using TubeContracts.Configuration.Inspection;
@@ -23,9 +21,6 @@ using TubeContracts.Inspection;
 using TubeContracts.Inspection.Buffers;
 using TubeResources;
 using TubeSpeedAlgorithms;
-using TubeUtilities.Inspection;
-using TubeUtilities.Inspection.Buffers;
-using TubeUtilities.ServiceRegistry;
 
 namespace TubeScan
 {

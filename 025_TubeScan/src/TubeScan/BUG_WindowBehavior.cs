@@ -1,5 +1,4 @@
 using Brilato.Core;
-using Brilato.Core.Behaviors;
 
 namespace TubeScan
 {

@@ -8,13 +8,13 @@ using System.Windows.Media.Imaging;
 using Brilato.Core;
 using Brilato.Core.SystemSettings;
 
-using TubeUtilities;
 using JalbeNix.ServiceRegistry;
 
 using TubeSpeedBaseAlgorithms;
 using TubeContracts.Configuration;
 using System;
 using static JalbeNix.ServiceRegistry.ServiceExtensions;
+using IWebViewingSettings = Brilato.Core.IWebViewingSettings;
 
 namespace TubeScan
 {

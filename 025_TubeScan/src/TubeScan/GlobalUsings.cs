@@ -58,3 +58,5 @@ global using WasteStartStop = TubeSystem.Objects.nqWasteStartStop;
 global using LaneState = TubeSystem.Objects.nqLaneState;
 // Settings contracts: one ISettings, in JalbeNix.ServiceRegistry (021); callers look for it in TubeContracts.Configuration too.
 global using ISettings = JalbeNix.ServiceRegistry.ISettings;
+// The defect-area record of the defect file (024) is the third generation; callers name it DefectAreaHeaderV3.
+global using DefectAreaHeaderV3 = TubeRecorder.DefectFile.DefectAreaHeader;

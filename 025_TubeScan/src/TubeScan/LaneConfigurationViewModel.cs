@@ -12,7 +12,6 @@ using TubeContracts.Configuration;
 using TubeContracts.Enums;
 using TubeContracts.Infrastructure;
 using TubeContracts.Inspection;
-using TubeContracts.Inspection.AutoMatrix;
 using TubeContracts.Inspection.ReferenceImage;
 using TubeContracts.MVVM;
 using TubeContracts.Pattern;

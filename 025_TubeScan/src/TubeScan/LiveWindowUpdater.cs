@@ -5,7 +5,6 @@ using Brilato.Core;
 using JalbeNix.ServiceRegistry;
 using PerformanceMonitoring;
 using TubeContracts.Configuration;
-using TubeTraverse;
 
 namespace TubeScan
 {

@@ -10,8 +10,6 @@ using JalbeNix.ServiceRegistry;
 using TubeContracts.Inspection;
 using TubeContracts.Inspection.Buffers;
 using TubeContracts.Inspection.ReferenceImage;
-using TubeContracts.Inspection.ReferenceImage.Interfaces;
-using TubeContracts.Processes;
 using TubeContracts.QLink;
 using TubeContracts.Structs;
 using TubeContracts.Configuration;
@@ -22,7 +20,6 @@ using TubeContracts.IO;
 using TubeSpeedBaseAlgorithms;
 using Brilato.Core;
 using Brilato.Core.SystemSettings;
-using Brilato.Core.SystemSettings.Attributes;
 
 
 

@@ -7,7 +7,6 @@ using Brilato.Core.ImageProcessing;
 using Brilato.Core.Inspection;
 using Brilato.Core.TextInspection;
 using Brilato.Core.TextureInspection;
-using JalbeNix.AuxiliaryInspection;
 using JalbeNix.Lanes;
 using JalbeNix.ServiceRegistry;
 using PerformanceMonitoring;
@@ -29,29 +28,17 @@ using TubeContracts.Inspection.Buffers;
 using TubeContracts.Inspection.ReferenceImage;
 using TubeContracts.IO;
 using TubeContracts.Serialization;
-using TubeControls;
-using TubeControls.Input;
-using TubeControls.Menu;
-using TubeControls.NumberInput;
 using TubeInterop;
 using TubeRecorder;
-using TubeSpeed;
 using TubeSpeedAlgorithms;
-using TubeSpeedAlgorithms.Enums;
-using TubeTraverse;
-using VDPDatabase.Entities;
-using VDPPart.Control;
-using TubeHardware.Controllers;
-using TubeSpeedAlgorithms.BlindDetection;
 using System.Runtime.ExceptionServices;
 using System.Security;
 using TubeContracts.Enums.Inspection;
 using TubeResources;
-using GlobalResources.Enums;
-using TubeContracts.Enums.Programming.Recipe;
 using TubeAlgorithms;
 using TubeScan.Inspection;
 using Native;
+using IWebViewingSettings = Brilato.Core.IWebViewingSettings;
 
 namespace TubeScan
 {

@@ -9,8 +9,6 @@ using System.Windows.Forms;
 using System.Windows.Threading;
 using TubeContracts.Enums;
 using TubeContracts.Infrastructure;
-using TubeControls;
-using TubeForms;
 using TubeSystem;
 using TubeWpfControls;
 using TubeWpfControls.Utilities;

@@ -4,7 +4,6 @@ using AuxiliaryFunctions.Extensions;
 using JalbeNix.Core;
 using JalbeNix.ServiceRegistry;
 using TubeContracts.Configuration;
-using TubeTraverse;
 
 namespace TubeScan
 {

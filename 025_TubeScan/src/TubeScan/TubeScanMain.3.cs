@@ -19,11 +19,8 @@ using Brilato.Core.DistanceMonitoring;
 using Brilato.Core.SystemSettings;
 using Brilato.Licensing;
 using JalbeNix.DefectQueue;
-using JalbeNix.EnhancedZoneInspection;
-using JalbeNix.PdfValidation.HorizontalDistortion;
 using JalbeNix.QLink.Services;
 using JalbeNix.ServiceRegistry;
-using JalbeNix.Utils;
 using static JalbeNix.ServiceRegistry.ServiceExtensions;
 
 using TubeContracts;
@@ -37,9 +34,7 @@ using TubeContracts.IO;
 using TubeContracts.QLink;
 using TubeContracts.QLink.Production;
 
-using TubeControls;
 
-using TubeForms;
 
 using TubeResources;
 

@@ -1,7 +1,5 @@
 using AuxiliaryFunctions;
 using AuxiliaryFunctions.IO;
-using JalbeNix.AuxiliaryInspection;
-using JalbeNix.CameraLogic.CameraControl;
 using JalbeNix.ServiceRegistry;
 using Native;
 using NLog;
@@ -22,7 +20,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using TubeHardware;
 using TubeSystem.CameraLiveStream;
-using TubeTraverse;
 using TubeContracts.Configuration;
 using TubeContracts.Configuration.EagleView;
 using TubeContracts.Enums;

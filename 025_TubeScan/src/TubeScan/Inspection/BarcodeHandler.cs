@@ -1,15 +1,12 @@
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
-using Barcode;
 using Native;
 using JalbeNix.ServiceRegistry;
 using Brilato.Core;
 using TubeContracts.Inspection;
 using TubeContracts.Configuration;
-using JalbeNix.Barcode;
 using TubeContracts.Enums;
-using TubeUtilities;
 using TubeContracts.Inspection.RollCounter;
 using static JalbeNix.ServiceRegistry.ServiceExtensions;
 

@@ -16,11 +16,8 @@ using TubeContracts.IO;
 using Brilato.Core;
 
 using JalbeNix;
-using JalbeNix.Barcode;
 using JalbeNix.DeltaE;
 using JalbeNix.InspectionFeatureLogic;
-using JalbeNix.NumberRecognition;
-using JalbeNix.PerformanceMonitoring;
 using JalbeNix.ServiceRegistry;
 using JalbeNix.ServiceRegistry.ServiceContracts;
 using JalbeNix.Signaling.Interface;

@@ -1,5 +1,4 @@
 using Native;
-using JalbeNix.NumberRecognition;
 using JalbeNix.ServiceRegistry;
 using System.Drawing;
 using TubeContracts.Configuration;

@@ -12,7 +12,6 @@ using TubeContracts.Inspection;
 using TubeContracts.Inspection.ReferenceImage;
 using TubeRecorder;
 using TubeRecorder.DefectFile;
-using TubeSystem.Inspection.Localization;
 
 namespace TubeScan.RollMapWriting
 {
