@@ -46,6 +46,13 @@ namespace JalbeNix.ServiceRegistry
         /// </summary>
         public abstract IEnumerable<TypedInspectionRect> TypedDefectAreas { get; }
 
+        /// <summary>
+        /// The repeat and its blobs: the concrete result holds them.
+        /// </summary>
+        public abstract IRegisteredRepeat RegisteredRepeat { get; }
+
+        public abstract IDefectStreamInfo BlobData { get; }
+
         public abstract bool HasError { get; }
 
         public abstract bool IsEmpty { get; }

@@ -11,6 +11,17 @@ namespace TubeContracts.Inspection
         bool HasError { get; }
         bool IsEmpty { get; }
         InspectionDefectType DefectType { get; }
+        /// <summary>The repeat this result belongs to.</summary>
+        IRegisteredRepeat RegisteredRepeat { get; }
+        /// <summary>The blobs found, as written into the blob ring buffer.</summary>
+        IDefectStreamInfo BlobData { get; }
+        Features.IFeatureInspectionResults Features { get; }
+        ILaneDefectSizeClassification DefectSizes { get; }
+        ILaneImageDefectMatrix DefectMatrix { get; }
+        /// <summary>Per-lane waste states.</summary>
+        Enums.WasteState[] WasteStates { get; }
+        Enums.WasteState WebWasteState { get; }
+        void WaitForAsyncOperationsToBeFinsished();
     }
 
     /// <summary>
@@ -18,6 +29,22 @@ namespace TubeContracts.Inspection
     /// </summary>
     public interface IRegisteredRepeat
     {
+        int RepeatIndex { get; }
+        /// <summary>Camera line of the repeat's first row.</summary>
+        long Line { get; }
+        int Length { get; }
+        bool IsProcessible { get; }
+        bool FlashOff { get; }
+        bool GoodRegistration { get; }
+        bool XRegistered { get; }
+        bool YRegistered { get; }
+        double Precision { get; }
+        Structs.sRegistration RegistrationInfo { get; }
+        /// <summary>The settings as they were when the repeat was cut.</summary>
+        IRepeatSettings RepeatSettings { get; }
+        /// <summary>The repeat's rows in the striped ring buffer.</summary>
+        Buffers.IExclusiveNativeSnapshotBuffer Snapshot { get; }
+        Buffers.IExclusiveNativeBuffer FeatureMap { get; }
     }
 
     /// <summary>

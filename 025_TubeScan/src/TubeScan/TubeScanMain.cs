@@ -170,7 +170,7 @@ namespace TubeScan
             var regSettings = repeatSettings[SettingsType.RegistrationSettings] as IRegistrationSettings;
             Debug.Assert(regSettings != null);
 
-            IRegisteredRepeat registeredRepeat = new RegisteredRepeat
+            IRegisteredRepeat registeredRepeat = new SnapshotRegisteredRepeat
             {
                 RepeatIndex                      = repeatCounterTotal,
                 Line                             = processedLines,

@@ -7,7 +7,7 @@ namespace Native
     /// A view of rows of a buffer, on its memory (not owned). Taken from a ring, row y is ring row
     /// (TopLine + y) &amp; CircularRowsMask, so a snapshot may wrap the end of the ring.
     /// </summary>
-    public class ExclusiveNativeSnapshotBuffer : ExclusiveNativeBuffer
+    public class ExclusiveNativeSnapshotBuffer : ExclusiveNativeBuffer, TubeContracts.Inspection.Buffers.IExclusiveNativeSnapshotBuffer
     {
         internal ExclusiveNativeSnapshotBuffer(ExclusiveNativeBuffer parent, long startRow, int rows, bool circular)
             : base(parent, parent.Name + ".snapshot")

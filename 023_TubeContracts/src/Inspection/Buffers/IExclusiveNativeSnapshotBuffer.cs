@@ -5,5 +5,7 @@ namespace TubeContracts.Inspection.Buffers
     /// </summary>
     public interface IExclusiveNativeSnapshotBuffer : IExclusiveNativeBuffer
     {
+        /// <summary>Copies the rectangle of the snapshot to dest (rows packed by its width).</summary>
+        void GetRectangle(System.Drawing.Rectangle rect, System.IntPtr dest);
     }
 }

@@ -1,5 +1,6 @@
 using Native;
 using JalbeNix.ServiceRegistry;
+using TubeContracts.Inspection;
 using TubeContracts.Inspection.Buffers;
 
 namespace Brilato.Core
@@ -8,9 +9,9 @@ namespace Brilato.Core
     /// A registered repeat whose image rows are held in a native snapshot buffer; position and
     /// length come from that snapshot.
     /// </summary>
-    public class SnapshotRegisteredRepeat : RegisteredRepeat
+    public class SnapshotRegisteredRepeat : RegisteredRepeat, IRegisteredRepeat
     {
-        public ExclusiveNativeSnapshootBuffer Snapshot;
+        public ExclusiveNativeSnapshotBuffer Snapshot;
         public ExclusiveNativeBuffer FeatureMap;
 
         public IExclusiveNativeBuffer ReferenceImage;
@@ -39,5 +40,16 @@ namespace Brilato.Core
                 return this.Snapshot.RowsInUse;
             }
         }
+
+        // The contract reads the fields of the base as properties.
+        int IRegisteredRepeat.RepeatIndex => RepeatIndex;
+        long IRegisteredRepeat.Line => Line;
+        bool IRegisteredRepeat.IsProcessible => IsProcessible;
+        bool IRegisteredRepeat.XRegistered => XRegistered;
+        bool IRegisteredRepeat.YRegistered => YRegistered;
+        double IRegisteredRepeat.Precision => Precision;
+        TubeContracts.Structs.sRegistration IRegisteredRepeat.RegistrationInfo => RegistrationInfo;
+        IExclusiveNativeSnapshotBuffer IRegisteredRepeat.Snapshot => Snapshot;
+        IExclusiveNativeBuffer IRegisteredRepeat.FeatureMap => FeatureMap;
     }
 }
