@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using TubeContracts.Inspection;
 using TubeContracts.Infrastructure;
 
@@ -8,7 +9,7 @@ namespace JalbeNix.ServiceRegistry
     /// <summary>
     /// Rewinder synchronized with the inspection repeat count.
     /// </summary>
-    public interface IQLinkRewinder : IService
+    public interface IQLinkRewinder : IService, INotifyPropertyChanged
     {
         event Action<IRepeatConfig, bool> RollLoaded;
 

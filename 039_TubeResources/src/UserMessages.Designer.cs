@@ -68,5 +68,8 @@ namespace TubeResources
 
         /// <summary>"Default job": the job name shown for the settings kept outside any job.</summary>
         public static string DEFAULT_JOB => ResourceManager.GetString("DEFAULT_JOB", Culture);
+
+        /// <summary>"The distance to the target is too long: it does not fit into the inspection buffer."</summary>
+        public static string TARGETDISTANCE_TOO_LONG => ResourceManager.GetString("TARGETDISTANCE_TOO_LONG", Culture);
     }
 }

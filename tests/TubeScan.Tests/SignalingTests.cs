@@ -1,4 +1,5 @@
 using System.Linq;
+using Brilato.Core.SystemSettings;
 using JalbeNix.Controller;
 using JalbeNix.ServiceRegistry;
 using JalbeNix.ServiceRegistry.NullServices;
@@ -9,6 +10,7 @@ using JalbeNix.Signaling.Processing.PharmaReverse;
 using JalbeNix.Signaling.Queue;
 using JalbeNix.Signaling.Settings;
 using JalbeNix.Signaling.Signals;
+using JalbeNix.Signaling.SystemSettings;
 using Moq;
 using TubeContracts.Configuration;
 using TubeContracts.Enums;
@@ -98,6 +100,37 @@ namespace TubeScan.Tests
             m_Output.Process(19);
             Assert.False(m_Board.Pins.HasFlag(IOPins.DefectIO));
             Assert.True(m_Queue.IsEmpty);
+        }
+
+        /// <summary>
+        /// The program's placement settings: the target lies the camera-to-target distance plus the
+        /// scan mode's placement offset behind the camera.
+        /// </summary>
+        [Fact]
+        public void TheTargetOfTheRealPlacementSettingsCountsThePlacementOffset()
+        {
+            using var isolation = new SettingsIsolation();
+            Register(m_IOControl, SettingsType.IOControl);
+            var scanMode = new Mock<IScanModeInspectionSetting>();
+            scanMode.Setup(s => s.PlacementOffset_mm).Returns(250);
+            scanMode.Setup(s => s.CameraStripeHeight_lines).Returns(100);
+            scanMode.Setup(s => s.CameraPhysicalStripeHeight_mm).Returns(10);
+            Register(scanMode, SettingsType.ScanModeInspection);
+            new RollSettings { PhysicalRepeatHeight_mm = 500 }.Register();
+            new HardwareSettings().Register();
+            var placement = new PlacementSettings();
+            placement.Register();
+            placement.Initialize();
+            new SignalQueueSettings();
+            m_IOControl.Setup(s => s.DefectControlForCurrentModeEnabled).Returns(true);
+            Configure();
+            // Signal at 11; the default 5000 mm to the target and 250 mm offset are 10.5 repeats of 500 mm.
+            m_Queue.Add(m_Queue.CreateSignal(10, 1, SignalTypes.TextureDefect));
+
+            m_Output.Process(21.4);
+            Assert.False(m_Board.Pins.HasFlag(IOPins.DefectIO));
+            m_Output.Process(21.5);
+            Assert.True(m_Board.Pins.HasFlag(IOPins.DefectIO));
         }
 
         [Fact]

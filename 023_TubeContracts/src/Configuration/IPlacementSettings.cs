@@ -7,14 +7,14 @@ namespace TubeContracts.Configuration
     /// </summary>
     public interface IPlacementSettings : INotifyPropertyChanged
     {
-        int ImagesPerLane { get; set; }
+        int ImagesPerLane { get; }
         int CameraToDefect { get; set; }
         long CameraToDefectLines { get; }
         double CameraToDefectRepeats { get; }
         int CameraToTarget { get; set; }
         long CameraToTarget_lines { get; }
         double CameraToTarget_repeats { get; }
-        double PlacementOffset { get; set; }
+        double PlacementOffset { get; }
         double QLinkRewinderSyncOffset { get; }
         double RepeatHeight { get; }
         int HoldBeforeStop_mm { get; set; }

@@ -94,6 +94,7 @@ namespace TubeScan
             new Brilato.Licensing.LicenseService();
             // Signal outputs: the I/O board, the signal queue and its settings, the output, its configurator.
             new JalbeNix.Controller.IOControlService();
+            new JalbeNix.Signaling.SystemSettings.PlacementSettings().Register();
             new JalbeNix.Signaling.Queue.SignalQueue();
             new JalbeNix.Signaling.Settings.SignalQueueSettings();
             new JalbeNix.Signaling.IO.SignalOutputContext();

@@ -6,13 +6,7 @@ using System.Drawing.Imaging;
 using System.Linq;
 using System.Xml.Serialization;
 using AuxiliaryFunctions;
-using AuxiliaryInspection.Signals;
 using Brilato.Core.SystemSettings;
-using Brilato.SerialUtilities.Client;
-using JalbeNix.BaseSettings;
-using JalbeNix.BasicTypes;
-using JalbeNix.Parser;
-using JalbeNix.Resources;
 using JalbeNix.Serialization.Xml;
 using JalbeNix.ServiceRegistry;
 using TubeContracts.Configuration;
@@ -21,11 +15,12 @@ using TubeContracts.Infrastructure;
 using TubeContracts.IO;
 using TubeContracts.Pattern;
 using TubeResources;
-using static JalbeNix.ServiceRegistry.ServiceExtensions;
+using IWebViewingSettings = Brilato.Core.IWebViewingSettings;
 
 
 namespace JalbeNix.Signaling.SystemSettings
 {
+  using static JalbeNix.ServiceRegistry.ServiceExtensions;
   [StoreIn(StoreIn.core)]
   public class PlacementSettings : NotifyPropertyChanged, IPlacementSettings,IInitializableSettings
   {
@@ -353,6 +348,10 @@ namespace JalbeNix.Signaling.SystemSettings
     public double RepeatHeight => m_RollSettings.PhysicalRepeatHeight_mm;
 
     public double LineHeight => m_ScanModeInspectionSettings.CameraPhysicalStripeHeight_mm / m_ScanModeInspectionSettings.CameraStripeHeight_lines;
+
+    public int ImagesPerLane => m_RollSettings.ImagesPerLane;
+
+    public double PlacementOffset => m_ScanModeInspectionSettings.PlacementOffset_mm;
     
     public int DefectSignalDuration_stripes
     {
