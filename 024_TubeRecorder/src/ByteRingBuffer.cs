@@ -12,7 +12,7 @@ namespace TubeRecorder
         private readonly byte[] m_Data;
         private readonly object m_Lock = new object();
 
-        public ByteRingBuffer(int capacity)
+        public ByteRingBuffer(long capacity)
         {
             m_Data = new byte[capacity];
         }

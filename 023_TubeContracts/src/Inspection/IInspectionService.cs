@@ -8,9 +8,9 @@ namespace TubeContracts.Inspection
     /// </summary>
     public interface IInspectionService
     {
-        event Action<RegisteredRepeat> RepeatRegistered;
+        event Action<IRegisteredRepeat> RepeatRegistered;
 
-        event Action<RegisteredRepeat, InspectionResult> RepeatInspected;
+        event Action<IRegisteredRepeat, IInspectionResult> RepeatInspected;
 
         event Action<object, InspectionChangedEventArgs> InspectionChanged;
 
@@ -20,9 +20,9 @@ namespace TubeContracts.Inspection
 
         InspectedRepeatInfo LastInspectedRepeat { get; }
 
-        RegisteredRepeat PreviouslyRegisteredRepeat { get; }
+        IRegisteredRepeat PreviouslyRegisteredRepeat { get; }
 
-        InspectionResult PreviouslyInspectionResult { get; }
+        IInspectionResult PreviouslyInspectionResult { get; }
 
         bool InspectionEnabled { get; set; }
 

@@ -134,6 +134,15 @@ namespace Brilato.Core
 			}
 		}
 
+		// Taken over from the older copy of this service (JalbeNix/TubeScan/InspectionService.cs),
+		// which the contract still names (the hot-folder plug-in subscribes to it).
+		public event Action ReferenceImageRequested = () => { };
+
+		public void FireReferenceImageRequested()
+		{
+			this.ReferenceImageRequested();
+		}
+
 		#endregion
 
 		#region Buffers
