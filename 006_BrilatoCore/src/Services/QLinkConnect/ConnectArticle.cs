@@ -1,6 +1,6 @@
 using JalbeNix.ServiceRegistry;
 using TubeContracts.QLink;
-using TubeSystem.Workflow;
+using TubeSystem.Workflow.NetCounters;
 
 namespace Brilato.Core.Services.QLinkConnect
 {

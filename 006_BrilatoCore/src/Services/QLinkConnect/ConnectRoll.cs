@@ -2,6 +2,7 @@ using NLog;
 using JalbeNix.ServiceRegistry;
 using TubeContracts.QLink;
 using TubeSystem.Workflow.NetCounters;
+using RollState = TubeSystem.Objects.Orders.RollState;
 
 namespace Brilato.Core.Services.QLinkConnect
 {

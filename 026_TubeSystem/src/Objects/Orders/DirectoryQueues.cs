@@ -92,5 +92,14 @@ namespace TubeSystem.Objects.Orders
         /// Has no localized description, unlike the other states.
         /// </summary>
         BackedUp,//state of backedup rolls only available in mobile view
+
+        // Other names callers use for the same states (PLAN §3), as in ConnectRollState.
+        NONE = None,
+        ACTIVE = InProduction,
+        IN_USE = Pending,
+        SUSPENDED = Skipped,
+        DELETED = Deleted,
+        COMPLETE = Finished,
+        BACKUP = BackedUp,
     }
 }

@@ -95,6 +95,11 @@ namespace TubeSystem.Workflow.NetCounters
         /// </summary>
         void UpdateRollCounters(int activeLanes);
         /// <summary>
+        /// Takes the current counts of a roll ticket into its roll's counter, adding the roll to
+        /// its position if it is new.
+        /// </summary>
+        void UpdateRollCounters(TubeContracts.QLink.IRollTicket ticket);
+        /// <summary>
         /// Passes a workflow counter snapshot on to the order's counters.
         /// </summary>
         void UpdateWorkflowCounters(WebNetCountersSupport workflowCounters);

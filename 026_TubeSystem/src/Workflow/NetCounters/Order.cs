@@ -13,8 +13,12 @@ namespace TubeSystem.Workflow.NetCounters
     public interface IOrderPosition
     {
         string ArticleID { get; }
-        string ArticleDescription { get; }
+        string ArticleDescription { get; set; }
         int Index { get; }
+        /// <summary>The PDF files the position's print is compared against.</summary>
+        string[] PdfReference { get; set; }
+        /// <summary>The die-cut PDF of the position.</summary>
+        string DieCut { get; set; }
         int CurrentRollCount { get; }
         string TemplateName { get; set; }
         List<RollNetCounter> RollCounters { get; }
@@ -35,6 +39,8 @@ namespace TubeSystem.Workflow.NetCounters
         public string ArticleDescription { get; set; } = string.Empty;
         public int Index { get; set; }
         public string TemplateName { get; set; } = string.Empty;
+        public string[] PdfReference { get; set; }
+        public string DieCut { get; set; }
 
         [System.Xml.Serialization.XmlIgnore]
         public List<RollNetCounter> RollCounters { get; } = new List<RollNetCounter>();
@@ -110,7 +116,7 @@ namespace TubeSystem.Workflow.NetCounters
         }
 
         /// <summary>Adds the counters of a roll to its position.</summary>
-        public void AddRoll(RollTicket roll)
+        public void AddRoll(TubeContracts.QLink.IRollTicket roll)
         {
             var position = OrderPositions.FirstOrDefault(p => p.Index == roll.OrderPosition);
             if (position == null)
@@ -165,6 +171,9 @@ namespace TubeSystem.Workflow.NetCounters
                 roll.UpdateNettoCounters(activeLanes);
             }
         }
+
+        /// <summary>Takes the current counts of the ticket into the counter of its roll (AddRoll replaces it).</summary>
+        public void UpdateRollCounters(TubeContracts.QLink.IRollTicket ticket) => AddRoll(ticket);
 
         public void UpdateRollCounters(int activeLanes)
         {
