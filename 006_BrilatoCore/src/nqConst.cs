@@ -324,6 +324,7 @@ namespace Brilato.Core
         public static string KeyName_RollID = "RollID";
         public static string KeyName_OrderID = "OrderID";
         public static string KeyName_ArticleID = "ArticleID";
+        public static string KeyName_Lane = "Lane";
 
         public const string WindowName_RepeatOverflowWindow = "RepeatOverflowWindow";
         

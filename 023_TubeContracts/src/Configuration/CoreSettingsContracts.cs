@@ -14,7 +14,13 @@ namespace TubeContracts.Configuration
 
     public interface IWebViewingUserSettings { }
 
-    public interface IRollMapColorsConfiguration { }
+    public interface IRollMapColorsConfiguration
+    {
+        System.Windows.Media.Color SmallDefectColor { get; set; }
+        System.Windows.Media.Color MediumDefectColor { get; set; }
+        System.Windows.Media.Color LargeDefectColor { get; set; }
+        System.Windows.Media.Color AcceptedDefectColor { get; set; }
+    }
 
     public interface IDefectImageViewControllerConfig { }
 
@@ -28,7 +34,20 @@ namespace TubeContracts.Configuration
 
     public interface IStringFormattingSettings { }
 
-    public interface IRollMapColorsSettings { }
+    public interface IRollMapColorsSettings : INotifyPropertyChanged
+    {
+        System.Windows.Media.Color SmallDefectColor { get; set; }
+        System.Windows.Media.Color MediumDefectColor { get; set; }
+        System.Windows.Media.Color LargeDefectColor { get; set; }
+        System.Windows.Media.Color AcceptedDefectColor { get; set; }
+
+        void RestoreToDefaults();
+    }
+
+    /// <summary>
+    /// The roll-map settings of the QLink editor.
+    /// </summary>
+    public interface IQLinkEditorRollMapSettings { }
 
     public interface IRollMapBaseSettings { }
 

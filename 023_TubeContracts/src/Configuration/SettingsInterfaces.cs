@@ -52,6 +52,13 @@ namespace TubeContracts.Configuration
         System.Windows.Rect DefectImageWindowBounds { get; }
         bool SteadyWasteSignal { get; }
         bool CreateAutoWasteSignals { get; }
+        double AdditionalSignalEnqueuingOffset { get; }
+        bool LoadRollInverted { get; }
+        int RetroSpectRatio { get; }
+        bool ShowWastePosition { get; }
+        System.Windows.Rect QLinkRewinderWindowBounds { get; }
+        bool HighlightNotLoadedLanes { get; }
+        bool DisableNotLoadedLanes { get; }
     }
 
     public interface IUserIOSettings : JalbeNix.ServiceRegistry.ISettings

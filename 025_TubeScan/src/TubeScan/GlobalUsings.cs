@@ -58,3 +58,5 @@ global using WasteStartStop = TubeSystem.Objects.nqWasteStartStop;
 global using LaneState = TubeSystem.Objects.nqLaneState;
 // Settings contracts: one ISettings, in JalbeNix.ServiceRegistry (021); callers look for it in TubeContracts.Configuration too.
 global using ISettings = JalbeNix.ServiceRegistry.ISettings;
+// The roll input of the QLink settings stands in Brilato.Core.SystemSettings.QLink (006); callers look for it in TubeSystem.Workflow.
+global using RollInfoInput = Brilato.Core.SystemSettings.QLink.RollInfoInput;

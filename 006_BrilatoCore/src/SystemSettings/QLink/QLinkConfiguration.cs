@@ -14,13 +14,15 @@ namespace Brilato.Core.SystemSettings.QLink
 {
     [SaveAs("QLinkConfiguration.xml")]
     [StoreIn(StoreIn.System)]
-    public class QLinkConfiguration : NotifyPropertyChanged, ICustomDeserializable, IQLinkSettings
+    public class QLinkConfiguration : NotifyPropertyChanged, ICustomDeserializable, IQLinkSettings, ISettings
     {
         public IEnumerable<SettingsType> Types => new[] {SettingsType.QLink};
 
         private bool m_LoadArticleAutomatically;
         private bool m_AllowOrderSwitchOnRollRenaming;
         private bool m_AllowRollSpliceOnRollRenaming;
+        private bool m_AllowOverwriteArchivedRolls;
+        private int m_OverwriteArchivedRollsMinimumSpaceMB;
         private bool m_NasInUse ;
         private bool m_ShutdownNas;
         private string m_MacAddress ;
@@ -130,6 +132,32 @@ namespace Brilato.Core.SystemSettings.QLink
                 if (value != m_AllowRollSpliceOnRollRenaming)
                 {
                     m_AllowRollSpliceOnRollRenaming = value;
+                    NotifyPropertyChange();
+                }
+            }
+        }
+
+        public bool AllowOverwriteArchivedRolls
+        {
+            get => m_AllowOverwriteArchivedRolls;
+            set
+            {
+                if (value != m_AllowOverwriteArchivedRolls)
+                {
+                    m_AllowOverwriteArchivedRolls = value;
+                    NotifyPropertyChange();
+                }
+            }
+        }
+
+        public int OverwriteArchivedRollsMinimumSpaceMB
+        {
+            get => m_OverwriteArchivedRollsMinimumSpaceMB;
+            set
+            {
+                if (value != m_OverwriteArchivedRollsMinimumSpaceMB)
+                {
+                    m_OverwriteArchivedRollsMinimumSpaceMB = value;
                     NotifyPropertyChange();
                 }
             }
@@ -440,7 +468,7 @@ namespace Brilato.Core.SystemSettings.QLink
         /// <summary>
         /// Initial sample matches the s_DefaultSample constants below.
         /// </summary>
-        private IRollInfoInput m_LastSampleRollInput = new TubeSystem.Workflow.RollInfoInput("TestOrder", "TestArticle", "01", "TestOrder.TestArticle-01");
+        private IRollInfoInput m_LastSampleRollInput = new RollInfoInput("TestOrder", "TestArticle", "01", "TestOrder.TestArticle-01");
         public IRollInfoInput LastSampleRollInput
         {
             get => m_LastSampleRollInput;

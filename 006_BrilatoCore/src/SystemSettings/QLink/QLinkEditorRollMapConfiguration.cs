@@ -14,7 +14,7 @@ namespace Brilato.Core.SystemSettings.QLink
     /// </summary>
     [StoreIn(StoreIn.LocalDirectory)]
     [SaveAs("QLinkEditorRollMapSettings.xml")]
-    public class QLinkEditorRollMapConfiguration : ISettings, IQLinkRollMapConfiguration, IRollMapBaseSettings, INotifyPropertyChanged, IRollMapColorsConfiguration, IStringFormattingSettings, IRollLengthVisualizingSettings
+    public class QLinkEditorRollMapConfiguration : ISettings, IQLinkRollMapConfiguration, IRollMapBaseSettings, INotifyPropertyChanged, IRollMapColorsConfiguration, IRollMapColorsSettings, IStringFormattingSettings, IRollLengthVisualizingSettings
     {
         #region Fields
 
@@ -47,7 +47,7 @@ namespace Brilato.Core.SystemSettings.QLink
         /// and roll-length settings.
         /// </summary>
         public System.Collections.Generic.IEnumerable<SettingsType> Types => Type;
-        public SettingsType[] Type { get { return new[] { SettingsType.QLinkRollMap, SettingsType.StringFormatting, SettingsType.RollLengthVisualizing }; } }
+        public SettingsType[] Type { get { return new[] { SettingsType.QLinkEditorRollMap, SettingsType.StringFormatting, SettingsType.RollLengthVisualizing }; } }
 
         public Settingsgroup Settingsgroup { get { return Settingsgroup.System; } }
 
@@ -258,6 +258,8 @@ namespace Brilato.Core.SystemSettings.QLink
         {
             this.RestoreColorsEx();
         }
+
+        public void RestoreToDefaults() => RestoreColors();
 
         public int FlushIntervalSeconds
         {
