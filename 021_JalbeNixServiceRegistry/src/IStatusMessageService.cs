@@ -39,7 +39,7 @@ namespace JalbeNix.ServiceRegistry
         string Text { get; }
         void SetText(string s, int durationSeconds);
         void Reset(bool force = false);
-        MessageHandle PopupMessage(string text, Action onConfirm, Action onCancel, Func<bool> CanOk = null, MessageButtons buttons = MessageButtons.Unspecified,
+        MessageHandle PopupMessage(string text, Action onConfirm = null, Action onCancel = null, Func<bool> CanOk = null, MessageButtons buttons = MessageButtons.Unspecified,
             InteractionWindowStatus status = InteractionWindowStatus.Default, MessageDisabled messageDisabled = null, bool ownDispatcher = false);
         bool ChangeMessage(MessageHandle message, string text);
         void CloseMessage(MessageHandle handle);

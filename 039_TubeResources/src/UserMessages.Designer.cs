@@ -68,5 +68,11 @@ namespace TubeResources
 
         /// <summary>"Default job": the job name shown for the settings kept outside any job.</summary>
         public static string DEFAULT_JOB => ResourceManager.GetString("DEFAULT_JOB", Culture);
+
+        /// <summary>"The order cannot be changed during production."</summary>
+        public static string ORDER_CHANGE_DURING_PRODUCTION => ResourceManager.GetString("ORDER_CHANGE_DURING_PRODUCTION", Culture);
+
+        /// <summary>"Could not change to order {0}."</summary>
+        public static string ORDER_CHANGE_NO_SUCCESS => ResourceManager.GetString("ORDER_CHANGE_NO_SUCCESS", Culture);
     }
 }

@@ -86,6 +86,8 @@ namespace TubeScan
             new JalbeNix.QLink.RollTicketService();
             new JalbeNix.RollMap.Settings.AutoWasteSettings().Register();
             new JalbeNix.QLink.Settings.RollManagementSettings().Register();
+            // The production state (make-ready / in production), as far as the licence allows it.
+            new JalbeNix.QLink.Services.ProductionState.ProductionStateService();
             new CameraStatusSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
@@ -140,6 +142,8 @@ namespace TubeScan
             // The roll-map defect filter holds WPF colours.
             new JalbeNix.RollMap.Settings.DefectCategoryFilterSettings(true).Register();
             new JalbeNix.RollMap.Services.DefectCategoryFilterService();
+            // The QLink production state with its roll-info input window (own window thread).
+            new JalbeNix.QLink.Services.ProductionState.QLinkProductionService();
         }
 
         /// <summary>

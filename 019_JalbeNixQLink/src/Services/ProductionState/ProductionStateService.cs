@@ -16,7 +16,7 @@ namespace JalbeNix.QLink.Services.ProductionState
   /// Tracks the production state machine and whether the production feature is usable from the
   /// license and QLink settings.
   /// </summary>
-  public class ProductionStateService : StateManager<IProductionState>, IProductionStateService
+  public class ProductionStateService : StateManager<IProductionState>, IProductionStateService, IInitializableService
   {
     #region Members
     private bool m_IsLicensed;
