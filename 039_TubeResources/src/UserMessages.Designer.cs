@@ -74,5 +74,8 @@ namespace TubeResources
 
         /// <summary>"Could not change to order {0}."</summary>
         public static string ORDER_CHANGE_NO_SUCCESS => ResourceManager.GetString("ORDER_CHANGE_NO_SUCCESS", Culture);
+
+        /// <summary>"The distance to the target is too long: it does not fit into the inspection buffer."</summary>
+        public static string TARGETDISTANCE_TOO_LONG => ResourceManager.GetString("TARGETDISTANCE_TOO_LONG", Culture);
     }
 }
