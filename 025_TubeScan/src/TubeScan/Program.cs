@@ -86,7 +86,8 @@ namespace TubeScan
             new JalbeNix.QLink.RollTicketService();
             new JalbeNix.RollMap.Settings.AutoWasteSettings().Register();
             new JalbeNix.QLink.Settings.RollManagementSettings().Register();
-            // The production state (make-ready / in production), as far as the licence allows it.
+            // The repeat counters of the roll; the production state (make-ready / in production), as far as the licence allows it.
+            new Brilato.Core.Services.RollCounterService();
             new JalbeNix.QLink.Services.ProductionState.ProductionStateService();
             new CameraStatusSettings().Register();
             ReportCameras(new CameraService());
