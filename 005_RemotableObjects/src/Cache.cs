@@ -23,7 +23,7 @@ namespace RemotableObjects
         {
             if (myInstance == null)
             {
-                myInstance = new DefectsData(null);
+                myInstance = new DefectsData();
             }
             return myInstance;
         }

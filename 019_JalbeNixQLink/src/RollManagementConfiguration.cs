@@ -2,6 +2,7 @@ using JalbeNix.QLink.RollManagement;
 using JalbeNix.QLink.UI;
 using TubeContracts.Configuration;
 using TubeContracts.QLink;
+using TubeSystem.Workflow;
 
 namespace JalbeNix.QLink
 {

@@ -55,4 +55,11 @@ namespace TubeContracts.QLink
         event System.Action<int, LaneProcessingState, LaneProcessingState> LanesStateChanged;
         void ChangeLaneState(int lane, LaneProcessingState state);
     }
+
+    /// <summary>
+    /// The sources that hand out roll tickets (press, archive, editor, rewinder).
+    /// </summary>
+    public interface IRollTicketSources
+    {
+    }
 }

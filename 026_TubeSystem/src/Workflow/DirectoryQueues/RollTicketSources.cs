@@ -12,7 +12,7 @@ namespace TubeSystem.Workflow.DirectoryQueues
     /// <summary>
     /// Contain all sources will giving RollTicket and containing the folder fro queues
     /// </summary>
-    public class RollTicketSources
+    public class RollTicketSources : TubeContracts.QLink.IRollTicketSources
     {
         #region private
         /// <summary>
