@@ -1,5 +1,4 @@
 using Brilato.Licensing;
-using JalbeNix.Infrastructure;
 using JalbeNix.QLink.Services;
 using JalbeNix.ServiceRegistry;
 using JalbeNix.Serialization.Xml;
@@ -22,7 +21,6 @@ using TubeContracts.QLink;
 using TubeResources;
 using TubeSystem.Workflow;
 using AuxiliaryFunctions;
-using Serialization;
 
 namespace JalbeNix.QLink.Settings
 {

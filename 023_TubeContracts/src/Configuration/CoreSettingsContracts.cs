@@ -119,8 +119,37 @@ namespace TubeContracts.Configuration
     {
         None,
         Full,
-        OnlyRollEditor
+        OnlyRollEditor,
+        // The editor modes the QLink editor settings take from the licence; ReadOnly views a roll.
+        QLink,
+        QLinkPro,
+        Pro,
+        ReadOnly
     }
+
+    public static class WorkflowEditorModeExtensions
+    {
+        /// <summary>
+        /// The name of the mode as the editor shows it (window title).
+        /// </summary>
+        public static string GetGUIName(this WorkflowEditorMode mode)
+        {
+            switch (mode)
+            {
+                case WorkflowEditorMode.QLinkPro:
+                    return "QLink Pro";
+                case WorkflowEditorMode.OnlyRollEditor:
+                    return "Roll Editor";
+                default:
+                    return mode.ToString();
+            }
+        }
+    }
+
+    /// <summary>
+    /// The settings of the QLink editor.
+    /// </summary>
+    public interface IQLinkEditorSettings { }
 
     public enum ScreenSplitting
     {

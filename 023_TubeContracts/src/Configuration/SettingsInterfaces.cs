@@ -65,7 +65,7 @@ namespace TubeContracts.Configuration
     {
         bool Metric { get; }
         SystemOfMeasurement SystemOfMeasurement { get; }
-        Language CurrentLanguage { get; }
+        Language CurrentLanguage { get; set; }
     }
 
     public interface IEnvironmentSettings : JalbeNix.ServiceRegistry.ISettings

@@ -146,6 +146,8 @@ namespace TubeScan
             new JalbeNix.RollMap.Services.DefectCategoryFilterService();
             // The QLink production state with its roll-info input window (own window thread).
             new JalbeNix.QLink.Services.ProductionState.QLinkProductionService();
+            // The QLink editor's settings with its roll-ticket source list (WPF view models).
+            new JalbeNix.QLink.Settings.QLinkEditorSettings(true).Register();
         }
 
         /// <summary>

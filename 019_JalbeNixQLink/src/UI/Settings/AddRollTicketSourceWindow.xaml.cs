@@ -1,8 +1,6 @@
 using System.Windows.Forms.Integration;
 using Brilato.Core;
-using JalbeNix.QLink.Services.SupportedClasses;
 using TubeWpfControls;
-using TubeWpfControls.Services.Styles;
 
 namespace JalbeNix.QLink.UI.Settings
 {
