@@ -218,10 +218,10 @@ namespace JalbeNix.QLink
             // Logs are flushed before the queue hands the roll on, so the start entry is on disk
             // even if that step fails.
             NLog.LogManager.Flush();
-            m_RollTicketProductionQueues.FinishRoll(CurrentRollTicket, QLinkProductionService.IsInProduction, m_LicenseService.IsLicenseFeatureEnabled(Licenses.RollTransfer));
+            m_RollTicketProductionQueues.FinishRoll((RollTicket)CurrentRollTicket, QLinkProductionService.IsInProduction, m_LicenseService.IsLicenseFeatureEnabled(Licenses.RollTransfer));
 
             // This method should be called immediately after a roll ticket has been finished.
-            CurrentRollTicket.BackUpToDataDirectory();
+            ((RollTicket)CurrentRollTicket).BackUpToDataDirectory();
             logger.Info("Finished roll {0}.", rollID);
         }
 
@@ -263,7 +263,7 @@ namespace JalbeNix.QLink
             // production the next-roll state is reset.
             if (isInProduction)
             {
-                m_RollTicketProductionQueues.StartNewRoll(newRollTicket);
+                m_RollTicketProductionQueues.StartNewRoll((RollTicket)newRollTicket);
                 m_NextRollService.UpdateNextRollInfo(newRollTicket);
             }
             else

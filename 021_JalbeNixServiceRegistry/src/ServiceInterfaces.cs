@@ -23,6 +23,16 @@ namespace JalbeNix.ServiceRegistry
         /// Splits a roll ID into its prefix and its roll number.
         /// </summary>
         bool TryParseRollInfoFromRollID(string rollID, out (string prefix, int rollNumber) rollInfo);
+
+        /// <summary>
+        /// The ticket of the next roll of the order, its folder under root.
+        /// </summary>
+        TubeContracts.QLink.IRollTicket GenerateNextRollTicket(TubeSystem.Workflow.NetCounters.IOrder currentOrder, string root);
+
+        /// <summary>
+        /// Takes the roll that has just started as the base of the next roll's ID.
+        /// </summary>
+        void UpdateNextRollInfo(TubeContracts.QLink.IRollTicket newRoll);
     }
 
     /// <summary>

@@ -54,6 +54,14 @@ namespace TubeContracts.QLink
         new string RollID { get; set; }
         event System.Action<int, LaneProcessingState, LaneProcessingState> LanesStateChanged;
         void ChangeLaneState(int lane, LaneProcessingState state);
+
+        /// <summary>
+        /// The web lost to camera errors, in meters and in repeats.
+        /// </summary>
+        double LostMeters { get; }
+        double LostRepeats { get; }
+
+        void UpdateCounter(int repeats, int defects, int notInspected);
     }
 
     /// <summary>

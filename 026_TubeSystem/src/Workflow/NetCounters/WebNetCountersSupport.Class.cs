@@ -17,6 +17,9 @@ namespace TubeSystem.Workflow.NetCounters
         public long DefectiveRepeatCounter { get; set; }
         public long InspectionDisabledRepeatCounter { get; set; }
 
+        /// <summary>The roll the counters belong to.</summary>
+        public TubeContracts.Inspection.IRollTicketInfo RollInfo { get; set; }
+
         /// <summary>Tells the listeners that the counters were changed.</summary>
         public void RaiseChanged() => WebNetCountersChanged(this);
 
