@@ -86,6 +86,9 @@ namespace TubeScan
             new JalbeNix.QLink.RollTicketService();
             new JalbeNix.RollMap.Settings.AutoWasteSettings().Register();
             new JalbeNix.QLink.Settings.RollManagementSettings().Register();
+            // The repeat counters of the roll; the production state (make-ready / in production), as far as the licence allows it.
+            new Brilato.Core.Services.RollCounterService();
+            new JalbeNix.QLink.Services.ProductionState.ProductionStateService();
             new CameraStatusSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
@@ -141,6 +144,10 @@ namespace TubeScan
             // The roll-map defect filter holds WPF colours.
             new JalbeNix.RollMap.Settings.DefectCategoryFilterSettings(true).Register();
             new JalbeNix.RollMap.Services.DefectCategoryFilterService();
+            // The QLink production state with its roll-info input window (own window thread).
+            new JalbeNix.QLink.Services.ProductionState.QLinkProductionService();
+            // The QLink editor's settings with its roll-ticket source list (WPF view models).
+            new JalbeNix.QLink.Settings.QLinkEditorSettings(true).Register();
         }
 
         /// <summary>
