@@ -19,7 +19,6 @@ using TubeContracts.Infrastructure;
 using TubeContracts.QLink;
 using TubeContracts.QLink.Production;
 using TubeContracts.Rollmap;
-using TubeSystem.Inspection.QualityControl;
 using TubeSystem.Objects;
 using TubeSystem.Objects.RollMap;
 using TubeSystem.Objects.Orders;
@@ -27,7 +26,8 @@ using TubeSystem.Workflow;
 using System.Linq;
 using JalbeNix.UI.Settings.Colors;
 using Expression = System.Linq.Expressions.Expression;
-using LaneTransformation = TubeContracts.QLink.Production.LaneTransformation;
+using IRollTicket = TubeContracts.QLink.IRollTicket;
+using RollMapTracks = TubeSystem.Objects.RollMap.RollmapTrackBuilder;
 using System.Runtime.InteropServices;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -36,7 +36,7 @@ using JalbeNix.Utils;
 
 namespace JalbeNix.RollMap
 {
-	public partial class nqWPFRollMapWindow : IHasSyncBackgroundWorker, TubeSystem.Objects.RollMap.IDefectsPresenter, INotifyPropertyChanged
+	public partial class nqWPFRollMapWindow : IHasSyncBackgroundWorker, TubeSystem.Objects.nqIDefectsPresenter, INotifyPropertyChanged
 	{
 		#region definitions
 		private const int GWL_STYLE = -16;
@@ -72,19 +72,19 @@ namespace JalbeNix.RollMap
 
 		TubeSystem.Objects.SelectedDefect m_SelectedDefect = new SelectedDefect();
 
-		ILicenseService s_licenseService = Services[ServiceType.License] as ILicenseService;
-		IQLinkSettings m_QLinkConfig = Settings[SettingsType.QLinkSettings] as IQLinkSettings;
-		IMVVMService m_MVVMService = Services[ServiceType.MVVM] as IMVVMService;
-		IRollManagementSettings m_RollManagementSettings = Settings[SettingsType.RollManagement] as IRollManagementSettings;
-		IQLinkProductionService m_QLinkProductionService = Services[ServiceType.QLinkProduction] as IQLinkProductionService;
-		private IReferenceImageService m_ReferenceImageService = Services[ServiceType.ReferenceImage] as IReferenceImageService;
-		private IRollCounterReadService m_RollCounterService = Services[ServiceType.RollCounter] as IRollCounterReadService;
-		private INextRollService m_NextRollService = Services[ServiceType.NextRoll] as INextRollService;
-		private Brilato.Core.ZoneProcessingSettings ZoneProcessingSettings => Settings[SettingsType.ZoneProcessing] as Brilato.Core.ZoneProcessingSettings;
-		private IOrderService OrderService => Services[ServiceType.Order] as IOrderService;
+		ILicenseService s_licenseService = ServiceExtensions.Services[ServiceType.License] as ILicenseService;
+		IQLinkSettings m_QLinkConfig = ServiceExtensions.Settings[SettingsType.QLinkSettings] as IQLinkSettings;
+		IMVVMService m_MVVMService = ServiceExtensions.Services[ServiceType.MVVM] as IMVVMService;
+		IRollManagementSettings m_RollManagementSettings = ServiceExtensions.Settings[SettingsType.RollManagement] as IRollManagementSettings;
+		IQLinkProductionService m_QLinkProductionService = ServiceExtensions.Services[ServiceType.QLinkProduction] as IQLinkProductionService;
+		private IReferenceImageService m_ReferenceImageService = ServiceExtensions.Services[ServiceType.ReferenceImage] as IReferenceImageService;
+		private IRollCounterReadService m_RollCounterService = ServiceExtensions.Services[ServiceType.RollCounter] as IRollCounterReadService;
+		private INextRollService m_NextRollService = ServiceExtensions.Services[ServiceType.NextRoll] as INextRollService;
+		private Brilato.Core.ZoneProcessingSettings ZoneProcessingSettings => ServiceExtensions.Settings[SettingsType.ZoneProcessing] as Brilato.Core.ZoneProcessingSettings;
+		private IOrderService OrderService => ServiceExtensions.Services[ServiceType.Order] as IOrderService;
 
 		private WindowHandle m_SettingsWindowHandle;
-		private IRollMapSettings m_RollMapSettings => Settings[SettingsType.RollMap] as IRollMapSettings;
+		private IRollMapSettings m_RollMapSettings => ServiceExtensions.Settings[SettingsType.RollMap] as IRollMapSettings;
 
 		#endregion
 
@@ -133,7 +133,7 @@ namespace JalbeNix.RollMap
 			RollTicket.RollTicketChanged += (Action<RollTicket, string>)(Invoker<RollTicket, string>)new Action<RollTicket, string>(OnTicketChanged);
 			m_QLinkProductionService.StateChanged += OnProductionStateChanged;
 
-			var laneService = Services[ServiceType.Lane] as ILaneService;
+			var laneService = ServiceExtensions.Services[ServiceType.Lane] as ILaneService;
 			if (laneService != null)
 			{
 				laneService.LanesChanged += OnLanesChanged;
@@ -280,7 +280,7 @@ namespace JalbeNix.RollMap
 			m_RollMapSettings.PropertyChanged -= OnRollMapSettingsChanged;
 			m_RollManagementSettings.PropertyChanged -= OnRollManagementSettingsChanged;
 
-			var laneService = Services[ServiceType.Lane] as ILaneService;
+			var laneService = ServiceExtensions.Services[ServiceType.Lane] as ILaneService;
 			if (laneService != null)
 			{
 				laneService.LanesChanged -= OnLanesChanged;
@@ -304,7 +304,7 @@ namespace JalbeNix.RollMap
 		{
 			if (allChanged)
 			{
-				var laneService = Services[ServiceType.Lane] as ILaneService;
+				var laneService = ServiceExtensions.Services[ServiceType.Lane] as ILaneService;
 				if (laneService != null)
 				{
 					ActiveLanes = laneService.LaneCount;
@@ -343,7 +343,7 @@ namespace JalbeNix.RollMap
 			this.ButtonPreviousDefect.IsEnabled = true;
 		}
 
-		private void OnReferenceImageChanged(bool referenceImagePresent, ulong repeatNumber)
+		private void OnReferenceImageChanged(bool referenceImagePresent, ulong repeatNumber, double registrationQuality = 0)
 		{
 			if (!this.Dispatcher.CheckAccess())
 			{
@@ -761,7 +761,7 @@ namespace JalbeNix.RollMap
 		private void ResetRoll(bool askForConfirmation = true)
 		{
 			// A reset is refused while a synced rewinder connection is present.
-			if (Services.TryGet(ServiceType.QLink, out var qlinkService)
+			if (ServiceExtensions.Services.TryGet(ServiceType.QLink, out var qlinkService)
 				&& qlinkService is IQLinkRewinder qlinkRewinder
 				&& qlinkRewinder.IsSynced())
 			{
@@ -769,7 +769,7 @@ namespace JalbeNix.RollMap
 				return;
 			}
 
-			var rollCounterService = Services[ServiceType.RollCounter];
+			var rollCounterService = ServiceExtensions.Services[ServiceType.RollCounter];
 			// The reset callback runs off the UI thread. NullResetClicked must be assigned by
 			// then, or the task faults.
 			Task.Run(() => this.NullResetClicked(false, askForConfirmation));
@@ -780,7 +780,7 @@ namespace JalbeNix.RollMap
 		/// </summary>
 		bool OrderIDOnly => !m_QLinkConfig.InputGroupNames.Any(x => x.Equals("RollID", StringComparison.OrdinalIgnoreCase));
 
-		void IDefectsPresenter.NotifyUpdate(DefectsData aDefectsData, NotifyAction aNotifyAction)
+		void nqIDefectsPresenter.NotifyUpdate(DefectsData aDefectsData, NotifyAction aNotifyAction)
 		{
 			// Queued to the UI thread without waiting, so the caller is not blocked by rendering.
 			this.Dispatcher.InvokeAsync(() => { this.rollMap.NotifyUpdate(aDefectsData, aNotifyAction); });
@@ -816,7 +816,7 @@ namespace JalbeNix.RollMap
 			// from the ticket's own number.
 			if (m_NextRollService.TryParseRollInfoFromRollID(OrderService.CurrentRollTicket.RollID, out var parsedRollInfo))
 			{
-				rollNumber = parsedRollInfo.RollNumber;
+				rollNumber = parsedRollInfo.rollNumber;
 			}
 			else
 			{

@@ -24,6 +24,18 @@ namespace TubeResources
         /// <summary>"In production"</summary>
         public static string ROLL_STATE_PRODUCTION => ResourceManager.GetString("ROLL_STATE_PRODUCTION", Culture);
 
+        /// <summary>"Production"</summary>
+        public static string PRODUCTION => ResourceManager.GetString("PRODUCTION", Culture);
+
+        /// <summary>"Production of roll"</summary>
+        public static string PRODUCTION_OF_ROLL => ResourceManager.GetString("PRODUCTION_OF_ROLL", Culture);
+
+        /// <summary>"Please enter the name of the roll before it is reset."</summary>
+        public static string ROLL_WARN_ENTER_NAME_FIRST => ResourceManager.GetString("ROLL_WARN_ENTER_NAME_FIRST", Culture);
+
+        /// <summary>"The roll cannot be reset while the rewinder is synchronized."</summary>
+        public static string ROLL_RESET_FORBIDDEN => ResourceManager.GetString("ROLL_RESET_FORBIDDEN", Culture);
+
         /// <summary>"Pending"</summary>
         public static string ROLL_STATE_PENDING => ResourceManager.GetString("ROLL_STATE_PENDING", Culture);
 

@@ -13,6 +13,7 @@ public enum ProductionStateID
     MakeReady = 1,
     InProduction = 2,
     TubeScanInProduction = InProduction,
+    Production = InProduction,
     NoWorkflow = 3
 }
 
@@ -26,5 +27,9 @@ public enum QLinkRollInfoSelectionFlags
     RollID = 0x1,
     OrderID = 0x2,
     ArticleID = 0x4,
-    Any = RollID | OrderID | ArticleID
+    Any = RollID | OrderID | ArticleID,
+    // Renaming a roll while production goes on takes its roll ID; where the order may change,
+    // the order screen takes order and article as well.
+    ContinueProduction = RollID,
+    QLinkOrderScreen = OrderID | ArticleID
 }
