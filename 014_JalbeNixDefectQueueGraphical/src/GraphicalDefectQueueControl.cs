@@ -373,7 +373,7 @@ namespace JalbeNix.DefectQueue.Graphical
                 UpdateDefectControl();
                 // The strip is re-laid out only when the measured repeat length has drifted by
                 // more than the threshold. This avoids rearranging on small jitter.
-                if (Math.Abs(lastDynamicRepeatLength_lines - currentDynamicRepeatLength_lines) > m_DefectQueueSettings.FineMovementThreshold)
+                if (Math.Abs(lastDynamicRepeatLength_lines - currentDynamicRepeatLength_lines) > m_DefectQueueSettings.CorrectionThresold)
                 {
                     // Lines multiplied by the camera resolution in mm per line gives the repeat
                     // length in mm, which is what the rearrange expects.

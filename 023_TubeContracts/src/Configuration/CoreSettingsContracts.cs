@@ -69,7 +69,8 @@ namespace TubeContracts.Configuration
         string BackgroundColor { get; }
         string SelectedColor { get; }
         string DirectionArrowColor { get; }
-        double VisibleWebRange { get; }
+        double VisibleWebRange { get; set; }
+        FlowDirections FlowDirection { get; set; }
         int ControlLengthInWebDirection { get; }
         int ControlLengthInLateralDirection { get; }
         int IntervalInMs { get; }
@@ -83,6 +84,9 @@ namespace TubeContracts.Configuration
         bool ShowRepeatID { get; }
         bool RemoveRewoundDefects { get; }
         bool ShowNotFlashedStripesCount { get; }
+        bool InspectionEnabled { get; }
+        /// <summary>Number of repeats the defect queue strip can show at most.</summary>
+        int MaxRepeats { get; }
     }
 
     public enum AutoWasteMode
@@ -135,12 +139,16 @@ namespace TubeContracts.Configuration
         DefectOnTarget
     }
 
+    /// <summary>
+    /// LeftToRight is the lowest and BottomToTop the highest value: the settings clamp stored
+    /// values into that span and map the old orientation index onto it.
+    /// </summary>
     public enum FlowDirections
     {
-        TopToBottom,
-        BottomToTop,
         LeftToRight,
-        RightToLeft
+        TopToBottom,
+        RightToLeft,
+        BottomToTop
     }
 }
 

@@ -45,5 +45,10 @@ namespace TubeContracts.Inspection
     /// Gets or sets a value indicating whether this defect should be skipped.
     /// </summary>
     bool Skipped { get; set; }
+
+    /// <summary>
+    /// Gets or sets a value indicating whether this defect is to be taken out of the defect queue.
+    /// </summary>
+    bool Remove { get; set; }
   }
 }
