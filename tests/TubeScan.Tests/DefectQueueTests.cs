@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 using JalbeNix.DefectQueue;
 using JalbeNix.DefectQueue.Utils;
+using JalbeNix.ServiceRegistry;
+using Moq;
 using TubeContracts.Enums;
 using Xunit;
 
@@ -81,6 +83,77 @@ namespace TubeScan.Tests
 
             Assert.Equal((48, DefectSelectionAction.ResultViewAfterPosition), m_Selected.Single());
             Assert.False(lastPlaced);
+        }
+
+        [Fact]
+        public void TheServiceQueuesTheInspectedRepeatsWithADefect()
+        {
+            var inspection = new Mock<TubeContracts.Inspection.IInspectionService>();
+            inspection.As<IService>().Setup(s => s.ServiceType).Returns(ServiceType.Inspection);
+            var license = new Mock<Brilato.Licensing.ILicenseService>();
+            license.As<IService>().Setup(s => s.ServiceType).Returns(ServiceType.License);
+            var registered = new[] { (IService)inspection.Object, (IService)license.Object };
+            foreach (var service in registered)
+            {
+                ServiceExtensions.Register(service);
+            }
+            var queue = new DefectQueueService();
+            try
+            {
+                if (!queue.Initialized)
+                {
+                    queue.Initialize();
+                }
+                Inspect(inspection, 5, true);
+                Inspect(inspection, 6, false);
+                Assert.Equal(new[] { (5, 5000L, 5200L) }, queue.GetDefects().Select(d => (d.RepeatID, d.ProcessedLines, d.SignalLine)));
+                Assert.True(queue.InDefectQueue(5000));
+
+                // The window marks a defect for removal; it leaves the queue when the next comes.
+                queue.GetDefects()[0].Remove = true;
+                Inspect(inspection, 7, true);
+                Assert.Equal(new[] { 7 }, queue.GetDefects().Select(d => d.RepeatID));
+
+                queue.ResetQueue();
+                Assert.Empty(queue.GetDefects());
+            }
+            finally
+            {
+                queue.Unregister();
+                foreach (var service in registered)
+                {
+                    service.Unregister();
+                }
+            }
+        }
+
+        [Fact]
+        public void ADefectStaysRewoundWhenTheWebRunsForwardAgain()
+        {
+            var defect = new Defect(Repeat(5), new Mock<InspectionResult>().Object);
+
+            defect.SetRewound(5300);
+            Assert.False(defect.Rewound);
+            defect.SetRewound(5100);
+            defect.SetRewound(5300);
+
+            Assert.True(defect.Rewound);
+        }
+
+        private static RegisteredRepeat Repeat(int index)
+        {
+            var repeat = new Mock<RegisteredRepeat>().Object;
+            repeat.RepeatIndex = index;
+            repeat.Line = index * 1000;
+            repeat.SignalLine = index * 1000 + 200;
+            return repeat;
+        }
+
+        private static void Inspect(Mock<TubeContracts.Inspection.IInspectionService> inspection, int index, bool defective)
+        {
+            var result = new Mock<InspectionResult>();
+            result.Setup(r => r.IsDefective).Returns(defective);
+            inspection.Raise(i => i.RepeatInspected += null, Repeat(index), result.Object);
         }
     }
 }

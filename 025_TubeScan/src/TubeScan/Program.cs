@@ -103,6 +103,8 @@ namespace TubeScan
             new JalbeNix.Lanes.LaneService();
             new JalbeNix.Lanes.SnapshotLaneService();
             new JalbeNix.DeltaE.Configuration.DeltaEZoneSettings().Register();
+            // The defect queue; its window is made where it is first shown.
+            new JalbeNix.DefectQueue.DefectQueueService();
             // Telnet command "defect add|clear": test defects painted into the repeats.
             new TubeScan.Commands.AddDefectCommand();
             // Logs every settings change (SettingsLog.csv files) and hands out the per-repeat settings copies.
