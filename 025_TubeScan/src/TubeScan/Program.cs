@@ -27,6 +27,8 @@ namespace TubeScan
             // The parts read their switches (e.g. /NoSplash) from Arguments.Instance.
             Arguments.Instance.EvaluateArguments(args);
             CreateServices();
+            // Before the settings load: it maps the pin configs for reading and registers its settings.
+            JalbeNix.DigitalInput.DigitalInput.Initialize();
             ServiceExtensions.InitializeAll();
             if (ServiceExtensions.Services[ServiceType.SettingsLogger] is SettingsLogger { Initialized: true } settingsLogger)
             {
