@@ -1,3 +1,4 @@
+using System.Linq;
 using JalbeNix.CameraLogic;
 using JalbeNix.DigitalInput;
 using JalbeNix.ServiceRegistry;
@@ -28,6 +29,13 @@ namespace TubeScan.Tests
             new DefectFileService();
             new SignalingTests();
             DigitalInput.Settings.Enabled = false;
+            // The start (StartTests) may have started it on the program's services: start it
+            // again on these, with one command.
+            DigitalInput.Uninitialize();
+            foreach (var command in CommandRegistry.Instance.OfType<FakeInputSignalCommand>().ToList())
+            {
+                CommandRegistry.Instance.Unregister(command);
+            }
             DigitalInput.Initialize();
             // Pins 0 to 2, of which pin 2 classifies defects. (PinConfig holds WPF colours, which
             // Mono lacks.)
