@@ -27,6 +27,8 @@ namespace TubeScan
             // The parts read their switches (e.g. /NoSplash) from Arguments.Instance.
             Arguments.Instance.EvaluateArguments(args);
             CreateServices();
+            // Before the settings load: it maps the pin configs for reading and registers its settings.
+            JalbeNix.DigitalInput.DigitalInput.Initialize();
             ServiceExtensions.InitializeAll();
             if (ServiceExtensions.Services[ServiceType.SettingsLogger] is SettingsLogger { Initialized: true } settingsLogger)
             {
@@ -107,6 +109,8 @@ namespace TubeScan
             new JalbeNix.Lanes.LaneService();
             new JalbeNix.Lanes.SnapshotLaneService();
             new JalbeNix.DeltaE.Configuration.DeltaEZoneSettings().Register();
+            // The defect queue; its window is made where it is first shown.
+            new JalbeNix.DefectQueue.DefectQueueService();
             // Telnet command "defect add|clear": test defects painted into the repeats.
             new TubeScan.Commands.AddDefectCommand();
             // Logs every settings change (SettingsLog.csv files) and hands out the per-repeat settings copies.
