@@ -70,5 +70,11 @@ namespace JalbeNix.ServiceRegistry
         /// Explains why Calibrated is false.
         /// </summary>
         string NotCalibratedReasons { get; }
+
+        /// <summary>
+        /// Saves the calibration a raw film was recorded with beside the film, under the film's
+        /// file name, so that playback can undistort it.
+        /// </summary>
+        void SaveFilmCalibrationData(string filmFileName);
     }
 }

@@ -43,9 +43,25 @@ namespace TubeInterop
                 ? ((access & EFileAccess.GenericWrite) != 0 ? FileAccess.ReadWrite : FileAccess.Read)
                 : FileAccess.Write;
             var stream = new FileStream(fileName, mode, fileAccess, (FileShare)shareMode);
-            // the handle outlives the stream object: it is closed when the caller disposes it
+            // the handle outlives the stream object: it is closed when the caller disposes it (an
+            // owning handle of its own: Mono's stream hands out one that does not close the file)
             GC.SuppressFinalize(stream);
-            return stream.SafeFileHandle;
+            GC.SuppressFinalize(stream.SafeFileHandle);
+            return new SafeFileHandle(stream.SafeFileHandle.DangerousGetHandle(), true);
+        }
+
+        /// <summary>Writes <paramref name="count"/> bytes from <paramref name="buffer"/> at the file's
+        /// current position (a handle of <see cref="CreateFile"/>; the handle stays open). Errors
+        /// throw as IOException instead of returning false.</summary>
+        public static unsafe bool WriteFile(IntPtr file, IntPtr buffer, uint count, out uint written, IntPtr overlapped)
+        {
+            using (var stream = new FileStream(new SafeFileHandle(file, false), FileAccess.Write, 1))
+            using (var source = new UnmanagedMemoryStream((byte*)buffer, count))
+            {
+                source.CopyTo(stream);
+            }
+            written = count;
+            return true;
         }
     }
 }

@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using Brilato.Core.GrayValueProfile;
 using Brilato.Core.TextInspection;
+using JalbeNix.ServiceRegistry;
+using Moq;
 using Native;
 using TubeContracts.Configuration;
 using TubeContracts.Enums;
@@ -159,6 +163,89 @@ namespace TubeScan.Tests
             Assert.True(result.Succeeded);
             result.SetDifferenceInMillimeter(1.3);
             Assert.Equal(MeasurementFailure.ToleranceExceeded, result.MeasurementError);
+        }
+        [Fact]
+        public void RawFilmIsWrittenAndItsFileNameCarriesTheMetadata()
+        {
+            var services = new List<IService>();
+            var registered = new List<IService>();
+            void Add<T>(Mock<T> mock, ServiceType type) where T : class
+            {
+                mock.As<IService>().Setup(m => m.ServiceType).Returns(type);
+                var previous = ServiceExtensions.Services[type] as IService;
+                if (previous != null)
+                    services.Add(previous);
+                registered.Add((IService)mock.Object);
+                ServiceExtensions.Register((IService)mock.Object);
+            }
+            var distortion = new Mock<IDistortionService>();
+            var ticket = new Mock<TubeContracts.QLink.IRollTicket>();
+            ticket.Setup(t => t.ArticleID).Returns("FilmArticle");
+            ticket.Setup(t => t.OrderID).Returns("4711");
+            var orders = new Mock<TubeSystem.Workflow.IOrderService>();
+            orders.Setup(o => o.CurrentRollTicket).Returns(ticket.Object);
+            var roll = new Mock<IRollSettings>();
+            roll.Setup(r => r.PhysicalRepeatHeight_mm).Returns(350.5);
+            roll.As<ISettings>().Setup(r => r.Types).Returns(new[] { SettingsType.Roll });
+            try
+            {
+                using (new SettingsIsolation())
+                {
+                    var scanMode = new Mock<IScanModeInspectionSetting>();
+                    scanMode.Setup(m => m.StripeWidthTotalNumberOfUsedPixels).Returns(64);
+                    scanMode.Setup(m => m.StripeCameraResolution_mm).Returns(0.085);
+                    scanMode.Setup(m => m.HeightCompensationFactor).Returns(1.002);
+                    scanMode.As<ISettings>().Setup(m => m.Types).Returns(new[] { SettingsType.ScanModeInspection });
+                    ServiceExtensions.Settings.Add((ISettings)scanMode.Object);
+                    ServiceExtensions.Settings.Add((ISettings)roll.Object);
+                    Add(distortion, ServiceType.Distortion);
+                    Add(orders, ServiceType.OrderService);
+                    Add(new Mock<TubeContracts.IO.IStorageService>(), ServiceType.StorageService);
+                    Add(new Mock<IStatusMessageService>(), ServiceType.StatusMessageService);
+
+                    // a ring of 64 rows; two repeats of 16 rows follow each other from row 8
+                    using (var ring = new ExclusiveNativeBuffer("ring", 64, 64) { ColumnsInUse = 64, RowsInUse = 64 })
+                    {
+                        for (int y = 0; y < 64; y++)
+                            for (int x = 0; x < 64; x++)
+                                ((uint*)ring.Row(y))[x] = (uint)(y * 0x010101);
+                        var film = Brilato.Core.Film.FilmMaker.Instance;
+                        using (var first = ring.CreateCircularSnapShot(8, 16))
+                            Assert.True(film.Record(ring, first));
+                        using (var second = ring.CreateCircularSnapShot(24, 16))
+                            Assert.True(film.Record(ring, second));
+                        film.Stop();
+                        for (int i = 0; i < 100 && (film.IsRecording || !distortion.Invocations.Any(c => c.Method.Name == "SaveFilmCalibrationData")); i++)
+                            System.Threading.Thread.Sleep(50);
+                    }
+
+                    var saved = (string)distortion.Invocations.Single(c => c.Method.Name == "SaveFilmCalibrationData").Arguments[0];
+                    try
+                    {
+                        string expected = "FilmArticle_4711_RawFilm(" + AuxiliaryFunctions.Simulation.FileNameParser.BuildMetaDataString(new AuxiliaryFunctions.Simulation.MetaData
+                        {
+                            Width = 64, TotalHeight = 32, Height = 16, Count = 2, NumberOfUsedPixel = 64, RepeatLength = 350.5,
+                            CameraResolution = 0.085, HeightCompensation = 1.002
+                        }) + ")_";
+                        Assert.StartsWith(expected, System.IO.Path.GetFileName(saved));
+                        Assert.Contains("w=64,th=32,h=16,c=2,px=64,rl=350.5", saved);
+                        byte[] bytes = System.IO.File.ReadAllBytes(saved);
+                        Assert.Equal(64 * 32 * 4, bytes.Length);
+                        // row 0 of the film is ring row 8, row 31 ring row 39; alpha forced to 0xFF
+                        Assert.Equal(new byte[] { 8, 8, 8, 0xFF }, bytes.Take(4).ToArray());
+                        Assert.Equal(new byte[] { 39, 39, 39, 0xFF }, bytes.Skip(31 * 64 * 4).Take(4).ToArray());
+                    }
+                    finally
+                    {
+                        System.IO.File.Delete(saved);
+                    }
+                }
+            }
+            finally
+            {
+                registered.ForEach(s => s.Unregister());
+                services.ForEach(ServiceExtensions.Register);
+            }
         }
     }
 }

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Drawing;
 using System.Threading.Tasks;
-using Brilato.Core.Common;
 using NLog;
 using AuxiliaryFunctions.IO;
 using Brilato.Core.ImageProcessing;

@@ -8,7 +8,6 @@ using Brilato.Core.ImageProcessing;
 using Brilato.Core.InspectionConfig;
 using JalbeNix.ServiceRegistry;
 using TubeContracts.Configuration;
-using TubeContracts.Distortion;
 using TubeContracts.Infrastructure;
 using TubeContracts.IO;
 using TubeInterop;
@@ -22,7 +21,8 @@ namespace Brilato.Core.Film
         private const string tempMarker = "_temp_";
 
         static IRollSettings RollSettings => ServiceExtensions.Settings[SettingsType.Tube] as IRollSettings;
-        static ScanModeInspectionSettings ScanModeInspectionSettings => ServiceExtensions.Settings[SettingsType.ScanModeInspection] as ScanModeInspectionSettings;
+        // Read through its contract: the settings class cannot be built under Mono (its set subscribes through WPF's WeakEventManager).
+        static IScanModeInspectionSetting ScanModeInspectionSettings => ServiceExtensions.Settings[SettingsType.ScanModeInspection] as IScanModeInspectionSetting;
         static IOrderService OrderService => ServiceExtensions.Services[ServiceType.OrderService] as IOrderService;
         static IDistortionService DistortionService => ServiceExtensions.Services[ServiceType.Distortion] as IDistortionService;
 
@@ -76,7 +76,8 @@ namespace Brilato.Core.Film
             // repeat height.
             m_filmRows += image.Height;
             var buffer = image.ToBuffer();
-            buffer.WriteToStream(m_fileHandle);
+            // What the WriteToStream extension of nqExclusiveNativeBufferFileExtension (not in the build) writes.
+            Kernel32.WriteFile(m_fileHandle.DangerousGetHandle(), buffer.MemoryPtr, (uint)(buffer.RowsInUse * buffer.ColumnsInUse * buffer.BytesPerPixel), out _, IntPtr.Zero);
             buffer.Dispose();
             m_counter++;
         }
