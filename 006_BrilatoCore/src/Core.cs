@@ -10,7 +10,7 @@ using TubeContracts.Configuration;
 using TubeContracts.Hardware;
 using TubeContracts.Infrastructure;
 using TubeContracts.IO;
-using TubeContracts.Messaging.Scanning;
+using TubeInterop;
 using Brilato.Core.InspectionConfig;
 
 namespace Brilato.Core
@@ -33,7 +33,7 @@ namespace Brilato.Core
 				Termination.SafeDispose(ref tsProductionData.Instance);
 
 				// Close defect file service
-				if (Services[ServiceType.IFilesService] is DefectFileService defectFileService)
+				if (JalbeNix.ServiceRegistry.ServiceExtensions.Services[ServiceType.IFilesService] is DefectFileService defectFileService)
 					defectFileService.Close();
 
 				// Create new production data
@@ -68,10 +68,10 @@ namespace Brilato.Core
 			}
 
 			// new statistics
-			var statisticsService = Services[ServiceType.Statistics] as IStatisticsService;
+			var statisticsService = JalbeNix.ServiceRegistry.ServiceExtensions.Services[ServiceType.Statistics] as IStatisticsService;
 			statisticsService?.Reset();
 
-			var camInfoService = Services[ServiceType.ICameraInfoService] as ICameraInfoService;
+			var camInfoService = JalbeNix.ServiceRegistry.ServiceExtensions.Services[ServiceType.ICameraInfoService] as ICameraInfoService;
 			camInfoService?.Reset();
 
 			// reset counters
@@ -96,8 +96,8 @@ namespace Brilato.Core
 		private static Brilato.Core.InspectionConfig.ScanModeInspectionSettings ScanModeInspectionSettings => 
 			Settings[SettingsType.ScanMode] as Brilato.Core.InspectionConfig.ScanModeInspectionSettings;
 
-		private static IStorageService StorageService => Services[ServiceType.Storage] as IStorageService;
+		private static IStorageService StorageService => JalbeNix.ServiceRegistry.ServiceExtensions.Services[ServiceType.Storage] as IStorageService;
 
-		private static IOrderService s_OrderService => Services[ServiceType.Order] as IOrderService;
+		private static IOrderService s_OrderService => JalbeNix.ServiceRegistry.ServiceExtensions.Services[ServiceType.Order] as IOrderService;
 	}
 }

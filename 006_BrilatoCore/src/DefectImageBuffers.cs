@@ -1,3 +1,4 @@
+using JalbeNix.ServiceRegistry;
 using System.Linq;
 using Native;
 using TubeContracts.Inspection;

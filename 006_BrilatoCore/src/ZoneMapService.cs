@@ -1,4 +1,4 @@
-using Brilato.Core.Native;
+using Native;
 using JalbeNix.ServiceRegistry;
 using NLog;
 using System;
@@ -95,13 +95,13 @@ namespace Brilato.Core
                 return;
             }
             m_ZoneSettings = (Settings[SettingsType.ZoneSettings] as ZoneSettings);
-            m_StorageService = (Services[ServiceType.Storage] as IStorageService);
+            m_StorageService = (ServiceExtensions.Services[ServiceType.Storage] as IStorageService);
             m_ScanModeInspectionSettings = (Settings[SettingsType.ScanModeInspection] as IScanModeInspectionSetting);
             m_RollSettings = (Settings[SettingsType.RollSettings] as IRollSettings);
-            m_StatusMessageService = (Services[ServiceType.StatusMessage] as IStatusMessageService);
-            m_ReferenceImageService = (Services[ServiceType.ReferenceImage] as IReferenceImageService);
-            m_DistortionService = (Services[ServiceType.Distortion] as IDistortionService);
-            m_LaneService = (Services[ServiceType.Lane] as ILaneService);
+            m_StatusMessageService = (ServiceExtensions.Services[ServiceType.StatusMessage] as IStatusMessageService);
+            m_ReferenceImageService = (ServiceExtensions.Services[ServiceType.ReferenceImage] as IReferenceImageService);
+            m_DistortionService = (ServiceExtensions.Services[ServiceType.Distortion] as IDistortionService);
+            m_LaneService = (ServiceExtensions.Services[ServiceType.Lane] as ILaneService);
             m_AcquisitionSettings = (Settings[SettingsType.ImageAcquisition] as IImageAcquisitionSettings);
             if (!Initialized)
             {

@@ -4,6 +4,7 @@ using System.Linq;
 using TubeContracts.Configuration;
 using TubeContracts.Inspection;
 using JalbeNix.ServiceRegistry;
+using JalbeNix.Lanes;
 using Windows = System.Windows;
 
 namespace Brilato.Core

@@ -7,7 +7,7 @@ using AuxiliaryFunctions.CommandLineParser;
 using AuxiliaryFunctions.IO;
 using Native;
 using Brilato.Core.Commands;
-using Vision;
+using TubeInterop;
 using TubeContracts.Configuration;
 using TubeContracts.Enums;
 using TubeContracts.Infrastructure;

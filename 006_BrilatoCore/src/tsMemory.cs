@@ -1,5 +1,4 @@
 using AuxiliaryFunctions;
-using EagleView.CaptureRemote;
 using NLog;
 using JalbeNix;
 using JalbeNix.ServiceRegistry;
@@ -9,8 +8,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using TubeContracts.Configuration;
 using TubeContracts.Configuration.EagleView;
-using TubeSpeedImageSharp;
-using Vision;
+using TubeInterop;
 
 namespace Brilato.Core
 {

@@ -489,7 +489,7 @@ public class tsProductionData : IDisposable
             // otherwise indexing throws.
             for (int i = 0, max = aoiCalculators.Count; i < max; i++)
             {
-                aoiCalculators[i].Calculate(requestedStripeHeight, globalStripeOffset + cameraStripeOffsets[i], ref tmpSkipRefLines);
+                aoiCalculators[i].Calculate(requestedStripeHeight, globalStripeOffset + cameraStripeOffsets[i], out tmpSkipRefLines);
                 result[i] = tmpSkipRefLines;
             }
             return result;

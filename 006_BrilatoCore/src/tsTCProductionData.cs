@@ -29,7 +29,7 @@ namespace Brilato.Core
         /// registered yet this stays null and TriggerPosition_lines and
         /// IncrementReferenceImageSequenceLength will throw.
         /// </summary>
-        private IRollCounterReadService m_RollCounter = Services[ServiceType.RollCounter] as IRollCounterReadService;
+        private IRollCounterReadService m_RollCounter = ServiceExtensions.Services[ServiceType.RollCounter] as IRollCounterReadService;
 
         public ConcurrentQueue<AbsLine_TopLine> TriggerAbsolutePositions_lines = new ConcurrentQueue<AbsLine_TopLine>();
 

@@ -18,12 +18,12 @@ namespace JalbeNix.ServiceRegistry
             return lanes.Length == 0 ? 0 : lanes[lanes.Length - 1].RightCam;
         }
 
-        public static int GetLeftInspectionLaneBoundary(ILane[] lanes)
+        public static int GetLeftInspectionLaneBoundary(this ILane[] lanes)
         {
             return GetLeftLaneBoundary(lanes);
         }
 
-        public static int GetRightInspectionLaneBoundary(ILane[] lanes)
+        public static int GetRightInspectionLaneBoundary(this ILane[] lanes)
         {
             return GetRightLaneBoundary(lanes);
         }

@@ -10,7 +10,6 @@ using JalbeNix.Vision;
 using JalbeNix.Vision.Contracts;
 using JalbeNix.Vision.Settings;
 using TubeContracts.Enums;
-using ImagingCore.Models;
 
 namespace TubeHardware {
   /// <summary>
@@ -41,7 +40,7 @@ namespace TubeHardware {
     ParameterInfo<Double> DigitalGainInfo { get; }
     bool CameraThreadReady { get; }
 
-    void SetLedsParams(bool aLocateLedsLive, bool aLocateLedsInCalibrationMode);
+    void SetLedsParams(bool aLocateLedsLive, bool aLocateLedsInCalibrationMode = false);
     void InitializeIlluminationOnFpga();
     void SetExternalTriggerEnabledState(bool isEnabled);
 

@@ -4,6 +4,15 @@ using System.ComponentModel;
 // settings files): each holds the members its callers read through it.
 namespace TubeContracts.Configuration
 {
+    /// <summary>
+    /// Settings of the operator window; SettingsDlgCode is the code that opens the settings dialog
+    /// (empty: no code is asked).
+    /// </summary>
+    public interface IUISettings
+    {
+        string SettingsDlgCode { get; set; }
+    }
+
     public interface ITraversingCameraConfiguration
     {
         double StepperMotorResolution { get; }
@@ -12,7 +21,10 @@ namespace TubeContracts.Configuration
         int ReferenceImageWidth { get; }
     }
 
-    public interface IWebViewingUserSettings { }
+    public interface IWebViewingUserSettings
+    {
+        bool RotateLiveImage { get; }
+    }
 
     public interface IRollMapColorsConfiguration { }
 
@@ -151,5 +163,18 @@ namespace TubeContracts.Configuration.EagleView
         bool SyncLedOrientationInvert { get; }
         bool SyncLedStripeInvert { get; }
         int SyncLedOffsetAveragingElementCount { get; }
+    }
+
+    /// <summary>
+    /// The traversing camera's image: its size, gain, position and buffer counts.
+    /// </summary>
+    public interface IEagleViewCameraImage
+    {
+        int ImageWidth { get; }
+        int ImageHeight { get; }
+        int MasterGainFactor { get; set; }
+        int ImagePositionCenterX { get; set; }
+        int NumberOfDriverImageBuffers { get; set; }
+        int NumberOfTubeScanImageBuffers { get; set; }
     }
 }

@@ -7,13 +7,13 @@ namespace TubeContracts.Configuration
   /// </summary>
   public interface IIOControlSettings : INotifyPropertyChanged
   {
-    bool OutputSignalsEnabled { get; }
+    bool OutputSignalsEnabled { get; set; }
 
-    bool DefectControlForCurrentModeEnabled { get; }
+    bool DefectControlForCurrentModeEnabled { get; set; }
 
-    bool RewinderControlForCurrentModeEnabled { get; }
+    bool RewinderControlForCurrentModeEnabled { get; set; }
 
-    bool AlarmControlEnabled { get; }
+    bool AlarmControlEnabled { get; set; }
 
     bool QueueClearedSignal { get; }
 

@@ -9,5 +9,6 @@ namespace TubeContracts.Configuration
     {
         IList<string> RecentOperators { get; }
         string CurrentOperator { get; }
+        bool AskToCreateAfterReset { get; set; }
     }
 }

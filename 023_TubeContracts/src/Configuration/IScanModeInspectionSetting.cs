@@ -26,5 +26,6 @@ namespace TubeContracts.Configuration
         int[] LeftPaddings { get; }
         int[] TraversingCameraSyncLedOffsetX { get; }
         int[] TraversingCameraSyncLedOffsetY { get; }
+        int[] StripeOffsetArray();
     }
 }

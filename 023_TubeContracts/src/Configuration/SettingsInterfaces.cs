@@ -9,15 +9,15 @@ namespace TubeContracts.Configuration
 
     public interface IRollCounterSettings : INotifyPropertyChanged
     {
-        bool ShowImages { get; }
-        bool ShowLength { get; }
-        bool CountGood { get; }
-        bool CountNotInspectedAsDefect { get; }
+        bool ShowImages { get; set; }
+        bool ShowLength { get; set; }
+        bool CountGood { get; set; }
+        bool CountNotInspectedAsDefect { get; set; }
         bool CountDeltaEAsDefect { get; }
         bool CountBarcodeAsDefect { get; }
-        bool GoodCountStopEnabled { get; }
-        bool TotalRepeatCountStopEnabled { get; }
-        int TotalRepeatCountStop { get; }
+        bool GoodCountStopEnabled { get; set; }
+        bool TotalRepeatCountStopEnabled { get; set; }
+        int TotalRepeatCountStop { get; set; }
     }
 
     public interface IRollMapSettings : INotifyPropertyChanged
@@ -37,6 +37,17 @@ namespace TubeContracts.Configuration
         bool ShowFeaturesOnDefectLanes { get; }
         bool MirrorLaneNumbers { get; }
         bool? Metric { get; }
+        bool HideWebDisplacementIndicator { get; }
+        string LaneArrangement { get; }
+        int LargeSizeAbsoluteMM2 { get; }
+        int LargeSizeFactor { get; }
+        int MediumSizeAbsoluteMM2 { get; }
+        int MediumSizeFactor { get; }
+        int MinimumUpdateIntervalInMilliseconds { get; }
+        int MinimumVisualDefectSize { get; }
+        bool UseRelativeDefectSizeClassification { get; }
+        bool ShowBookmarkInfo { get; }
+        bool AsyncRollmapWriting { get; }
     }
 
     public interface IQLinkRewinderSettings : INotifyPropertyChanged
@@ -56,7 +67,7 @@ namespace TubeContracts.Configuration
 
     public interface IUserIOSettings : JalbeNix.ServiceRegistry.ISettings
     {
-        bool Metric { get; }
+        bool Metric { get; set; }
         SystemOfMeasurement SystemOfMeasurement { get; }
         Language CurrentLanguage { get; }
     }

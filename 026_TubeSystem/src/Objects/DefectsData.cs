@@ -15,7 +15,8 @@ namespace TubeSystem.Objects
     /// </summary>
     public class DefectsData : IDefectsData, IBinaryAccess
     {
-        public const int MinimumLiveUpdateIntervalInMilliseconds = 200;
+        /// <summary>The least time between two live updates of a roll map; the roll map settings set it.</summary>
+        public static int MinimumLiveUpdateIntervalInMilliseconds { get; set; } = 200;
 
         private const int DefectsBit = 0, TrackEventsBit = 1, LaneWasteBit = 2, LaneOffOnBit = 3;
 

@@ -8,6 +8,12 @@ namespace AuxiliaryFunctions.IO
         /// <summary>Time stamp format for file and folder names: sorts by time, no characters a path refuses.</summary>
         public const string CasualDateTimeFormat = "yyyy-MM-dd_HH-mm-ss";
 
+        /// <summary>The legacy user settings file (nqUserSettings) that RemoveObsoleteSettings migrates and deletes.</summary>
+        public const string DefinitionUserSettingsFileName = "nqUserSettings.xml";
+
+        /// <summary>The newest format version of that file that is still read.</summary>
+        public const int DefinitionUserSettingsFileFormatCurrentVersion = 1;
+
         /// <summary>
         /// The name with every character a file name may not hold, and each of the extra ones,
         /// replaced.
