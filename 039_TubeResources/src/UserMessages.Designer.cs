@@ -24,6 +24,18 @@ namespace TubeResources
         /// <summary>"In production"</summary>
         public static string ROLL_STATE_PRODUCTION => ResourceManager.GetString("ROLL_STATE_PRODUCTION", Culture);
 
+        /// <summary>"Production"</summary>
+        public static string PRODUCTION => ResourceManager.GetString("PRODUCTION", Culture);
+
+        /// <summary>"Production of roll"</summary>
+        public static string PRODUCTION_OF_ROLL => ResourceManager.GetString("PRODUCTION_OF_ROLL", Culture);
+
+        /// <summary>"Please enter the name of the roll before it is reset."</summary>
+        public static string ROLL_WARN_ENTER_NAME_FIRST => ResourceManager.GetString("ROLL_WARN_ENTER_NAME_FIRST", Culture);
+
+        /// <summary>"The roll cannot be reset while the rewinder is synchronized."</summary>
+        public static string ROLL_RESET_FORBIDDEN => ResourceManager.GetString("ROLL_RESET_FORBIDDEN", Culture);
+
         /// <summary>"Pending"</summary>
         public static string ROLL_STATE_PENDING => ResourceManager.GetString("ROLL_STATE_PENDING", Culture);
 
@@ -68,6 +80,12 @@ namespace TubeResources
 
         /// <summary>"Default job": the job name shown for the settings kept outside any job.</summary>
         public static string DEFAULT_JOB => ResourceManager.GetString("DEFAULT_JOB", Culture);
+
+        /// <summary>"The order cannot be changed during production."</summary>
+        public static string ORDER_CHANGE_DURING_PRODUCTION => ResourceManager.GetString("ORDER_CHANGE_DURING_PRODUCTION", Culture);
+
+        /// <summary>"Could not change to order {0}."</summary>
+        public static string ORDER_CHANGE_NO_SUCCESS => ResourceManager.GetString("ORDER_CHANGE_NO_SUCCESS", Culture);
 
         /// <summary>"The distance to the target is too long: it does not fit into the inspection buffer."</summary>
         public static string TARGETDISTANCE_TOO_LONG => ResourceManager.GetString("TARGETDISTANCE_TOO_LONG", Culture);

@@ -11,77 +11,33 @@ using System.ServiceModel;
 using System.Windows.Forms;
 using System.Windows.Threading;
 using AuxiliaryFunctions;
-using AuxiliaryFunctions.Session;
-using AuxiliaryFunctions.Session.Base;
-using AuxiliaryFunctions.Session.Microscope;
-using AuxiliaryFunctions.Session.Regions;
-using AuxiliaryFunctions.Winform;
-using DeltaE;
-using EagleView.Configuration;
-using EagleView.CustomDriverCommunication;
-using EagleView.Customizations;
 using ImageUI.WpfControls;
-using ImmediateCamera;
 using Brilato.Core;
-using Brilato.Core.Caches;
 using Brilato.Core.DistanceMonitoring;
-using Brilato.Core.ExceptionIntface;
 using Brilato.Core.Film;
-using Brilato.Core.Logging;
-using Brilato.Core.Memory;
-using Brilato.Core.Messaging;
 using Brilato.Licensing;
-using JalbeNix.Barcode.Configuration;
 using JalbeNix.Controller.Contracts;
 using JalbeNix.DeltaE.Configuration;
-using JalbeNix.DeltaE.Mask;
-using JalbeNix.NumberRecognition.Configuration;
 using JalbeNix.ServiceRegistry;
 using TubeContracts;
-using TubeContracts.Commands;
 using TubeContracts.Configuration;
-using TubeContracts.Configuration.Logging;
-using TubeContracts.Configuration.SettingsOverride;
 using TubeContracts.Enums;
-using TubeContracts.Extensions;
 using TubeContracts.Hardware;
-using TubeContracts.Hardware.ReferenceImage;
 using TubeContracts.Infrastructure;
 using TubeContracts.Inspection;
 using TubeContracts.Inspection.Buffers;
 using TubeContracts.Inspection.ReferenceImage;
-using TubeContracts.Messages;
-using TubeForms;
 using TubeHardware;
 using TubeInterop;
-using TubeLog;
 using TubeRecorder;
-using TubeRecorder.Aticipation;
-using TubeRecorder.Enums;
-using TubeRecorder.Events.ImageProcessing;
-using TubeRecorder.Feedback;
-using TubeRecorder.FilmOut;
 using TubeResources;
-using TubeResources.Culture;
-using TubeResources.Message;
 using TubeScan.Commands;
-using TubeScan.Configuration;
-using TubeScan.Gui;
 using TubeScan.Properties;
 using TubeSpeedAlgorithms;
-using TubeSpeedBase;
 using TubeSystem;
-using TubeSystem.Defects;
-using TubeSystem.Defects.Rectangles;
-using TubeSystem.Erp;
-using TubeSystem.InspectionControl;
-using TubeSystem.InspectionShift;
 using TubeSystem.Objects.Bookmarks;
 using TubeSystem.Objects.Orders;
-using TubeTraverse;
-using TubeUtilities;
 using static JalbeNix.ServiceRegistry.ServiceExtensions;
-using Native = JalbeNix.ImagingCore.Native;
 
 #endregion
 
@@ -214,7 +170,7 @@ namespace TubeScan
             var regSettings = repeatSettings[SettingsType.RegistrationSettings] as IRegistrationSettings;
             Debug.Assert(regSettings != null);
 
-            IRegisteredRepeat registeredRepeat = new RegisteredRepeat
+            IRegisteredRepeat registeredRepeat = new SnapshotRegisteredRepeat
             {
                 RepeatIndex                      = repeatCounterTotal,
                 Line                             = processedLines,
