@@ -9,8 +9,17 @@ public static partial class GD
 {
     public static readonly GlobalSettings Settings = new GlobalSettings();
 
+    /// <summary>The registered services.</summary>
+    public static ServiceCollection Services => ServiceExtensions.Services;
+
+    /// <summary>The application events (the built SystemProvider, PLAN §3).</summary>
+    public static Brilato.Core.SystemProvider SystemProvider => Brilato.Core.SystemProvider.Instance;
+
     public partial class GlobalSettings
     {
+        /// <summary>The registered settings of that type.</summary>
+        public ISettings this[SettingsType type] => ServiceExtensions.Settings[type];
+
         public int CameraStripeHeight_lines => ServiceExtensions.Settings<IScanModeInspectionSetting>(SettingsType.ScanModeInspection).CameraStripeHeight_lines;
 
         public int CameraRepeatHeightCorrected_lines => ServiceExtensions.Settings<IImageAcquisitionSettings>(SettingsType.ImageAcquisition).CameraRepeatHeightCorrected_lines;

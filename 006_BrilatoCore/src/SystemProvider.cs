@@ -94,6 +94,12 @@ namespace Brilato.Core
         /// </summary>
         public event SenderHandler InspectionMethodChangedEvent;
 
+        /// <summary>
+        /// Starts with an empty handler, so it is never null and its raiser invokes it directly
+        /// (taken over from nqSystemProvider, PLAN §3).
+        /// </summary>
+        public event BoolSenderHandler ReadyForInspectionEvent = (bool a) => { };
+
         public event Action<string, string> SaveJobEvent = (a, b) =>
         {
         };
@@ -155,6 +161,8 @@ namespace Brilato.Core
         public event ToggleWorkflowDebugPageHandler ToggleWorkflowDebugPage;
         public event ToggleDMDebugPageHandler ToggleDMDebugPage;
         public event ToggleFilmRecorderPageHandler ToggleFilmRecorderPage;
+
+        public void RaiseReadyForInspectionEvent(bool isReady) { ReadyForInspectionEvent(isReady); }
 
         public void RaiseGrabNewReferenceImageEvent()
         {

@@ -33,5 +33,18 @@ namespace AuxiliaryFunctions
             if (sourceProperty?.GetGetMethod() != null && targetProperty?.GetSetMethod() != null)
                 targetProperty.SetValue(target, sourceProperty.GetValue(source));
         }
+
+        /// <summary>
+        /// True when both are the same object or both are set and every public instance property of
+        /// T (indexers and the names in ignore aside) holds equal values.
+        /// </summary>
+        public static bool PublicInstancePropertiesEqual<T>(T self, T to, params string[] ignore) where T : class
+        {
+            if (self == null || to == null)
+                return self == to;
+            return typeof(T).GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
+                .Where(p => p.GetGetMethod() != null && p.GetIndexParameters().Length == 0 && !ignore.Contains(p.Name))
+                .All(p => Equals(p.GetValue(self), p.GetValue(to)));
+        }
     }
 }

@@ -68,5 +68,8 @@ namespace TubeResources
 
         /// <summary>"Default job": the job name shown for the settings kept outside any job.</summary>
         public static string DEFAULT_JOB => ResourceManager.GetString("DEFAULT_JOB", Culture);
+
+        /// <summary>"Unable to load the VDP database {0}: {1}" (file, reason)</summary>
+        public static string UNABLE_TO_LOAD_VDP_DATABASE => ResourceManager.GetString("UNABLE_TO_LOAD_VDP_DATABASE", Culture);
     }
 }

@@ -441,7 +441,7 @@ namespace Brilato.Core.SystemSettings
 				return;
 			m_HardwareSettings = Settings[SettingsType.Hardware] as IHardwareSettings;
 			m_UserIOSettings = Settings[SettingsType.UserIO] as IUserIOSettings;
-			m_LicenseService = Services[ServiceType.Licensing] as ILicenseService;
+			m_LicenseService = ServiceExtensions.Services[ServiceType.Licensing] as ILicenseService;
 		}
 
 		/// <summary>

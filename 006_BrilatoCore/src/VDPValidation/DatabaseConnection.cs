@@ -239,7 +239,7 @@ namespace Brilato.Core.VDPValidation
     /// Resolved from the service registry on every access; null when no database service is
     /// registered, and every caller uses ?. for that case.
     /// </summary>
-    private VDPDatabaseService DatabaseManager => Services[ServiceType.VDPDatabaseService] as VDPDatabaseService;
+    private VDPDatabaseService DatabaseManager => ServiceExtensions.Services[ServiceType.VDPDatabaseService] as VDPDatabaseService;
 
     #endregion
 

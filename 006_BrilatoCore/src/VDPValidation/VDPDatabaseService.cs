@@ -14,7 +14,6 @@ namespace Brilato.Core.VDPValidation
   using TubeContracts.Enums;
   using TubeContracts.Inspection;
   using TubeResources;
-  using TubeResources.Logging;
   using TubeSystem.StateManager;
   using TubeSystem.StateManager.Production;
 

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
+using ICommand = System.Windows.Input.ICommand; // not the drawing command of TubeContracts.Pattern
 using System.Xml.Serialization;
 using TubeContracts.Configuration;
 using TubeContracts.Enums;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
+using ICommand = System.Windows.Input.ICommand; // not the drawing command of TubeContracts.Pattern
 using Microsoft.Xaml.Behaviors.Core;
 using JalbeNix.ServiceRegistry;
 using TubeContracts.Configuration;

@@ -37,6 +37,17 @@ namespace TubeContracts.Configuration
         bool ShowFeaturesOnDefectLanes { get; }
         bool MirrorLaneNumbers { get; }
         bool? Metric { get; }
+        bool HideWebDisplacementIndicator { get; }
+        string LaneArrangement { get; }
+        int LargeSizeAbsoluteMM2 { get; }
+        int LargeSizeFactor { get; }
+        int MediumSizeAbsoluteMM2 { get; }
+        int MediumSizeFactor { get; }
+        int MinimumUpdateIntervalInMilliseconds { get; }
+        int MinimumVisualDefectSize { get; }
+        bool UseRelativeDefectSizeClassification { get; }
+        bool ShowBookmarkInfo { get; }
+        bool AsyncRollmapWriting { get; }
     }
 
     public interface IQLinkRewinderSettings : INotifyPropertyChanged
@@ -56,7 +67,7 @@ namespace TubeContracts.Configuration
 
     public interface IUserIOSettings : JalbeNix.ServiceRegistry.ISettings
     {
-        bool Metric { get; }
+        bool Metric { get; set; }
         SystemOfMeasurement SystemOfMeasurement { get; }
         Language CurrentLanguage { get; }
     }

@@ -11,6 +11,10 @@ public enum VariableDataEvaluationLogic
     Decrement = 3,
     Database = 4,
     /// <summary>
+    /// The name the VDP database service uses for Database (PLAN §3).
+    /// </summary>
+    VariableDataLookup = Database,
+    /// <summary>
     /// The string variants count up or down in text form rather than as numbers.
     /// </summary>
     IncrementString = 5,

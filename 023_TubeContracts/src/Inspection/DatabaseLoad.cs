@@ -17,6 +17,16 @@ namespace TubeContracts.Inspection
         [LocalizedDescription("DATABASELOAD_ROLLCHANGE", typeof(Translations))]
         RollChange,
         [LocalizedDescription("DATABASELOAD_ZONECREATION", typeof(Translations))]
-        ZoneCreation
+        ZoneCreation,
+
+        // Other names the database service uses for the same moments (PLAN §3), with the
+        // descriptions of their values: the production state Loaded is the production start;
+        // a new connection loads with its zones; the zone-change load (Both) loads every alias.
+        [LocalizedDescription("DATABASELOAD_PRODUCTIONSTART", typeof(Translations))]
+        OnLoad = ProductionStart,
+        [LocalizedDescription("DATABASELOAD_ZONECREATION", typeof(Translations))]
+        AtSamplePosition = ZoneCreation,
+        [LocalizedDescription("DATABASELOAD_ZONECREATION", typeof(Translations))]
+        Both = ZoneCreation,
     }
 }

@@ -10,5 +10,11 @@ namespace TubeContracts.Inspection
     {
         /// <summary>The kind of read (barcode, number recognition, ...), counted per code.</summary>
         string TypeName { get; }
+
+        /// <summary>The print-quality grade of the read (barcodes), written to the roll's result files.</summary>
+        string GradingResult { get; }
+
+        /// <summary>The text describing the defect of the read, written to the roll's result files.</summary>
+        string DefectDescription { get; }
     }
 }

@@ -1,6 +1,7 @@
 using TubeContracts.Pattern;
 using System;
 using System.Windows.Input;
+using ICommand = System.Windows.Input.ICommand; // not the drawing command of TubeContracts.Pattern
 using Microsoft.Xaml.Behaviors.Core;
 
 #pragma warning disable SA1623 // Property summary documentation should match accessors

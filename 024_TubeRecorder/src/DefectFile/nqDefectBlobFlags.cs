@@ -39,6 +39,14 @@ namespace TubeRecorder.DefectFile
         /// Type bits take the next free powers of two after the list-membership flags, so all flags
         /// combine in one ushort.
         /// </summary>
-        dbfBlobDefectTypeMatrix = 0x080
+        dbfBlobDefectTypeMatrix = 0x080,
+
+        // The flags by bit number (bit 0 = 0x0001), as the defect view enhancement settings
+        // choose them: bits 3 and 4 are the background and foreground lists above, bits 12 and 13
+        // the pair of the upper byte.
+        Bit03 = dbfInBackground,
+        Bit04 = dbfInForeground,
+        Bit12 = 0x1000,
+        Bit13 = 0x2000,
     }
 }

@@ -78,6 +78,8 @@ namespace TubeScan
             new Brilato.Core.Services.UserIOConversion();
             new Brilato.Core.Services.Lanes.MeasuredLanesService();
             new Brilato.Core.WasteRemovalDetection();
+            // Line counts, line lag and machine speed of the acquisition.
+            new Brilato.Core.StatisticsService();
             // The roll map follows the roll the storage service loads; orders come from the orders folder.
             new TubeRecorder.DefectFileService();
             new TubeRecorder.BookmarksService();

@@ -15,7 +15,7 @@ namespace TubeSystem.Objects
     /// </summary>
     public class DefectsData : IDefectsData, IBinaryAccess
     {
-        public const int MinimumLiveUpdateIntervalInMilliseconds = 200;
+        public static int MinimumLiveUpdateIntervalInMilliseconds { get; set; } = 200;
 
         private const int DefectsBit = 0, TrackEventsBit = 1, LaneWasteBit = 2, LaneOffOnBit = 3;
 

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Windows.Input;
+using ICommand = System.Windows.Input.ICommand; // not the drawing command of TubeContracts.Pattern
 using System.Collections.ObjectModel;
 using TubeContracts.MVVM;
 using TubeContracts.Pattern;

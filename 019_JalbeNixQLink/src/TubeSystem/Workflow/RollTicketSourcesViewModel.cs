@@ -3,6 +3,7 @@ using JalbeNix.QLink.UI.Settings;
 using JalbeNix.ServiceRegistry;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
+using ICommand = System.Windows.Input.ICommand; // not the drawing command of TubeContracts.Pattern
 using TubeContracts.Configuration;
 using TubeContracts.Infrastructure;
 using TubeContracts.MVVM;

@@ -75,6 +75,7 @@ namespace TubeSystem.Objects.Orders
         /// </summary>
         [TubeContracts.Localization.LocalizedDescription("ROLL_STATE_PRODUCTION", typeof(TubeResources.UserMessages))]
         InProduction = 1, //States for rolls in production
+        [TubeContracts.Localization.LocalizedDescription("ROLL_STATE_PRODUCTION", typeof(TubeResources.UserMessages))]
         Production = InProduction,
         [TubeContracts.Localization.LocalizedDescription("ROLL_STATE_PENDING", typeof(TubeResources.UserMessages))]
         Pending,
@@ -93,12 +94,19 @@ namespace TubeSystem.Objects.Orders
         /// </summary>
         BackedUp,//state of backedup rolls only available in mobile view
 
-        // Other names callers use for the same states (PLAN §3), as in ConnectRollState.
+        // Other names callers use for the same states (PLAN §3), as in ConnectRollState; they
+        // carry the descriptions of their states, because ToString may return any name of a value.
+        [TubeContracts.Localization.LocalizedDescription("ROLL_STATE_NONE", typeof(TubeResources.UserMessages))]
         NONE = None,
+        [TubeContracts.Localization.LocalizedDescription("ROLL_STATE_PRODUCTION", typeof(TubeResources.UserMessages))]
         ACTIVE = InProduction,
+        [TubeContracts.Localization.LocalizedDescription("ROLL_STATE_PENDING", typeof(TubeResources.UserMessages))]
         IN_USE = Pending,
+        [TubeContracts.Localization.LocalizedDescription("ROLL_STATE_SKIPPED", typeof(TubeResources.UserMessages))]
         SUSPENDED = Skipped,
+        [TubeContracts.Localization.LocalizedDescription("ROLL_STATE_DELETED", typeof(TubeResources.UserMessages))]
         DELETED = Deleted,
+        [TubeContracts.Localization.LocalizedDescription("ROLL_STATE_FINISHED", typeof(TubeResources.UserMessages))]
         COMPLETE = Finished,
         BACKUP = BackedUp,
     }

@@ -9,5 +9,11 @@ namespace TubeSystem.StateManager.Production
         MakeReady,
         InProduction,
         NoWorkflow,
+
+        /// <summary>
+        /// The name the VDP database service uses for the start of production (PLAN §3), when
+        /// it loads the databases set to load on production start.
+        /// </summary>
+        Loaded = InProduction,
     }
 }

@@ -2,6 +2,7 @@ using JalbeNix.RollMap.UI.Settings.Filter;
 using System;
 using System.Linq;
 using System.Windows.Input;
+using ICommand = System.Windows.Input.ICommand; // not the drawing command of TubeContracts.Pattern
 using TubeContracts.Configuration;
 using TubeContracts.Infrastructure.Observables.Collection;
 using TubeContracts.Inspection;
