@@ -14,7 +14,13 @@ namespace TubeContracts.Configuration
 
     public interface IWebViewingUserSettings { }
 
-    public interface IRollMapColorsConfiguration { }
+    public interface IRollMapColorsConfiguration
+    {
+        System.Windows.Media.Color SmallDefectColor { get; set; }
+        System.Windows.Media.Color MediumDefectColor { get; set; }
+        System.Windows.Media.Color LargeDefectColor { get; set; }
+        System.Windows.Media.Color AcceptedDefectColor { get; set; }
+    }
 
     public interface IDefectImageViewControllerConfig { }
 
@@ -28,7 +34,20 @@ namespace TubeContracts.Configuration
 
     public interface IStringFormattingSettings { }
 
-    public interface IRollMapColorsSettings { }
+    public interface IRollMapColorsSettings : INotifyPropertyChanged
+    {
+        System.Windows.Media.Color SmallDefectColor { get; set; }
+        System.Windows.Media.Color MediumDefectColor { get; set; }
+        System.Windows.Media.Color LargeDefectColor { get; set; }
+        System.Windows.Media.Color AcceptedDefectColor { get; set; }
+
+        void RestoreToDefaults();
+    }
+
+    /// <summary>
+    /// The roll-map settings of the QLink editor.
+    /// </summary>
+    public interface IQLinkEditorRollMapSettings { }
 
     public interface IRollMapBaseSettings { }
 
@@ -69,7 +88,8 @@ namespace TubeContracts.Configuration
         string BackgroundColor { get; }
         string SelectedColor { get; }
         string DirectionArrowColor { get; }
-        double VisibleWebRange { get; }
+        double VisibleWebRange { get; set; }
+        FlowDirections FlowDirection { get; set; }
         int ControlLengthInWebDirection { get; }
         int ControlLengthInLateralDirection { get; }
         int IntervalInMs { get; }
@@ -83,6 +103,9 @@ namespace TubeContracts.Configuration
         bool ShowRepeatID { get; }
         bool RemoveRewoundDefects { get; }
         bool ShowNotFlashedStripesCount { get; }
+        bool InspectionEnabled { get; }
+        /// <summary>Number of repeats the defect queue strip can show at most.</summary>
+        int MaxRepeats { get; }
     }
 
     public enum AutoWasteMode
@@ -100,8 +123,37 @@ namespace TubeContracts.Configuration
     {
         None,
         Full,
-        OnlyRollEditor
+        OnlyRollEditor,
+        // The editor modes the QLink editor settings take from the licence; ReadOnly views a roll.
+        QLink,
+        QLinkPro,
+        Pro,
+        ReadOnly
     }
+
+    public static class WorkflowEditorModeExtensions
+    {
+        /// <summary>
+        /// The name of the mode as the editor shows it (window title).
+        /// </summary>
+        public static string GetGUIName(this WorkflowEditorMode mode)
+        {
+            switch (mode)
+            {
+                case WorkflowEditorMode.QLinkPro:
+                    return "QLink Pro";
+                case WorkflowEditorMode.OnlyRollEditor:
+                    return "Roll Editor";
+                default:
+                    return mode.ToString();
+            }
+        }
+    }
+
+    /// <summary>
+    /// The settings of the QLink editor.
+    /// </summary>
+    public interface IQLinkEditorSettings { }
 
     public enum ScreenSplitting
     {
@@ -135,12 +187,16 @@ namespace TubeContracts.Configuration
         DefectOnTarget
     }
 
+    /// <summary>
+    /// LeftToRight is the lowest and BottomToTop the highest value: the settings clamp stored
+    /// values into that span and map the old orientation index onto it.
+    /// </summary>
     public enum FlowDirections
     {
-        TopToBottom,
-        BottomToTop,
         LeftToRight,
-        RightToLeft
+        TopToBottom,
+        RightToLeft,
+        BottomToTop
     }
 }
 

@@ -63,13 +63,20 @@ namespace TubeContracts.Configuration
         System.Windows.Rect DefectImageWindowBounds { get; }
         bool SteadyWasteSignal { get; }
         bool CreateAutoWasteSignals { get; }
+        double AdditionalSignalEnqueuingOffset { get; }
+        bool LoadRollInverted { get; }
+        int RetroSpectRatio { get; }
+        bool ShowWastePosition { get; }
+        System.Windows.Rect QLinkRewinderWindowBounds { get; }
+        bool HighlightNotLoadedLanes { get; }
+        bool DisableNotLoadedLanes { get; }
     }
 
     public interface IUserIOSettings : JalbeNix.ServiceRegistry.ISettings
     {
         bool Metric { get; set; }
         SystemOfMeasurement SystemOfMeasurement { get; }
-        Language CurrentLanguage { get; }
+        Language CurrentLanguage { get; set; }
     }
 
     public interface IEnvironmentSettings : JalbeNix.ServiceRegistry.ISettings

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
-using ICommand = System.Windows.Input.ICommand; // not the drawing command of TubeContracts.Pattern
 using System.Windows.Threading;
 using Brilato.Core;
 using Brilato.Core.SystemSettings;
@@ -13,7 +12,6 @@ using TubeContracts.Configuration;
 using TubeContracts.Enums;
 using TubeContracts.Infrastructure;
 using TubeContracts.Inspection;
-using TubeContracts.Inspection.AutoMatrix;
 using TubeContracts.Inspection.ReferenceImage;
 using TubeContracts.MVVM;
 using TubeContracts.Pattern;

@@ -1,7 +1,10 @@
 using System.Drawing;
 
-namespace TubeContracts.Pattern
+namespace Brilato.Core.Commands
 {
+    // The commands' own namespace, not TubeContracts.Pattern which they also import: there the name
+    // would clash with WPF's ICommand in every view model that imports both.
+
     /// <summary>
     /// A drawing step that an undo/redo list can replay on a drawing surface (a Graphics): the
     /// preliminary pass runs before the main pass.
