@@ -89,5 +89,8 @@ namespace TubeResources
 
         /// <summary>"The distance to the target is too long: it does not fit into the inspection buffer."</summary>
         public static string TARGETDISTANCE_TOO_LONG => ResourceManager.GetString("TARGETDISTANCE_TOO_LONG", Culture);
+
+        /// <summary>"Unable to load the VDP database {0}: {1}" (file, reason)</summary>
+        public static string UNABLE_TO_LOAD_VDP_DATABASE => ResourceManager.GetString("UNABLE_TO_LOAD_VDP_DATABASE", Culture);
     }
 }
