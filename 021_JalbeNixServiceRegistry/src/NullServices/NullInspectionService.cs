@@ -17,8 +17,8 @@ namespace JalbeNix.ServiceRegistry.NullServices
         /// Returns a fresh empty info on every read, never a shared instance.
         /// </summary>
         public InspectedRepeatInfo LastInspectedRepeat => new InspectedRepeatInfo();
-        public IRegisteredRepeat PreviouslyRegisteredRepeat => null;
-        public IInspectionResult PreviouslyInspectionResult => null;
+        public RegisteredRepeat PreviouslyRegisteredRepeat => null;
+        public InspectionResult PreviouslyInspectionResult => null;
         /// <summary>
         /// Always off; assignments are ignored so inspection can never be switched on.
         /// </summary>
@@ -34,8 +34,8 @@ namespace JalbeNix.ServiceRegistry.NullServices
         /// <summary>
         /// These events are never raised.
         /// </summary>
-        public event Action<IRegisteredRepeat> RepeatRegistered;
-        public event Action<IRegisteredRepeat, IInspectionResult> RepeatInspected;
+        public event Action<RegisteredRepeat> RepeatRegistered;
+        public event Action<RegisteredRepeat, InspectionResult> RepeatInspected;
         public event Action<object, InspectionChangedEventArgs> InspectionChanged;
         public event Action<object, ReadyForInspectionEventArgs> ReadyForInspection;
         public event Action ReferenceImageRequested;

@@ -8,9 +8,9 @@ namespace TubeContracts.Inspection
     /// </summary>
     public interface IInspectionService
     {
-        event Action<IRegisteredRepeat> RepeatRegistered;
+        event Action<RegisteredRepeat> RepeatRegistered;
 
-        event Action<IRegisteredRepeat, IInspectionResult> RepeatInspected;
+        event Action<RegisteredRepeat, InspectionResult> RepeatInspected;
 
         event Action<object, InspectionChangedEventArgs> InspectionChanged;
 
@@ -20,9 +20,9 @@ namespace TubeContracts.Inspection
 
         InspectedRepeatInfo LastInspectedRepeat { get; }
 
-        IRegisteredRepeat PreviouslyRegisteredRepeat { get; }
+        RegisteredRepeat PreviouslyRegisteredRepeat { get; }
 
-        IInspectionResult PreviouslyInspectionResult { get; }
+        InspectionResult PreviouslyInspectionResult { get; }
 
         bool InspectionEnabled { get; set; }
 

@@ -48,7 +48,7 @@ namespace JalbeNix.Signaling.Processing.PharmaReverse
         {
         }
 
-        private void OnRepeatInspected(IRegisteredRepeat arg1, IInspectionResult arg2)
+        private void OnRepeatInspected(RegisteredRepeat arg1, InspectionResult arg2)
         {
             if (arg2.DefectType == InspectionDefectType.OK)
             {
