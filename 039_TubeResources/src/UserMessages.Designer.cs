@@ -78,6 +78,66 @@ namespace TubeResources
         /// <summary>"Knives:"</summary>
         public static string KNIFE => ResourceManager.GetString("KNIFE", Culture);
 
+        /// <summary>"Averaging reference: repeat {0} of {1}" (repeat, repeats to average)</summary>
+        public static string AVERAGING_COUNT => ResourceManager.GetString("AVERAGING_COUNT", Culture);
+
+        /// <summary>"Reference averaging done"</summary>
+        public static string AVERAGING_DONE => ResourceManager.GetString("AVERAGING_DONE", Culture);
+
+        /// <summary>"Settings changed: the reference averaging starts again"</summary>
+        public static string AVERAGING_RESET_REQUIRED => ResourceManager.GetString("AVERAGING_RESET_REQUIRED", Culture);
+
+        /// <summary>"Reference averaging stopped: inspection was switched off"</summary>
+        public static string AVERAGING_STOPPED => ResourceManager.GetString("AVERAGING_STOPPED", Culture);
+
+        /// <summary>"Camera paused"</summary>
+        public static string CAMERA_PAUSED => ResourceManager.GetString("CAMERA_PAUSED", Culture);
+
+        /// <summary>"Incorrect code: access denied"</summary>
+        public static string INCORRECT_CODE_ACCESS_DENIED => ResourceManager.GetString("INCORRECT_CODE_ACCESS_DENIED", Culture);
+
+        /// <summary>"Lane settings"</summary>
+        public static string LANE_SETTINGS => ResourceManager.GetString("LANE_SETTINGS", Culture);
+
+        /// <summary>"The reference images could not be created: inspection is not possible."</summary>
+        public static string MIN_MAX_NOT_CREATED => ResourceManager.GetString("MIN_MAX_NOT_CREATED", Culture);
+
+        /// <summary>"The storage {0} is getting full: {1} {2} free of {3} {4} (warning below {5} GB)." (path, free size and unit, total size and unit, limit)</summary>
+        public static string NAS_GETTING_FULL_WARNING => ResourceManager.GetString("NAS_GETTING_FULL_WARNING", Culture);
+
+        /// <summary>"Nothing to inspect: no inspection is enabled."</summary>
+        public static string NOTHING_TO_INSPECT => ResourceManager.GetString("NOTHING_TO_INSPECT", Culture);
+
+        /// <summary>"No reference image"</summary>
+        public static string NO_REFERENCE_IMAGE => ResourceManager.GetString("NO_REFERENCE_IMAGE", Culture);
+
+        /// <summary>"Repeats on cylinder"</summary>
+        public static string REPEATS_ON_CYLINDER => ResourceManager.GetString("REPEATS_ON_CYLINDER", Culture);
+
+        /// <summary>"Repeat length"</summary>
+        public static string REPEAT_LENGTH => ResourceManager.GetString("REPEAT_LENGTH", Culture);
+
+        /// <summary>"Save the changes of job {0}?" (job)</summary>
+        public static string SAVE_JOB => ResourceManager.GetString("SAVE_JOB", Culture);
+
+        /// <summary>"Saving..."</summary>
+        public static string SAVING => ResourceManager.GetString("SAVING", Culture);
+
+        /// <summary>"Speed [ft/min]"</summary>
+        public static string SPEED_FT_MIN => ResourceManager.GetString("SPEED_FT_MIN", Culture);
+
+        /// <summary>"Speed [m/min]"</summary>
+        public static string SPEED_M_MIN => ResourceManager.GetString("SPEED_M_MIN", Culture);
+
+        /// <summary>"System running (no sync)"</summary>
+        public static string SYSTEM_RUNNING_NO_SYNC => ResourceManager.GetString("SYSTEM_RUNNING_NO_SYNC", Culture);
+
+        /// <summary>"System running (sync OK)"</summary>
+        public static string SYSTEM_RUNNING_SYNC_OK => ResourceManager.GetString("SYSTEM_RUNNING_SYNC_OK", Culture);
+
+        /// <summary>"System stopped"</summary>
+        public static string SYSTEM_STOPPED => ResourceManager.GetString("SYSTEM_STOPPED", Culture);
+
         /// <summary>"Default job": the job name shown for the settings kept outside any job.</summary>
         public static string DEFAULT_JOB => ResourceManager.GetString("DEFAULT_JOB", Culture);
 

@@ -3,7 +3,7 @@ namespace TubeContracts.Infrastructure;
 /// <summary>
 /// Application-wide actions that services can trigger.
 /// </summary>
-public interface IApplicationService
+public interface IApplicationService : IInitializableService
 {
     void Exit();
 

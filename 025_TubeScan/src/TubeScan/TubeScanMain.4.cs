@@ -11,7 +11,9 @@ using JalbeNix.RollMap;
 using JalbeNix.ServiceRegistry;
 using NLog;
 using PerformanceMonitoring;
+using TubeContracts.Inspection;
 using TubeContracts.Inspection.ReferenceImage;
+using TubeScan.Inspection;
 using TubeWpfControls.Utilities;
 
 namespace TubeScan

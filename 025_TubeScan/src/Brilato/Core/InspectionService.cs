@@ -46,14 +46,14 @@ namespace Brilato.Core
 		/// <summary>
 		/// Raised each time a repeat has been registered.
 		/// </summary>
-		public event Action<IRegisteredRepeat>
+		public event Action<RegisteredRepeat>
 			RepeatRegistered = a => { };
 
-		public event Action<IRegisteredRepeat, IInspectionResult>
+		public event Action<RegisteredRepeat, InspectionResult>
 			RepeatInspected = (a, b) => { };
 
-		public IRegisteredRepeat PreviouslyRegisteredRepeat { get; private set; }
-		public IInspectionResult PreviouslyInspectionResult { get; private set; }
+		public RegisteredRepeat PreviouslyRegisteredRepeat { get; private set; }
+		public InspectionResult PreviouslyInspectionResult { get; private set; }
 
 		public double RepeatLines => m_RepeatLengthAverager.Current;
 
@@ -155,7 +155,7 @@ namespace Brilato.Core
 		#region Settings Config
 
 		private IInspectionSettings m_InspectionSettings;
-		private StripeCameraSettings m_StripeCameraSettings;
+		private IScanModeInspectionSetting m_StripeCameraSettings; // the stripe width moved from the stripe-camera to the scan-mode settings
 		private IRollSettings m_RollSettings;
 
 		#endregion
@@ -215,7 +215,7 @@ namespace Brilato.Core
 				}
 			}
 
-			RepeatRegistered(repeat);
+			RepeatRegistered((RegisteredRepeat)repeat);
 
 			// Counters are updated after the event handlers run, so a handler reading
 			// LastInspectedRepeat still sees the previous repeat.
@@ -224,11 +224,11 @@ namespace Brilato.Core
 
 		public void FireRepeatInspected(IRegisteredRepeat repeat, InspectionResult result)
 		{
-			RepeatInspected(repeat, result);
+			RepeatInspected((RegisteredRepeat)repeat, result);
 
 			// The previous repeat used for distance averaging is set only once a repeat has been
 			// inspected, not when it is registered.
-			PreviouslyRegisteredRepeat = repeat;
+			PreviouslyRegisteredRepeat = (RegisteredRepeat)repeat;
 			PreviouslyInspectionResult = result;
 		}
 
@@ -282,7 +282,7 @@ namespace Brilato.Core
 			}
 
 			m_InspectionSettings = ServiceExtensions.Settings[SettingsType.InspectionSettings] as IInspectionSettings;
-			m_StripeCameraSettings = ServiceExtensions.Settings[SettingsType.StripedCameraSettings] as StripeCameraSettings;
+			m_StripeCameraSettings = ServiceExtensions.Settings[SettingsType.ScanModeInspection] as IScanModeInspectionSetting;
 			m_RollSettings = ServiceExtensions.Settings[SettingsType.Roll] as IRollSettings;
 			m_ImageAcquisitionSettings = ServiceExtensions.Settings[SettingsType.ImageSettings] as IImageAcquisitionSettings;
 			m_ClearLabelInspectionSettings = ServiceExtensions.Settings[SettingsType.ClearLabelInspection] as IClearLabelInspectionSettings;
@@ -380,7 +380,7 @@ namespace Brilato.Core
 
 		private void OnStripeCameraSettingsChanged(object sender, PropertyChangedEventArgs e)
 		{
-			if (e.PropertyName == nameof(StripeCameraSettings.AlignedStripeWidthTotalNumberOfUsedPixels))
+			if (e.PropertyName == nameof(IScanModeInspectionSetting.AlignedStripeWidthTotalNumberOfUsedPixels))
 			{
 				var newWidth = m_StripeCameraSettings.AlignedStripeWidthTotalNumberOfUsedPixels;
 
