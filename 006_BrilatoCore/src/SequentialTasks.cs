@@ -75,7 +75,7 @@ namespace Brilato.Core
     {
         private IDefect m_Error;
         public IInspectionResult InspectionResult => m_Error.InspectionResult;
-        public IRegisteredRepeat RegisteredRepeat => m_Error.RegisteredRepeat;
+        public IRegisteredRepeat RegisteredRepeat => (IRegisteredRepeat)m_Error.RegisteredRepeat; // the repeats are SnapshotRegisteredRepeats
         public DefectSelectionAction Action { get; private set; }
 
         public SpecialFromDefectQueueTask(IDefect error, DefectSelectionAction action) :
@@ -93,7 +93,7 @@ namespace Brilato.Core
         public uint DisabledLanesMask { get; set; }
         public DefectImageBuffers DefectImages { get; set; }
         public IRepeatConfig RepeatConfig { get; set; }
-        public System.Collections.Generic.IEnumerable<TubeRecorder.DefectFile.DefectAreaHeaderV3> DefectAreas { get; set; }
+        public System.Collections.Generic.IEnumerable<DefectAreaHeaderV3> DefectAreas { get; set; }
         /// <summary>
         /// Built again on every read; throws if DefectAreas is null.
         /// </summary>

@@ -612,6 +612,12 @@ public class tsProductionData : IDisposable
     public bool[] UseWhiteBalanceShadowBuffer;
     public bool PCShutdownAllowed;
     public bool GotoOSOnExit;
+    /// <summary>The capture mode (a CaptureState value; 0: normal inspection).</summary>
+    public int CaptureOnly;
+    /// <summary>The program is closed through its exit button (not by Windows).</summary>
+    public bool ExitFromButton;
+    /// <summary>1: the live view shows one repeat a second.</summary>
+    public int NumberOfRepeatsToShowInLiveView = 1;
     public bool DebugFillLiveImageWithColor;
     public bool CameraAcquisitionEnabled;
     public byte I2C_IO;

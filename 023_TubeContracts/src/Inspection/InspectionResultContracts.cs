@@ -64,6 +64,8 @@ namespace TubeContracts.Inspection
         public Rectangle Rect { get; set; }
         public InspectionDefectType DefectType { get; set; }
         public uint SubType { get; set; }
+        /// <summary>The lanes and images of the repeat the rectangle lies in.</summary>
+        public LaneImageMask LaneImageMask { get; set; }
     }
 
     /// <summary>
