@@ -7,7 +7,6 @@ using System.Security;
 using TubeContracts.Configuration;
 using TubeContracts.Infrastructure;
 using TubeContracts.IO;
-using TubeContracts.Production;
 using TubeContracts.QLink;
 using System.Windows.Threading;
 using TubeResources;
@@ -45,7 +44,7 @@ namespace Brilato.Core.Services.QLinkConnect
         private TubeSystem.Workflow.IOrderService m_OrderService;
         private IQLinkSettings m_QLinkConfig;
         private IStorageService m_StorageService;
-        private TubeSystem.Workflow.INextRollService m_NextRollService;
+        private INextRollService m_NextRollService;
 
         public void Initialize()
         {
@@ -62,7 +61,7 @@ namespace Brilato.Core.Services.QLinkConnect
             m_QLinkConfig = Settings[SettingsType.Qlink] as IQLinkSettings;
             m_StorageService = ServiceExtensions.Services[ServiceType.Storage] as IStorageService;
             m_ReferenceImageService = ServiceExtensions.Services[ServiceType.ReferenceImageService] as IReferenceImageService;
-            m_NextRollService = ServiceExtensions.Services[ServiceType.NextRollService] as TubeSystem.Workflow.INextRollService;
+            m_NextRollService = ServiceExtensions.Services[ServiceType.NextRollService] as INextRollService;
 
             // The service counts as initialized only when every dependency is present. If any is
             // missing, m_initialized stays false.
@@ -459,7 +458,7 @@ namespace Brilato.Core.Services.QLinkConnect
         public event Func<string, string, bool> LoadRollRequest;
         public event Action<string> LoadTemplateRequest = e => { };
         public event Action SpliceRequest = () => { };
-        public event Action<bool, bool> ResetRoll = (a,b) => { };
+        public event Func<bool, bool, bool> ResetRoll = (a, b) => true;
 
         static Logger logger = LogManager.GetCurrentClassLogger();
     }
