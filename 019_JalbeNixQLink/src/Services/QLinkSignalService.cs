@@ -1,7 +1,4 @@
-using act.ImageProcessing;
 using Brilato.Licensing;
-using JalbeNix.Controls.Utility;
-using JalbeNix.Produce.Data;
 using JalbeNix.QLink.UI;
 using JalbeNix.ServiceRegistry;
 using JalbeNix.Signaling.Interface;
@@ -22,7 +19,7 @@ using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 
 namespace JalbeNix.QLink.Services
 {
-    public class QLinkSignalService : IQLinkSignalService
+    public class QLinkSignalService : IQLinkSignalService, IInitializableService
     {
         private QLinkSignalQueue m_Queue;
 

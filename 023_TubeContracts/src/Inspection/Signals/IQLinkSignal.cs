@@ -11,5 +11,6 @@ namespace TubeContracts.Inspection.Signals
         uint LaneMask { get; }
         SignalTypes SignalType { get; }
         bool Set { get; set; }
+        bool Skipped { get; set; }
     }
 }
