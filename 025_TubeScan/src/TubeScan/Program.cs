@@ -104,6 +104,8 @@ namespace TubeScan
             new JalbeNix.Signaling.Settings.SignalQueueSettings();
             new JalbeNix.Signaling.IO.SignalOutputContext();
             new JalbeNix.Signaling.Settings.SignalConfigurator();
+            // The rewinder's stop signals, built from the roll map when the rewinder has synchronized.
+            new JalbeNix.QLink.Services.QLinkSignalService();
             // Lanes: their settings, the lane service and the snapshot the inspection reads; the Delta-E zones.
             new JalbeNix.Lanes.LaneDividerSettings().Register();
             new JalbeNix.Lanes.LaneService();
