@@ -60,6 +60,7 @@ namespace JalbeNix.ServiceRegistry
     /// </summary>
     public interface IWaitScreenService : IService
     {
+        int RegisterHourGlass();
         void ReportProgress(int id, string message);
         void ShowAttentionMessage(int id, string message);
         void CloseWaitScreen(int id);

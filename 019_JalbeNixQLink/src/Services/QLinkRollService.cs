@@ -19,13 +19,12 @@ using TubeSystem.Objects.Orders;
 using TubeSystem.Objects;
 using TubeSystem.Workflow;
 using TubeSystem.Workflow.Archiving;
-using TubeSystem.QLink;
 using TubeContracts.QLink;
 using TubeContracts.Infrastructure;
-using TubeContracts.Archiving;
 using TubeContracts;
-using static TubeContracts.Enums;
+using TubeContracts.Enums;
 using System.Runtime.CompilerServices;
+using IRollTicket = TubeContracts.QLink.IRollTicket;
 
 namespace JalbeNix.QLink.Services
 {
@@ -86,7 +85,7 @@ namespace JalbeNix.QLink.Services
           {
             // The ticket is written only after the hash update succeeds. A storing error is logged
             // and not rethrown.
-            roll.StoreTicket(Path.Combine(roll.DeserializedFrom, roll.FileNameWithoutExt + ".item"));
+            ((RollTicket)roll).StoreTicket(Path.Combine(roll.DeserializedFrom, roll.FileNameWithoutExt + ".item"));
             log.Info($"Signed roll '{roll}' for {usage}.");
           }
           catch (Exception ex)

@@ -31,18 +31,6 @@ namespace TubeContracts.QLink
     }
 
     /// <summary>
-    /// What a roll ticket's licence lets a user do with the roll: Denied (None), Readable (Viewable) or Editable.
-    /// </summary>
-    public enum RollTicketUsage
-    {
-        None = 0,
-        Denied = None,
-        Viewable = 1,
-        Readable = Viewable,
-        Editable = 2,
-    }
-
-    /// <summary>
     /// A roll ticket: the settings and the state of one roll.
     /// </summary>
     public interface IRollTicket : TubeSystem.Objects.Orders.IRollTicket
@@ -62,6 +50,23 @@ namespace TubeContracts.QLink
         double LostRepeats { get; }
 
         void UpdateCounter(int repeats, int defects, int notInspected);
+
+        bool IsEmpty { get; }
+        bool IsInProduction { get; }
+
+        /// <summary>
+        /// The queue folder the ticket was read from, and its file name there without extension.
+        /// </summary>
+        string DeserializedFrom { get; }
+        string FileNameWithoutExt { get; }
+
+        /// <summary>
+        /// The bytes the roll folder takes, as UpdateRollSize last measured them.
+        /// </summary>
+        long RollSize { get; }
+        void UpdateRollSize();
+
+        bool TryUpdateHash(TubeSystem.Objects.Orders.RollTicketUsage explicitUsage = TubeSystem.Objects.Orders.RollTicketUsage.Denied);
     }
 
     /// <summary>

@@ -62,3 +62,5 @@ global using ISettings = JalbeNix.ServiceRegistry.ISettings;
 global using RollInfoInput = Brilato.Core.SystemSettings.QLink.RollInfoInput;
 // The defect-area record of the defect file (024) is the third generation; callers name it DefectAreaHeaderV3.
 global using DefectAreaHeaderV3 = TubeRecorder.DefectFile.DefectAreaHeader;
+// One roll-ticket usage, in TubeSystem.Objects.Orders (026), where the ticket signs it; the QLink contracts name it too.
+global using RollTicketUsage = TubeSystem.Objects.Orders.RollTicketUsage;

@@ -91,6 +91,8 @@ namespace TubeScan
             // The repeat counters of the roll; the production state (make-ready / in production), as far as the licence allows it.
             new Brilato.Core.Services.RollCounterService();
             new JalbeNix.QLink.Services.ProductionState.ProductionStateService();
+            // Signs rolls for their licensed use and exports roll folders.
+            new JalbeNix.QLink.Services.QLinkRollService();
             new CameraStatusSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();

@@ -19,5 +19,26 @@ namespace AuxiliaryFunctions.Extensions
                 }
             }
         }
+
+        /// <summary>
+        /// The source in consecutive batches of size elements; the last one may be shorter.
+        /// </summary>
+        public static IEnumerable<IEnumerable<T>> Batch<T>(this IEnumerable<T> source, int size)
+        {
+            var batch = new List<T>(size);
+            foreach (T item in source)
+            {
+                batch.Add(item);
+                if (batch.Count == size)
+                {
+                    yield return batch;
+                    batch = new List<T>(size);
+                }
+            }
+            if (batch.Count > 0)
+            {
+                yield return batch;
+            }
+        }
     }
 }
