@@ -7,16 +7,12 @@ using System.Windows;
 
 using JalbeNix.ServiceRegistry;
 
-using Brilato.Panels.MasterPanel;
 
 using TubeContracts;
-using TubeContracts.Data;
 using TubeContracts.QLink;
 using TubeContracts.Enums.QLink;
-using TubeSystem.DbAdapters;
 using TubeSystem.Workflow;
 
-using TubeUtilities;
 
 using AuxiliaryFunctions;
 
@@ -32,7 +28,7 @@ namespace JalbeNix.QLink.Services
   /// storage and production-state services. Initialize must run before RenameRoll, since the
   /// handlers dereference the services it fetches.
   /// </summary>
-  public class QLinkRollManagementService : IQLinkRollManagementService
+  public class QLinkRollManagementService : IQLinkRollManagementService, IInitializableService
   {
     #region Members
     /// <summary>

@@ -31,5 +31,11 @@ public enum QLinkRollInfoSelectionFlags
     // Renaming a roll while production goes on takes its roll ID; where the order may change,
     // the order screen takes order and article as well.
     ContinueProduction = RollID,
-    QLinkOrderScreen = OrderID | ArticleID
+    QLinkOrderScreen = OrderID | ArticleID,
+
+    // Other names callers use (PLAN §3).
+    NONE = None,
+    ROLL = RollID,
+    ORDER = OrderID,
+    ARTICLE = ArticleID
 }
