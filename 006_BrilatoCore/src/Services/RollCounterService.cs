@@ -29,6 +29,8 @@ namespace Brilato.Core.Services
 
         public event Action Reset = () => { };
 
+        public event Action<int> AfterReset = (rollNumber) => { };
+
         public int RollNumber { get; set; }
 
         public int RepeatCount
@@ -71,6 +73,7 @@ namespace Brilato.Core.Services
                 m_Repeats.Clear();
             }
             Reset();
+            AfterReset(RollNumber);
         }
     }
 }

@@ -21,6 +21,11 @@ namespace TubeContracts.Inspection.RollCounter
         int GetDefectiveRepeatCount(bool countNotInspected, TubeContracts.Enums.LaneDefectSize size, int repeats);
 
         event System.Action Reset;
+
+        /// <summary>
+        /// Raised after Reset, with the roll number the counters now count for.
+        /// </summary>
+        event System.Action<int> AfterReset;
     }
 
     /// <summary>
