@@ -183,7 +183,7 @@ namespace TubeSystem.CameraLiveStream
                                   simulationOutputStreamsWithPtr[i].fileHandle,
                                   ((IntPtr)ptr),
                                   (uint)(aCameraStripeHeight_lines * stripeWidthPerCamera * 4),
-                                  ref pdwWritten,
+                                  out pdwWritten,
                                   IntPtr.Zero);
 
                             }
