@@ -27,6 +27,8 @@ namespace TubeScan
             // The parts read their switches (e.g. /NoSplash) from Arguments.Instance.
             Arguments.Instance.EvaluateArguments(args);
             CreateServices();
+            // Before the settings load: it maps the pin configs for reading and registers its settings.
+            JalbeNix.DigitalInput.DigitalInput.Initialize();
             ServiceExtensions.InitializeAll();
             if (ServiceExtensions.Services[ServiceType.SettingsLogger] is SettingsLogger { Initialized: true } settingsLogger)
             {
@@ -86,6 +88,9 @@ namespace TubeScan
             new JalbeNix.QLink.RollTicketService();
             new JalbeNix.RollMap.Settings.AutoWasteSettings().Register();
             new JalbeNix.QLink.Settings.RollManagementSettings().Register();
+            // The repeat counters of the roll; the production state (make-ready / in production), as far as the licence allows it.
+            new Brilato.Core.Services.RollCounterService();
+            new JalbeNix.QLink.Services.ProductionState.ProductionStateService();
             new CameraStatusSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
@@ -104,6 +109,8 @@ namespace TubeScan
             new JalbeNix.Lanes.LaneService();
             new JalbeNix.Lanes.SnapshotLaneService();
             new JalbeNix.DeltaE.Configuration.DeltaEZoneSettings().Register();
+            // The defect queue; its window is made where it is first shown.
+            new JalbeNix.DefectQueue.DefectQueueService();
             // Telnet command "defect add|clear": test defects painted into the repeats.
             new TubeScan.Commands.AddDefectCommand();
             // Logs every settings change (SettingsLog.csv files) and hands out the per-repeat settings copies.
@@ -141,6 +148,10 @@ namespace TubeScan
             // The roll-map defect filter holds WPF colours.
             new JalbeNix.RollMap.Settings.DefectCategoryFilterSettings(true).Register();
             new JalbeNix.RollMap.Services.DefectCategoryFilterService();
+            // The QLink production state with its roll-info input window (own window thread).
+            new JalbeNix.QLink.Services.ProductionState.QLinkProductionService();
+            // The QLink editor's settings with its roll-ticket source list (WPF view models).
+            new JalbeNix.QLink.Settings.QLinkEditorSettings(true).Register();
         }
 
         /// <summary>
