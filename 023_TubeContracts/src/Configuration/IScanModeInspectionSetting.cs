@@ -26,8 +26,6 @@ namespace TubeContracts.Configuration
         int[] LeftPaddings { get; }
         int[] TraversingCameraSyncLedOffsetX { get; }
         int[] TraversingCameraSyncLedOffsetY { get; }
-
-        /// <summary>The stripe offset of each camera, of the selected scan mode.</summary>
         int[] StripeOffsetArray();
     }
 }
