@@ -93,6 +93,8 @@ namespace TubeScan
             // The repeat counters of the roll; the production state (make-ready / in production), as far as the licence allows it.
             new Brilato.Core.Services.RollCounterService();
             new JalbeNix.QLink.Services.ProductionState.ProductionStateService();
+            // Signs rolls for their licensed use and exports roll folders.
+            new JalbeNix.QLink.Services.QLinkRollService();
             new CameraStatusSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
@@ -106,6 +108,8 @@ namespace TubeScan
             new JalbeNix.Signaling.Settings.SignalQueueSettings();
             new JalbeNix.Signaling.IO.SignalOutputContext();
             new JalbeNix.Signaling.Settings.SignalConfigurator();
+            // The rewinder's stop signals, built from the roll map when the rewinder has synchronized.
+            new JalbeNix.QLink.Services.QLinkSignalService();
             // Lanes: their settings, the lane service and the snapshot the inspection reads; the Delta-E zones.
             new JalbeNix.Lanes.LaneDividerSettings().Register();
             new JalbeNix.Lanes.LaneService();
