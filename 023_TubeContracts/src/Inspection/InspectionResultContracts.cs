@@ -3,7 +3,9 @@ using System.Drawing;
 namespace TubeContracts.Inspection
 {
     /// <summary>
-    /// Result of one inspected repeat; InspectionResult is its base class.
+    /// Base of the results the inspections give per zone (barcode, delta E, OCR); the feature
+    /// results narrow its defect code. The result of a whole repeat is
+    /// JalbeNix.ServiceRegistry.IInspectionResult.
     /// </summary>
     public interface IInspectionResult
     {
@@ -11,17 +13,6 @@ namespace TubeContracts.Inspection
         bool HasError { get; }
         bool IsEmpty { get; }
         InspectionDefectType DefectType { get; }
-        /// <summary>The repeat this result belongs to.</summary>
-        IRegisteredRepeat RegisteredRepeat { get; }
-        /// <summary>The blobs found, as written into the blob ring buffer.</summary>
-        IDefectStreamInfo BlobData { get; }
-        Features.IFeatureInspectionResults Features { get; }
-        ILaneDefectSizeClassification DefectSizes { get; }
-        ILaneImageDefectMatrix DefectMatrix { get; }
-        /// <summary>Per-lane waste states.</summary>
-        Enums.WasteState[] WasteStates { get; }
-        Enums.WasteState WebWasteState { get; }
-        void WaitForAsyncOperationsToBeFinsished();
     }
 
     /// <summary>

@@ -64,3 +64,6 @@ global using RollInfoInput = Brilato.Core.SystemSettings.QLink.RollInfoInput;
 global using DefectAreaHeaderV3 = TubeRecorder.DefectFile.DefectAreaHeader;
 // One roll-ticket usage, in TubeSystem.Objects.Orders (026), where the ticket signs it; the QLink contracts name it too.
 global using RollTicketUsage = TubeSystem.Objects.Orders.RollTicketUsage;
+// The result of a repeat is JalbeNix.ServiceRegistry.IInspectionResult; TubeContracts.Inspection.IInspectionResult is
+// the base of the per-zone feature results, which the files of that namespace find first.
+global using IInspectionResult = JalbeNix.ServiceRegistry.IInspectionResult;

@@ -41,6 +41,7 @@ using TubeResources;
 using TubeScan.Inspection;
 
 using TubeSpeedAlgorithms;
+using IWebViewingSettings = Brilato.Core.IWebViewingSettings;
 
 using Directories = AuxiliaryFunctions.IO.Directories;
 

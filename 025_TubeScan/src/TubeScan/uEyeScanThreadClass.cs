@@ -26,6 +26,7 @@ using TubeContracts.Enums;
 using TubeContracts.Hardware;
 using TubeContracts.Infrastructure;
 using TubeSystem;
+using IWebViewingSettings = Brilato.Core.IWebViewingSettings;
 using ServiceRegistry = JalbeNix.ServiceRegistry;
 using Size = System.Drawing.Size;
 

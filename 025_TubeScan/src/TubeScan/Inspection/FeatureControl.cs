@@ -25,6 +25,7 @@ using JalbeNix.Signaling.Interface;
 using PerformanceMonitoring;
 
 using TubeSystem.Workflow;
+using IWebViewingSettings = Brilato.Core.IWebViewingSettings;
 
 using ServiceRegistry = JalbeNix.ServiceRegistry;
 
