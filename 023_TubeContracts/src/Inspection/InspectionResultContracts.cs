@@ -81,6 +81,43 @@ namespace TubeContracts.Inspection.Features
     /// </summary>
     public interface IFeatureInspectionResults
     {
+        IMeasurementResults Measurement { get; }
+        IOCRInspectionResults OCR { get; }
+        IBarcodeInspectionResults Barcode { get; }
+        IDeltaEInspectionResults DeltaE { get; }
+        /// <summary>The defect types of the features that gave results.</summary>
+        InspectionDefectType DefectTypes { get; }
+        /// <summary>The defect-file areas (DefectAreaHeaderV3) of the defective zones.</summary>
+        System.Collections.IEnumerable DefectAreas { get; }
         void SetZoneResults<T>(object result, int zoneCount, FlagedMasks<T> defectMask) where T : System.Enum;
+    }
+
+    /// <summary>
+    /// The zone results of one feature with the lanes and images they found defective.
+    /// </summary>
+    public interface IFeatureInspectionResultBase<T> where T : System.Enum
+    {
+        FlagedMasks<T> DefectMask { get; set; }
+        int ActiveZones { get; set; }
+    }
+
+    public interface IDeltaEInspectionResults : IFeatureInspectionResultBase<Enums.DeltaEDefectType>
+    {
+        IDeltaEInspectionResult[] Results { get; set; }
+    }
+
+    public interface IBarcodeInspectionResults : IFeatureInspectionResultBase<Enums.BarcodeDetectionErrorId>
+    {
+        IBarcodeInspectionResult[] Results { get; set; }
+    }
+
+    public interface IOCRInspectionResults : IFeatureInspectionResultBase<Enums.NumberRecognitionErrorId>
+    {
+        INumberRecognitionResult[] Results { get; set; }
+    }
+
+    public interface IMeasurementResults : IFeatureInspectionResultBase<Enums.MeasurementFailure>
+    {
+        IMeasurementResult[] Results { get; set; }
     }
 }
