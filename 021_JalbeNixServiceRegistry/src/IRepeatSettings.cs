@@ -26,5 +26,12 @@ namespace JalbeNix.ServiceRegistry
         /// information that is available for this moment
         /// </summary>
         IRollTicket RollTicket { get; }
+
+        /// <summary>
+        /// The lanes inspected in this repeat, and the mask of the lanes switched off (one bit a lane).
+        /// </summary>
+        ILane[] Lanes { get; }
+
+        uint DisabledLanesMask { get; }
     }
 }

@@ -8,9 +8,14 @@ namespace TubeContracts.Configuration
     /// Settings of the operator window; SettingsDlgCode is the code that opens the settings dialog
     /// (empty: no code is asked).
     /// </summary>
-    public interface IUISettings
+    public interface IUISettings : INotifyPropertyChanged
     {
         string SettingsDlgCode { get; set; }
+        /// <summary>The operator window may be moved (else it fills the primary screen); where it was last.</summary>
+        bool MovableMainWindow { get; }
+        System.Drawing.Point MainWindowPosition { get; set; }
+        /// <summary>The repeat and registration zones may be moved while inspection runs.</summary>
+        bool AllowReferenceMoveDuringInspection { get; }
     }
 
     public interface ITraversingCameraConfiguration
@@ -87,7 +92,12 @@ namespace TubeContracts.Configuration
 
     public interface IDefectQueueSystemSettings { }
 
-    public interface IDefectViewSettings { }
+    public interface IDefectViewSettings
+    {
+        /// <summary>1: the live view shows one repeat a second.</summary>
+        int NumberOfRepeatsToShowInLiveView { get; }
+        bool ShowLiveAverageImage { get; }
+    }
 
     public interface IDefectQueueSettings
     {

@@ -9,10 +9,18 @@ namespace TubeContracts.Configuration
 
     public interface IAutoWasteSettings : INotifyPropertyChanged
     {
+        bool AutoWasteEnabled { get; }
+        AutoWasteMode AutoWasteMode { get; }
+        /// <summary>Repeats left uninspected after a waste decision.</summary>
+        int SkipInspectionCount { get; }
+        int MinFastWebModeSpeed_m_per_min { get; }
     }
 
     public interface IDefectViewEnhancementSettings : INotifyPropertyChanged
     {
+        /// <summary>Each defect area is also saved as a PNG in the debug folder.</summary>
+        bool GenerateDebugDefectAreaImages { get; }
+        int NumberOfBlobsToEnhancePerBlobFilter { get; }
     }
 
     /// <summary>
