@@ -584,6 +584,9 @@ public class tsProductionData : IDisposable
     private static IStorageService StorageService => ServiceRegistry.Services[ServiceType.StorageService] as IStorageService;
     private static IOrderService s_OrderService => ServiceRegistry.Services[ServiceType.OrderService] as IOrderService;
 
+    /// <summary>The ticket of the roll in production (the order service's).</summary>
+    public IRollTicket CurrentRollTicket => s_OrderService?.CurrentRollTicket;
+
     public bool StripeLEDCodeDontShowAgain => stripeLEDCodeDontShowAgain;
 
     public void StripeLEDCodeDontShowMessageAgainToggle(bool aValue)

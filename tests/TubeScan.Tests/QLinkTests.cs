@@ -14,6 +14,7 @@ using TubeContracts.QLink;
 using TubeContracts.QLink.Production;
 using TubeSystem.Objects;
 using TubeSystem.Objects.Orders;
+using TubeSystem.Workflow;
 using Xunit;
 
 namespace TubeScan.Tests
@@ -111,6 +112,132 @@ namespace TubeScan.Tests
                 foreach (var settings in formerSettings.Where(f => f != null))
                     ServiceExtensions.Settings.Add(settings);
             }
+        }
+
+        [Fact]
+        public void RollStartedAndFinishedMovesItsTicketFromProductionToPending()
+        {
+            using (var press = new Press())
+            {
+                var orders = press.Start();
+                orders.Change("4711");
+                orders.Current.AddPosition("Cream50", "JobA");
+
+                orders.GenerateNewRollTicket();
+                var roll = orders.CurrentRollTicket;
+                Assert.Single(press.Tickets(AuxiliaryFunctions.IO.Directories.PathTicketQueueProduction));
+
+                orders.FinishRoll();
+
+                // Unlicensed for the roll transfer, the ticket waits in Pending instead of going to Finished.
+                Assert.Empty(press.Tickets(AuxiliaryFunctions.IO.Directories.PathTicketQueueProduction));
+                Assert.Empty(press.Tickets(AuxiliaryFunctions.IO.Directories.PathTicketQueueFinished));
+                var pending = Assert.Single(press.Tickets(AuxiliaryFunctions.IO.Directories.PathTicketQueuePending));
+                var stored = RollTicketExtensions.LoadTicket(pending);
+                Assert.Equal((roll.RollUniqueID, RollState.Pending), (stored.RollUniqueID, stored.State));
+            }
+        }
+
+        [Fact]
+        public void RecoveryAtStartFinishesALeftoverProductionTicket()
+        {
+            using (var press = new Press())
+            {
+                // A run that ended while its roll was in production.
+                var crashed = press.Start();
+                crashed.Change("4711");
+                crashed.Current.AddPosition("Cream50", "JobA");
+                crashed.GenerateNewRollTicket();
+                var roll = crashed.CurrentRollTicket;
+                Assert.Single(press.Tickets(AuxiliaryFunctions.IO.Directories.PathTicketQueueProduction));
+
+                press.Start();
+
+                Assert.Empty(press.Tickets(AuxiliaryFunctions.IO.Directories.PathTicketQueueProduction));
+                var pending = Assert.Single(press.Tickets(AuxiliaryFunctions.IO.Directories.PathTicketQueuePending));
+                Assert.Equal(roll.RollUniqueID, RollTicketExtensions.LoadTicket(pending).RollUniqueID);
+            }
+        }
+
+        /// <summary>
+        /// The press side of the QLink workflow on its own orders folder: the order service with the
+        /// storage, licence (none), roll counter, next-roll service and QLink settings it takes;
+        /// gives the registry and the folders back afterwards.
+        /// </summary>
+        private sealed class Press : IDisposable
+        {
+            private readonly SettingsIsolation m_Settings = new SettingsIsolation();
+            private readonly List<IService> m_Added = new List<IService>();
+            private readonly List<IService> m_Former = new List<IService>();
+
+            public Press()
+            {
+                Clean();
+                new Brilato.Core.SystemSettings.QLink.QLinkConfiguration().Register();
+                new Brilato.Core.ExtensionManager.ExtensionSettings().Register();
+                new Brilato.Core.SystemSettings.RollCounterSettings().Register();
+                var report = new Mock<IPdfReportSettings>();
+                report.As<ISettings>().Setup(r => r.Types).Returns(new[] { SettingsType.PdfReport });
+                report.Setup(r => r.RecentOperators).Returns(new List<string>());
+                ServiceExtensions.Settings.Add(report.As<ISettings>().Object);
+                var storage = new Brilato.Core.Services.StorageService();
+                storage.Initialize();
+                Add(storage);
+                Add(new Unlicensed());
+                Add(new Brilato.Core.Services.RollCounterService());
+                var next = new NextRollTicketService();
+                Add(next);
+                next.Initialize();
+            }
+
+            private void Add(IService service)
+            {
+                if (ServiceExtensions.Services[service.ServiceType] is IService former && former != service)
+                    m_Former.Add(former);
+                ServiceExtensions.Register(service);
+                m_Added.Add(service);
+            }
+
+            public OrderService Start()
+            {
+                var orders = new OrderService();
+                m_Added.Add(orders);
+                orders.Initialize();
+                Assert.True(orders.Initialized);
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => orders.IsReady, 10000));
+                return orders;
+            }
+
+            public string[] Tickets(string queue)
+            {
+                var path = System.IO.Path.Combine(AuxiliaryFunctions.IO.Directories.PathOrders, queue);
+                return System.IO.Directory.Exists(path) ? System.IO.Directory.GetFiles(path, "*" + RollTicket.FileExtension) : new string[0];
+            }
+
+            private static void Clean()
+            {
+                foreach (var path in new[] { AuxiliaryFunctions.IO.Directories.PathOrders, AuxiliaryFunctions.IO.Directories.PathDefaultOrder, AuxiliaryFunctions.IO.Directories.PathDebug })
+                    if (System.IO.Directory.Exists(path))
+                        System.IO.Directory.Delete(path, true);
+            }
+
+            public void Dispose()
+            {
+                m_Added.ForEach(ServiceExtensions.Services.Unregister);
+                m_Former.ForEach(ServiceExtensions.Register);
+                m_Settings.Dispose();
+                Clean();
+            }
+        }
+
+        /// <summary>the licence service as it stands with no licence file</summary>
+        private class Unlicensed : Brilato.Licensing.LicenseServiceImpl, IService
+        {
+            public Unlicensed() : base(Brilato.Licensing.LicenseFactory.ReadLicense(System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".lic")))
+            {
+            }
+
+            public ServiceType ServiceType => ServiceType.License;
         }
 
         /// <summary>

@@ -1,4 +1,6 @@
 using JalbeNix.ServiceRegistry;
+using JalbeNix.Utils;
+using Brilato.Core.Services;
 using System;
 using System.Linq;
 using System.Windows;

@@ -87,6 +87,8 @@ namespace TubeScan
             new TubeRecorder.BookmarksService();
             new TubeSystem.Workflow.OrderManagementService();
             new JalbeNix.QLink.NextRollTicketService();
+            // The press's orders and roll tickets (production queues, recovery at start).
+            new JalbeNix.QLink.OrderService();
             new JalbeNix.QLink.RollTicketService();
             new JalbeNix.RollMap.Settings.AutoWasteSettings().Register();
             new JalbeNix.QLink.Settings.RollManagementSettings().Register();
@@ -158,6 +160,8 @@ namespace TubeScan
             new JalbeNix.QLink.Services.ProductionState.QLinkProductionService();
             // The QLink editor's settings with its roll-ticket source list (WPF view models).
             new JalbeNix.QLink.Settings.QLinkEditorSettings(true).Register();
+            // Renames the roll or names the next one from the operator's roll-info input.
+            new JalbeNix.QLink.Services.QLinkRollManagementService();
         }
 
         /// <summary>

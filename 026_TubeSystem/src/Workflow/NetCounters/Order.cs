@@ -57,8 +57,8 @@ namespace TubeSystem.Workflow.NetCounters
     {
         public const string FileName = "order.xml";
 
-        /// <summary>Raised when a position is added to an order (order, new position).</summary>
-        public static event Action<IOrder, IOrderPosition> PositionChanged = (o, p) => { };
+        /// <summary>Raised when an order changes its current position (the order; its CurrentPosition is the new one).</summary>
+        public static event Action<IOrder> PositionChanged = o => { };
 
         private int m_CurrentPositionIndex;
 
@@ -112,7 +112,7 @@ namespace TubeSystem.Workflow.NetCounters
                 OrderPositions.Add(position);
             }
             m_CurrentPositionIndex = position.Index;
-            PositionChanged(this, position);
+            PositionChanged(this);
         }
 
         /// <summary>Adds the counters of a roll to its position.</summary>
