@@ -200,6 +200,8 @@ namespace TubeScan.Tests
 
             public OrderService Start()
             {
+                if (ServiceExtensions.Services[ServiceType.Order] is IService former && !m_Added.Contains(former))
+                    m_Former.Add(former);
                 var orders = new OrderService();
                 m_Added.Add(orders);
                 orders.Initialize();
