@@ -260,6 +260,12 @@ namespace Brilato.Core
             get { return ServiceExtensions.Settings[SettingsType.Inspection] as IInspectionSettings; }
         }
 
+        /// <summary>
+        /// True while a zone processing stands in the production data and the fine inspection it
+        /// serves is used (as the defect queue's TeachingEnabled reads it).
+        /// </summary>
+        public static bool Enabled => tsProductionData.Instance?.ZoneProcessing != null && InspectionSettings.UseFineInspection;
+
         private static IBarcodeZoneSettings BarcodeZoneSettings
         {
             get { return ServiceExtensions.Settings[SettingsType.BarcodeZone] as IBarcodeZoneSettings; }
