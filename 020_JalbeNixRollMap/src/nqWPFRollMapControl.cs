@@ -341,11 +341,13 @@ namespace JalbeNix.RollMap
             return true;
         }
 
-        /// <summary>A copy of the list; the recording thread may add to it meanwhile.</summary>
-        private static LaneError[] Snapshot(nqListLaneError list)
+        /// <summary>
+        /// A copy of the list without enumerating it: the recording thread may add to it meanwhile
+        /// (a slot being added may still read null).
+        /// </summary>
+        private static T[] Snapshot<T>(List<T> list) where T : class
         {
-            lock (list)
-                return list.ToArray();
+            return list.ToArray().Where(x => x != null).ToArray();
         }
 
         #endregion
@@ -483,12 +485,10 @@ namespace JalbeNix.RollMap
                     dc.DrawRectangle(Brushes.LightBlue, null, new Rect(0, top, size.Width, LaneHeight));
                 if (data != null && lane < data.Lanes)
                 {
-                    lock (data.LaneOffOn[lane])
-                        foreach (var off in data.LaneOffOn[lane].Where(x => x.Stop >= left && x.Start <= right))
-                            DrawRange(dc, Brushes.DarkGray, off.Start, Math.Min(off.Stop, Position), top, LaneHeight, size);
-                    lock (data.LaneWaste[lane])
-                        foreach (var waste in data.LaneWaste[lane].Where(x => x.Stop >= left && x.Start <= right))
-                            DrawRange(dc, Brushes.LightGray, waste.Start, waste.Stop, top, LaneHeight, size);
+                    foreach (var off in Snapshot(data.LaneOffOn[lane]).Where(x => x.Stop >= left && x.Start <= right))
+                        DrawRange(dc, Brushes.DarkGray, off.Start, Math.Min(off.Stop, Position), top, LaneHeight, size);
+                    foreach (var waste in Snapshot(data.LaneWaste[lane]).Where(x => x.Stop >= left && x.Start <= right))
+                        DrawRange(dc, Brushes.LightGray, waste.Start, waste.Stop, top, LaneHeight, size);
                     foreach (var error in Snapshot(data.Defects[lane]).Where(x => x.DefectPosition >= left && x.DefectPosition <= right))
                     {
                         double height = error.Accepted ? AcceptedDefectHeight : LaneHeight - 2;
@@ -510,12 +510,11 @@ namespace JalbeNix.RollMap
 
             double allRows = RowTop(ActiveLanes + ExtraTracks) - InnerMargin;
             if (data != null)
-                lock (data.WebWaste)
-                    foreach (var waste in data.WebWaste.Where(x => x.Stop >= left && x.Start <= right))
-                        DrawRange(dc, null, waste.Start, waste.Stop, InnerMargin, allRows, size, new Pen(Brushes.Gray, 1));
+                foreach (var waste in Snapshot(data.WebWaste).Where(x => x.Stop >= left && x.Start <= right))
+                    DrawRange(dc, null, waste.Start, waste.Stop, InnerMargin, allRows, size, new Pen(Brushes.Gray, 1));
 
             var markerPen = new Pen(Brushes.Blue, 1);
-            foreach (var marker in mMarkers.Where(x => x >= left && x <= right))
+            foreach (var marker in mMarkers.ToArray().Where(x => x >= left && x <= right))
                 dc.DrawLine(markerPen, new Point(ToX(marker), InnerMargin), new Point(ToX(marker), InnerMargin + allRows));
 
             var selected = m_Selected;
