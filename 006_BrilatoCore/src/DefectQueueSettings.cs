@@ -295,6 +295,12 @@ namespace Brilato.Core
     }
     public bool InspectionEnabled => m_inspectionService.InspectionEnabled;
 
+    /// <summary>
+    /// The defect queue strip holds this many repeat elements at most (the designer's sample strip
+    /// shows as many).
+    /// </summary>
+    public int MaxRepeats => 100;
+
     public int MinimizedLeft => 399;
 
     public int MinimizedTop => nqConst.MinimizedWindowIconTop;
