@@ -86,6 +86,13 @@ namespace TubeContracts.Configuration
         double EquidistanceLaneTolerance { get; }
 
         bool BoundaryDetectionEnabled { get; }
+
+        /// <summary>Which detections run on a new reference, and which zones they give.</summary>
+        bool Enabled { get; }
+        bool LabelTopCorrectionEnabled { get; }
+        bool LaneDetectionEnabled { get; }
+        bool WebDetectionEnabled { get; }
+        TubeContracts.Enums.ZoneType ZoneType { get; }
     }
 
     public interface IZoneProcessingSystemSettings { }

@@ -20,11 +20,16 @@ namespace TubeContracts.Inspection.ReferenceImage
         long LineNumberOfReferenceImage { get; }
         sRegistration Registration { get; }
         long ProcessedLines { get; }
-        int CameraRepeatY { get; }
+        int CameraRepeatY { get; set; }
         double FineRegistrationPrecision { get; }
-        bool HasAutoMatrix { get; }
-        bool LabelTopDetected { get; }
-        bool LanesDetected { get; }
+        bool HasAutoMatrix { get; set; }
+        bool LabelTopDetected { get; set; }
+        bool LanesDetected { get; set; }
+
+        /// <summary>The automatic matrix detection found the web; the area it searched.</summary>
+        bool WebDetected { get; set; }
+
+        System.Drawing.Rectangle AutoMatrixRoi { get; set; }
         void Save(string fileName);
     }
 
