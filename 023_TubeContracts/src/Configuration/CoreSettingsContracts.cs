@@ -43,7 +43,7 @@ namespace TubeContracts.Configuration
 
     public interface IRollLengthVisualizingSettings { }
 
-    public interface IRegistrationZoomToolSettings { }
+    public interface IRegistrationZoomToolSettings : IRegistrationSettings { }
 
     public interface IPdfComparisonConfiguration { }
 
