@@ -49,7 +49,7 @@ namespace TubeScan
 		private volatile bool traversingCameraForceTakeNewReferenceImage;
 		private static readonly NLog.Logger log;
 
-		private static TubeContracts.Configuration.IWebViewingSettings WebViewingSetting
+		private static IWebViewingSettings WebViewingSetting
 		{
 			get
 			{
