@@ -110,8 +110,17 @@ namespace TubeScan
             new JalbeNix.Signaling.Settings.SignalConfigurator();
             // The rewinder's stop signals, built from the roll map when the rewinder has synchronized.
             new JalbeNix.QLink.Services.QLinkSignalService();
+            // Camera pixels <-> millimetres (uncalibrated: linear) and the screen width of the lane view,
+            // which the lanes convert through; the status line the lane moves write to (the 006 popup
+            // message service, until the window's status message service takes its place).
+            new Brilato.Core.Distortion.DistortionService();
+            new UserControlScaleService();
+            new Brilato.Core.Services.PopupMessageService();
             // Lanes: their settings, the lane service and the snapshot the inspection reads; the Delta-E zones.
-            new JalbeNix.Lanes.LaneDividerSettings().Register();
+            var laneDividerSettings = new JalbeNix.Lanes.LaneDividerSettings();
+            laneDividerSettings.Register();
+            // Before the lane service initializes: it builds its lanes from these settings.
+            laneDividerSettings.Initialize();
             new JalbeNix.Lanes.LaneService();
             new JalbeNix.Lanes.SnapshotLaneService();
             new JalbeNix.DeltaE.Configuration.DeltaEZoneSettings().Register();
