@@ -24,6 +24,11 @@ namespace JalbeNix.ServiceRegistry
         /// <summary>Per-lane waste states.</summary>
         WasteState[] WasteStates { get; }
         WasteState WebWasteState { get; }
+        /// <summary>Lanes to waste, one bit a lane.</summary>
+        uint WasteMask { get; }
+        /// <summary>The defect areas with their defect types, and the box around all of them (null: none).</summary>
+        System.Collections.Generic.IEnumerable<TypedInspectionRect> TypedDefectAreas { get; }
+        System.Drawing.Rectangle? DefectBoundingBox { get; }
         void WaitForAsyncOperationsToBeFinsished();
     }
 }

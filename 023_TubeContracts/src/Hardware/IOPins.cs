@@ -48,6 +48,15 @@ namespace TubeContracts.Hardware
 
     UserOutput1Pin = 1 << 6,
 
+    /// <summary>
+    /// The defect-sequence output of the defect queue (reset when the queue is cleared) and the
+    /// pin that asks the rewinder to reset its sequence once the queue was cleared: own bits, as
+    /// no connector name is known for them.
+    /// </summary>
+    DefectSequence = 1 << 12,
+
+    ClearDefectQueueResetSequence = 1 << 13,
+
     Sides_Flips = InvertEncoderDirection,
 
     // The same pins by their connector names.

@@ -37,6 +37,7 @@ using TubeSpeedAlgorithms;
 using TubeSystem;
 using TubeSystem.Objects.Bookmarks;
 using TubeSystem.Objects.Orders;
+using Native;
 using static JalbeNix.ServiceRegistry.ServiceExtensions;
 
 #endregion
