@@ -4,9 +4,8 @@ using System.Drawing;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text;
-using Brilato.AuxiliaryFunctions.IO;
-using Brilato.Native;
-using Brilato.System.ResourceManagement;
+using AuxiliaryFunctions.IO;
+using Native;
 using TubeContracts.Configuration;
 using TubeContracts.Inspection;
 using JalbeNix.ServiceRegistry;
@@ -49,7 +48,7 @@ namespace Brilato.Core
                 this.ySample = 1;
                 Color maskColor = ZoneProcessingSettings.MaskColor;
                 this.zoneColor = maskColor.ToArgb();
-                IInspectionSettings settings = TubeCore.ServiceRegistry.Settings(SettingsType.SI_INSPECTION) as IInspectionSettings;
+                IInspectionSettings settings = ServiceExtensions.Settings[SettingsType.SI_INSPECTION] as IInspectionSettings;
                 // With subsampling on, the mask is smaller than the zone map by these factors, so
                 // mask coordinates are divided by them and zone coordinates are not.
                 if (settings.SubsamplingIsEnabled)
@@ -138,17 +137,17 @@ namespace Brilato.Core
         }
         #endregion
 
-        private static ZoneProcessingSettings ZoneProcessingSettings => TubeCore.ServiceRegistry.Settings(SettingsType.SI_ZONE_PROCESSING) as ZoneProcessingSettings;
+        private static ZoneProcessingSettings ZoneProcessingSettings => ServiceExtensions.Settings[SettingsType.SI_ZONE_PROCESSING] as ZoneProcessingSettings;
 
-        private static AutoMatrixDetectionSettings AutoMatrixDetectionSettings => TubeCore.ServiceRegistry.Settings(SettingsType.SI_AUTO_MATRIX_DETECTION) as AutoMatrixDetectionSettings;
+        private static AutoMatrixDetectionSettings AutoMatrixDetectionSettings => ServiceExtensions.Settings[SettingsType.SI_AUTO_MATRIX_DETECTION] as AutoMatrixDetectionSettings;
 
-        private static IInspectionSettings InspectionSettings => TubeCore.ServiceRegistry.Settings(SettingsType.SI_INSPECTION) as IInspectionSettings;
+        private static IInspectionSettings InspectionSettings => ServiceExtensions.Settings[SettingsType.SI_INSPECTION] as IInspectionSettings;
 
-        static private IWebViewingSettings WebViewingSetting => TubeCore.ServiceRegistry.Settings(SettingsType.SC_WEB_VIEWING) as IWebViewingSettings;
+        static private IWebViewingSettings WebViewingSetting => ServiceExtensions.Settings[SettingsType.SC_WEB_VIEWING] as IWebViewingSettings;
 
-        private static StripeCameraSettings StripeCameraSettings => TubeCore.ServiceRegistry.Settings(SettingsType.SC_STRIPE_CAMERA) as StripeCameraSettings;
+        private static StripeCameraSettings StripeCameraSettings => ServiceExtensions.Settings[SettingsType.SC_STRIPE_CAMERA] as StripeCameraSettings;
 
-        private static ZoneMapService ZoneMapService => TubeCore.ServiceRegistry.Services(ServiceType.Services_Zone_Map) as ZoneMapService;
+        private static ZoneMapService ZoneMapService => ServiceExtensions.Services[ServiceType.Services_Zone_Map] as ZoneMapService;
 
         /// <summary>
         /// Teaches every blob stored in one defect-file entry. A null entry is ignored.
@@ -191,14 +190,14 @@ namespace Brilato.Core
                 csv.AppendLine("BlobNumber;Left;Top;Width;Height;RegX;RegY");
             }
 
-            uint blobs = entry.NumberOfStoredBlobs;
+            uint blobs = (uint)entry.NumberOfStoredBlobs;
             // The blob data is pinned so that the offset pointers into it stay valid during
             // decoding.
             fixed(byte* blobsPtr = entry.BlobsData)
             for (uint blobIndex = 0; blobIndex < blobs; blobIndex++)
             {
                 TubeRecorder.DefectFile.DefectFileEntryBlob blob = entry.CurrentBlob;
-                blob.SeekAndParseHeader(blobIndex, (int)entry.Version);
+                blob.SeekAndParseHeader(blobIndex);
                 Rectangle rect = blob.Rect;
 
                 // VisualDataOffset is a byte offset from the start of the pinned blob data.

@@ -2,6 +2,7 @@ using Brilato.Core.ImageProcessing;
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
+using Image = Brilato.Core.ImageProcessing.Image;
 
 namespace Brilato.Core
 {

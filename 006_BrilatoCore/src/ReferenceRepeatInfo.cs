@@ -37,7 +37,7 @@ namespace Brilato.Core
                 IImageAcquisitionSettings imageAcquisitionSettings = (Settings[SettingsType.ImageAcquisition] as IImageAcquisitionSettings);
                 AutoMatrixDetectionSettings autoMatrixSettings = Settings[SettingsType.AutoMatrix] as AutoMatrixDetectionSettings;
                 IScanModeInspectionSetting scanModeSettings = Settings[SettingsType.ScanMode] as IScanModeInspectionSetting;
-                ILane[] inspectionLanes = (Services[ServiceType.LaneService] as ILaneService).GetInspectionLanes();
+                ILane[] inspectionLanes = (ServiceExtensions.Services[ServiceType.LaneService] as ILaneService).GetInspectionLanes();
                 // A file shorter than two repeats gives Empty, e.g. a repeat of 1000 lines needs
                 // at least 2000 rows.
                 if (bitmap.Height < 2 * imageAcquisitionSettings.CameraRepeatHeightCorrected_lines)

@@ -92,6 +92,11 @@ namespace Brilato.Core
         public const int MinimizedWindowIconTop = 0;
 
         /// <summary>
+        /// Bounds of the primary monitor.
+        /// </summary>
+        public static System.Drawing.Rectangle PrimaryMonitorRectangle => System.Windows.Forms.Screen.PrimaryScreen.Bounds;
+
+        /// <summary>
         /// LocationIndex of Strobe window within stack of minimized windows.
         /// </summary>
         public const int MinimizedDefectWindowWPFIconLocation = 0;

@@ -18,7 +18,7 @@ namespace Brilato.Core
             string name = (String)value;
             // Parsing and formatting rely on the implicit conversions that nqEdgeEnhancement
             // defines to and from string.
-            nqEdgeEnhancement pt = name;
+            nqEdgeEnhancement pt = (nqEdgeEnhancement)name;
             return pt;
         }
         public override bool CanConvertTo(ITypeDescriptorContext context, Type destinationType)
@@ -33,7 +33,7 @@ namespace Brilato.Core
             else
             {
                 nqEdgeEnhancement pt = (nqEdgeEnhancement)value;
-                string name = pt;
+                string name = (string)pt;
                 return name;
             }
             return destinationType;

@@ -3,15 +3,12 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
 using System.Windows;
-using Controller;
 using ImagingCore;
 using JalbeNix.ServiceRegistry;
 using Brilato.Core.SystemSettings;
 using Brilato.Core.ImageProcessing;
-using TubeResources.Properties;
 using TubeSpeedBaseAlgorithms;
 using TubeContracts.Configuration;
-using TubeSpeedAdvancedAlgorithms;
 using Native;
 
 using IWebViewingUserSettings = TubeContracts.Configuration.IWebViewingUserSettings;

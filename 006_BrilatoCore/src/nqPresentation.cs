@@ -39,11 +39,16 @@ namespace Brilato.Core
         private static NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
 
         /// <summary>
+        /// Top of the row of minimized window icons.
+        /// </summary>
+        public const int MinimizedWindowIconTop = nqConst.MinimizedWindowIconTop;
+
+        /// <summary>
         /// When there is no second screen, the secondary rectangle is set to the primary bounds, so
         /// the two compare equal and this returns false.
         /// </summary>
-        public static bool SecondMonitorAvailable => AuxiliaryFunctions.nqConst.PrimaryMonitorRectangle != SecondaryMonitorRectangle;
-        public static bool PrimaryMonitorIsLandscape => AuxiliaryFunctions.nqConst.PrimaryMonitorRectangle.Width >= AuxiliaryFunctions.nqConst.PrimaryMonitorRectangle.Height;
+        public static bool SecondMonitorAvailable => nqConst.PrimaryMonitorRectangle != SecondaryMonitorRectangle;
+        public static bool PrimaryMonitorIsLandscape => nqConst.PrimaryMonitorRectangle.Width >= nqConst.PrimaryMonitorRectangle.Height;
 
         static nqPresentation()
         {

@@ -1,7 +1,5 @@
 using NLog;
-using Brilato.Core.Properties;
-using JalbeNix.AuxiliaryFunctions.Convert;
-using JalbeNix.AuxiliaryInspection;
+using AuxiliaryFunctions.Convert;
 using JalbeNix.ServiceRegistry;
 using System;
 using System.Drawing;
@@ -13,10 +11,6 @@ using System.Threading;
 using NLog.Fluent;
 using TubeContracts.Configuration;
 using TubeContracts.Hardware;
-using TubeControls.Configuration;
-using TubeControls.TubeScanDevices;
-using TubeControls.Wizard;
-using TubeHardware.StripeCamera;
 using TubeSystem;
 
 namespace Brilato.Core

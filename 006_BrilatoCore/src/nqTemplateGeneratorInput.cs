@@ -1,7 +1,4 @@
 using System.Collections.Concurrent;
-using AUX_CLASSES;
-using Layout;
-using AUX_CLASSES.ObjectPool;
 
 namespace Brilato.Core
 {

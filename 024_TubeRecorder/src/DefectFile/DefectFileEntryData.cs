@@ -47,6 +47,11 @@ namespace TubeRecorder.DefectFile
 
         public int Version => 1;
 
+        /// <summary>The reader of the blob records of this entry (SeekAndParseHeader picks one).</summary>
+        public DefectFileEntryBlob CurrentBlob => m_CurrentBlob ??= new DefectFileEntryBlob(this);
+
+        private DefectFileEntryBlob m_CurrentBlob;
+
         internal void Write(BinaryWriter writer)
         {
             writer.Write((ushort)EntryType);
