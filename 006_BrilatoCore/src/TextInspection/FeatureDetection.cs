@@ -263,7 +263,9 @@ namespace Brilato.Core.TextInspection
             gridYIdx++;
           }
 
-          this.DrawOverlay( corners );
+          // Only with an overlay: DrawOverlay reaches into the WPF bitmap, which Mono cannot load.
+          if( this.Overlay != null )
+            this.DrawOverlay( corners );
         }
       }
     }
