@@ -80,6 +80,8 @@ namespace TubeScan
             new Brilato.Core.Services.UserIOConversion();
             new Brilato.Core.Services.Lanes.MeasuredLanesService();
             new Brilato.Core.WasteRemovalDetection();
+            // Line counts, line lag and machine speed of the acquisition.
+            new Brilato.Core.StatisticsService();
             // The roll map follows the roll the storage service loads; orders come from the orders folder.
             new TubeRecorder.DefectFileService();
             new TubeRecorder.BookmarksService();
@@ -91,6 +93,8 @@ namespace TubeScan
             // The repeat counters of the roll; the production state (make-ready / in production), as far as the licence allows it.
             new Brilato.Core.Services.RollCounterService();
             new JalbeNix.QLink.Services.ProductionState.ProductionStateService();
+            // Signs rolls for their licensed use and exports roll folders.
+            new JalbeNix.QLink.Services.QLinkRollService();
             new CameraStatusSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
@@ -104,6 +108,8 @@ namespace TubeScan
             new JalbeNix.Signaling.Settings.SignalQueueSettings();
             new JalbeNix.Signaling.IO.SignalOutputContext();
             new JalbeNix.Signaling.Settings.SignalConfigurator();
+            // The rewinder's stop signals, built from the roll map when the rewinder has synchronized.
+            new JalbeNix.QLink.Services.QLinkSignalService();
             // Lanes: their settings, the lane service and the snapshot the inspection reads; the Delta-E zones.
             new JalbeNix.Lanes.LaneDividerSettings().Register();
             new JalbeNix.Lanes.LaneService();
