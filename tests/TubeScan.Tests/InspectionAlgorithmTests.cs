@@ -164,6 +164,66 @@ namespace TubeScan.Tests
             result.SetDifferenceInMillimeter(1.3);
             Assert.Equal(MeasurementFailure.ToleranceExceeded, result.MeasurementError);
         }
+        /// <summary>A BGRA print of random gray blocks of 6x6 pixels, moved by (dx, dy).</summary>
+        private static ExclusiveNativeBuffer PrintBlocks(int width, int height, int dx, int dy)
+        {
+            var random = new Random(7);
+            var blocks = new byte[width / 6 + 2, height / 6 + 2];
+            for (int by = 0; by < blocks.GetLength(1); by++)
+                for (int bx = 0; bx < blocks.GetLength(0); bx++)
+                    blocks[bx, by] = (byte)random.Next(256);
+            var buffer = new ExclusiveNativeBuffer("blocks", width, height) { ColumnsInUse = width, RowsInUse = height };
+            for (int y = 0; y < height; y++)
+                for (int x = 0; x < width; x++)
+                {
+                    int sx = Math.Max(0, x - dx), sy = Math.Max(0, y - dy);
+                    ((uint*)buffer.Row(y))[x] = 0xFF000000u | blocks[sx / 6, sy / 6] * 0x010101u;
+                }
+            return buffer;
+        }
+
+        [Fact]
+        public void TextGridRegistrationRecoversAKnownShift()
+        {
+            var settings = new Mock<ITextInspectionSettings>();
+            settings.SetupAllProperties();
+            settings.Object.IsEnabled = true;
+            settings.Object.GridSize = new TubeContracts.DataClasses.Size(40, 40);
+            settings.Object.RegistrationBoxSize = new TubeContracts.DataClasses.Size(16, 16);
+            settings.Object.RegistrationSearchRadius = new TubeContracts.DataClasses.Size(5, 5);
+            settings.Object.CornersMaxNumber = 200;
+            settings.Object.CornersQualityLevel = 0.01;
+            settings.Object.CornersMinDistance = 5;
+            settings.Object.CornersAverageBlockSize = 3;
+            var inspection = new Mock<IInspectionSettings>();
+            inspection.Setup(i => i.SubsamplingHorizontal).Returns(1);
+            inspection.Setup(i => i.SubsamplingVertical).Returns(1);
+            var control = TextInspectionControl.Instance;
+            control.CustomSettings = settings.Object;
+            Brilato.Core.Inspection.ZoneProcessingControl<ITextInspectionSettings, TextInspectionZone>.CustomInspectionSettings = inspection.Object;
+            try
+            {
+                // the live print lies 3 px right and 2 px down of the reference
+                using (var reference = PrintBlocks(200, 120, 0, 0))
+                using (var live = PrintBlocks(200, 120, 3, 2))
+                using (var registered = new ExclusiveNativeBuffer("registered", 200, 120) { ColumnsInUse = 200, RowsInUse = 120 })
+                {
+                    var zone = new Rectangle(20, 20, 160, 80);
+                    var detection = new FeatureDetection(reference, zone);
+                    detection.FindGridsRegistrationOffsets(live, Point.Empty);
+                    detection.ApplyRegistrationOffsetsToImage(live, registered);
+                    for (int y = zone.Top; y < zone.Bottom; y++)
+                        for (int x = zone.Left; x < zone.Right; x++)
+                            Assert.Equal(((uint*)reference.Row(y))[x], ((uint*)registered.Row(y))[x]);
+                }
+            }
+            finally
+            {
+                control.CustomSettings = default;
+                Brilato.Core.Inspection.ZoneProcessingControl<ITextInspectionSettings, TextInspectionZone>.CustomInspectionSettings = null;
+            }
+        }
+
         [Fact]
         public void RawFilmIsWrittenAndItsFileNameCarriesTheMetadata()
         {
