@@ -15,7 +15,6 @@ namespace Brilato.Core
     using TubeInterop;
     using TubeSystem;
     using ImageUI;
-    using TubeUtilities;
 
     public static class nqCalc
     {
@@ -23,7 +22,7 @@ namespace Brilato.Core
         {
             get
             {
-                return ServiceExtensions.Settings[SettingsType.WebViewing] as IWebViewingSettings;                                
+                return ServiceExtensions.Settings[SettingsType.WebViewing] as TubeContracts.Configuration.IWebViewingSettings;                              
             }
         }
 
