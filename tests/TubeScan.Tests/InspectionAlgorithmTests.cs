@@ -225,6 +225,109 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void FineInspectionFlagsAPixelOutsideMinMaxAndNoneInside()
+        {
+            const int size = 16;
+            var services = new List<IService>();
+            var registered = new List<IService>();
+            void Add<T>(Mock<T> mock, ServiceType type) where T : class
+            {
+                mock.As<IService>().Setup(m => m.ServiceType).Returns(type);
+                if (ServiceExtensions.Services[type] is IService previous)
+                    services.Add(previous);
+                registered.Add((IService)mock.Object);
+                ServiceExtensions.Register((IService)mock.Object);
+            }
+            var inspection = new Mock<IInspectionSettings>();
+            inspection.Setup(i => i.SubsamplingHorizontal).Returns(1);
+            inspection.Setup(i => i.SubsamplingVertical).Returns(1);
+            inspection.Setup(i => i.UseFineInspection).Returns(true);
+            inspection.As<ISettings>().Setup(i => i.Types).Returns(new[] { SettingsType.Inspection });
+            var roll = new Mock<IRollSettings>();
+            roll.Setup(r => r.ImagesPerLane).Returns(1);
+            var repeat = new Mock<IRepeatSettings>();
+            repeat.Setup(r => r[SettingsType.Inspection]).Returns((ISettings)inspection.Object);
+            repeat.Setup(r => r[SettingsType.Roll]).Returns(roll.As<ISettings>().Object);
+            var lane = new Mock<ILane>();
+            lane.Setup(l => l.RightCam).Returns(size);
+            lane.Setup(l => l.Enabled).Returns(true);
+            var snapshotLanes = new Mock<JalbeNix.ServiceRegistry.ServiceContracts.ISnapshotLaneService>();
+            snapshotLanes.Setup(s => s.SnapshotInspectionLanes).Returns(new[] { lane.Object });
+            var text = new Mock<ITextInspectionSettings>();
+            var texture = new Mock<TubeContracts.Configuration.Inspection.ITextureInspectionSettings>();
+            Brilato.Core.TextInspection.TextInspectionControl.Instance.CustomSettings = text.Object;
+            Brilato.Core.TextureInspection.TextureInspectionControl.Instance.CustomSettings = texture.Object;
+            var memory = Brilato.Core.tsMemory.Instance;
+            var production = Brilato.Core.tsProductionData.Instance;
+            var planes = new List<IDisposable>();
+            ExclusiveNativeBuffer Plane(byte value, int bpp = 4)
+            {
+                var plane = new ExclusiveNativeBuffer("plane", size, size, bpp) { ColumnsInUse = size, RowsInUse = size };
+                for (int y = 0; y < size; y++)
+                    for (int x = 0; x < size * bpp; x++)
+                        plane.Row(y)[x] = value;
+                planes.Add(plane);
+                return plane;
+            }
+            ExclusiveNativeBufferGrRGBTuple Tuple(byte value)
+            {
+                // signed planes: value ^ 0x80
+                var tuple = new ExclusiveNativeBufferGrRGBTuple("tuple", size, size) { ColumnsInUse = size, RowsInUse = size };
+                foreach (var plane in new[] { tuple.Gray, tuple.mGray, tuple.R, tuple.G, tuple.B })
+                    for (int y = 0; y < size; y++)
+                        for (int x = 0; x < size; x++)
+                            plane.Row(y)[x] = (byte)(value ^ 0x80);
+                planes.Add(tuple);
+                return tuple;
+            }
+            try
+            {
+                using (new SettingsIsolation())
+                {
+                    ServiceExtensions.Settings.Add((ISettings)inspection.Object);
+                    ServiceExtensions.Settings.Add(new Brilato.Core.ZoneProcessingSettings());
+                    ServiceExtensions.Settings.Add(new Brilato.Core.SystemSettings.RegistrationSettings());
+                    Add(new Mock<ISettingsService>(), ServiceType.Settings);
+                    Add(new Mock<TubeContracts.IO.IStorageService>(), ServiceType.StorageService);
+                    Add(snapshotLanes, ServiceType.SnapshotLane);
+                    Brilato.Core.tsMemory.Instance = new Brilato.Core.tsMemory { mReferenceClone = Plane(0) };
+                    Brilato.Core.tsProductionData.Instance = new Brilato.Core.tsProductionData();
+                    Brilato.Core.tsProductionData.Instance.ZoneProcessing = new Brilato.Core.nqZoneProcessing(new List<Color>(), Color.Black);
+
+                    var zones = new JalbeNix.AuxiliaryInspection.InspectionZonesInfo(repeat.Object, Plane(0));
+                    // the reference allows 100..150 everywhere; the live print is 120 but 200 at (8, 7)
+                    var live = Tuple(120);
+                    live.Gray.Row(7)[8] = live.G.Row(7)[8] = 200 ^ 0x80;
+                    var result = Plane(0, 1);
+                    var inspectionResults = new int[8, 64];
+                    using (var filter = new TubeSpeedAlgorithms.nqBlobFilter { BlobFilterEnabled = true })
+                    {
+                        int defects = new TubeAlgorithms.nqFineInspection().ProfiledDefectDetectGrGSigned(null, zones.Lanes, zones.Images,
+                            null, Tuple(100), Tuple(150), live, null, null, true, false, true, zones,
+                            Plane(0xFF, 1), null, Plane(0, 1), 1, 0, 1, 0, filter, Plane(0, 1), result, ref inspectionResults,
+                            Plane(0, 1), Plane(0, 1), Plane(0, 1), false);
+                        Assert.Equal(1, defects);
+                    }
+                    for (int y = 0; y < size; y++)
+                        for (int x = 0; x < size; x++)
+                            Assert.Equal(x == 8 && y == 7 ? 0xFF : 0, result.Row(y)[x]);
+                    Assert.Equal(1, inspectionResults[0, 0]);
+                }
+            }
+            finally
+            {
+                Brilato.Core.tsProductionData.Instance?.Dispose();
+                Brilato.Core.tsProductionData.Instance = production;
+                Brilato.Core.tsMemory.Instance = memory;
+                Brilato.Core.TextInspection.TextInspectionControl.Instance.CustomSettings = default;
+                Brilato.Core.TextureInspection.TextureInspectionControl.Instance.CustomSettings = default;
+                planes.ForEach(p => p.Dispose());
+                registered.ForEach(s => s.Unregister());
+                services.ForEach(ServiceExtensions.Register);
+            }
+        }
+
+        [Fact]
         public void RawFilmIsWrittenAndItsFileNameCarriesTheMetadata()
         {
             var services = new List<IService>();
