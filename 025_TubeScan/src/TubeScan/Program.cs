@@ -117,6 +117,9 @@ namespace TubeScan
             new JalbeNix.Lanes.LaneService();
             new JalbeNix.Lanes.SnapshotLaneService();
             new JalbeNix.DeltaE.Configuration.DeltaEZoneSettings().Register();
+            // The text and texture inspection zones' settings, which their controls read.
+            new JalbeNix.InspectionFeatureLogic.Configuration.TextInspectionSettings().Register();
+            new JalbeNix.InspectionFeatureLogic.Configuration.TextureInspectionSettings().Register();
             // The defect queue; its window is made where it is first shown.
             new JalbeNix.DefectQueue.DefectQueueService();
             // Telnet command "defect add|clear": test defects painted into the repeats.
