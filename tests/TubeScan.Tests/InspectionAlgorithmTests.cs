@@ -259,6 +259,7 @@ namespace TubeScan.Tests
             Brilato.Core.TextureInspection.TextureInspectionControl.Instance.CustomSettings = texture.Object;
             var memory = Brilato.Core.tsMemory.Instance;
             var production = Brilato.Core.tsProductionData.Instance;
+            var writeDebugImage = Brilato.Core.ImageProcessing.ImageTask.WriteDebugImageAction;
             var planes = new List<IDisposable>();
             ExclusiveNativeBuffer Plane(byte value, int bpp = 4)
             {
@@ -318,6 +319,7 @@ namespace TubeScan.Tests
             {
                 Brilato.Core.tsProductionData.Instance?.Dispose();
                 Brilato.Core.tsProductionData.Instance = production;
+                Brilato.Core.ImageProcessing.ImageTask.WriteDebugImageAction = writeDebugImage;
                 Brilato.Core.tsMemory.Instance = memory;
                 Brilato.Core.TextInspection.TextInspectionControl.Instance.CustomSettings = default;
                 Brilato.Core.TextureInspection.TextureInspectionControl.Instance.CustomSettings = default;
