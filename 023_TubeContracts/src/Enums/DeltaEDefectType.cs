@@ -8,5 +8,7 @@ namespace TubeContracts.Enums
         NoError = 0,
         Ok = NoError,
         NoDefects = NoError,
+        /// <summary>The colour difference of the zone to its reference is above the tolerance.</summary>
+        OutOfTolerance = 1,
     }
 }

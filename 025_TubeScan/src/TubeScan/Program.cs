@@ -117,6 +117,14 @@ namespace TubeScan
             new JalbeNix.Lanes.LaneService();
             new JalbeNix.Lanes.SnapshotLaneService();
             new JalbeNix.DeltaE.Configuration.DeltaEZoneSettings().Register();
+            new JalbeNix.DeltaE.Configuration.DeltaESettings().Register();
+            new JalbeNix.DeltaE.DeltaEService();
+            new Brilato.Core.BarcodeSettings().Register();
+            new Brilato.Core.BarcodeZoneSettings().Register();
+            new Brilato.Core.BarcodeService();
+            new JalbeNix.NumberRecognition.NumberRecognitionSettings().Register();
+            new JalbeNix.NumberRecognition.NumberRecognitionZoneSettings().Register();
+            new JalbeNix.NumberRecognition.NumberRecognitionService();
             // The defect queue; its window is made where it is first shown.
             new JalbeNix.DefectQueue.DefectQueueService();
             // Telnet command "defect add|clear": test defects painted into the repeats.

@@ -17,6 +17,7 @@ using Brilato.Core;
 
 using JalbeNix;
 using JalbeNix.DeltaE;
+using JalbeNix.NumberRecognition;
 using JalbeNix.InspectionFeatureLogic;
 using JalbeNix.ServiceRegistry;
 using JalbeNix.ServiceRegistry.ServiceContracts;

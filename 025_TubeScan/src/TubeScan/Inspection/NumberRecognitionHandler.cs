@@ -1,4 +1,5 @@
 using Native;
+using JalbeNix.NumberRecognition;
 using JalbeNix.ServiceRegistry;
 using System.Drawing;
 using TubeContracts.Configuration;
