@@ -129,6 +129,14 @@ namespace TubeScan
             // The text and texture inspection zones' settings, which their controls read.
             new JalbeNix.InspectionFeatureLogic.Configuration.TextInspectionSettings().Register();
             new JalbeNix.InspectionFeatureLogic.Configuration.TextureInspectionSettings().Register();
+            new JalbeNix.DeltaE.Configuration.DeltaESettings().Register();
+            new JalbeNix.DeltaE.DeltaEService();
+            new Brilato.Core.BarcodeSettings().Register();
+            new Brilato.Core.BarcodeZoneSettings().Register();
+            new Brilato.Core.BarcodeService();
+            new JalbeNix.NumberRecognition.NumberRecognitionSettings().Register();
+            new JalbeNix.NumberRecognition.NumberRecognitionZoneSettings().Register();
+            new JalbeNix.NumberRecognition.NumberRecognitionService();
             // The defect queue; its window is made where it is first shown.
             new JalbeNix.DefectQueue.DefectQueueService();
             // Telnet command "defect add|clear": test defects painted into the repeats.

@@ -17,6 +17,7 @@ using Brilato.Core;
 
 using JalbeNix;
 using JalbeNix.DeltaE;
+using JalbeNix.NumberRecognition;
 using JalbeNix.InspectionFeatureLogic;
 using JalbeNix.ServiceRegistry;
 using JalbeNix.ServiceRegistry.ServiceContracts;
@@ -25,6 +26,7 @@ using JalbeNix.Signaling.Interface;
 using PerformanceMonitoring;
 
 using TubeSystem.Workflow;
+using IWebViewingSettings = Brilato.Core.IWebViewingSettings;
 
 using ServiceRegistry = JalbeNix.ServiceRegistry;
 
