@@ -13,6 +13,8 @@ namespace TubeContracts.Inspection
         bool HasError { get; }
         bool IsEmpty { get; }
         InspectionDefectType DefectType { get; }
+        /// <summary>The lanes and images the zone lies in.</summary>
+        LaneImageMask LaneMask { get; }
     }
 
     /// <summary>
@@ -50,7 +52,7 @@ namespace TubeContracts.Inspection
     /// <summary>
     /// A defect area of an inspection result with its defect type and sub type.
     /// </summary>
-    public class TypedInspectionRect
+    public struct TypedInspectionRect
     {
         public Rectangle Rect { get; set; }
         public InspectionDefectType DefectType { get; set; }
