@@ -130,7 +130,7 @@ namespace TubeScan.Tests
         [Fact]
         public void ADefectStaysRewoundWhenTheWebRunsForwardAgain()
         {
-            var defect = new Defect(Repeat(5), new Mock<InspectionResult>().Object);
+            var defect = new Defect(Repeat(5), new Mock<JalbeNix.ServiceRegistry.InspectionResult>().Object);
 
             defect.SetRewound(5300);
             Assert.False(defect.Rewound);
@@ -151,7 +151,7 @@ namespace TubeScan.Tests
 
         private static void Inspect(Mock<TubeContracts.Inspection.IInspectionService> inspection, int index, bool defective)
         {
-            var result = new Mock<InspectionResult>();
+            var result = new Mock<JalbeNix.ServiceRegistry.InspectionResult>();
             result.Setup(r => r.IsDefective).Returns(defective);
             inspection.Raise(i => i.RepeatInspected += null, Repeat(index), result.Object);
         }
