@@ -4,7 +4,7 @@ using TubeContracts.IO;
 using TubeContracts;
 using JalbeNix.ServiceRegistry;
 using TubeContracts.Infrastructure;
-using TubeSystem.Objects.Storage;
+using Brilato.Core.Services;
 using TubeSystem.Workflow;
 using static JalbeNix.ServiceRegistry.ServiceExtensions;
 
@@ -31,9 +31,9 @@ namespace Brilato.Core
         {
             if (Initialized)
                 return;
-            m_StorageService = Services[ServiceType.StorageService] as IStorageService;
-            m_OrderService = Services[ServiceType.OrderService] as IOrderService;
-            m_NextRollService = Services[ServiceType.NextRollService] as INextRollService;
+            m_StorageService = ServiceExtensions.Services[ServiceType.StorageService] as IStorageService;
+            m_OrderService = ServiceExtensions.Services[ServiceType.OrderService] as IOrderService;
+            m_NextRollService = ServiceExtensions.Services[ServiceType.NextRollService] as INextRollService;
             if (Initialized)
             {
                 // Each value is read when the text is replaced, not at registration, so it follows

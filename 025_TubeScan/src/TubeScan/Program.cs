@@ -82,6 +82,9 @@ namespace TubeScan
             new Brilato.Core.WasteRemovalDetection();
             // Line counts, line lag and machine speed of the acquisition.
             new Brilato.Core.StatisticsService();
+            // The remote-control API the hot-folder plug-in drives; it runs its lane, repeat and counter
+            // changes on this (the main) thread's dispatcher.
+            new Brilato.Core.Services.QLinkConnect.QLinkConnectService();
             // The roll map follows the roll the storage service loads; orders come from the orders folder.
             new TubeRecorder.DefectFileService();
             new TubeRecorder.BookmarksService();

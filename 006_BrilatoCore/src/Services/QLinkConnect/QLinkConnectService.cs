@@ -397,7 +397,7 @@ namespace Brilato.Core.Services.QLinkConnect
             var rollSettings = Settings[SettingsType.Roll] as IRollSettings;
             // Invoke blocks until the settings are written on the UI thread. The response then
             // echoes the values the settings actually hold.
-            m_MainDispatcher.Invoke(
+            InvokeOnMain(
                 () =>
                 {
                     rollSettings.PhysicalRepeatHeight_mm = request.RepeatHeight;
@@ -415,7 +415,7 @@ namespace Brilato.Core.Services.QLinkConnect
             // The lanes are set and read back in one dispatcher call. The offset returned is the
             // left edge of the first web lane, and the widths are those the lane service reports
             // after the change.
-            m_MainDispatcher.Invoke(
+            InvokeOnMain(
                 () =>
                 {
                     laneService.SetLanes(request.LaneOffset, request.Lanes);
@@ -434,7 +434,7 @@ namespace Brilato.Core.Services.QLinkConnect
             // reset is zero.
             var oldCount = counter.RepeatCount;
             var newCount = 0;
-            m_MainDispatcher.Invoke(
+            InvokeOnMain(
                 () =>
                 {
                     // Both flags are passed as false. Their meaning is set by the subscriber of
@@ -444,6 +444,19 @@ namespace Brilato.Core.Services.QLinkConnect
                 });
             var response = new CounterResetResponse { OldRepeatCount = oldCount, NewRepeatCount = newCount, Success = newCount == 0 };
             return response;
+        }
+
+        /// <summary>
+        /// Runs the work on the main dispatcher and waits for it. On the dispatcher's own thread it
+        /// runs at once, as Dispatcher.Invoke(Action) (Send priority) does there; Mono's Dispatcher
+        /// has no Invoke(Action) and never returns from its other Invoke forms.
+        /// </summary>
+        private void InvokeOnMain(Action work)
+        {
+            if (m_MainDispatcher.CheckAccess())
+                work();
+            else
+                m_MainDispatcher.Invoke(DispatcherPriority.Send, work);
         }
 
         public JobLoadResponse LoadJob(JobLoadRequest request)

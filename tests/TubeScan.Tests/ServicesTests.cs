@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Brilato.Core.Services.QLinkConnect;
+using JalbeNix.ServiceRegistry;
+using Moq;
+using TubeContracts.Inspection.RollCounter;
+using TubeContracts.IO;
+using TubeSystem.Objects.Orders;
+using TubeSystem.Workflow;
+using TubeSystem.Workflow.NetCounters;
+using Xunit;
+
+namespace TubeScan.Tests
+{
+    /// <summary>
+    /// The Brilato.Core services the remote control and the start use; they share the registry.
+    /// </summary>
+    [Collection(nameof(CoreServicesTests))]
+    public class ServicesTests
+    {
+        /// <summary>
+        /// Registers the services for the test and gives the registry back what it held before.
+        /// </summary>
+        private sealed class RegisteredServices : IDisposable
+        {
+            private readonly List<IService> m_Added = new List<IService>();
+            private readonly List<IService> m_Former = new List<IService>();
+
+            public void Add(IService service)
+            {
+                if (ServiceExtensions.Services[service.ServiceType] is IService former)
+                    m_Former.Add(former);
+                ServiceExtensions.Register(service);
+                m_Added.Add(service);
+            }
+
+            public void Dispose()
+            {
+                m_Added.ForEach(ServiceExtensions.Services.Unregister);
+                m_Former.ForEach(ServiceExtensions.Register);
+            }
+        }
+
+        private static IService Service<T>(Mock<T> mock, ServiceType type) where T : class
+        {
+            var service = mock.As<IService>();
+            service.Setup(s => s.ServiceType).Returns(type);
+            return service.Object;
+        }
+
+        [Fact]
+        public void QLinkConnectAnswersTheCurrentOrderAndHandsJobLaneAndCounterRequestsOn()
+        {
+            var order = new Order("O-7") { OrderDescription = "labels" };
+            order.AddPosition("ART-1", "JobA");
+            order.AddRoll(new RollTicket(Path.GetTempPath()) { RollID = "R-1", OrderPosition = 1, ArticleID = "ART-1", RepeatCounter = 12 });
+            var orders = new Mock<IOrderService>();
+            orders.Setup(o => o.Current).Returns(order);
+            var storage = new Mock<IStorageService>();
+            storage.Setup(s => s.CurrentJobName).Returns("JobB");
+            var lane = new Mock<IWebLane>();
+            lane.Setup(l => l.LeftMM).Returns(10);
+            lane.Setup(l => l.WidthMM).Returns(50);
+            var lanes = new Mock<ILaneService>();
+            lanes.Setup(l => l.GetWebLanes()).Returns(new[] { lane.Object, lane.Object });
+            var counter = new Mock<IRollCounterReadService>();
+            counter.SetupSequence(c => c.RepeatCount).Returns(12).Returns(0);
+
+            using (var services = new RegisteredServices())
+            {
+                services.Add(Service(orders, ServiceType.OrderService));
+                services.Add(Service(storage, ServiceType.Storage));
+                services.Add(Service(lanes, ServiceType.LaneService));
+                services.Add(Service(counter, ServiceType.RollCounter));
+                var connect = new QLinkConnectService();
+                services.Add(connect);
+                connect.Initialize();
+                string job = null;
+                var resets = 0;
+                connect.LoadTemplateRequest += name => job = name;
+                connect.ResetRoll += (a, b) => ++resets > 0;
+
+                var current = connect.GetCurrentOrder().Order;
+                Assert.Equal(("O-7", "labels"), (current.OrderID, current.OrderDescription));
+                var position = current.Positions.Single();
+                Assert.Equal("ART-1", position.Article.ArticleID);
+                Assert.Equal(("R-1", 12L), (position.Rolls.Single().RollID, position.Rolls[0].TotalRepeatCount));
+
+                Assert.Equal("JobB", connect.LoadJob(new JobLoadRequest { JobName = "JobB" }).JobName);
+                Assert.Equal("JobB", job);
+
+                var changed = connect.ChangeLanes(new LaneChangeRequest { LaneOffset = 10, Lanes = new[] { 50.0, 50.0 } });
+                lanes.Verify(l => l.SetLanes(10, It.Is<IEnumerable<double>>(w => w.SequenceEqual(new[] { 50.0, 50.0 }))));
+                Assert.Equal(10.0, changed.LaneOffset);
+                Assert.Equal(new[] { 50.0, 50.0 }, changed.Lanes);
+
+                var reset = connect.ResetCounters(new CounterResetRequest { Reset = true });
+                Assert.Equal(1, resets);
+                Assert.Equal((12L, 0L, true), (reset.OldRepeatCount, reset.NewRepeatCount, reset.Success));
+            }
+        }
+    }
+}
