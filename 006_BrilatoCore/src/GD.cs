@@ -15,6 +15,9 @@ public static partial class GD
     /// <summary>The application events (the built SystemProvider, PLAN §3).</summary>
     public static Brilato.Core.SystemProvider SystemProvider => Brilato.Core.SystemProvider.Instance;
 
+    /// <summary>The production data of the loaded job; null until a job is loaded.</summary>
+    public static Brilato.Core.tsProductionData Production => Brilato.Core.tsProductionData.Instance;
+
     public partial class GlobalSettings
     {
         /// <summary>The registered settings of that type.</summary>
