@@ -90,6 +90,8 @@ namespace TubeScan
             new TubeRecorder.BookmarksService();
             new TubeSystem.Workflow.OrderManagementService();
             new JalbeNix.QLink.NextRollTicketService();
+            // The press's orders and roll tickets (production queues, recovery at start).
+            new JalbeNix.QLink.OrderService();
             new JalbeNix.QLink.RollTicketService();
             new JalbeNix.RollMap.Settings.AutoWasteSettings().Register();
             new JalbeNix.QLink.Settings.RollManagementSettings().Register();
@@ -113,8 +115,17 @@ namespace TubeScan
             new JalbeNix.Signaling.Settings.SignalConfigurator();
             // The rewinder's stop signals, built from the roll map when the rewinder has synchronized.
             new JalbeNix.QLink.Services.QLinkSignalService();
+            // Camera pixels <-> millimetres (uncalibrated: linear) and the screen width of the lane view,
+            // which the lanes convert through; the status line the lane moves write to (the 006 popup
+            // message service, until the window's status message service takes its place).
+            new Brilato.Core.Distortion.DistortionService();
+            new UserControlScaleService();
+            new Brilato.Core.Services.PopupMessageService();
             // Lanes: their settings, the lane service and the snapshot the inspection reads; the Delta-E zones.
-            new JalbeNix.Lanes.LaneDividerSettings().Register();
+            var laneDividerSettings = new JalbeNix.Lanes.LaneDividerSettings();
+            laneDividerSettings.Register();
+            // Before the lane service initializes: it builds its lanes from these settings.
+            laneDividerSettings.Initialize();
             new JalbeNix.Lanes.LaneService();
             new JalbeNix.Lanes.SnapshotLaneService();
             new JalbeNix.DeltaE.Configuration.DeltaEZoneSettings().Register();
@@ -161,6 +172,8 @@ namespace TubeScan
             new JalbeNix.QLink.Services.ProductionState.QLinkProductionService();
             // The QLink editor's settings with its roll-ticket source list (WPF view models).
             new JalbeNix.QLink.Settings.QLinkEditorSettings(true).Register();
+            // Renames the roll or names the next one from the operator's roll-info input.
+            new JalbeNix.QLink.Services.QLinkRollManagementService();
         }
 
         /// <summary>
