@@ -7,9 +7,16 @@ using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using AuxiliaryFunctions.CommandLineParser;
 using Brilato.Core.VDPEmulation;
+using Brilato.Core.Services;
 using Brilato.Core.VDPValidation;
+using JalbeNix.ServiceRegistry;
+using Moq;
 using TubeContracts.Enums;
 using TubeContracts.Inspection;
+using TubeContracts.Inspection.Features.Barcode;
+using TubeContracts.Inspection.Features.OCR;
+using TubeContracts.IO;
+using TubeSystem.Objects.Orders;
 using Xunit;
 
 namespace TubeScan.Tests
@@ -58,7 +65,7 @@ namespace TubeScan.Tests
 
         public void Dispose() => Directory.Delete(dir, true);
 
-        private static IVDPResult Read(string code) => Fake<IVDPResult>.Create(("Data", code), ("TypeName", "Barcode"), ("ID", 1),
+        private static IVDPResult Read(string code, bool defect = false) => Fake<IVDPResult>.Create(("Data", code), ("TypeName", "Barcode"), ("ID", 1), ("IsDefect", defect),
             ("RollTicket", Fake<IRollTicketInfo>.Create(("RollUniqueID", "R1"))));
 
         [Fact]
@@ -100,6 +107,64 @@ namespace TubeScan.Tests
             Assert.Equal(new[] { "ABC", "DEF" }, reads.Take(2).Select(r => r.Data).OrderBy(d => d));
             Assert.Equal(reads[0], reads[2]);
             Assert.Equal((BarcodeDetectionErrorId)3, reads.Single(r => r.Data == "DEF").DefectCode);
+        }
+
+        [Fact]
+        public void DatabaseServiceWritesTheRollsResultFilesWhenTheRollIsSaved()
+        {
+            string file = Path.Combine(dir, "codes.csv");
+            File.WriteAllText(file, "Code;Name\nA1;first\nB2;second\nB2;again\n");
+            var connection = new DatabaseConnection { DatabaseAlias = "codes", DatabaseFile = file, Delimiter = ";", Escape = "", DataColumn = "Code" };
+            var zone = new Mock<IBarcodeZoneData>();
+            zone.Setup(z => z.EvaluationLogic).Returns(VariableDataEvaluationLogic.Database);
+            zone.Setup(z => z.DatabaseConnection).Returns(connection);
+            var barcodes = new Mock<IBarcodeZoneSettings>();
+            barcodes.Setup(s => s.Zones).Returns(new List<IBarcodeZoneData> { zone.Object });
+            barcodes.As<ISettings>().Setup(s => s.Types).Returns(new[] { SettingsType.BarcodeZoneSettings });
+            var numbers = new Mock<INumberRecognitionZoneSettings>();
+            numbers.Setup(s => s.Zones).Returns(new List<INumberRecognitionZoneData>());
+            numbers.As<ISettings>().Setup(s => s.Types).Returns(new[] { SettingsType.NumberRecognitionZoneSettings });
+            var storage = new Mock<IStorageService>();
+            storage.As<IService>().Setup(s => s.ServiceType).Returns(ServiceType.Storage);
+            var messages = new Mock<IStatusMessageService>();
+            messages.As<IService>().Setup(s => s.ServiceType).Returns(ServiceType.StatusMessage);
+            var formerSettings = new[] { ServiceExtensions.Settings[SettingsType.BarcodeZoneSettings], ServiceExtensions.Settings[SettingsType.NumberRecognitionZoneSettings] };
+            var formerServices = new[] { ServiceType.Storage, ServiceType.StatusMessage, ServiceType.VDPDatabaseService }.Select(t => ServiceExtensions.Services[t] as IService).ToList();
+            ServiceExtensions.Settings.Add(barcodes.As<ISettings>().Object);
+            ServiceExtensions.Settings.Add(numbers.As<ISettings>().Object);
+            ServiceExtensions.Register(storage.As<IService>().Object);
+            ServiceExtensions.Register(messages.As<IService>().Object);
+            var service = new VDPDatabaseService();
+            try
+            {
+                service.Initialize();
+                // The databases load when the inspection is ready (or at once where production data exists).
+                Brilato.Core.SystemProvider.Instance.RaiseReadyForInspectionEvent(true);
+                var database = service.GetDatabase("codes");
+                Assert.Equal(VDPAddResult.Success, database.AddResult(Read("A1"), null));
+                Assert.Equal(VDPAddResult.UnknownCode, database.AddResult(Read("ZZ", true), null));
+
+                var roll = new RollTicket(dir) { RollID = "R-1", RollUniqueID = "SN1_R-1" };
+                var saved = new Mock<IStorage>();
+                saved.Setup(s => s.Info).Returns(new RollStorageEventArgs(roll));
+                storage.Raise(s => s.RollSave += null, saved.Object);
+
+                Assert.Contains("A1", File.ReadAllText(Path.Combine(dir, "R-1_codes_GoodResults_VDP.csv")));
+                Assert.Contains("ZZ", File.ReadAllText(Path.Combine(dir, "R-1_codes_BadResults_VDP.csv")));
+                Assert.Contains("second", File.ReadAllText(Path.Combine(dir, "R-1_codes_Missing_VDP.csv")));
+                Assert.Contains("again", File.ReadAllText(Path.Combine(dir, "R-1_codes_DuplicateInputs_VDP.csv")));
+            }
+            finally
+            {
+                ServiceExtensions.Services.Unregister(service);
+                ServiceExtensions.Services.Unregister(storage.As<IService>().Object);
+                ServiceExtensions.Services.Unregister(messages.As<IService>().Object);
+                ServiceExtensions.Settings.Remove(barcodes.As<ISettings>().Object);
+                ServiceExtensions.Settings.Remove(numbers.As<ISettings>().Object);
+                formerServices.Where(s => s != null).ToList().ForEach(ServiceExtensions.Register);
+                foreach (var settings in formerSettings.Where(s => s != null))
+                    ServiceExtensions.Settings.Add(settings);
+            }
         }
     }
 }

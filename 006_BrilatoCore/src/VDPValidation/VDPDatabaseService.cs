@@ -78,7 +78,7 @@ namespace Brilato.Core.VDPValidation
           }
           catch (Exception ex)
           {
-            m_StatusMessageService.PopupMessage(string.Format(UserMessages.UNABLE_TO_LOAD_VDP_DATABASE, config.DatabaseFile, ex.Message), null, null, null, MessageButtons.OK, null);
+            m_StatusMessageService.PopupMessage(string.Format(UserMessages.UNABLE_TO_LOAD_VDP_DATABASE, config.DatabaseFile, ex.Message), null, null, null, MessageButtons.OK, messageDisabled: null);
             log.Warn(ex, "Couldn't load database {0} with alias {1}", config.DatabaseFile, config.DatabaseAlias);
           }
         }

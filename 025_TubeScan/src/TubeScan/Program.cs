@@ -85,6 +85,9 @@ namespace TubeScan
             // The remote-control API the hot-folder plug-in drives; it runs its lane, repeat and counter
             // changes on this (the main) thread's dispatcher.
             new Brilato.Core.Services.QLinkConnect.QLinkConnectService();
+            // The variable-data databases of the barcode and number zones, and the placeholders of file names.
+            new Brilato.Core.VDPValidation.VDPDatabaseService();
+            new Brilato.Core.ReplacementService();
             // The roll map follows the roll the storage service loads; orders come from the orders folder.
             new TubeRecorder.DefectFileService();
             new TubeRecorder.BookmarksService();
