@@ -109,11 +109,12 @@ namespace TubeScan.Tests
             Assert.Equal((BarcodeDetectionErrorId)3, reads.Single(r => r.Data == "DEF").DefectCode);
         }
 
-        [Fact]
-        public void DatabaseServiceWritesTheRollsResultFilesWhenTheRollIsSaved()
+        /// <summary>
+        /// Runs test with a database service whose one barcode zone looks its codes up in file (alias
+        /// "codes"); the registry gets back what it held before.
+        /// </summary>
+        private static void WithDatabaseService(string file, Action<VDPDatabaseService, Mock<IStorageService>, Mock<IStatusMessageService>> test)
         {
-            string file = Path.Combine(dir, "codes.csv");
-            File.WriteAllText(file, "Code;Name\nA1;first\nB2;second\nB2;again\n");
             var connection = new DatabaseConnection { DatabaseAlias = "codes", DatabaseFile = file, Delimiter = ";", Escape = "", DataColumn = "Code" };
             var zone = new Mock<IBarcodeZoneData>();
             zone.Setup(z => z.EvaluationLogic).Returns(VariableDataEvaluationLogic.Database);
@@ -140,6 +141,28 @@ namespace TubeScan.Tests
                 service.Initialize();
                 // The databases load when the inspection is ready (or at once where production data exists).
                 Brilato.Core.SystemProvider.Instance.RaiseReadyForInspectionEvent(true);
+                test(service, storage, messages);
+            }
+            finally
+            {
+                ServiceExtensions.Services.Unregister(service);
+                ServiceExtensions.Services.Unregister(storage.As<IService>().Object);
+                ServiceExtensions.Services.Unregister(messages.As<IService>().Object);
+                ServiceExtensions.Settings.Remove(barcodes.As<ISettings>().Object);
+                ServiceExtensions.Settings.Remove(numbers.As<ISettings>().Object);
+                formerServices.Where(s => s != null).ToList().ForEach(ServiceExtensions.Register);
+                foreach (var settings in formerSettings.Where(s => s != null))
+                    ServiceExtensions.Settings.Add(settings);
+            }
+        }
+
+        [Fact]
+        public void DatabaseServiceWritesTheRollsResultFilesWhenTheRollIsSaved()
+        {
+            string file = Path.Combine(dir, "codes.csv");
+            File.WriteAllText(file, "Code;Name\nA1;first\nB2;second\nB2;again\n");
+            WithDatabaseService(file, (service, storage, messages) =>
+            {
                 var database = service.GetDatabase("codes");
                 Assert.Equal(VDPAddResult.Success, database.AddResult(Read("A1"), null));
                 Assert.Equal(VDPAddResult.UnknownCode, database.AddResult(Read("ZZ", true), null));
@@ -153,18 +176,19 @@ namespace TubeScan.Tests
                 Assert.Contains("ZZ", File.ReadAllText(Path.Combine(dir, "R-1_codes_BadResults_VDP.csv")));
                 Assert.Contains("second", File.ReadAllText(Path.Combine(dir, "R-1_codes_Missing_VDP.csv")));
                 Assert.Contains("again", File.ReadAllText(Path.Combine(dir, "R-1_codes_DuplicateInputs_VDP.csv")));
-            }
-            finally
+            });
+        }
+
+        [Fact]
+        public void DatabaseThatCannotBeLoadedIsReportedAndLeftOut()
+        {
+            string file = Path.Combine(dir, "missing.csv");
+            WithDatabaseService(file, (service, storage, messages) =>
             {
-                ServiceExtensions.Services.Unregister(service);
-                ServiceExtensions.Services.Unregister(storage.As<IService>().Object);
-                ServiceExtensions.Services.Unregister(messages.As<IService>().Object);
-                ServiceExtensions.Settings.Remove(barcodes.As<ISettings>().Object);
-                ServiceExtensions.Settings.Remove(numbers.As<ISettings>().Object);
-                formerServices.Where(s => s != null).ToList().ForEach(ServiceExtensions.Register);
-                foreach (var settings in formerSettings.Where(s => s != null))
-                    ServiceExtensions.Settings.Add(settings);
-            }
+                Assert.Null(service.GetDatabase("codes"));
+                messages.Verify(m => m.PopupMessage(It.Is<string>(text => text.Contains(file)), null, null, null, MessageButtons.OK,
+                    It.IsAny<TubeContracts.Enums.InteractionWindowStatus>(), null, false));
+            });
         }
     }
 }
