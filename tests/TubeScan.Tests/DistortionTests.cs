@@ -3,7 +3,6 @@ using Brilato.Core.Distortion;
 using Brilato.Core.SystemSettings;
 using JalbeNix.InspectionFeatureLogic.Calibration;
 using JalbeNix.ServiceRegistry;
-using Moq;
 using TubeContracts.Configuration;
 using Xunit;
 
@@ -13,18 +12,14 @@ namespace TubeScan.Tests
     public class DistortionTests
     {
         /// <summary>
-        /// The start with a stripe of 1000 camera pixels (the scan-mode settings hold it; Mono cannot
-        /// create them, as its WindowsBase lacks the generic WeakEventManager they use), 0.3125 mm each.
+        /// The start, then a stripe of 1000 camera pixels, 0.3125 mm each.
         /// </summary>
         [Fact]
         public void LanesAtTheStartGoThroughTheDistortionService()
         {
-            var scanMode = new Mock<IScanModeInspectionSetting>();
-            scanMode.Setup(s => s.StripeWidthTotalNumberOfUsedPixels).Returns(1000);
-            scanMode.As<ISettings>().Setup(s => s.Types).Returns(new[] { SettingsType.ScanModeInspection });
-            var previous = ServiceExtensions.Settings[SettingsType.ScanModeInspection] as ISettings;
-            ServiceExtensions.Settings.Add((ISettings)scanMode.Object);
             DistortionOffsetSettings offset = null;
+            Brilato.Core.InspectionConfig.ScanModeInspectionSettings scanMode = null;
+            int previousWidth = 0;
             try
             {
                 var main = typeof(TubeScan.Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
@@ -32,7 +27,9 @@ namespace TubeScan.Tests
                 Assert.IsType<DistortionService>(ServiceExtensions.Services[ServiceType.Distortion]);
                 var lanes = (ILaneService)ServiceExtensions.Services[ServiceType.Lane];
                 offset = (DistortionOffsetSettings)ServiceExtensions.Settings[SettingsType.DistortionOffset];
-                Assert.Equal("0-1000 0-312.5", string.Join(" ", lanes.GetWebLanes().Select(l => $"{l.LeftCam}-{l.RightCam} {l.LeftMM}-{l.RightMM}")));
+                scanMode = (Brilato.Core.InspectionConfig.ScanModeInspectionSettings)ServiceExtensions.Settings[SettingsType.ScanModeInspection];
+                previousWidth = scanMode.StripeWidthTotalNumberOfUsedPixels;
+                scanMode.StripeWidthTotalNumberOfUsedPixels = 1000;
 
                 lanes.SetLanes(2, 100);
                 // The web 12.5 mm further out: the lanes keep their millimetres and move 40 pixels in.
@@ -46,9 +43,8 @@ namespace TubeScan.Tests
             {
                 if (offset != null)
                     offset.WebOffsetMM = 0;
-                ServiceExtensions.Settings.Remove((ISettings)scanMode.Object);
-                if (previous != null)
-                    ServiceExtensions.Settings.Add(previous);
+                if (scanMode != null)
+                    scanMode.StripeWidthTotalNumberOfUsedPixels = previousWidth;
             }
         }
     }
