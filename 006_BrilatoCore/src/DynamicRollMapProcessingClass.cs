@@ -348,12 +348,9 @@ namespace Brilato.Core
                     return;
                 }
 
-                var fullMatrix = defectFileR.CurrentEntry.DefectMatrix;
-
                 defectFileR.CurrentEntry.AsDefectMaskToByteBuffer(
-                    aBuffer: imageBuffers.DefectMaskImage, 
-                    showBlobColors: ZoneProcessingSystemSettings.ShowBlobsInZoneColorsAfterSelectionOfRollmapDefect,
-                    maskInverted: false);
+                    refBuffer: imageBuffers.DefectMaskImage, 
+                    showBlobsInZoneColorsAfterSelectionOfRollmapDefect: ZoneProcessingSystemSettings.ShowBlobsInZoneColorsAfterSelectionOfRollmapDefect);
 
                 if (RestoreDefectAreas)
                 {

@@ -6,11 +6,8 @@ using System.Runtime.InteropServices;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
 using Emgu.CV.Structure;
-using Brilato.Core.Classes.Defect;
-using Brilato.Core.ColorProcessing.Define;
-using Brilato.Core.DefectMachine;
 using Brilato.Core.ImageProcessing;
-using Brilato.Core.Native;
+using Native;
 using TubeContracts.Enums;
 using TubeContracts.Inspection;
 using TubeInterop;
@@ -94,8 +91,8 @@ namespace Brilato.Core
 
             // The buffer takes on the reference image's dimensions before anything is drawn into
             // it.
-            refBuffer.RowsInUse = aEntryData.AssociatedReferenceRowsInUse;
-            refBuffer.ColumnsInUse = aEntryData.AssociatedReferenceColumnsInUse;
+            refBuffer.RowsInUse = (int)aEntryData.AssociatedReferenceRowsInUse;
+            refBuffer.ColumnsInUse = (int)aEntryData.AssociatedReferenceColumnsInUse;
 
             // keepPixel lets several masks build up in one buffer. Without it the whole
             // allocation, Stride times Height, is cleared first.
@@ -104,7 +101,7 @@ namespace Brilato.Core
                 ZeroMemory(refBuffer.MemoryPtr, refBuffer.Stride * refBuffer.Height);
             }
 
-            uint blobNumbers = aEntryData.NumberOfStoredBlobs;
+            uint blobNumbers = (uint)aEntryData.NumberOfStoredBlobs;
 
             // Pinning keeps the blob array in place while pointer offsets into it go to native
             // reconstruction.
@@ -115,7 +112,7 @@ namespace Brilato.Core
                     // One blob object is reused for every index and re-parsed by
                     // SeekAndParseHeader, so its fields apply only to the current iteration.
                     DefectFileEntryBlob currentBlob = aEntryData.CurrentBlob;
-                    currentBlob.SeekAndParseHeader(i, (int)aEntryData.Version);
+                    currentBlob.SeekAndParseHeader(i);
                     Rectangle rect = currentBlob.Rect;
 
                     // Version 0 blobs store inclusive bounds, so width and height get one added.
@@ -147,8 +144,8 @@ namespace Brilato.Core
 
             // Unlike the mask path, this does not clear the buffer, so the rectangles are drawn
             // over whatever the buffer already holds.
-            refBuffer.RowsInUse = aEntryData.AssociatedReferenceRowsInUse;
-            refBuffer.ColumnsInUse = aEntryData.AssociatedReferenceColumnsInUse;
+            refBuffer.RowsInUse = (int)aEntryData.AssociatedReferenceRowsInUse;
+            refBuffer.ColumnsInUse = (int)aEntryData.AssociatedReferenceColumnsInUse;
 
 
             var visualize = new nqVisualDefectEnhancement();
@@ -223,16 +220,16 @@ namespace Brilato.Core
             if (refBuffer == null)
                 throw new System.ArgumentNullException("refBuffer");
 
-            uint blobNumbers = aEntryData.NumberOfStoredBlobs;
-            refBuffer.RowsInUse = aEntryData.AssociatedReferenceRowsInUse;
-            refBuffer.ColumnsInUse = aEntryData.AssociatedReferenceColumnsInUse;
+            uint blobNumbers = (uint)aEntryData.NumberOfStoredBlobs;
+            refBuffer.RowsInUse = (int)aEntryData.AssociatedReferenceRowsInUse;
+            refBuffer.ColumnsInUse = (int)aEntryData.AssociatedReferenceColumnsInUse;
 
             fixed (byte* pBlobData = aEntryData.BlobsData)
             {
                 for (uint i = 0; i < blobNumbers; i++)
                 {
                     DefectFileEntryBlob currentBlob = aEntryData.CurrentBlob;
-                    currentBlob.SeekAndParseHeader(i, (int)aEntryData.Version);
+                    currentBlob.SeekAndParseHeader(i);
 
                     // This uses the same version rule as the mask path: version 0 adds one to
                     // width and height, and later versions also pass the RLE size.

@@ -33,6 +33,11 @@ namespace TubeSystem
 
         public bool IsAlive => m_Thread?.IsAlive ?? false;
 
+        /// <summary>The name the factory gives its threads.</summary>
+        public string Name => m_Factory.ThreadName;
+
+        public ThreadState ThreadState => m_Thread?.ThreadState ?? ThreadState.Unstarted;
+
         public void Start()
         {
             m_Thread = m_Factory.CreateSystemThread(() =>

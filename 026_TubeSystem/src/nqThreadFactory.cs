@@ -19,6 +19,8 @@ namespace TubeSystem
         protected bool threadIsBackground = true;
         private int m_Sequence;
 
+        internal string ThreadName => threadName;
+
         /// <summary>A thread that runs the body and then the stop handler, both given its sequence number.</summary>
         public nqThread CreateThread(nqParametrizedThreadBody threadBody, nqThreadStop threadStop = null)
         {

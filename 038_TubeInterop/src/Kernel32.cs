@@ -63,5 +63,8 @@ namespace TubeInterop
             written = count;
             return true;
         }
+
+        /// <summary>The message of the last Win32 error of the calling thread.</summary>
+        public static string GetWinIoErrorMessage() => new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error()).Message;
     }
 }

@@ -36,6 +36,9 @@ namespace TubeResources
         /// <summary>"The roll cannot be reset while the rewinder is synchronized."</summary>
         public static string ROLL_RESET_FORBIDDEN => ResourceManager.GetString("ROLL_RESET_FORBIDDEN", Culture);
 
+        /// <summary>"The defect could not be read from the defect file."</summary>
+        public static string DEFECTFILE_READ_DEFECT_FAILED => ResourceManager.GetString("DEFECTFILE_READ_DEFECT_FAILED", Culture);
+
         /// <summary>"Pending"</summary>
         public static string ROLL_STATE_PENDING => ResourceManager.GetString("ROLL_STATE_PENDING", Culture);
 

@@ -95,7 +95,10 @@ namespace TubeContracts.Configuration
         TubeContracts.Enums.ZoneType ZoneType { get; }
     }
 
-    public interface IZoneProcessingSystemSettings { }
+    public interface IZoneProcessingSystemSettings
+    {
+        bool ShowBlobsInZoneColorsAfterSelectionOfRollmapDefect { get; }
+    }
 
     public interface IDefectQueueSystemSettings { }
 
@@ -104,6 +107,7 @@ namespace TubeContracts.Configuration
         /// <summary>1: the live view shows one repeat a second.</summary>
         int NumberOfRepeatsToShowInLiveView { get; }
         bool ShowLiveAverageImage { get; }
+        AutoZoomMode AutoZoomMode { get; }
     }
 
     public interface IDefectQueueSettings

@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
 using TubeContracts.Inspection;
@@ -12,7 +13,7 @@ namespace TubeRecorder.DefectFile
     public class DefectFileEntryData
     {
         /// <summary>The fixed part of an entry in the file, in bytes (see Write).</summary>
-        public const int InfoSize = 2 + 8 + 8 + 4 + 4 + 4 + 2 + 4 + 4 + 4 + 4 + 4 + 4;
+        public const int InfoSize = 2 + 8 + 8 + 4 + 4 + 4 + 8 + 2 + 4 + 4 + 4 + 4 + 4 + 4;
 
         public nqDefectFileEntryType EntryType { get; set; }
 
@@ -28,6 +29,9 @@ namespace TubeRecorder.DefectFile
         public int RegX { get; set; }
 
         public int RegY { get; set; }
+
+        /// <summary>The registration quality of the repeat (its precision, +2 if X, +4 if Y was not registered).</summary>
+        public double RegQuality { get; set; }
 
         public InspectionDefectType InspectionDefectType { get; set; }
 
@@ -52,6 +56,22 @@ namespace TubeRecorder.DefectFile
 
         private DefectFileEntryBlob m_CurrentBlob;
 
+        /// <summary>The bounds of all blob records of the entry; null if it has none.</summary>
+        public Rectangle? AllBlobsBounds
+        {
+            get
+            {
+                Rectangle? bounds = null;
+                var blob = new DefectFileEntryBlob(this);
+                for (uint i = 0; i < NumberOfStoredBlobs; i++)
+                {
+                    blob.SeekAndParseHeader(i);
+                    bounds = bounds.HasValue ? Rectangle.Union(bounds.Value, blob.Rect) : blob.Rect;
+                }
+                return bounds;
+            }
+        }
+
         internal void Write(BinaryWriter writer)
         {
             writer.Write((ushort)EntryType);
@@ -60,6 +80,7 @@ namespace TubeRecorder.DefectFile
             writer.Write(NotInspectedRepeats);
             writer.Write(RegX);
             writer.Write(RegY);
+            writer.Write(RegQuality);
             writer.Write((short)InspectionDefectType);
             writer.Write(AssociatedReferenceColumnsInUse);
             writer.Write(AssociatedReferenceRowsInUse);
@@ -83,6 +104,7 @@ namespace TubeRecorder.DefectFile
                 NotInspectedRepeats = reader.ReadInt32(),
                 RegX = reader.ReadInt32(),
                 RegY = reader.ReadInt32(),
+                RegQuality = reader.ReadDouble(),
                 InspectionDefectType = (InspectionDefectType)reader.ReadInt16(),
                 AssociatedReferenceColumnsInUse = reader.ReadUInt32(),
                 AssociatedReferenceRowsInUse = reader.ReadUInt32(),

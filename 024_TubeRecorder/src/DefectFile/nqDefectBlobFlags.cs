@@ -48,5 +48,10 @@ namespace TubeRecorder.DefectFile
         Bit04 = dbfInForeground,
         Bit12 = 0x1000,
         Bit13 = 0x2000,
+
+        // The zone colours of the selected roll-map defect name the lists by sphere: the far
+        // (background) list is the outer sphere, the near (foreground) list the inner one.
+        OUTER_SPHERE = dbfInBackground,
+        INNER_SPHERE = dbfInForeground,
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using Native;
 
 namespace TubeRecorder.DefectFile
 {
@@ -144,6 +145,70 @@ namespace TubeRecorder.DefectFile
                         m_Stream.Position = writePosition;
                 }
             }
+        }
+
+        /// <summary>The first reference entry into CurrentEntry; false if there is none.</summary>
+        public bool ReadFirstReference() => ReadEntry(entry => entry.IsReference, false);
+
+        /// <summary>The last reference entry written so far into CurrentEntry; false if there is none.</summary>
+        public bool ReadLastReference() => ReadEntry(entry => entry.IsReference, true);
+
+        /// <summary>
+        /// The reference the defect entry of the repeat was recorded against (the last reference
+        /// entry before it) into CurrentEntry; false if there is no such defect entry or no
+        /// reference before it.
+        /// </summary>
+        public bool ReadReferenceEntry(int aDefectEntryIndex)
+        {
+            DefectFileEntryData reference = null;
+            Rewind();
+            while (ReadHeadersAndNext())
+            {
+                if (CurrentEntry.IsReference)
+                {
+                    reference = CurrentEntry;
+                }
+                else if (CurrentEntry.CurrentRepeatNumber == (ulong)aDefectEntryIndex)
+                {
+                    CurrentEntry = reference;
+                    return reference != null;
+                }
+            }
+            CurrentEntry = null;
+            return false;
+        }
+
+        /// <summary>
+        /// The defect entry of the repeat (the index the roll map gives a defect) into
+        /// CurrentEntry, its defect pixels onto the image (which holds its reference), and its
+        /// defect areas; false if the file has no defect entry of the repeat.
+        /// </summary>
+        public bool ReadDefectEntry(int aDefectEntryIndex, ExclusiveNativeBuffer aDefectImage, out DefectAreaHeader[] aDefectAreas)
+        {
+            aDefectAreas = Array.Empty<DefectAreaHeader>();
+            if (!ReadEntry(entry => !entry.IsReference && entry.CurrentRepeatNumber == (ulong)aDefectEntryIndex, false))
+                return false;
+            aDefectAreas = CurrentEntry.DefectAreas;
+            Brilato.Core.nqExclusiveNativeBufferFileExtension.AsDefectImageToBuffer(CurrentEntry, aDefectImage);
+            return true;
+        }
+
+        /// <summary>Walks the entries from the start; CurrentEntry is the first (or last) that matches.</summary>
+        private bool ReadEntry(Func<DefectFileEntryData, bool> match, bool last)
+        {
+            DefectFileEntryData found = null;
+            Rewind();
+            while (ReadHeadersAndNext())
+            {
+                if (match(CurrentEntry))
+                {
+                    found = CurrentEntry;
+                    if (!last)
+                        break;
+                }
+            }
+            CurrentEntry = found;
+            return found != null;
         }
 
         /// <summary>Appends the entry and counts it in the header.</summary>
