@@ -78,7 +78,9 @@ namespace TubeScan.Tests
 
                 Assert.Equal(area.Rect, Assert.Single(areas).Rect);
                 Assert.Equal(new System.Drawing.Rectangle(1, 1, 3, 2), file.CurrentEntry.AllBlobsBounds);
-                Assert.Equal((columns, rows), (referenceImage.ColumnsInUse, referenceImage.RowsInUse));
+                // the defect entry is shown in the frame of its reference
+                foreach (var image in new[] { referenceImage, defectImage, mask })
+                    Assert.Equal((columns, rows), (image.ColumnsInUse, image.RowsInUse));
                 for (int y = 0; y < rows; y++)
                 {
                     for (int x = 0; x < columns; x++)

@@ -160,7 +160,41 @@ namespace TubeRecorder.DefectFile
         /// </summary>
         public bool ReadReferenceEntry(int aDefectEntryIndex)
         {
-            DefectFileEntryData reference = null;
+            FindDefectEntry(aDefectEntryIndex, out _, out var reference);
+            CurrentEntry = reference;
+            return reference != null;
+        }
+
+        /// <summary>
+        /// The defect entry of the repeat (the index the roll map gives a defect) into
+        /// CurrentEntry, its defect pixels onto the image (which holds its reference), and its
+        /// defect areas; false if the file has no defect entry of the repeat. The entry is shown
+        /// in the frame of its reference: it takes the reference's size.
+        /// </summary>
+        public bool ReadDefectEntry(int aDefectEntryIndex, ExclusiveNativeBuffer aDefectImage, out DefectAreaHeader[] aDefectAreas)
+        {
+            aDefectAreas = Array.Empty<DefectAreaHeader>();
+            FindDefectEntry(aDefectEntryIndex, out var defect, out var reference);
+            CurrentEntry = defect;
+            if (defect == null)
+                return false;
+            if (reference != null)
+            {
+                defect.AssociatedReferenceColumnsInUse = reference.AssociatedReferenceColumnsInUse;
+                defect.AssociatedReferenceRowsInUse = reference.AssociatedReferenceRowsInUse;
+            }
+            aDefectAreas = defect.DefectAreas;
+            Brilato.Core.nqExclusiveNativeBufferFileExtension.AsDefectImageToBuffer(defect, aDefectImage);
+            return true;
+        }
+
+        /// <summary>
+        /// Walks the entries from the start up to the defect entry of the repeat; the reference
+        /// is the last reference entry before it. Both null if the repeat has no defect entry.
+        /// </summary>
+        private void FindDefectEntry(int aDefectEntryIndex, out DefectFileEntryData defect, out DefectFileEntryData reference)
+        {
+            defect = reference = null;
             Rewind();
             while (ReadHeadersAndNext())
             {
@@ -170,27 +204,11 @@ namespace TubeRecorder.DefectFile
                 }
                 else if (CurrentEntry.CurrentRepeatNumber == (ulong)aDefectEntryIndex)
                 {
-                    CurrentEntry = reference;
-                    return reference != null;
+                    defect = CurrentEntry;
+                    return;
                 }
             }
-            CurrentEntry = null;
-            return false;
-        }
-
-        /// <summary>
-        /// The defect entry of the repeat (the index the roll map gives a defect) into
-        /// CurrentEntry, its defect pixels onto the image (which holds its reference), and its
-        /// defect areas; false if the file has no defect entry of the repeat.
-        /// </summary>
-        public bool ReadDefectEntry(int aDefectEntryIndex, ExclusiveNativeBuffer aDefectImage, out DefectAreaHeader[] aDefectAreas)
-        {
-            aDefectAreas = Array.Empty<DefectAreaHeader>();
-            if (!ReadEntry(entry => !entry.IsReference && entry.CurrentRepeatNumber == (ulong)aDefectEntryIndex, false))
-                return false;
-            aDefectAreas = CurrentEntry.DefectAreas;
-            Brilato.Core.nqExclusiveNativeBufferFileExtension.AsDefectImageToBuffer(CurrentEntry, aDefectImage);
-            return true;
+            reference = null;
         }
 
         /// <summary>Walks the entries from the start; CurrentEntry is the first (or last) that matches.</summary>
