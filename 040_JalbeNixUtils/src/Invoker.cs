@@ -23,6 +23,15 @@ namespace JalbeNix.Utils
         }
     }
 
+    public sealed class Invoker : InvokerBase
+    {
+        private Invoker(Action handler) : base(handler) { }
+
+        public static explicit operator Invoker(Action handler) => new Invoker(handler);
+
+        public static implicit operator Action(Invoker invoker) => invoker.As<Action>();
+    }
+
     public sealed class Invoker<T> : InvokerBase
     {
         private Invoker(Action<T> handler) : base(handler) { }

@@ -632,7 +632,7 @@ namespace TubeScan
 
         private void AttachServiceUIHandler()
         {
-            (Services[ServiceType.Distortion] as DistortionUIService).NewCalibrationImageRequested += (Invoker)new Action(() =>
+            (Services[ServiceType.DistortionUI] as IDistortionUIService).NewCalibrationImageRequested += (Invoker)new Action(() =>
             {
                 GrabNewReferenceImage();
             });
