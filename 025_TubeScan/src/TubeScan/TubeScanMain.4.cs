@@ -146,8 +146,43 @@ namespace TubeScan
             HandleCameraErrorStatusVisibility();
             OnRepeatLengthChanged();
             AttachServiceUIHandler();
+            StartDataProcessing();
             m_featureControl.OnAfterMainWindowShown();
             GuiUpdateTimer.Start();
+        }
+
+        /// <summary>The blob filter the repeats are inspected with; a ReinitBlobFilterTask renews it.</summary>
+        private TubeSpeedAlgorithms.nqBlobFilter m_BlobFilter = new TubeSpeedAlgorithms.nqBlobFilter();
+
+        /// <summary>
+        /// Starts the consumer of the sequential tasks: repeats cut from the striped ring buffer go
+        /// through ProcessStripedBitmapRingBufferSnapshot, the other tasks through HandleSequentialTask.
+        /// </summary>
+        private void StartDataProcessing()
+        {
+            DataProcessing.StartDataProcessingThread(
+                (repeatCounterTotal, processedLines, nextLine) => ProcessStripedBitmapRingBufferSnapshot(repeatCounterTotal, processedLines, nextLine, m_BlobFilter),
+                HandleSequentialTask,
+                m_CameraSettings.DataProcessingThreadPriority);
+        }
+
+        private void HandleSequentialTask(SequentialTask task)
+        {
+            switch (task)
+            {
+                case SpecialFromDefectQueueTask defectQueueTask:
+                    HandleDefectQueueImage(defectQueueTask);
+                    break;
+                case ShowDefectImageTask showDefectImageTask:
+                    ShowRollmapDefectImage(showDefectImageTask);
+                    break;
+                case ReinitBlobFilterTask _:
+                    m_BlobFilter = new TubeSpeedAlgorithms.nqBlobFilter();
+                    break;
+                default:
+                    log.Debug("Task {0} not handled by the window.", task);
+                    break;
+            }
         }
 
         private void TubeScanMain_Layout(object sender, LayoutEventArgs e)
@@ -310,6 +345,23 @@ namespace TubeScan
         #endregion
 
         #region dynamic roll map and recording
+
+        /// <summary>
+        /// The image thread of the dynamic roll map: it reads the current roll's defect file and
+        /// draws the selected entries into the rewinder image buffers.
+        /// </summary>
+        private void CreateAndStartDynamicRollMapProcessingThread()
+        {
+            StopDynamicRollMapProcessingThread();
+            var roll = m_OrderService.CurrentRollTicket;
+            var defectFile = new TubeRecorder.DefectFile.nqDefectFile(roll.AbsoluteDirectory, TubeRecorder.DefectFileService.DefectFileName);
+            if (tsMemory.Instance.mRewinderBuffers == null)
+            {
+                tsMemory.Instance.CreateRewinderImageBuffers();
+            }
+            dynamicRollMapProcessingClassObject = new nqDynamicRollMapProcessingClass(tsMemory.Instance.mRewinderBuffers,
+                roll.RepeatConfig, defectFile, m_DefectFileService.DefectsData);
+        }
 
         private void StopDynamicRollMapProcessingThread()
         {

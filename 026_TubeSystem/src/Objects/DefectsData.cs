@@ -13,7 +13,7 @@ namespace TubeSystem.Objects
     /// the web waste, the bookmarks and the operator's workflow data, with the live position and the
     /// machine counters. Stored in binary form as type 1 (see nqRegisterKnownBinaryTubeScanTypes).
     /// </summary>
-    public class DefectsData : IDefectsData, IBinaryAccess
+    public class DefectsData : IDefectsData, IBinaryAccess, IDefectsInfo
     {
         /// <summary>The least time between two live updates of a roll map; the roll map settings set it.</summary>
         public static int MinimumLiveUpdateIntervalInMilliseconds { get; set; } = 200;
@@ -45,6 +45,21 @@ namespace TubeSystem.Objects
         public double Maximum { get; set; }
 
         public nqListLaneDisabled[] LaneOffOn { get; private set; }
+
+        /// <summary>A bit per lane that was switched off at the repeat (inside one of its off ranges).</summary>
+        public uint GetDisabledLanesMask(int repeat, int laneCount)
+        {
+            uint mask = 0;
+            lock (m_Lock)
+            {
+                for (int lane = 0; lane < Math.Min(Math.Min(laneCount, Lanes), 32); lane++)
+                {
+                    if (LaneOffOn[lane].Any(r => r.Start <= repeat && repeat < r.Stop))
+                        mask |= 1u << lane;
+                }
+            }
+            return mask;
+        }
         public nqListLaneError[] Defects { get; private set; }
         public nqListLaneError[] TrackEvents { get; private set; }
         public nqListLaneWaste[] LaneWaste { get; private set; }
