@@ -9,9 +9,16 @@ namespace JalbeNix.ServiceRegistry
 	public static class ISerializableSettingExtensions
 	{
 
+		/// <summary>
+		/// Once the settings service is up, it takes the setting (loads its stored values and
+		/// announces it); before that the setting goes straight into the registry.
+		/// </summary>
 		public static void Register( this ISettings me )
 		{
-			ServiceExtensions.Settings.Add( me );
+			if ( ServiceExtensions.Services[ServiceType.Settings] is ISettingsService { Initialized: true } settingsService )
+				settingsService.Add( me );
+			else
+				ServiceExtensions.Settings.Add( me );
 		}
 
 		public static void UnRegister( this ISettings me )

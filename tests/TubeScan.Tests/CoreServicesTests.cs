@@ -70,6 +70,7 @@ namespace TubeScan.Tests
             }
             finally
             {
+                SettingsIsolation.LeaveNoSettingsService();
                 others.ForEach(o => o.Register());
                 Directory.Delete(dir, true);
             }

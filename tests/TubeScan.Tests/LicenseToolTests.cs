@@ -145,6 +145,7 @@ namespace TubeScan.Tests
             }
             finally
             {
+                SettingsIsolation.LeaveNoSettingsService();
                 File.Delete(lic);
             }
         }

@@ -24,5 +24,17 @@ namespace TubeScan.Tests
                 ServiceExtensions.Settings.Remove(settings);
             m_Others.ForEach(ServiceExtensions.Settings.Add);
         }
+
+        /// <summary>
+        /// Takes the storage and settings services a test (or the start) registered out again: with them,
+        /// the settings later tests register would go through that settings service, which keeps a
+        /// setting already registered under the same type.
+        /// </summary>
+        internal static void LeaveNoSettingsService()
+        {
+            var services = ServiceExtensions.Services;
+            services.Unregister((IService)services[ServiceType.Settings]);
+            services.Unregister((IService)services[ServiceType.Storage]);
+        }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using Brilato.Core;
 using Brilato.Core.Services;
 using JalbeNix.ServiceRegistry;
@@ -145,7 +146,49 @@ namespace TubeScan.Tests
             finally
             {
                 Array.ForEach(parts, p => p.UnRegister());
+                SettingsIsolation.LeaveNoSettingsService();
             }
         }
-    }
+    
+        [Fact]
+        public void AChangedSettingSavedIsReadBackWhenTheProgramStartsAgain()
+        {
+            using var isolation = new SettingsIsolation();
+            var main = typeof(TubeScan.Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            string config = AuxiliaryFunctions.IO.Directories.PathConfig;
+            // The settings folder as it was: the runs below write into it.
+            var before = Directory.Exists(config) ? Directory.GetFiles(config, "*", SearchOption.AllDirectories).ToDictionary(f => f, System.IO.File.ReadAllBytes) : new Dictionary<string, byte[]>();
+            if (Directory.Exists(config)) Directory.Delete(config, true);
+            try
+            {
+                Assert.Equal(0, main.Invoke(null, new object[] { new[] { "/NoSplash" } }));
+                Assert.True(Directory.Exists(config));
+                var userIO = (TubeContracts.Configuration.IUserIOSettings)ServiceExtensions.Settings[SettingsType.UserIO];
+                Assert.True(userIO.Metric);
+                userIO.Metric = false;
+                // The system settings only: the job's lane settings saved with no lanes are not
+                // read back here, as their fallback needs the distortion service, which no part
+                // holds yet.
+                var storage = (StorageService)ServiceExtensions.Services[ServiceType.Storage];
+                storage.FireSystemSave(storage.SystemStorage);
+
+                // Started again: the settings are made anew.
+                ServiceExtensions.Settings.All.ToList().ForEach(ServiceExtensions.Settings.Remove);
+                Assert.Equal(0, main.Invoke(null, new object[] { new[] { "/NoSplash" } }));
+                var reloaded = (TubeContracts.Configuration.IUserIOSettings)ServiceExtensions.Settings[SettingsType.UserIO];
+                Assert.NotSame(userIO, reloaded);
+                Assert.False(reloaded.Metric);
+            }
+            finally
+            {
+                SettingsIsolation.LeaveNoSettingsService();
+                Directory.Delete(config, true);
+                foreach (var file in before)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(file.Key));
+                    System.IO.File.WriteAllBytes(file.Key, file.Value);
+                }
+            }
+        }
+}
 }

@@ -10,6 +10,7 @@ namespace TubeScan.Tests
             var main = typeof(TubeScan.Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
             Assert.Equal(0, main.Invoke(null, new object[] { new[] { "/NoSplash" } }));
             Assert.IsType<JalbeNix.WaitScreen.WaitScreenService>(JalbeNix.ServiceRegistry.ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.WaitScreens]);
+            SettingsIsolation.LeaveNoSettingsService();
         }
     }
 }

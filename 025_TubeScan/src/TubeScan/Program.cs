@@ -60,6 +60,14 @@ namespace TubeScan
         /// </summary>
         private static void CreateServices()
         {
+            // Storage and settings come first: each setting registered from here on is loaded from
+            // the system and job folders as it registers.
+            // The settings folder must exist: a storage whose folder is missing falls back to the
+            // program's folder.
+            System.IO.Directory.CreateDirectory(AuxiliaryFunctions.IO.Directories.PathConfig);
+            var storageService = new Brilato.Core.Services.StorageService();
+            storageService.Initialize();
+            new Brilato.Core.Services.SettingsService().Initialize();
             // The splash comes first, so it shows while the rest starts (/NoSplash: none).
             new JalbeNix.WaitScreen.WaitScreenService("TubeScan");
             new PerformanceMonitoring.PerformanceMonitoringSettings().Register();
@@ -74,8 +82,6 @@ namespace TubeScan
             new NullISnapshotLaneService();
             new NullRollTicketSourceInfoService();
             new JalbeNix.CameraLogic.NullCameraInfoService();
-            // Loads and saves the registered settings when the storage service raises its events.
-            new Brilato.Core.Services.SettingsService();
             Brilato.Core.CoreSettings.RegisterAll();
             new Brilato.Core.Services.UserIOConversion();
             new Brilato.Core.Services.Lanes.MeasuredLanesService();
@@ -125,6 +131,8 @@ namespace TubeScan
             {
                 log.Info("No WPF here, so no camera status window: {0}", e.Message);
             }
+            // The system and the default job settings, before the other services initialize.
+            storageService.Load();
         }
 
         /// <summary>
