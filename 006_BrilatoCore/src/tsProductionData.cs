@@ -584,6 +584,9 @@ public class tsProductionData : IDisposable
     private static IStorageService StorageService => ServiceRegistry.Services[ServiceType.StorageService] as IStorageService;
     private static IOrderService s_OrderService => ServiceRegistry.Services[ServiceType.OrderService] as IOrderService;
 
+    /// <summary>The ticket of the roll in production (the order service's).</summary>
+    public IRollTicket CurrentRollTicket => s_OrderService?.CurrentRollTicket;
+
     public bool StripeLEDCodeDontShowAgain => stripeLEDCodeDontShowAgain;
 
     public void StripeLEDCodeDontShowMessageAgainToggle(bool aValue)
@@ -612,6 +615,12 @@ public class tsProductionData : IDisposable
     public bool[] UseWhiteBalanceShadowBuffer;
     public bool PCShutdownAllowed;
     public bool GotoOSOnExit;
+    /// <summary>The capture mode (a CaptureState value; 0: normal inspection).</summary>
+    public int CaptureOnly;
+    /// <summary>The program is closed through its exit button (not by Windows).</summary>
+    public bool ExitFromButton;
+    /// <summary>1: the live view shows one repeat a second.</summary>
+    public int NumberOfRepeatsToShowInLiveView = 1;
     public bool DebugFillLiveImageWithColor;
     public bool CameraAcquisitionEnabled;
     public byte I2C_IO;

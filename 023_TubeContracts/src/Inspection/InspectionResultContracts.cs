@@ -3,7 +3,9 @@ using System.Drawing;
 namespace TubeContracts.Inspection
 {
     /// <summary>
-    /// Result of one inspected repeat; InspectionResult is its base class.
+    /// Base of the results the inspections give per zone (barcode, delta E, OCR); the feature
+    /// results narrow its defect code. The result of a whole repeat is
+    /// JalbeNix.ServiceRegistry.IInspectionResult.
     /// </summary>
     public interface IInspectionResult
     {
@@ -11,17 +13,6 @@ namespace TubeContracts.Inspection
         bool HasError { get; }
         bool IsEmpty { get; }
         InspectionDefectType DefectType { get; }
-        /// <summary>The repeat this result belongs to.</summary>
-        IRegisteredRepeat RegisteredRepeat { get; }
-        /// <summary>The blobs found, as written into the blob ring buffer.</summary>
-        IDefectStreamInfo BlobData { get; }
-        Features.IFeatureInspectionResults Features { get; }
-        ILaneDefectSizeClassification DefectSizes { get; }
-        ILaneImageDefectMatrix DefectMatrix { get; }
-        /// <summary>Per-lane waste states.</summary>
-        Enums.WasteState[] WasteStates { get; }
-        Enums.WasteState WebWasteState { get; }
-        void WaitForAsyncOperationsToBeFinsished();
     }
 
     /// <summary>
@@ -64,6 +55,8 @@ namespace TubeContracts.Inspection
         public Rectangle Rect { get; set; }
         public InspectionDefectType DefectType { get; set; }
         public uint SubType { get; set; }
+        /// <summary>The lanes and images of the repeat the rectangle lies in.</summary>
+        public LaneImageMask LaneImageMask { get; set; }
     }
 
     /// <summary>
@@ -88,6 +81,43 @@ namespace TubeContracts.Inspection.Features
     /// </summary>
     public interface IFeatureInspectionResults
     {
+        IMeasurementResults Measurement { get; }
+        IOCRInspectionResults OCR { get; }
+        IBarcodeInspectionResults Barcode { get; }
+        IDeltaEInspectionResults DeltaE { get; }
+        /// <summary>The defect types of the features that gave results.</summary>
+        InspectionDefectType DefectTypes { get; }
+        /// <summary>The defect-file areas (DefectAreaHeaderV3) of the defective zones.</summary>
+        System.Collections.IEnumerable DefectAreas { get; }
         void SetZoneResults<T>(object result, int zoneCount, FlagedMasks<T> defectMask) where T : System.Enum;
+    }
+
+    /// <summary>
+    /// The zone results of one feature with the lanes and images they found defective.
+    /// </summary>
+    public interface IFeatureInspectionResultBase<T> where T : System.Enum
+    {
+        FlagedMasks<T> DefectMask { get; set; }
+        int ActiveZones { get; set; }
+    }
+
+    public interface IDeltaEInspectionResults : IFeatureInspectionResultBase<Enums.DeltaEDefectType>
+    {
+        IDeltaEInspectionResult[] Results { get; set; }
+    }
+
+    public interface IBarcodeInspectionResults : IFeatureInspectionResultBase<Enums.BarcodeDetectionErrorId>
+    {
+        IBarcodeInspectionResult[] Results { get; set; }
+    }
+
+    public interface IOCRInspectionResults : IFeatureInspectionResultBase<Enums.NumberRecognitionErrorId>
+    {
+        INumberRecognitionResult[] Results { get; set; }
+    }
+
+    public interface IMeasurementResults : IFeatureInspectionResultBase<Enums.MeasurementFailure>
+    {
+        IMeasurementResult[] Results { get; set; }
     }
 }

@@ -88,17 +88,27 @@ namespace TubeScan
             new Brilato.Core.WasteRemovalDetection();
             // Line counts, line lag and machine speed of the acquisition.
             new Brilato.Core.StatisticsService();
+            // The remote-control API the hot-folder plug-in drives; it runs its lane, repeat and counter
+            // changes on this (the main) thread's dispatcher.
+            new Brilato.Core.Services.QLinkConnect.QLinkConnectService();
+            // The variable-data databases of the barcode and number zones, and the placeholders of file names.
+            new Brilato.Core.VDPValidation.VDPDatabaseService();
+            new Brilato.Core.ReplacementService();
             // The roll map follows the roll the storage service loads; orders come from the orders folder.
             new TubeRecorder.DefectFileService();
             new TubeRecorder.BookmarksService();
             new TubeSystem.Workflow.OrderManagementService();
             new JalbeNix.QLink.NextRollTicketService();
+            // The press's orders and roll tickets (production queues, recovery at start).
+            new JalbeNix.QLink.OrderService();
             new JalbeNix.QLink.RollTicketService();
             new JalbeNix.RollMap.Settings.AutoWasteSettings().Register();
             new JalbeNix.QLink.Settings.RollManagementSettings().Register();
             // The repeat counters of the roll; the production state (make-ready / in production), as far as the licence allows it.
             new Brilato.Core.Services.RollCounterService();
             new JalbeNix.QLink.Services.ProductionState.ProductionStateService();
+            // Signs rolls for their licensed use and exports roll folders.
+            new JalbeNix.QLink.Services.QLinkRollService();
             new CameraStatusSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
@@ -112,11 +122,33 @@ namespace TubeScan
             new JalbeNix.Signaling.Settings.SignalQueueSettings();
             new JalbeNix.Signaling.IO.SignalOutputContext();
             new JalbeNix.Signaling.Settings.SignalConfigurator();
+            // The rewinder's stop signals, built from the roll map when the rewinder has synchronized.
+            new JalbeNix.QLink.Services.QLinkSignalService();
+            // Camera pixels <-> millimetres (uncalibrated: linear) and the screen width of the lane view,
+            // which the lanes convert through; the status line the lane moves write to (the 006 popup
+            // message service, until the window's status message service takes its place).
+            new Brilato.Core.Distortion.DistortionService();
+            new UserControlScaleService();
+            new Brilato.Core.Services.PopupMessageService();
             // Lanes: their settings, the lane service and the snapshot the inspection reads; the Delta-E zones.
-            new JalbeNix.Lanes.LaneDividerSettings().Register();
+            var laneDividerSettings = new JalbeNix.Lanes.LaneDividerSettings();
+            laneDividerSettings.Register();
+            // Before the lane service initializes: it builds its lanes from these settings.
+            laneDividerSettings.Initialize();
             new JalbeNix.Lanes.LaneService();
             new JalbeNix.Lanes.SnapshotLaneService();
             new JalbeNix.DeltaE.Configuration.DeltaEZoneSettings().Register();
+            // The text and texture inspection zones' settings, which their controls read.
+            new JalbeNix.InspectionFeatureLogic.Configuration.TextInspectionSettings().Register();
+            new JalbeNix.InspectionFeatureLogic.Configuration.TextureInspectionSettings().Register();
+            new JalbeNix.DeltaE.Configuration.DeltaESettings().Register();
+            new JalbeNix.DeltaE.DeltaEService();
+            new Brilato.Core.BarcodeSettings().Register();
+            new Brilato.Core.BarcodeZoneSettings().Register();
+            new Brilato.Core.BarcodeService();
+            new JalbeNix.NumberRecognition.NumberRecognitionSettings().Register();
+            new JalbeNix.NumberRecognition.NumberRecognitionZoneSettings().Register();
+            new JalbeNix.NumberRecognition.NumberRecognitionService();
             // The defect queue; its window is made where it is first shown.
             new JalbeNix.DefectQueue.DefectQueueService();
             // Telnet command "defect add|clear": test defects painted into the repeats.
@@ -162,6 +194,8 @@ namespace TubeScan
             new JalbeNix.QLink.Services.ProductionState.QLinkProductionService();
             // The QLink editor's settings with its roll-ticket source list (WPF view models).
             new JalbeNix.QLink.Settings.QLinkEditorSettings(true).Register();
+            // Renames the roll or names the next one from the operator's roll-info input.
+            new JalbeNix.QLink.Services.QLinkRollManagementService();
         }
 
         /// <summary>

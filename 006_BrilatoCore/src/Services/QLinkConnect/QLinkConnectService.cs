@@ -7,7 +7,6 @@ using System.Security;
 using TubeContracts.Configuration;
 using TubeContracts.Infrastructure;
 using TubeContracts.IO;
-using TubeContracts.Production;
 using TubeContracts.QLink;
 using System.Windows.Threading;
 using TubeResources;
@@ -45,7 +44,7 @@ namespace Brilato.Core.Services.QLinkConnect
         private TubeSystem.Workflow.IOrderService m_OrderService;
         private IQLinkSettings m_QLinkConfig;
         private IStorageService m_StorageService;
-        private TubeSystem.Workflow.INextRollService m_NextRollService;
+        private INextRollService m_NextRollService;
 
         public void Initialize()
         {
@@ -62,7 +61,7 @@ namespace Brilato.Core.Services.QLinkConnect
             m_QLinkConfig = Settings[SettingsType.Qlink] as IQLinkSettings;
             m_StorageService = ServiceExtensions.Services[ServiceType.Storage] as IStorageService;
             m_ReferenceImageService = ServiceExtensions.Services[ServiceType.ReferenceImageService] as IReferenceImageService;
-            m_NextRollService = ServiceExtensions.Services[ServiceType.NextRollService] as TubeSystem.Workflow.INextRollService;
+            m_NextRollService = ServiceExtensions.Services[ServiceType.NextRollService] as INextRollService;
 
             // The service counts as initialized only when every dependency is present. If any is
             // missing, m_initialized stays false.
@@ -398,7 +397,7 @@ namespace Brilato.Core.Services.QLinkConnect
             var rollSettings = Settings[SettingsType.Roll] as IRollSettings;
             // Invoke blocks until the settings are written on the UI thread. The response then
             // echoes the values the settings actually hold.
-            m_MainDispatcher.Invoke(
+            InvokeOnMain(
                 () =>
                 {
                     rollSettings.PhysicalRepeatHeight_mm = request.RepeatHeight;
@@ -416,7 +415,7 @@ namespace Brilato.Core.Services.QLinkConnect
             // The lanes are set and read back in one dispatcher call. The offset returned is the
             // left edge of the first web lane, and the widths are those the lane service reports
             // after the change.
-            m_MainDispatcher.Invoke(
+            InvokeOnMain(
                 () =>
                 {
                     laneService.SetLanes(request.LaneOffset, request.Lanes);
@@ -435,7 +434,7 @@ namespace Brilato.Core.Services.QLinkConnect
             // reset is zero.
             var oldCount = counter.RepeatCount;
             var newCount = 0;
-            m_MainDispatcher.Invoke(
+            InvokeOnMain(
                 () =>
                 {
                     // Both flags are passed as false. Their meaning is set by the subscriber of
@@ -445,6 +444,19 @@ namespace Brilato.Core.Services.QLinkConnect
                 });
             var response = new CounterResetResponse { OldRepeatCount = oldCount, NewRepeatCount = newCount, Success = newCount == 0 };
             return response;
+        }
+
+        /// <summary>
+        /// Runs the work on the main dispatcher and waits for it. On the dispatcher's own thread it
+        /// runs at once, as Dispatcher.Invoke(Action) (Send priority) does there; Mono's Dispatcher
+        /// has no Invoke(Action) and never returns from its other Invoke forms.
+        /// </summary>
+        private void InvokeOnMain(Action work)
+        {
+            if (m_MainDispatcher.CheckAccess())
+                work();
+            else
+                m_MainDispatcher.Invoke(DispatcherPriority.Send, work);
         }
 
         public JobLoadResponse LoadJob(JobLoadRequest request)
@@ -459,7 +471,7 @@ namespace Brilato.Core.Services.QLinkConnect
         public event Func<string, string, bool> LoadRollRequest;
         public event Action<string> LoadTemplateRequest = e => { };
         public event Action SpliceRequest = () => { };
-        public event Action<bool, bool> ResetRoll = (a,b) => { };
+        public event Func<bool, bool, bool> ResetRoll = (a, b) => true;
 
         static Logger logger = LogManager.GetCurrentClassLogger();
     }
