@@ -41,6 +41,7 @@ namespace TubeScan.Tests
             }
             finally
             {
+                SettingsIsolation.LeaveNoSettingsService();
                 if (offset != null)
                     offset.WebOffsetMM = 0;
                 if (scanMode != null)

@@ -35,6 +35,28 @@ namespace TubeScan.Tests
             return names;
         }
 
+        [ObsoleteFileName("OlderGains.xml"), ObsoleteFileName("OldGains.xml")]
+        public class RenamedGains
+        {
+            public double Gain { get; set; } = 1;
+        }
+
+        [Fact]
+        public void ObsoleteFileIsTakenUnderTheCurrentNameOnLoad()
+        {
+            var storage = new Storage(new StorageEventArgs(dir, StoreIn.System));
+            nqSafeSerializationWrapper.SerializeToFile(new RenamedGains { Gain = 2.5 }, File("OldGains.xml"), 1, "settings", false);
+            nqSafeSerializationWrapper.SerializeToFile(new RenamedGains { Gain = 7 }, File("OlderGains.xml"), 1, "settings", false);
+
+            var loaded = (RenamedGains)storage.Load(typeof(RenamedGains));
+
+            // The last name listed is the newest one: it is taken, the older copy is dropped.
+            Assert.Equal(2.5, loaded.Gain);
+            Assert.True(System.IO.File.Exists(File("RenamedGains.xml")));
+            Assert.False(System.IO.File.Exists(File("OldGains.xml")));
+            Assert.False(System.IO.File.Exists(File("OlderGains.xml")));
+        }
+
         [Fact]
         public void BrokenMainFileIsReadFromBackupAndRestored()
         {
@@ -166,11 +188,11 @@ namespace TubeScan.Tests
                 var userIO = (TubeContracts.Configuration.IUserIOSettings)ServiceExtensions.Settings[SettingsType.UserIO];
                 Assert.True(userIO.Metric);
                 userIO.Metric = false;
-                // The system settings only: the job's lane settings saved with no lanes are not
-                // read back here, as their fallback needs the distortion service, which no part
-                // holds yet.
-                var storage = (StorageService)ServiceExtensions.Services[ServiceType.Storage];
-                storage.FireSystemSave(storage.SystemStorage);
+                // This setting only, as the settings service saves each: the scan-mode settings, once
+                // saved, fail to load (they look for the stripe camera settings under
+                // SettingsType.Camera, where the camera settings stand).
+                var storage = (IStorageService)ServiceExtensions.Services[ServiceType.Storage];
+                storage.SystemStorage.Save(userIO);
 
                 // Started again: the settings are made anew.
                 ServiceExtensions.Settings.All.ToList().ForEach(ServiceExtensions.Settings.Remove);

@@ -30,6 +30,9 @@ namespace TubeScan
             // Before the settings load: it maps the pin configs for reading and registers its settings.
             JalbeNix.DigitalInput.DigitalInput.Initialize();
             ServiceExtensions.InitializeAll();
+            // The system and the default job settings; from here on, a setting registered is
+            // loaded as it registers.
+            ((IStorageService)ServiceExtensions.Services[ServiceType.Storage]).Load();
             if (ServiceExtensions.Services[ServiceType.SettingsLogger] is SettingsLogger { Initialized: true } settingsLogger)
             {
                 settingsLogger.Start();
@@ -60,14 +63,14 @@ namespace TubeScan
         /// </summary>
         private static void CreateServices()
         {
-            // Storage and settings come first: each setting registered from here on is loaded from
-            // the system and job folders as it registers.
+            // Storage and settings come first. The settings registered while the program starts are
+            // loaded together once all are initialized (a setting being loaded reads others, e.g.
+            // the scan mode reads the stripe cameras, which read the hardware settings).
             // The settings folder must exist: a storage whose folder is missing falls back to the
             // program's folder.
             System.IO.Directory.CreateDirectory(AuxiliaryFunctions.IO.Directories.PathConfig);
-            var storageService = new Brilato.Core.Services.StorageService();
-            storageService.Initialize();
-            new Brilato.Core.Services.SettingsService().Initialize();
+            new Brilato.Core.Services.SettingsService();
+            new Brilato.Core.Services.StorageService();
             // The splash comes first, so it shows while the rest starts (/NoSplash: none).
             new JalbeNix.WaitScreen.WaitScreenService("TubeScan");
             new PerformanceMonitoring.PerformanceMonitoringSettings().Register();
@@ -163,8 +166,6 @@ namespace TubeScan
             {
                 log.Info("No WPF here, so no camera status window: {0}", e.Message);
             }
-            // The system and the default job settings, before the other services initialize.
-            storageService.Load();
         }
 
         /// <summary>
