@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using Native;
 
 namespace TubeRecorder.DefectFile
 {
@@ -144,6 +145,88 @@ namespace TubeRecorder.DefectFile
                         m_Stream.Position = writePosition;
                 }
             }
+        }
+
+        /// <summary>The first reference entry into CurrentEntry; false if there is none.</summary>
+        public bool ReadFirstReference() => ReadEntry(entry => entry.IsReference, false);
+
+        /// <summary>The last reference entry written so far into CurrentEntry; false if there is none.</summary>
+        public bool ReadLastReference() => ReadEntry(entry => entry.IsReference, true);
+
+        /// <summary>
+        /// The reference the defect entry of the repeat was recorded against (the last reference
+        /// entry before it) into CurrentEntry; false if there is no such defect entry or no
+        /// reference before it.
+        /// </summary>
+        public bool ReadReferenceEntry(int aDefectEntryIndex)
+        {
+            FindDefectEntry(aDefectEntryIndex, out _, out var reference);
+            CurrentEntry = reference;
+            return reference != null;
+        }
+
+        /// <summary>
+        /// The defect entry of the repeat (the index the roll map gives a defect) into
+        /// CurrentEntry, its defect pixels onto the image (which holds its reference), and its
+        /// defect areas; false if the file has no defect entry of the repeat. The entry is shown
+        /// in the frame of its reference: it takes the reference's size.
+        /// </summary>
+        public bool ReadDefectEntry(int aDefectEntryIndex, ExclusiveNativeBuffer aDefectImage, out DefectAreaHeader[] aDefectAreas)
+        {
+            aDefectAreas = Array.Empty<DefectAreaHeader>();
+            FindDefectEntry(aDefectEntryIndex, out var defect, out var reference);
+            CurrentEntry = defect;
+            if (defect == null)
+                return false;
+            if (reference != null)
+            {
+                defect.AssociatedReferenceColumnsInUse = reference.AssociatedReferenceColumnsInUse;
+                defect.AssociatedReferenceRowsInUse = reference.AssociatedReferenceRowsInUse;
+            }
+            aDefectAreas = defect.DefectAreas;
+            Brilato.Core.nqExclusiveNativeBufferFileExtension.AsDefectImageToBuffer(defect, aDefectImage);
+            return true;
+        }
+
+        /// <summary>
+        /// Walks the entries from the start up to the defect entry of the repeat; the reference
+        /// is the last reference entry before it. Both null if the repeat has no defect entry.
+        /// </summary>
+        private void FindDefectEntry(int aDefectEntryIndex, out DefectFileEntryData defect, out DefectFileEntryData reference)
+        {
+            defect = reference = null;
+            Rewind();
+            while (ReadHeadersAndNext())
+            {
+                if (CurrentEntry.IsReference)
+                {
+                    reference = CurrentEntry;
+                }
+                else if (CurrentEntry.CurrentRepeatNumber == (ulong)aDefectEntryIndex)
+                {
+                    defect = CurrentEntry;
+                    return;
+                }
+            }
+            reference = null;
+        }
+
+        /// <summary>Walks the entries from the start; CurrentEntry is the first (or last) that matches.</summary>
+        private bool ReadEntry(Func<DefectFileEntryData, bool> match, bool last)
+        {
+            DefectFileEntryData found = null;
+            Rewind();
+            while (ReadHeadersAndNext())
+            {
+                if (match(CurrentEntry))
+                {
+                    found = CurrentEntry;
+                    if (!last)
+                        break;
+                }
+            }
+            CurrentEntry = found;
+            return found != null;
         }
 
         /// <summary>Appends the entry and counts it in the header.</summary>
