@@ -150,6 +150,32 @@ namespace Brilato.Core
             }
         }
 
+        /// <summary>
+        /// Whether an LED code trigger fell inside the repeat that starts at upperLine and is
+        /// repeatLines long, its whole stripe (stripeHeight lines) within the repeat. Triggers above
+        /// the repeat are taken out of the queue; the first one inside gives the top line of its
+        /// stripe (-1 when none is inside).
+        /// </summary>
+        public bool IsLedCodeWithinLines(ConcurrentQueue<AbsLine_TopLine> triggerPositions, long upperLine, int repeatLines, int stripeHeight, out int ledCodeFirstStripeOffset)
+        {
+            ledCodeFirstStripeOffset = -1;
+            while (triggerPositions.TryPeek(out var position))
+            {
+                if (position.AbsLine < upperLine)
+                {
+                    triggerPositions.TryDequeue(out _);
+                    continue;
+                }
+                if (position.AbsLine + stripeHeight > upperLine + repeatLines)
+                {
+                    return false;
+                }
+                ledCodeFirstStripeOffset = position.TopLine;
+                return true;
+            }
+            return false;
+        }
+
         public int RepeatCounterRelativeOfSequenceStart
         {
             get
