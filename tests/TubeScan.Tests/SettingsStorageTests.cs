@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using Brilato.Core;
 using Brilato.Core.Services;
 using JalbeNix.ServiceRegistry;
@@ -32,6 +33,28 @@ namespace TubeScan.Tests
             var names = Array.ConvertAll(Directory.GetFiles(File(folder), "*Part.xml"), Path.GetFileName);
             Array.Sort(names);
             return names;
+        }
+
+        [ObsoleteFileName("OlderGains.xml"), ObsoleteFileName("OldGains.xml")]
+        public class RenamedGains
+        {
+            public double Gain { get; set; } = 1;
+        }
+
+        [Fact]
+        public void ObsoleteFileIsTakenUnderTheCurrentNameOnLoad()
+        {
+            var storage = new Storage(new StorageEventArgs(dir, StoreIn.System));
+            nqSafeSerializationWrapper.SerializeToFile(new RenamedGains { Gain = 2.5 }, File("OldGains.xml"), 1, "settings", false);
+            nqSafeSerializationWrapper.SerializeToFile(new RenamedGains { Gain = 7 }, File("OlderGains.xml"), 1, "settings", false);
+
+            var loaded = (RenamedGains)storage.Load(typeof(RenamedGains));
+
+            // The last name listed is the newest one: it is taken, the older copy is dropped.
+            Assert.Equal(2.5, loaded.Gain);
+            Assert.True(System.IO.File.Exists(File("RenamedGains.xml")));
+            Assert.False(System.IO.File.Exists(File("OldGains.xml")));
+            Assert.False(System.IO.File.Exists(File("OlderGains.xml")));
         }
 
         [Fact]
@@ -145,7 +168,49 @@ namespace TubeScan.Tests
             finally
             {
                 Array.ForEach(parts, p => p.UnRegister());
+                SettingsIsolation.LeaveNoSettingsService();
             }
         }
-    }
+    
+        [Fact]
+        public void AChangedSettingSavedIsReadBackWhenTheProgramStartsAgain()
+        {
+            using var isolation = new SettingsIsolation();
+            var main = typeof(TubeScan.Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            string config = AuxiliaryFunctions.IO.Directories.PathConfig;
+            // The settings folder as it was: the runs below write into it.
+            var before = Directory.Exists(config) ? Directory.GetFiles(config, "*", SearchOption.AllDirectories).ToDictionary(f => f, System.IO.File.ReadAllBytes) : new Dictionary<string, byte[]>();
+            if (Directory.Exists(config)) Directory.Delete(config, true);
+            try
+            {
+                Assert.Equal(0, main.Invoke(null, new object[] { new[] { "/NoSplash" } }));
+                Assert.True(Directory.Exists(config));
+                var userIO = (TubeContracts.Configuration.IUserIOSettings)ServiceExtensions.Settings[SettingsType.UserIO];
+                Assert.True(userIO.Metric);
+                userIO.Metric = false;
+                // This setting only, as the settings service saves each: the scan-mode settings, once
+                // saved, fail to load (they look for the stripe camera settings under
+                // SettingsType.Camera, where the camera settings stand).
+                var storage = (IStorageService)ServiceExtensions.Services[ServiceType.Storage];
+                storage.SystemStorage.Save(userIO);
+
+                // Started again: the settings are made anew.
+                ServiceExtensions.Settings.All.ToList().ForEach(ServiceExtensions.Settings.Remove);
+                Assert.Equal(0, main.Invoke(null, new object[] { new[] { "/NoSplash" } }));
+                var reloaded = (TubeContracts.Configuration.IUserIOSettings)ServiceExtensions.Settings[SettingsType.UserIO];
+                Assert.NotSame(userIO, reloaded);
+                Assert.False(reloaded.Metric);
+            }
+            finally
+            {
+                SettingsIsolation.LeaveNoSettingsService();
+                Directory.Delete(config, true);
+                foreach (var file in before)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(file.Key));
+                    System.IO.File.WriteAllBytes(file.Key, file.Value);
+                }
+            }
+        }
+}
 }
