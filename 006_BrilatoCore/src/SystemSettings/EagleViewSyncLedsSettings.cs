@@ -62,6 +62,26 @@ namespace Brilato.Core.SystemSettings
                 {
                     m_SyncLedOffsetAveragingElementCount = value;
                     NotifyPropertyChange("SyncLedOffsetAveragingElementCount");
+                    SyncLedOffsetAveragingElementCountChanged?.Invoke();
+                }
+            }
+        }
+
+        public event Action SyncLedOffsetAveragingElementCountChanged;
+
+        private int m_BrightnessThreshold = 128;
+        /// <summary>
+        /// The gray value (0-255) above which a sync LED counts as lit; half the range by default.
+        /// </summary>
+        public int BrightnessThreshold
+        {
+            get { return m_BrightnessThreshold; }
+            set
+            {
+                if (value != m_BrightnessThreshold)
+                {
+                    m_BrightnessThreshold = value;
+                    NotifyPropertyChange("BrightnessThreshold");
                 }
             }
         }
@@ -80,6 +100,7 @@ namespace Brilato.Core.SystemSettings
                 SyncLedOrientationInvert = leds.SyncLedOrientationInvert;
                 SyncLedStripeInvert = leds.SyncLedStripeInvert;
                 SyncLedOffsetAveragingElementCount = leds.SyncLedOffsetAveragingElementCount;
+                BrightnessThreshold = leds.BrightnessThreshold;
             }
         }
 

@@ -182,6 +182,8 @@ namespace TubeHardware {
     protected abstract double GetMinSpeedMissedTriggerDetect_m_per_sec();
 
     public void SetLedsParams(bool aLocateLedsLive, bool aLocateLedsInCalibrationMode = false) {
+      Controller.LocateLedsLive = aLocateLedsLive;
+      Controller.LocateLedsInCalibrationMode = aLocateLedsInCalibrationMode;
     }
 
     public void InitializeIlluminationOnFpga() {

@@ -240,6 +240,59 @@ namespace TubeContracts.Configuration.EagleView
         bool SyncLedOrientationInvert { get; }
         bool SyncLedStripeInvert { get; }
         int SyncLedOffsetAveragingElementCount { get; }
+        /// <summary>-1 when the orientation is inverted, else 1 (a sign multiplier).</summary>
+        int SyncLedOrientation { get; }
+        /// <summary>The gray value above which a sync LED counts as lit.</summary>
+        int BrightnessThreshold { get; }
+        /// <summary>Raised when SyncLedOffsetAveragingElementCount changed.</summary>
+        event System.Action SyncLedOffsetAveragingElementCountChanged;
+    }
+
+    /// <summary>Margins (pixels from each image edge) left out of the traversing camera's search.</summary>
+    public interface ISkipMargin
+    {
+        int Left { get; set; }
+        int Right { get; set; }
+        int Top { get; }
+        int Bottom { get; }
+    }
+
+    /// <summary>The search area of the registration pattern, left and right of the image's midpoint.</summary>
+    public interface ISearchAreaParameters
+    {
+        int LeftFromMidpointPx { get; set; }
+        int RightFromMidpointPx { get; set; }
+    }
+
+    /// <summary>
+    /// Image stabilization of the traversing camera: the registration pattern (its columns, found
+    /// dynamically or fixed), its search, the averaging grid and the quality limits.
+    /// </summary>
+    public interface IStabilization
+    {
+        int AveragingGridElementWidth { get; }
+        int AveragingGridElementHeight { get; }
+        ISkipMargin SkipMargin { get; }
+        ISearchAreaParameters SearchAreaParameters { get; }
+        bool AllowDynamicCalculationOfYRegistrationZone { get; }
+        bool DynamicXOffsetCalculationMethodAveragingEnabled { get; }
+        bool AveragingOptimizeXPosition { get; }
+        double AveragingOptimizeXPositionMaximumAllowedQualityLossPercentage { get; }
+        double AveragingSimilarityThreshold { get; }
+        double MinRegistrationQuality { get; }
+        /// <summary>The first column of the pattern as found dynamically.</summary>
+        int FirstDynamicColumn { get; set; }
+        /// <summary>The first column of the pattern in use.</summary>
+        int FirstColumn { get; }
+        int NumberOfColumns { get; }
+        System.Drawing.Rectangle RegistrationArea { get; }
+        int SearchWindowHeight { get; }
+        int ReferencePatternHeight { get; }
+        int PartialLineAverageThreshold { get; }
+        bool UseSensor { get; }
+        bool UseHardwareSignal { get; }
+        double VerticalRegistrationOffsetProportionalPart { get; }
+        int NumberOfRegistrationQualityFailsBeforeTakingANewReferenceImage { get; }
     }
 
     /// <summary>
@@ -253,5 +306,8 @@ namespace TubeContracts.Configuration.EagleView
         int ImagePositionCenterX { get; set; }
         int NumberOfDriverImageBuffers { get; set; }
         int NumberOfTubeScanImageBuffers { get; set; }
+        /// <summary>Millimetres per traversing camera pixel.</summary>
+        double Resolution_mm { get; }
+        IStabilization Stabilization { get; }
     }
 }

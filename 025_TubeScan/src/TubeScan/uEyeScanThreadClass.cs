@@ -26,6 +26,7 @@ using TubeContracts.Enums;
 using TubeContracts.Hardware;
 using TubeContracts.Infrastructure;
 using TubeSystem;
+using TubeTraverse;
 using IWebViewingSettings = Brilato.Core.IWebViewingSettings;
 using ServiceRegistry = JalbeNix.ServiceRegistry;
 using Size = System.Drawing.Size;
@@ -267,7 +268,7 @@ namespace TubeScan
 			int skipRight;
 			CoordinatesToMarginsX(leftDist, rightDist, cameraImageSize, cameraImageWidth, out skipLeft, out skipRight);
 			averagingTask.Initialize(skipLeft, skipMargin.Top, skipRight, skipMargin.Bottom, cameraImageSize,
-									  eagleViewCameraImage.ImageWidth, eagleViewCameraImage.ImageHeight);
+									  eagleViewCameraImage.ImageWidth, eagleViewCameraImage.ImageHeight, false);
 		}
 
 		public void UpdateCopyStripeStrategy()
@@ -521,7 +522,8 @@ namespace TubeScan
 																								 nqEdgeMathTemplate.Lookup,
 																								 nqEdgeMathTemplate.Instance.Weight_x,
 																								 nqEdgeMathTemplate.Instance.Weight_y,
-																								 out localRegistrationPatternPosX, out parStartIndex);
+																								 out int maxXIndex, out parStartIndex);
+									localRegistrationPatternPosX = (uint)maxXIndex;
 								}
 								m_EagleViewSettings.Stabilization.FirstDynamicColumn = (int)localRegistrationPatternPosX;
 								SystemProvider.Instance.TraversingCamera.RaiseRegistrationAreaChangedEvent(m_EagleViewSettings.Stabilization.RegistrationArea);

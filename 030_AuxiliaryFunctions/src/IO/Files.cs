@@ -11,6 +11,12 @@ namespace AuxiliaryFunctions.IO
         /// <summary>The legacy user settings file (nqUserSettings) that RemoveObsoleteSettings migrates and deletes.</summary>
         public const string DefinitionUserSettingsFileName = "nqUserSettings.xml";
 
+        /// <summary>The traversing camera's reference image, saved as a debug image when it is taken.</summary>
+        public const string TraverseCameraReferenceImageFileName = "TraverseCameraReferenceImage.bmp";
+
+        /// <summary>The partial line averages (registration profile) of that reference, saved beside it.</summary>
+        public const string TraverseCameraReferenceComputationFileName = "TraverseCameraReferenceComputation.txt";
+
         /// <summary>The newest format version of that file that is still read.</summary>
         public const int DefinitionUserSettingsFileFormatCurrentVersion = 1;
 

@@ -24,6 +24,9 @@ namespace Native
                 MemoryPtr += rows * Stride;
         }
 
+        /// <summary>The ring row <paramref name="offset"/> rows below <paramref name="topLine"/>, wrapped round the ring.</summary>
+        public long ApplyOffset(long topLine, int offset) => (topLine + offset) & CircularRowsMask;
+
         /// <summary>The snapshot narrowed to <paramref name="rect"/> (same memory).</summary>
         public ExclusiveNativeBuffer Crop(Rectangle rect)
         {
