@@ -387,7 +387,7 @@ namespace Brilato.Core.InspectionConfig
             if (Initialized) return;
 
             m_HardwareSettings = Settings[SettingsType.Hardware] as HardwareSettings;
-            m_StripeCameraSettings = Settings[SettingsType.Camera] as StripeCameraSettings;
+            m_StripeCameraSettings = Settings[SettingsType.StripeCamera] as StripeCameraSettings;
 
             // When either settings object is missing, nothing is subscribed and a later call
             // retries the lookup.
