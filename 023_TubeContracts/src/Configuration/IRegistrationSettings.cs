@@ -11,6 +11,9 @@ namespace TubeContracts.Configuration
         bool DisableXSynchronisation { get; }
         bool DisableYSynchronisation { get; }
         bool AutoDetectRegistrationZone { get; }
+        bool CoarseRegistrationEnabled { get; }
+        bool DisableXCoarseRegistration { get; }
+        bool DisableYCoarseRegistration { get; }
 
         int RegistrationSampleZoneX { get; }
         int RegistrationSampleZoneY { get; }
@@ -23,6 +26,7 @@ namespace TubeContracts.Configuration
         int HistoYRegStop { get; }
 
         bool EnableRegistrationFineTuning { get; }
+        int RegistrationFineTuningMethod_0_NCC_1_SSD_2_SAD { get; }
         bool EnableRegistrationFineTuningDownsampling_SSD_SAD { get; }
         bool EnableRegistrationFineTuningNCCWeightedAveraging { get; }
         int RegistrationFineTuningWindowSizeWidth { get; }

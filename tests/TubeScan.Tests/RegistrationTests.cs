@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using JalbeNix.ServiceRegistry;
+using Moq;
+using Native;
+using PerformanceMonitoring;
+using TubeContracts.Configuration;
+using TubeContracts.Inspection.ReferenceImage;
+using Xunit;
+
+namespace TubeScan.Tests
+{
+    public unsafe class RegistrationTests
+    {
+        [Fact]
+        public void RepeatShiftedAgainstItsReferenceIsRegisteredBackToTheShift()
+        {
+            const int repeat = 128, width = 256, shiftX = 5, shiftY = 7;
+            var services = new List<IService>();
+            var registered = new List<IService>();
+            void Add<T>(Mock<T> mock, ServiceType type) where T : class
+            {
+                mock.As<IService>().Setup(m => m.ServiceType).Returns(type);
+                if (ServiceExtensions.Services[type] is IService previous)
+                    services.Add(previous);
+                registered.Add((IService)mock.Object);
+                ServiceExtensions.Register((IService)mock.Object);
+            }
+            // the per-repeat settings: each is its own snapshot
+            var settings = new Dictionary<SettingsType, ISettings>();
+            Mock<T> Setting<T>(params SettingsType[] types) where T : class
+            {
+                var mock = new Mock<T>();
+                mock.As<ISettings>().Setup(s => s.Types).Returns(types);
+                mock.As<ICloneable>().Setup(c => c.Clone()).Returns(mock.Object);
+                foreach (var type in types)
+                    settings[type] = (ISettings)mock.Object;
+                return mock;
+            }
+            var registration = Setting<IRegistrationSettings>(SettingsType.Registration);
+            registration.Setup(r => r.CoarseRegistrationEnabled).Returns(true);
+            registration.Setup(r => r.HistogramLeft).Returns(96);
+            registration.Setup(r => r.HistogramWidth).Returns(64);
+            registration.Setup(r => r.HistoYRegStop).Returns(repeat);
+            registration.Setup(r => r.WebMovementXMax).Returns(10);
+            registration.Setup(r => r.WebMovementXStop).Returns(20);
+            registration.Setup(r => r.XTQCapacity).Returns(5);
+            registration.Setup(r => r.XTQSwitchCount).Returns(1);
+            registration.Setup(r => r.XTQMedianAcceptableTolerance).Returns(40);
+            registration.Setup(r => r.RegistrationSampleZoneX).Returns(96);
+            registration.Setup(r => r.RegistrationSampleZoneY).Returns(32);
+            registration.Setup(r => r.RegistrationFineTuningWindowSizeWidth).Returns(64);
+            registration.Setup(r => r.RegistrationFineTuningWindowSizeHeight).Returns(64);
+            registration.Setup(r => r.EnableRegistrationFineTuning).Returns(true);
+            Setting<IImageAcquisitionSettings>(SettingsType.ImageAcquisition).Setup(a => a.CameraRepeatHeightCorrected_lines).Returns(repeat);
+            Setting<IInspectionSettings>(SettingsType.Inspection);
+            Setting<IRollSettings>(SettingsType.Roll).Setup(r => r.MaxCameraRepeatHeight_lines).Returns(2 * repeat);
+            Setting<TubeContracts.Hardware.IHardwareSettings>(SettingsType.Hardware);
+            var settingsService = new Mock<ISettingsService>();
+            settingsService.Setup(s => s[It.IsAny<SettingsType>()]).Returns((SettingsType t) => settings.TryGetValue(t, out var s) ? s : null);
+            var performance = new Mock<IPerformanceMonitoringService> { DefaultValue = DefaultValue.Mock };
+            var waste = new Mock<IWasteRemovalDetection>();
+
+            // print of one repeat height, repeated down the web; the live repeat lies shiftX to the
+            // right and shiftY lower than in the reference
+            var random = new Random(17);
+            var print = new byte[repeat, width];
+            for (int y = 0; y < repeat; y++)
+                for (int x = 0; x < width; x++)
+                    print[y, x] = (byte)random.Next(256);
+            void Paint(ExclusiveNativeBuffer buffer, int rows, int dx, int dy)
+            {
+                for (int y = 0; y < rows; y++)
+                    for (int x = 0; x < width; x++)
+                        ((uint*)buffer.Row(y))[x] = print[((y - dy) % repeat + repeat) % repeat, ((x - dx) % width + width) % width] * 0x010101u;
+            }
+            using (var reference = new ExclusiveNativeBuffer("reference", width, 2 * repeat) { ColumnsInUse = width, RowsInUse = 2 * repeat })
+            using (var ring = new ExclusiveNativeBuffer("ring", width, 1024, true))
+            {
+                Paint(reference, 2 * repeat, 0, 0);
+                Paint(ring, 1024, shiftX, shiftY);
+                var referenceInfo = new Mock<IReferenceRepeatInfo>();
+                referenceInfo.Setup(r => r.Master).Returns(reference);
+                referenceInfo.Setup(r => r.RowsInUse).Returns(repeat);
+                try
+                {
+                    using (new SettingsIsolation())
+                    {
+                        ServiceExtensions.Settings.Add(new Brilato.Core.SystemSettings.RegistrationSettings { RegistrationSampleZoneY = 32, RegistrationFineTuningWindowSizeHeight = 64 });
+                        ServiceExtensions.Settings.Add(settings[SettingsType.Roll]);
+                        ServiceExtensions.Settings.Add(settings[SettingsType.Hardware]);
+                        Add(settingsService, ServiceType.SettingsService);
+                        Add(performance, ServiceType.PerformanceMonitoring);
+                        Add(waste, ServiceType.WasteRemoval);
+                        Add(new Mock<IReferenceImageProvider>(), ServiceType.ReferenceImage);
+                        Add(new Mock<TubeContracts.IO.IStorageService>(), ServiceType.Storage);
+                        if (ServiceExtensions.Services[ServiceType.SettingsLogger] is IService previousLogger)
+                            services.Add(previousLogger);
+                        var logger = new SettingsLogger();
+                        registered.Add(logger);
+                        logger.Initialize();
+
+                        var registrationXY = new RepeatRegistration { UpdateRegistrationPosition = true };
+                        var snapshot = ring.CreateCircularSnapShot(0, 2 * repeat);
+                        long processedLines = 1000;
+                        registrationXY.RegisterRepeat(ref processedLines, 1, snapshot, new RepeatSettings { ReferenceImageInfo = referenceInfo.Object },
+                            out bool flashOff, out bool processThisRepeat, out bool viewThisRepeat);
+
+                        Assert.Equal(shiftX, registrationXY.Registration.RegX);
+                        Assert.Equal(shiftY, registrationXY.Registration.RegY);
+                        Assert.Equal(1000 + shiftY, processedLines);
+                        Assert.Equal(shiftY, snapshot.TopLine);
+                        Assert.True(registrationXY.CurrentFineRegistrationPrecision > RepeatRegistration.FINE_REGISTRATION_PRECISION_THRESHOLD);
+                        Assert.True(processThisRepeat && viewThisRepeat && !flashOff);
+                    }
+                }
+                finally
+                {
+                    registered.ForEach(s => s.Unregister());
+                    services.ForEach(ServiceExtensions.Register);
+                }
+            }
+        }
+    }
+}
