@@ -3,6 +3,7 @@ using ImagingCore.Contracts;
 using Native;
 using JalbeNix.ServiceRegistry;
 using TubeContracts.Configuration;
+using TubeSpeedBaseAlgorithms;
 
 namespace TubeScan
 {
@@ -61,6 +62,13 @@ namespace TubeScan
                     registration.RegY = 0;
                 }
             }
+            else
+            {
+                // The flash-off detection below reads the X histogram of this repeat.
+                IInspectionSettings inspectionSettings = repeatSettings[SettingsType.Inspection] as IInspectionSettings;
+                nqBaseAlgorithms.fastCalculateXHistogram(stripedBitmapRingBufferSnapshot, registrationSettings.HistogramLeft, registrationSettings.HistogramWidth, registrationSettings.WebMovementXMax,
+                                                         inspectionSettings.NumberOfVisibleExtraLinesBeforeAndAfterRepeat, 2 * acquisitionSettings.CameraRepeatHeightCorrected_lines, HistogramActXData);
+            }
             stripedBitmapRingBufferSnapshot.Shift(registration.RegY);
             processedLines += registration.RegY;
             m_CoarseRegistrationProcessing.StopMeasure();
@@ -102,7 +110,8 @@ namespace TubeScan
             }
             m_RegistrationXY = registration;
 
-            bool flashOff = m_WasteRemovalService.DetectWaste(processedLines, CurrentFineRegistrationPrecision, HistogramActXData, acquisitionSettings.CameraRepeatHeightCorrected_lines);
+            // Without fine tuning no precision is measured (-1), so only the darkness decides.
+            bool flashOff = m_WasteRemovalService.DetectWaste(processedLines, fineRegistered ? CurrentFineRegistrationPrecision : -1, HistogramActXData, acquisitionSettings.CameraRepeatHeightCorrected_lines);
 
             // A repeat counts as well registered when it is no flash off and, if fine tuned, its
             // precision is above the threshold; only then the next repeat searches narrowly.
