@@ -21,40 +21,44 @@ namespace TubeScan.Tests
         [Fact]
         public void LiveViewDropsQueuedDefectFreeRepeatsButShowsTheDefect()
         {
-            if (!(ServiceExtensions.Services[ServiceType.SvcPerformanceMonitoring] is IPerformanceMonitoringService))
-                new NullPerformanceMonitoringService();
+            // The painting thread counts the dropped frames in a measure: no counters here.
+            var previousMonitoring = ServiceExtensions.Services[ServiceType.SvcPerformanceMonitoring] as IService;
+            var monitoring = new NullPerformanceMonitoringService();
             var production = tsProductionData.Instance;
             IService storage = null;
-            if (production == null)
-            {
-                // The production data subscribes to the storage service's job loads.
-                if (!(ServiceExtensions.Services[ServiceType.StorageService] is TubeContracts.IO.IStorageService))
-                {
-                    var mock = new Mock<TubeContracts.IO.IStorageService>();
-                    mock.As<IService>().Setup(m => m.ServiceType).Returns(ServiceType.StorageService);
-                    storage = (IService)mock.Object;
-                    ServiceExtensions.Register(storage);
-                }
-                tsProductionData.Instance = new tsProductionData();
-            }
-            int repeatsShown = tsProductionData.Instance.NumberOfRepeatsToShowInLiveView;
-            tsProductionData.Instance.NumberOfRepeatsToShowInLiveView = 1;
-            var updater = new StrobeWindowUpdater();
-            var shown = new List<int>();
-            var firstShown = new ManualResetEventSlim();
-            var allQueued = new ManualResetEventSlim();
-            var defectShown = new ManualResetEventSlim();
-            updater.ViewUpdated += (view, waste) =>
-            {
-                shown.Add(waste.RepeatIndex);
-                firstShown.Set();
-                // The painter waits here until the later repeats are queued.
-                allQueued.Wait(5000);
-                if (waste.RepeatIndex == 4)
-                    defectShown.Set();
-            };
+            StrobeWindowUpdater updater = null;
+            int repeatsShown = 0;
             try
             {
+                if (production == null)
+                {
+                    // The production data subscribes to the storage service's job loads.
+                    if (!(ServiceExtensions.Services[ServiceType.StorageService] is TubeContracts.IO.IStorageService))
+                    {
+                        var mock = new Mock<TubeContracts.IO.IStorageService>();
+                        mock.As<IService>().Setup(m => m.ServiceType).Returns(ServiceType.StorageService);
+                        storage = (IService)mock.Object;
+                        ServiceExtensions.Register(storage);
+                    }
+                    tsProductionData.Instance = new tsProductionData();
+                }
+                repeatsShown = tsProductionData.Instance.NumberOfRepeatsToShowInLiveView;
+                tsProductionData.Instance.NumberOfRepeatsToShowInLiveView = 1;
+                updater = new StrobeWindowUpdater();
+                var shown = new List<int>();
+                var firstShown = new ManualResetEventSlim();
+                var allQueued = new ManualResetEventSlim();
+                var defectShown = new ManualResetEventSlim();
+                updater.ViewUpdated += (view, waste) =>
+                {
+                    shown.Add(waste.RepeatIndex);
+                    firstShown.Set();
+                    // The painter waits here until the later repeats are queued.
+                    allQueued.Wait(5000);
+                    if (waste.RepeatIndex == 4)
+                        defectShown.Set();
+                };
+
                 updater.UpdateLiveImage(Repeat(1, InspectionDefectType.NoDefect));
                 Assert.True(firstShown.Wait(5000));
                 updater.UpdateLiveImage(Repeat(2, InspectionDefectType.NoDefect));
@@ -67,15 +71,19 @@ namespace TubeScan.Tests
             }
             finally
             {
-                updater.Stop();
-                tsProductionData.Instance.NumberOfRepeatsToShowInLiveView = repeatsShown;
+                updater?.Stop();
+                if (tsProductionData.Instance != null)
+                    tsProductionData.Instance.NumberOfRepeatsToShowInLiveView = repeatsShown;
                 if (production == null)
                 {
-                    tsProductionData.Instance.Dispose();
+                    tsProductionData.Instance?.Dispose();
                     tsProductionData.Instance = null;
                 }
                 if (storage != null)
                     ServiceExtensions.Services.Unregister(storage);
+                ServiceExtensions.Services.Unregister(monitoring);
+                if (previousMonitoring != null)
+                    ServiceExtensions.Register(previousMonitoring);
             }
         }
 
