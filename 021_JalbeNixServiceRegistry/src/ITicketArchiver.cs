@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+using TubeContracts.QLink;
+
+namespace JalbeNix.ServiceRegistry
+{
+    /// <summary>
+    /// Archives the finished roll tickets in the background; lists what it archived. Stopped when
+    /// the program closes.
+    /// </summary>
+    public interface ITicketArchiver : IService
+    {
+        IEnumerable<IRollTicket> ListArchiveTickets();
+
+        void Stop();
+    }
+}
