@@ -620,6 +620,37 @@ namespace Brilato.Core
         }
 
         /// <summary>
+        /// The colour planes of the gray/colour tuples the coarse inspection keeps its grid-cell
+        /// sums in: the same per-plane kernels; the output takes on the input's size in use.
+        /// </summary>
+        public static void AverageRawChannel(ExclusiveNativeBufferGrRGBTuple aInBuffer, ExclusiveNativeBufferGrRGBTuple aOutBuffer)
+        {
+            AverageRawChannel(aInBuffer.R, aOutBuffer.R);
+            AverageRawChannel(aInBuffer.G, aOutBuffer.G);
+            AverageRawChannel(aInBuffer.B, aOutBuffer.B);
+            aOutBuffer.ColumnsInUse = aInBuffer.ColumnsInUse;
+            aOutBuffer.RowsInUse = aInBuffer.RowsInUse;
+        }
+
+        public static void ErodeRawRGBChannels(ExclusiveNativeBufferGrRGBTuple aInBuffer, ExclusiveNativeBufferGrRGBTuple aOutBuffer)
+        {
+            ErodeRawChannel(aInBuffer.R, aOutBuffer.R);
+            ErodeRawChannel(aInBuffer.G, aOutBuffer.G);
+            ErodeRawChannel(aInBuffer.B, aOutBuffer.B);
+            aOutBuffer.ColumnsInUse = aInBuffer.ColumnsInUse;
+            aOutBuffer.RowsInUse = aInBuffer.RowsInUse;
+        }
+
+        public static void DilateRawRGBChannels(ExclusiveNativeBufferGrRGBTuple aInBuffer, ExclusiveNativeBufferGrRGBTuple aOutBuffer)
+        {
+            DilateRawChannel(aInBuffer.R, aOutBuffer.R);
+            DilateRawChannel(aInBuffer.G, aOutBuffer.G);
+            DilateRawChannel(aInBuffer.B, aOutBuffer.B);
+            aOutBuffer.ColumnsInUse = aInBuffer.ColumnsInUse;
+            aOutBuffer.RowsInUse = aInBuffer.RowsInUse;
+        }
+
+        /// <summary>
         /// Box-averages a single-channel buffer, treating the whole int as one value. The interior
         /// uses 9 samples, edges 6 and corners 4. Integer division truncates toward zero. Example:
         /// samples 10, 10, 10, 11 give 41 / 4 = 10.

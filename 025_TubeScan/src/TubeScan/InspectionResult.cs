@@ -44,6 +44,9 @@ namespace TubeScan
 
         public override IRegisteredRepeat RegisteredRepeat => m_RegisteredRepeat;
 
+        /// <summary>The steps of the inspections the inspection registry ran, by their defect type.</summary>
+        public Dictionary<InspectionDefectType, IInspectionStep> InspectionSteps { get; } = new Dictionary<InspectionDefectType, IInspectionStep>();
+
         public override IDefectStreamInfo BlobData => m_BlobData;
 
         /// <summary>
