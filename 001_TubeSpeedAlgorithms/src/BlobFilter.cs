@@ -703,6 +703,24 @@ namespace TubeSpeedAlgorithms
             GC.KeepAlive(this);
             return ret;
         }
+
+        /// <summary>
+        /// The bounding box (right and bottom exclusive), pixel count and defect flags of blob
+        /// <paramref name="blobNumber"/> (1 .. GetBlobCount()); false if there is no such blob.
+        /// </summary>
+        public bool GetBlobInfo(int blobNumber, ref System.Drawing.Rectangle rect, ref int defectPixels, ref uint defectFlags)
+        {
+            int left, top, right, bottom;
+            bool ret = filter->GetBlobBounds(blobNumber, &left, &top, &right, &bottom);
+            if (ret)
+            {
+                rect = System.Drawing.Rectangle.FromLTRB(left, top, right + 1, bottom + 1);
+                defectPixels = filter->GetBlobPixelCount(blobNumber);
+                defectFlags = filter->GetBlobFlags(blobNumber);
+            }
+            GC.KeepAlive(this);
+            return ret;
+        }
         #endregion
 
         /// <summary>

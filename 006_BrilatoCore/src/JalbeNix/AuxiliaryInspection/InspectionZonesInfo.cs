@@ -42,6 +42,12 @@ namespace JalbeNix.AuxiliaryInspection
             Images = nqCalc.images;
             LanesColumn2IndexMask = nqCalc.lanesColumn2IndexMask;
             LaneDefects = nqCalc.laneDefects;
+            if (inspectionSettings.RecurringDefectsDetectionEnabled)
+            {
+                RecurringDefects = new RecurringDefects(reference.ColumnsInUse, reference.RowsInUse,
+                    inspectionSettings.RecurringDefectsGridSizeWidth, inspectionSettings.RecurringDefectsGridSizeHeight,
+                    inspectionSettings.RecurringDefectsHistory, inspectionSettings.MinNoRecurringDefectsInHistory);
+            }
         }
 
         public ExclusiveNativeBuffer InspectionZones { get; }
@@ -56,6 +62,9 @@ namespace JalbeNix.AuxiliaryInspection
         public byte[] LanesColumn2IndexMask { get; }
 
         public LaneDefects LaneDefects { get; }
+
+        /// <summary>The places of the repeat where defects recur; null while the detection is off.</summary>
+        public RecurringDefects RecurringDefects { get; }
 
         /// <summary>The first and last column inside an enabled lane (-1 if none).</summary>
         public int LeftMost { get; }
