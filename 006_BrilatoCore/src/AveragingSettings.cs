@@ -51,6 +51,13 @@ namespace Brilato.Core
         private InspectionSettings m_InspectionSettings;
         #endregion Private members
 
+        /// <summary>The names the property changes go out under, as the averaging creator tells them apart.</summary>
+        public const string REPEAT_COUNT_PROPERTY = nameof(RepeatCount);
+        public const string AVERAGING_MAP_ALL_PROPERTY = nameof(AveragingMapAll);
+        public const string ENABLED_PROPERTY = nameof(Enabled);
+        public const string DILATION_SIZE_PROPERTY = nameof(DilationSize);
+        public const string EROSION_SIZE_PROPERTY = nameof(ErosionSize);
+
 
         /// <summary>
         /// <inheritdoc cref="INotifyPropertyChanged"/>

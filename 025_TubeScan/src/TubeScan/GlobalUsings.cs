@@ -67,3 +67,6 @@ global using RollTicketUsage = TubeSystem.Objects.Orders.RollTicketUsage;
 // The result of a repeat is JalbeNix.ServiceRegistry.IInspectionResult; TubeContracts.Inspection.IInspectionResult is
 // the base of the per-zone feature results, which the files of that namespace find first.
 global using IInspectionResult = JalbeNix.ServiceRegistry.IInspectionResult;
+// The inspection zones stand in JalbeNix.AuxiliaryInspection (006, beside the fine inspection that reads them);
+// the 025 repeat pipeline names them without a using.
+global using InspectionZonesInfo = JalbeNix.AuxiliaryInspection.InspectionZonesInfo;
