@@ -1,8 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
 using JalbeNix.ServiceRegistry;
 using NLog;
+using TubeContracts.Enums;
 using TubeContracts.Inspection;
+using TubeContracts.Inspection.Buffers;
 using TubeRecorder.DefectFile;
 using TubeSystem.Objects;
 using TubeSystem.Objects.Bookmarks;
@@ -27,6 +32,7 @@ namespace TubeRecorder
         private readonly object m_Lock = new object();
         private nqDefectFile m_DefectFile;
         private IStorageService m_StorageService;
+        private InspectionDefectType m_CurrentDefectType;
 
         public DefectFileService()
         {
@@ -101,8 +107,24 @@ namespace TubeRecorder
             }
         }
 
+        /// <summary>
+        /// The reference image entry as the repeat pipeline writes it: the image bytes row after
+        /// row, columnsInUse x bytes per pixel each (as AsReferenceImageToBuffer reads them back),
+        /// the registration precision as the entry's quality. Where the reference was taken
+        /// (referenceLine, referenceRepeatNumber) has no place in the entry.
+        /// </summary>
+        public void AddReferenceEntry(ulong line, ulong repeatNumber, double registrationPrecision, IExclusiveNativeBuffer reference,
+            ulong referenceLine, ulong referenceRepeatNumber, uint columnsInUse)
+        {
+            var rowLength = (int)columnsInUse * reference.BytesPerPixel;
+            var image = new byte[rowLength * reference.RowsInUse];
+            for (int y = 0; y < reference.RowsInUse; y++)
+                Marshal.Copy(reference.MemoryPtr + (int)(((reference.TopLine + y) & reference.CircularRowsMask) * reference.Stride), image, y * rowLength, rowLength);
+            AddReferenceEntry(line, repeatNumber, columnsInUse, (uint)reference.RowsInUse, image, registrationPrecision);
+        }
+
         /// <summary>The reference image entry of the roll.</summary>
-        public void AddReferenceEntry(ulong line, ulong repeatNumber, uint columnsInUse, uint rowsInUse, byte[] image)
+        public void AddReferenceEntry(ulong line, ulong repeatNumber, uint columnsInUse, uint rowsInUse, byte[] image, double regQuality = 0)
         {
             Write(new DefectFileEntryData
             {
@@ -111,14 +133,32 @@ namespace TubeRecorder
                 CurrentRepeatNumber = repeatNumber,
                 AssociatedReferenceColumnsInUse = columnsInUse,
                 AssociatedReferenceRowsInUse = rowsInUse,
+                RegQuality = regQuality,
                 ImageData = image ?? Array.Empty<byte>(),
             });
             DefectsData.Bookmarks.AddNewReferenceBookmark(repeatNumber);
         }
 
+        /// <summary>
+        /// The defect entry as RollMapWriter writes it: laserYenc (the registration precision with
+        /// the not-registered flags) is the entry's quality; the blob records are the bytes the
+        /// inspection wrote into the blob ring buffer. The snapshot, sizes, result and matrix add
+        /// nothing to the entry.
+        /// </summary>
+        public void AddInspectionEntry(ulong line, ulong repeatNumber, int notInspectedRepeats, int regX, int regY, double laserYenc,
+            IExclusiveNativeSnapshotBuffer snapshot, ILaneDefectSizeClassification defectSizes, IEnumerable<DefectAreaHeader> defectAreas,
+            InspectionDefectType defectType, IDefectStreamInfo blobData, JalbeNix.ServiceRegistry.IInspectionResult inspectionResult, ILaneImageDefectMatrix defectMatrix)
+        {
+            var blobs = new byte[blobData?.Size ?? 0];
+            if (blobs.Length > 0)
+                blobData.DataBuffer.Read(blobData.StartPos, blobs, 0, blobs.Length);
+            AddInspectionEntry(line, repeatNumber, notInspectedRepeats, regX, regY, defectAreas.ToArray(), defectType, blobs,
+                blobData?.WrittenBlobs ?? 0, laserYenc);
+        }
+
         /// <summary>The defects of an inspected repeat: their areas and blob records.</summary>
         public void AddInspectionEntry(ulong line, ulong repeatNumber, int notInspectedRepeats, int regX, int regY,
-            DefectAreaHeader[] defectAreas, InspectionDefectType defectType, byte[] blobData, int numberOfStoredBlobs)
+            DefectAreaHeader[] defectAreas, InspectionDefectType defectType, byte[] blobData, int numberOfStoredBlobs, double regQuality = 0)
         {
             Write(new DefectFileEntryData
             {
@@ -128,6 +168,7 @@ namespace TubeRecorder
                 NotInspectedRepeats = notInspectedRepeats,
                 RegX = regX,
                 RegY = regY,
+                RegQuality = regQuality,
                 DefectAreas = defectAreas ?? Array.Empty<DefectAreaHeader>(),
                 InspectionDefectType = defectType,
                 BlobsData = blobData ?? Array.Empty<byte>(),
@@ -135,7 +176,55 @@ namespace TubeRecorder
             });
             DefectsData.Position = repeatNumber;
             DefectsData.Maximum = Math.Max(DefectsData.Maximum, repeatNumber);
+            m_CurrentDefectType = defectType;
         }
+
+        /// <summary>
+        /// A lane (0-based) of the repeat at the live position: its defect (when it has a size) with
+        /// the defect type of the last inspection entry, and a waste mark unless the defect is only
+        /// documented (auto waste off).
+        /// </summary>
+        public void AddInspectionDefect(int lane, WasteState wasteState, LaneDefectSize defectSize, ILaneImageDefectMatrix defectMatrix, bool documentationOnly = false)
+        {
+            if (defectSize != LaneDefectSize.None)
+                DefectsData.AddInspectionDefectOnCurrentPosition(lane, m_CurrentDefectType, 1u << lane);
+            if (!documentationOnly)
+                DefectsData.AddLaneWasteOnCurrentPosition(lane);
+        }
+
+        /// <summary>Marks the web as waste at the live position when the state says web waste.</summary>
+        public void AddWebWaste(WasteState webWasteState)
+        {
+            if ((webWasteState & WasteState.IsWebWaste) != 0)
+                AddWebWaste();
+        }
+
+        /// <summary>The defects not tied to a lane, as track events on the lanes the features found them in.</summary>
+        public void AddFeatureDefectsOnCurrentPosition(InspectionDefectType defectType, ILaneImageDefectMatrix defectMatrix)
+        {
+            if (!(defectMatrix is LaneImageDefectMatrix matrix))
+                return;
+            uint laneMask = 0;
+            foreach (var mask in matrix.Barcode.Masks.Values.Concat(matrix.DeltaE.Masks.Values)
+                         .Concat(matrix.Measurement.Masks.Values).Concat(matrix.NumberRecognition.Masks.Values))
+                laneMask |= mask.LaneMask;
+            for (int lane = 0; lane < DefectsData.Lanes; lane++)
+                if ((laneMask & (1u << lane)) != 0)
+                    DefectsData.AddTrackEventOnCurrentPosition(lane, defectType & InspectionDefectType.NotLane, laneMask);
+        }
+
+        /// <summary>The lanes (one bit each) that are waste at a repeat position.</summary>
+        public uint GetWasteMask(double position)
+        {
+            uint mask = 0;
+            for (int lane = 0; lane < DefectsData.Lanes; lane++)
+                if (DefectsData.LaneWaste[lane].IsWaste(position) != null)
+                    mask |= 1u << lane;
+            return mask;
+        }
+
+        /// <summary>The live position goes to the highest one recorded (machine stopped).</summary>
+        public void UpdateAllToMaximum() => DefectsData.Position = DefectsData.Maximum;
 
         /// <summary>A defect on a lane (0-based) at the live position of the roll map.</summary>
         public void AddInspectionDefect(int lane, InspectionDefectType defectType)

@@ -152,6 +152,12 @@ namespace TubeContracts.Configuration
         Enabled = BothDirections
     }
 
+    public static class AutoWasteModeExtensions
+    {
+        /// <summary>The modes that waste the whole web instead of single lanes.</summary>
+        public static bool IsWebMode(this AutoWasteMode mode) => mode == AutoWasteMode.WebSkipping || mode == AutoWasteMode.WebManualTrigger;
+    }
+
     public enum WorkflowEditorMode
     {
         None,

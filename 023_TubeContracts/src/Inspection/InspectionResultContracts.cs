@@ -66,6 +66,7 @@ namespace TubeContracts.Inspection
     /// </summary>
     public interface ILaneDefectSizeClassification
     {
+        Enums.LaneDefectSize GetLaneDefectSize(int lane);
     }
 
     /// <summary>

@@ -73,6 +73,16 @@ namespace TubeSystem.Objects
             }
         }
 
+        /// <summary>Records a defect not tied to a lane (feature) on a lane's track at the live position.</summary>
+        public void AddTrackEventOnCurrentPosition(int lane, InspectionDefectType defectType, uint laneMask)
+        {
+            lock (m_Lock)
+            {
+                TrackEvents[lane].Add(new LaneError(lane, Position, defectType, laneMask));
+                m_TrackEventsUpdateMask |= 1L << lane;
+            }
+        }
+
         /// <summary>Opens a waste range on a lane at the live position, or extends the open one.</summary>
         public void AddLaneWasteOnCurrentPosition(int lane)
         {

@@ -13,6 +13,9 @@ namespace AuxiliaryFunctions.IO
 
         public static readonly string PathDebug = Path.Combine(PathProg, "Debug");
 
+        /// <summary>The PNGs of the defect areas (defect view enhancement: debug defect-area images).</summary>
+        public static readonly string PathDebugDefectAreas = Path.Combine(PathDebug, "DefectAreas");
+
         public static readonly string PathOrders = Path.Combine(PathProg, "Orders");
 
         /// <summary>The rolls recorded outside production.</summary>

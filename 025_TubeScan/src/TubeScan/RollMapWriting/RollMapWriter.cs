@@ -134,7 +134,7 @@ namespace TubeScan.RollMapWriting
                                 // In web mode the per lane state is replaced by the one web waste
                                 // state for all lanes.
                                 wasteState = inspectionResults.WebWasteState;
-                                // Web-Waste (wasteState == 4) is an acceptable waste type (gray area in RollMap reported to LDS),
+                                // Web-Waste (IsWebWaste) is an acceptable waste type (gray area in RollMap reported to LDS),
                                 // so no waste is selected when only an acceptable web defect was found.
                                 // Therefore use else geometric defects which are assigned to individual lanes.
                                 // Positions of web defects are written in "CheckAddWebDefectArea" to defect file after lanes were evaluated.
