@@ -11,6 +11,8 @@ namespace TubeContracts.Configuration
     {
         bool AutoWasteEnabled { get; }
         AutoWasteMode AutoWasteMode { get; }
+        /// <summary>Defective repeats in a row that start the waste of a lane (at least 1).</summary>
+        int ActivationCount { get; }
         /// <summary>Repeats left uninspected after a waste decision.</summary>
         int SkipInspectionCount { get; }
         int MinFastWebModeSpeed_m_per_min { get; }
