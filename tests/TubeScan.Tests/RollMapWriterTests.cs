@@ -144,5 +144,35 @@ namespace TubeScan.Tests
                 previous.ForEach(s => { if (s != null) ServiceExtensions.Register(s); });
             }
         }
+
+        [Fact]
+        public void AutoWasteStartsAfterTheActivationCountComesInAndEndsOnTheFirstCleanRepeat()
+        {
+            using (new SettingsIsolation())
+            {
+                ServiceExtensions.Settings.Add(new JalbeNix.RollMap.Settings.AutoWasteSettings { AutoWasteMode = AutoWasteMode.BothDirections, ActivationCount = 2 });
+                var lanes = new[] { 0, 1 }.Select(i => Settings<ILane>(m => m.Setup(l => l.Index).Returns(i))).ToArray();
+                var control = new WasteOperationControl();
+                var defect = new RecurringDefectsInfo { RepeatHasDefect = true, DefectiveLanes = 0b10u };
+                WasteState Lane1() => control.GetWasteStateSnapshot(lanes)[1];
+                // what the fast modes ask: the waste information is out, the waste not yet in
+                bool Waiting() => (Lane1() & (WasteState.InformationSent | WasteState.WasteIn)) == WasteState.InformationSent;
+
+                control.ProcessStates(defect, lanes);
+                Assert.Equal(0u, control.WasteMask);
+
+                control.ProcessStates(defect, lanes);
+                Assert.True(Waiting());
+                Assert.Equal(0b10u, control.WasteMask);
+                Assert.Equal(WasteState.None, control.GetWasteStateSnapshot(lanes)[0]);
+
+                control.ProcessStates(defect, lanes);
+                Assert.False(Waiting());
+                Assert.True(Lane1().HasFlag(WasteState.WasteIn | WasteState.IsExternal));
+
+                Assert.Equal(WasteState.WasteOut, control.ProcessStates(new RecurringDefectsInfo(), lanes));
+                Assert.Equal(0u, control.WasteMask);
+            }
+        }
     }
 }
