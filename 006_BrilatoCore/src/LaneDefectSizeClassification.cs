@@ -10,6 +10,11 @@ namespace Brilato.Core
     /// </summary>
     public partial class LaneDefectSizeClassification : ILaneDefectSizeClassification
     {
+        /// <summary>As many lanes as a lane mask has bits.</summary>
+        public LaneDefectSizeClassification() : this(32)
+        {
+        }
+
         public LaneDefectSizeClassification(int lanes)
         {
             Lanes = new LaneDefectSize[lanes];

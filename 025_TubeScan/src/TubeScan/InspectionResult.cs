@@ -38,6 +38,7 @@ namespace TubeScan
         {
             m_RegisteredRepeat = repeat;
             WasteStates = wasteStates;
+            DefectSizes = new LaneDefectSizeClassification();
         }
 
         private static IInspectionServiceExclNB InspectionService => JalbeNix.ServiceRegistry.ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.Inspection] as IInspectionServiceExclNB;
