@@ -38,11 +38,15 @@ namespace TubeScan
         {
             m_RegisteredRepeat = repeat;
             WasteStates = wasteStates;
+            DefectSizes = new LaneDefectSizeClassification();
         }
 
         private static IInspectionServiceExclNB InspectionService => JalbeNix.ServiceRegistry.ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.Inspection] as IInspectionServiceExclNB;
 
         public override IRegisteredRepeat RegisteredRepeat => m_RegisteredRepeat;
+
+        /// <summary>The steps of the inspections the inspection registry ran, by their defect type.</summary>
+        public Dictionary<InspectionDefectType, IInspectionStep> InspectionSteps { get; } = new Dictionary<InspectionDefectType, IInspectionStep>();
 
         public override IDefectStreamInfo BlobData => m_BlobData;
 
