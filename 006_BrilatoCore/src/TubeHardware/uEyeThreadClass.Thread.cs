@@ -50,7 +50,7 @@ namespace TubeHardware {
     private readonly List<AoiCalculator> m_AoiCalculators = new List<AoiCalculator>();
 
     protected uEyeThreadClass() {
-      var ringBuffer = tsMemory.Instance.StripedBitmapRingBuffer;
+      var ringBuffer = tsMemory.Instance?.StripedBitmapRingBuffer;
       if (ringBuffer != null)
         stripedBitmapRingBufferSnapshot = new ExclusiveNativeSnapshotBuffer(ringBuffer, 0, ringBuffer.Height, true);
     }

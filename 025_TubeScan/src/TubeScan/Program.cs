@@ -113,8 +113,6 @@ namespace TubeScan
             // Signs rolls for their licensed use and exports roll folders.
             new JalbeNix.QLink.Services.QLinkRollService();
             new CameraStatusSettings().Register();
-            // The sync LEDs the camera thread reads from the master stripe (LED code, averaged offset).
-            new Brilato.Core.SystemSettings.EagleViewSyncLedsSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
             // Binds the licence to the camera serials and the system ID; without a valid licence the
