@@ -87,6 +87,8 @@ namespace TubeScan
             new JalbeNix.CameraLogic.NullCameraInfoService();
             Brilato.Core.CoreSettings.RegisterAll();
             new Brilato.Core.Services.UserIOConversion();
+            // The current reference image: the lanes, QLink, zones and waste detection read it.
+            new Brilato.Core.Services.ReferenceImageService();
             new Brilato.Core.Services.Lanes.MeasuredLanesService();
             new Brilato.Core.WasteRemovalDetection();
             // Line counts, line lag and machine speed of the acquisition.
