@@ -6,7 +6,7 @@ namespace Brilato.Core
     /// <summary>
     /// The defect size class of each lane of a repeat (indexed by the lane's Index), as the repeat
     /// inspection classifies it and the roll map writer reads it. (The classification from the
-    /// blob filter, Classificate/ClassificateCoarse, is not written yet.)
+    /// blob filter or the coarse grid: LaneDefectSizeClassification.Classification.cs.)
     /// </summary>
     public partial class LaneDefectSizeClassification : ILaneDefectSizeClassification
     {
