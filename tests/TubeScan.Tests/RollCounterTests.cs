@@ -11,7 +11,7 @@ using Xunit;
 
 namespace TubeScan.Tests
 {
-    public class RollCounterTests
+    public unsafe class RollCounterTests
     {
         private static ILane[] Lanes(int count) => Enumerable.Range(0, count).Select(i =>
         {
@@ -108,6 +108,45 @@ namespace TubeScan.Tests
                 var absolute = new LaneDefectSizeClassification(4);
                 absolute.ClassificateCoarse(grid, Lanes(4), 2);
                 Assert.Equal(new[] { LaneDefectSize.Small, LaneDefectSize.Medium, LaneDefectSize.Large, LaneDefectSize.None }, absolute.Lanes);
+            }
+        }
+            [Fact]
+        public void LaneDefectSizeIsTheLargestOfTheBlobsInTheLane()
+        {
+            var rollMap = new Mock<IRollMapSettings>();
+            rollMap.As<ISettings>().Setup(s => s.Types).Returns(new[] { SettingsType.RollMap });
+            rollMap.Setup(s => s.UseRelativeDefectSizeClassification).Returns(true);
+            rollMap.Setup(s => s.MediumSizeFactor).Returns(2);
+            rollMap.Setup(s => s.LargeSizeFactor).Returns(10);
+            var hardware = new Mock<IHardwareSettings>();
+            hardware.As<ISettings>().Setup(s => s.Types).Returns(new[] { SettingsType.Hardware });
+            hardware.Setup(s => s.StripeCameraResolutionMM).Returns(0.125);
+
+            using (new SettingsIsolation())
+            using (var mask = new Native.ExclusiveNativeBuffer("mask", 300, 6))
+            using (var filter = new TubeSpeedAlgorithms.nqBlobFilter { BlobFilterEnabled = true, MinBlobWidth = 2, MinBlobHeight = 2 })
+            using (var secondary = new TubeSpeedAlgorithms.nqBlobFilter())
+            using (var matrix = new TubeSpeedAlgorithms.nqBlobFilter())
+            {
+                ServiceExtensions.Settings.Add((ISettings)rollMap.Object);
+                ServiceExtensions.Settings.Add((ISettings)hardware.Object);
+                void Blob(int left, int top, int width, int height)
+                {
+                    for (int y = top; y < top + height; y++)
+                        for (int x = left; x < left + width; x++)
+                            mask.Row(y)[x] = 255;
+                }
+                // lane 0: 3x3 (2.25 times the smallest blob); lanes 1 and 2: 2x2 across their border;
+                // lane 2: 10x5 too
+                Blob(10, 1, 3, 3);
+                Blob(199, 1, 2, 2);
+                Blob(250, 0, 10, 5);
+                filter.ApplyInPlace(mask, null, null, secondary, matrix, false);
+                Assert.Equal(3, filter.GetBlobCount());
+
+                var sizes = new LaneDefectSizeClassification(4);
+                sizes.Classificate(filter, Lanes(4));
+                Assert.Equal(new[] { LaneDefectSize.Medium, LaneDefectSize.Small, LaneDefectSize.Large, LaneDefectSize.None }, sizes.Lanes);
             }
         }
     }
