@@ -30,5 +30,11 @@ namespace JalbeNix.ServiceRegistry
         /// False when the user supplied no roll ID.
         /// </summary>
         bool TryGetRollIDByUserInput(out string rollID);
+
+        /// <summary>
+        /// Passes a notification of the production (e.g. the roll counter update of a waste-out)
+        /// on to the QLink connect clients.
+        /// </summary>
+        void Notify(ConnectNotificationBase notification);
     }
 }

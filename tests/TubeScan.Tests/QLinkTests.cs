@@ -256,6 +256,7 @@ namespace TubeScan.Tests
             public bool ChangeState(IRollTicketInfo prev) => false;
             public void RenameRoll(bool show, IRollInfoInput rollInfo, TubeContracts.Enums.QLink.QLinkRollInfoSelectionFlags flags) { }
             public bool TryGetRollIDByUserInput(out string rollID) => throw new NotSupportedException();
+            public void Notify(ConnectNotificationBase notification) { }
         }
     }
 }

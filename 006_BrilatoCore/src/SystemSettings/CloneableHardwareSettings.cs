@@ -73,6 +73,8 @@ namespace Brilato.Core.SystemSettings
 
         public int RelaysCount { get; set; }
 
+        public int ProcessingLinesPerRepeat { get; set; }
+
         public bool HasMirror { get; set; }
 
         public IOPins[] TenLaneIOPins { get; set; }

@@ -121,6 +121,26 @@ namespace Brilato.Core.SystemSettings
             }
         }
 
+        private int m_ProcessingLinesPerRepeat;
+
+        /// <summary>
+        /// The camera lines processed per repeat; a change alters the repeat geometry (the repeat
+        /// inspection restarts its defect accumulation on it). Nothing else in the code sets or
+        /// reads it.
+        /// </summary>
+        public int ProcessingLinesPerRepeat
+        {
+            get => m_ProcessingLinesPerRepeat;
+            set
+            {
+                if (value != m_ProcessingLinesPerRepeat)
+                {
+                    m_ProcessingLinesPerRepeat = value;
+                    NotifyPropertyChange();
+                }
+            }
+        }
+
 
         [Description("The I2C frequency sent to the camera during initialisation. Please enter 100 (standard mode) or 400 (fast mode). Default value: 400")]
         public int I2CFrequencyKHz

@@ -72,4 +72,6 @@ public interface IHardwareSettings : INotifyPropertyChanged
     bool ShowNumPadForRewinderTool { get; set; }
 
     int RelaysCount { get; set; }
+
+    int ProcessingLinesPerRepeat { get; set; }
 }

@@ -104,6 +104,11 @@ namespace JalbeNix.QLink.Services.ProductionState
                 return false;
         }
 
+        public void Notify(ConnectNotificationBase notification)
+        {
+            (ServiceExtensions.Services[ServiceType.QLinkConnectNotificationService] as IQLinkConnectNotificationService)?.RaiseInspectionEvent(notification);
+        }
+
         private void RunDispatcher()
         {
             m_WindowDispatcher = Dispatcher.CurrentDispatcher;
