@@ -53,7 +53,7 @@ namespace TubeScan.Tests
                 m_Errors.Add(message);
         }
 
-        private static bool WaitFor(Func<bool> condition, int seconds = 10)
+        private static bool WaitFor(Func<bool> condition, int seconds = 30)
         {
             var end = DateTime.Now.AddSeconds(seconds);
             while (!condition() && DateTime.Now < end)

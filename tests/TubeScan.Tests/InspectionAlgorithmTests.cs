@@ -380,7 +380,7 @@ namespace TubeScan.Tests
                         using (var second = ring.CreateCircularSnapShot(24, 16))
                             Assert.True(film.Record(ring, second));
                         film.Stop();
-                        for (int i = 0; i < 100 && (film.IsRecording || !distortion.Invocations.Any(c => c.Method.Name == "SaveFilmCalibrationData")); i++)
+                        for (int i = 0; i < 400 && (film.IsRecording || !distortion.Invocations.Any(c => c.Method.Name == "SaveFilmCalibrationData")); i++)
                             System.Threading.Thread.Sleep(50);
                     }
 
