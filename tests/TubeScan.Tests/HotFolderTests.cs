@@ -43,8 +43,12 @@ namespace TubeScan.Tests
             HotFolderWatcher.OnError -= OnError;
             HotFolderWatcher.Uninitialize();
             ServiceExtensions.Services.Unregister(m_Workflow);
-            if (Directory.Exists(Folder))
-                Directory.Delete(Folder, true);
+            // A request still being answered may write into the folder while it goes.
+            for (int i = 0; Directory.Exists(Folder); i++)
+            {
+                try { Directory.Delete(Folder, true); }
+                catch (IOException) when (i < 50) { Thread.Sleep(100); }
+            }
         }
 
         private void OnError(Exception e, string message)
