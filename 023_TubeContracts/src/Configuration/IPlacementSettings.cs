@@ -26,6 +26,7 @@ namespace TubeContracts.Configuration
         int AlarmSignalDuration_s { get; set; }
         int SignalDurationLines { get; }
         int MinSignalLengthMicros { get; set; }
+        int MinSignalLengthMS { get; }
         int MaxSpeed_mpmin { get; set; }
         int DecelTime_s { get; set; }
         double DecelerationDistance_mm { get; }

@@ -405,9 +405,15 @@ namespace JalbeNix.Signaling.SystemSettings
         {
           m_MinSignalLengthMicros = value;
           NotifyPropertyChange(nameof(MinSignalLengthMicros));
+          NotifyPropertyChange(nameof(MinSignalLengthMS));
         }
       }
     }
+    /// <summary>
+    /// The minimum signal length in whole milliseconds for millisecond timers, rounded up so no
+    /// pulse is shorter than the setting.
+    /// </summary>
+    public int MinSignalLengthMS => (m_MinSignalLengthMicros + 999) / 1000;
     /// <summary>
     /// When alarm control is off, this reads 0 no matter what the stored seconds are.
     /// </summary>
@@ -860,6 +866,7 @@ namespace JalbeNix.Signaling.SystemSettings
       public int AlarmSignalDuration_s { get; set; }
       public int SignalDurationLines { get; set; }
       public int MinSignalLengthMicros { get; set; }
+      public int MinSignalLengthMS => (MinSignalLengthMicros + 999) / 1000;
       public int MaxSpeed_mpmin { get; set; }
       public int DecelTime_s { get; set; }
       public double DecelerationDistance_mm { get; set; }
