@@ -1,7 +1,5 @@
 using JalbeNix.ServiceRegistry;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 
 namespace JalbeNix.DeltaE.Configuration
 {
@@ -10,7 +8,7 @@ namespace JalbeNix.DeltaE.Configuration
     /// reference.
     /// </summary>
     [StoreIn(StoreIn.VersionControlled)]
-    public class DeltaESettings : IInitializableSettings
+    public class DeltaESettings : TubeContracts.Pattern.NotifyPropertyChanged, IInitializableSettings
     {
         public static DeltaESettings Instance => ServiceExtensions.Settings[SettingsType.DeltaE] as DeltaESettings;
 
@@ -20,7 +18,7 @@ namespace JalbeNix.DeltaE.Configuration
         public bool Enabled
         {
             get => m_Enabled;
-            set { if (value != m_Enabled) { m_Enabled = value; NotifyPropertyChange(); } }
+            set => SetProperty(ref m_Enabled, value);
         }
 
         private double m_Tolerance = 3.0;
@@ -30,18 +28,11 @@ namespace JalbeNix.DeltaE.Configuration
         public double Tolerance
         {
             get => m_Tolerance;
-            set { if (value != m_Tolerance) { m_Tolerance = value; NotifyPropertyChange(); } }
+            set => SetProperty(ref m_Tolerance, value);
         }
 
         public bool Initialized => true;
 
         public void Initialize() { }
-
-        public event PropertyChangedEventHandler PropertyChanged = (s, e) => { };
-
-        private void NotifyPropertyChange([CallerMemberName] string propertyName = "")
-        {
-            PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
-        }
     }
 }

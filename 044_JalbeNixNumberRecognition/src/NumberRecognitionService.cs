@@ -5,9 +5,7 @@ using JalbeNix.InspectionFeatureLogic.Logic;
 using JalbeNix.ServiceRegistry;
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Drawing;
-using System.Runtime.CompilerServices;
 using TubeContracts.Enums;
 using TubeContracts.Inspection;
 using TubeContracts.Inspection.Features;
@@ -141,7 +139,7 @@ namespace JalbeNix.NumberRecognition
     /// Switches the number recognition on.
     /// </summary>
     [StoreIn(StoreIn.VersionControlled)]
-    public class NumberRecognitionSettings : IInitializableSettings
+    public class NumberRecognitionSettings : TubeContracts.Pattern.NotifyPropertyChanged, IInitializableSettings
     {
         public IEnumerable<SettingsType> Types => new[] { SettingsType.NumberRecognition };
 
@@ -149,26 +147,19 @@ namespace JalbeNix.NumberRecognition
         public bool Enabled
         {
             get => m_Enabled;
-            set { if (value != m_Enabled) { m_Enabled = value; NotifyPropertyChange(); } }
+            set => SetProperty(ref m_Enabled, value);
         }
 
         public bool Initialized => true;
 
         public void Initialize() { }
-
-        public event PropertyChangedEventHandler PropertyChanged = (s, e) => { };
-
-        private void NotifyPropertyChange([CallerMemberName] string propertyName = "")
-        {
-            PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
-        }
     }
 
     /// <summary>
     /// The number recognition zones of the job.
     /// </summary>
     [StoreIn(StoreIn.VersionControlled)]
-    public class NumberRecognitionZoneSettings : IInitializableSettings, INumberRecognitionZoneSettings
+    public class NumberRecognitionZoneSettings : TubeContracts.Pattern.NotifyPropertyChanged, IInitializableSettings, INumberRecognitionZoneSettings
     {
         public IEnumerable<SettingsType> Types => new[] { SettingsType.NumberRecognitionZones };
 
@@ -196,12 +187,5 @@ namespace JalbeNix.NumberRecognition
         public bool Initialized => true;
 
         public void Initialize() { }
-
-        public event PropertyChangedEventHandler PropertyChanged = (s, e) => { };
-
-        private void NotifyPropertyChange([CallerMemberName] string propertyName = "")
-        {
-            PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
-        }
     }
 }

@@ -1,7 +1,5 @@
 using JalbeNix.ServiceRegistry;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using TubeContracts.Inspection.Features.Barcode;
 
 namespace Brilato.Core
@@ -10,7 +8,7 @@ namespace Brilato.Core
     /// Switches the barcode check on.
     /// </summary>
     [StoreIn(StoreIn.VersionControlled)]
-    public class BarcodeSettings : IInitializableSettings
+    public class BarcodeSettings : TubeContracts.Pattern.NotifyPropertyChanged, IInitializableSettings
     {
         public IEnumerable<SettingsType> Types => new[] { SettingsType.Barcode };
 
@@ -18,26 +16,19 @@ namespace Brilato.Core
         public bool Enabled
         {
             get => m_Enabled;
-            set { if (value != m_Enabled) { m_Enabled = value; NotifyPropertyChange(); } }
+            set => SetProperty(ref m_Enabled, value);
         }
 
         public bool Initialized => true;
 
         public void Initialize() { }
-
-        public event PropertyChangedEventHandler PropertyChanged = (s, e) => { };
-
-        private void NotifyPropertyChange([CallerMemberName] string propertyName = "")
-        {
-            PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
-        }
     }
 
     /// <summary>
     /// The barcode zones of the job.
     /// </summary>
     [StoreIn(StoreIn.VersionControlled)]
-    public class BarcodeZoneSettings : IInitializableSettings, IBarcodeZoneSettings
+    public class BarcodeZoneSettings : TubeContracts.Pattern.NotifyPropertyChanged, IInitializableSettings, IBarcodeZoneSettings
     {
         public IEnumerable<SettingsType> Types => new[] { SettingsType.BarcodeZones };
 
@@ -51,12 +42,5 @@ namespace Brilato.Core
         public bool Initialized => true;
 
         public void Initialize() { }
-
-        public event PropertyChangedEventHandler PropertyChanged = (s, e) => { };
-
-        private void NotifyPropertyChange([CallerMemberName] string propertyName = "")
-        {
-            PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
-        }
     }
 }
