@@ -148,8 +148,6 @@ namespace TubeScan
             new JalbeNix.InspectionFeatureLogic.Configuration.TextureInspectionSettings().Register();
             new JalbeNix.DeltaE.Configuration.DeltaESettings().Register();
             new JalbeNix.DeltaE.DeltaEService();
-            new Brilato.Core.BarcodeSettings().Register();
-            new Brilato.Core.BarcodeZoneSettings().Register();
             new Brilato.Core.BarcodeService();
             new JalbeNix.NumberRecognition.NumberRecognitionSettings().Register();
             new JalbeNix.NumberRecognition.NumberRecognitionZoneSettings().Register();
