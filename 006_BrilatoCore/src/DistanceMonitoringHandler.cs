@@ -7,6 +7,7 @@ using JalbeNix.ServiceRegistry;
 using TubeContracts.Inspection;
 using TubeContracts.Inspection.Buffers;
 using TubeContracts.Inspection.Features;
+using Brilato.Core.DistanceMonitoring;
 using Monitoring = Brilato.Core.DistanceMonitoring.DistanceMonitoring;
 
 namespace Brilato.Core
@@ -21,11 +22,18 @@ namespace Brilato.Core
         private Action m_RefreshMeasurementData;
 
         /// <summary>
-        /// owner is the main window; what the handler does on it comes with OnActivateInspection.
+        /// owner is the main window, which owns the results window.
         /// </summary>
         public DistanceMonitoringHandler(Form owner)
         {
+            ResultsWindow = new DistanceMonitoringResultsWindow { Owner = owner };
         }
+
+        /// <summary>
+        /// Shows the results while the inspection runs (zones to measure); the repeat pipeline sets
+        /// its values.
+        /// </summary>
+        public DistanceMonitoringResultsWindow ResultsWindow { get; }
 
         /// <summary>
         /// Enabled in the settings and zones defined.
@@ -40,11 +48,15 @@ namespace Brilato.Core
         {
             m_RefreshMeasurementData = refreshMeasurementDataAction;
             Monitoring.Instance.Start();
+            // keepWindowState leaves the windows as they are (as the main window does).
+            if (!keepWindowState && Monitoring.Instance.HasVisibleContent)
+                ResultsWindow.Show();
         }
 
         public void OnDeactivateInspection()
         {
             Monitoring.Instance.Stop();
+            ResultsWindow.Hide();
         }
 
         public void RemoveCsvFile()
@@ -84,6 +96,7 @@ namespace Brilato.Core
         {
             Monitoring.Instance.DoMeasure(liveImage, repeatIndex, registrationX, hasDefects, fir);
             m_RefreshMeasurementData?.Invoke();
+            ResultsWindow.RefreshResults();
         }
     }
 }
