@@ -6,15 +6,18 @@ namespace TubeScan
 {
     /// <summary>
     /// The control window of the traversing (EagleView) camera: shows the state of its reference
-    /// image sequence, and the camera's live window (traversingCameraWindowWPF) together with
-    /// itself. While the roll map is frozen the live window is hidden (InternalHideTCLiveWindow).
-    /// Hiding this window is handled by the main window (AfterTraversingCameraControlWindowHide).
+    /// image sequence, and opens the camera's live window (traversingCameraWindowWPF) with itself.
+    /// While the roll map is frozen the live window is hidden (InternalHideTCLiveWindow) and comes
+    /// back after. What becomes of the live window when this window hides is the main window's
+    /// (AfterTraversingCameraControlWindowHide: it stays on a second monitor).
     /// </summary>
     public class TraversingCameraControlWindow : Form
     {
         private readonly Label m_SequenceLabel = new Label { AutoSize = true, Location = new Point(10, 10) };
         private readonly System.Windows.Window m_LiveWindow;
         private bool m_InternalHideTCLiveWindow;
+        /// <summary>The live window was visible when InternalHideTCLiveWindow hid it.</summary>
+        private bool m_LiveWindowHiddenInternally;
 
         public TraversingCameraControlWindow(System.Windows.Window liveWindow)
         {
@@ -23,7 +26,14 @@ namespace TubeScan
             StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(400, 100);
             Controls.Add(m_SequenceLabel);
-            VisibleChanged += (s, e) => UpdateLiveWindow();
+            VisibleChanged += (s, e) =>
+            {
+                if (!Visible)
+                    return;
+                ForceSequenceImageUpdate();
+                if (!m_InternalHideTCLiveWindow)
+                    m_LiveWindow?.Show();
+            };
             FormClosing += (s, e) =>
             {
                 if (e.CloseReason == CloseReason.UserClosing)
@@ -32,7 +42,6 @@ namespace TubeScan
                     Hide();
                 }
             };
-            ForceSequenceImageUpdate();
         }
 
         /// <summary>Keeps the live window hidden while set (the roll map is frozen).</summary>
@@ -42,7 +51,18 @@ namespace TubeScan
             set
             {
                 m_InternalHideTCLiveWindow = value;
-                UpdateLiveWindow();
+                if (m_LiveWindow == null)
+                    return;
+                if (value && m_LiveWindow.IsVisible)
+                {
+                    m_LiveWindowHiddenInternally = true;
+                    m_LiveWindow.Hide();
+                }
+                else if (!value && m_LiveWindowHiddenInternally)
+                {
+                    m_LiveWindowHiddenInternally = false;
+                    m_LiveWindow.Show();
+                }
             }
         }
 
@@ -50,21 +70,9 @@ namespace TubeScan
         public void ForceSequenceImageUpdate()
         {
             var tcProductionData = tsTCProductionData.Instance;
-            if (tcProductionData == null)
-                return;
             m_SequenceLabel.Text = tcProductionData.TakeNewReferenceImageSequence
                 ? "A new reference image sequence is taken."
                 : $"Reference image sequence: {tcProductionData.CurrentReferenceImageSequenceLength} images";
-        }
-
-        private void UpdateLiveWindow()
-        {
-            if (m_LiveWindow == null)
-                return;
-            if (Visible && !m_InternalHideTCLiveWindow)
-                m_LiveWindow.Show();
-            else
-                m_LiveWindow.Hide();
         }
     }
 }
