@@ -86,6 +86,8 @@ namespace TubeScan
             new NullRollTicketSourceInfoService();
             new JalbeNix.CameraLogic.NullCameraInfoService();
             Brilato.Core.CoreSettings.RegisterAll();
+            // The PDF roll report's settings (operators, machine number, when a report is made after a roll reset).
+            new JalbeNix.PdfReport.Settings.PdfReportSettings().Register();
             new Brilato.Core.Services.UserIOConversion();
             // The current reference image: the lanes, QLink, zones and waste detection read it.
             new Brilato.Core.Services.ReferenceImageService();
