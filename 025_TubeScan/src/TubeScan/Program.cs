@@ -88,6 +88,8 @@ namespace TubeScan
             Brilato.Core.CoreSettings.RegisterAll();
             // The PDF roll report's settings (operators, machine number, when a report is made after a roll reset).
             new JalbeNix.PdfReport.Settings.PdfReportSettings().Register();
+            // Writes the PDF roll report the main window asks for after a roll reset.
+            new JalbeNix.PdfReport.PdfReportService();
             new Brilato.Core.Services.UserIOConversion();
             // The current reference image: the lanes, QLink, zones and waste detection read it.
             new Brilato.Core.Services.ReferenceImageService();

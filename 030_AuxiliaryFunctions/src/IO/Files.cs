@@ -17,6 +17,9 @@ namespace AuxiliaryFunctions.IO
         /// <summary>The partial line averages (registration profile) of that reference, saved beside it.</summary>
         public const string TraverseCameraReferenceComputationFileName = "TraverseCameraReferenceComputation.txt";
 
+        /// <summary>The company logo in the settings folder that the PDF roll report prints in its header, if it is there.</summary>
+        public const string CompanyLogoFileName = "CompanyLogo.png";
+
         /// <summary>The newest format version of that file that is still read.</summary>
         public const int DefinitionUserSettingsFileFormatCurrentVersion = 1;
 

@@ -2,9 +2,7 @@ namespace Brilato.Core.SystemSettings.PdfReport
 {
     using AuxiliaryFunctions;
     using AuxiliaryFunctions.IO;
-    using Drawing;
     using Brilato.Core.InspectionConfig;
-    using Brilato.Core.Settings.PdfReport;
     using JalbeNix.PdfReport.Settings;
     using JalbeNix.ServiceRegistry;
     using System.Drawing;
