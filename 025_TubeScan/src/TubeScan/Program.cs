@@ -89,6 +89,8 @@ namespace TubeScan
             new Brilato.Core.Services.UserIOConversion();
             // The current reference image: the lanes, QLink, zones and waste detection read it.
             new Brilato.Core.Services.ReferenceImageService();
+            // The reference's comparison against the job's PDFs (stand-in: nothing compared) and its zone masks.
+            new JalbeNix.ReferenceValidation.ReferenceValidationService();
             new Brilato.Core.Services.Lanes.MeasuredLanesService();
             new Brilato.Core.WasteRemovalDetection();
             // Line counts, line lag and machine speed of the acquisition.
@@ -133,6 +135,10 @@ namespace TubeScan
             // which the lanes convert through; the status line the lane moves write to (the 006 popup
             // message service, until the window's status message service takes its place).
             new Brilato.Core.Distortion.DistortionService();
+            // Calibration requests to the main window (a new reference image) and the check of the calibration image.
+            new TubeScan.Services.DistortionUIService();
+            // The defect view: online, last defective and offline strobe, its zoom and the pharma freeze.
+            new TubeScan.Services.GlowManagerService();
             new UserControlScaleService();
             new Brilato.Core.Services.PopupMessageService();
             // Lanes: their settings, the lane service and the snapshot the inspection reads; the Delta-E zones.
@@ -197,6 +203,8 @@ namespace TubeScan
             new JalbeNix.QLink.Settings.QLinkEditorSettings(true).Register();
             // Renames the roll or names the next one from the operator's roll-info input.
             new JalbeNix.QLink.Services.QLinkRollManagementService();
+            // Shows view models in windows with their registered or mapped views.
+            new TubeScan.Services.MVVMService();
         }
 
         /// <summary>
