@@ -193,6 +193,8 @@ namespace TubeScan
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void CreateWindowServices()
         {
+            // Shows view models in windows with their views; first, as the window services' view models register views with it.
+            new TubeScan.Services.MVVMService();
             new CameraStatusService();
             // The roll-map defect filter holds WPF colours.
             new JalbeNix.RollMap.Settings.DefectCategoryFilterSettings(true).Register();
@@ -203,8 +205,6 @@ namespace TubeScan
             new JalbeNix.QLink.Settings.QLinkEditorSettings(true).Register();
             // Renames the roll or names the next one from the operator's roll-info input.
             new JalbeNix.QLink.Services.QLinkRollManagementService();
-            // Shows view models in windows with their registered or mapped views.
-            new TubeScan.Services.MVVMService();
         }
 
         /// <summary>
