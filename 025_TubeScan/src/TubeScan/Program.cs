@@ -93,6 +93,8 @@ namespace TubeScan
             new Brilato.Core.Services.UserIOConversion();
             // The current reference image: the lanes, QLink, zones and waste detection read it.
             new Brilato.Core.Services.ReferenceImageService();
+            // The reference's comparison against the job's PDFs (stand-in: nothing compared) and its zone masks.
+            new JalbeNix.ReferenceValidation.ReferenceValidationService();
             new Brilato.Core.Services.Lanes.MeasuredLanesService();
             new Brilato.Core.WasteRemovalDetection();
             // Line counts, line lag and machine speed of the acquisition.
@@ -137,6 +139,10 @@ namespace TubeScan
             // which the lanes convert through; the status line the lane moves write to (the 006 popup
             // message service, until the window's status message service takes its place).
             new Brilato.Core.Distortion.DistortionService();
+            // Calibration requests to the main window (a new reference image) and the check of the calibration image.
+            new TubeScan.Services.DistortionUIService();
+            // The defect view: online, last defective and offline strobe, its zoom and the pharma freeze.
+            new TubeScan.Services.GlowManagerService();
             new UserControlScaleService();
             new Brilato.Core.Services.PopupMessageService();
             // Lanes: their settings, the lane service and the snapshot the inspection reads; the Delta-E zones.
@@ -191,6 +197,8 @@ namespace TubeScan
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void CreateWindowServices()
         {
+            // Shows view models in windows with their views; first, as the window services' view models register views with it.
+            new TubeScan.Services.MVVMService();
             new CameraStatusService();
             // The roll-map defect filter holds WPF colours.
             new JalbeNix.RollMap.Settings.DefectCategoryFilterSettings(true).Register();
