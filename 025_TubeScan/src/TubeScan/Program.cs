@@ -114,6 +114,11 @@ namespace TubeScan
             new JalbeNix.QLink.Services.ProductionState.ProductionStateService();
             // Signs rolls for their licensed use and exports roll folders.
             new JalbeNix.QLink.Services.QLinkRollService();
+            // The finished and deleted rolls of the orders folder, archived from the archiver window into the
+            // local archive beside the program folder (Move: "Archive"); no settings give kept times, so none by age.
+            new TubeSystem.Workflow.Archiving.TicketArchiver(AuxiliaryFunctions.IO.Directories.PathOrders,
+                System.IO.Directory.GetParent(AuxiliaryFunctions.IO.Directories.PathAssembly).FullName,
+                TubeSystem.Workflow.Archiving.ArchivingMode.Move, null, null);
             new CameraStatusSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();

@@ -15,6 +15,13 @@ namespace TubeSystem.Workflow.Archiving
             {
                 case ArchivingMode.Export:
                     return new ExportArchiverStrategy(new DirectoryManager());
+                // Archive and "Move" both take the roll folder out of the orders into the archive;
+                // they differ in where the archiver puts the ticket (TicketArchiver.Archive).
+                case ArchivingMode.Move:
+                case ArchivingMode.Enqueue:
+                    return new MoveArchiverStrategy(new DirectoryManager());
+                case ArchivingMode.Delete:
+                    return new DeleteArchiverStrategy(new DirectoryManager());
                 default:
                     throw new NotSupportedException($"No archiver strategy for {mode}.");
             }
@@ -44,6 +51,62 @@ namespace TubeSystem.Workflow.Archiving
             if (!CanArchive(roll, destDirectory))
                 return false;
             m_Directories.Copy(roll.AbsoluteDirectory, Path.Combine(destDirectory, Path.GetFileName(roll.AbsoluteDirectory.TrimEnd(Path.DirectorySeparatorChar))));
+            return true;
+        }
+    }
+
+    /// <summary>
+    /// Move ("Archive") and Enqueue ("Move"): the roll folder goes into the archive under its order
+    /// folder (archive\order\roll, the layout of the orders folder) and leaves the orders.
+    /// </summary>
+    public class MoveArchiverStrategy : IArchiverStrategy
+    {
+        private readonly IDirectoryManager m_Directories;
+
+        public MoveArchiverStrategy(IDirectoryManager directories)
+        {
+            m_Directories = directories;
+        }
+
+        public bool CanArchive(IRollTicket roll, string destDirectory)
+        {
+            return m_Directories.Exists(roll.AbsoluteDirectory) && m_Directories.Exists(destDirectory);
+        }
+
+        public bool Archive(IRollTicket roll, string destDirectory)
+        {
+            if (!CanArchive(roll, destDirectory))
+                return false;
+            var rollDirectory = roll.AbsoluteDirectory.TrimEnd(Path.DirectorySeparatorChar);
+            var orderDirectory = Path.GetFileName(Path.GetDirectoryName(rollDirectory));
+            m_Directories.Copy(rollDirectory, Path.Combine(destDirectory, orderDirectory, Path.GetFileName(rollDirectory)));
+            m_Directories.Delete(rollDirectory);
+            return true;
+        }
+    }
+
+    /// <summary>
+    /// Delete: the roll folder is deleted; nothing goes to the destination.
+    /// </summary>
+    public class DeleteArchiverStrategy : IArchiverStrategy
+    {
+        private readonly IDirectoryManager m_Directories;
+
+        public DeleteArchiverStrategy(IDirectoryManager directories)
+        {
+            m_Directories = directories;
+        }
+
+        public bool CanArchive(IRollTicket roll, string destDirectory)
+        {
+            return m_Directories.Exists(roll.AbsoluteDirectory);
+        }
+
+        public bool Archive(IRollTicket roll, string destDirectory)
+        {
+            if (!CanArchive(roll, destDirectory))
+                return false;
+            m_Directories.Delete(roll.AbsoluteDirectory);
             return true;
         }
     }
