@@ -34,7 +34,7 @@ namespace TubeSystem.Workflow.Archiving
     /// </summary>
     public class ExportArchiverStrategy : IArchiverStrategy
     {
-        private readonly IDirectoryManager m_Directories;
+        protected readonly IDirectoryManager m_Directories;
 
         public ExportArchiverStrategy(IDirectoryManager directories)
         {
@@ -46,7 +46,7 @@ namespace TubeSystem.Workflow.Archiving
             return m_Directories.Exists(roll.AbsoluteDirectory) && m_Directories.Exists(destDirectory);
         }
 
-        public bool Archive(IRollTicket roll, string destDirectory)
+        public virtual bool Archive(IRollTicket roll, string destDirectory)
         {
             if (!CanArchive(roll, destDirectory))
                 return false;
@@ -59,21 +59,13 @@ namespace TubeSystem.Workflow.Archiving
     /// Move ("Archive") and Enqueue ("Move"): the roll folder goes into the archive under its order
     /// folder (archive\order\roll, the layout of the orders folder) and leaves the orders.
     /// </summary>
-    public class MoveArchiverStrategy : IArchiverStrategy
+    public class MoveArchiverStrategy : ExportArchiverStrategy
     {
-        private readonly IDirectoryManager m_Directories;
-
-        public MoveArchiverStrategy(IDirectoryManager directories)
+        public MoveArchiverStrategy(IDirectoryManager directories) : base(directories)
         {
-            m_Directories = directories;
         }
 
-        public bool CanArchive(IRollTicket roll, string destDirectory)
-        {
-            return m_Directories.Exists(roll.AbsoluteDirectory) && m_Directories.Exists(destDirectory);
-        }
-
-        public bool Archive(IRollTicket roll, string destDirectory)
+        public override bool Archive(IRollTicket roll, string destDirectory)
         {
             if (!CanArchive(roll, destDirectory))
                 return false;
