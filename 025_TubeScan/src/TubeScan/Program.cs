@@ -30,6 +30,9 @@ namespace TubeScan
             // Before the settings load: it maps the pin configs for reading and registers its settings.
             JalbeNix.DigitalInput.DigitalInput.Initialize();
             ServiceExtensions.InitializeAll();
+            // The zone pixel map, loaded and saved with the job; sized from the stripe camera settings,
+            // so it comes once they are initialized (it initializes as it registers).
+            new Brilato.Core.ZoneMapService();
             // The system and the default job settings; from here on, a setting registered is
             // loaded as it registers.
             ((IStorageService)ServiceExtensions.Services[ServiceType.Storage]).Load();
@@ -44,6 +47,7 @@ namespace TubeScan
                 var counters = new PerformanceMonitoring.MeasureCreation();
                 counters.Uninstall();
                 counters.Install();
+                StopEventQueue();
                 return 0;
             }
             if (ServiceExtensions.Services[ServiceType.SignalConfigurator] is JalbeNix.Signaling.Settings.SignalConfigurator { Initialized: true } signalConfigurator)
@@ -54,8 +58,14 @@ namespace TubeScan
             extensions.OnError += (e, message) => log.Error(e, message);
             extensions.Initialize();
             StartCommandServer(ConfigurationManager.AppSettings["TelnetAddress"]);
+            StopEventQueue();
             return 0;
         }
+
+        /// <summary>
+        /// Lets the event queue's (foreground) thread end, as the main window does when it closes.
+        /// </summary>
+        private static void StopEventQueue() => (ServiceExtensions.Services[ServiceType.AsyncEventQueue] as IAsyncEventQueueService)?.Stop();
 
         /// <summary>
         /// Creates the services; each registers itself. The null services come first, so a real
@@ -158,6 +168,8 @@ namespace TubeScan
             new TubeScan.Commands.AddDefectCommand();
             // Logs every settings change (SettingsLog.csv files) and hands out the per-repeat settings copies.
             new SettingsLogger();
+            // Runs queued actions (production data, order notifications) in order on its own thread; stopped at the end.
+            new Brilato.Core.Services.AsyncEventQueueService();
             try
             {
                 CreateWindowServices();
