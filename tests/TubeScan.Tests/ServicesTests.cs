@@ -36,6 +36,18 @@ namespace TubeScan.Tests
                 m_Added.Add(service);
             }
 
+            /// <summary>
+            /// Creates a service that registers itself, keeping the one registered before it.
+            /// </summary>
+            public T Create<T>(ServiceType type, Func<T> create) where T : IService
+            {
+                if (ServiceExtensions.Services[type] is IService former)
+                    m_Former.Add(former);
+                var service = create();
+                m_Added.Add(service);
+                return service;
+            }
+
             public void Dispose()
             {
                 m_Added.ForEach(ServiceExtensions.Services.Unregister);
@@ -99,6 +111,24 @@ namespace TubeScan.Tests
                 var reset = connect.ResetCounters(new CounterResetRequest { Reset = true });
                 Assert.Equal(1, resets);
                 Assert.Equal((12L, 0L, true), (reset.OldRepeatCount, reset.NewRepeatCount, reset.Success));
+            }
+        }
+
+        [Fact]
+        public void LoadingTheSettingsFinishesTheJobLoad()
+        {
+            using (var registered = new RegisteredServices())
+            {
+                var storage = registered.Create(ServiceType.Storage, () => new Brilato.Core.Services.StorageService());
+                storage.Initialize();
+                var jobs = registered.Create(ServiceType.Job, () => new TubeScan.Services.JobService());
+                jobs.Initialize();
+                var finished = new List<bool>();
+                jobs.JobLoadFinished += finished.Add;
+
+                storage.Load();
+
+                Assert.Equal(new[] { true }, finished);
             }
         }
     }

@@ -170,6 +170,8 @@ namespace TubeScan
             new SettingsLogger();
             // Runs queued actions (production data, order notifications) in order on its own thread; stopped at the end.
             new Brilato.Core.Services.AsyncEventQueueService();
+            // Tells distance monitoring and the feature services when a job has finished loading.
+            new Services.JobService();
             try
             {
                 CreateWindowServices();
