@@ -197,7 +197,7 @@ namespace JalbeNix.ServiceRegistry
         QLINK_ROLL_MANAGEMENT = QLinkRollManagement,
         QLINK_PRODUCTION_STATE_MANAGEMENT = ProductionState,
         ORDERS = OrderManagement,
-        ROLLMAP_SERVICE = RollMap,
+        ROLLMAP_SERVICE = DefectFile,
         Services_Factory = Factory,
     }
 }

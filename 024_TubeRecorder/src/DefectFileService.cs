@@ -20,7 +20,7 @@ namespace TubeRecorder
     /// storage service: a roll that is saved is closed, a roll that is loaded is opened in its
     /// folder.
     /// </summary>
-    public class DefectFileService : IInitializableService
+    public class DefectFileService : IInitializableService, IClearable
     {
         public const string DefectFileName = "rollmap.tdf";
         public const string RollMapFileName = "rollmap.tdi";
@@ -79,6 +79,18 @@ namespace TubeRecorder
                 m_DefectFile = new nqDefectFile(rollDirectory, DefectFileName, nqDefectFile.nqDefectFileMode.ReadWrite);
                 DefectsData = ReadDefectsData(rollDirectory) ?? new DefectsData(MaxLanes);
                 log.Info("Recording roll map in {0}", rollDirectory);
+            }
+        }
+
+        /// <summary>
+        /// Empties the roll map (the order service does it at a new roll, once everything has
+        /// switched to the new ticket); its viewers see it cleared by its clear counter.
+        /// </summary>
+        public void Clear()
+        {
+            lock (m_Lock)
+            {
+                DefectsData.Clear();
             }
         }
 

@@ -159,6 +159,29 @@ namespace TubeScan.Tests
             }
         }
 
+        [Fact]
+        public void ANewRollClearsTheRollMap()
+        {
+            var former = ServiceExtensions.Services[ServiceType.ROLLMAP_SERVICE] as IService;
+            using (var press = new Press())
+            {
+                var rollMap = new TubeRecorder.DefectFileService();
+                try
+                {
+                    rollMap.Initialize();
+                    press.Start().GenerateNewRollTicket();
+                    Assert.Equal(1, rollMap.DefectsData.ClearCounter);
+                }
+                finally
+                {
+                    rollMap.Close();
+                    ServiceExtensions.Services.Unregister(rollMap);
+                    if (former != null)
+                        ServiceExtensions.Register(former);
+                }
+            }
+        }
+
         /// <summary>
         /// The press side of the QLink workflow on its own orders folder: the order service with the
         /// storage, licence (none), roll counter, next-roll service and QLink settings it takes;
