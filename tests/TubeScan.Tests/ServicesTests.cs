@@ -131,5 +131,39 @@ namespace TubeScan.Tests
                 Assert.Equal(new[] { true }, finished);
             }
         }
+
+        [Fact]
+        public void PharmaReverseWaitsForResyncWhileTheWebIsBackAtTheDefect()
+        {
+            using (new SettingsIsolation())
+            using (var registered = new RegisteredServices())
+            {
+                new Brilato.Core.SystemSettings.IOControlSettings { RewindHandling = TubeContracts.Enums.RewindHandling.PharmaReverseEnabled }.Register();
+                var camera = new Mock<TubeContracts.Hardware.ICameraInfoService>();
+                camera.Setup(c => c.MaxSignalLine).Returns(5000);
+                registered.Add(Service(camera, ServiceType.CameraInfo));
+                var inspection = new Mock<TubeContracts.Inspection.IInspectionService>();
+                inspection.Setup(i => i.LastInspectedRepeat).Returns(new TubeContracts.Inspection.InspectedRepeatInfo { RepeatIndex = 7 });
+                registered.Add(Service(inspection, ServiceType.Inspection));
+                var pharma = registered.Create(ServiceType.Pharma, () => new TubeScan.Services.PharmaService());
+                pharma.Initialize();
+                var resets = new List<int>();
+                pharma.RollMapReset += resets.Add;
+                var defect = new Mock<JalbeNix.ServiceRegistry.InspectionResult>();
+                defect.Setup(r => r.HasError).Returns(true);
+                defect.Object.Inspected = true;
+
+                inspection.Raise(i => i.RepeatInspected += null, null, defect.Object);
+                Assert.Equal(PharmaState.DefectFoundWaitingForStop, pharma.PharmaState);
+                Assert.True(pharma.ToggleAccept(7));
+                Assert.False(pharma.CanInspect(7));
+
+                camera.Raise(c => c.AcquiredLine += null, new TubeContracts.Hardware.CameraStripeInfo(6000, 0, 0) { SignalLine = 4800 });
+                Assert.Equal((true, PharmaState.DefectFoundRewinding), (pharma.WaitingForReSync, pharma.PharmaState));
+                camera.Raise(c => c.AcquiredLine += null, new TubeContracts.Hardware.CameraStripeInfo(6500, 0, 0) { SignalLine = 5000 });
+                Assert.Equal((false, PharmaState.WaitingForReinspection), (pharma.WaitingForReSync, pharma.PharmaState));
+                Assert.Equal(new[] { 7 }, resets);
+            }
+        }
     }
 }

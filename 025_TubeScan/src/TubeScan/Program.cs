@@ -172,6 +172,8 @@ namespace TubeScan
             new Brilato.Core.Services.AsyncEventQueueService();
             // Tells distance monitoring and the feature services when a job has finished loading.
             new Services.JobService();
+            // Pharma reverse on the inspection side: the accepted repeats, the rewind and the resync after it.
+            new Services.PharmaService();
             try
             {
                 CreateWindowServices();
