@@ -19,6 +19,11 @@ namespace JalbeNix.ServiceRegistry
         /// Only when synced is SyncInfo meaningful.
         /// </summary>
         bool IsSynced();
+
+        /// <summary>
+        /// The rewinder leaves its roll (the program closes).
+        /// </summary>
+        void UnloadRoll();
     }
 
     /// <summary>

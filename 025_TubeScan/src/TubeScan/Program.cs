@@ -139,6 +139,8 @@ namespace TubeScan
             new JalbeNix.Signaling.Settings.SignalConfigurator();
             // The rewinder's stop signals, built from the roll map when the rewinder has synchronized.
             new JalbeNix.QLink.Services.QLinkSignalService();
+            // The rewinder's sync with the roll it works off (QLink rewinder licence).
+            new JalbeNix.QLink.Services.QLinkRewinderService();
             // Camera pixels <-> millimetres (uncalibrated: linear) and the screen width of the lane view,
             // which the lanes convert through; the status line the lane moves write to (the 006 popup
             // message service, until the window's status message service takes its place).
