@@ -84,8 +84,9 @@ namespace TubeScan
             // The splash comes first, so it shows while the rest starts (/NoSplash: none).
             new JalbeNix.WaitScreen.WaitScreenService("TubeScan");
             new PerformanceMonitoring.PerformanceMonitoringSettings().Register();
-            // The counter installation run must not start another one.
-            if (Arguments.Instance["InstallPerformanceCounters"].IsSet)
+            // The counter installation run must not start another one; without WPF (Mono) the counters' graph
+            // colours cannot load.
+            if (Arguments.Instance["InstallPerformanceCounters"].IsSet || Type.GetType("System.Windows.Media.Color, PresentationCore") == null)
                 new PerformanceMonitoring.NullPerformanceMonitoringService();
             else
                 new PerformanceMonitoring.PerformanceMonitoringService();
@@ -96,6 +97,12 @@ namespace TubeScan
             new NullRollTicketSourceInfoService();
             new JalbeNix.CameraLogic.NullCameraInfoService();
             Brilato.Core.CoreSettings.RegisterAll();
+            new CameraStatusSettings().Register();
+            ReportCameras(new CameraService());
+            new SerialNumberService();
+            // Binds the licence to the camera serials and the system ID; without a valid licence the
+            // program runs unlicensed. It initializes before the services that ask it (orders, production state).
+            new Brilato.Licensing.LicenseService();
             // The PDF roll report's settings (operators, machine number, when a report is made after a roll reset).
             new JalbeNix.PdfReport.Settings.PdfReportSettings().Register();
             // Writes the PDF roll report the main window asks for after a roll reset.
@@ -135,12 +142,6 @@ namespace TubeScan
             new TubeSystem.Workflow.Archiving.TicketArchiver(AuxiliaryFunctions.IO.Directories.PathOrders,
                 System.IO.Directory.GetParent(AuxiliaryFunctions.IO.Directories.PathAssembly).FullName,
                 TubeSystem.Workflow.Archiving.ArchivingMode.Move, null, null);
-            new CameraStatusSettings().Register();
-            ReportCameras(new CameraService());
-            new SerialNumberService();
-            // Binds the licence to the camera serials and the system ID; without a valid licence the
-            // program runs unlicensed.
-            new Brilato.Licensing.LicenseService();
             // Signal outputs: the I/O board, the signal queue and its settings, the output, its configurator.
             new JalbeNix.Controller.IOControlService();
             new JalbeNix.Signaling.SystemSettings.PlacementSettings().Register();
