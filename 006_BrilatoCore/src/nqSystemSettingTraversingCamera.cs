@@ -14,7 +14,7 @@ namespace Brilato.Core
         /// still read and write it.
         /// </summary>
         public JalbeNix.EagleView.Settings.EagleViewUserInterfaceSettings UserInterface = new JalbeNix.EagleView.Settings.EagleViewUserInterfaceSettings();
-        public JalbeNix.EagleView.Settings.EagleViewSyncLedsSettings SyncLeds = new JalbeNix.EagleView.Settings.EagleViewSyncLedsSettings();
+        public Brilato.Core.SystemSettings.EagleViewSyncLedsSettings SyncLeds = new Brilato.Core.SystemSettings.EagleViewSyncLedsSettings();
         public JalbeNix.EagleView.Settings.StepperMotor.EagleViewStepperMotorSettings StepperMotor = new JalbeNix.EagleView.Settings.StepperMotor.EagleViewStepperMotorSettings();
         public JalbeNix.EagleView.Settings.CameraImage.EagleViewCameraImageSettings CameraImage = new JalbeNix.EagleView.Settings.CameraImage.EagleViewCameraImageSettings();
         public JalbeNix.EagleView.Settings.EagleViewViewWindowSettings ViewWindow = new JalbeNix.EagleView.Settings.EagleViewViewWindowSettings();

@@ -336,7 +336,7 @@ namespace Brilato.Core
                 if (_settings[SettingsType.DefectViewEnhancement] is DefectViewEnhancementSettings tmpDefectViewEnhancementSettings
                     && DefectViewEnhancementConfiguration != null)
                 {
-                    tmpDefectViewEnhancementSettings.AssignAs(DefectViewEnhancementConfiguration);
+                    tmpDefectViewEnhancementSettings.AssignAs(DefectViewEnhancementConfiguration, StoreIn.XmlDirectories);
                     DefectViewEnhancementConfiguration = null;
                     didMigrate = true;
                 }
@@ -348,7 +348,7 @@ namespace Brilato.Core
                 if (_settings[SettingsType.RollMapExtended] is RollMapSettings tmpRollMap
                     && RollmapConfiguration != null)
                 {
-                    tmpRollMap.AssignAs(RollmapConfiguration);
+                    tmpRollMap.AssignAs(RollmapConfiguration, StoreIn.User);
                     RollmapConfiguration = null;
                     didMigrate = true;
                 }
@@ -360,7 +360,7 @@ namespace Brilato.Core
                 if (_settings[SettingsType.PdfComparison] is PdfComparisonSettings tmpPdfComparisonSettings
                     && PdfComparisonConfiguration != null)
                 {
-                    tmpPdfComparisonSettings.AssignAs(PdfComparisonConfiguration);
+                    tmpPdfComparisonSettings.AssignAs(PdfComparisonConfiguration, StoreIn.PreferenceDirectory);
                     PdfComparisonConfiguration = null;
                     didMigrate = true;
                 }
@@ -399,11 +399,11 @@ namespace Brilato.Core
                     // The two nested groups are assigned to their own settings objects first. The
                     // whole configuration is then assigned to ZoneProcessingSettings. All three
                     // store objects must be present, otherwise none of them is migrated.
-                    tmpAutoMatrixDetectionSettings.AssignAs(ZoneProcessingConfiguration.AutoMatrixDetectionSettings);
-                    tmpMagicWandToolSettings.AssignAs(ZoneProcessingConfiguration.MagicWandToolSettings);
+                    tmpAutoMatrixDetectionSettings.AssignAs(ZoneProcessingConfiguration.AutoMatrixDetectionSettings, StoreIn.CoreSettings);
+                    tmpMagicWandToolSettings.AssignAs(ZoneProcessingConfiguration.MagicWandToolSettings, StoreIn.CoreSettings);
                     // This assignment comes last and takes the complete old object, nested groups
                     // included.
-                    tmpZoneProcessingSettings.AssignAs(ZoneProcessingConfiguration); //<-Include all settings
+                    tmpZoneProcessingSettings.AssignAs(ZoneProcessingConfiguration, StoreIn.File); //<-Include all settings
 
                     ZoneProcessingConfiguration = null;
                     didMigrate = true;
@@ -416,7 +416,7 @@ namespace Brilato.Core
                 if (_settings[SettingsType.DistanceMonitoring] is DistanceMonitoringSettings tmpDistanceMonitoring
                     && DistanceMonitoringConfiguration != null)
                 {
-                    tmpDistanceMonitoring.AssignAs(DistanceMonitoringConfiguration);
+                    tmpDistanceMonitoring.AssignAs(DistanceMonitoringConfiguration, StoreIn.SystemSettings);
                     DistanceMonitoringConfiguration = null;
                     didMigrate = true;
                 }
@@ -428,7 +428,7 @@ namespace Brilato.Core
                 if (_settings[SettingsType.QLinkConfiguration] is QLinkConfiguration tmpQLinkConfiguration
                     && QLinkConfiguration != null)
                 {
-                    tmpQLinkConfiguration.AssignAs(QLinkConfiguration);
+                    tmpQLinkConfiguration.AssignAs(QLinkConfiguration, StoreIn.System);
                     QLinkConfiguration = null;
                     didMigrate = true;
                 }
@@ -496,7 +496,7 @@ namespace Brilato.Core
                 {
                     if (RegistrationZoneZoomToolSettings != null)
                     {
-                        tmpRegistration.AssignAs(RegistrationZoneZoomToolSettings);
+                        tmpRegistration.AssignAs(RegistrationZoneZoomToolSettings, StoreIn.ServiceConfiguration);
                         RegistrationZoneZoomToolSettings = null;
                         didMigrate = true;
                     }
@@ -529,7 +529,7 @@ namespace Brilato.Core
                 if (_settings[SettingsType.QLinkRewinder] is QLinkRewinderSettings tmpQLinkRewinder
                     && QLinkRewinderConfiguration != null)
                 {
-                    tmpQLinkRewinder.AssignAs(QLinkRewinderConfiguration);
+                    tmpQLinkRewinder.AssignAs(QLinkRewinderConfiguration, StoreIn.Machine);
                     QLinkRewinderConfiguration = null;
                     didMigrate = true;
                 }
@@ -572,7 +572,7 @@ namespace Brilato.Core
                 if (_settings[SettingsType.GraphicalDefectQueue] is DefectQueueSettings tmpDefectQueueSettings
                     && DefectQueueConfiguration != null)
                 {
-                    tmpDefectQueueSettings.AssignAs(DefectQueueConfiguration);
+                    tmpDefectQueueSettings.AssignAs(DefectQueueConfiguration, StoreIn.File);
                     DefectQueueConfiguration = null;
                     didMigrate = true;
                 }
@@ -587,7 +587,7 @@ namespace Brilato.Core
                 {
                     if (StripeCameraConfiguration != null)
                     {
-                        tmpStripeCameraSettings.AssignAs(StripeCameraConfiguration);
+                        tmpStripeCameraSettings.AssignAs(StripeCameraConfiguration, StoreIn.File);
                         StripeCameraConfiguration = null;
                         didMigrate = true;
                     }
@@ -827,7 +827,7 @@ namespace Brilato.Core
                 if (_settings[SettingsType.CameraBufferOverload] is CameraBufferOverloadHandlerSettings tmpCameraBufferOverloadHandlerSettings
                     && CameraBufferOverloadHandlerSettings != null)
                 {
-                    tmpCameraBufferOverloadHandlerSettings.AssignAs(CameraBufferOverloadHandlerSettings);
+                    tmpCameraBufferOverloadHandlerSettings.AssignAs(CameraBufferOverloadHandlerSettings, StoreIn.CoreSettings);
                     CameraBufferOverloadHandlerSettings = null;
                     didMigrate = true;
                 }
@@ -871,7 +871,7 @@ namespace Brilato.Core
                 if (_settings[SettingsType.SnapshotRecordingSettings] is SnapshotRecordingSettings tmpSnapshotRecordingSettings
                     && SnapshotRecordingConfiguration != null)
                 {
-                    tmpSnapshotRecordingSettings.AssignAs(SnapshotRecordingConfiguration);
+                    tmpSnapshotRecordingSettings.AssignAs(SnapshotRecordingConfiguration, StoreIn.SystemSettings);
                     SnapshotRecordingConfiguration = null;
                     didMigrate = true;
                 }
@@ -923,23 +923,23 @@ namespace Brilato.Core
                     // others.
                     if (_settings[SettingsType.EagleViewViewWindowSettings] is EagleViewViewWindowSettings tmpViewWindow)
                     {
-                        tmpViewWindow.AssignAs(TraversingCameraConfiguration.ViewWindow);
+                        tmpViewWindow.AssignAs(TraversingCameraConfiguration.ViewWindow, StoreIn.System);
                     }
                     if (_settings[SettingsType.EagleViewCameraImageSettings] is EagleViewCameraImageSettings tmpCameraImage)
                     {
-                        tmpCameraImage.AssignAs(TraversingCameraConfiguration.CameraImage);
+                        tmpCameraImage.AssignAs(TraversingCameraConfiguration.CameraImage, StoreIn.System);
                     }
                     if (_settings[SettingsType.EagleViewStepperMotorSettings] is EagleViewStepperMotorSettings tmpStepperMotor)
                     {
-                        tmpStepperMotor.AssignAs(TraversingCameraConfiguration.StepperMotor);
+                        tmpStepperMotor.AssignAs(TraversingCameraConfiguration.StepperMotor, StoreIn.System);
                     }
                     if (_settings[SettingsType.EagleViewSyncLedsSettings] is EagleViewSyncLedsSettings tmpSyncLeds)
                     {
-                        tmpSyncLeds.AssignAs(TraversingCameraConfiguration.SyncLeds);
+                        tmpSyncLeds.AssignAs(TraversingCameraConfiguration.SyncLeds, StoreIn.System);
                     }
                     if (_settings[SettingsType.EagleViewUserInterfaceSettings] is EagleViewUserInterfaceSettings tmpUserInterface)
                     {
-                        tmpUserInterface.AssignAs(TraversingCameraConfiguration.UserInterface);
+                        tmpUserInterface.AssignAs(TraversingCameraConfiguration.UserInterface, StoreIn.System);
                     }
                     //This is not efficient, but makes sense to keep TubeHardware independent of Configuration service-classes.
                     //<--

@@ -86,6 +86,14 @@ namespace Brilato.Core.SystemSettings
             }
         }
 
+        /// <summary>
+        /// The sync LED X and Y offsets of the old SystemSettings.xml (TraversingCameraConfiguration);
+        /// the legacy migration moves them into every scan mode's TraversingCameraSyncLedOffsetX/Y
+        /// and clears them, so they are null in the store.
+        /// </summary>
+        public int[] LedX;
+        public int[] LedY;
+
         #endregion
 
         /// <summary>

@@ -16,6 +16,8 @@ namespace TubeContracts.Configuration
         System.Drawing.Point MainWindowPosition { get; set; }
         /// <summary>The repeat and registration zones may be moved while inspection runs.</summary>
         bool AllowReferenceMoveDuringInspection { get; }
+        /// <summary>Colour name of the zoom rectangle.</summary>
+        string ZoomRectangleColorName { get; set; }
     }
 
     public interface ITraversingCameraConfiguration

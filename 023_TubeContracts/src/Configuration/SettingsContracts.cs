@@ -10,12 +10,14 @@ namespace TubeContracts.Configuration
     public interface IAutoWasteSettings : INotifyPropertyChanged
     {
         bool AutoWasteEnabled { get; }
-        AutoWasteMode AutoWasteMode { get; }
+        AutoWasteMode AutoWasteMode { get; set; }
         /// <summary>Defective repeats in a row that start the waste of a lane (at least 1).</summary>
-        int ActivationCount { get; }
+        int ActivationCount { get; set; }
         /// <summary>Repeats left uninspected after a waste decision.</summary>
         int SkipInspectionCount { get; }
-        int MinFastWebModeSpeed_m_per_min { get; }
+        int MinFastWebModeSpeed_m_per_min { get; set; }
+        bool StoreSamples { get; set; }
+        int SampleDistance { get; set; }
     }
 
     public interface IDefectViewEnhancementSettings : INotifyPropertyChanged

@@ -81,7 +81,7 @@ namespace TubeContracts.Configuration
 
     public interface IEnvironmentSettings : JalbeNix.ServiceRegistry.ISettings
     {
-        string ShutDownCommandString { get; }
+        string ShutDownCommandString { get; set; }
 
         /// <summary>
         /// Time of the last save; the storage service sets it on each save.

@@ -30,9 +30,19 @@ namespace TubeScan
             // Before the settings load: it maps the pin configs for reading and registers its settings.
             JalbeNix.DigitalInput.DigitalInput.Initialize();
             ServiceExtensions.InitializeAll();
-            // The system and the default job settings; from here on, a setting registered is
-            // loaded as it registers.
-            ((IStorageService)ServiceExtensions.Services[ServiceType.Storage]).Load();
+            // The production data, the migration of old settings files, the system and the default job
+            // settings, a new roll ticket; from here on, a setting registered is loaded as it registers.
+            try
+            {
+                Brilato.Core.Core.ReInitFromDirectory(true);
+            }
+            catch (TypeLoadException e)
+            {
+                // No WPF here: the old SystemSettings.xml shape holds WPF-typed settings, so the
+                // migration and what follows it do not run; the settings load as before.
+                log.Info("No WPF here, so no migration of old settings: {0}", e.Message);
+                ((IStorageService)ServiceExtensions.Services[ServiceType.Storage]).Load();
+            }
             if (ServiceExtensions.Services[ServiceType.SettingsLogger] is SettingsLogger { Initialized: true } settingsLogger)
             {
                 settingsLogger.Start();

@@ -1,0 +1,45 @@
+using System.Collections.Generic;
+using JalbeNix.ServiceRegistry;
+using TubeContracts.Pattern;
+
+namespace Brilato.Core.SystemSettings
+{
+    /// <summary>
+    /// Settings of the IDS (uEye) cameras: the master gain and the gain boost of each camera, by
+    /// camera index, as strings. The legacy migration moves CameraMasterGains and CameraGainBoosts
+    /// of the old SystemSettings.xml here.
+    /// </summary>
+    [StoreIn(StoreIn.System)]
+    public class IDSCameraSettings : NotifyPropertyChanged, ISettings
+    {
+        public IEnumerable<SettingsType> Types => new[] { SettingsType.IDSCamera };
+
+        private List<string> m_MasterGains = new List<string>();
+        public List<string> MasterGains
+        {
+            get { return m_MasterGains; }
+            set
+            {
+                if (value != m_MasterGains)
+                {
+                    m_MasterGains = value;
+                    NotifyPropertyChange();
+                }
+            }
+        }
+
+        private List<string> m_GainBoosts = new List<string>();
+        public List<string> GainBoosts
+        {
+            get { return m_GainBoosts; }
+            set
+            {
+                if (value != m_GainBoosts)
+                {
+                    m_GainBoosts = value;
+                    NotifyPropertyChange();
+                }
+            }
+        }
+    }
+}
