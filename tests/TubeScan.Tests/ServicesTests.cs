@@ -36,6 +36,18 @@ namespace TubeScan.Tests
                 m_Added.Add(service);
             }
 
+            /// <summary>
+            /// Creates a service that registers itself, keeping the one registered before it.
+            /// </summary>
+            public T Create<T>(ServiceType type, Func<T> create) where T : IService
+            {
+                if (ServiceExtensions.Services[type] is IService former)
+                    m_Former.Add(former);
+                var service = create();
+                m_Added.Add(service);
+                return service;
+            }
+
             public void Dispose()
             {
                 m_Added.ForEach(ServiceExtensions.Services.Unregister);
@@ -99,6 +111,58 @@ namespace TubeScan.Tests
                 var reset = connect.ResetCounters(new CounterResetRequest { Reset = true });
                 Assert.Equal(1, resets);
                 Assert.Equal((12L, 0L, true), (reset.OldRepeatCount, reset.NewRepeatCount, reset.Success));
+            }
+        }
+
+        [Fact]
+        public void LoadingTheSettingsFinishesTheJobLoad()
+        {
+            using (var registered = new RegisteredServices())
+            {
+                var storage = registered.Create(ServiceType.Storage, () => new Brilato.Core.Services.StorageService());
+                storage.Initialize();
+                var jobs = registered.Create(ServiceType.Job, () => new TubeScan.Services.JobService());
+                jobs.Initialize();
+                var finished = new List<bool>();
+                jobs.JobLoadFinished += finished.Add;
+
+                storage.Load();
+
+                Assert.Equal(new[] { true }, finished);
+            }
+        }
+
+        [Fact]
+        public void PharmaReverseWaitsForResyncWhileTheWebIsBackAtTheDefect()
+        {
+            using (new SettingsIsolation())
+            using (var registered = new RegisteredServices())
+            {
+                new Brilato.Core.SystemSettings.IOControlSettings { RewindHandling = TubeContracts.Enums.RewindHandling.PharmaReverseEnabled }.Register();
+                var camera = new Mock<TubeContracts.Hardware.ICameraInfoService>();
+                camera.Setup(c => c.MaxSignalLine).Returns(5000);
+                registered.Add(Service(camera, ServiceType.CameraInfo));
+                var inspection = new Mock<TubeContracts.Inspection.IInspectionService>();
+                inspection.Setup(i => i.LastInspectedRepeat).Returns(new TubeContracts.Inspection.InspectedRepeatInfo { RepeatIndex = 7 });
+                registered.Add(Service(inspection, ServiceType.Inspection));
+                var pharma = registered.Create(ServiceType.Pharma, () => new TubeScan.Services.PharmaService());
+                pharma.Initialize();
+                var resets = new List<int>();
+                pharma.RollMapReset += resets.Add;
+                var defect = new Mock<JalbeNix.ServiceRegistry.InspectionResult>();
+                defect.Setup(r => r.HasError).Returns(true);
+                defect.Object.Inspected = true;
+
+                inspection.Raise(i => i.RepeatInspected += null, null, defect.Object);
+                Assert.Equal(PharmaState.DefectFoundWaitingForStop, pharma.PharmaState);
+                Assert.True(pharma.ToggleAccept(7));
+                Assert.False(pharma.CanInspect(7));
+
+                camera.Raise(c => c.AcquiredLine += null, new TubeContracts.Hardware.CameraStripeInfo(6000, 0, 0) { SignalLine = 4800 });
+                Assert.Equal((true, PharmaState.DefectFoundRewinding), (pharma.WaitingForReSync, pharma.PharmaState));
+                camera.Raise(c => c.AcquiredLine += null, new TubeContracts.Hardware.CameraStripeInfo(6500, 0, 0) { SignalLine = 5000 });
+                Assert.Equal((false, PharmaState.WaitingForReinspection), (pharma.WaitingForReSync, pharma.PharmaState));
+                Assert.Equal(new[] { 7 }, resets);
             }
         }
     }
