@@ -15,6 +15,11 @@ namespace TubeScan.Tests
             Assert.NotNull(Brilato.Core.tsProductionData.Instance);
             Assert.NotSame(production, Brilato.Core.tsProductionData.Instance);
             Assert.NotNull(Brilato.Core.tsTCProductionData.Instance);
+            // Its new roll ticket takes the repeat config from the settings the start registered.
+            ((Brilato.Core.IWebViewingSettings)JalbeNix.ServiceRegistry.ServiceExtensions.Settings[JalbeNix.ServiceRegistry.SettingsType.WebViewing]).RotateLiveImage = true;
+            var ticket = new TubeSystem.Objects.Orders.RollTicket(System.IO.Path.GetTempPath());
+            JalbeNix.QLink.Services.IRollTicketExtensions.UpdateRepeatConfig(ticket);
+            Assert.True(ticket.RepeatConfig.RotateLiveImage);
             SettingsIsolation.LeaveNoSettingsService();
         }
     }

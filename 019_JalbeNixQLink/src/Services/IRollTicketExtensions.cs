@@ -59,7 +59,7 @@ namespace JalbeNix.QLink.Services
 
         private static IImageAcquisitionSettings ImageAcquisitionSettings { get { return ServiceExtensions.Settings[SettingsType.ImageAcquisition] as IImageAcquisitionSettings; } }
 
-        private static IWebViewingSettings WebViewingSettings { get { return ServiceExtensions.Settings[SettingsType.WebViewing] as IWebViewingSettings; } }
+        private static Brilato.Core.IWebViewingSettings WebViewingSettings { get { return ServiceExtensions.Settings[SettingsType.WebViewing] as Brilato.Core.IWebViewingSettings; } }
 
         private static IHardwareSettings HardwareSettings { get { return ServiceExtensions.Settings[SettingsType.Hardware] as IHardwareSettings; } }
 
