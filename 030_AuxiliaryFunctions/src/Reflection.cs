@@ -6,10 +6,13 @@ namespace AuxiliaryFunctions
     {
         /// <summary>
         /// Copies every public property of source that target can write under the same name and
-        /// type, except the names given in skip. Indexers are never copied.
+        /// type, except the names given in skip. Indexers are never copied. With no target (the
+        /// legacy settings migration passes the store's object, which may be missing) nothing is copied.
         /// </summary>
         public static void AssignFromOther(object source, object target, params string[] skip)
         {
+            if (target == null)
+                return;
             var sourceType = source.GetType();
             foreach (var property in target.GetType().GetProperties())
             {
