@@ -336,7 +336,7 @@ namespace Brilato.Core
                 if (_settings[SettingsType.DefectViewEnhancement] is DefectViewEnhancementSettings tmpDefectViewEnhancementSettings
                     && DefectViewEnhancementConfiguration != null)
                 {
-                    tmpDefectViewEnhancementSettings.AssignAs(DefectViewEnhancementConfiguration, StoreIn.XmlDirectories);
+                    tmpDefectViewEnhancementSettings.AssignAs(DefectViewEnhancementConfiguration, StoreIn.System);
                     DefectViewEnhancementConfiguration = null;
                     didMigrate = true;
                 }
@@ -360,7 +360,7 @@ namespace Brilato.Core
                 if (_settings[SettingsType.PdfComparison] is PdfComparisonSettings tmpPdfComparisonSettings
                     && PdfComparisonConfiguration != null)
                 {
-                    tmpPdfComparisonSettings.AssignAs(PdfComparisonConfiguration, StoreIn.PreferenceDirectory);
+                    tmpPdfComparisonSettings.AssignAs(PdfComparisonConfiguration, StoreIn.System);
                     PdfComparisonConfiguration = null;
                     didMigrate = true;
                 }
@@ -399,11 +399,11 @@ namespace Brilato.Core
                     // The two nested groups are assigned to their own settings objects first. The
                     // whole configuration is then assigned to ZoneProcessingSettings. All three
                     // store objects must be present, otherwise none of them is migrated.
-                    tmpAutoMatrixDetectionSettings.AssignAs(ZoneProcessingConfiguration.AutoMatrixDetectionSettings, StoreIn.CoreSettings);
-                    tmpMagicWandToolSettings.AssignAs(ZoneProcessingConfiguration.MagicWandToolSettings, StoreIn.CoreSettings);
+                    tmpAutoMatrixDetectionSettings.AssignAs(ZoneProcessingConfiguration.AutoMatrixDetectionSettings, StoreIn.System);
+                    tmpMagicWandToolSettings.AssignAs(ZoneProcessingConfiguration.MagicWandToolSettings, StoreIn.System);
                     // This assignment comes last and takes the complete old object, nested groups
                     // included.
-                    tmpZoneProcessingSettings.AssignAs(ZoneProcessingConfiguration, StoreIn.File); //<-Include all settings
+                    tmpZoneProcessingSettings.AssignAs(ZoneProcessingConfiguration, StoreIn.System); //<-Include all settings
 
                     ZoneProcessingConfiguration = null;
                     didMigrate = true;
@@ -416,7 +416,7 @@ namespace Brilato.Core
                 if (_settings[SettingsType.DistanceMonitoring] is DistanceMonitoringSettings tmpDistanceMonitoring
                     && DistanceMonitoringConfiguration != null)
                 {
-                    tmpDistanceMonitoring.AssignAs(DistanceMonitoringConfiguration, StoreIn.SystemSettings);
+                    tmpDistanceMonitoring.AssignAs(DistanceMonitoringConfiguration, StoreIn.System);
                     DistanceMonitoringConfiguration = null;
                     didMigrate = true;
                 }
@@ -496,7 +496,7 @@ namespace Brilato.Core
                 {
                     if (RegistrationZoneZoomToolSettings != null)
                     {
-                        tmpRegistration.AssignAs(RegistrationZoneZoomToolSettings, StoreIn.ServiceConfiguration);
+                        tmpRegistration.AssignAs(RegistrationZoneZoomToolSettings, StoreIn.System);
                         RegistrationZoneZoomToolSettings = null;
                         didMigrate = true;
                     }
@@ -587,7 +587,7 @@ namespace Brilato.Core
                 {
                     if (StripeCameraConfiguration != null)
                     {
-                        tmpStripeCameraSettings.AssignAs(StripeCameraConfiguration, StoreIn.File);
+                        tmpStripeCameraSettings.AssignAs(StripeCameraConfiguration, StoreIn.System);
                         StripeCameraConfiguration = null;
                         didMigrate = true;
                     }
@@ -827,7 +827,7 @@ namespace Brilato.Core
                 if (_settings[SettingsType.CameraBufferOverload] is CameraBufferOverloadHandlerSettings tmpCameraBufferOverloadHandlerSettings
                     && CameraBufferOverloadHandlerSettings != null)
                 {
-                    tmpCameraBufferOverloadHandlerSettings.AssignAs(CameraBufferOverloadHandlerSettings, StoreIn.CoreSettings);
+                    tmpCameraBufferOverloadHandlerSettings.AssignAs(CameraBufferOverloadHandlerSettings, StoreIn.System);
                     CameraBufferOverloadHandlerSettings = null;
                     didMigrate = true;
                 }
@@ -871,7 +871,7 @@ namespace Brilato.Core
                 if (_settings[SettingsType.SnapshotRecordingSettings] is SnapshotRecordingSettings tmpSnapshotRecordingSettings
                     && SnapshotRecordingConfiguration != null)
                 {
-                    tmpSnapshotRecordingSettings.AssignAs(SnapshotRecordingConfiguration, StoreIn.SystemSettings);
+                    tmpSnapshotRecordingSettings.AssignAs(SnapshotRecordingConfiguration, StoreIn.System);
                     SnapshotRecordingConfiguration = null;
                     didMigrate = true;
                 }
