@@ -384,6 +384,9 @@ namespace Brilato.Core
             }
         }
 
+        /// <summary>The automatic matrix detection is switched on in its settings.</summary>
+        public static bool AutoMatrixDetectionEnabled => AutoMatrixDetectionSettings.Enabled;
+
         public static byte MagicWandThreshold
         {
             get { return AutoMatrixMagicWandToolSettings.ThresholdAsGrayValue; }

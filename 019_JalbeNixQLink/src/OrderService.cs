@@ -232,6 +232,11 @@ namespace JalbeNix.QLink
                 JalbeNix.QLink.Services.IRollTicketExtensions.UpdateRepeatConfig(CurrentRollTicket);
         }
 
+        public void OnEvent(ConnectNotificationBase notification)
+        {
+            (ServiceExtensions.Services[ServiceType.QLinkConnectNotificationService] as IQLinkConnectNotificationService)?.RaiseInspectionEvent(notification);
+        }
+
         public void GenerateNewRollTicket()
         {
             if (QLinkSettings == null)

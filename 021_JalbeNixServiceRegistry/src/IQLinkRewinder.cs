@@ -19,6 +19,12 @@ namespace JalbeNix.ServiceRegistry
         /// Only when synced is SyncInfo meaningful.
         /// </summary>
         bool IsSynced();
+
+        /// <summary>Takes the roll off the rewinder (the program ends).</summary>
+        void UnloadRoll();
+
+        /// <summary>Tells the rewinder side what happens (e.g. the program ends).</summary>
+        void NotifyUpdate(TubeSystem.Objects.NotifyAction action);
     }
 
     /// <summary>

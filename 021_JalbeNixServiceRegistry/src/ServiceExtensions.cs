@@ -299,6 +299,14 @@ namespace JalbeNix.ServiceRegistry
         }
 
         /// <summary>
+        /// Marks the settings of a store level as unmodified, so they count as saved (the changes are dropped).
+        /// </summary>
+        public void Validate(StoreIn level)
+        {
+            SetModified(level, false);
+        }
+
+        /// <summary>
         /// The store level of a settings type: its own or an inherited StoreIn attribute; None when
         /// it has none.
         /// </summary>

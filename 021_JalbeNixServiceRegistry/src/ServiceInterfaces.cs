@@ -116,5 +116,8 @@ namespace JalbeNix.ServiceRegistry.ServiceContracts
     public interface IJobService
     {
         event Action<bool> JobLoadFinished;
+
+        /// <summary>The main window, set by it when it is made (job dialogs open over it).</summary>
+        System.Windows.Forms.Form TubeScanMainForm { get; set; }
     }
 }

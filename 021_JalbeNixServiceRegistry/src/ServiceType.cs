@@ -89,6 +89,7 @@ namespace JalbeNix.ServiceRegistry
         FrameGrabberService = DeviceLoader,
         Vision_DeviceLoader = DeviceLoader,
         Camera = DeviceLoader,
+        CameraService = DeviceLoader,
         DistortionManager = Distortion,
         DistortionService = Distortion,
         EnhancedZoneService = EnhancedZoneInspection,

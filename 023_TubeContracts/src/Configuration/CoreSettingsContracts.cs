@@ -110,7 +110,7 @@ namespace TubeContracts.Configuration
         AutoZoomMode AutoZoomMode { get; }
     }
 
-    public interface IDefectQueueSettings
+    public interface IDefectQueueSettings : INotifyPropertyChanged
     {
         string RepeatColor { get; }
         string DefectColorOutsideTargetDistance { get; }

@@ -32,7 +32,7 @@ namespace TubeContracts.Configuration
         /// Below zero, production tickets left over from a crash are deleted instead of finished.
         /// </summary>
         int FlushIntervalSeconds { get; }
-        bool UseDynamicRollMap { get; }
+        bool UseDynamicRollMap { get; set; }
         bool ShowCameraErrors { get; }
         bool ShowFeaturesOnDefectLanes { get; }
         bool MirrorLaneNumbers { get; }

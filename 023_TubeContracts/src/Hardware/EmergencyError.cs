@@ -21,6 +21,8 @@ namespace TubeContracts.Hardware
         public string ErrorMessage;
 
         /// <summary>The web length that passed uninspected.</summary>
+        public TimeSpan Duration => Stop.Subtract(Start);
+
         public double LostMeters => CurrentSpeed_MperS * Stop.Subtract(Start).TotalSeconds;
     }
 }

@@ -46,7 +46,7 @@ namespace TubeContracts.QLink
         /// <summary>
         /// The web lost to camera errors, in meters and in repeats.
         /// </summary>
-        double LostMeters { get; }
+        double LostMeters { get; set; }
         double LostRepeats { get; }
 
         void UpdateCounter(int repeats, int defects, int notInspected);

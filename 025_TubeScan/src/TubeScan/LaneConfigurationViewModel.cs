@@ -7,6 +7,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Brilato.Core;
 using Brilato.Core.SystemSettings;
+using JalbeNix.Lanes;
 using JalbeNix.ServiceRegistry;
 using TubeContracts.Configuration;
 using TubeContracts.Enums;
@@ -571,7 +572,7 @@ namespace TubeScan
         {
             // Confirming resets the repeat counters, re-enables the lane button on the main form
             // and then writes the dialog values to the settings.
-            TubeScanMain.Instance.RepeatCountResetEventHandler(setMaxSimLinesFixedToCameraRepeatHeight: false, setMaxSimLinesFixedToReferenceRepeatHeight: false);
+            TubeScanMain.Instance.RepeatCountResetEventHandler(isStateChangeRequested: false, askForConfirmation: false);
             TubeScanMain.Instance.butSetNoOfLanes.Enabled = true;
             ApplySettings();
         }
@@ -755,7 +756,7 @@ namespace TubeScan
             }
 
             m_InspectionDeactivated = true;
-            TubeScanMain.Instance.DeactivateInspection(askForConfirmation: false);
+            TubeScanMain.Instance.DeactivateInspection(disableInspectionButton: false);
         }
         #endregion
 

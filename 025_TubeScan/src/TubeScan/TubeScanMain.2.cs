@@ -12,6 +12,7 @@ using Brilato.Core.SystemSettings;
 using Brilato.Core.SystemSettings.QLink;
 using JalbeNix.DeltaE;
 using JalbeNix.Lanes;
+using JalbeNix.NumberRecognition;
 using JalbeNix.ServiceRegistry;
 using JalbeNix.Signaling.Interface;
 using JalbeNix.Vision.Contracts;

@@ -11,6 +11,9 @@ using System.Windows.Threading;
 
 using AuxiliaryFunctions;
 using AuxiliaryFunctions.IO;
+using AuxiliaryFunctions.Extensions;
+using JalbeNix.Lanes;
+using JalbeNix.Utils;
 
 using NLog;
 
@@ -206,8 +209,8 @@ namespace TubeScan
                 case null:
                 // Only null counts as "all properties" here; an empty name is ignored. The repeat
                 // zone is adjusted asynchronously on the dispatcher, after the flag is set.
-                case nameof(MeasurementSettings.RegistrationSampleZoneX):
-                case nameof(MeasurementSettings.RegistrationSampleZoneY):
+                case nameof(IRegistrationSettings.RegistrationSampleZoneX):
+                case nameof(IRegistrationSettings.RegistrationSampleZoneY):
                     m_RepeatRegistration.UpdateRegistrationPosition = true;
                     m_Dispatcher.InvokeAsync(AdjustRepeatZone);
                     break;
@@ -363,7 +366,7 @@ namespace TubeScan
 
         void OnRollMapSettingsPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(JalbeNix.RollMap.IRollMapSettings.UseDynamicRollMap))
+            if (e.PropertyName == nameof(IRollMapSettings.UseDynamicRollMap))
             {
                 m_featureControl.StopOffline();
             }
@@ -647,7 +650,7 @@ namespace TubeScan
         {
             // Repeat, lane and job controls stay locked while in production and are enabled in
             // every other production state.
-            var productionEnded = state != ProductionState.ProductionStates.InProduction;
+            var productionEnded = state != JalbeNix.QLink.Services.ProductionState.ProductionStates.InProduction;
             butSetRepeatLength.Enabled = productionEnded;
             butImagesPerLane.Enabled = productionEnded;
             butSetNoOfLanes.Enabled = productionEnded;
@@ -793,7 +796,7 @@ namespace TubeScan
                         {
                             m_QLinkRewinder.UnloadRoll();
 
-                            m_QLinkRewinder.NotifyUpdate(TubeContracts.Rollmap.NotifyAction.RewinderTerminating);
+                            m_QLinkRewinder.NotifyUpdate(TubeSystem.Objects.NotifyAction.RewinderTerminating);
                         }
                     });
 

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
@@ -11,6 +13,7 @@ using JalbeNix.RollMap;
 using JalbeNix.ServiceRegistry;
 using NLog;
 using PerformanceMonitoring;
+using TubeContracts.Enums;
 using TubeContracts.Inspection;
 using TubeContracts.Inspection.ReferenceImage;
 using TubeScan.Inspection;
@@ -460,6 +463,203 @@ namespace TubeScan
                 Environment.Exit(1);
             }) { IsBackground = true, Name = "ExitWatchdog" };
             watchdog.Start();
+        }
+
+        #endregion
+            #region members the other parts call
+
+        private static JalbeNix.ServiceRegistry.ServiceContracts.IJobService JobService => ServiceExtensions.Services[ServiceType.JOB_SERVICE] as JalbeNix.ServiceRegistry.ServiceContracts.IJobService;
+
+        /// <summary>The zone settings as their class (the other parts call its methods by the class name).</summary>
+        private ZoneSettings ZoneSettings => m_ZoneSettings;
+
+        /// <summary>Debug keys: F12 shows the debug output.</summary>
+        private void CheckKey(Keys keyData)
+        {
+            if (keyData == Keys.F12)
+            {
+                new DebugOutput().Show(this);
+            }
+        }
+
+        /// <summary>The images-per-lane button and its list of counts to choose from.</summary>
+        private void GenerateDefectCountButtons()
+        {
+            lbxImagesPerLane.Items.Clear();
+            for (var count = 1; count <= 10; count++)
+            {
+                lbxImagesPerLane.Items.Add(count);
+            }
+            lbxImagesPerLane.Visible = false;
+            lbxImagesPerLane.SelectedIndexChanged += (s, e) =>
+            {
+                if (lbxImagesPerLane.SelectedItem is int count)
+                {
+                    m_RollSettings.ImagesPerLane = count;
+                }
+            };
+            butImagesPerLane.Text = m_RollSettings.ImagesPerLane.ToString();
+            butImagesPerLane.Click += (s, e) => lbxImagesPerLane.Visible = !lbxImagesPerLane.Visible;
+        }
+
+        /// <summary>The lane button shows the number of lanes.</summary>
+        private void GenerateLaneSizeButtons()
+        {
+            butSetNoOfLanes.Text = m_LaneService.LaneCount.ToString();
+            m_LaneService.LanesChanged += (s, allChanged) => BeginInvoke(new Action(() => butSetNoOfLanes.Text = m_LaneService.LaneCount.ToString()));
+        }
+
+        /// <summary>
+        /// The live image or its orientation changed: the zones drawn on the old image no longer
+        /// fit. A rotation also changes the image size, so the reference goes as well.
+        /// </summary>
+        private void ClearAllZoneData(bool discardReference)
+        {
+            m_ZoneSettings.ClearZones();
+            m_featureControl.ClearAllZones();
+            if (discardReference)
+            {
+                DiscardReferenceImage();
+            }
+            m_InspectionService.InvalidateMinMaxImages();
+        }
+
+        /// <summary>
+        /// A taught defect is not reported again: its pixels, grown by the teach dilation, become a
+        /// no-inspection zone.
+        /// </summary>
+        private void OnTeachDefectEntry(IEnumerable<(Point point, nqDefectBlobFlags Flags)> defectivePixels, int repeatIndex)
+        {
+            var points = defectivePixels.Select(p => p.point).ToList();
+            if (points.Count == 0)
+            {
+                return;
+            }
+            var dilation = (Settings[SettingsType.ZoneProcessing] as ZoneProcessingSettings)?.TeachDilation ?? 0;
+            var left = points.Min(p => p.X) - dilation;
+            var top = points.Min(p => p.Y) - dilation;
+            var zone = new Rectangle(left, top, points.Max(p => p.X) + dilation - left + 1, points.Max(p => p.Y) + dilation - top + 1);
+            m_ZoneSettings.SetNoInspectionZones(m_ZoneSettings.NoInspectionZones.Concat(new[] { new nqShape(zone, nqShapeType.Rectangle) }).ToList());
+            log.Info("Defect of repeat {0} taught: {1} is not inspected.", repeatIndex, zone);
+        }
+
+        /// <summary>The registration of the last repeat in the debug output.</summary>
+        private void _inv_UpdateRegistrationText(sRegistration registration, sRegistration fineTuningDelta, double precision)
+        {
+            if (InvokeRequired)
+            {
+                BeginInvoke(new Action(() => _inv_UpdateRegistrationText(registration, fineTuningDelta, precision)));
+                return;
+            }
+            DebugOutput.tbxBestMatch.Text = $"Registration X {registration.RegX} Y {registration.RegY}, fine tuning X {fineTuningDelta.RegX} Y {fineTuningDelta.RegY}, precision {precision:0.000}";
+        }
+
+        /// <summary>
+        /// The cylinder height (in encoder steps of the traversing camera) changed: the traversing
+        /// camera's controller takes its cylinder settings again.
+        /// </summary>
+        private void SendCylinderHeightToController(int cylinderHeightInEncoderSteps)
+        {
+            log.Info("Cylinder height for the traversing camera controller: {0} encoder steps.", cylinderHeightInEncoderSteps);
+            SystemProvider.Instance.TraversingCamera.RaiseCylinderSettingsChangedEvent();
+        }
+
+        /// <summary>No order: the operator enters the roll (order, article and roll ID).</summary>
+        private void ShowQLinkRollInfoInputWindow()
+        {
+            m_QLinkProductionService.RenameRoll(true, RollInfoInput.CreateEmpty(), TubeContracts.Enums.QLink.QLinkRollInfoSelectionFlags.Any);
+        }
+
+        #endregion
+
+        #region result windows and offline results
+
+        /// <summary>The feature result windows follow the live repeats again (while inspecting).</summary>
+        private void UnfreezeResultWindows()
+        {
+            if (m_InspectionService.InspectionEnabled)
+            {
+                m_featureControl.SetResultWindowState(ResultWindowState.active);
+            }
+        }
+
+        /// <summary>
+        /// A defect chosen in the defect queue: the feature result windows stop at it (frozen) until
+        /// the queue releases it.
+        /// </summary>
+        private void SetOfflineInspectionResults(JalbeNix.ServiceRegistry.InspectionResult inspectionResult, int repeatId)
+        {
+            if (inspectionResult == null)
+            {
+                return;
+            }
+            log.Debug("Results of repeat {0} shown.", repeatId);
+            m_featureControl.SetResultWindowState(ResultWindowState.frozen);
+        }
+
+        /// <summary>An event chosen in the roll map: the feature result windows stop at it.</summary>
+        private void SetOfflineInspectionResults(InspectionDefectType defectType, int defectPosition)
+        {
+            log.Debug("Roll map entry {0} at {1} shown.", defectType, defectPosition);
+            m_featureControl.SetResultWindowState(ResultWindowState.frozen);
+        }
+
+        /// <summary>The flag is true when the roll map is unfrozen, false when it is frozen.</summary>
+        private void dynamicRollMap_FreezeClicked(bool unfreezing)
+        {
+            m_Dispatcher.InvokeAsync(() =>
+            {
+                if (unfreezing)
+                {
+                    UnfreezeResultWindows();
+                }
+                else
+                {
+                    m_featureControl.SetResultWindowState(ResultWindowState.frozen);
+                }
+            });
+        }
+
+        #endregion
+
+        #region workflow counter and PDF report
+
+        /// <summary>The workflow button shows the net labels (or repeats) of the order's rolls.</summary>
+        private void SetWorkflowCounterText(bool showRepeats)
+        {
+            var rolls = m_OrderService.Current.RollCounters;
+            button_WorkflowLabels.Text = (showRepeats ? rolls.Sum(r => r.NettoRepeatCounter) : rolls.Sum(r => r.NettoLabelCounter)).ToString();
+        }
+
+        /// <summary>The PDF report of a roll, made by the report service (shown when it is done, if asked).</summary>
+        private void CreateReport(string rollId, int rollNumber, bool show)
+        {
+            m_PdfReportService.CreateReport(rollId, PdfReportSetup.Generate(rollNumber), show);
+        }
+
+        /// <summary>
+        /// Asks whether to create the PDF report and show it: of the current roll, or of the roll
+        /// that a reset just finished.
+        /// </summary>
+        private void AskToCreateAndShowPdfReport(Form owner, bool useCurrentRoll)
+        {
+            var roll = m_OrderService.CurrentRollTicket;
+            var text = $"Create and show the PDF report of roll {roll?.RollID}?";
+            using (createReportWindow = new Form { TopMost = true })
+            {
+                var create = MessageBox.Show(owner ?? createReportWindow, text, Application.ProductName, MessageBoxButtons.YesNo) == DialogResult.Yes;
+                createReportWindow = null;
+                if (create && roll != null)
+                {
+                    m_PdfReportService.UseCurrentRoll = useCurrentRoll;
+                    CreateReport(roll.RollID, roll.RollNumber, true);
+                }
+            }
+        }
+
+        private void totalCountWindow_CreateAndShowPdfReportEventHandler(object sender, EventArgs e)
+        {
+            AskToCreateAndShowPdfReport(sender as Form, true);
         }
 
         #endregion

@@ -18,6 +18,9 @@ using Brilato.Core.Film;
 using Brilato.Licensing;
 using JalbeNix.Controller.Contracts;
 using JalbeNix.DeltaE.Configuration;
+using JalbeNix.Lanes;
+using Resources = TubeScan.Properties.Resources;
+using JalbeNix.NumberRecognition;
 using JalbeNix.ServiceRegistry;
 using TubeContracts;
 using TubeContracts.Configuration;
@@ -849,7 +852,7 @@ namespace TubeScan
                 {
                     // Cropped to the used stripe width; the clone gives the picture box its own
                     // bitmap.
-                    value = value.Clone(new Rectangle(0, 0, m_StripeCameraSettings.StripeWidthTotalNumberOfUsedPixels, value.Height), PixelFormat.Format32bppArgb);
+                    value = value.Clone(new Rectangle(0, 0, m_ScanModeInspectionSettings.StripeWidthTotalNumberOfUsedPixels, value.Height), PixelFormat.Format32bppArgb);
 
                     if (m_WebViewingSetting.RotateLiveImage)
                     {

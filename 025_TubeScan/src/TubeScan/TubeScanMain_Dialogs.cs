@@ -26,6 +26,7 @@ using TubeContracts.QLink.Production;
 using TubeWpfControls.Utilities;
 using TubeSystem.Objects;
 using TubeSystem.Workflow;
+using RollUserList = TubeSystem.Objects.Orders.RollUserList;
 using JalbeNix.Serialization;
 using JalbeNix.QLink;
 using JalbeNix.RollMap;

@@ -14,6 +14,7 @@ namespace TubeSystem.Objects
         StartBackgroundWorker = 4, // Ask the presenter to start the background worker.
         PauseBackgroundWorker = 5, // Ask the presenter to pause the background worker.
         ResumeBackgroundWorker = 6, // Ask the presenter to resume the background worker.
+        RewinderTerminating = 7, // The program ends: the rewinder side lets go of the roll.
     }
 
     public delegate void ReadAllMachineCountersDelegate(out bool machineStopped, out ProductionStateId aCurrentProductionState, out int aRepeatCounterTotal, out int aLabelCounterTotal,

@@ -80,6 +80,11 @@ namespace TubeSystem.Workflow
         void FinishRoll();
 
         /// <summary>
+        /// Sends a production event (production start/stop of the current roll) to the QLink side.
+        /// </summary>
+        void OnEvent(ConnectNotificationBase notification);
+
+        /// <summary>
         /// This method is only used for packaging!!!
         /// Generate a new roll with the current order.
         /// If there are no rolls the method will fail without any activity.

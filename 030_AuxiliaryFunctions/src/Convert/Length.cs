@@ -7,7 +7,7 @@ namespace AuxiliaryFunctions.Convert
 
         public static double From_mm_To_inch(double mm) => mm / MillimetresPerInch;
 
-        public static double From_inch_To_mm(double inch) => inch * MillimetresPerInch;
+        public static double From_inch_To_mm(this double inch) => inch * MillimetresPerInch;
 
         public static double From_m_To_ft(double m) => m / MetresPerFoot;
 

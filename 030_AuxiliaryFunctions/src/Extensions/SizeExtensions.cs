@@ -22,5 +22,18 @@ namespace AuxiliaryFunctions.Extensions
             double size = bytes / Math.Pow(1024, (int)unit);
             return (decimals < 0 ? size : Math.Round(size, decimals), unit);
         }
+
+        /// <summary>
+        /// The byte count in the largest unit that keeps it at 1 or above (bytes below 1 KB), to two decimals.
+        /// </summary>
+        public static (double, SizeUnit) BytesToSize(this long bytes)
+        {
+            var unit = SizeUnit.B;
+            while (unit < SizeUnit.TB && Math.Abs(bytes) >= Math.Pow(1024, (int)unit + 1))
+            {
+                unit++;
+            }
+            return bytes.BytesToSize(unit, 2);
+        }
     }
 }

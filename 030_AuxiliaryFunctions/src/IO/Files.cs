@@ -17,6 +17,9 @@ namespace AuxiliaryFunctions.IO
         /// <summary>The partial line averages (registration profile) of that reference, saved beside it.</summary>
         public const string TraverseCameraReferenceComputationFileName = "TraverseCameraReferenceComputation.txt";
 
+        /// <summary>The reference image saved in the job's folder with each job save (image, and its info as Reference.png.json beside it).</summary>
+        public const string ReferenceFileName = "Reference.png";
+
         /// <summary>The newest format version of that file that is still read.</summary>
         public const int DefinitionUserSettingsFileFormatCurrentVersion = 1;
 

@@ -89,6 +89,7 @@ namespace TubeSystem.Objects.Bookmarks
             {
                 case CustomizableBookmarkType.Flag: return CreateFlag(repeatNumber);
                 case CustomizableBookmarkType.CameraError: return CreateCameraError(repeatNumber);
+                case CustomizableBookmarkType.StripeEvent: return new BookmarkStripeEvent(repeatNumber);
                 default: return new BookmarkCustom(type, repeatNumber);
             }
         }

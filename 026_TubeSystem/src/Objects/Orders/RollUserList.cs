@@ -24,8 +24,12 @@ namespace TubeSystem.Objects.Orders
 
         public RollUserList(IRollTicketInfo roll)
         {
+            RollUniqueID = roll.RollUniqueID;
             m_Path = Path.Combine(roll.AbsoluteDirectory, FileName);
         }
+
+        /// <summary>The roll whose users these are.</summary>
+        public string RollUniqueID { get; }
 
         public bool RegisterReader(string name, int timeoutMs) => Update(name, timeoutMs, users => Register(users, name, Access.Reader));
 

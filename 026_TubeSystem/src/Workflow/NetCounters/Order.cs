@@ -22,6 +22,8 @@ namespace TubeSystem.Workflow.NetCounters
         int CurrentRollCount { get; }
         string TemplateName { get; set; }
         List<RollNetCounter> RollCounters { get; }
+        /// <summary>Takes the counters of a roll into the position (replacing an earlier count of that roll).</summary>
+        void AddRoll(TubeContracts.QLink.IRollTicket roll, bool inspectionOffAsDefect);
     }
 
     public class OrderPosition : IOrderPosition
@@ -47,6 +49,12 @@ namespace TubeSystem.Workflow.NetCounters
 
         /// <summary>The highest roll number of the position.</summary>
         public int CurrentRollCount => RollCounters.Count == 0 ? 0 : RollCounters.Max(r => r.RollNumber);
+
+        public void AddRoll(TubeContracts.QLink.IRollTicket roll, bool inspectionOffAsDefect)
+        {
+            RollCounters.RemoveAll(r => roll.IsSameRollAs(r.Roll));
+            RollCounters.Add(new RollNetCounter(roll) { InspectionOffAsDefect = inspectionOffAsDefect });
+        }
     }
 
     /// <summary>

@@ -71,6 +71,16 @@ namespace Brilato.Core.SystemSettings.QLink
         string MacAddress { get; set; }
 
         /// <summary>
+        /// Production is disabled when the orders folder has less free space, in GB; 0 or less: no check.
+        /// </summary>
+        int MinOrdersSpaceGB { get; set; }
+
+        /// <summary>
+        /// A warning is shown when the orders folder has less free space, in GB; 0 or less: no check.
+        /// </summary>
+        int WarnOrdersSpaceGB { get; set; }
+
+        /// <summary>
         /// The names of groups in InputExpression. Parsing depends on both values staying in step.
         /// </summary>
         string[] NamedCaptureGroups { get; set; }
