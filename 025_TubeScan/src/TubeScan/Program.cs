@@ -86,9 +86,15 @@ namespace TubeScan
             new NullRollTicketSourceInfoService();
             new JalbeNix.CameraLogic.NullCameraInfoService();
             Brilato.Core.CoreSettings.RegisterAll();
+            // The PDF roll report's settings (operators, machine number, when a report is made after a roll reset).
+            new JalbeNix.PdfReport.Settings.PdfReportSettings().Register();
+            // Writes the PDF roll report the main window asks for after a roll reset.
+            new JalbeNix.PdfReport.PdfReportService();
             new Brilato.Core.Services.UserIOConversion();
             // The current reference image: the lanes, QLink, zones and waste detection read it.
             new Brilato.Core.Services.ReferenceImageService();
+            // The reference's comparison against the job's PDFs (stand-in: nothing compared) and its zone masks.
+            new JalbeNix.ReferenceValidation.ReferenceValidationService();
             new Brilato.Core.Services.Lanes.MeasuredLanesService();
             new Brilato.Core.WasteRemovalDetection();
             // Line counts, line lag and machine speed of the acquisition.
@@ -114,6 +120,11 @@ namespace TubeScan
             new JalbeNix.QLink.Services.ProductionState.ProductionStateService();
             // Signs rolls for their licensed use and exports roll folders.
             new JalbeNix.QLink.Services.QLinkRollService();
+            // The finished and deleted rolls of the orders folder, archived from the archiver window into the
+            // local archive beside the program folder (Move: "Archive"); no settings give kept times, so none by age.
+            new TubeSystem.Workflow.Archiving.TicketArchiver(AuxiliaryFunctions.IO.Directories.PathOrders,
+                System.IO.Directory.GetParent(AuxiliaryFunctions.IO.Directories.PathAssembly).FullName,
+                TubeSystem.Workflow.Archiving.ArchivingMode.Move, null, null);
             new CameraStatusSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
@@ -133,6 +144,10 @@ namespace TubeScan
             // which the lanes convert through; the status line the lane moves write to (the 006 popup
             // message service, until the window's status message service takes its place).
             new Brilato.Core.Distortion.DistortionService();
+            // Calibration requests to the main window (a new reference image) and the check of the calibration image.
+            new TubeScan.Services.DistortionUIService();
+            // The defect view: online, last defective and offline strobe, its zoom and the pharma freeze.
+            new TubeScan.Services.GlowManagerService();
             new UserControlScaleService();
             new Brilato.Core.Services.PopupMessageService();
             // Lanes: their settings, the lane service and the snapshot the inspection reads; the Delta-E zones.
@@ -187,6 +202,8 @@ namespace TubeScan
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void CreateWindowServices()
         {
+            // Shows view models in windows with their views; first, as the window services' view models register views with it.
+            new TubeScan.Services.MVVMService();
             new CameraStatusService();
             // The roll-map defect filter holds WPF colours.
             new JalbeNix.RollMap.Settings.DefectCategoryFilterSettings(true).Register();

@@ -6,9 +6,9 @@ namespace AuxiliaryFunctions.IO
     public static partial class Directories
     {
         /// <summary>
-        /// The free and total bytes of the drive or share that holds the folder, and the folder it
-        /// resolves to (the link target when it is a link, e.g. the orders share of the QLink NAS).
-        /// False when the query fails.
+        /// The free and the total bytes of the drive or share that holds the folder. resolvedPath is
+        /// the folder a link points to (the orders folder of a press links to the QLink NAS), else
+        /// the folder itself. False if the space can't be read; the counts are 0 then.
         /// </summary>
         public static bool GetDirectoryFree(string path, out string resolvedPath, out long free, out long total)
         {
@@ -18,9 +18,9 @@ namespace AuxiliaryFunctions.IO
             try
             {
                 resolvedPath = SymbolicLink.GetTarget(path) ?? path;
-                if (!GetDiskFreeSpaceEx(resolvedPath, out ulong available, out ulong totalBytes, out _))
+                if (!GetDiskFreeSpaceEx(resolvedPath, out ulong freeForUser, out ulong totalBytes, out ulong _))
                     return false;
-                free = (long)available;
+                free = (long)freeForUser;
                 total = (long)totalBytes;
                 return true;
             }
@@ -31,7 +31,6 @@ namespace AuxiliaryFunctions.IO
         }
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        [return: MarshalAs(UnmanagedType.Bool)]
         private static extern bool GetDiskFreeSpaceEx(string directoryName, out ulong freeBytesAvailable, out ulong totalNumberOfBytes, out ulong totalNumberOfFreeBytes);
     }
 }
