@@ -555,6 +555,17 @@ namespace TubeSpeedAlgorithms
             }
         }
 
+        /// <summary>The area and streak limits of one recipe (an HRDefectInspectionMode), as RepeatInspection.FillBlobFilter sets them.</summary>
+        public void set_MinAreaWidth(int recipe, int value) { filter->SetRecipeLimit(filter->RecipeMinAreaWidth, recipe, value); GC.KeepAlive(this); }
+
+        public void set_MinAreaHeight(int recipe, int value) { filter->SetRecipeLimit(filter->RecipeMinAreaHeight, recipe, value); GC.KeepAlive(this); }
+
+        public void set_MinAreaDensityInPercent(int recipe, int value) { filter->SetRecipeLimit(filter->RecipeMinAreaDensityInPercent, recipe, value); GC.KeepAlive(this); }
+
+        public void set_MinBlobStreakWidth(int recipe, int value) { filter->SetRecipeLimit(filter->RecipeMinBlobStreakWidth, recipe, value); GC.KeepAlive(this); }
+
+        public void set_MinBlobStreakHeight(int recipe, int value) { filter->SetRecipeLimit(filter->RecipeMinBlobStreakHeight, recipe, value); GC.KeepAlive(this); }
+
         public int MaxAreaHotPixels
         {
             get

@@ -32,7 +32,13 @@ namespace Brilato.Core {
     Colorize,   //6 -> in BmpRgbAColorizer
 
     /// <summary> The best of both worlds: sorgt für eine Falschfarben Darstellung, behält aber den BlauKanal bei </summary>
-    ColorizeButKeepBlueChannel  //7 -> in BmpRgbAColorizerMixer
+    ColorizeButKeepBlueChannel,  //7 -> in BmpRgbAColorizerMixer
+
+    /// <summary> The pixels under the mask are replaced by the mask's Color (inspection zones: secondary, matrix) </summary>
+    Clear,
+
+    /// <summary> The pixels under the mask get nqConst.BitMaskColorInspectionZoneMask: taken out of the inspection (no-inspection zones) </summary>
+    Inspection
   }
 
   /// <summary> Liste von Formen. Rechteck, Ellipse, Polygon, Unterlegscheibe </summary>

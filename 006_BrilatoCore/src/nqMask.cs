@@ -120,6 +120,14 @@ namespace Brilato.Core
 					l_RetVal = nqFastBitmapFilter.MaskedRGBOverlayColorFilterKeepBlueChannel(aDst, m_BitmapMask, m_X, m_Y, m_Color);
 					break;
 
+        case nqMaskMethod.Clear :
+          l_RetVal = nqFastBitmapFilter.MaskedRGBOverlayColorFilter(aDst, m_BitmapMask, m_X, m_Y, m_Color);
+          break;
+
+        case nqMaskMethod.Inspection :
+          l_RetVal = nqFastBitmapFilter.MaskedRGBOverlayColorFilter(aDst, m_BitmapMask, m_X, m_Y, nqConst.BitMaskColorInspectionZoneMask);
+          break;
+
 				case nqMaskMethod.None :
           break;
       }

@@ -1314,7 +1314,7 @@ namespace Brilato.Core
             this.AutoMatrixDataToTargetImage(inspectionZones.MemoryPtr, this.contourToInspectionZones);
         }
 
-        public static void ClearOutOfBoundaryPixelsOnInspectionZones(ExclusiveNativeBuffer inspectionZones, int leftMost, int rightMost, int numberOfLinesToIgnoreOnTopAndBottom)
+        public static void ClearOutOfBoundaryPixelsOnInspectionZones(ExclusiveNativeBuffer inspectionZones, int leftMost, int rightMost, int numberOfLinesToIgnoreOnTopAndBottom = 0)
         {
             if (inspectionZones == null)
             {

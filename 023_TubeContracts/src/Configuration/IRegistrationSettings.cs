@@ -15,8 +15,8 @@ namespace TubeContracts.Configuration
         bool DisableXCoarseRegistration { get; }
         bool DisableYCoarseRegistration { get; }
 
-        int RegistrationSampleZoneX { get; }
-        int RegistrationSampleZoneY { get; }
+        int RegistrationSampleZoneX { get; set; }
+        int RegistrationSampleZoneY { get; set; }
 
         int HistogramLeft { get; }
         int HistogramWidth { get; }

@@ -5,6 +5,8 @@ namespace TubeContracts.Configuration
     public interface IStripeCameraSettings : INotifyPropertyChanged
     {
         int StripeCameraSensorWidthPX { get; }
+        /// <summary>The camera IDs in the order their stripes are copied side by side (reversed when the view is mirrored).</summary>
+        int[] CameraIDSequenceForCopyStripe { get; }
     }
 
     public interface IAutoWasteSettings : INotifyPropertyChanged

@@ -23,6 +23,11 @@ public sealed class CameraStripeInfo(long line, int m, long timeStamp)
     /// Line on the web's signal (encoder) count; equal to Line unless the web ran backwards.
     /// </summary>
     public long SignalLine { get; set; } = line;
+
+    /// <summary>
+    /// The camera line at which the machine stopped, read from LastMachineStop: its Line.
+    /// </summary>
+    public long StopCameraLine => m_Line;
 }
 
 public interface ICameraInfoService

@@ -7,6 +7,7 @@ using System.Windows.Media.Imaging;
 
 using Brilato.Core;
 using Brilato.Core.SystemSettings;
+using Brilato.Core.InspectionConfig;
 
 using JalbeNix.ServiceRegistry;
 

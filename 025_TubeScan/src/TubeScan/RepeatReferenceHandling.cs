@@ -31,6 +31,7 @@ using TubeContracts.Serialization;
 using TubeInterop;
 using TubeRecorder;
 using TubeSpeedAlgorithms;
+using TubeTraverse;
 using System.Runtime.ExceptionServices;
 using System.Security;
 using TubeContracts.Enums.Inspection;
@@ -158,7 +159,7 @@ namespace TubeScan
         {
             var webViewingSettings = repeatSettings[SettingsType.Web_Viewing] as IWebViewingSettings;
             var autoMatrixSettings = repeatSettings[SettingsType.AutoMatrixDetectionSystem_1] as IZoneProcessingAutoMatrixDetectionSystemSettings;
-            var camJobSettings = repeatSettings[SettingsType.Stripe_Camera] as IStripeCameraSettings;
+            var camJobSettings = repeatSettings[SettingsType.Scan_Mode] as IScanModeInspectionSetting;
 
             bool hasAutoMatrix = false;
             bool lanesDetected = false;
@@ -364,7 +365,7 @@ namespace TubeScan
 
             // restart averaging
             if ((!processThisRepeat || !m_ReferenceImageService.TakeNewReference && newReferenceImageTaken) || avmmDiscardRefRepeat)
-                m_AveragingMinMaxCreator.Reset(clearImages: false);
+                m_AveragingMinMaxCreator.Reset(force: false);
 
             // if min/max creator is not ready, and no image was discarded (because it has been taken), and we have fine inspection
             if (processThisRepeat && !m_AveragingMinMaxCreator.Ready && repeatSettings.InspectionEnabled && inspectionSettings.UseFineInspection && averagingSettings.Active)
@@ -417,7 +418,7 @@ namespace TubeScan
                         IReferenceRepeatInfo refInfo = repeatSettings.ReferenceImageInfo;
                         if (!refInfo.IsEmpty)
                         {
-                            IStripeCameraSettings cameraSettings = repeatSettings[SettingsType.Stripe_Camera] as IStripeCameraSettings;
+                            IScanModeInspectionSetting cameraSettings = repeatSettings[SettingsType.Scan_Mode] as IScanModeInspectionSetting;
                             m_DefectFileService.AddReferenceEntry((ulong)m_StatisticsService.ProcessedLines,
                                     (ulong)repeatCounterTotal,
                                     refInfo.FineRegistrationPrecision,
@@ -637,11 +638,10 @@ namespace TubeScan
                 // Undo blurring on text zones if setting for blurring in zone is off
                 if (tic.IsActive && !tic.ApplyBlurring)
                 {
-                    foreach (TextInspectionZone textInspectionZone in tic.LockZones())
+                    foreach (TextInspectionZone textInspectionZone in tic.GetZones())
                     {
                         tsMemory.Instance.mReferenceClone.CopyRectangle(copy, textInspectionZone.FeatureDetection.TextZoneDownsampled);
                     }
-                    tic.UnlockZones();
                 }
             }
             else
@@ -654,13 +654,12 @@ namespace TubeScan
             // Undo kernel on texture zones
             if (telc.IsActive)
             {
-                foreach (TextureInspectionZone textureZone in telc.LockZones())
+                foreach (TextureInspectionZone textureZone in telc.GetZones())
                 {
                     // Each texture zone writes its own preprocessed reference into copy,
                     // overriding blurring there.
                     textureZone.TextureInspection.CopyToReferencePreprocessedSubsampled(copy);
                 }
-                telc.UnlockZones();
             }
 
             // convert BGRA to GrGSignedByte or GrBSignedByte based on edge tolerant mode
@@ -832,7 +831,7 @@ namespace TubeScan
                 for (int j = 0; j < extensions.Length - 1; j++)
                 {
                     int extensionIdx = extensions[j];
-                    cumulativeExtension += camJobSettings.StripeWidthNumberOfUsedPixels[extensionIdx];
+                    cumulativeExtension += (repeatSettings[SettingsType.Scan_Mode] as IScanModeInspectionSetting).StripeWidthNumberOfUsedPixels[extensionIdx];
                     int x = cumulativeExtension - inspectionSettings.CameraIntersectionExclusionRegionRadius;
                     int width2 = 2 * inspectionSettings.CameraIntersectionExclusionRegionRadius;
                     var r = new Rectangle(x / inspectionSettings.SubsamplingHorizontal, 0, width2 / inspectionSettings.SubsamplingHorizontal, height);
@@ -842,7 +841,7 @@ namespace TubeScan
             }
 
             // Apply exclusion regions; settes pixels to 0;
-            zoneProcessing.CopyZonesToInspectionBuffer(inspectionZones, rotated, refInfo.ColumnsInUse, refInfo.RowsInUse);
+            zoneProcessing.CopyZonesToInspectionBuffer(inspectionZones, refInfo, repeatSettings);
             zoneProcessing.DebugSaveImageFromBuffer(inspectionZones, $"GenMinMax_InspectionZones_{imageCounter = imageCounter + 1}_pixelMapZones.bmp");
 
             if (noInspectionZones != null)
@@ -994,7 +993,7 @@ namespace TubeScan
                     // empty one, and only while the registration position is invalidated.
                     if (imageRefernceImageInfoIsEmpty && !m_ReferenceImageService.ReferenceImageInfo.IsEmpty && registrationSettings.AutoDetectRegistrationZone && m_RepeatRegistration.RegistrationPositionInvalidated)
                     {
-                        IStripeCameraSettings cameraSettings = repeatSettings[SettingsType.Stripe_Camera] as IStripeCameraSettings;
+                        IScanModeInspectionSetting cameraSettings = repeatSettings[SettingsType.Scan_Mode] as IScanModeInspectionSetting;
 
                         IExclusiveNativeBuffer refImg = m_ReferenceImageService.ReferenceImageInfo.CurrentSelection;
                         // The search is clipped on the right to the first camera's used width.
@@ -1045,7 +1044,7 @@ namespace TubeScan
         #region TakeReferenceImageSequence
         private void TakeReferenceImageSequence(ExclusiveNativeSnapshotBuffer stripedBitmapRingBufferSnapshot, IRepeatSettings repeatSettings, bool newReferenceImageTaken)
         {
-            IStripeCameraSettings camJobSettings = repeatSettings[SettingsType.Stripe_Camera] as IStripeCameraSettings;
+            IScanModeInspectionSetting camJobSettings = repeatSettings[SettingsType.Scan_Mode] as IScanModeInspectionSetting;
 
             // Called before the check below because it is what sets
             // IsLedCodeWithinLinesRecentlyFound. It returns -1 when no search was made.

@@ -46,5 +46,22 @@ namespace AuxiliaryFunctions.IO
                 return 0;
             return new DirectoryInfo(path).EnumerateFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);
         }
+
+        /// <summary>Debug images of the minimum and maximum reference planes, saved when a reference's inspection data is made.</summary>
+        public const string MinRedFileName = "MinRed.bmp";
+        public const string MinGreenFileName = "MinGreen.bmp";
+        public const string MinBlueFileName = "MinBlue.bmp";
+        public const string MaxRedFileName = "MaxRed.bmp";
+        public const string MaxGreenFileName = "MaxGreen.bmp";
+        public const string MaxBlueFileName = "MaxBlue.bmp";
+
+        /// <summary>Debug image of the feature map of the high-resolution defect inspection.</summary>
+        public const string HRInspectionFeatureMapFileName = "HRInspectionFeatureMap.png";
+
+        /// <summary>Debug image of the inspection zones, named after the inspections that use them, e.g. "InspectionZones_Coarse_Fine.bmp".</summary>
+        public static string GetInspectionZonesFileName(bool useCoarseInspection, bool useFineInspection)
+        {
+            return "InspectionZones" + (useCoarseInspection ? "_Coarse" : "") + (useFineInspection ? "_Fine" : "") + ".bmp";
+        }
     }
 }

@@ -238,6 +238,9 @@ namespace Native
                 Memory.memset(Row(y), value, Width * BytesPerPixel);
         }
 
+        /// <summary>Sets every byte of the pixels of <paramref name="rect"/>, clipped to the buffer.</summary>
+        public void Clear(Rectangle rect, byte value) => FillRect(rect, value);
+
         /// <summary>Sets every byte of the rows in use.</summary>
         public void ClearUsedLines()
         {
