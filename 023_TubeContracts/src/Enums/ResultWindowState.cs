@@ -7,5 +7,10 @@ public enum ResultWindowState
 {
     Hidden,
     Visible,
-    Icon
+    Icon,
+    /// <summary>Shown but no longer updated (FeatureControl: the window state is kept when the inspection is switched on again).</summary>
+    frozen,
+    /// <summary>The names FeatureControl uses: the results are shown while inspecting, hidden once it stops.</summary>
+    active = Visible,
+    closed = Hidden
 }

@@ -74,6 +74,18 @@ namespace TubeContracts.Inspection
     /// </summary>
     public interface ILaneImageDefectMatrix
     {
+        /// <summary>The lanes and images of the defects the filter takes, united.</summary>
+        LaneImageMask GetDefectMask(ImageDefectMatrixFilter filter = ImageDefectMatrixFilter.ALL);
+    }
+
+    /// <summary>
+    /// Which defects of a lane/image defect matrix GetDefectMask unites: all of them, or only those
+    /// of the features (barcode, delta E, measurement, number recognition) without the print inspection.
+    /// </summary>
+    public enum ImageDefectMatrixFilter
+    {
+        ALL,
+        ANYFEATURE
     }
 }
 

@@ -231,7 +231,7 @@ namespace TubeScan.Inspection
 			}
 
 			// Alles was nicht mit der Inspection unmittelbar zusammen hängt
-			var stripe = settings[SettingsType.SC_STRIPECAMERA_SETTINGS] as IStripeCameraSettings;
+			var stripe = settings[SettingsType.Scan_Mode] as IScanModeInspectionSetting;
 			var webSettings = settings[SettingsType.SC_VIEWING_WEB] as IWebViewingSettings;
 
 			// holt alle InspectionResults von allen Features zusammen
