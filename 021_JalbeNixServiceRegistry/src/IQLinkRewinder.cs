@@ -20,7 +20,9 @@ namespace JalbeNix.ServiceRegistry
         /// </summary>
         bool IsSynced();
 
-        /// <summary>Takes the roll off the rewinder (the program ends).</summary>
+        /// <summary>
+        /// The rewinder leaves its roll (the program closes).
+        /// </summary>
         void UnloadRoll();
 
         /// <summary>Tells the rewinder side what happens (e.g. the program ends).</summary>
