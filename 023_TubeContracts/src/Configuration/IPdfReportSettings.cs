@@ -10,5 +10,9 @@ namespace TubeContracts.Configuration
         IList<string> RecentOperators { get; }
         string CurrentOperator { get; }
         bool AskToCreateAfterReset { get; set; }
+        /// <summary>A roll reset makes the report without asking.</summary>
+        bool AutomaticallyCreateReportOnRollReset { get; set; }
+        /// <summary>Reports are made in make-ready too (not only in production).</summary>
+        bool CreateInMakeReady { get; set; }
     }
 }

@@ -543,6 +543,25 @@ namespace TubeScan
             log.Info("Defect of repeat {0} taught: {1} is not inspected.", repeatIndex, zone);
         }
 
+        /// <summary>The live average of the inspection (repeat or coarse), copied into its window on the window's thread.</summary>
+        private void _inv_WPFShowAverageImage(Native.ExclusiveNativeBuffer buffer, int columnsInUse, int rowsInUse)
+        {
+            liveAverageWindowWPF.Dispatcher.Invoke(() => liveAverageWindowWPF.ShowAverageImage(buffer, columnsInUse, rowsInUse));
+        }
+
+        /// <summary>The visual settings window is made once (on the window's thread) and shown if asked.</summary>
+        private void CreateVisualSettingsWindow(bool show)
+        {
+            if (visualSettingsWindow == null || visualSettingsWindow.IsDisposed)
+            {
+                visualSettingsWindow = new VisualSettingsWindow();
+            }
+            if (show)
+            {
+                visualSettingsWindow.Show(this);
+            }
+        }
+
         /// <summary>The registration of the last repeat in the debug output.</summary>
         private void _inv_UpdateRegistrationText(sRegistration registration, sRegistration fineTuningDelta, double precision)
         {
@@ -634,7 +653,7 @@ namespace TubeScan
         /// <summary>The PDF report of a roll, made by the report service (shown when it is done, if asked).</summary>
         private void CreateReport(string rollId, int rollNumber, bool show)
         {
-            m_PdfReportService.CreateReport(rollId, PdfReportSetup.Generate(rollNumber), show);
+            m_PdfReportService.CreateReport(rollId, Brilato.Core.SystemSettings.PdfReport.PdfReportSetup.Generate(rollNumber), show);
         }
 
         /// <summary>
