@@ -384,6 +384,9 @@ namespace Brilato.Core
             }
         }
 
+        /// <summary>The automatic matrix detection is switched on in its settings.</summary>
+        public static bool AutoMatrixDetectionEnabled => AutoMatrixDetectionSettings.Enabled;
+
         public static byte MagicWandThreshold
         {
             get { return AutoMatrixMagicWandToolSettings.ThresholdAsGrayValue; }
@@ -1314,7 +1317,7 @@ namespace Brilato.Core
             this.AutoMatrixDataToTargetImage(inspectionZones.MemoryPtr, this.contourToInspectionZones);
         }
 
-        public static void ClearOutOfBoundaryPixelsOnInspectionZones(ExclusiveNativeBuffer inspectionZones, int leftMost, int rightMost, int numberOfLinesToIgnoreOnTopAndBottom)
+        public static void ClearOutOfBoundaryPixelsOnInspectionZones(ExclusiveNativeBuffer inspectionZones, int leftMost, int rightMost, int numberOfLinesToIgnoreOnTopAndBottom = 0)
         {
             if (inspectionZones == null)
             {

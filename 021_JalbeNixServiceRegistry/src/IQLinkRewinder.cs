@@ -24,6 +24,9 @@ namespace JalbeNix.ServiceRegistry
         /// The rewinder leaves its roll (the program closes).
         /// </summary>
         void UnloadRoll();
+
+        /// <summary>Tells the rewinder side what happens (e.g. the program ends).</summary>
+        void NotifyUpdate(TubeSystem.Objects.NotifyAction action);
     }
 
     /// <summary>

@@ -67,6 +67,15 @@ namespace JalbeNix.QLink.Services
                 SyncInfo = null;
         }
 
+        /// <summary>
+        /// What happens on the inspection side (the program ends: RewinderTerminating); no rewinder
+        /// view runs beside this service, so it is only logged.
+        /// </summary>
+        public void NotifyUpdate(TubeSystem.Objects.NotifyAction action)
+        {
+            log.Info("Rewinder notified: {0}", action);
+        }
+
         private void OnTargetSynced(RewinderDefectsData defectsData, IRollTicket roll, int syncPosition)
         {
             SyncInfo = new QLinkRewinderSyncInfo(m_InspectionService.RepeatLines, m_InspectionService.LastInspectedRepeat.RepeatIndex, m_CameraInfo.MaxCameraRepeat, syncPosition, false);

@@ -28,6 +28,9 @@ namespace TubeScan.Services
         /// </summary>
         public event Action<bool> JobLoadFinished = restartLiveView => { };
 
+        /// <summary>The main window (it sets itself when it is made).</summary>
+        public System.Windows.Forms.Form TubeScanMainForm { get; set; }
+
         public void Initialize()
         {
             if (Initialized) return;
