@@ -58,6 +58,7 @@ namespace Brilato.Core
 				StorageService.Save();
 			// load user & system settings
 			StorageService.Load();
+			ReinitMainMemory();
 			// update ScanDefect logic
 			if (tsTCProductionData.Instance != null)
 			{
@@ -82,6 +83,22 @@ namespace Brilato.Core
 				return;
 
 			s_OrderService.GenerateNewRollTicket();
+		}
+
+		/// <summary>
+		/// Sizes the main image memory (tsMemory.Instance) from the loaded settings: the used stripe width,
+		/// the longest repeat, the stripe cameras and their sensor, the longest traversing camera distance
+		/// and the traversing images. It only grows; see tsMemory.ReinitMainMemory.
+		/// </summary>
+		public static void ReinitMainMemory()
+		{
+			var stripeCamera = (StripeCameraSettings)Settings[SettingsType.StripeCamera];
+			tsMemory.ReinitMainMemory(ScanModeInspectionSettings.AlignedStripeWidthTotalNumberOfUsedPixels,
+				((IRollSettings)Settings[SettingsType.Roll]).MaxCameraRepeatHeight_lines,
+				((IHardwareSettings)Settings[SettingsType.Hardware]).NumberOfStripeCamerasExpected,
+				stripeCamera.StripeCameraSensorWidthPX, stripeCamera.StripeCameraSensorHeightPX,
+				((IImageAcquisitionSettings)Settings[SettingsType.ImageAcquisition]).TraversingCamera_MaxDistanceBetweenImages_StripeCameraLines,
+				((TubeContracts.Configuration.EagleView.IEagleViewCameraImage)Settings[SettingsType.EagleView]).NumberOfTubeScanImageBuffers);
 		}
 
 		private static bool HandleObsoleteSettings(string folderName)

@@ -45,6 +45,8 @@ namespace TubeScan
                 // migration and what follows it do not run; the settings load as before.
                 log.Info("No WPF here, so no migration of old settings: {0}", e.Message);
                 ((IStorageService)ServiceExtensions.Services[ServiceType.Storage]).Load();
+                // The main image memory, sized from them, as ReInitFromDirectory does after its load.
+                Brilato.Core.Core.ReinitMainMemory();
             }
             if (ServiceExtensions.Services[ServiceType.SettingsLogger] is SettingsLogger { Initialized: true } settingsLogger)
             {
@@ -107,6 +109,8 @@ namespace TubeScan
             new NullRollTicketSourceInfoService();
             new JalbeNix.CameraLogic.NullCameraInfoService();
             Brilato.Core.CoreSettings.RegisterAll();
+            // The traversing (EagleView) camera's image settings (JalbeNix namespace: RegisterAll does not take it).
+            new JalbeNix.EagleView.Settings.CameraImage.EagleViewCameraImageSettings().Register();
             new CameraStatusSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();

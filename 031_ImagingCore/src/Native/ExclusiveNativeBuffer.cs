@@ -87,7 +87,8 @@ namespace Native
 
         private ExclusiveNativeBuffer(string name, int width, int height, int bpp, bool isCircular, bool clear)
         {
-            if (width <= 0 || height <= 0)
+            // 0 gives an empty buffer (the main memory's stripe buffers when no camera gives a sensor size).
+            if (width < 0 || height < 0)
                 throw new ArgumentOutOfRangeException(nameof(width), $"{name}: {width} x {height}");
             Name = name;
             if (isCircular)
