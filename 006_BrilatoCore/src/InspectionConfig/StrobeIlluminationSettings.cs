@@ -12,7 +12,9 @@ namespace Brilato.Core.InspectionConfig
     [StoreIn(StoreIn.RecipeSettings_LocalOnly)]
     public class StrobeIlluminationSettings : nqIlluminationSetting 
     {
-        public override IEnumerable<SettingsType> Types => new[] {SettingsType.StrobeIllumination};
+        // Also the tube controller's illumination (Lightning, alias Controller), where the old
+        // IlluminationSettings.xml and SystemSettings.xml migrations look for it.
+        public override IEnumerable<SettingsType> Types => new[] {SettingsType.StrobeIllumination, SettingsType.Lightning};
         
         public string StrobeMode
         {

@@ -108,6 +108,10 @@ namespace TubeScan
             new JalbeNix.CameraLogic.NullCameraInfoService();
             Brilato.Core.CoreSettings.RegisterAll();
             new CameraStatusSettings().Register();
+            // Settings all inspection features share (CSV results of the default job, calibrated images in the zone editor).
+            new JalbeNix.InspectionFeatureLogic.Configuration.GlobalInspectionFeatureSettings().Register();
+            // The live view's zoom and centre, which the strobe window's cropping reads and sets.
+            new JalbeNix.Core.ZoomConfig().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
             // Binds the licence to the camera serials and the system ID; without a valid licence the
