@@ -98,5 +98,32 @@ namespace TubeScan.Tests
                 Directory.Delete(job, true);
             }
         }
+
+        [Fact]
+        public void OldIlluminationFileDefaultEntryIsMigratedIntoTheTubeControllerIllumination()
+        {
+            using var isolation = new SettingsIsolation();
+            string folder = Path.Combine(Path.GetTempPath(), "CoreServicesTests_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                // The illumination reads the hardware settings (which lights there are).
+                ServiceExtensions.Settings.Add(new HardwareSettings());
+                var controller = new StrobeIlluminationSettings();
+                ServiceExtensions.Settings.Add(controller);
+#pragma warning disable CS0618 // the old settings class is what the old file holds
+                var old = new nqIlluminationSettings();
+                old.Add(nqIlluminationSettings.DefaultSettingsName, new nqIlluminationSetting { WhiteLightMaxDuration_us = 150 });
+                nqSafeSerializationWrapper.SerializeToFile(old, Path.Combine(folder, "IlluminationSettings.xml"), 1, "settings", false);
+
+                Assert.True(nqIlluminationSettings.HandleObsolete(folder));
+#pragma warning restore CS0618
+                Assert.Equal(150, controller.WhiteLightMaxDuration_us);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
     }
 }
