@@ -112,6 +112,10 @@ namespace TubeScan
             // The traversing (EagleView) camera's image settings (JalbeNix namespace: RegisterAll does not take it).
             new JalbeNix.EagleView.Settings.CameraImage.EagleViewCameraImageSettings().Register();
             new CameraStatusSettings().Register();
+            // Settings all inspection features share (CSV results of the default job, calibrated images in the zone editor).
+            new JalbeNix.InspectionFeatureLogic.Configuration.GlobalInspectionFeatureSettings().Register();
+            // The live view's zoom and centre, which the strobe window's cropping reads and sets.
+            new JalbeNix.Core.ZoomConfig().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
             // Binds the licence to the camera serials and the system ID; without a valid licence the
