@@ -58,8 +58,35 @@ namespace TubeScan
             extensions.OnError += (e, message) => log.Error(e, message);
             extensions.Initialize();
             StartCommandServer(ConfigurationManager.AppSettings["TelnetAddress"]);
+            try
+            {
+                RunMainWindow();
+            }
+            catch (Exception e) when (e is TypeLoadException || e is System.IO.FileNotFoundException)
+            {
+                log.Info("No WPF here, so no camera thread and no main window: {0}", e.Message);
+            }
             StopEventQueue();
             return 0;
+        }
+
+        /// <summary>
+        /// The camera thread (stripes into the striped ring buffer and the inspection tasks; with no
+        /// camera attached none start), then the operator window over the splash's progress, which
+        /// stops the thread when it closes; it runs until it is closed.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void RunMainWindow()
+        {
+            var cameraThread = new uEyeScanThreadClass(ServiceExtensions.Settings[SettingsType.EagleViewStepperMotor] as TubeContracts.Configuration.EagleView.IStepperMotorConfiguration);
+            cameraThread.StartCameraThread();
+            var splash = ((JalbeNix.WaitScreen.WaitScreenService)ServiceExtensions.Services[ServiceType.WaitScreens]).Splash;
+            var mainWindow = new TubeScanMain(splash) { CameraThread = cameraThread };
+            System.Windows.Forms.Application.Run(mainWindow);
+            if (mainWindow.ShouldShutdownSystem)
+            {
+                log.Info("The main window asked for the machine to shut down.");
+            }
         }
 
         /// <summary>
@@ -90,6 +117,8 @@ namespace TubeScan
             else
                 new PerformanceMonitoring.PerformanceMonitoringService();
             new NullInspectionService();
+            // The inspection service of the repeat pipeline (repeat events, averaged repeat length, result-mask and blob buffers).
+            new Brilato.Core.InspectionService();
             new NullWasteRemovalDetection();
             new NullEnhancedZoneInspectionService();
             new NullISnapshotLaneService();
@@ -222,6 +251,11 @@ namespace TubeScan
         {
             // Shows view models in windows with their views; first, as the window services' view models register views with it.
             new TubeScan.Services.MVVMService();
+            // The main window's status line and popups (its interaction windows), in place of the 006 popup message
+            // service; made on this, the window's, thread, whose dispatcher runs only with the window.
+            new StatusMessageService();
+            // Exit and the settings backup/restore of the main window (it holds the window).
+            new Services.ApplicationService();
             new CameraStatusService();
             // The roll-map defect filter holds WPF colours.
             new JalbeNix.RollMap.Settings.DefectCategoryFilterSettings(true).Register();

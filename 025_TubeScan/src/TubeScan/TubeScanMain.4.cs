@@ -60,6 +60,9 @@ namespace TubeScan
         private RepeatReferenceHandling m_RepeatReferenceHandling;
         private uEyeScanThreadClass mEyeThreadClassObject;
 
+        /// <summary>The camera thread the start made and started; the window stops it when it closes.</summary>
+        internal uEyeScanThreadClass CameraThread { set => mEyeThreadClassObject = value; }
+
         private PerformanceCounter performanceCounterCpuUsage;
         private int m_QueueCounterRight;
         private int machineStopRepeat;

@@ -43,7 +43,7 @@ namespace TubeScan
 		private readonly AsyncOperation asyncOp = AsyncOperationManager.CreateOperation(null);
 		private int numberOfRegistrationQualityFails;
 		private readonly AreaDetectAveraging averagingTask = new AreaDetectAveraging();
-		private readonly ICameraInfoService m_inspectionService = ServiceRegistry.ServiceExtensions.Services[ServiceType.InspectionService] as ICameraInfoService;
+		private readonly ICameraInfoService m_inspectionService = ServiceRegistry.ServiceExtensions.Services[ServiceType.CameraInfo] as ICameraInfoService;
 		// Conditions to signal an image
 		private volatile bool stepperMotorStarted;
 		private volatile bool stepperMotorStopped;
