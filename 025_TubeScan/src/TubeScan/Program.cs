@@ -33,9 +33,19 @@ namespace TubeScan
             // The zone pixel map, loaded and saved with the job; sized from the stripe camera settings,
             // so it comes once they are initialized (it initializes as it registers).
             new Brilato.Core.ZoneMapService();
-            // The system and the default job settings; from here on, a setting registered is
-            // loaded as it registers.
-            ((IStorageService)ServiceExtensions.Services[ServiceType.Storage]).Load();
+            // The production data, the migration of old settings files, the system and the default job
+            // settings, a new roll ticket; from here on, a setting registered is loaded as it registers.
+            try
+            {
+                Brilato.Core.Core.ReInitFromDirectory(true);
+            }
+            catch (TypeLoadException e)
+            {
+                // No WPF here: the old SystemSettings.xml shape holds WPF-typed settings, so the
+                // migration and what follows it do not run; the settings load as before.
+                log.Info("No WPF here, so no migration of old settings: {0}", e.Message);
+                ((IStorageService)ServiceExtensions.Services[ServiceType.Storage]).Load();
+            }
             if (ServiceExtensions.Services[ServiceType.SettingsLogger] is SettingsLogger { Initialized: true } settingsLogger)
             {
                 settingsLogger.Start();
@@ -111,8 +121,9 @@ namespace TubeScan
             // The splash comes first, so it shows while the rest starts (/NoSplash: none).
             new JalbeNix.WaitScreen.WaitScreenService("TubeScan");
             new PerformanceMonitoring.PerformanceMonitoringSettings().Register();
-            // The counter installation run must not start another one.
-            if (Arguments.Instance["InstallPerformanceCounters"].IsSet)
+            // The counter installation run must not start another one; without WPF (Mono) the counters' graph
+            // colours cannot load.
+            if (Arguments.Instance["InstallPerformanceCounters"].IsSet || Type.GetType("System.Windows.Media.Color, PresentationCore") == null)
                 new PerformanceMonitoring.NullPerformanceMonitoringService();
             else
                 new PerformanceMonitoring.PerformanceMonitoringService();
@@ -125,6 +136,16 @@ namespace TubeScan
             new NullRollTicketSourceInfoService();
             new JalbeNix.CameraLogic.NullCameraInfoService();
             Brilato.Core.CoreSettings.RegisterAll();
+            new CameraStatusSettings().Register();
+            // Settings all inspection features share (CSV results of the default job, calibrated images in the zone editor).
+            new JalbeNix.InspectionFeatureLogic.Configuration.GlobalInspectionFeatureSettings().Register();
+            // The live view's zoom and centre, which the strobe window's cropping reads and sets.
+            new JalbeNix.Core.ZoomConfig().Register();
+            ReportCameras(new CameraService());
+            new SerialNumberService();
+            // Binds the licence to the camera serials and the system ID; without a valid licence the
+            // program runs unlicensed. It initializes before the services that ask it (orders, production state).
+            new Brilato.Licensing.LicenseService();
             // The PDF roll report's settings (operators, machine number, when a report is made after a roll reset).
             new JalbeNix.PdfReport.Settings.PdfReportSettings().Register();
             // Writes the PDF roll report the main window asks for after a roll reset.
@@ -164,12 +185,6 @@ namespace TubeScan
             new TubeSystem.Workflow.Archiving.TicketArchiver(AuxiliaryFunctions.IO.Directories.PathOrders,
                 System.IO.Directory.GetParent(AuxiliaryFunctions.IO.Directories.PathAssembly).FullName,
                 TubeSystem.Workflow.Archiving.ArchivingMode.Move, null, null);
-            new CameraStatusSettings().Register();
-            ReportCameras(new CameraService());
-            new SerialNumberService();
-            // Binds the licence to the camera serials and the system ID; without a valid licence the
-            // program runs unlicensed.
-            new Brilato.Licensing.LicenseService();
             // Signal outputs: the I/O board, the signal queue and its settings, the output, its configurator.
             new JalbeNix.Controller.IOControlService();
             new JalbeNix.Signaling.SystemSettings.PlacementSettings().Register();
