@@ -19,6 +19,14 @@ namespace JalbeNix.ServiceRegistry
         /// Only when synced is SyncInfo meaningful.
         /// </summary>
         bool IsSynced();
+
+        /// <summary>
+        /// The rewinder leaves its roll (the program closes).
+        /// </summary>
+        void UnloadRoll();
+
+        /// <summary>Tells the rewinder side what happens (e.g. the program ends).</summary>
+        void NotifyUpdate(TubeSystem.Objects.NotifyAction action);
     }
 
     /// <summary>

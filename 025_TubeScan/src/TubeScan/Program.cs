@@ -30,6 +30,9 @@ namespace TubeScan
             // Before the settings load: it maps the pin configs for reading and registers its settings.
             JalbeNix.DigitalInput.DigitalInput.Initialize();
             ServiceExtensions.InitializeAll();
+            // The zone pixel map, loaded and saved with the job; sized from the stripe camera settings,
+            // so it comes once they are initialized (it initializes as it registers).
+            new Brilato.Core.ZoneMapService();
             // The system and the default job settings; from here on, a setting registered is
             // loaded as it registers.
             ((IStorageService)ServiceExtensions.Services[ServiceType.Storage]).Load();
@@ -44,6 +47,7 @@ namespace TubeScan
                 var counters = new PerformanceMonitoring.MeasureCreation();
                 counters.Uninstall();
                 counters.Install();
+                StopEventQueue();
                 return 0;
             }
             if (ServiceExtensions.Services[ServiceType.SignalConfigurator] is JalbeNix.Signaling.Settings.SignalConfigurator { Initialized: true } signalConfigurator)
@@ -54,8 +58,14 @@ namespace TubeScan
             extensions.OnError += (e, message) => log.Error(e, message);
             extensions.Initialize();
             StartCommandServer(ConfigurationManager.AppSettings["TelnetAddress"]);
+            StopEventQueue();
             return 0;
         }
+
+        /// <summary>
+        /// Lets the event queue's (foreground) thread end, as the main window does when it closes.
+        /// </summary>
+        private static void StopEventQueue() => (ServiceExtensions.Services[ServiceType.AsyncEventQueue] as IAsyncEventQueueService)?.Stop();
 
         /// <summary>
         /// Creates the services; each registers itself. The null services come first, so a real
@@ -86,9 +96,15 @@ namespace TubeScan
             new NullRollTicketSourceInfoService();
             new JalbeNix.CameraLogic.NullCameraInfoService();
             Brilato.Core.CoreSettings.RegisterAll();
+            // The PDF roll report's settings (operators, machine number, when a report is made after a roll reset).
+            new JalbeNix.PdfReport.Settings.PdfReportSettings().Register();
+            // Writes the PDF roll report the main window asks for after a roll reset.
+            new JalbeNix.PdfReport.PdfReportService();
             new Brilato.Core.Services.UserIOConversion();
             // The current reference image: the lanes, QLink, zones and waste detection read it.
             new Brilato.Core.Services.ReferenceImageService();
+            // The reference's comparison against the job's PDFs (stand-in: nothing compared) and its zone masks.
+            new JalbeNix.ReferenceValidation.ReferenceValidationService();
             new Brilato.Core.Services.Lanes.MeasuredLanesService();
             new Brilato.Core.WasteRemovalDetection();
             // Line counts, line lag and machine speed of the acquisition.
@@ -114,6 +130,11 @@ namespace TubeScan
             new JalbeNix.QLink.Services.ProductionState.ProductionStateService();
             // Signs rolls for their licensed use and exports roll folders.
             new JalbeNix.QLink.Services.QLinkRollService();
+            // The finished and deleted rolls of the orders folder, archived from the archiver window into the
+            // local archive beside the program folder (Move: "Archive"); no settings give kept times, so none by age.
+            new TubeSystem.Workflow.Archiving.TicketArchiver(AuxiliaryFunctions.IO.Directories.PathOrders,
+                System.IO.Directory.GetParent(AuxiliaryFunctions.IO.Directories.PathAssembly).FullName,
+                TubeSystem.Workflow.Archiving.ArchivingMode.Move, null, null);
             new CameraStatusSettings().Register();
             ReportCameras(new CameraService());
             new SerialNumberService();
@@ -129,10 +150,16 @@ namespace TubeScan
             new JalbeNix.Signaling.Settings.SignalConfigurator();
             // The rewinder's stop signals, built from the roll map when the rewinder has synchronized.
             new JalbeNix.QLink.Services.QLinkSignalService();
+            // The rewinder's sync with the roll it works off (QLink rewinder licence).
+            new JalbeNix.QLink.Services.QLinkRewinderService();
             // Camera pixels <-> millimetres (uncalibrated: linear) and the screen width of the lane view,
             // which the lanes convert through; the status line the lane moves write to (the 006 popup
             // message service, until the window's status message service takes its place).
             new Brilato.Core.Distortion.DistortionService();
+            // Calibration requests to the main window (a new reference image) and the check of the calibration image.
+            new TubeScan.Services.DistortionUIService();
+            // The defect view: online, last defective and offline strobe, its zoom and the pharma freeze.
+            new TubeScan.Services.GlowManagerService();
             new UserControlScaleService();
             new Brilato.Core.Services.PopupMessageService();
             // Lanes: their settings, the lane service and the snapshot the inspection reads; the Delta-E zones.
@@ -158,6 +185,12 @@ namespace TubeScan
             new TubeScan.Commands.AddDefectCommand();
             // Logs every settings change (SettingsLog.csv files) and hands out the per-repeat settings copies.
             new SettingsLogger();
+            // Runs queued actions (production data, order notifications) in order on its own thread; stopped at the end.
+            new Brilato.Core.Services.AsyncEventQueueService();
+            // Tells distance monitoring and the feature services when a job has finished loading.
+            new Services.JobService();
+            // Pharma reverse on the inspection side: the accepted repeats, the rewind and the resync after it.
+            new Services.PharmaService();
             try
             {
                 CreateWindowServices();
@@ -187,6 +220,8 @@ namespace TubeScan
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void CreateWindowServices()
         {
+            // Shows view models in windows with their views; first, as the window services' view models register views with it.
+            new TubeScan.Services.MVVMService();
             new CameraStatusService();
             // The roll-map defect filter holds WPF colours.
             new JalbeNix.RollMap.Settings.DefectCategoryFilterSettings(true).Register();
