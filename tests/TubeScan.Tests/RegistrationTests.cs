@@ -96,6 +96,8 @@ namespace TubeScan.Tests
                         Add(new Mock<TubeContracts.IO.IStorageService>(), ServiceType.Storage);
                         if (ServiceExtensions.Services[ServiceType.SettingsLogger] is IService previousLogger)
                             services.Add(previousLogger);
+                        // RepeatSettings keeps the first settings logger it finds (one per program); this test brings its own
+                        typeof(RepeatSettings).GetField("s_SettingsLoggerService", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
                         var logger = new SettingsLogger();
                         registered.Add(logger);
                         logger.Initialize();

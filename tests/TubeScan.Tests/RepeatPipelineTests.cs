@@ -176,6 +176,8 @@ namespace TubeScan.Tests
                     var defectFile = new TubeRecorder.DefectFileService();
                     Keep(ServiceType.DefectFile, defectFile);
                     defectFile.Open(rollDirectory);
+                    // RepeatSettings keeps the first settings logger it finds (one per program); this test brings its own
+                    typeof(RepeatSettings).GetField("s_SettingsLoggerService", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
                     var logger = new SettingsLogger();
                     Keep(ServiceType.SettingsLogger, logger);
                     logger.Initialize();
