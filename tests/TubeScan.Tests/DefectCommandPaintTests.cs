@@ -20,7 +20,7 @@ namespace TubeScan.Tests
         /// The rest of the telnet "defect add" job (TubeScanTests checks what the command takes): the
         /// main window paints the rectangle into every mod-th repeat, centred in the given lane and image.
         /// </summary>
-        [Fact]
+        [WpfFact]
         public void DefectAddPaintsItsRectangleInTheGivenLaneAndImageOfEveryModthRepeat()
         {
             const int width = 128, height = 96;

@@ -18,7 +18,7 @@ namespace TubeScan.Tests
 {
     public unsafe class RepeatPipelineTests
     {
-        [Fact]
+        [WpfFact]
         public void RepeatWithAPaintedSpotIsRegisteredAgainstTheReferenceAndHasADefectAtTheSpotOnly()
         {
             const int width = 128, repeat = 96, grid = 4, shiftX = 3;
