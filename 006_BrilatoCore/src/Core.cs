@@ -41,6 +41,10 @@ namespace Brilato.Core
 				tsProductionData.Instance = new tsProductionData();
 				// tsTCProductionData wraps the new tsProductionData, so it must be created second.
 				tsTCProductionData.Instance = new tsTCProductionData(tsProductionData.Instance);
+				// Its zone processing (zone editing, auto matrix, the fine inspection's zones); the contours the
+				// user draws are found in the mask colour, the default its constructor names.
+				var zoneProcessingSettings = Settings[SettingsType.ZoneProcessing] as ZoneProcessingSettings;
+				tsProductionData.Instance.ZoneProcessing = new nqZoneProcessing(new System.Collections.Generic.List<System.Drawing.Color> { zoneProcessingSettings.MaskColor }, zoneProcessingSettings.MaskColor);
 
 				if (Vision.Instance != null)
 				{

@@ -168,17 +168,15 @@ namespace JalbeNix.ServiceRegistry
             while (progress)
             {
                 progress = false;
-                // Settings first: services read derived values of settings (e.g. the scan mode's stripe height)
-                // as they initialize.
-                foreach (var settings in ServiceExtensions.Settings.All.OfType<IInitializableSettings>().Where(s => !s.Initialized).ToList())
-                {
-                    TryInitialize(settings.Initialize, settings.GetTypeString());
-                    progress |= settings.Initialized;
-                }
                 foreach (var service in Pending())
                 {
                     TryInitialize(service.Initialize, service.ServiceType.ToString());
                     progress |= service.Initialized;
+                }
+                foreach (var settings in ServiceExtensions.Settings.All.OfType<IInitializableSettings>().Where(s => !s.Initialized).ToList())
+                {
+                    TryInitialize(settings.Initialize, settings.GetTypeString());
+                    progress |= settings.Initialized;
                 }
             }
             Initialized = true;

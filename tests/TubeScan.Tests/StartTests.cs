@@ -15,6 +15,7 @@ namespace TubeScan.Tests
             Assert.NotNull(Brilato.Core.tsProductionData.Instance);
             Assert.NotSame(production, Brilato.Core.tsProductionData.Instance);
             Assert.NotNull(Brilato.Core.tsTCProductionData.Instance);
+            Assert.NotNull(Brilato.Core.tsProductionData.Instance.ZoneProcessing);
             // And the main image memory, as large as the settings ask.
             var memory = Brilato.Core.tsMemory.Instance;
             var settings = JalbeNix.ServiceRegistry.ServiceExtensions.Settings;
