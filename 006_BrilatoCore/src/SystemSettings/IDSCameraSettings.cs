@@ -17,29 +17,15 @@ namespace Brilato.Core.SystemSettings
         private List<string> m_MasterGains = new List<string>();
         public List<string> MasterGains
         {
-            get { return m_MasterGains; }
-            set
-            {
-                if (value != m_MasterGains)
-                {
-                    m_MasterGains = value;
-                    NotifyPropertyChange();
-                }
-            }
+            get => m_MasterGains;
+            set => SetProperty(ref m_MasterGains, value);
         }
 
         private List<string> m_GainBoosts = new List<string>();
         public List<string> GainBoosts
         {
-            get { return m_GainBoosts; }
-            set
-            {
-                if (value != m_GainBoosts)
-                {
-                    m_GainBoosts = value;
-                    NotifyPropertyChange();
-                }
-            }
+            get => m_GainBoosts;
+            set => SetProperty(ref m_GainBoosts, value);
         }
     }
 }
