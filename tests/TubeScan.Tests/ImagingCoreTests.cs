@@ -155,6 +155,35 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void BlobTheSizesRefuseIsKeptWhenOneRecipeAcceptsIt()
+        {
+            using (var mask = Mask(
+                "##......",
+                "##...#..",
+                "......#.",
+                "#.....#.",
+                "........"))
+            {
+                var f = BlobsFiltering.New();
+                try
+                {
+                    f->MinBlobWidth = f->MinBlobHeight = 4;
+                    // recipe 0 takes streaks 3 high; recipe 1 sets a streak no blob reaches
+                    f->SetRecipeLimit(f->RecipeMinBlobStreakHeight, 0, 3);
+                    f->SetRecipeLimit(f->RecipeMinBlobStreakWidth, 1, 5);
+                    int volume = f->ApplyInPlace(mask.Width, mask.Height, mask.Stride, mask.MemoryPtr.ToPointer(), null, null, null, null, null, false);
+                    Assert.Equal(1, f->BlobCount);   // the diagonal line only
+                    Assert.Equal(3, volume);
+                    Assert.Equal(0, mask.Row(0)[0]);
+                }
+                finally
+                {
+                    BlobsFiltering.Delete(f);
+                }
+            }
+        }
+
+        [Fact]
         public void DefectStreamWrittenByTheBlobFilterReconstructsTheBlob()
         {
             using (var mask = Mask(
