@@ -108,8 +108,7 @@ namespace Brilato.Core
                 return;
             }
             // Sized to the full aligned stripe width by the maximum repeat height, so any repeat
-            // fits without reallocating. Made before the events are hooked: with no stripe camera
-            // attached the width is 0 and no map can be made, and no job event may then reach it.
+            // fits without reallocating.
             m_ZonePixelMap = new ExclusiveNativeBuffer("m_ZonePixelMapInitialized", m_ScanModeInspectionSettings.AlignedStripeWidthTotalNumberOfUsedPixels, m_RollSettings.MaxCameraRepeatHeight_lines, 4, false, false, true);
             m_StorageService.JobLoad += OnLoadJob;
             m_StorageService.JobSave += OnSaveJob;

@@ -42,7 +42,7 @@ namespace TubeScan
             catch (TypeLoadException e)
             {
                 // No WPF here: the old SystemSettings.xml shape holds WPF-typed settings, so the
-                // migration and what follows it do not run; the settings load as before.
+                // migration and what follows it do not run; the settings load here instead.
                 log.Info("No WPF here, so no migration of old settings: {0}", e.Message);
                 ((IStorageService)ServiceExtensions.Services[ServiceType.Storage]).Load();
                 // The main image memory, sized from them, as ReInitFromDirectory does after its load.
