@@ -29,16 +29,7 @@ namespace TubeScan.Tests
         public void LiveRepeatWithAPaintedSpotHasADefectAtTheSpotOnlyAgainstTheMinMaxReferences()
         {
             const int width = 128, height = 96, grid = 4;
-            var services = new List<IService>();
-            var registered = new List<IService>();
-            void Add<T>(Mock<T> mock, ServiceType type) where T : class
-            {
-                mock.As<IService>().Setup(m => m.ServiceType).Returns(type);
-                if (ServiceExtensions.Services[type] is IService previous)
-                    services.Add(previous);
-                registered.Add((IService)mock.Object);
-                ServiceExtensions.Register((IService)mock.Object);
-            }
+            var services = new RegisteredServices();
             var disposables = new List<IDisposable>();
             T Keep<T>(T d) where T : IDisposable { disposables.Add(d); return d; }
             ExclusiveNativeBufferGrRGBTuple Tuple(string name) => Keep(new ExclusiveNativeBufferGrRGBTuple(name, width, height));
@@ -103,8 +94,8 @@ namespace TubeScan.Tests
                 using (new SettingsIsolation())
                 {
                     ServiceExtensions.Settings.Add((ISettings)inspection.Object);
-                    Add(snapshotLanes, ServiceType.SnapshotLane);
-                    Add(inspectionService, ServiceType.Inspection);
+                    services.Add(snapshotLanes, ServiceType.SnapshotLane);
+                    services.Add(inspectionService, ServiceType.Inspection);
                     tsMemory.Instance = new tsMemory { mReferenceClone = reference };
 
                     // the references as the reference handling builds them: min/max of the grid
@@ -147,8 +138,7 @@ namespace TubeScan.Tests
             {
                 tsMemory.Instance = memory;
                 disposables.ForEach(d => d.Dispose());
-                registered.ForEach(s => s.Unregister());
-                services.ForEach(ServiceExtensions.Register);
+                services.Dispose();
             }
         }
     }

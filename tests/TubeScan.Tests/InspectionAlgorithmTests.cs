@@ -228,16 +228,7 @@ namespace TubeScan.Tests
         public void FineInspectionFlagsAPixelOutsideMinMaxAndNoneInside()
         {
             const int size = 16;
-            var services = new List<IService>();
-            var registered = new List<IService>();
-            void Add<T>(Mock<T> mock, ServiceType type) where T : class
-            {
-                mock.As<IService>().Setup(m => m.ServiceType).Returns(type);
-                if (ServiceExtensions.Services[type] is IService previous)
-                    services.Add(previous);
-                registered.Add((IService)mock.Object);
-                ServiceExtensions.Register((IService)mock.Object);
-            }
+            var services = new RegisteredServices();
             var inspection = new Mock<IInspectionSettings>();
             inspection.Setup(i => i.SubsamplingHorizontal).Returns(1);
             inspection.Setup(i => i.SubsamplingVertical).Returns(1);
@@ -288,9 +279,9 @@ namespace TubeScan.Tests
                     ServiceExtensions.Settings.Add((ISettings)inspection.Object);
                     ServiceExtensions.Settings.Add(new Brilato.Core.ZoneProcessingSettings());
                     ServiceExtensions.Settings.Add(new Brilato.Core.SystemSettings.RegistrationSettings());
-                    Add(new Mock<ISettingsService>(), ServiceType.Settings);
-                    Add(new Mock<TubeContracts.IO.IStorageService>(), ServiceType.StorageService);
-                    Add(snapshotLanes, ServiceType.SnapshotLane);
+                    services.Add(new Mock<ISettingsService>(), ServiceType.Settings);
+                    services.Add(new Mock<TubeContracts.IO.IStorageService>(), ServiceType.StorageService);
+                    services.Add(snapshotLanes, ServiceType.SnapshotLane);
                     Brilato.Core.tsMemory.Instance = new Brilato.Core.tsMemory { mReferenceClone = Plane(0) };
                     Brilato.Core.tsProductionData.Instance = new Brilato.Core.tsProductionData();
                     Brilato.Core.tsProductionData.Instance.ZoneProcessing = new Brilato.Core.nqZoneProcessing(new List<Color>(), Color.Black);
@@ -324,25 +315,14 @@ namespace TubeScan.Tests
                 Brilato.Core.TextInspection.TextInspectionControl.Instance.CustomSettings = default;
                 Brilato.Core.TextureInspection.TextureInspectionControl.Instance.CustomSettings = default;
                 planes.ForEach(p => p.Dispose());
-                registered.ForEach(s => s.Unregister());
-                services.ForEach(ServiceExtensions.Register);
+                services.Dispose();
             }
         }
 
         [Fact]
         public void RawFilmIsWrittenAndItsFileNameCarriesTheMetadata()
         {
-            var services = new List<IService>();
-            var registered = new List<IService>();
-            void Add<T>(Mock<T> mock, ServiceType type) where T : class
-            {
-                mock.As<IService>().Setup(m => m.ServiceType).Returns(type);
-                var previous = ServiceExtensions.Services[type] as IService;
-                if (previous != null)
-                    services.Add(previous);
-                registered.Add((IService)mock.Object);
-                ServiceExtensions.Register((IService)mock.Object);
-            }
+            var services = new RegisteredServices();
             var distortion = new Mock<IDistortionService>();
             var ticket = new Mock<TubeContracts.QLink.IRollTicket>();
             ticket.Setup(t => t.ArticleID).Returns("FilmArticle");
@@ -363,10 +343,10 @@ namespace TubeScan.Tests
                     scanMode.As<ISettings>().Setup(m => m.Types).Returns(new[] { SettingsType.ScanModeInspection });
                     ServiceExtensions.Settings.Add((ISettings)scanMode.Object);
                     ServiceExtensions.Settings.Add((ISettings)roll.Object);
-                    Add(distortion, ServiceType.Distortion);
-                    Add(orders, ServiceType.OrderService);
-                    Add(new Mock<TubeContracts.IO.IStorageService>(), ServiceType.StorageService);
-                    Add(new Mock<IStatusMessageService>(), ServiceType.StatusMessageService);
+                    services.Add(distortion, ServiceType.Distortion);
+                    services.Add(orders, ServiceType.OrderService);
+                    services.Add(new Mock<TubeContracts.IO.IStorageService>(), ServiceType.StorageService);
+                    services.Add(new Mock<IStatusMessageService>(), ServiceType.StatusMessageService);
 
                     // a ring of 64 rows; two repeats of 16 rows follow each other from row 8
                     using (var ring = new ExclusiveNativeBuffer("ring", 64, 64) { ColumnsInUse = 64, RowsInUse = 64 })
@@ -408,8 +388,7 @@ namespace TubeScan.Tests
             }
             finally
             {
-                registered.ForEach(s => s.Unregister());
-                services.ForEach(ServiceExtensions.Register);
+                services.Dispose();
             }
         }
     }

@@ -16,16 +16,7 @@ namespace TubeScan.Tests
         public void RepeatShiftedAgainstItsReferenceIsRegisteredBackToTheShift()
         {
             const int repeat = 128, width = 256, shiftX = 5, shiftY = 7;
-            var services = new List<IService>();
-            var registered = new List<IService>();
-            void Add<T>(Mock<T> mock, ServiceType type) where T : class
-            {
-                mock.As<IService>().Setup(m => m.ServiceType).Returns(type);
-                if (ServiceExtensions.Services[type] is IService previous)
-                    services.Add(previous);
-                registered.Add((IService)mock.Object);
-                ServiceExtensions.Register((IService)mock.Object);
-            }
+            var services = new RegisteredServices();
             // the per-repeat settings: each is its own snapshot
             var settings = new Dictionary<SettingsType, ISettings>();
             Mock<T> Setting<T>(params SettingsType[] types) where T : class
@@ -89,17 +80,14 @@ namespace TubeScan.Tests
                         ServiceExtensions.Settings.Add(new Brilato.Core.SystemSettings.RegistrationSettings { RegistrationSampleZoneY = 32, RegistrationFineTuningWindowSizeHeight = 64 });
                         ServiceExtensions.Settings.Add(settings[SettingsType.Roll]);
                         ServiceExtensions.Settings.Add(settings[SettingsType.Hardware]);
-                        Add(settingsService, ServiceType.SettingsService);
-                        Add(performance, ServiceType.PerformanceMonitoring);
-                        Add(waste, ServiceType.WasteRemoval);
-                        Add(new Mock<IReferenceImageProvider>(), ServiceType.ReferenceImage);
-                        Add(new Mock<TubeContracts.IO.IStorageService>(), ServiceType.Storage);
-                        if (ServiceExtensions.Services[ServiceType.SettingsLogger] is IService previousLogger)
-                            services.Add(previousLogger);
+                        services.Add(settingsService, ServiceType.SettingsService);
+                        services.Add(performance, ServiceType.PerformanceMonitoring);
+                        services.Add(waste, ServiceType.WasteRemoval);
+                        services.Add(new Mock<IReferenceImageProvider>(), ServiceType.ReferenceImage);
+                        services.Add(new Mock<TubeContracts.IO.IStorageService>(), ServiceType.Storage);
                         // RepeatSettings keeps the first settings logger it finds (one per program); this test brings its own
                         typeof(RepeatSettings).GetField("s_SettingsLoggerService", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
-                        var logger = new SettingsLogger();
-                        registered.Add(logger);
+                        var logger = services.Create(ServiceType.SettingsLogger, () => new SettingsLogger());
                         logger.Initialize();
 
                         var registrationXY = new RepeatRegistration { UpdateRegistrationPosition = true };
@@ -118,8 +106,7 @@ namespace TubeScan.Tests
                 }
                 finally
                 {
-                    registered.ForEach(s => s.Unregister());
-                    services.ForEach(ServiceExtensions.Register);
+                    services.Dispose();
                 }
             }
         }

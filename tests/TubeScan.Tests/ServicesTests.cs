@@ -20,41 +20,6 @@ namespace TubeScan.Tests
     [Collection(nameof(CoreServicesTests))]
     public class ServicesTests
     {
-        /// <summary>
-        /// Registers the services for the test and gives the registry back what it held before.
-        /// </summary>
-        private sealed class RegisteredServices : IDisposable
-        {
-            private readonly List<IService> m_Added = new List<IService>();
-            private readonly List<IService> m_Former = new List<IService>();
-
-            public void Add(IService service)
-            {
-                if (ServiceExtensions.Services[service.ServiceType] is IService former)
-                    m_Former.Add(former);
-                ServiceExtensions.Register(service);
-                m_Added.Add(service);
-            }
-
-            /// <summary>
-            /// Creates a service that registers itself, keeping the one registered before it.
-            /// </summary>
-            public T Create<T>(ServiceType type, Func<T> create) where T : IService
-            {
-                if (ServiceExtensions.Services[type] is IService former)
-                    m_Former.Add(former);
-                var service = create();
-                m_Added.Add(service);
-                return service;
-            }
-
-            public void Dispose()
-            {
-                m_Added.ForEach(ServiceExtensions.Services.Unregister);
-                m_Former.ForEach(ServiceExtensions.Register);
-            }
-        }
-
         private static IService Service<T>(Mock<T> mock, ServiceType type) where T : class
         {
             var service = mock.As<IService>();
