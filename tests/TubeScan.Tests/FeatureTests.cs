@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime.Remoting.Proxies;
 using System.Windows;
 using AuxiliaryFunctions.CommandLineParser;
 using Brilato.Core;
@@ -25,39 +23,6 @@ namespace TubeScan.Tests
     [Collection(nameof(CoreServicesTests))]
     public class FeatureTests : IDisposable
     {
-        /// <summary>
-        /// An object of interface T that keeps what is set on it (zone data and connections, whose
-        /// implementers are not in the build).
-        /// </summary>
-        private class Fake<T> : RealProxy
-        {
-            private readonly Dictionary<string, object> m_Values = new Dictionary<string, object>();
-
-            private Fake() : base(typeof(T)) { }
-
-            public static T Create(params (string Name, object Value)[] values)
-            {
-                var fake = new Fake<T>();
-                foreach (var value in values)
-                    fake.m_Values[value.Name] = value.Value;
-                return (T)fake.GetTransparentProxy();
-            }
-
-            public override IMessage Invoke(IMessage msg)
-            {
-                var call = (IMethodCallMessage)msg;
-                var returnType = ((MethodInfo)call.MethodBase).ReturnType;
-                object result = null;
-                if (call.MethodName.StartsWith("set_"))
-                    m_Values[call.MethodName.Substring(4)] = call.Args[0];
-                else if (call.MethodName.StartsWith("get_"))
-                    m_Values.TryGetValue(call.MethodName.Substring(4), out result);
-                if (result == null && returnType.IsValueType && returnType != typeof(void))
-                    result = Activator.CreateInstance(returnType);
-                return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
-            }
-        }
-
         /// <summary>
         /// Stands for the VDP database service (not in the build yet): the database of one alias.
         /// </summary>

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime.Remoting.Proxies;
 using AuxiliaryFunctions.CommandLineParser;
 using Brilato.Core.VDPEmulation;
 using Brilato.Core.Services;
@@ -24,41 +22,6 @@ namespace TubeScan.Tests
     [Collection(nameof(CoreServicesTests))]
     public class VdpTests : IDisposable
     {
-        /// <summary>
-        /// An object of interface T that keeps what is set on it (values and results of the
-        /// contracts whose implementers are not in the build).
-        /// </summary>
-        private class Fake<T> : RealProxy
-        {
-            private Dictionary<string, object> m_Values = new Dictionary<string, object>();
-
-            private Fake() : base(typeof(T)) { }
-
-            public static T Create(params (string Name, object Value)[] values)
-            {
-                var fake = new Fake<T>();
-                foreach (var value in values)
-                    fake.m_Values[value.Name] = value.Value;
-                return (T)fake.GetTransparentProxy();
-            }
-
-            public override IMessage Invoke(IMessage msg)
-            {
-                var call = (IMethodCallMessage)msg;
-                var returnType = ((MethodInfo)call.MethodBase).ReturnType;
-                object result = null;
-                if (call.MethodName.StartsWith("set_"))
-                    m_Values[call.MethodName.Substring(4)] = call.Args[0];
-                else if (call.MethodName.StartsWith("get_"))
-                    m_Values.TryGetValue(call.MethodName.Substring(4), out result);
-                else if (call.MethodName == "Clone")
-                    result = new Fake<T> { m_Values = new Dictionary<string, object>(m_Values) }.GetTransparentProxy();
-                if (result == null && returnType.IsValueType && returnType != typeof(void))
-                    result = Activator.CreateInstance(returnType);
-                return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
-            }
-        }
-
         private readonly string dir = Path.Combine(Path.GetTempPath(), "VdpTests_" + Guid.NewGuid().ToString("N"));
 
         public VdpTests() => Directory.CreateDirectory(dir);
