@@ -93,6 +93,13 @@ namespace TubeScan
 
         internal void ShowSettings()
         {
+            // Made anew once the last one was closed (closing disposes it).
+            if (settingsWindow == null || settingsWindow.IsDisposed)
+            {
+                settingsWindow = new SettingsWindow();
+                settingsWindow.FormClosed += OnSettingsWindowClosed;
+                settingsWindow.VisibleChanged += OnSettingsVisibilityChanged;
+            }
             settingsWindow.Show();
             MinimizeDynamicWindows();
             settingsWindow.BringToFront();
