@@ -12,6 +12,7 @@ using PdfSharp.Drawing.Layout;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
 using PdfSharp.Snippets.Font;
+using TubeContracts.Enums;
 using TubeContracts.PdfReport;
 
 namespace JalbeNix.PdfReport
@@ -19,10 +20,11 @@ namespace JalbeNix.PdfReport
     /// <summary>
     /// Writes the roll report (PDFsharp): a page with the company header, the roll, the operator and
     /// machine, the inspection parameters and the reference image the setup gathered
-    /// (PdfReportSetup.Generate), into the setup's reports folder. The work runs off the caller's
-    /// thread; ReportGeneratedAsync tells the report name and whether the file was written.
+    /// (PdfReportSetup.Generate) and the roll counter's figures, into the setup's reports folder. The
+    /// work runs off the caller's thread; ReportGeneratedAsync tells the report name and whether the
+    /// file was written.
     /// </summary>
-    public class PdfReportService : IPdfReportService, IService
+    public class PdfReportService : IPdfReportService, IInitializableService
     {
         private static readonly NLog.Logger log = NLog.LogManager.GetCurrentClassLogger();
 
@@ -42,7 +44,25 @@ namespace JalbeNix.PdfReport
 
         public event Action<string, bool> ReportGeneratedAsync = (name, success) => { };
 
+        /// <summary>
+        /// The report takes the figures of the roll being counted; otherwise those of the roll the
+        /// last roll reset finished.
+        /// </summary>
         public bool UseCurrentRoll { get; set; }
+
+        public bool Initialized { get; private set; }
+
+        /// <summary>The figures of the roll the last reset finished, taken before the counter cleared them.</summary>
+        private string m_FinishedRoll;
+
+        private static IRollCounterReadService RollCounter => (IRollCounterReadService)ServiceExtensions.Services[ServiceType.RollCounter];
+
+        public void Initialize()
+        {
+            var counter = RollCounter;
+            counter.BeforeReset += () => m_FinishedRoll = RollFigures(counter);
+            Initialized = true;
+        }
 
         /// <summary>
         /// Writes the report of <paramref name="name"/> (the roll or job) and opens it in the
@@ -50,12 +70,13 @@ namespace JalbeNix.PdfReport
         /// </summary>
         public void CreateReport(string name, IPdfReportSetup setup, bool show)
         {
+            string figures = UseCurrentRoll ? RollFigures(RollCounter) : m_FinishedRoll;
             Task.Run(() =>
             {
                 bool success = false;
                 try
                 {
-                    string file = Write(name, (PdfReportSetup)setup);
+                    string file = Write(name, (PdfReportSetup)setup, figures);
                     success = true;
                     if (show)
                     {
@@ -70,7 +91,7 @@ namespace JalbeNix.PdfReport
             });
         }
 
-        private static string Write(string name, PdfReportSetup setup)
+        private static string Write(string name, PdfReportSetup setup, string rollFigures)
         {
             var settings = ServiceExtensions.Settings[SettingsType.PdfReport] as PdfReportSettings;
             DateTime now = DateTime.Now;
@@ -107,10 +128,11 @@ namespace JalbeNix.PdfReport
                                  "\nTime: " + now.ToString("yyyy-MM-dd HH:mm") +
                                  "\n\nJob: " + name +
                                  "\nRoll number: " + setup.RollNumber +
+                                 "\n\n" + rollFigures +
                                  "\n\nInspection settings" +
                                  "\n" + InspectionText(setup.InspectionInfo as PdfReportInspectionInfo);
-                text.DrawString(summary, font, XBrushes.Black, new XRect(margin, y, width, 200));
-                y += 210;
+                text.DrawString(summary, font, XBrushes.Black, new XRect(margin, y, width, 260));
+                y += 270;
 
                 if (setup.ReferenceImageWithExclusionRegions != null)
                 {
@@ -137,6 +159,20 @@ namespace JalbeNix.PdfReport
             string file = Path.Combine(setup.ReportsPath, fileName);
             document.Save(file);
             return file;
+        }
+
+        /// <summary>
+        /// The roll's repeats, those with a defect (with their share), those not inspected, and its
+        /// failed measurements.
+        /// </summary>
+        private static string RollFigures(IRollCounterReadService counter)
+        {
+            int repeats = counter.RepeatCount;
+            int defective = counter.GetDefectiveRepeatCount(false, LaneDefectSize.Small, repeats);
+            return "Repeats: " + repeats +
+                   "\nDefective repeats: " + defective + " (" + ((double)defective / repeats * 100).ToString("0.00") + " %)" +
+                   "\nNot inspected repeats: " + counter.NotInspectedRepeats +
+                   "\nFailed measurements: " + counter.MeasurementDefectCount;
         }
 
         /// <summary>

@@ -581,6 +581,7 @@ namespace TubeScan
                 {
                     if(m_PdfReportSettings.AutomaticallyCreateReportOnRollReset)
                     {
+                        m_PdfReportService.UseCurrentRoll = false;
                         CreateReport(m_OrderService.CurrentRollTicket.RollID, m_OrderService.CurrentRollTicket.RollNumber, false);
                     }
                     else if(m_PdfReportSettings.AskToCreateAfterReset)
