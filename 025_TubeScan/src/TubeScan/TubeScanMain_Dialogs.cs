@@ -93,6 +93,13 @@ namespace TubeScan
 
         internal void ShowSettings()
         {
+            // Made anew once the last one was closed (closing disposes it).
+            if (settingsWindow == null || settingsWindow.IsDisposed)
+            {
+                settingsWindow = new SettingsWindow();
+                settingsWindow.FormClosed += OnSettingsWindowClosed;
+                settingsWindow.VisibleChanged += OnSettingsVisibilityChanged;
+            }
             settingsWindow.Show();
             MinimizeDynamicWindows();
             settingsWindow.BringToFront();
@@ -574,6 +581,7 @@ namespace TubeScan
                 {
                     if(m_PdfReportSettings.AutomaticallyCreateReportOnRollReset)
                     {
+                        m_PdfReportService.UseCurrentRoll = false;
                         CreateReport(m_OrderService.CurrentRollTicket.RollID, m_OrderService.CurrentRollTicket.RollNumber, false);
                     }
                     else if(m_PdfReportSettings.AskToCreateAfterReset)
