@@ -639,6 +639,12 @@ namespace TubeScan
             {
                 GrabNewReferenceImage();
             });
+            // The requests of the hot folder and QLink (QLink Connect) to the window.
+            var connect = (IQLinkConnectNotificationService)Services[ServiceType.QLinkConnect];
+            connect.SpliceRequest += OnSpliceRequested;
+            connect.SystemStateRequest += OnSystemStateChangeRequested;
+            connect.RepeatConfigurationChangeRequest += OnRepeatConfigurationChangeRequest;
+            connect.ResetRoll += RepeatCountResetEventHandler;
         }
 
         #endregion

@@ -133,6 +133,9 @@ namespace TubeScan
             m_WebViewingSetting.PropertyChanged += OnWebViewingSettingsChanged;
             m_ZoneSettings.PropertyChanged += OnZoneSettingsChanged;
             m_InspectionSettings.PropertyChanged += OnInspectionSettingsChanged;
+            DeltaEZoneSettings.PropertyChanged += OnFeatureZoneSettingsChanged;
+            BarcodeZoneSettings.PropertyChanged += OnFeatureZoneSettingsChanged;
+            NumberRecognitionZoneSettings.PropertyChanged += OnFeatureZoneSettingsChanged;
             m_StorageService.JobSave += OnJobSave;
             m_LaneService.LanesChanged += OnLanesChanged;
             ((IMeasuredLanesService)Services[ServiceType.MeasureLane]).ReferenceImageRequested += LaneService_ReferenceImageRequested;
@@ -148,6 +151,8 @@ namespace TubeScan
             SystemProvider.Instance.MeasurementZoneSettingsChangedEvent += SystemProvider_MeasurementZoneSettingsChangedEvent;
             SystemProvider.Instance.GrabNewReferenceImageEvent += GrabNewReferenceImage;
             SystemProvider.Instance.GrabNewReferenceImageSequenceEvent += GrabNewReferenceImageSequence;
+            SystemProvider.Instance.DialogShownEvent += SystemProvider_BeforeDialogShownEvent;
+            SystemProvider.Instance.DialogClosedEvent += SystemProvider_AfterDialogClosedEvent;
 
             HandleCameraErrorStatusVisibility();
             OnRepeatLengthChanged();
