@@ -153,6 +153,7 @@ namespace TubeScan
             SystemProvider.Instance.GrabNewReferenceImageSequenceEvent += GrabNewReferenceImageSequence;
             SystemProvider.Instance.DialogShownEvent += SystemProvider_BeforeDialogShownEvent;
             SystemProvider.Instance.DialogClosedEvent += SystemProvider_AfterDialogClosedEvent;
+            SystemProvider.Instance.UpdateInfosEvent += _inv_UpdateInfos;
 
             HandleCameraErrorStatusVisibility();
             OnRepeatLengthChanged();
@@ -320,6 +321,26 @@ namespace TubeScan
             butSetRepeatLength.Enabled = enabled;
             butRepeatLengthUnitSelect.Enabled = enabled;
             LaneControlsSetEnabledState(enabled && m_ReferenceImageService.ReferenceImagePresent);
+        }
+
+        /// <summary>The camera thread's update: the web speed, in the unit the speed caption names.</summary>
+        private void _inv_UpdateInfos()
+        {
+            if (InvokeRequired)
+            {
+                BeginInvoke(new Action(_inv_UpdateInfos));
+                return;
+            }
+            var speed_m_per_min = m_StatisticsService.AverageMachineSpeed_m_per_sec * 60;
+            lblSpeed.Text = (m_UserIOSettings.Metric ? speed_m_per_min : AuxiliaryFunctions.Convert.Length.From_m_To_ft(speed_m_per_min)).ToString("0");
+        }
+
+        /// <summary>The roll's repeat count and the defects in the queue (right-aligned where the label ended).</summary>
+        private void GuiUpdateTimer_Tick(object sender, EventArgs e)
+        {
+            button_TotalRepeats.Text = m_RollCounter.RepeatCount.ToString();
+            lblDefectsInQueue.Text = m_DefectQueueService.GetDefects().Length.ToString();
+            lblDefectsInQueue.Left = m_QueueCounterRight - lblDefectsInQueue.Width;
         }
 
         private void _inv_ShowTotalCountWindow()

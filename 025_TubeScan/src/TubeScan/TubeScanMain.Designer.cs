@@ -44,6 +44,7 @@ namespace TubeScan
             this.butImagesPerLane = new System.Windows.Forms.Button();
             this.lbxImagesPerLane = new System.Windows.Forms.ListBox();
             this.lblSpeedText = new System.Windows.Forms.Label();
+            this.lblSpeed = new System.Windows.Forms.Label();
             this.lblDefectsInQueue = new System.Windows.Forms.Label();
             this.panel_LaneButtonsExtended = new System.Windows.Forms.Panel();
             this.panel_RepeatZone = new System.Windows.Forms.Panel();
@@ -184,6 +185,14 @@ namespace TubeScan
             this.lblSpeedText.Size = new System.Drawing.Size(100, 20);
             this.lblSpeedText.Text = "m/min";
             // 
+            // lblSpeed
+            // 
+            this.lblSpeed.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
+            this.lblSpeed.Location = new System.Drawing.Point(390, 120);
+            this.lblSpeed.Name = "lblSpeed";
+            this.lblSpeed.Size = new System.Drawing.Size(100, 50);
+            this.lblSpeed.Text = "0";
+            // 
             // lblDefectsInQueue
             // 
             this.lblDefectsInQueue.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
@@ -290,6 +299,7 @@ namespace TubeScan
             // GuiUpdateTimer
             // 
             this.GuiUpdateTimer.Interval = 200;
+            this.GuiUpdateTimer.Tick += new System.EventHandler(this.GuiUpdateTimer_Tick);
             // 
             // TubeScanMain
             // 
@@ -312,6 +322,7 @@ namespace TubeScan
             this.Controls.Add(this.butImagesPerLane);
             this.Controls.Add(this.lbxImagesPerLane);
             this.Controls.Add(this.lblSpeedText);
+            this.Controls.Add(this.lblSpeed);
             this.Controls.Add(this.lblDefectsInQueue);
             this.Controls.Add(this.panel_LaneButtonsExtended);
             this.Controls.Add(this.panel_RepeatZone);
@@ -355,6 +366,7 @@ namespace TubeScan
         private System.Windows.Forms.Button butImagesPerLane;
         private System.Windows.Forms.ListBox lbxImagesPerLane;
         private System.Windows.Forms.Label lblSpeedText;
+        private System.Windows.Forms.Label lblSpeed;
         private System.Windows.Forms.Label lblDefectsInQueue;
         private System.Windows.Forms.Panel panel_LaneButtonsExtended;
         private System.Windows.Forms.Panel panel_RepeatZone;
