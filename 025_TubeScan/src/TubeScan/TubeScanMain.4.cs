@@ -154,6 +154,9 @@ namespace TubeScan
             SystemProvider.Instance.DialogShownEvent += SystemProvider_BeforeDialogShownEvent;
             SystemProvider.Instance.DialogClosedEvent += SystemProvider_AfterDialogClosedEvent;
             SystemProvider.Instance.UpdateInfosEvent += _inv_UpdateInfos;
+            // The right click on the reference button and the lane button show it with its view.
+            m_LaneConfigurationViewModel = new LaneConfigurationViewModel();
+            m_MVVMService.RegisterViewableContentWithConcreteVM<LaneConfigurationView>(m_LaneConfigurationViewModel);
 
             HandleCameraErrorStatusVisibility();
             OnRepeatLengthChanged();
