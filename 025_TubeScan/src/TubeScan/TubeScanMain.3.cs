@@ -645,6 +645,8 @@ namespace TubeScan
             connect.SystemStateRequest += OnSystemStateChangeRequested;
             connect.RepeatConfigurationChangeRequest += OnRepeatConfigurationChangeRequest;
             connect.ResetRoll += RepeatCountResetEventHandler;
+            // The live and offline images go to the glow manager's view.
+            m_StrobeWindowUpdater.ViewUpdated += OnStrobeViewUpdated;
         }
 
         #endregion

@@ -625,9 +625,28 @@ namespace TubeScan
 
         #region result windows and offline results
 
-        /// <summary>The feature result windows follow the live repeats again (while inspecting).</summary>
+        /// <summary>
+        /// A view the strobe window updater painted: a defect image it stopped at (defect queue, roll
+        /// map) is the glow manager's offline image, a live repeat its online image, defective when
+        /// lanes are wasted.
+        /// </summary>
+        private void OnStrobeViewUpdated(ViewSnapshot view, WasteInfo wasteInfo)
+        {
+            if (m_StrobeWindowUpdater.Frozen)
+            {
+                m_GlowManager.StartOfflineImage(view.Snapshot, null, view.RegX, wasteInfo);
+            }
+            else
+            {
+                m_GlowManager.SetOnlineImage(TubeContracts.Infrastructure.OnlineSource.Camera, null, view.Snapshot, null, view.RegX, wasteInfo.WasteMask != 0 ? wasteInfo : null);
+            }
+        }
+
+        /// <summary>The live image and the feature result windows follow the live repeats again (the windows while inspecting).</summary>
         private void UnfreezeResultWindows()
         {
+            m_StrobeWindowUpdater.Unfreeze();
+            m_GlowManager.StopOfflineImage();
             if (m_InspectionService.InspectionEnabled)
             {
                 m_featureControl.SetResultWindowState(ResultWindowState.active);

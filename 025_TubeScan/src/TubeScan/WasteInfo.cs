@@ -8,7 +8,7 @@ namespace TubeScan
     /// What the strobe window marks on a shown repeat: the wasted and disabled lanes, the defect
     /// areas with their bounding box, the repeat configuration and the repeat's index.
     /// </summary>
-    public class WasteInfo
+    public class WasteInfo : TubeContracts.Helpers.IWasteInfo
     {
         public uint WasteMask { get; set; }
         public uint DisabledLanesMask { get; set; }
