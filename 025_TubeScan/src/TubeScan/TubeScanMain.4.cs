@@ -161,6 +161,8 @@ namespace TubeScan
             HandleCameraErrorStatusVisibility();
             OnRepeatLengthChanged();
             AttachServiceUIHandler();
+            // The roll map of the current roll, as a roll reset makes it for the next one.
+            CreateDynamicRollMapWindowAndData();
             StartDataProcessing();
             m_featureControl.OnAfterMainWindowShown();
             GuiUpdateTimer.Start();
