@@ -639,6 +639,14 @@ namespace TubeScan
             {
                 GrabNewReferenceImage();
             });
+            // The requests of the hot folder and QLink (QLink Connect) to the window.
+            var connect = (IQLinkConnectNotificationService)Services[ServiceType.QLinkConnect];
+            connect.SpliceRequest += OnSpliceRequested;
+            connect.SystemStateRequest += OnSystemStateChangeRequested;
+            connect.RepeatConfigurationChangeRequest += OnRepeatConfigurationChangeRequest;
+            connect.ResetRoll += RepeatCountResetEventHandler;
+            // The live and offline images go to the glow manager's view.
+            m_StrobeWindowUpdater.ViewUpdated += OnStrobeViewUpdated;
         }
 
         #endregion

@@ -133,6 +133,9 @@ namespace TubeScan
             m_WebViewingSetting.PropertyChanged += OnWebViewingSettingsChanged;
             m_ZoneSettings.PropertyChanged += OnZoneSettingsChanged;
             m_InspectionSettings.PropertyChanged += OnInspectionSettingsChanged;
+            DeltaEZoneSettings.PropertyChanged += OnFeatureZoneSettingsChanged;
+            BarcodeZoneSettings.PropertyChanged += OnFeatureZoneSettingsChanged;
+            NumberRecognitionZoneSettings.PropertyChanged += OnFeatureZoneSettingsChanged;
             m_StorageService.JobSave += OnJobSave;
             m_LaneService.LanesChanged += OnLanesChanged;
             ((IMeasuredLanesService)Services[ServiceType.MeasureLane]).ReferenceImageRequested += LaneService_ReferenceImageRequested;
@@ -148,10 +151,18 @@ namespace TubeScan
             SystemProvider.Instance.MeasurementZoneSettingsChangedEvent += SystemProvider_MeasurementZoneSettingsChangedEvent;
             SystemProvider.Instance.GrabNewReferenceImageEvent += GrabNewReferenceImage;
             SystemProvider.Instance.GrabNewReferenceImageSequenceEvent += GrabNewReferenceImageSequence;
+            SystemProvider.Instance.DialogShownEvent += SystemProvider_BeforeDialogShownEvent;
+            SystemProvider.Instance.DialogClosedEvent += SystemProvider_AfterDialogClosedEvent;
+            SystemProvider.Instance.UpdateInfosEvent += _inv_UpdateInfos;
+            // The right click on the reference button and the lane button show it with its view.
+            m_LaneConfigurationViewModel = new LaneConfigurationViewModel();
+            m_MVVMService.RegisterViewableContentWithConcreteVM<LaneConfigurationView>(m_LaneConfigurationViewModel);
 
             HandleCameraErrorStatusVisibility();
             OnRepeatLengthChanged();
             AttachServiceUIHandler();
+            // The roll map of the current roll, as a roll reset makes it for the next one.
+            CreateDynamicRollMapWindowAndData();
             StartDataProcessing();
             m_featureControl.OnAfterMainWindowShown();
             GuiUpdateTimer.Start();
@@ -315,6 +326,26 @@ namespace TubeScan
             butSetRepeatLength.Enabled = enabled;
             butRepeatLengthUnitSelect.Enabled = enabled;
             LaneControlsSetEnabledState(enabled && m_ReferenceImageService.ReferenceImagePresent);
+        }
+
+        /// <summary>The camera thread's update: the web speed, in the unit the speed caption names.</summary>
+        private void _inv_UpdateInfos()
+        {
+            if (InvokeRequired)
+            {
+                BeginInvoke(new Action(_inv_UpdateInfos));
+                return;
+            }
+            var speed_m_per_min = m_StatisticsService.AverageMachineSpeed_m_per_sec * 60;
+            lblSpeed.Text = (m_UserIOSettings.Metric ? speed_m_per_min : AuxiliaryFunctions.Convert.Length.From_m_To_ft(speed_m_per_min)).ToString("0");
+        }
+
+        /// <summary>The roll's repeat count and the defects in the queue (right-aligned where the label ended).</summary>
+        private void GuiUpdateTimer_Tick(object sender, EventArgs e)
+        {
+            button_TotalRepeats.Text = m_RollCounter.RepeatCount.ToString();
+            lblDefectsInQueue.Text = m_DefectQueueService.GetDefects().Length.ToString();
+            lblDefectsInQueue.Left = m_QueueCounterRight - lblDefectsInQueue.Width;
         }
 
         private void _inv_ShowTotalCountWindow()
@@ -596,9 +627,28 @@ namespace TubeScan
 
         #region result windows and offline results
 
-        /// <summary>The feature result windows follow the live repeats again (while inspecting).</summary>
+        /// <summary>
+        /// A view the strobe window updater painted: a defect image it stopped at (defect queue, roll
+        /// map) is the glow manager's offline image, a live repeat its online image, defective when
+        /// lanes are wasted.
+        /// </summary>
+        private void OnStrobeViewUpdated(ViewSnapshot view, WasteInfo wasteInfo)
+        {
+            if (m_StrobeWindowUpdater.Frozen)
+            {
+                m_GlowManager.StartOfflineImage(view.Snapshot, null, view.RegX, wasteInfo);
+            }
+            else
+            {
+                m_GlowManager.SetOnlineImage(TubeContracts.Infrastructure.OnlineSource.Camera, null, view.Snapshot, null, view.RegX, wasteInfo.WasteMask != 0 ? wasteInfo : null);
+            }
+        }
+
+        /// <summary>The live image and the feature result windows follow the live repeats again (the windows while inspecting).</summary>
         private void UnfreezeResultWindows()
         {
+            m_StrobeWindowUpdater.Unfreeze();
+            m_GlowManager.StopOfflineImage();
             if (m_InspectionService.InspectionEnabled)
             {
                 m_featureControl.SetResultWindowState(ResultWindowState.active);
