@@ -79,6 +79,62 @@ namespace TubeScan.Tests
             }
         }
 
+        /// <summary>
+        /// As a hot-folder request comes in: from another thread, while the main thread runs its dispatcher.
+        /// </summary>
+        [Fact]
+        public void QLinkConnectChangesFromAnotherThreadRunOnTheMainDispatcherAndAnswer()
+        {
+            System.Threading.Thread changedOn = null;
+            int images = 1;
+            var roll = new Mock<TubeContracts.Configuration.IRollSettings>();
+            roll.As<ISettings>().Setup(r => r.Types).Returns(new[] { SettingsType.Roll });
+            roll.SetupProperty(r => r.PhysicalRepeatHeight_mm);
+            roll.SetupGet(r => r.ImagesPerLane).Returns(() => images);
+            roll.SetupSet(r => r.ImagesPerLane = It.IsAny<int>()).Callback<int>(value => { changedOn = System.Threading.Thread.CurrentThread; images = value; });
+            var lanes = new Mock<ILaneService>();
+            lanes.Setup(l => l.SetLanes(It.IsAny<double>(), It.IsAny<IEnumerable<double>>())).Throws(new InvalidOperationException("no web"));
+            QLinkConnectService connect = null;
+            System.Windows.Threading.Dispatcher main = null;
+            // Its own frame, as the start runs it: Mono's Dispatcher.Run shares one frame across threads.
+            var running = new System.Windows.Threading.DispatcherFrame();
+            var ready = new System.Threading.ManualResetEventSlim();
+            var mainThread = new System.Threading.Thread(() =>
+            {
+                connect = new QLinkConnectService();
+                main = System.Windows.Threading.Dispatcher.CurrentDispatcher;
+                ready.Set();
+                System.Windows.Threading.Dispatcher.PushFrame(running);
+            }) { IsBackground = true };
+            using (new SettingsIsolation())
+            using (var services = new RegisteredServices())
+            {
+                ServiceExtensions.Settings.Add((ISettings)roll.Object);
+                services.Add(lanes, ServiceType.LaneService);
+                mainThread.Start();
+                Assert.True(ready.Wait(5000));
+                services.Add(connect);
+                try
+                {
+                    var changed = System.Threading.Tasks.Task.Run(() => connect.ChangeRepeat(new RepeatChangeRequest { RepeatHeight = 300, ImagesPerLane = 2 }));
+                    Assert.True(changed.Wait(10000));
+                    Assert.Equal((300.0, 2), (changed.Result.RepeatHeight, changed.Result.ImagesPerLane));
+                    Assert.Same(mainThread, changedOn);
+
+                    // A change that fails there fails for the caller, and the next is answered too.
+                    var failed = System.Threading.Tasks.Task.Run(() => connect.ChangeLanes(new LaneChangeRequest { LaneOffset = 10, Lanes = new[] { 50.0 } }));
+                    Assert.Equal("no web", Assert.Throws<AggregateException>(() => failed.Wait(10000)).InnerException.Message);
+                    changed = System.Threading.Tasks.Task.Run(() => connect.ChangeRepeat(new RepeatChangeRequest { RepeatHeight = 200, ImagesPerLane = 3 }));
+                    Assert.True(changed.Wait(10000));
+                    Assert.Equal(3, changed.Result.ImagesPerLane);
+                }
+                finally
+                {
+                    main.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => running.Continue = false));
+                }
+            }
+        }
+
         [Fact]
         public void LoadingTheSettingsFinishesTheJobLoad()
         {

@@ -447,16 +447,27 @@ namespace Brilato.Core.Services.QLinkConnect
         }
 
         /// <summary>
-        /// Runs the work on the main dispatcher and waits for it. On the dispatcher's own thread it
-        /// runs at once, as Dispatcher.Invoke(Action) (Send priority) does there; Mono's Dispatcher
-        /// has no Invoke(Action) and never returns from its other Invoke forms.
+        /// Runs the work on the main dispatcher and waits for it, as Dispatcher.Invoke(Action) (Send
+        /// priority) does: at once on the dispatcher's own thread; from another thread BeginInvoke and a
+        /// wait, as the telnet command registry hands its commands over (Mono's Dispatcher has no
+        /// Invoke(Action) and never returns from its other Invoke forms). A failure of the work is
+        /// thrown to the caller, as Invoke throws it.
         /// </summary>
         private void InvokeOnMain(Action work)
         {
             if (m_MainDispatcher.CheckAccess())
+            {
                 work();
-            else
-                m_MainDispatcher.Invoke(DispatcherPriority.Send, work);
+                return;
+            }
+            Exception failure = null;
+            using (var done = new System.Threading.ManualResetEventSlim())
+            {
+                m_MainDispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() => { try { work(); } catch (Exception e) { failure = e; } finally { done.Set(); } }));
+                done.Wait();
+            }
+            if (failure != null)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
         }
 
         public JobLoadResponse LoadJob(JobLoadRequest request)
