@@ -22,8 +22,7 @@ namespace TubeScan.Tests
             int previousWidth = 0;
             try
             {
-                var main = typeof(TubeScan.Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-                Assert.Equal(0, main.Invoke(null, new object[] { new[] { "/NoSplash" } }));
+                Assert.Equal(0, StartTests.RunProgram(new System.IO.StringReader(""), "/NoSplash"));
                 Assert.IsType<DistortionService>(ServiceExtensions.Services[ServiceType.Distortion]);
                 var lanes = (ILaneService)ServiceExtensions.Services[ServiceType.Lane];
                 offset = (DistortionOffsetSettings)ServiceExtensions.Settings[SettingsType.DistortionOffset];

@@ -136,8 +136,7 @@ namespace TubeScan.Tests
             Assert.True(new LicenseServiceImpl(LicenseFactory.ReadLicense(lic, Key + ".public"), new[] { nqCpuID.SystemID }).IsValid);
             try
             {
-                var main = typeof(TubeScan.Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-                main.Invoke(null, new object[] { new[] { "/NoSplash" } });
+                StartTests.RunProgram(new StringReader(""), "/NoSplash");
                 var service = (ILicenseService)JalbeNix.ServiceRegistry.ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.License];
                 Assert.False(service.IsValid);
                 Assert.False(service.IsLicenseFeatureEnabled(Licenses.DeltaE));

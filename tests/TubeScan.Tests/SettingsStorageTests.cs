@@ -173,33 +173,31 @@ namespace TubeScan.Tests
         }
     
         [Fact]
-        public void AChangedSettingSavedIsReadBackWhenTheProgramStartsAgain()
+        public void ASettingChangedWhileTheProgramRunsIsSavedAtItsFinish()
         {
             using var isolation = new SettingsIsolation();
-            var main = typeof(TubeScan.Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
             string config = AuxiliaryFunctions.IO.Directories.PathConfig;
             // The settings folder as it was: the runs below write into it.
             var before = Directory.Exists(config) ? Directory.GetFiles(config, "*", SearchOption.AllDirectories).ToDictionary(f => f, System.IO.File.ReadAllBytes) : new Dictionary<string, byte[]>();
             if (Directory.Exists(config)) Directory.Delete(config, true);
             try
             {
-                Assert.Equal(0, main.Invoke(null, new object[] { new[] { "/NoSplash" } }));
-                Assert.True(Directory.Exists(config));
-                var userIO = (TubeContracts.Configuration.IUserIOSettings)ServiceExtensions.Settings[SettingsType.UserIO];
-                Assert.True(userIO.Metric);
-                userIO.Metric = false;
-                // This setting only, as the settings service saves each: the scan-mode settings, once
-                // saved, fail to load (they look for the stripe camera settings under
-                // SettingsType.Camera, where the camera settings stand).
-                var storage = (IStorageService)ServiceExtensions.Services[ServiceType.Storage];
-                storage.SystemStorage.Save(userIO);
+                // Changed while the program runs; its finish saves it.
+                TubeContracts.Configuration.IUserIOSettings userIO = null;
+                bool metricAtStart = false;
+                var input = new StartTests.InputWhileRunning(() =>
+                {
+                    userIO = (TubeContracts.Configuration.IUserIOSettings)ServiceExtensions.Settings[SettingsType.UserIO];
+                    metricAtStart = userIO.Metric;
+                    userIO.Metric = false;
+                });
+                Assert.Equal(0, StartTests.RunProgram(input, "/NoSplash"));
+                Assert.Null(input.Failure);
+                Assert.True(metricAtStart);
 
-                // Started again: the settings are made anew.
-                ServiceExtensions.Settings.All.ToList().ForEach(ServiceExtensions.Settings.Remove);
-                Assert.Equal(0, main.Invoke(null, new object[] { new[] { "/NoSplash" } }));
-                var reloaded = (TubeContracts.Configuration.IUserIOSettings)ServiceExtensions.Settings[SettingsType.UserIO];
-                Assert.NotSame(userIO, reloaded);
-                Assert.False(reloaded.Metric);
+                // In its file, as the next start reads it.
+                var saved = (TubeContracts.Configuration.IUserIOSettings)new Storage(new StorageEventArgs(config, StoreIn.System)).Load(userIO.GetType());
+                Assert.False(saved.Metric);
             }
             finally
             {

@@ -1,15 +1,77 @@
+using System;
+using System.IO;
 using Xunit;
 
 namespace TubeScan.Tests
 {
     public class StartTests
     {
+        /// <summary>
+        /// Runs the program's Main with this standard input; where the main window cannot run, it runs
+        /// until the input ends.
+        /// </summary>
+        internal static int RunProgram(TextReader input, params string[] args)
+        {
+            Console.SetIn(input);
+            var main = typeof(TubeScan.Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            return (int)main.Invoke(null, new object[] { args });
+        }
+
+        /// <summary>
+        /// Runs TubeScan.exe as a start of its own, as a process of its own starts it: in a domain with
+        /// its own registry, where TubeScan.exe is the entry assembly, with this config file (or none)
+        /// and standard input. The domain stays: Mono fails to load TubeScan.exe into a later domain
+        /// once one that held it is unloaded.
+        /// </summary>
+        internal static int RunProgramInADomainOfItsOwn(TextReader input, string configurationFile = null)
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TubeScan.exe"); // beside its libraries, not a shadow copy
+            var domain = AppDomain.CreateDomain("TubeScan", null, new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(exe), ConfigurationFile = configurationFile });
+            domain.SetData(nameof(input), input);
+            domain.DoCallBack(TakeInput);
+            return domain.ExecuteAssembly(exe, new[] { "/NoSplash" });
+        }
+
+        /// <summary>the program domain's standard input: the one the test put into its data</summary>
+        private static void TakeInput()
+        {
+            Console.SetIn((TextReader)AppDomain.CurrentDomain.GetData("input"));
+        }
+
+        /// <summary>
+        /// A standard input that, read first once all has started, does what a test does while the
+        /// program runs, then ends; a failure is kept for the test (the program reads on a thread of its own).
+        /// </summary>
+        internal sealed class InputWhileRunning : TextReader
+        {
+            private readonly Action m_WhileRunning;
+
+            public InputWhileRunning(Action whileRunning)
+            {
+                m_WhileRunning = whileRunning;
+            }
+
+            public Exception Failure { get; private set; }
+
+            public override string ReadLine()
+            {
+                try
+                {
+                    m_WhileRunning();
+                }
+                catch (Exception e)
+                {
+                    Failure = e;
+                }
+                return null;
+            }
+        }
+
         [Fact]
         public void ProgramRunsToTheEnd()
         {
             var production = Brilato.Core.tsProductionData.Instance;
-            var main = typeof(TubeScan.Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            Assert.Equal(0, main.Invoke(null, new object[] { new[] { "/NoSplash" } }));
+            Assert.Equal(0, RunProgram(new StringReader(""), "/NoSplash"));
             Assert.IsType<JalbeNix.WaitScreen.WaitScreenService>(JalbeNix.ServiceRegistry.ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.WaitScreens]);
             // The start sets up the production data as Core.ReInitFromDirectory does.
             Assert.NotNull(Brilato.Core.tsProductionData.Instance);

@@ -213,24 +213,27 @@ namespace TubeScan.Tests
         public void ProgramStartsTheServerFromItsConfigFile()
         {
             int port = FreePort();
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TubeScan.exe"); // beside its libraries, not a shadow copy
             string config = Path.GetTempFileName();
             File.WriteAllText(config, "<configuration><appSettings><add key=\"TelnetAddress\" value=\"127.0.0.1\" /><add key=\"TelnetPort\" value=\"" + port + "\" /></appSettings></configuration>");
-            // a domain of its own, where TubeScan.exe is the entry assembly that version reports
-            var domain = AppDomain.CreateDomain("TubeScan", null, new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(exe), ConfigurationFile = config });
             try
             {
-                Assert.Equal(0, domain.ExecuteAssembly(exe, new[] { "/NoSplash" }));
-                using (var peer = new Peer(port))
+                // the server answers while the program's input is open (TubeScan.exe the entry assembly that version reports)
+                var input = new StartTests.InputWhileRunning(() =>
                 {
-                    peer.ReadUntil("TubeScan Telnet\r\n> ");
-                    peer.Send("version\r\n");
-                    Assert.Contains("\r\nProduct: TubeScan\r\n", peer.ReadUntil("> "));
-                }
+                    using (var peer = new Peer(port))
+                    {
+                        peer.ReadUntil("TubeScan Telnet\r\n> ");
+                        peer.Send("version\r\n");
+                        Assert.Contains("\r\nProduct: TubeScan\r\n", peer.ReadUntil("> "));
+                    }
+                });
+                Assert.Equal(0, StartTests.RunProgramInADomainOfItsOwn(input, config));
+                Assert.Null(input.Failure);
+                // and is stopped once it has ended
+                Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, port));
             }
             finally
             {
-                AppDomain.Unload(domain);
                 File.Delete(config);
             }
         }

@@ -26,6 +26,11 @@ namespace TubeScan
         {
             // The parts read their switches (e.g. /NoSplash) from Arguments.Instance.
             Arguments.Instance.EvaluateArguments(args);
+            if (Arguments.Instance["FixPerformanceCounters"].IsSet)
+            {
+                // Started by the main window when it cannot make the CPU counter: nothing else starts.
+                return ResetPerformanceCounters();
+            }
             CreateServices();
             // Before the settings load: it maps the pin configs for reading and registers its settings.
             JalbeNix.DigitalInput.DigitalInput.Initialize();
@@ -69,17 +74,81 @@ namespace TubeScan
             var extensions = new Brilato.Core.ExtensionManager.ExtensionManager(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Extensions"));
             extensions.OnError += (e, message) => log.Error(e, message);
             extensions.Initialize();
-            StartCommandServer(ConfigurationManager.AppSettings["TelnetAddress"]);
+            var commandServer = StartCommandServer(ConfigurationManager.AppSettings["TelnetAddress"]);
+            bool shutDownSystem = false;
             try
             {
-                RunMainWindow();
+                shutDownSystem = RunMainWindow();
             }
             catch (Exception e) when (e is TypeLoadException || e is System.IO.FileNotFoundException)
             {
-                log.Info("No WPF here, so no camera thread and no main window: {0}", e.Message);
+                log.Info("No WPF here, so no camera thread and no main window; running until the input ends: {0}", e.Message);
+                RunUntilInputEnds();
+            }
+            Finish(extensions, commandServer);
+            if (shutDownSystem)
+            {
+                // As TubeScanShutDown does when no TubeScan runs.
+                log.Info("The main window asked for the machine to shut down.");
+                System.Diagnostics.Process.Start("shutdown", "-s -f -t 00");
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// Resets the performance counters (rebuilt from the system's backup, lodctr /R) and gives
+        /// its result; 1 where the tool is missing (not Windows).
+        /// </summary>
+        private static int ResetPerformanceCounters()
+        {
+            try
+            {
+                return AuxiliaryFunctions.Processes.RunAndWait("lodctr", "/R");
+            }
+            catch (System.ComponentModel.Win32Exception e)
+            {
+                log.Error(e, "Resetting the performance counters failed.");
+                return 1;
+            }
+        }
+
+        /// <summary>
+        /// Where the main window cannot run: this thread runs its dispatcher (the telnet settings
+        /// command and QLink Connect hand their calls to it) until the standard input ends. It runs a
+        /// frame of its own and is not shut down: Mono's Dispatcher.Run runs one frame shared by all
+        /// threads, and a dispatcher once shut down takes no call again.
+        /// </summary>
+        private static void RunUntilInputEnds()
+        {
+            var dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
+            var frame = new System.Windows.Threading.DispatcherFrame();
+            new System.Threading.Thread(() =>
+            {
+                while (Console.In.ReadLine() != null)
+                {
+                }
+                // Queued: the frame ends only once the dispatcher looks at it again.
+                dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => frame.Continue = false));
+            }) { IsBackground = true, Name = "Standard input" }.Start();
+            System.Windows.Threading.Dispatcher.PushFrame(frame);
+            log.Info("The input ended.");
+        }
+
+        /// <summary>
+        /// Ends what the start began, the telnet server and the plug-ins first, so no change comes in
+        /// any more; then does what the main window's closing does that needs no window: the modified
+        /// settings saved, the event queue and the ticket archiver stopped.
+        /// </summary>
+        private static void Finish(Brilato.Core.ExtensionManager.ExtensionManager extensions, CommandServer commandServer)
+        {
+            commandServer?.Stop();
+            extensions.Uninitialize();
+            if (ServiceExtensions.Settings.IsModified)
+            {
+                ((IStorageService)ServiceExtensions.Services[ServiceType.Storage]).Save();
             }
             StopEventQueue();
-            return 0;
+            (ServiceExtensions.Services[ServiceType.TicketArchiver] as ITicketArchiver)?.Stop();
         }
 
         /// <summary>
@@ -88,17 +157,15 @@ namespace TubeScan
         /// stops the thread when it closes; it runs until it is closed.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static void RunMainWindow()
+        private static bool RunMainWindow()
         {
             var cameraThread = new uEyeScanThreadClass(ServiceExtensions.Settings[SettingsType.EagleViewStepperMotor] as TubeContracts.Configuration.EagleView.IStepperMotorConfiguration);
             cameraThread.StartCameraThread();
             var splash = ((JalbeNix.WaitScreen.WaitScreenService)ServiceExtensions.Services[ServiceType.WaitScreens]).Splash;
             var mainWindow = new TubeScanMain(splash) { CameraThread = cameraThread };
             System.Windows.Forms.Application.Run(mainWindow);
-            if (mainWindow.ShouldShutdownSystem)
-            {
-                log.Info("The main window asked for the machine to shut down.");
-            }
+            // Not when the shutdown tool closed it because the power line is down.
+            return mainWindow.ShouldShutdownSystem && !mainWindow.PowerLineDown;
         }
 
         /// <summary>
@@ -253,13 +320,13 @@ namespace TubeScan
         /// Starts the telnet command server where the config file names an address, with the commands
         /// nothing else creates; the settings command runs its calls on this thread.
         /// </summary>
-        private static void StartCommandServer(string address)
+        private static CommandServer StartCommandServer(string address)
         {
-            if (address == null) return;
+            if (address == null) return null;
             new SettingsCommand();
             new LicenseCommand();
             var settings = ConfigurationManager.AppSettings;
-            CommandServer.Start(IPAddress.Parse(address), int.Parse(settings["TelnetPort"]), true, settings["TelnetLogin"], settings["TelnetPassword"]);
+            return CommandServer.Start(IPAddress.Parse(address), int.Parse(settings["TelnetPort"]), true, settings["TelnetLogin"], settings["TelnetPassword"]);
         }
 
         /// <summary>
