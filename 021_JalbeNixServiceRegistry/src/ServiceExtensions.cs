@@ -173,17 +173,32 @@ namespace JalbeNix.ServiceRegistry
                     TryInitialize(service.Initialize, service.ServiceType.ToString());
                     progress |= service.Initialized;
                 }
-                foreach (var settings in ServiceExtensions.Settings.All.OfType<IInitializableSettings>().Where(s => !s.Initialized).ToList())
-                {
-                    TryInitialize(settings.Initialize, settings.GetTypeString());
-                    progress |= settings.Initialized;
-                }
+                progress |= InitializeSettings();
             }
             Initialized = true;
             foreach (var service in Pending())
             {
                 log.Warn("Service {0} could not be initialized.", service.ServiceType);
             }
+        }
+
+        /// <summary>
+        /// Initializes the settings not yet initialized, again as long as another one succeeded (a
+        /// setting reads others as it initializes); true when any did.
+        /// </summary>
+        public bool InitializeSettings()
+        {
+            bool any = false;
+            for (bool progress = true; progress; any |= progress)
+            {
+                progress = false;
+                foreach (var settings in ServiceExtensions.Settings.All.OfType<IInitializableSettings>().Where(s => !s.Initialized).ToList())
+                {
+                    TryInitialize(settings.Initialize, settings.GetTypeString());
+                    progress |= settings.Initialized;
+                }
+            }
+            return any;
         }
 
         private List<IInitializableService> Pending()

@@ -1,5 +1,10 @@
 using System;
 using System.IO;
+using AuxiliaryFunctions.IO;
+using JalbeNix.ServiceRegistry;
+using TubeContracts.IO;
+using TubeSystem.Objects.Orders;
+using TubeSystem.Workflow.NetCounters;
 using Xunit;
 
 namespace TubeScan.Tests
@@ -91,6 +96,42 @@ namespace TubeScan.Tests
             JalbeNix.QLink.Services.IRollTicketExtensions.UpdateRepeatConfig(ticket);
             Assert.True(ticket.RepeatConfig.RotateLiveImage);
             SettingsIsolation.LeaveNoSettingsService();
+        }
+
+        [Fact]
+        public void ATicketLeftInProductionIsRecoveredAtTheStartWhenTheSavedSettingSaysSo()
+        {
+            if (Directory.Exists(Directories.PathOrders))
+                Directory.Delete(Directories.PathOrders, true);
+            // A roll that was in production when the program ended.
+            var production = new TubeSystem.Workflow.DirectoryQueues.WatchingDirectoryQueue(Directories.PathOrders, Directories.PathTicketQueueProduction, RollState.InProduction);
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => production.IsReady, 10000));
+            var order = new Order("4711");
+            order.AddPosition("Label A", "JobA");
+            var roll = new RollTicket("SN42", "Press 1", true, order, "R 7", Directories.PathOrders, production.QueuePath, "JobA");
+            roll.RelativeDirectory = Path.Combine("..", "..", "4711", roll.FileNameWithoutExt);
+            Directory.CreateDirectory(roll.AbsoluteDirectory);
+            production.Enqueue(roll);
+            // Saved: a roll map flushed every 30 s, so a crashed roll is recovered (a negative interval, the default, deletes it).
+            var saved = new Brilato.Core.SystemSettings.RollMapSettings { FlushIntervalSeconds = 30 };
+            new Brilato.Core.Services.Storage(new Brilato.Core.Services.ArticleStorageEventArgs(Directories.PathConfig, "DEFAULT_JOB", StoreIn.Job)).Save(saved);
+            string[] Tickets(string queue) => Directory.GetFiles(Path.Combine(Directories.PathOrders, queue), "*" + RollTicket.FileExtension);
+            try
+            {
+                // The recovery runs beside the start; the program runs until it is done.
+                var input = new InputWhileRunning(() => Assert.True(System.Threading.SpinWait.SpinUntil(() => Tickets(Directories.PathTicketQueuePending).Length > 0, 20000)));
+                Assert.Equal(0, RunProgramInADomainOfItsOwn(input));
+                Assert.Null(input.Failure);
+                Assert.Empty(Tickets(Directories.PathTicketQueueProduction));
+                Assert.Equal(roll.RollUniqueID, RollTicketExtensions.LoadTicket(Assert.Single(Tickets(Directories.PathTicketQueuePending))).RollUniqueID);
+            }
+            finally
+            {
+                // the saved setting and the copy its storage keeps in backup (read where the file is missing)
+                File.Delete(Path.Combine(Directories.PathConfig, "RollMapSettings.User.xml"));
+                File.Delete(Path.Combine(Directories.PathConfig, "backup", "RollMapSettings.User.xml"));
+                Directory.Delete(Directories.PathOrders, true);
+            }
         }
 
         [Fact]

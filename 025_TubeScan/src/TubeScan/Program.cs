@@ -34,12 +34,13 @@ namespace TubeScan
             CreateServices();
             // Before the settings load: it maps the pin configs for reading and registers its settings.
             JalbeNix.DigitalInput.DigitalInput.Initialize();
+            LoadSavedSettings();
             ServiceExtensions.InitializeAll();
             // The zone pixel map, loaded and saved with the job; sized from the stripe camera settings,
             // so it comes once they are initialized (it initializes as it registers).
             new Brilato.Core.ZoneMapService();
             // The production data, the migration of old settings files, the system and the default job
-            // settings, a new roll ticket; from here on, a setting registered is loaded as it registers.
+            // settings, a new roll ticket.
             try
             {
                 Brilato.Core.Core.ReInitFromDirectory(true);
@@ -110,6 +111,23 @@ namespace TubeScan
                 log.Error(e, "Resetting the performance counters failed.");
                 return 1;
             }
+        }
+
+        /// <summary>
+        /// The storage and settings services, the licence that settings ask as they initialize (with
+        /// the camera serials it is bound to) and the settings come up first and the saved settings
+        /// load, so the services read the saved values as they initialize (e.g. the order queues' rule
+        /// for a crashed roll's ticket, the statistics' stripe height); from here on, a setting
+        /// registered is loaded as it registers.
+        /// </summary>
+        private static void LoadSavedSettings()
+        {
+            foreach (var type in new[] { ServiceType.Storage, ServiceType.Settings, ServiceType.SerialNumbers, ServiceType.License })
+            {
+                ((IInitializableService)ServiceExtensions.Services[type]).Initialize();
+            }
+            ServiceExtensions.Services.InitializeSettings();
+            ((IStorageService)ServiceExtensions.Services[ServiceType.Storage]).Load();
         }
 
         /// <summary>
