@@ -114,6 +114,7 @@ namespace TubeScan.Tests
             production.Enqueue(roll);
             // Saved: a roll map flushed every 30 s, so a crashed roll is recovered (a negative interval, the default, deletes it).
             var saved = new Brilato.Core.SystemSettings.RollMapSettings { FlushIntervalSeconds = 30 };
+            Directory.CreateDirectory(Directories.PathConfig); // as the start makes it; an earlier test may have removed it
             new Brilato.Core.Services.Storage(new Brilato.Core.Services.ArticleStorageEventArgs(Directories.PathConfig, "DEFAULT_JOB", StoreIn.Job)).Save(saved);
             string[] Tickets(string queue) => Directory.GetFiles(Path.Combine(Directories.PathOrders, queue), "*" + RollTicket.FileExtension);
             try
