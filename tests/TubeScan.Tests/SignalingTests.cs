@@ -103,6 +103,31 @@ namespace TubeScan.Tests
         }
 
         /// <summary>
+        /// The camera info service hands each acquired stripe's line (as the statistics counted it) to
+        /// the signal output: the queued signal raises its pin when the line reaches its target.
+        /// </summary>
+        [Fact]
+        public void AcquiredLinesOfTheCameraInfoServiceRaiseTheOutputAtTheTarget()
+        {
+            using var services = new RegisteredServices();
+            var statistics = new Mock<Brilato.Core.IStatisticsInputService>();
+            services.Add(statistics, ServiceType.Statistics);
+            var cameraInfo = services.Create(ServiceType.CameraInfo, () => new JalbeNix.CameraLogic.CameraInfoService());
+            services.Create(ServiceType.SignalOutput, () => new SignalOutputContext()).Initialize();
+            m_IOControl.Setup(s => s.DefectControlForCurrentModeEnabled).Returns(true);
+            Configure();
+            // At 11; the target (16) is line 16000.
+            m_Queue.Add(m_Queue.CreateSignal(10, 1, SignalTypes.TextureDefect));
+
+            foreach (var (line, high) in new[] { (15000L, false), (15999L, false), (16000L, true) })
+            {
+                statistics.Setup(s => s.AccumulatedMasterLines).Returns(line);
+                cameraInfo.FireAcquiredLine(0, line);
+                Assert.Equal(high, m_Board.Pins.HasFlag(IOPins.DefectIO));
+            }
+        }
+
+        /// <summary>
         /// The program's placement settings: the target lies the camera-to-target distance plus the
         /// scan mode's placement offset behind the camera.
         /// </summary>

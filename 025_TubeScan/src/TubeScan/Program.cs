@@ -136,7 +136,8 @@ namespace TubeScan
             new NullEnhancedZoneInspectionService();
             new NullISnapshotLaneService();
             new NullRollTicketSourceInfoService();
-            new JalbeNix.CameraLogic.NullCameraInfoService();
+            // Lines, stops and pauses of the camera thread's stripes (signal outputs, machine-stop rules, defect queue).
+            new JalbeNix.CameraLogic.CameraInfoService();
             Brilato.Core.CoreSettings.RegisterAll();
             // The traversing (EagleView) camera's image settings (JalbeNix namespace: RegisterAll does not take it).
             new JalbeNix.EagleView.Settings.CameraImage.EagleViewCameraImageSettings().Register();
