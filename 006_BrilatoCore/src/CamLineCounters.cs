@@ -71,9 +71,9 @@ namespace Brilato.Core
 			for (int i = 0; i < Counters.Length; i++)
 			{
 				var counter = Counters[i];
-				// Counters from this(maxCams) start at zero, so this leaves Start = CopyStart =
-				// -length and Stop 0 (no missed gap).
-				counter.Stop = inclusive ? counter.Stop : counter.Start;
+				// Each camera's span ends where nextToSend's counter does (no missed gap).
+				var next = nextToSend.Counters[i];
+				counter.Stop = inclusive ? next.Stop : next.Start;
 				counter.CopyStart = counter.Start = counter.Stop - length;
 			}
 		}

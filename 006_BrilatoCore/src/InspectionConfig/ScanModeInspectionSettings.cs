@@ -576,7 +576,7 @@ namespace Brilato.Core.InspectionConfig
 
         public int[] StripeOffsetArray()
         {
-            return this[SelectedSettingsKey].StripeOffsetsToProcess;
+            return SelectedSettingsSet.StripeOffsetsToProcess;
         }
 
         public object Clone()

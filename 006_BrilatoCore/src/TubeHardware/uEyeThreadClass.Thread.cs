@@ -1,15 +1,19 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using Native;
 using Brilato.Core;
 using Brilato.Core.FpgaInterface;
+using Brilato.Core.ImageTransfer;
 using Brilato.Core.SystemSettings;
 using JalbeNix.ServiceRegistry;
 using JalbeNix.Vision.Contracts;
-using JalbeNix.Vision.Services;
+using JalbeNix.Vision.Data;
+using JalbeNix.Vision.Enums;
 using JalbeNix.Vision.Settings;
+using TubeContracts.Configuration;
 using TubeContracts.Configuration.EagleView;
 using TubeContracts.Hardware;
 
@@ -21,10 +25,12 @@ namespace TubeHardware {
   public delegate void TraversingCameraNewImageHandler(int imageIndex, int registrationYCorrectionPx);
 
   /// <summary>
-  /// The camera thread: the stripe cameras and the traversing camera, found through the camera
-  /// service. Each camera frame is handed to doEventCameraFrame (stripes) or
-  /// doEventTraversingCameraFrame; the derived class does the scan logic. With no camera attached
-  /// the thread does not start and CameraInitializedOK stays false.
+  /// The camera thread: the stripe cameras, found through the registered camera service. Each set
+  /// of stripes (one a camera, the master's first) goes with its line counters to doEventCameraFrame;
+  /// the derived class does the scan logic. A master that delivers nothing within its timeout stops
+  /// the machine; paused, the cameras stop until the state is Running again. The first stripe after
+  /// a stop or a pause carries that info. With fewer stripe cameras attached than expected the thread
+  /// does not start and CameraInitializedOK stays false.
   /// </summary>
   public abstract class uEyeThreadClass : IuEyeThreadClass {
     private static readonly NLog.Logger s_log = NLog.LogManager.GetCurrentClassLogger();
@@ -45,8 +51,10 @@ namespace TubeHardware {
     protected volatile int mEmergencyGenerateDefects;
 
     private Thread m_Thread;
-    private uEyeThreadState m_StripeCameraState;
+    private volatile uEyeThreadState m_StripeCameraState;
     private uEyeThreadState m_TraversingCameraState;
+    private List<IAcquisitionDevice> m_StripeCameras = new List<IAcquisitionDevice>();
+    private readonly Stopwatch m_SinceUpdateInfos = Stopwatch.StartNew();
     private readonly List<AoiCalculator> m_AoiCalculators = new List<AoiCalculator>();
 
     protected uEyeThreadClass() {
@@ -62,6 +70,10 @@ namespace TubeHardware {
     private static HardwareSettings Hardware => ServiceExtensions.Settings[SettingsType.Hardware] as HardwareSettings;
 
     private static CameraSettings Camera => ServiceExtensions.Settings[SettingsType.Camera] as CameraSettings;
+
+    private static StripeCameraSettings StripeCamera => ServiceExtensions.Settings[SettingsType.StripeCamera] as StripeCameraSettings;
+
+    private static int StripeLines => (ServiceExtensions.Settings[SettingsType.ScanModeInspection] as IScanModeInspectionSetting)?.CameraStripeHeight_lines ?? 0;
 
     /// <summary>0 copies on the camera thread, -1 one copy thread per core.</summary>
     protected int CopyThreadCount => Camera?.CopyThreadCount ?? -1;
@@ -92,17 +104,31 @@ namespace TubeHardware {
     public bool IsGrayScaleMode { get; private set; }
 
     /// <summary>
-    /// Opens the cameras the camera service finds and starts the thread; with none attached
-    /// nothing starts.
+    /// Opens the stripe cameras the camera service finds (in the order of the hardware settings'
+    /// serial numbers) and starts the thread; with fewer attached than expected nothing starts.
     /// </summary>
     public virtual void StartCameraThread() {
-      var cameras = new CameraService().GetAttachedDevices().ToList();
-      CameraInitializedOK = cameras.Count >= NumberOfStripeCamerasExpected && cameras.Count > 0;
+      var serials = Hardware?.CameraSerialNumbers ?? new string[0];
+      var loader = ServiceExtensions.Services[ServiceType.DeviceLoader] as IDeviceLoader;
+      var cameras = (loader?.GetAttachedDevices() ?? new AttachedDeviceInfo[0]).Where(IsStripeCamera)
+        .OrderBy(d => Array.IndexOf(serials, d.SerialNumber) is int i && i >= 0 ? i : int.MaxValue).Take(NumberOfStripeCamerasExpected).ToList();
+      CameraInitializedOK = cameras.Count == NumberOfStripeCamerasExpected && cameras.Count > 0;
       if (!CameraInitializedOK) {
-        s_log.Warn("Camera thread: {0} camera(s) attached, {1} stripe camera(s) expected; acquisition not started.",
+        s_log.Warn("Camera thread: {0} stripe camera(s) attached, {1} expected; acquisition not started.",
           cameras.Count, NumberOfStripeCamerasExpected);
         return;
       }
+      var overload = ServiceExtensions.Settings[SettingsType.CameraBufferOverloadHandler] as IOverloadHandlerSettings;
+      int bufferHeight = StripeLines + (tsProductionData.Instance?.NumberOfLinesToSkipFromTopDuringCopyStripe.Max() ?? 0);
+      m_StripeCameras = cameras.Select(c => {
+        ProxySettings proxy = null;
+        var device = loader.LoadDevice(c, DeviceUsage.StripeCamera, overload, "", ref proxy);
+        device.InitializeImageMemory(StripeCamera?.NumberOfStripeBuffers ?? 0, bufferHeight);
+        return device;
+      }).ToList();
+      IsGrayScaleMode = m_StripeCameras[0].IsGrayScale;
+      CopyStripeParameters.IsGrayScaleCamera = IsGrayScaleMode;
+      doEventCamerasOpened();
       m_cameraEventService?.SetCameraThread(this);
       m_Thread = new Thread(ThreadMain) { Name = "uEyeThread", IsBackground = true, Priority = threadPriority };
       m_StripeCameraState = uEyeThreadState.Running;
@@ -122,17 +148,86 @@ namespace TubeHardware {
       m_Thread = null;
     }
 
+    /// <summary>
+    /// With a traversing camera expected, the stripe cameras are those the serial number service
+    /// counts as such.
+    /// </summary>
+    private bool IsStripeCamera(AttachedDeviceInfo camera) =>
+      !TraversingCameraExpected || (ServiceExtensions.Services[ServiceType.SerialNumber] as Brilato.Core.Services.SerialNumbers.SerialNumberService)?.IsStripeCamera(camera.SerialNumber) != false;
+
     private void ThreadMain() {
-      // The frames come from the attached cameras' drivers; this thread lives while acquisition runs.
       if (TraversingCameraExpected)
         doEventTraversingCameraThreadInitialized();
-      while (m_StripeCameraState == uEyeThreadState.Running || m_StripeCameraState == uEyeThreadState.Paused) {
-        if (TraversingCameraForceTrigger.WaitOne(100))
-          TriggersSinceLastMachineStopCounter = 0;
-        doEventUpdateInfos();
+      var stripeInfos = new List<StripeInfo>();
+      var previous = new CamLineCounters(m_StripeCameras.Count);
+      var timeout = TimeSpan.FromMilliseconds(StripeCamera?.WaitForNextImageMasterCameraTimeout_ms ?? 1000);
+      bool started = false, paused = false;
+      try {
+        while (m_StripeCameraState == uEyeThreadState.Running || m_StripeCameraState == uEyeThreadState.Paused) {
+          UpdateInfos();
+          if (m_StripeCameraState == uEyeThreadState.Paused) {
+            if (started) {
+              m_cameraEventService?.FireCameraPausing();
+              SetCamerasStarted(started = false);
+              paused = true;
+              stripeInfos.Add(new StripeInfo { InfoType = StripeInfoType.CameraWasPaused });
+              m_cameraEventService?.FireCameraPaused();
+            }
+            Thread.Sleep(10);
+            continue;
+          }
+          if (!started) {
+            SetCamerasStarted(started = true);
+            if (paused)
+              m_cameraEventService?.FireCameraResumed();
+          }
+          var stripes = new ICameraStripe[m_StripeCameras.Count];
+          var result = m_StripeCameras[0].WaitForImage(timeout, out stripes[0]);
+          if (result != AcquisitionResult.Normal || stripes[0] == null) {
+            // Nothing from the master in its time: the machine stands (reported once).
+            if (result == AcquisitionResult.FrameIssue && m_cameraEventService?.FireMachineStopped() == true) {
+              stripeInfos.Add(new StripeInfo { InfoType = StripeInfoType.MachineWasStopped });
+              TriggersSinceLastMachineStopCounter = 0;
+            }
+            continue;
+          }
+          // A slave without a stripe gets the null stripe in its line counter.
+          for (int i = 1; i < stripes.Length; i++)
+            if (m_StripeCameras[i].WaitForImage(timeout, out stripes[i]) != AcquisitionResult.Normal)
+              stripes[i] = null;
+          previous = new CamLineCounters(previous, new int[stripes.Length], stripes, stripeInfos, StripeLines, stripes[0].TimeStamp.Ticks);
+          stripeInfos.Clear();
+          TriggersSinceLastMachineStopCounter++;
+          doEventCameraFrame(previous);
+        }
+      } catch (Exception e) {
+        s_log.Error(e, "Camera thread ended on an error.");
+        m_StripeCameraState = uEyeThreadState.Exception;
+      } finally {
+        if (started)
+          SetCamerasStarted(false);
       }
       if (TraversingCameraExpected)
         doEventTraversingCameraThreadFinished();
+    }
+
+    private void SetCamerasStarted(bool start) {
+      foreach (var camera in m_StripeCameras) {
+        if (start)
+          camera.StartDevice();
+        else
+          camera.StopDevice();
+      }
+      if (tsProductionData.Instance != null)
+        tsProductionData.Instance.CameraAcquisitionEnabled = start;
+    }
+
+    /// <summary>The window's infos are updated ten times a second.</summary>
+    private void UpdateInfos() {
+      if (m_SinceUpdateInfos.ElapsedMilliseconds < 100)
+        return;
+      m_SinceUpdateInfos.Restart();
+      doEventUpdateInfos();
     }
 
     public virtual bool SetThreadPriority(ThreadPriority prio) {
@@ -162,6 +257,10 @@ namespace TubeHardware {
     protected abstract void doEventTraversingCameraFrame(IntPtr lastImage);
 
     protected virtual void doEventUpdateInfos() {
+    }
+
+    /// <summary>The stripe cameras are open (IsGrayScaleMode set); no stripe has come yet.</summary>
+    protected virtual void doEventCamerasOpened() {
     }
 
     protected virtual void doEventTraversingCameraThreadInitialized() {

@@ -70,28 +70,41 @@ namespace TubeScan
             extensions.OnError += (e, message) => log.Error(e, message);
             extensions.Initialize();
             StartCommandServer(ConfigurationManager.AppSettings["TelnetAddress"]);
+            var cameraThread = StartCameraThread();
             try
             {
-                RunMainWindow();
+                RunMainWindow(cameraThread);
             }
             catch (Exception e) when (e is TypeLoadException || e is System.IO.FileNotFoundException)
             {
-                log.Info("No WPF here, so no camera thread and no main window: {0}", e.Message);
+                log.Info("No WPF here, so no main window: {0}", e.Message);
+                // As the main window does when it closes.
+                cameraThread.StopCameraThread(out _, out _, false);
             }
             StopEventQueue();
             return 0;
         }
 
         /// <summary>
-        /// The camera thread (stripes into the striped ring buffer and the inspection tasks; with no
-        /// camera attached none start), then the operator window over the splash's progress, which
-        /// stops the thread when it closes; it runs until it is closed.
+        /// The camera thread: stripes into the striped ring buffer and the inspection tasks, through the
+        /// camera info service; the production data and the LEDs find it through Vision. With no camera
+        /// attached it does not start.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static void RunMainWindow()
+        private static uEyeScanThreadClass StartCameraThread()
         {
             var cameraThread = new uEyeScanThreadClass(ServiceExtensions.Settings[SettingsType.EagleViewStepperMotor] as TubeContracts.Configuration.EagleView.IStepperMotorConfiguration);
+            Brilato.Core.Vision.SetThreadClassObject(cameraThread);
             cameraThread.StartCameraThread();
+            return cameraThread;
+        }
+
+        /// <summary>
+        /// The operator window over the splash's progress, with the camera thread, which it stops when
+        /// it closes; it runs until it is closed.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void RunMainWindow(uEyeScanThreadClass cameraThread)
+        {
             var splash = ((JalbeNix.WaitScreen.WaitScreenService)ServiceExtensions.Services[ServiceType.WaitScreens]).Splash;
             var mainWindow = new TubeScanMain(splash) { CameraThread = cameraThread };
             System.Windows.Forms.Application.Run(mainWindow);

@@ -207,6 +207,14 @@ namespace TubeScan
 			m_inspectionService.MachineStopped += OnMachineStopped;
 		}
 
+		/// <summary>
+		/// The stripe copy follows the cameras' colour mode, chosen before their first stripe.
+		/// </summary>
+		protected override void doEventCamerasOpened()
+		{
+			UpdateCopyStripeStrategy();
+		}
+
 		private void OnMachineStopped(object sender, CameraStripeEventArgs args)
 		{
 			SendInspectionTask();
@@ -216,6 +224,9 @@ namespace TubeScan
 		{
 			m_inspectionService.MachineStopped -= OnMachineStopped;
 			base.StopCameraThread(out isTraversingCameraStopped, out isStripeCameraStopped, aResetAllActiveSingnals);
+			// No more infos are posted: the context learns that the operation has ended.
+			if (isStripeCameraStopped)
+				asyncOp.OperationCompleted();
 		}
 
 		protected override void doEventUpdateInfos()
@@ -921,7 +932,7 @@ namespace TubeScan
 		private void StoreStripes(ExclusiveNativeSnapshotBuffer aBuffer, long[] aTopLines, IntPtr[] aInputDatas)
 		{
 			m_StoreStripeTimeMeasure.StartMeasure();
-			m_copyStripeContext.CopyStripe(aBuffer, aTopLines, aInputDatas, m_StripeCameraSettings.StripeWidthNumberOfUsedPixels);
+			m_copyStripeContext.CopyStripe(aBuffer, aTopLines, aInputDatas, m_ScanModeInspectionSettings.StripeWidthNumberOfUsedPixels);
 
 			m_StoreStripeTimeMeasure.StopMeasure();
 			m_CameraStripeCount.AddMeasure();
