@@ -438,9 +438,15 @@ namespace TubeScan
             mEyeThreadClassObject?.StopCameraThread(out _, out _, resetAllActiveSignals);
         }
 
+        /// <summary>
+        /// Live view on or off: the camera thread resumes or pauses, and sets CameraAcquisitionEnabled when it has.
+        /// </summary>
         private void ToggleCameraAcquisition()
         {
-            tsProductionData.Instance.CameraAcquisitionEnabled = !tsProductionData.Instance.CameraAcquisitionEnabled;
+            if (tsProductionData.Instance.CameraAcquisitionEnabled)
+                m_cameraInfoService.PauseCamera();
+            else
+                m_cameraInfoService.StartCamera();
         }
 
         private void FinishBackgroundWorkers()
