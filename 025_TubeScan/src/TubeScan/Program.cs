@@ -76,15 +76,18 @@ namespace TubeScan
             extensions.OnError += (e, message) => log.Error(e, message);
             extensions.Initialize();
             var commandServer = StartCommandServer(ConfigurationManager.AppSettings["TelnetAddress"]);
+            var cameraThread = StartCameraThread();
             bool shutDownSystem = false;
             try
             {
-                shutDownSystem = RunMainWindow();
+                shutDownSystem = RunMainWindow(cameraThread);
             }
             catch (Exception e) when (e is TypeLoadException || e is System.IO.FileNotFoundException)
             {
-                log.Info("No WPF here, so no camera thread and no main window; running until the input ends: {0}", e.Message);
+                log.Info("No WPF here, so no main window; running until the input ends: {0}", e.Message);
                 RunUntilInputEnds();
+                // As the main window does when it closes.
+                cameraThread.StopCameraThread(out _, out _, false);
             }
             Finish(extensions, commandServer);
             if (shutDownSystem)
@@ -170,15 +173,25 @@ namespace TubeScan
         }
 
         /// <summary>
-        /// The camera thread (stripes into the striped ring buffer and the inspection tasks; with no
-        /// camera attached none start), then the operator window over the splash's progress, which
-        /// stops the thread when it closes; it runs until it is closed.
+        /// The camera thread: stripes into the striped ring buffer and the inspection tasks, through the
+        /// camera info service; the production data and the LEDs find it through Vision. With no camera
+        /// attached it does not start.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static bool RunMainWindow()
+        private static uEyeScanThreadClass StartCameraThread()
         {
             var cameraThread = new uEyeScanThreadClass(ServiceExtensions.Settings[SettingsType.EagleViewStepperMotor] as TubeContracts.Configuration.EagleView.IStepperMotorConfiguration);
+            Brilato.Core.Vision.SetThreadClassObject(cameraThread);
             cameraThread.StartCameraThread();
+            return cameraThread;
+        }
+
+        /// <summary>
+        /// The operator window over the splash's progress, with the camera thread, which it stops when
+        /// it closes; it runs until it is closed.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static bool RunMainWindow(uEyeScanThreadClass cameraThread)
+        {
             var splash = ((JalbeNix.WaitScreen.WaitScreenService)ServiceExtensions.Services[ServiceType.WaitScreens]).Splash;
             var mainWindow = new TubeScanMain(splash) { CameraThread = cameraThread };
             System.Windows.Forms.Application.Run(mainWindow);
@@ -221,7 +234,8 @@ namespace TubeScan
             new NullEnhancedZoneInspectionService();
             new NullISnapshotLaneService();
             new NullRollTicketSourceInfoService();
-            new JalbeNix.CameraLogic.NullCameraInfoService();
+            // Lines, stops and pauses of the camera thread's stripes (signal outputs, machine-stop rules, defect queue).
+            new JalbeNix.CameraLogic.CameraInfoService();
             Brilato.Core.CoreSettings.RegisterAll();
             // The traversing (EagleView) camera's image settings (JalbeNix namespace: RegisterAll does not take it).
             new JalbeNix.EagleView.Settings.CameraImage.EagleViewCameraImageSettings().Register();
