@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.Drawing;
 using JalbeNix.ServiceRegistry;
 using Native;
@@ -16,7 +15,7 @@ namespace Brilato.Core.Services
     /// main window resets it; the views, lanes, zones, QLink and waste detection read it and
     /// follow its change events.
     /// </summary>
-    public class ReferenceImageService : IReferenceImageProvider, IService
+    public class ReferenceImageService : TubeContracts.Pattern.NotifyPropertyChanged, IReferenceImageProvider, IService
     {
         private IReferenceRepeatInfo m_Info = ReferenceRepeatInfo.Empty;
         private bool m_TakeNewReference;
@@ -29,7 +28,6 @@ namespace Brilato.Core.Services
 
         public ServiceType ServiceType => ServiceType.ReferenceImage;
 
-        public event PropertyChangedEventHandler PropertyChanged = (s, e) => { };
         public event Action ReferenceImagePresentChanged = () => { };
         public event TubeContracts.Inspection.ReferenceImage.ReferenceImageChangedEventHandler ReferenceImageChanged = (present, repeatNumber, quality) => { };
         public event Action ReferenceImageRequested = () => { };
@@ -38,14 +36,7 @@ namespace Brilato.Core.Services
         public bool TakeNewReference
         {
             get { return m_TakeNewReference; }
-            set
-            {
-                if (m_TakeNewReference != value)
-                {
-                    m_TakeNewReference = value;
-                    PropertyChanged(this, new PropertyChangedEventArgs(nameof(TakeNewReference)));
-                }
-            }
+            set { SetProperty(ref m_TakeNewReference, value); }
         }
 
         public bool ReferenceImagePresent => !m_Info.IsEmpty;
@@ -57,14 +48,7 @@ namespace Brilato.Core.Services
         public int CameraRepeatY
         {
             get { return m_CameraRepeatY; }
-            set
-            {
-                if (m_CameraRepeatY != value)
-                {
-                    m_CameraRepeatY = value;
-                    PropertyChanged(this, new PropertyChangedEventArgs(nameof(CameraRepeatY)));
-                }
-            }
+            set { SetProperty(ref m_CameraRepeatY, value); }
         }
 
         public bool NeedsSecondGrab { get; set; }
@@ -96,7 +80,7 @@ namespace Brilato.Core.Services
         /// </summary>
         public void RefreshReferenceImage()
         {
-            PropertyChanged(this, new PropertyChangedEventArgs(nameof(ReferenceImage)));
+            NotifyPropertyChange(nameof(ReferenceImage));
             ReferenceImageChanged(ReferenceImagePresent, (ulong)m_Info.RepeatNumber, m_Info.FineRegistrationPrecision);
         }
 
@@ -192,10 +176,10 @@ namespace Brilato.Core.Services
         {
             bool wasPresent = ReferenceImagePresent;
             m_Info = info;
-            PropertyChanged(this, new PropertyChangedEventArgs(nameof(ReferenceImageInfo)));
+            NotifyPropertyChange(nameof(ReferenceImageInfo));
             if (wasPresent != ReferenceImagePresent)
             {
-                PropertyChanged(this, new PropertyChangedEventArgs(nameof(ReferenceImagePresent)));
+                NotifyPropertyChange(nameof(ReferenceImagePresent));
                 ReferenceImagePresentChanged();
             }
             ReferenceImageChanged(ReferenceImagePresent, (ulong)info.RepeatNumber, info.FineRegistrationPrecision);
