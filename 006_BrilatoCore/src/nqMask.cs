@@ -112,17 +112,14 @@ namespace Brilato.Core
           break;
 
         case nqMaskMethod.Colorize :
-          // Colorize uses the Color property, which is Color.Empty unless a colour was set.
+        case nqMaskMethod.Clear :
+          // Colorize and Clear use the Color property, which is Color.Empty unless a colour was set.
           l_RetVal = nqFastBitmapFilter.MaskedRGBOverlayColorFilter(aDst, m_BitmapMask, m_X, m_Y, m_Color );
           break;
 
 				case nqMaskMethod.ColorizeButKeepBlueChannel:
 					l_RetVal = nqFastBitmapFilter.MaskedRGBOverlayColorFilterKeepBlueChannel(aDst, m_BitmapMask, m_X, m_Y, m_Color);
 					break;
-
-        case nqMaskMethod.Clear :
-          l_RetVal = nqFastBitmapFilter.MaskedRGBOverlayColorFilter(aDst, m_BitmapMask, m_X, m_Y, m_Color);
-          break;
 
         case nqMaskMethod.Inspection :
           l_RetVal = nqFastBitmapFilter.MaskedRGBOverlayColorFilter(aDst, m_BitmapMask, m_X, m_Y, nqConst.BitMaskColorInspectionZoneMask);
