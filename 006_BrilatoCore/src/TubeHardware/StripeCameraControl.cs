@@ -19,8 +19,5 @@ namespace TubeHardware
     public static class Controller
     {
         public static volatile bool LocateLedsLive;
-
-        /// <summary>The LEDs are being located for their calibration.</summary>
-        public static volatile bool LocateLedsInCalibrationMode;
     }
 }

@@ -282,7 +282,6 @@ namespace TubeHardware {
 
     public void SetLedsParams(bool aLocateLedsLive, bool aLocateLedsInCalibrationMode = false) {
       Controller.LocateLedsLive = aLocateLedsLive;
-      Controller.LocateLedsInCalibrationMode = aLocateLedsInCalibrationMode;
     }
 
     public void InitializeIlluminationOnFpga() {
