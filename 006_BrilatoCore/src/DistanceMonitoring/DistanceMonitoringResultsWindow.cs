@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
+using AuxiliaryFunctions.Extensions;
 using JalbeNix.ServiceRegistry;
 using TubeContracts.Configuration;
 
@@ -32,14 +33,7 @@ namespace Brilato.Core.DistanceMonitoring
             Controls.Add(m_Defects);
             Controls.Add(m_DefectCountLabel);
             Shown += (s, e) => RefreshResults();
-            FormClosing += (s, e) =>
-            {
-                if (e.CloseReason == CloseReason.UserClosing)
-                {
-                    e.Cancel = true;
-                    Hide();
-                }
-            };
+            this.HideWhenClosedByUser();
         }
 
         public int MeasurementDefectCount { get; set; }

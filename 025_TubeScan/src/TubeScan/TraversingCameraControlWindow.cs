@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
+using AuxiliaryFunctions.Extensions;
 using Brilato.Core;
 
 namespace TubeScan
@@ -34,14 +35,7 @@ namespace TubeScan
                 if (!m_InternalHideTCLiveWindow)
                     m_LiveWindow?.Show();
             };
-            FormClosing += (s, e) =>
-            {
-                if (e.CloseReason == CloseReason.UserClosing)
-                {
-                    e.Cancel = true;
-                    Hide();
-                }
-            };
+            this.HideWhenClosedByUser();
         }
 
         /// <summary>Keeps the live window hidden while set (the roll map is frozen).</summary>

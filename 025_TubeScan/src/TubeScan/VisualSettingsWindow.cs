@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
+using AuxiliaryFunctions.Extensions;
 
 namespace TubeScan
 {
@@ -18,14 +19,7 @@ namespace TubeScan
             StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(800, 600);
             Controls.Add(m_ReferenceImage);
-            FormClosing += (s, e) =>
-            {
-                if (e.CloseReason == CloseReason.UserClosing)
-                {
-                    e.Cancel = true;
-                    Hide();
-                }
-            };
+            this.HideWhenClosedByUser();
         }
 
         public void UpdateReferenceImage(Bitmap referenceImage)
