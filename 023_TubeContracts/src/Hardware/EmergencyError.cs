@@ -20,9 +20,9 @@ namespace TubeContracts.Hardware
         public double CurrentSpeed_MperS;
         public string ErrorMessage;
 
-        /// <summary>The web length that passed uninspected.</summary>
         public TimeSpan Duration => Stop.Subtract(Start);
 
-        public double LostMeters => CurrentSpeed_MperS * Stop.Subtract(Start).TotalSeconds;
+        /// <summary>The web length that passed uninspected.</summary>
+        public double LostMeters => CurrentSpeed_MperS * Duration.TotalSeconds;
     }
 }
