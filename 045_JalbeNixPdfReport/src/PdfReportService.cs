@@ -185,9 +185,9 @@ namespace JalbeNix.PdfReport
             {
                 return "Inspection type: No inspection";
             }
-            string defect = info.FineInspection.Value
-                ? info.DefectMinWidth + "; " + info.DefectMinHeight + "; " + info.DefectSize
-                : info.DefectMinWidth + "; " + info.DefectMinHeight + "; " + info.DefectSize + "; " + info.DefectsInRadius;
+            // The coarse inspection also counts the defects in the radius.
+            string defect = info.DefectMinWidth + "; " + info.DefectMinHeight + "; " + info.DefectSize +
+                            (info.FineInspection.Value ? "" : "; " + info.DefectsInRadius);
             return "Inspection type: " + (info.FineInspection.Value ? "Fine Inspection" : "Coarse Inspection") +
                    "\nDefect size: " + info.DefectInspectionSettingName + " (" + defect + ")" +
                    "\nBrightness: " + info.LightInspectionSettingName + " (" + info.LightToleranceRed + "; " + info.LightToleranceGreen + "; " + info.LightToleranceBlue + ")" +
