@@ -1,12 +1,11 @@
 // Stand-in for the comparison of the camera reference against the job's PDF files (the PDF
 // rasterizer and the comparison are not in the first commit, and nothing calls ValidateImage).
 // It keeps the PDF and die-cut names, takes the camera reference, but compares nothing: no PDF
-// could be used, so the reference never counts as compared against the PDF. Zone masks
-// (CreateMask) are made for real from the zone colours painted into a reference.
+// could be used, so the reference never counts as compared against the PDF. Nothing calls
+// CreateMask either: it makes no mask.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.Linq;
 using JalbeNix.ServiceRegistry;
 using TubeContracts.Enums;
@@ -53,37 +52,11 @@ namespace JalbeNix.ReferenceValidation
         }
 
         /// <summary>
-        /// Mask: white where the reference has the colour of the zone type, black elsewhere (alpha
-        /// ignored). False, and no new mask, when the zone type has no colour; false also when no
-        /// pixel has it.
+        /// Not made here: nothing calls it.
         /// </summary>
-        public unsafe bool CreateMask(Bitmap reference, ZoneType currentZoneType, Dictionary<ZoneType, Color> zoneToColorMapping)
+        public bool CreateMask(Bitmap reference, ZoneType currentZoneType, Dictionary<ZoneType, Color> zoneToColorMapping)
         {
-            if (!zoneToColorMapping.TryGetValue(currentZoneType, out var color))
-            {
-                return false;
-            }
-            int rgb = color.ToArgb() & 0xFFFFFF;
-            var rect = new Rectangle(0, 0, reference.Width, reference.Height);
-            var mask = new Bitmap(reference.Width, reference.Height, PixelFormat.Format32bppArgb);
-            var source = reference.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-            var target = mask.LockBits(rect, ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
-            bool found = false;
-            for (int y = 0; y < rect.Height; y++)
-            {
-                int* s = (int*)(source.Scan0 + y * source.Stride);
-                int* t = (int*)(target.Scan0 + y * target.Stride);
-                for (int x = 0; x < rect.Width; x++)
-                {
-                    bool inZone = (s[x] & 0xFFFFFF) == rgb;
-                    t[x] = inZone ? unchecked((int)0xFFFFFFFF) : unchecked((int)0xFF000000);
-                    found |= inZone;
-                }
-            }
-            reference.UnlockBits(source);
-            mask.UnlockBits(target);
-            Mask = new Brilato.Core.ImageProcessing.Image(mask, currentZoneType + "Mask");
-            return found;
+            throw new NotSupportedException("This stand-in makes no zone masks.");
         }
 
         /// <summary>
@@ -98,7 +71,10 @@ namespace JalbeNix.ReferenceValidation
         /// </summary>
         public IImage PdfReference => null;
 
-        public IImage Mask { get; private set; }
+        /// <summary>
+        /// Null: no mask is made.
+        /// </summary>
+        public IImage Mask => null;
 
         public IEnumerable<IVDPRegion> VDPRegions => Enumerable.Empty<IVDPRegion>();
 
@@ -111,7 +87,6 @@ namespace JalbeNix.ReferenceValidation
         public void Clear()
         {
             CameraReference = null;
-            Mask = null;
             PdfFiles = null;
             DieCut = null;
             BrokenPdfFiles = new string[0];
