@@ -565,22 +565,12 @@ namespace TubeScan
         }
 
         /// <summary>
-        /// A taught defect is not reported again: its pixels, grown by the teach dilation, become a
-        /// no-inspection zone.
+        /// A taught defect is not reported again: its pixels, grown by the teach dilation, are taken
+        /// out of the inspection zones (DefectTeaching).
         /// </summary>
         private void OnTeachDefectEntry(IEnumerable<(Point point, nqDefectBlobFlags Flags)> defectivePixels, int repeatIndex)
         {
-            var points = defectivePixels.Select(p => p.point).ToList();
-            if (points.Count == 0)
-            {
-                return;
-            }
-            var dilation = (Settings[SettingsType.ZoneProcessing] as ZoneProcessingSettings)?.TeachDilation ?? 0;
-            var left = points.Min(p => p.X) - dilation;
-            var top = points.Min(p => p.Y) - dilation;
-            var zone = new Rectangle(left, top, points.Max(p => p.X) + dilation - left + 1, points.Max(p => p.Y) + dilation - top + 1);
-            m_ZoneSettings.SetNoInspectionZones(m_ZoneSettings.NoInspectionZones.Concat(new[] { new nqShape(zone, nqShapeType.Rectangle) }).ToList());
-            log.Info("Defect of repeat {0} taught: {1} is not inspected.", repeatIndex, zone);
+            DefectTeaching.Teach(defectivePixels, repeatIndex);
         }
 
         /// <summary>The live average of the inspection (repeat or coarse), copied into its window on the window's thread.</summary>
