@@ -296,7 +296,6 @@ namespace TubeScan
     private IClearLabelInspectionSettings m_ClearLabelInspectionSettings = ((IClearLabelInspectionSettings)ServiceExtensions.Settings[SettingsType.ClearLabelInspectionSettings]);
 
     /// <summary> Cameras installed in the system </summary>
-    private StripeCameraSettings m_StripeCameraSettings = ((StripeCameraSettings)ServiceExtensions.Settings[SettingsType.StripeCameraSettings]);
 
     /// <summary> The hardware settings. </summary>
     private HardwareSettings m_HardwareSettings = ((HardwareSettings)ServiceExtensions.Settings[SettingsType.HardwareSetting]);

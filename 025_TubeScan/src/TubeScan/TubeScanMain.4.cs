@@ -695,8 +695,8 @@ namespace TubeScan
         /// <summary>The workflow button shows the net labels (or repeats) of the order's rolls.</summary>
         private void SetWorkflowCounterText(bool showRepeats)
         {
-            var rolls = m_OrderService.Current.RollCounters;
-            button_WorkflowLabels.Text = (showRepeats ? rolls.Sum(r => r.NettoRepeatCounter) : rolls.Sum(r => r.NettoLabelCounter)).ToString();
+            var order = m_OrderService.Current;
+            button_WorkflowLabels.Text = (showRepeats ? order.TotalNettoRepeats : order.TotalNettoLabels).ToString();
         }
 
         /// <summary>The PDF report of a roll, made by the report service (shown when it is done, if asked).</summary>

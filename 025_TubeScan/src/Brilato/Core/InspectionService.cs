@@ -17,7 +17,7 @@ namespace Brilato.Core
 	/// roll and inspection settings, and the flag that asks for reference min/max images to be
 	/// rebuilt.
 	/// </summary>
-	public class InspectionService : IInspectionServiceExclNB, IService
+	public class InspectionService : IInspectionServiceExclNB
 	{
 		public InspectionService()
 		{
