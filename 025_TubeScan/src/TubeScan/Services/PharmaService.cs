@@ -26,9 +26,7 @@ namespace TubeScan.Services
         private ICameraInfoService m_CameraInfo;
         private IInspectionService m_InspectionService;
         private PharmaState m_State = PharmaState.WaitingForDefect;
-        private bool m_DefectFound;
         private bool m_Rewinding;
-        private bool m_WaitingForReSync;
         private uint m_NotFlashedStripes;
         private bool? m_PendingReset;
 
@@ -55,7 +53,8 @@ namespace TubeScan.Services
 
         public bool Rewinding => m_Rewinding;
 
-        public bool WaitingForReSync => m_WaitingForReSync;
+        /// <summary>The repeat count waits for resync while the web is back (rewinding).</summary>
+        public bool WaitingForReSync => m_Rewinding;
 
         /// <summary>
         /// The stripes the camera took while the web was back behind its furthest line.
@@ -115,7 +114,7 @@ namespace TubeScan.Services
                 if (reset == true) m_Accepted.Clear();
                 if (reset != null)
                 {
-                    m_DefectFound = m_Rewinding = m_WaitingForReSync = false;
+                    m_Rewinding = false;
                     m_NotFlashedStripes = 0;
                 }
             }
@@ -124,14 +123,11 @@ namespace TubeScan.Services
                 SetState(PharmaState.WaitingForDefect);
                 return;
             }
-            if (!Enabled || m_WaitingForReSync || !result.Inspected) return;
+            if (!Enabled || m_Rewinding || !result.Inspected) return;
             if (m_State == PharmaState.WaitingForReinspection)
                 SetState(PharmaState.WaitingForDefect);
             if (m_State == PharmaState.WaitingForDefect && result.HasError)
-            {
-                m_DefectFound = true;
                 SetState(PharmaState.DefectFoundWaitingForStop);
-            }
         }
 
         private void OnAcquiredLine(CameraStripeInfo stripe)
@@ -141,13 +137,13 @@ namespace TubeScan.Services
             {
                 m_NotFlashedStripes++;
                 if (m_Rewinding) return;
-                m_Rewinding = m_WaitingForReSync = true;
-                SetState(m_DefectFound ? PharmaState.DefectFoundRewinding : PharmaState.NoDefectRewinding);
+                m_Rewinding = true;
+                SetState(m_State == PharmaState.DefectFoundWaitingForStop ? PharmaState.DefectFoundRewinding : PharmaState.NoDefectRewinding);
                 OnRewindStart(m_InspectionService.LastInspectedRepeat, stripe.SignalLine);
             }
             else if (m_Rewinding)
             {
-                m_Rewinding = m_WaitingForReSync = m_DefectFound = false;
+                m_Rewinding = false;
                 var repeat = m_InspectionService.LastInspectedRepeat;
                 OnRewindStop(repeat, stripe.SignalLine);
                 RollMapReset(repeat.RepeatIndex);
