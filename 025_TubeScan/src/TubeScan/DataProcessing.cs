@@ -64,7 +64,6 @@ namespace TubeScan
             if (thread == null)
                 return;
             s_Cancellation.Cancel();
-            SequentialTasks.ConcurrentTasks.Add(new BreakTask());
             if (!thread.Join(5000))
                 log.Warn("The data processing thread did not end within 5 s.");
             s_Thread = null;
@@ -114,7 +113,7 @@ namespace TubeScan
             {
                 case NormalInspectionTask normal:
                     if (normal.StripeInfo?.Counters != null && normal.StripeInfo.Counters.Length > 0)
-                        StoredLines = Math.Max(StoredLines, normal.StripeInfo.Counters[0].Stop);
+                        StoredLines = Math.Max(StoredLines, normal.StripeInfo.Stop);
                     ProcessStoredRepeats();
                     break;
                 case BreakTask _:
