@@ -35,10 +35,9 @@ namespace TubeScan.Tests
         public void LiveViewDropsQueuedDefectFreeRepeatsButShowsTheDefect()
         {
             // The painting thread counts the dropped frames in a measure: no counters here.
-            var previousMonitoring = ServiceExtensions.Services[ServiceType.SvcPerformanceMonitoring] as IService;
-            var monitoring = new NullPerformanceMonitoringService();
+            using var services = new RegisteredServices();
+            services.Create(ServiceType.SvcPerformanceMonitoring, () => new NullPerformanceMonitoringService());
             var production = tsProductionData.Instance;
-            IService storage = null;
             StrobeWindowUpdater updater = null;
             int repeatsShown = 0;
             try
@@ -47,12 +46,7 @@ namespace TubeScan.Tests
                 {
                     // The production data subscribes to the storage service's job loads.
                     if (!(ServiceExtensions.Services[ServiceType.StorageService] is TubeContracts.IO.IStorageService))
-                    {
-                        var mock = new Mock<TubeContracts.IO.IStorageService>();
-                        mock.As<IService>().Setup(m => m.ServiceType).Returns(ServiceType.StorageService);
-                        storage = (IService)mock.Object;
-                        ServiceExtensions.Register(storage);
-                    }
+                        services.Add(new Mock<TubeContracts.IO.IStorageService>(), ServiceType.StorageService);
                     tsProductionData.Instance = new tsProductionData();
                 }
                 repeatsShown = tsProductionData.Instance.NumberOfRepeatsToShowInLiveView;
@@ -92,11 +86,6 @@ namespace TubeScan.Tests
                     tsProductionData.Instance?.Dispose();
                     tsProductionData.Instance = null;
                 }
-                if (storage != null)
-                    ServiceExtensions.Services.Unregister(storage);
-                ServiceExtensions.Services.Unregister(monitoring);
-                if (previousMonitoring != null)
-                    ServiceExtensions.Register(previousMonitoring);
             }
         }
 

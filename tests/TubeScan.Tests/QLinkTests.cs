@@ -162,10 +162,10 @@ namespace TubeScan.Tests
         [Fact]
         public void ANewRollClearsTheRollMap()
         {
-            var former = ServiceExtensions.Services[ServiceType.ROLLMAP_SERVICE] as IService;
             using (var press = new Press())
+            using (var services = new RegisteredServices())
             {
-                var rollMap = new TubeRecorder.DefectFileService();
+                var rollMap = services.Create(ServiceType.ROLLMAP_SERVICE, () => new TubeRecorder.DefectFileService());
                 try
                 {
                     rollMap.Initialize();
@@ -175,9 +175,6 @@ namespace TubeScan.Tests
                 finally
                 {
                     rollMap.Close();
-                    ServiceExtensions.Services.Unregister(rollMap);
-                    if (former != null)
-                        ServiceExtensions.Register(former);
                 }
             }
         }

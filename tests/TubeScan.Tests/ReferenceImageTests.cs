@@ -19,16 +19,6 @@ namespace TubeScan.Tests
         public void ARepeatTakenAsReferenceIsHeldAndTheKnifeMeasurementNoLongerMissesIt()
         {
             const int width = 64, rows = 32;
-            var previous = new List<IService>();
-            var registered = new List<IService>();
-            void Add<T>(Mock<T> mock, ServiceType type) where T : class
-            {
-                mock.As<IService>().Setup(m => m.ServiceType).Returns(type);
-                if (ServiceExtensions.Services[type] is IService old)
-                    previous.Add(old);
-                registered.Add((IService)mock.Object);
-                ServiceExtensions.Register((IService)mock.Object);
-            }
             Mock<T> Setting<T>(SettingsType type) where T : class
             {
                 var mock = new Mock<T>();
@@ -63,52 +53,40 @@ namespace TubeScan.Tests
                 for (int y = 0; y < 256; y++)
                     for (int x = 0; x < width; x++)
                         ((uint*)ring.Row(y))[x] = (uint)(y * 1000 + x);
-                try
+                using (var services = new RegisteredServices())
+                using (new SettingsIsolation())
                 {
-                    using (new SettingsIsolation())
-                    {
-                        ServiceExtensions.Settings.Add((ISettings)Setting<IRollSettings>(SettingsType.RollSetup).Object);
-                        Add(distortion, ServiceType.Distortion);
-                        Add(messages, ServiceType.StatusHandling);
-                        Add(new Mock<ILaneService>(), ServiceType.LaneHandling);
-                        Add(new Mock<IUserIOConversionService>(), ServiceType.UserIOConversion);
-                        Add(new Mock<TubeContracts.Inspection.IInspectionService>(), ServiceType.Overview);
-                        Add(statistics, ServiceType.Statistics);
-                        foreach (var type in new[] { ServiceType.ReferenceImage, ServiceType.MeasuredLaness })
-                            if (ServiceExtensions.Services[type] is IService old)
-                                previous.Add(old);
-                        var referenceImages = new ReferenceImageService();
-                        var lanes = new MeasuredLanesService();
-                        registered.Add(referenceImages);
-                        registered.Add(lanes);
-                        lanes.Initialize();
-                        var changes = new List<(bool present, ulong repeat)>();
-                        referenceImages.ReferenceImageChanged += (present, repeat, quality) => changes.Add((present, repeat));
+                    ServiceExtensions.Settings.Add((ISettings)Setting<IRollSettings>(SettingsType.RollSetup).Object);
+                    services.Add(distortion, ServiceType.Distortion);
+                    services.Add(messages, ServiceType.StatusHandling);
+                    services.Add(new Mock<ILaneService>(), ServiceType.LaneHandling);
+                    services.Add(new Mock<IUserIOConversionService>(), ServiceType.UserIOConversion);
+                    services.Add(new Mock<TubeContracts.Inspection.IInspectionService>(), ServiceType.Overview);
+                    services.Add(statistics, ServiceType.Statistics);
+                    var referenceImages = services.Create(ServiceType.ReferenceImage, () => new ReferenceImageService());
+                    var lanes = services.Create(ServiceType.MeasuredLaness, () => new MeasuredLanesService());
+                    lanes.Initialize();
+                    var changes = new List<(bool present, ulong repeat)>();
+                    referenceImages.ReferenceImageChanged += (present, repeat, quality) => changes.Add((present, repeat));
 
-                        // the operator asks for a reference; the pipeline hands it repeat 7
-                        referenceImages.TakeNewReference = true;
-                        var snapshot = ring.CreateCircularSnapShot(100, rows);
-                        Assert.True(referenceImages.TakeNewReferenceImage(repeatSettings.Object, new sRegistration(), 0.9, 7, snapshot));
+                    // the operator asks for a reference; the pipeline hands it repeat 7
+                    referenceImages.TakeNewReference = true;
+                    var snapshot = ring.CreateCircularSnapShot(100, rows);
+                    Assert.True(referenceImages.TakeNewReferenceImage(repeatSettings.Object, new sRegistration(), 0.9, 7, snapshot));
 
-                        Assert.False(referenceImages.TakeNewReference);
-                        Assert.Equal(new[] { (true, 7UL) }, changes);
-                        Assert.Equal(5000, referenceImages.ReferenceImageInfo.ProcessedLines);
-                        Assert.Equal(rows, referenceImages.ReferenceImage.RowsInUse);
-                        Assert.Equal(100u * 1000 + 3, ((uint*)((ExclusiveNativeBuffer)referenceImages.ReferenceImage).Row(0))[3]);
-                        Assert.Equal((uint)(131 * 1000 + 63), ((uint*)((ExclusiveNativeBuffer)referenceImages.ReferenceImage).Row(rows - 1))[63]);
+                    Assert.False(referenceImages.TakeNewReference);
+                    Assert.Equal(new[] { (true, 7UL) }, changes);
+                    Assert.Equal(5000, referenceImages.ReferenceImageInfo.ProcessedLines);
+                    Assert.Equal(rows, referenceImages.ReferenceImage.RowsInUse);
+                    Assert.Equal(100u * 1000 + 3, ((uint*)((ExclusiveNativeBuffer)referenceImages.ReferenceImage).Row(0))[3]);
+                    Assert.Equal((uint)(131 * 1000 + 63), ((uint*)((ExclusiveNativeBuffer)referenceImages.ReferenceImage).Row(rows - 1))[63]);
 
-                        // the knife measurement, cancelled: only the cancel is its fault (4), not a
-                        // missing reference (2)
-                        lanes.TriggerStartRequest(true);
-                        cancel();
-                        confirm();
-                        Assert.Equal(4, lanes.Fault);
-                    }
-                }
-                finally
-                {
-                    registered.ForEach(s => s.Unregister());
-                    previous.ForEach(ServiceExtensions.Register);
+                    // the knife measurement, cancelled: only the cancel is its fault (4), not a
+                    // missing reference (2)
+                    lanes.TriggerStartRequest(true);
+                    cancel();
+                    confirm();
+                    Assert.Equal(4, lanes.Fault);
                 }
             }
         }

@@ -76,12 +76,10 @@ namespace TubeScan.Tests
             defect.Setup(d => d.GridY).Returns(grid);
             defect.Setup(d => d.SearchRadius).Returns(1);
             defect.Setup(d => d.DefectsInRadius).Returns(4);
-            foreach (var light in new[] { Setting<ILightInspectionSetting>(SettingsType.Light_Inspection) })
-            {
-                light.Setup(l => l.LightToleranceRed).Returns(0.1);
-                light.Setup(l => l.LightToleranceGreen).Returns(0.1);
-                light.Setup(l => l.LightToleranceBlue).Returns(0.1);
-            }
+            var light = Setting<ILightInspectionSetting>(SettingsType.Light_Inspection);
+            light.Setup(l => l.LightToleranceRed).Returns(0.1);
+            light.Setup(l => l.LightToleranceGreen).Returns(0.1);
+            light.Setup(l => l.LightToleranceBlue).Returns(0.1);
             var color = Setting<IColorInspectionSetting>(SettingsType.Color_Inspection);
             color.Setup(c => c.ColorToleranceRed).Returns(0.1);
             color.Setup(c => c.ColorToleranceGreen).Returns(0.1);

@@ -20,13 +20,6 @@ namespace TubeScan.Tests
     [Collection(nameof(CoreServicesTests))]
     public class ServicesTests
     {
-        private static IService Service<T>(Mock<T> mock, ServiceType type) where T : class
-        {
-            var service = mock.As<IService>();
-            service.Setup(s => s.ServiceType).Returns(type);
-            return service.Object;
-        }
-
         [Fact]
         public void QLinkConnectAnswersTheCurrentOrderAndHandsJobLaneAndCounterRequestsOn()
         {
@@ -47,10 +40,10 @@ namespace TubeScan.Tests
 
             using (var services = new RegisteredServices())
             {
-                services.Add(Service(orders, ServiceType.OrderService));
-                services.Add(Service(storage, ServiceType.Storage));
-                services.Add(Service(lanes, ServiceType.LaneService));
-                services.Add(Service(counter, ServiceType.RollCounter));
+                services.Add(orders, ServiceType.OrderService);
+                services.Add(storage, ServiceType.Storage);
+                services.Add(lanes, ServiceType.LaneService);
+                services.Add(counter, ServiceType.RollCounter);
                 var connect = new QLinkConnectService();
                 services.Add(connect);
                 connect.Initialize();
@@ -162,10 +155,10 @@ namespace TubeScan.Tests
                 new Brilato.Core.SystemSettings.IOControlSettings { RewindHandling = TubeContracts.Enums.RewindHandling.PharmaReverseEnabled }.Register();
                 var camera = new Mock<TubeContracts.Hardware.ICameraInfoService>();
                 camera.Setup(c => c.MaxSignalLine).Returns(5000);
-                registered.Add(Service(camera, ServiceType.CameraInfo));
+                registered.Add(camera, ServiceType.CameraInfo);
                 var inspection = new Mock<TubeContracts.Inspection.IInspectionService>();
                 inspection.Setup(i => i.LastInspectedRepeat).Returns(new TubeContracts.Inspection.InspectedRepeatInfo { RepeatIndex = 7 });
-                registered.Add(Service(inspection, ServiceType.Inspection));
+                registered.Add(inspection, ServiceType.Inspection);
                 var pharma = registered.Create(ServiceType.Pharma, () => new TubeScan.Services.PharmaService());
                 pharma.Initialize();
                 var resets = new List<int>();
