@@ -136,6 +136,33 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void QLinkConnectsJobLoadLoadsTheNamedJobsSettings()
+        {
+            string job = Path.Combine(Directories.PathJobs, "JOB-A");
+            Directory.CreateDirectory(job);
+            new Brilato.Core.Services.Storage(new Brilato.Core.Services.ArticleStorageEventArgs(job, "JOB-A", StoreIn.Job)).Save(new Brilato.Core.SystemSettings.RollMapSettings { FlushIntervalSeconds = 45 });
+            (string, int) loaded = default;
+            // As the hot folder asks: from another thread while the program runs.
+            var input = new InputWhileRunning(() =>
+            {
+                var connect = (IQLinkConnectService)ServiceExtensions.Services[ServiceType.QLinkConnect];
+                var answer = connect.LoadJob(new JobLoadRequest { JobName = "JOB-A" });
+                loaded = (answer.JobName, ((Brilato.Core.SystemSettings.RollMapSettings)ServiceExtensions.Settings[SettingsType.RollMap]).FlushIntervalSeconds);
+            });
+            try
+            {
+                Assert.Equal(0, RunProgram(input, "/NoSplash"));
+                Assert.Null(input.Failure);
+                Assert.Equal(("JOB-A", 45), loaded);
+            }
+            finally
+            {
+                Directory.Delete(job, true);
+                SettingsIsolation.LeaveNoSettingsService();
+            }
+        }
+
+        [Fact]
         public void MainMemoryGrowsAndRebuildsForAnotherTraversingImageCount()
         {
             var inspection = new Moq.Mock<TubeContracts.Configuration.IInspectionSettings>();

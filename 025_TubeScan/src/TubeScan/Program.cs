@@ -41,19 +41,7 @@ namespace TubeScan
             new Brilato.Core.ZoneMapService();
             // The production data, the migration of old settings files, the system and the default job
             // settings, a new roll ticket.
-            try
-            {
-                Brilato.Core.Core.ReInitFromDirectory(true);
-            }
-            catch (TypeLoadException e)
-            {
-                // No WPF here: the old SystemSettings.xml shape holds WPF-typed settings, so the
-                // migration and what follows it do not run; the settings load here instead.
-                log.Info("No WPF here, so no migration of old settings: {0}", e.Message);
-                ((IStorageService)ServiceExtensions.Services[ServiceType.Storage]).Load();
-                // The main image memory, sized from them, as ReInitFromDirectory does after its load.
-                Brilato.Core.Core.ReinitMainMemory();
-            }
+            Services.JobService.LoadCurrentJob(true);
             if (ServiceExtensions.Services[ServiceType.SettingsLogger] is SettingsLogger { Initialized: true } settingsLogger)
             {
                 settingsLogger.Start();

@@ -11,6 +11,7 @@ using TubeContracts.QLink;
 using System.Windows.Threading;
 using TubeResources;
 using static JalbeNix.ServiceRegistry.ServiceExtensions;
+using AuxiliaryFunctions;
 
 namespace Brilato.Core.Services.QLinkConnect
 {
@@ -397,7 +398,7 @@ namespace Brilato.Core.Services.QLinkConnect
             var rollSettings = Settings[SettingsType.Roll] as IRollSettings;
             // Invoke blocks until the settings are written on the UI thread. The response then
             // echoes the values the settings actually hold.
-            InvokeOnMain(
+            m_MainDispatcher.InvokeAndWait(
                 () =>
                 {
                     rollSettings.PhysicalRepeatHeight_mm = request.RepeatHeight;
@@ -415,7 +416,7 @@ namespace Brilato.Core.Services.QLinkConnect
             // The lanes are set and read back in one dispatcher call. The offset returned is the
             // left edge of the first web lane, and the widths are those the lane service reports
             // after the change.
-            InvokeOnMain(
+            m_MainDispatcher.InvokeAndWait(
                 () =>
                 {
                     laneService.SetLanes(request.LaneOffset, request.Lanes);
@@ -434,7 +435,7 @@ namespace Brilato.Core.Services.QLinkConnect
             // reset is zero.
             var oldCount = counter.RepeatCount;
             var newCount = 0;
-            InvokeOnMain(
+            m_MainDispatcher.InvokeAndWait(
                 () =>
                 {
                     // Both flags are passed as false. Their meaning is set by the subscriber of
@@ -444,30 +445,6 @@ namespace Brilato.Core.Services.QLinkConnect
                 });
             var response = new CounterResetResponse { OldRepeatCount = oldCount, NewRepeatCount = newCount, Success = newCount == 0 };
             return response;
-        }
-
-        /// <summary>
-        /// Runs the work on the main dispatcher and waits for it, as Dispatcher.Invoke(Action) (Send
-        /// priority) does: at once on the dispatcher's own thread; from another thread BeginInvoke and a
-        /// wait, as the telnet command registry hands its commands over (Mono's Dispatcher has no
-        /// Invoke(Action) and never returns from its other Invoke forms). A failure of the work is
-        /// thrown to the caller, as Invoke throws it.
-        /// </summary>
-        private void InvokeOnMain(Action work)
-        {
-            if (m_MainDispatcher.CheckAccess())
-            {
-                work();
-                return;
-            }
-            Exception failure = null;
-            using (var done = new System.Threading.ManualResetEventSlim())
-            {
-                m_MainDispatcher.BeginInvoke(DispatcherPriority.Send, new Action(() => { try { work(); } catch (Exception e) { failure = e; } finally { done.Set(); } }));
-                done.Wait();
-            }
-            if (failure != null)
-                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
         }
 
         public JobLoadResponse LoadJob(JobLoadRequest request)
