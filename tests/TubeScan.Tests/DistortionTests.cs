@@ -30,7 +30,8 @@ namespace TubeScan.Tests
                 previousWidth = scanMode.StripeWidthTotalNumberOfUsedPixels;
                 scanMode.StripeWidthTotalNumberOfUsedPixels = 1000;
 
-                lanes.SetLanes(2, 100);
+                // From the stripe's left edge: the lanes the start made (or an earlier test left) do not count.
+                lanes.SetLanes(2, 0, 100);
                 // The web 12.5 mm further out: the lanes keep their millimetres and move 40 pixels in.
                 offset.WebOffsetMM = -12.5;
 
