@@ -1,5 +1,6 @@
 namespace JalbeNix.TelnetCommandServer
 {
+  using AuxiliaryFunctions;
   using NLog;
   using System;
   using System.Collections;
@@ -80,10 +81,8 @@ namespace JalbeNix.TelnetCommandServer
             }
             else
             {
-              // BeginInvoke and a wait rather than Invoke: Mono's Dispatcher runs a cross-thread Invoke but never returns.
-              var done = new System.Threading.ManualResetEventSlim();
-              cmd.commandDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send, new Action(() => { try { commandResult = cmd.Execute(cli, split.Command, split.Arguments); } finally { done.Set(); } }));
-              done.Wait();
+              // Not Invoke: Mono's Dispatcher runs a cross-thread Invoke but never returns.
+              cmd.commandDispatcher.InvokeAndWait(() => { commandResult = cmd.Execute(cli, split.Command, split.Arguments); });
             }
 
             // A null from any command ends the session, and output from earlier matches is

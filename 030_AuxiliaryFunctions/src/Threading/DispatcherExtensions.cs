@@ -8,9 +8,8 @@ namespace AuxiliaryFunctions
         /// <summary>
         /// Runs the work on the dispatcher and waits for it, as Dispatcher.Invoke(Action) (Send
         /// priority) does: at once on the dispatcher's own thread; from another thread BeginInvoke and a
-        /// wait, as the telnet command registry hands its commands over (Mono's Dispatcher has no
-        /// Invoke(Action) and never returns from its other Invoke forms). A failure of the work is
-        /// thrown to the caller, as Invoke throws it.
+        /// wait (Mono's Dispatcher has no Invoke(Action) and never returns from its other Invoke forms).
+        /// A failure of the work is thrown to the caller, as Invoke throws it.
         /// </summary>
         public static void InvokeAndWait(this Dispatcher dispatcher, Action work)
         {
