@@ -148,7 +148,7 @@ namespace JalbeNix.TelnetCommandServer
           break;
 
         case EClientStatus.Authenticating:
-          if(password == message)
+          if(password == null || password == message)
           {
             telnetServer.clearClientScreen(c);
             telnetServer.sendMessageToClient(c, "Successfully authenticated.\r\n" + c.Prompt);

@@ -120,6 +120,31 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void LoginWithoutPasswordLogsInAfterThePasswordPrompt()
+        {
+            int port = FreePort();
+            // the program passes TelnetPassword as null when only TelnetLogin is configured
+            var server = CommandServer.Start(IPAddress.Loopback, port, true, "user");
+            try
+            {
+                using (var peer = new Peer(port))
+                {
+                    peer.ReadUntil("Login: ");
+                    peer.Send("user\r\n");
+                    peer.ReadUntil("Password: ");
+                    peer.Send("any\r\n");
+                    Assert.Equal("\x1b[2J\x1b[HSuccessfully authenticated.\r\n> ", peer.ReadUntil("> "));
+                    peer.Send("echo hello\r\n");
+                    Assert.Equal("echo hello\r\nhello\r\n> ", peer.ReadUntil("> "));
+                }
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        [Fact]
         public void CommandPortAnswersLinesAndQuitCloses()
         {
             int port = FreePort();
