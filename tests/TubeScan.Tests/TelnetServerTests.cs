@@ -235,6 +235,24 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void SettingsSetStoresTextWithoutTheSeparatingBlank()
+        {
+            var settings = new NamedSettings();
+            ServiceExtensions.Settings.Add(settings);
+            var command = new SettingsCommand();
+            try
+            {
+                Assert.Equal("result: tube", command.Execute(null, "settings", "set DifferenceMarker.Name tube"));
+                Assert.Equal("tube", settings.Name);
+            }
+            finally
+            {
+                command.Dispose();
+                ServiceExtensions.Settings.Remove(settings);
+            }
+        }
+
+        [Fact]
         public void ProgramStartsTheServerFromItsConfigFile()
         {
             int port = FreePort();
@@ -297,6 +315,13 @@ namespace TubeScan.Tests
             }
 
             public ServiceType ServiceType => ServiceType.License;
+        }
+
+        private class NamedSettings : ISettings
+        {
+            public event PropertyChangedEventHandler PropertyChanged;
+            public IEnumerable<SettingsType> Types => new[] { SettingsType.DifferenceMarker };
+            public string Name { get; set; }
         }
 
         private class MarkerSettings : ISettings

@@ -12,7 +12,7 @@ namespace JalbeNix.TelnetCommandServer.Commands
     {
         private Delegate m_PropertyChangedDelegate;
         private const string COMMAND = "settings";
-        private static readonly Regex COMMAND_REGEX = new Regex(@"^(?<subcommand>\w+)\W+(?<settingstype>\w+)\.(?<property>\w+)\W*?(?<value>.*?)$|^(?<subcommand>\w+)\W*(?<settingstype>\w*)$");
+        private static readonly Regex COMMAND_REGEX = new Regex(@"^(?<subcommand>\w+)\W+(?<settingstype>\w+)\.(?<property>\w+)\s*(?<value>.*?)$|^(?<subcommand>\w+)\W*(?<settingstype>\w*)$");
         private Dictionary<SettingsType, List<(string, ICommandClient)>> m_Subscriptions = new Dictionary<SettingsType, List<(string, ICommandClient)>>();
 
         public SettingsCommand() : base(COMMAND, COMMAND_REGEX, true)
