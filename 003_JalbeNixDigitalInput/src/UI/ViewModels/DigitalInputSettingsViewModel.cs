@@ -25,6 +25,7 @@ namespace JalbeNix.DigitalInput.UI.ViewModels
         public DigitalInputSettingsViewModel()
         {
 			PinConfigs = GetViewModelCollection();
+			ShowAdditionalSettingsColumn = PinConfigs.Any(p => p.View != null);
 			m_DigitalInputSettings.PinConfigs.CollectionChanged += OnPinConfigsCollectionChanged;
 		}
 
@@ -34,6 +35,8 @@ namespace JalbeNix.DigitalInput.UI.ViewModels
 		private void OnPinConfigsCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
 		{
 			PinConfigs = GetViewModelCollection();
+			NotifyPropertyChange("PinConfigs");
+			ShowAdditionalSettingsColumn = PinConfigs.Any(p => p.View != null);
 		}
 
 		private bool m_ShowAdditionalSettingsColumn;
