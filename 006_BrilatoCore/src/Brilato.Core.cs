@@ -281,8 +281,8 @@ namespace Brilato.Core
 
 		/// <summary>
 		/// Migrates the legacy user settings file in the given folder into the settings areas and
-		/// then deletes it. Returns false when no file exists, otherwise whether at least one
-		/// legacy value was cleared.
+		/// then deletes it once no movable legacy value remains. Returns false when no file exists,
+		/// otherwise whether at least one legacy value was cleared.
 		/// </summary>
 		public static bool RemoveObsoleteSettings(string folderName)
         {
@@ -295,9 +295,16 @@ namespace Brilato.Core
 			// null, so an absent entry is never mistaken for a stored false or zero.
 			var userSettings = nqSafeSerializationWrapper.DeserializeFromFile<nqUserSettings>(folderName, Files.DefinitionUserSettingsFileName, Files.DefinitionUserSettingsFileFormatCurrentVersion);
 			var hasChanged = userSettings.RemoveObsolete();
-			// The file is deleted whether or not anything moved. A second call therefore finds no
-			// file and returns false.
-			System.IO.File.Delete(filePath);
+			// The file is deleted only when every legacy value with a target has moved. Otherwise it
+			// keeps only the remaining values, so a later call migrates those and not the moved ones again.
+			if (typeof(nqUserSettings).GetFields().All(f => f.Name == nameof(FlashDurationIndex) || f.GetValue(userSettings) == null))
+			{
+				System.IO.File.Delete(filePath);
+			}
+			else if (hasChanged)
+			{
+				nqSafeSerializationWrapper.SerializeToFile(userSettings, filePath, Files.DefinitionUserSettingsFileFormatCurrentVersion, "settings", false);
+			}
 			return hasChanged;
         }
 
@@ -629,10 +636,13 @@ namespace Brilato.Core
 												disabledLanes.Add(i);
 											}
 										}
-										positions.Add(enabledRanges1m[enabledRanges1m.Count - 1].max);
+										if (enabledRanges1m.Count > 0)
+										{
+											positions.Add(enabledRanges1m[enabledRanges1m.Count - 1].max);
 
-										laneDividerSettings.DisabledLanes = disabledLanes.ToArray();
-										laneDividerSettings.PositionsMM = positions.ToArray();
+											laneDividerSettings.DisabledLanes = disabledLanes.ToArray();
+											laneDividerSettings.PositionsMM = positions.ToArray();
+										}
 										Lanes = null;
 										hasChanged = true;
 									}
