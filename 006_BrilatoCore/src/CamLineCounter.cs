@@ -17,7 +17,7 @@ namespace Brilato.Core
 
 		private static NLog.Logger log = LogManager.GetCurrentClassLogger();
 
-		private static NullStripe s_NullStripe;
+		private static NullStripe s_NullStripe = new NullStripe();
 
 		/// <summary>
 		/// Starts where the previous counter stopped and leaves a gap of missedTriggers *
