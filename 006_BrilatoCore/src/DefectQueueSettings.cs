@@ -525,13 +525,10 @@ namespace Brilato.Core
 
     public void Initialize()
     {
-      // A second call on an instance that is already initialized only subscribes to the rewind
-      // handling change. The first call only resolves the services and settings, so rewind
-      // handling is not watched until Initialize has run twice. Each further call adds another
-      // subscription.
+      // A call on an instance that is already initialized does nothing. The call that resolves
+      // all services and settings also subscribes once to the rewind handling change.
       if (Initialized)
       {
-        m_IOControlSettings.PropertyChanged += OnIOControlSettingsChanged;
         return;
       }
 
@@ -543,6 +540,11 @@ namespace Brilato.Core
       m_inspectionSettings = Settings[SettingsType.InspectionSettings] as IInspectionSettings;
       m_LicenseService = ServiceExtensions.Services[ServiceType.LicenseService] as ILicenseService;
       m_IOControlSettings = Settings[SettingsType.IOControlSettings] as IIOControlSettings;
+
+      if (Initialized)
+      {
+        m_IOControlSettings.PropertyChanged += OnIOControlSettingsChanged;
+      }
     }
 
     /// <summary>
