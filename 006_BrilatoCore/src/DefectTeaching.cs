@@ -21,8 +21,7 @@ namespace Brilato.Core
         #region Private Classes...
         /// <summary>
         /// Holds the two buffers for one teaching pass. Width and height come from the mask, and
-        /// the same coordinates are used to index the zone map, so both buffers are assumed to
-        /// share that size.
+        /// each point is checked against both the subsampled mask size and the zone map size.
         /// </summary>
         private class Buffers : IDisposable
         {
@@ -113,7 +112,8 @@ namespace Brilato.Core
             {
                 // This is the only bounds check before the raw pointer writes below, so every path
                 // into TeachMask and TeachZones must pass through here.
-                if (x < 0 || y < 0 || x >= this.width || y >= this.height)
+                if (x < 0 || y < 0 || x / this.xSample >= this.width || y / this.ySample >= this.height
+                    || x >= this.zonesMaster.Width || y >= this.zonesMaster.Height)
                     return;
                 // With xSample 2 and ySample 2, the point (10, 7) clears mask byte (5, 3) but
                 // paints zone pixel (10, 7).
@@ -204,7 +204,7 @@ namespace Brilato.Core
                 IntPtr rle = (IntPtr)blobsPtr + blob.VisualDataOffset; // Pixel Data
                 int left = rect.Left;
                 int top = rect.Top;
-                int width = rect.Width - 1;
+                int width = rect.Width;
                 int height = rect.Height;
                 // Each RLE block is a pair of lengths: pixels to skip, then pixels to teach.
                 int u = blob.NumberOfRleBlocks;
@@ -219,7 +219,7 @@ namespace Brilato.Core
                 int dilation = ZoneProcessingSettings.TeachDilation;
                 byte* rlePtr = (byte*)(void*)rle;
                 // A row wraps back by width columns once the position passes right. For example,
-                // left 100 and a rect width of 11 give width 10 and right 109.
+                // left 100 and a rect width of 11 give width 11 and right 110.
                 int right = left + width - 1;
                 // Decoding
                 while (u > 0)
