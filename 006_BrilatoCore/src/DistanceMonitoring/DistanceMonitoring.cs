@@ -72,12 +72,12 @@ namespace Brilato.Core.DistanceMonitoring
             // monitoring is disabled.
             zoneResults = new MeasurementResult[m_Settings.MaximumNumberOfZonesAllowed];
 
-            // When disabled the job load handler is not subscribed and the result slots stay null.
+            InitializeResults();
+
+            // When disabled the job load handler is not subscribed.
             if (!Enabled) return;
 
             JobService.JobLoadFinished += OnJobLoadFinished;
-
-            InitializeResults();
         }
 
         ~DistanceMonitoring()
