@@ -25,12 +25,14 @@ namespace Brilato.Core.DistanceMonitoring
         }
 
         private double m_previousDistanceSaveForReMeasure;
+        private long m_previousTopLineSaveForReMeasure;
 
         public override void ReMeasureFirstRun(ExclusiveNativeBuffer liveImage, int registrationX, double resolution, double repeatHeightMM)
         {
             // The previous distance is saved before the first re-measure run and restored after
             // the final run, so re-measuring does not shift the normal repeat chain.
             m_previousDistanceSaveForReMeasure = m_previousDistance;
+            m_previousTopLineSaveForReMeasure = m_previousTopLine;
             base.ReMeasureFirstRun(liveImage, registrationX, resolution, repeatHeightMM);
         }
         public override MeasurementResult ReMeasureFinalRun(ExclusiveNativeBuffer liveImage, int registrationX, double resolution, double repeatHeightMM)
@@ -39,6 +41,7 @@ namespace Brilato.Core.DistanceMonitoring
 
             // reset register value for next completed pass, to not interfer with successive measurements on the next completed pass on the first
             m_previousDistance = m_previousDistanceSaveForReMeasure;
+            m_previousTopLine = m_previousTopLineSaveForReMeasure;
 
             return result;
         }
@@ -90,15 +93,14 @@ namespace Brilato.Core.DistanceMonitoring
             else
             {
                 measurementData.SetResult(result.Failed, result.ToDisplayString(false));
-                // Clearing is overwritten at the end, which stores the failed result's measured
-                // distance instead.
+                // Cleared so the next repeat has nothing to compare with.
                 m_previousDistance = double.NaN;
                 result.CreateCsvString(measurementData.Id);
             }
 
-            // Stored even on failure, so the next repeat compares against whatever distance the
-            // failed result holds.
-            m_previousDistance = result.MeasuredDistance;
+            // Stored only on success; after a failure the cleared value is kept.
+            if (isSuccess)
+                m_previousDistance = result.MeasuredDistance;
             m_previousTopLine = liveImage.TopLine;
 
             return calculatedResult;
