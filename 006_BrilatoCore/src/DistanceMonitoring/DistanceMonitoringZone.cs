@@ -275,7 +275,7 @@ namespace Brilato.Core.DistanceMonitoring
                 result = resultOfMaster;
             }
             // Only one of the two methods is created. If the method is switched later,
-            // processingMethod can become null until the zone is rebuilt.
+            // the other method is created on demand.
             if (measurementData.ProcessingMethod == DistanceMonitoringProcessingMethod.EdgeBased)
             {
                 edgedBasedProcessing = new ProcessingMethod1DProfile(roi, isVertical, false);
@@ -336,10 +336,18 @@ namespace Brilato.Core.DistanceMonitoring
         {
             if (method == DistanceMonitoringProcessingMethod.IconBased)
             {
+                if (iconBasedProcessing == null)
+                {
+                    iconBasedProcessing = new ProcessingMethodIconBased(roi);
+                }
                 processingMethod = iconBasedProcessing;
             }
             else
             {
+                if (edgedBasedProcessing == null)
+                {
+                    edgedBasedProcessing = new ProcessingMethod1DProfile(roi, measurementData.Orientation == MeasurementOrientation.Vertical, false);
+                }
                 processingMethod = edgedBasedProcessing;
             }
         }
