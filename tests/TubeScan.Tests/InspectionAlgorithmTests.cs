@@ -164,6 +164,14 @@ namespace TubeScan.Tests
             result.SetDifferenceInMillimeter(1.3);
             Assert.Equal(MeasurementFailure.ToleranceExceeded, result.MeasurementError);
         }
+        [Fact]
+        public void ProtocolRowOfAnInchResultHoldsTheDifferenceInInch()
+        {
+            var result = new Brilato.Core.DistanceMonitoring.MeasurementResult(-10, 10, false);
+            result.SetDifferenceInMillimeter(2.54);
+            result.CreateCsvString(3);
+            Assert.EndsWith(";+0.100", result.CsvString);
+        }
         /// <summary>A BGRA print of random gray blocks of 6x6 pixels, moved by (dx, dy).</summary>
         private static ExclusiveNativeBuffer PrintBlocks(int width, int height, int dx, int dy)
         {

@@ -104,9 +104,10 @@ namespace Brilato.Core.DistanceMonitoring
 		public void CreateCsvString(int zoneId, bool isAbsolute = false)
 		{
 			string format = m_Metric ? GetFormatMetric(isAbsolute) : GetFormatInches(isAbsolute);
+			double difference = m_Metric ? DifferenceInMillimeter : DifferenceInMillimeter / 25.4;
 			// Zone id, then the two-digit error code, then the difference with the invariant
 			// culture. The decimal point stays '.', which cannot clash with the ';' separator.
-			CsvString = $"{zoneId};{((int)MeasurementError).ToString("00")};{DifferenceInMillimeter.ToString(format, CultureInfo.InvariantCulture)}";
+			CsvString = $"{zoneId};{((int)MeasurementError).ToString("00")};{difference.ToString(format, CultureInfo.InvariantCulture)}";
 		}
 
 		/// <summary>
