@@ -78,6 +78,8 @@ namespace Brilato.Core
 
         private AutoResetEvent m_QueueNotifier = new AutoResetEvent(false);
 
+        private readonly SynchronizationContext m_CreatorContext = SynchronizationContext.Current;
+
 
         /// <summary>
         /// Repeat configuration
@@ -292,7 +294,7 @@ namespace Brilato.Core
                         selectedDefectWasteMask = 0;
                         // Resetting the index makes the next wake-up without a new selection show
                         // the first reference instead.
-                        selectedDefectStorageIndex = 0; // so that we dont hit this branch until a the app sets a new index
+                        Interlocked.CompareExchange(ref selectedDefectStorageIndex, 0, savedSelectedDefectStorageIndex); // so that we dont hit this branch until a the app sets a new index
                         SelectDefectEntry(savedSelectedDefectStorageIndex, savedSelectedDefectWasteMask, savedselectedLaneIndex);
                     }
                     else if (selectedDefectStorageIndex == 0)
@@ -306,7 +308,7 @@ namespace Brilato.Core
                         var savedSelectedDefectWasteMask = selectedDefectWasteMask;
                         var savedselectedLaneIndex = selectedLaneIndex;
                         selectedDefectWasteMask = 0;
-                        selectedDefectStorageIndex = 0; // so that we dont hit this branch until a the app sets a new index
+                        Interlocked.CompareExchange(ref selectedDefectStorageIndex, 0, -1); // so that we dont hit this branch until a the app sets a new index
                         SelectDefectEntry(savedSelectedDefectEventStorageIndex, savedSelectedDefectWasteMask, savedselectedLaneIndex);
                     }
 
@@ -320,7 +322,7 @@ namespace Brilato.Core
                     string threadName = Thread.CurrentThread.Name;
                     // The error is reported on the captured context; the loop keeps running
                     // afterwards.
-                    System.Threading.SynchronizationContext.Current.Post((state) =>
+                    m_CreatorContext?.Post((state) =>
                         nqExceptionHandler.HandleExceptionWithID(threadName, ex, threadID), null);
                 }
             }
@@ -403,7 +405,7 @@ namespace Brilato.Core
             {
                 log.Error(ex, "Failed to select defect entry. Index: {0}, WasteMask: {1}, Lane: {2}", aDefectEntryIndex, wasteMask, lane);
                 string threadName = Thread.CurrentThread.Name;
-                System.Threading.SynchronizationContext.Current.Post(
+                m_CreatorContext?.Post(
                     (state) => nqExceptionHandler.HandleExceptionWithID(threadName, ex, dynamicRollMapProcessingThread.uniqueSequencyID), null);
             }
         }
@@ -427,7 +429,7 @@ namespace Brilato.Core
             {
                 log.Error(ex, "Failed to select last reference entry");
                 string threadName = Thread.CurrentThread.Name;
-                System.Threading.SynchronizationContext.Current.Post(
+                m_CreatorContext?.Post(
                     (state) => nqExceptionHandler.HandleExceptionWithID(threadName, ex, dynamicRollMapProcessingThread.uniqueSequencyID), null);
             }
         }
@@ -451,7 +453,7 @@ namespace Brilato.Core
             {
                 log.Error(ex, "Failed to select last reference entry");
                 string threadName = Thread.CurrentThread.Name;
-                System.Threading.SynchronizationContext.Current.Post(
+                m_CreatorContext?.Post(
                     (state) => nqExceptionHandler.HandleExceptionWithID(threadName, ex, dynamicRollMapProcessingThread.uniqueSequencyID), null);
             }
         }
