@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -122,8 +123,19 @@ namespace Brilato.Core
                     if (process.MainWindowHandle == IntPtr.Zero)
                         continue;
                     // MainModule can throw for processes this one may not inspect.
-                    if (process.MainModule.ModuleName != "TubeScan.exe")
+                    try
+                    {
+                        if (process.MainModule.ModuleName != "TubeScan.exe")
+                            continue;
+                    }
+                    catch (Win32Exception)
+                    {
                         continue;
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        continue;
+                    }
                     SetProp(process.MainWindowHandle, "FactoryService", (IntPtr)1);
                     return process;
                 }
