@@ -59,6 +59,25 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void ProfileOfA24BitBitmapHoldsThePixelColours()
+        {
+            using (var bitmap = new Bitmap(40, 10, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
+            using (var profile = new GrayValueProfile1DHorizontal(new Rectangle(0, 0, 40, 10)))
+            {
+                using (var g = Graphics.FromImage(bitmap))
+                    g.Clear(Color.FromArgb(200, 100, 50));
+                profile.Process(bitmap, new EdgeSettings(), GrayValueProfileEvaluationMode.Average, 50);
+                var red = (int*)profile.GetChannelPointer(GrayValueProfileChannelIndex.Red);
+                var blue = (int*)profile.GetChannelPointer(GrayValueProfileChannelIndex.Blue);
+                for (int x = 0; x < 40; x++)
+                {
+                    Assert.Equal(200, red[x]);
+                    Assert.Equal(50, blue[x]);
+                }
+            }
+        }
+
+        [Fact]
         public void BinaryClosingFillsASmallHoleInTheForeground()
         {
             // 0 is foreground, 255 background; the task copies through the C runtime (dllmap on Mono)

@@ -274,7 +274,7 @@ namespace Brilato.Core.GrayValueProfile
                 RowsInUse = height,
             };
 
-            tempBuffer = new ExclusiveNativeBufferGrRGBTuple("tempBuffer", width, height)
+            tempBuffer = new ExclusiveNativeBufferGrRGBTuple("tempBuffer", Math.Max(roi.Width, roi.Height), height)
             {
                 ColumnsInUse = width,
                 RowsInUse = height,
@@ -726,7 +726,7 @@ namespace Brilato.Core.GrayValueProfile
                 sourceBitmapData = sourceBitmap.LockBits(
                     new Rectangle(0, 0, sourceBitmap.Width, sourceBitmap.Height),
                     ImageLockMode.ReadOnly,
-                    sourceBitmap.PixelFormat);
+                    PixelFormat.Format32bppArgb);
                 sourceImagePointer = sourceBitmapData.Scan0;
             }
             else
