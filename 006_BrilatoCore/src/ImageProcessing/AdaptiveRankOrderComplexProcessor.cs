@@ -42,8 +42,8 @@ namespace Brilato.Core.ImageProcessing
                     horizGrads[index++] = grad;
                 }
             }
-            // The mean divides by the full kernel size, not by gradsSize.
-            var h_mean = sum / size;
+            // The mean divides by gradsSize, the number of gradients.
+            var h_mean = sum / gradsSize;
             var h_sigma = 0.0;
             for (int i = 0; i < gradsSize; ++i)
             {
@@ -68,7 +68,7 @@ namespace Brilato.Core.ImageProcessing
                     horizGrads[index++] = grad;
                 }
             }
-            var v_mean = sum / size;
+            var v_mean = sum / gradsSize;
             var v_sigma = 0.0;
             for (int i = 0; i < gradsSize; ++i)
             {
