@@ -106,6 +106,26 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void StoredGrayImageIsFullySimilarToItselfForAnyNumberOfLines()
+        {
+            // a uniform gray print with one bright 20x20 element at grid position (6, 3); 10 x 5 grid elements
+            const int w = 200, h = 100;
+            byte[] image = new byte[w * h];
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                    image[y * w + x] = (byte)(x >= 120 && x < 140 && y >= 60 && y < 80 ? 250 : 100);
+            var averaging = new Brilato.Core.ImageProcessing.AreaDetectAveraging();
+            averaging.Initialize(0, 0, 0, 0, new Size(20, 20), w, h, true);
+            fixed (byte* p = image)
+            {
+                averaging.Run((IntPtr)p, IntPtr.Zero, w, w, h);
+                // a centred band of 3 rows, and more lines than the grid holds
+                Assert.Equal(1.0, averaging.CheckSimilarity((IntPtr)p, w, w, 60), 6);
+                Assert.Equal(1.0, averaging.CheckSimilarity((IntPtr)p, w, w, 200), 6);
+            }
+        }
+
+        [Fact]
         public void StabilisationWindowIsTheMostTexturedPartOfTheImage()
         {
             // a flat print with a textured band from column 450 to 705

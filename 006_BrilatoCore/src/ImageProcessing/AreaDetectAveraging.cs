@@ -251,7 +251,7 @@ namespace Brilato.Core.ImageProcessing
             // centred in the grid.
             if(numberOfLinesToUse > gridSize.Height *2) 
             {
-                int lineCount = numberOfLinesToUse / gridSize.Height;
+                int lineCount = Math.Min(numberOfLinesToUse / gridSize.Height, numGridElementsY);
                 startYIndex = (numGridElementsY - lineCount) / 2 ;
                 endYIndex = startYIndex + lineCount; 
             }
@@ -281,7 +281,7 @@ namespace Brilato.Core.ImageProcessing
                     }
 
                     // skip fist line
-                    if(yIndex > 0)
+                    if(yIndex > startYIndex)
                     {
                         absSum += Math.Abs(sum - lastSum);
                         sumAbsSum += Math.Abs(SumsGray[xIndex, yIndex] - SumsGray[xIndex, yIndex - 1]);
