@@ -141,7 +141,9 @@ namespace Brilato.Core.ImageProcessing
     {
         public override byte Operate(byte numerator, byte divider)
         {
-            // Integer division, so a divider of 0 throws DivideByZeroException.
+            // Integer division. A divider of 0 saturates the result to 255.
+            if (divider == 0)
+                return 255;
             return (byte)Math.Max(0, Math.Min(255, Bias + numerator / divider));
         }
     }
