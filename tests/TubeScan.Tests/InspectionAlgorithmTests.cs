@@ -126,6 +126,27 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void FirstNonContinuousColumnIsTheFirstColumnWithoutALine()
+        {
+            // 0 is a line pixel, 255 background: columns 0 and 5 are background, the others lines
+            const int size = 10;
+            byte[] source = new byte[size * size], target = new byte[size * size];
+            for (int y = 0; y < size; y++)
+            {
+                source[y * size] = 255;
+                source[y * size + 5] = 255;
+            }
+            var detector = new Brilato.Core.ImageProcessing.BinaryContinuousLineDetector
+            {
+                Mode = Brilato.Core.ImageProcessing.BinaryContinuousLineDetector.PassageDetectionModes.Vertical
+            };
+            fixed (byte* s = source, t = target)
+                detector.Run((IntPtr)s, (IntPtr)t, size, size, size);
+            Assert.Equal(0, detector.FirstNonContinousVertical);
+            Assert.Equal(5, detector.LastNonContinousVertical);
+        }
+
+        [Fact]
         public void StabilisationWindowIsTheMostTexturedPartOfTheImage()
         {
             // a flat print with a textured band from column 450 to 705

@@ -52,7 +52,7 @@ namespace Brilato.Core.ImageProcessing
             int minRoiWidth = (int) (roi.Width * MinimumQualityPercentage);
             int minRoiHeight = (int)(roi.Height * MinimumQualityPercentage);
             // Both start at roi.Left. FirstNonContinousVertical is moved only at the first failing
-            // column (while it still equals roi.Left), by the number of good columns before it.
+            // column, by the number of good columns before it.
             FirstNonContinousVertical = LastNonContinousVertical = roi.Left;
 
             // get pointers
@@ -128,6 +128,7 @@ namespace Brilato.Core.ImageProcessing
                 {
                     lastGoodColumn = -1;
                     ptrCurrent = ptrSource;
+                    bool firstNonContinuousFound = false;
 
                     numberOfGoodConsecativePixelRows = 0;
 
@@ -162,8 +163,9 @@ namespace Brilato.Core.ImageProcessing
                             // Every failing column updates the last position, so after the loop it
                             // holds the rightmost non-continuous column.
                             LastNonContinousVertical = x;
-                            if (FirstNonContinousVertical == roi.Left)
+                            if (!firstNonContinuousFound)
                             {
+                                firstNonContinuousFound = true;
                                 FirstNonContinousVertical += numberOfGoodConsecativePixelRows;
                             }
 
