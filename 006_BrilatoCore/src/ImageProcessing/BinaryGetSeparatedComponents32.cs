@@ -127,8 +127,8 @@ namespace Brilato.Core.ImageProcessing
 				ptrLineSrc += stride;
 				ptrLineIdx += width;
 			}
-			// the target buffer is reset to background, if the task is inverted
-			if(Inverted) ImageTask.FillImageData((IntPtr)((byte*)(IntPtr)targetImagePointer + roi.Top * stride + roi.Left), 255, stride, roi.Height, roi.Width);
+			// the source buffer is reset to background, if the task is inverted
+			if(Inverted) ImageTask.FillImageData((IntPtr)((byte*)(IntPtr)sourceImagePointer + roi.Top * stride + roi.Left), 255, stride, roi.Height, roi.Width);
 			if(anyComponentFound)
 			{
 				byte* ptrLineDst2 = (byte*)(Inverted ? (IntPtr)sourceImagePointer : (IntPtr)targetImagePointer);
