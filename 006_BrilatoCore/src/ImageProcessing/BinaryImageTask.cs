@@ -224,7 +224,7 @@ namespace Brilato.Core.ImageProcessing
                         // Example with both radii 1: hits at x = 10 and x = 11 paint 9..11 and
                         // then only 12.
                         var xStart = Math.Max(lastXend + 1, x - radiusRightBottom);
-                        lastXend = x + radiusLeftTop;
+                        lastXend = Math.Min(x + radiusLeftTop, roi.Right - 1);
 
                         ptrDst = ptrLineDst + yStride + xStart;
                         for (int cX = xStart; cX <= lastXend; ++cX)
@@ -257,7 +257,7 @@ namespace Brilato.Core.ImageProcessing
                     {
                         // Same overlap skipping as the horizontal pass, applied along each column.
                         var yStart = Math.Max(lastYend + 1, y - radiusRightBottom);
-                        lastYend = y + radiusLeftTop;
+                        lastYend = Math.Min(y + radiusLeftTop, roi.Bottom - 1);
 
                         byte* ptrDst = ptrLineDst + yStart * stride + x;
                         for (int cY = yStart; cY <= lastYend; ++cY)
