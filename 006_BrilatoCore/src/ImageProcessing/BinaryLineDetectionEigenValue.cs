@@ -131,7 +131,7 @@ namespace Brilato.Core.ImageProcessing
             // Pointer to first pixel of the thread image rectangle to process.
             byte* ptrWorkingLine = executionInfo.GetStartPointer((byte*)sourceImagePointer.ToPointer(), stride);
 
-            int kernelOffset = kernelRadius * stride + kernelRadius;
+            int kernelOffset = (yStart - roi.Top) * stride + (xStart - roi.Left);
             for (int y = yStart; y < yEnd; y++)
             {
                 // Pointer to first pixel that is inside roi based on kernel [possible first pixel for kernel position].
@@ -141,8 +141,8 @@ namespace Brilato.Core.ImageProcessing
                 {
                     // sumXX and sumYYY are sums of squared coordinates. sumX2 and sumY2 are plain
                     // sums that later become means.
-                    double sumXX = 0, sumYYY = 0, sumXY = 0, numberOfForegroundPixel = 0;
-                    double sumX2 = 0, sumY2 = 0;
+                    double sumXX = kernelRadius * kernelRadius, sumYYY = kernelRadius * kernelRadius, sumXY = kernelRadius * kernelRadius, numberOfForegroundPixel = 1;
+                    double sumX2 = kernelRadius, sumY2 = kernelRadius;
 
                     // Check if center pixel is foreground pixel (starting point)
                     if (*ptrPixel != BinaryImageTask.GRAY_VALUE_BACKGROUND)
@@ -256,13 +256,13 @@ namespace Brilato.Core.ImageProcessing
             byte* ptrTargetLine = executionInfo.GetStartPointer((byte*)targetImagePointer.ToPointer(), stride);
             // Buffer entries that were never written stay at float.MaxValue, so those pixels never
             // become foreground.
-            for (int y = 0; y < height; ++y)
+            for (int y = 0; y < roi.Height; ++y)
             {
                 byte* ptrTargetPixel = ptrTargetLine;
 
-                for (int x = 0; x < width; ++x)
+                for (int x = 0; x < roi.Width; ++x)
                 {
-                    if (smallEigenvalueBuffer[y * width + x] < Threshold)
+                    if (smallEigenvalueBuffer[(roi.Top + y) * width + roi.Left + x] < Threshold)
                     {
                         *ptrTargetPixel = BinaryImageTask.GRAY_VALUE_FOREGROUND;
                     }
