@@ -105,7 +105,7 @@ namespace Brilato.Core.ImageProcessing
 
                                 // If the result matches with any of the (maximum four different) kernels (kernel and rotations), mark the foreground
                                 // pixel as removable.
-                                if (ThinningStentiford(kernel, kernelRotation & 1, kernelRotation % 1))
+                                if (ThinningStentiford(kernel, kernelRotation & 1, kernelRotation >> 1))
                                 {
                                     *ptrTarget = GRAY_VALUE_BACKGROUND;
                                 }
