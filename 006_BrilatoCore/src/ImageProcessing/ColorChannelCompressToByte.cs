@@ -41,9 +41,10 @@ namespace Brilato.Core.ImageProcessing
       if (MirrorX)
       {
         dstStepX = -1;
-        // strideDst / 4 - 1 is the last word of the first target row when strideDst is a byte
-        // count; MirrorX starts writing there and moves backwards.
-        ptrDst += strideDst / 4 - 1;
+        // strideDst counts source pixels, four to a word, so (strideDst + 3) / 4 - 1 is the last
+        // word of the first target row's compressed data; MirrorX starts writing there and moves
+        // backwards.
+        ptrDst += (strideDst + 3) / 4 - 1;
       }
 
       if (MirrorY)
