@@ -24,6 +24,8 @@ namespace Brilato.Core.ImageProcessing
       // maxPixelPerLabel.
       LabelCount = ccl.Execute(sourceImagePointer, targetImagePointer, stride, width, height, ref maxPixelPerLabel);
 
+      regions.Clear();
+
       if (!GenerateRegions)
       {
         return;
@@ -32,8 +34,7 @@ namespace Brilato.Core.ImageProcessing
       // Labels start at 1, and every label up to LabelCount gets one Region.
       for (uint i = 1; i <= LabelCount; i++)
       {
-        // Regions are appended and never cleared, so repeated runs add to the regions from earlier
-        // runs.
+        // Regions from earlier runs are cleared above, so only this run's regions are kept.
         regions.Add(new Region(targetImagePointer, maxPixelPerLabel, width, height, i, 0, int.MaxValue, true));
       }
     }
