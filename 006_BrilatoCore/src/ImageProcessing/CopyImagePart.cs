@@ -4,6 +4,7 @@ namespace Brilato.Core.ImageProcessing
 
   public class CopyImagePart : ImageTranslateTask
   {
+    private System.Drawing.Rectangle? imageRoi;
     public override unsafe void Execute(
       IntPtr sourceImagePointer,
       IntPtr targetImagePointer,
@@ -13,10 +14,11 @@ namespace Brilato.Core.ImageProcessing
       )
     {
       // With no region set, the whole image is copied; the region is stored back on the task and
-      // stays set for later runs.
-      if (this.Roi == null)
+      // is taken again from the image size on later runs.
+      if (this.Roi == null || this.Roi == this.imageRoi)
       {
         this.Roi = new System.Drawing.Rectangle(0, 0, width, height);
+        this.imageRoi = this.Roi;
       }
 
       this.CheckTargetImageSize(width, height);
