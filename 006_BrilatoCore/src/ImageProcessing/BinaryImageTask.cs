@@ -141,7 +141,7 @@ namespace Brilato.Core.ImageProcessing
             // Process in parallel by splitting image in horizontal lines.
             Parallel.For(roi.Top, roi.Bottom, y =>
             {
-                int yStride = y * stride;
+                int yStride = (y - roi.Top) * stride;
                 byte* ptrSrc = ptrLineSrc + yStride;
                 byte* ptrDst = ptrLineDst + yStride;
 
@@ -198,9 +198,9 @@ namespace Brilato.Core.ImageProcessing
             CopyImageData(sourceImagePointer, targetImagePointer, stride * height);
 
 
-            // Set pointer to first pixel of the thread image rectangle to process.
-            byte* ptrLineSrc = executionInfo.GetStartPointer((byte*)targetImagePointer.ToPointer(), stride);
-            byte* ptrLineDst = executionInfo.GetStartPointer((byte*)sourceImagePointer.ToPointer(), stride);
+            // Image start pointers; the loops below add the absolute row and column offsets.
+            byte* ptrLineSrc = (byte*)targetImagePointer.ToPointer();
+            byte* ptrLineDst = (byte*)sourceImagePointer.ToPointer();
 
             // Horizontal pass, processed in parallel by lines.
             Parallel.For(roi.Top, roi.Bottom, y =>
@@ -241,8 +241,8 @@ namespace Brilato.Core.ImageProcessing
 
             // The pointers are swapped so the vertical pass reads the result of the horizontal
             // pass.
-            ptrLineSrc = executionInfo.GetStartPointer((byte*)sourceImagePointer.ToPointer(), stride);
-            ptrLineDst = executionInfo.GetStartPointer((byte*)targetImagePointer.ToPointer(), stride);
+            ptrLineSrc = (byte*)sourceImagePointer.ToPointer();
+            ptrLineDst = (byte*)targetImagePointer.ToPointer();
 
             // Vertical pass, processed in parallel by columns.
             Parallel.For(roi.Left, roi.Right, x =>

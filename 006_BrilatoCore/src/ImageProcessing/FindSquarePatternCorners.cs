@@ -54,7 +54,7 @@ namespace Brilato.Core.ImageProcessing
 
       if (grayscale)
       {
-        int startOffetPixels = x0 + y0 * stride;
+        int startOffetPixels = (x0 - roi.Left) + (y0 - roi.Top) * stride;
         byte* ptrSrc = executionInfo.GetStartPointer((byte*)sourceImagePointer, stride) + startOffetPixels;
         byte* ptrDst = executionInfo.GetStartPointer((byte*)targetImagePointer, stride) + startOffetPixels;
         byte* ptrSrch, ptrDsth;
