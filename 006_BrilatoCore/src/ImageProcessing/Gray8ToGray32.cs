@@ -11,14 +11,14 @@ namespace Brilato.Core.ImageProcessing
       System.Drawing.Rectangle roi = executionInfo.Roi;
 
       byte* ptrLineStartSrc = executionInfo.GetStartPointer((byte*)sourceImagePointer, stride);
-      // The target is 32-bit, but its start offset is computed with the source byte stride.
-      uint* ptrLineStartDst = (uint*)executionInfo.GetStartPointer((byte*)targetImagePointer, stride);
+      // The target is 32-bit, so its start offset is computed in pixels with a row length of width.
+      uint* ptrLineStartDst = (uint*)targetImagePointer + (roi.Top * width) + roi.Left;
 
       // Rows run in parallel; each row writes only its own target pixels.
       Parallel.For(roi.Top, roi.Bottom, y =>
       {
-        byte* ptrSrc = ptrLineStartSrc + y * stride;
-        uint* ptrDst = ptrLineStartDst + y * width;
+        byte* ptrSrc = ptrLineStartSrc + (y - roi.Top) * stride;
+        uint* ptrDst = ptrLineStartDst + (y - roi.Top) * width;
         for (int x = roi.Left; x < roi.Right; x++)
         {
           *ptrDst = (uint)((*ptrSrc) | ((*ptrSrc) << 8) | ((*ptrSrc) << 16) | 0xFF000000);
