@@ -142,19 +142,22 @@ namespace Brilato.Core.ImageProcessing {
         /// correct sizes.
         /// </summary>
         static public void CopyImageData(IntPtr sourceImagePointer, IntPtr targetImagePointer, long numberOfBytesToCopy) {
-            WinApi.memcpy(targetImagePointer, sourceImagePointer, (int)numberOfBytesToCopy);
+            WinApi.memcpy(targetImagePointer, sourceImagePointer, (int)Math.Min(numberOfBytesToCopy, Int32.MaxValue));
 
-            if (numberOfBytesToCopy > Int32.MaxValue) {
-                numberOfBytesToCopy >>= 32;
-                WinApi.memcpy(targetImagePointer, sourceImagePointer, (int)numberOfBytesToCopy);
+            while (numberOfBytesToCopy > Int32.MaxValue) {
+                numberOfBytesToCopy -= Int32.MaxValue;
+                sourceImagePointer += Int32.MaxValue;
+                targetImagePointer += Int32.MaxValue;
+                WinApi.memcpy(targetImagePointer, sourceImagePointer, (int)Math.Min(numberOfBytesToCopy, Int32.MaxValue));
             }
         }
         static public void FillImageData(IntPtr targetImagePointer, int grayValue, long numberOfBytesToFill) {
-            WinApi.memset(targetImagePointer, grayValue, (int)numberOfBytesToFill);
+            WinApi.memset(targetImagePointer, grayValue, (int)Math.Min(numberOfBytesToFill, Int32.MaxValue));
 
-            if (numberOfBytesToFill > Int32.MaxValue) {
-                numberOfBytesToFill >>= 32;
-                WinApi.memset(targetImagePointer, grayValue, (int)numberOfBytesToFill);
+            while (numberOfBytesToFill > Int32.MaxValue) {
+                numberOfBytesToFill -= Int32.MaxValue;
+                targetImagePointer += Int32.MaxValue;
+                WinApi.memset(targetImagePointer, grayValue, (int)Math.Min(numberOfBytesToFill, Int32.MaxValue));
             }
         }
         /// <summary>
