@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.IO;
 using System.Drawing;
+using System.Runtime.InteropServices;
 
 namespace Brilato.Core.ImageProcessing {
     /// <summary>
@@ -12,6 +13,7 @@ namespace Brilato.Core.ImageProcessing {
 
         private int size;
         private byte[] data;
+        private GCHandle dataHandle;
         public Kernel(int size) {
             this.size = size;
             this.data = new byte[size * size];
@@ -39,8 +41,17 @@ namespace Brilato.Core.ImageProcessing {
                     return ExternalData;
                 }
                 unsafe {
-                    return new DataInfo() { StartPointer = (IntPtr)data[0], Stride = size };
+                    if (!dataHandle.IsAllocated) {
+                        dataHandle = GCHandle.Alloc(data, GCHandleType.Pinned);
+                    }
+                    return new DataInfo() { StartPointer = dataHandle.AddrOfPinnedObject(), Stride = size };
                 }
+            }
+        }
+
+        ~Kernel() {
+            if (dataHandle.IsAllocated) {
+                dataHandle.Free();
             }
         }
 
@@ -180,9 +191,11 @@ namespace Brilato.Core.ImageProcessing {
             for (int y = 0, nextY = -radius; y < size; y++, nextY++) {
                 int posY = nextY;
                 int nextPosY = nextY + centerY;
-                // Rows outside the roi are skipped and keep their previous kernel values; only
-                // columns are filled with color.
+                // Rows outside the roi are filled with color, as are columns outside it.
                 if (nextPosY < roi.Top || nextPosY >= roi.Bottom) {
+                    for (int x = 0; x < size; x++) {
+                        data[y * size + x] = color;
+                    }
                     continue;
                 }
                 for (int x = 0, nextX = -radius; x < size; x++, nextX++) {
