@@ -71,8 +71,8 @@ namespace Brilato.Core.ImageProcessing
                             search2++;
                         }
 
-                        pattern += remainingOffset;
-                        search2 += remainingOffsetP;
+                        pattern += remainingOffset + (roi.Width - colCount);
+                        search2 += remainingOffsetP + (roi.Width - colCount);
                     }
 
                     // Strictly less keeps the first position found when several share the lowest
