@@ -38,15 +38,15 @@ namespace Brilato.Core.ImageProcessing
             byte* patternRowPtr = GetSourcePointerGray(patternPointer, strideP);
 
             // Candidate rows stop a pattern height before the bottom of the search area so the
-            // pattern always fits; the last fitting row is excluded by the strict comparison.
-            for (int yP = search.Bottom - roi.Height, yPI = search.Top; yPI < yP; yPI++)
+            // pattern always fits; the last fitting row is included.
+            for (int yP = search.Bottom - roi.Height, yPI = search.Top; yPI <= yP; yPI++)
             {
                 // Only the row is set; the column is added to the row pointer for each candidate
                 // below.
                 targetStartLocation = new Point(0, yPI);
                 byte* searchRowPtr = GetTargetPointerGray(searchPointer, strideP2);
 
-                for (int xP = search.Right - roi.Width, xPI = search.Left; xPI < xP; xPI++)
+                for (int xP = search.Right - roi.Width, xPI = search.Left; xPI <= xP; xPI++)
                 {
                     byte* pattern = patternRowPtr;
                     byte* search1 = searchRowPtr + xPI;
