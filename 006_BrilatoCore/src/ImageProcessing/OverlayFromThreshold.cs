@@ -67,7 +67,7 @@ namespace Brilato.Core.ImageProcessing
             int targetWidth = TargetImageSize.Width;
 
             int startIndexSource = source.Y * rowLength + source.X;
-            int startIndexMap = pixelCenter.Y * rowLength + pixelCenter.X;
+            int startIndexMap = pixelCenter.Y * strideRgb + pixelCenter.X;
 
             bool patternEffect = false;
 
@@ -99,23 +99,23 @@ namespace Brilato.Core.ImageProcessing
                     uint* targetPixelPtr = targetRowPtr;
                     for (int x = roi.Left; x < roi.Right; x++)
                     {
+                        bool outside = patternEffect;
                         uint touchWall = 0xFF000000;
 
                         int x2 = x + pixelCenter.X;
                         if (x2 < 0 || x2 >= width)
                         {
-                            // Once a column falls outside, the flag stays set for the rest of this
-                            // row.
-                            patternEffect = true;
+                            // A column outside the image only affects the current pixel.
+                            outside = true;
                         }
 
                         byte color = *sourcePixelPtr;
                         uint pixelMapColor = *pixelMapPixelPtr;
-                        if (pixelMapColor > PixelMapColorOverlay1Opaque && pixelMapColor < PixelMapColorErased && patternEffect == false)
+                        if (pixelMapColor > PixelMapColorOverlay1Opaque && pixelMapColor < PixelMapColorErased && outside == false)
                         {
                             touchWall |= pixelMapColor;
                         }
-                        else if (patternEffect || (pixelMapColor != PixelMapColorOverlay1Opaque && (pixelMapColor == PixelMapColorErased || pixelMapColor > maxOverlayColor)))
+                        else if (outside || (pixelMapColor != PixelMapColorOverlay1Opaque && (pixelMapColor == PixelMapColorErased || pixelMapColor > maxOverlayColor)))
                         {
                             // Gray source values are repeated into R, G and B to form an opaque
                             // gray pixel.
@@ -233,12 +233,12 @@ namespace Brilato.Core.ImageProcessing
             if (arrayIndex >= 0 && arrayIndex < OverlayColors.Length)
             {
                 color = OverlayColors[arrayIndex];
-                intensity = PixelMapOverlayIntensity;
+                intensity = pixelColorMap == PixelMapColorOverlay1Opaque ? (byte)0 : PixelMapOverlayIntensity;
                 return;
             }
 
-            // The opaque marker only applies when its index is outside the colour array; it then
-            // forces intensity 0.
+            // The opaque marker forces intensity 0, also when its index is outside the colour
+            // array.
             if (pixelColorMap == PixelMapColorOverlay1Opaque)
             {
                 intensity = 0;
