@@ -40,9 +40,9 @@ namespace Brilato.Core.ImageProcessing
             (T t, ParallelLoopState loopState, int localSum) =>
             {
                 ImageTaskResult iTaskRes = t.Run(sourceImagePointer, targetImagePointer, stride, width, height);
-                // Milliseconds is only the millisecond component, so a task that runs a second or
-                // more loses whole seconds.
-                localSum += iTaskRes.ProcessingTime.Milliseconds;
+                // TotalMilliseconds covers the whole duration, so a task that runs a second or
+                // more keeps its whole seconds.
+                localSum += (int)iTaskRes.ProcessingTime.TotalMilliseconds;
                 return localSum;
             },
             localSum =>
