@@ -45,9 +45,9 @@ namespace Brilato.Core.ImageProcessing
 
             System.Drawing.Rectangle roi = Roi!.Value;
 
-            // The start pointer is built from the unclipped region origin, so the clipped left and
-            // top bounds do not move it.
-            uint* rowStart = (uint*)((int*)sourceImagePointer + roi.X + (roi.Y * rowLength));
+            // The start pointer is built from the clipped region origin, so it matches the clipped
+            // left and top bounds.
+            uint* rowStart = (uint*)((int*)sourceImagePointer + System.Math.Max(0, roi.X) + (System.Math.Max(0, roi.Y) * rowLength));
             uint* pixelPtr;
 
             IAssignOperator<uint> assignOperator = AssignOperator;
