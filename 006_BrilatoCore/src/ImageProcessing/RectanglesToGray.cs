@@ -41,7 +41,7 @@ namespace Brilato.Core.ImageProcessing
             System.Drawing.Rectangle roi = info.Roi;
 
             // One byte per pixel, with rows advanced by stride.
-            byte* rowStart = (byte*)sourceImagePointer + roi.X + (roi.Y * stride);
+            byte* rowStart = (byte*)sourceImagePointer + System.Math.Max(0, roi.X) + (System.Math.Max(0, roi.Y) * stride);
             byte* pixelPtr;
 
             IAssignOperator<byte> assignOperator = AssignOperator;
