@@ -130,6 +130,8 @@ namespace Brilato.Core.ImageProcessing
         }
       }
 
+      // A missing region defaults to the whole image for this run only, like the condition above.
+      bool setRoiInside = Roi == null;
       ExecutionInfo executionInfo = GetExecutionInfo(width, height);
       Roi = executionInfo.Roi;
       int strideSrc = stride;
@@ -174,6 +176,8 @@ namespace Brilato.Core.ImageProcessing
         // if the check method has been referenced from here then remove it immediately.
         // opening for the next run. 
         ConditionalCompress = null;
+      if (setRoiInside)
+        Roi = null;
     }
   }
 }

@@ -19,11 +19,14 @@ namespace Brilato.Core.ImageProcessing
         /// </summary>
         public override unsafe void Execute(IntPtr sourceImagePointer, IntPtr targetImagePointer, int stride, int width, int height)
         {
-            // A missing ROI defaults to the whole image, and the default is stored on the task.
-            if (Roi == null)
+            // A missing ROI defaults to the whole image for this call only.
+            bool roiDefaulted = Roi == null;
+            if (roiDefaulted)
             {
                 Roi = new Rectangle(0, 0, width, height);
             }
+            try
+            {
             CheckTargetImageSize(width, height);
             var roi = Roi.Value;
 
@@ -85,6 +88,14 @@ namespace Brilato.Core.ImageProcessing
                     }
                     source += width;
                     target += width;
+                }
+            }
+            }
+            finally
+            {
+                if (roiDefaulted)
+                {
+                    Roi = null;
                 }
             }
         }       
