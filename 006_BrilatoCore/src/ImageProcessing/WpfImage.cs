@@ -419,19 +419,25 @@ namespace Brilato.Core.ImageProcessing
         }
 
         /// <summary>
-        /// 4-byte pixels are assumed with no row padding. Each pixel receives the ARGB integer.
+        /// Each pixel receives the low bytes of the ARGB integer, up to the pixel size, row by row.
         /// </summary>
         public unsafe void FillImage(Color fillColor)
         {
             var rect = new Int32Rect(0, 0, Width, Height);
             var color = fillColor.ToArgb();
             m_writeable.Lock();
-            int* p = (int*)m_writeable.BackBuffer;
+            var pitch = m_writeable.Format.BitsPerPixel / 8;
+            var count = Math.Min(pitch, 4);
+            byte* c = (byte*)&color;
             for (int h = 0; h < Height; ++h)
             {
-                for (int w = 0; w < Width; ++w, ++p)
+                byte* p = (byte*)m_writeable.BackBuffer + h * Stride;
+                for (int w = 0; w < Width; ++w, p += pitch)
                 {
-                    *p = color;
+                    for (int b = 0; b < count; ++b)
+                    {
+                        p[b] = c[b];
+                    }
                 }
             }
             m_writeable.AddDirtyRect(rect);
