@@ -29,10 +29,13 @@ namespace Brilato.Core.InspectionConfig
 			{
 				LocaleChecker.AddDefaults(this);
 				CheckHRDefectSettingDefaultValues(this);
-				// This assumes Initialize has already run: m_ClearLabelSettings is used here
-				// without the null checks that the matrix and secondary settings get.
-				LocaleChecker.AddDefaults(m_ClearLabelSettings);
-				CheckHRDefectSettingDefaultValues(m_ClearLabelSettings);
+				// m_ClearLabelSettings is only set once Initialize has run, so it gets the same
+				// null check as the matrix and secondary settings.
+				if (m_ClearLabelSettings != null)
+				{
+					LocaleChecker.AddDefaults(m_ClearLabelSettings);
+					CheckHRDefectSettingDefaultValues(m_ClearLabelSettings);
+				}
 				if (m_MatrixSettings != null)
 				{
 					// Matrix settings that are still embedded in each recipe are moved into their
