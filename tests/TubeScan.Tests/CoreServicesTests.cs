@@ -125,5 +125,24 @@ namespace TubeScan.Tests
                 Directory.Delete(folder, true);
             }
         }
+
+        [Fact]
+        public void OldGlobalStripeOffsetsAreMigratedIntoEveryScanModeAndTheSelectedOne()
+        {
+            using var isolation = new SettingsIsolation();
+            ServiceExtensions.Settings.Add(new HardwareSettings());
+            var stripeCamera = new StripeCameraSettings { StripeOffsets = new[] { 5, 7 } };
+            ServiceExtensions.Settings.Add(stripeCamera);
+            var scanMode = new ScanModeInspectionSettings();
+            scanMode.Initialize();
+
+            // No scan mode is stored yet: each one is added and must still get both offsets.
+            scanMode.AssignAs(new ScanModeInspectionSettings(), TubeContracts.IO.StoreIn.RecipeSettings);
+
+            Assert.Null(stripeCamera.StripeOffsets);
+            foreach (var mode in new[] { "NORMAL", "REFLECTIVE", "REFLECTIVE_BRIGHTFIELD" })
+                Assert.Equal((5, 7), (scanMode[mode].GetStripeOffset(0), scanMode[mode].GetStripeOffset(1)));
+            Assert.Equal((5, 7), (scanMode.GetStripeOffset(0), scanMode.GetStripeOffset(1)));
+        }
     }
 }

@@ -288,6 +288,10 @@ namespace Brilato.Core.InspectionConfig
 
                 // "delete" obsolete global settings value  
                 m_StripeCameraSettings.StripeOffsets = null;
+
+                // Copies the stored entry for the selected key into SelectedSettingsSet so the
+                // working set reflects the migrated offsets.
+                AuxiliaryFunctions.Reflection.AssignFromOther(this[SelectedSettingsKey],SelectedSettingsSet);
             }
 
             if (m_StripeCameraSettings.LeftPaddings != null)
@@ -346,8 +350,8 @@ namespace Brilato.Core.InspectionConfig
         }
 
         /// <summary>
-        /// When the key is missing, the mode is added with default values and this offset is
-        /// dropped; for a missing mode in the loop, only calls after the first one take effect.
+        /// When the key is missing, the mode is added with default values before this offset is
+        /// set.
         /// </summary>
         private void SetStripeOffsetByKey(string key, int cameraIndex, int stripeOffset)
         {
@@ -358,6 +362,7 @@ namespace Brilato.Core.InspectionConfig
             else
             {
                 Add(key, new nqScanModeInspectionSetting());
+                this[key].SetStripeOffset(cameraIndex, stripeOffset);
             }
         }
 
