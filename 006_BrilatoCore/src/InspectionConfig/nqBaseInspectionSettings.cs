@@ -43,7 +43,7 @@ namespace Brilato.Core.InspectionConfig
 			T selectedSettings;
 			// If the selected key has no stored preset, the change stays in the working set only,
 			// but it is still announced.
-			if (TryGetValue(SelectedSettingsKey, out selectedSettings))
+			if (SelectedSettingsKey != null && TryGetValue(SelectedSettingsKey, out selectedSettings))
 			{
 				AuxiliaryFunctions.Reflection.AssignProperty(sender, selectedSettings, e.PropertyName);
 			}
