@@ -31,10 +31,10 @@ namespace Brilato.Core.InspectionConfig
 				if (value != m_ColorToleranceRed)
 				{
 					m_ColorToleranceRed = value;
-					// Red also drives Gray, and only the Red name is announced, so listeners bound
-					// to Gray get no notice.
+					// Red also drives Gray, so both names are announced and listeners bound
+					// to Gray get notice too.
 					NotifyPropertyChange("ColorToleranceRed");
-					NotifyPropertyChange("ColorToleranceRed");
+					NotifyPropertyChange("ColorToleranceGray");
 				}
 			}
 		}
