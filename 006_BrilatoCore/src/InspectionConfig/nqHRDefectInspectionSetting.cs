@@ -449,15 +449,15 @@ namespace Brilato.Core.InspectionConfig
         #endregion
 
         /// <summary>
-        /// Migrates every keyed entry into this one instance in key order, so the last key's radii
-        /// win.
+        /// Migrates every keyed entry in place, converting each entry's own legacy sizes.
         /// </summary>
         public void HandleObsoleteSettings(nqBaseInspectionSettings<nqHRDefectInspectionSetting> src)
         {
             foreach (string key in src.Keys)
             {
-                // A null entry is skipped by the overload below.
-                HandleObsoleteSettings(src[key]);
+                // A null entry is skipped.
+                nqHRDefectInspectionSetting entry = src[key];
+                entry?.HandleObsoleteSettings(entry);
             }
         }
 
