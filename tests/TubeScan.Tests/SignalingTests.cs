@@ -180,6 +180,35 @@ namespace TubeScan.Tests
             Assert.Equal(15, stopEnd, 1);
         }
 
+        /// <summary>
+        /// In reverse the defect lies before the camera: the real placement settings keep the sign of
+        /// the camera-to-defect distance and apply the two-repeat minimum to its size.
+        /// </summary>
+        [Fact]
+        public void ReverseCameraToDefectOfTheRealPlacementSettingsKeepsItsSign()
+        {
+            using var isolation = new SettingsIsolation();
+            using var services = new RegisteredServices();
+            services.Add(new Mock<IStatusMessageService>(), ServiceType.StatusMessage);
+            m_IOControl.Setup(s => s.RewindHandling).Returns(RewindHandling.Reverse);
+            Register(m_IOControl, SettingsType.IOControl);
+            Register(new Mock<IScanModeInspectionSetting>(), SettingsType.ScanModeInspection);
+            Register(new Mock<IImageAcquisitionSettings>(), SettingsType.ImageAcquisition);
+            Register(new Mock<IInspectionSettings>(), SettingsType.Inspection);
+            Register(new Mock<Brilato.Core.IWebViewingSettings>(), SettingsType.WebViewing);
+            new RollSettings { PhysicalRepeatHeight_mm = 300 }.Register();
+            new HardwareSettings().Register();
+            var placement = new PlacementSettings();
+            placement.Register();
+            placement.Initialize();
+            Assert.True(placement.Initialized);
+
+            placement.CameraToDefect = -1000;
+            Assert.Equal(-1000, placement.CameraToDefect);
+            placement.CameraToDefect = -450;   // below two repeats of 300 mm
+            Assert.Equal(-600, placement.CameraToDefect);
+        }
+
         [Fact]
         public void PharmaReverseStepsFromFirstDefectThroughSlowDownAndReverseBackToWaiting()
         {

@@ -136,7 +136,18 @@ namespace JalbeNix.Signaling.SystemSettings
         }
         // The lower limit is two physical repeats. For example, a repeat height of 300 mm lifts a
         // value of 450 to 600.
-        value = (int)AuxMath.LimitValue(value, 2 * m_RollSettings.PhysicalRepeatHeight_mm, Int32.MaxValue);
+        // In any mode other than Normal the distance may be negative, so the limit applies to its
+        // size and the sign is put back afterwards.
+        if (m_IOControlSettings.RewindHandling != RewindHandling.Normal)
+        {
+          var sign = Math.Sign(value);
+          value = (int)AuxMath.LimitValue(Math.Abs(value), 2 * m_RollSettings.PhysicalRepeatHeight_mm, Int32.MaxValue);
+          if (sign < 0) { value = -value; }
+        }
+        else
+        {
+          value = (int)AuxMath.LimitValue(value, 2 * m_RollSettings.PhysicalRepeatHeight_mm, Int32.MaxValue);
+        }
         if (!CameraToDefects.TryGetValue(Key, out var current))
         {
           current = CameraToDefects[DefaultKey];
