@@ -137,6 +137,7 @@ namespace JalbeNix.Lanes
             {
                 MaxNumberOfLanes = settings.MaxNumberOfLanes;
                 MinLaneWidthMM = settings.MinLaneWidthMM;
+                UseEnhancedLaneSettings = settings.UseEnhancedLaneSettings;
                 DisabledLanes = settings.DisabledLanes;
 
                 // Fewer than two positions cannot mark one lane, so one lane over the whole used

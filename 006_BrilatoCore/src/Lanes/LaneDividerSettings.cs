@@ -153,6 +153,7 @@ namespace Brilato.Core.Lanes
                 // already in place.
                 MaxNumberOfLanes = m.MaxNumberOfLanes;
                 MinLaneWidthMM = m.MinLaneWidthMM;
+                UseEnhancedLaneSettings = m.UseEnhancedLaneSettings;
                 DisabledLanes = m.DisabledLanes;
                 PositionsMM = m.PositionsMM;
                 // An empty property name tells listeners that every property may have changed.
