@@ -121,7 +121,7 @@ namespace Brilato.Core.Lanes
 
         public double LeftScreen => this.GetWebLanes().GetLeftScreenLaneBoundary();
 
-        public double RightScreen => this.GetWebLanes().GetRightInspectionLaneBoundary();
+        public double RightScreen => this.GetWebLanes().Max(l => l.RightScreen);
 
         /// <summary>
         /// One divider per lane edge, for example 3 lanes give 4 dividers.
