@@ -46,8 +46,8 @@ namespace Brilato.Core
             // re-announced to listeners.
             if (e.PropertyName == "IsModified")
             {
-                // Sends the local flag, not the combined value from Modified, to listeners.
-                JobModifiedChanged(m_Modified);
+                // Sends the combined value from Modified to listeners.
+                JobModifiedChanged(Modified);
             }
         }
 
