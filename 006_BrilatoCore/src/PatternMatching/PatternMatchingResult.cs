@@ -69,7 +69,8 @@ namespace Brilato.Core.PatternMatching
             text.AppendLine();
             text.AppendFormat("Best X: {0}, Best Y: {1}", BestMatchX.ToString("N3"), BestMatchY.ToString("N3"));
             text.AppendLine();
-            text.AppendFormat("Average: {0} ms, Total: {1} ms", AverageExecutionTime.TotalMilliseconds.ToString("N2"), TotalExecutionTime.TotalMilliseconds.ToString("N2"));
+            System.TimeSpan average = Iterations == 0 ? System.TimeSpan.Zero : AverageExecutionTime;
+            text.AppendFormat("Average: {0} ms, Total: {1} ms", average.TotalMilliseconds.ToString("N2"), TotalExecutionTime.TotalMilliseconds.ToString("N2"));
             return text.ToString();
         }
         #endregion
