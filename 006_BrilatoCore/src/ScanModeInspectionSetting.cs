@@ -112,6 +112,7 @@ namespace Brilato.Core
                     NotifyPropertyChange(nameof(MinimizeStripeWidth));
                     if (m_HardwareSettings != null && oldAlignedStripeWidthTotalNumberOfUsedPixels != AlignedStripeWidthTotalNumberOfUsedPixels)
                     {
+                        StripeWidthTotalNumberOfUnusedPixels = AlignedStripeWidthTotalNumberOfUsedPixels - StripeWidthTotalNumberOfUsedPixels;
                         NotifyPropertyChange(nameof(AlignedStripeWidthTotalNumberOfUsedPixels));
                     }
                 }

@@ -480,6 +480,7 @@ namespace Brilato.Core.InspectionConfig
                     // ready for full calculation.
                     if (m_HardwareSettings != null && alignedStripeWidthTotalNumberOfUsedPixels != AlignedStripeWidthTotalNumberOfUsedPixels)
                     {
+                        StripeWidthTotalNumberOfUnusedPixels = AlignedStripeWidthTotalNumberOfUsedPixels - StripeWidthTotalNumberOfUsedPixels;
                         NotifyPropertyChange(nameof(AlignedStripeWidthTotalNumberOfUsedPixels));
                     }
                 }
