@@ -19,6 +19,7 @@ namespace Brilato.Core.Services
         private readonly Thread m_EventQueueThread;
 
         private bool m_Running = true;
+        private readonly object m_Lock = new object();
 
         public AsyncEventQueueService()
         {
@@ -54,19 +55,27 @@ namespace Brilato.Core.Services
             // the queue thread itself would never return.
             using (var evt = new ManualResetEvent(false))
             {
-                m_Queue.Add(() =>
+                lock (m_Lock)
                 {
-                    try
+                    if (m_Running == false)
                     {
-                        action();
+                        return false;
                     }
-                    finally
+
+                    m_Queue.Add(() =>
                     {
-                        // Set in finally so the waiting caller is released even when the action
-                        // throws.
-                        evt.Set();
-                    }
-                });
+                        try
+                        {
+                            action();
+                        }
+                        finally
+                        {
+                            // Set in finally so the waiting caller is released even when the action
+                            // throws.
+                            evt.Set();
+                        }
+                    });
+                }
                 evt.WaitOne();
             }
 
@@ -84,7 +93,10 @@ namespace Brilato.Core.Services
             LogManager.Flush();
 
             // Cleared before the flush so no new work is accepted while the queue drains.
-            m_Running = false;
+            lock (m_Lock)
+            {
+                m_Running = false;
+            }
             // Waits until every action queued before this point has run, because cancelling first
             // would drop them.
             Flush();
