@@ -251,10 +251,16 @@ namespace Brilato.Core.Services.QLinkConnect
                         // actually on.
                         var state = new SystemStates() { Camera = SystemState.Unchanged, Inspection = SystemState.Unchanged, Production = SystemState.Off, Reference = SystemState.Unchanged, };
                         ChangeSystemState(state);
-                        var preresponse = PreNameRoll(request);
-                        state = new SystemStates() { Camera = SystemState.Unchanged, Inspection = SystemState.Unchanged, Production = SystemState.On, Reference = SystemState.Unchanged, };
-                        ChangeSystemState(state);
-                        response = preresponse;
+                        try
+                        {
+                            var preresponse = PreNameRoll(request);
+                            response = preresponse;
+                        }
+                        finally
+                        {
+                            state = new SystemStates() { Camera = SystemState.Unchanged, Inspection = SystemState.Unchanged, Production = SystemState.On, Reference = SystemState.Unchanged, };
+                            ChangeSystemState(state);
+                        }
                     }
                 }
                 else
