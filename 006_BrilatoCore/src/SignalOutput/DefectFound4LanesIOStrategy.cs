@@ -20,10 +20,10 @@ namespace Brilato.Core.SignalOutput
             GD.Vision.I2cGeneric.ResetSlowDownIO();
             GD.Vision.I2cGeneric.ResetFinalStopIO();
 
-            // The return is inverted relative to the 6-lane strategy. It reports true when
-            // ResetInspectionActiveIO returns false.
-            if (GD.Vision.I2cGeneric.ResetInspectionActiveIO(doRefresh)) return false;
-            return true;
+            // The return matches the 6-lane strategy. It reports true when
+            // ResetInspectionActiveIO returns true.
+            if (GD.Vision.I2cGeneric.ResetInspectionActiveIO(doRefresh)) return true;
+            return false;
         }
 
         public void SetIO(uint laneMask)
