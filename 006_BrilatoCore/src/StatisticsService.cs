@@ -89,6 +89,7 @@ namespace Brilato.Core
                 // Speed factor converts stripe arrivals per timer tick into speed; the constant
                 // treats the hardware timer as 10000 ticks per ms.
                 m_HardwareBasedSpeedFactor = m_ScanModeInspectionSettings.StripeCamera_EncoderStripeHeightWithOffset_mm_per_stripe * HARDWARE_FREQUENCY_TICKS_PER_MS * m_ScanModeInspectionSettings.StripeCamera_StaticStripeCorrectionFactor;
+                UpdateWarningLevels();
             }
         }
 
