@@ -94,9 +94,9 @@ namespace Brilato.Core.SystemQueues
                 }
                 i = ~i;
                 long back = Count() - 1;
-                // The neighbour at the insertion index is only checked when i is below the last
-                // index, so the last entry is never compared here.
-                if (i < back)
+                // The neighbour at the insertion index is only checked when i is a valid index,
+                // so the last entry is compared as well.
+                if (i <= back)
                 {
                     if (this[i].EqualsWithTolerance(item, epsilon))
                     {
