@@ -175,9 +175,9 @@ namespace Brilato.Core.SystemQueues
             nqSignalEntry entry = Queue[topPos];
             for (int x = 0; x < MaxQueueSize; x++)
             {
-                // Caches entries that are waste-shifted, or that are not inspection-forced, as
-                // long as they are still pending (position > 0).
-                if((entry.WasteModeShift || !entry.SignalType.HasFlag(SignalTypes.InspectionForced)) && entry.SignalPosition > 0)
+                // Caches entries that are waste-shifted, as long as they are still pending
+                // (position > 0).
+                if(entry.WasteModeShift && entry.SignalPosition > 0)
                 {
                     m_WasteModeShiftEntries.Add(entry);
                 }
@@ -235,6 +235,8 @@ namespace Brilato.Core.SystemQueues
         /// </summary>
         public override void Clear()
         {
+            lock (_mSynObj)
+            {
             if(m_IsQLinkRewinder)
             {
                 if(ServiceExtensions.Services[ServiceType.QLinkRewinder] is IQLinkRewinder qLinkRewinder && qLinkRewinder.Synced)
@@ -258,6 +260,7 @@ namespace Brilato.Core.SystemQueues
             m_Skipped.Clear();
             base.Clear();
             log.Info("Completely cleared signal from queue.");
+            }
         }
 
         private long TopSignalPosition
@@ -411,9 +414,9 @@ namespace Brilato.Core.SystemQueues
                             mTimer.ReStartInterval((uint)mDurationTimerIntervalMs);
                         }
 
-                        // In timer mode the IO is driven whenever the timer was started. This
-                        // holds regardless of enabled, because the timer is restarted just above.
-                        if ((lIsEnabled && !mUseDurationTimer) || mTimer.IsRunning)
+                        // In timer mode the IO is driven when enabled and the timer was started.
+                        // Without the timer it is driven when enabled.
+                        if (lIsEnabled && (!mUseDurationTimer || mTimer.IsRunning))
                         {
                             laneMaskSavedForSwitch = currentLaneMask;
                             lastSignalType = lEntry.SignalType;
@@ -470,9 +473,9 @@ namespace Brilato.Core.SystemQueues
                     SetEmpty();
                 }
 
-                // JALTELIO means a set and a reset in the same call cancel out and need no refresh. A
+                // Any set or reset in this call needs a refresh. A
                 // preset change always counts.
-                bool outdated = lIoImageChangedSet ^ lIoImageChangedReset || lIoImageChangedPreset;
+                bool outdated = lIoImageChangedSet || lIoImageChangedReset || lIoImageChangedPreset;
 
                 // if there is any possibility that the signal IO values changed, then we need to update the previous VALID state of 
                 // output enabled setting too; This is to prevent an unnecessary reset at the time that signal IO is completely reset
