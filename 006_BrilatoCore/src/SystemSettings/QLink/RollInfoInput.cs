@@ -19,19 +19,23 @@ namespace Brilato.Core.SystemSettings.QLink
 
         public bool Equals(IRollInfoInput other)
         {
-            // In Manual mode no two inputs are ever equal, not even an instance compared with
+            // In Manual mode no two distinct inputs are ever equal; an instance still equals
             // itself.
-            if(other == null || m_QLinkSettings.RollInfoInputMode == QLinkExpressionInputMode.Manual)
+            if(ReferenceEquals(this, other))
+            {
+                return true;
+            }
+            if(other == null || m_QLinkSettings?.RollInfoInputMode == QLinkExpressionInputMode.Manual)
             {
                 return false;
             }
             
-            if(m_QLinkSettings.RollInfoInputMode == QLinkExpressionInputMode.Barcode)
+            if(m_QLinkSettings?.RollInfoInputMode == QLinkExpressionInputMode.Barcode)
             {
                 return Barcode == other.Barcode;
             }
 
-            if(m_QLinkSettings.RollInfoInputMode == QLinkExpressionInputMode.Online)
+            if(m_QLinkSettings?.RollInfoInputMode == QLinkExpressionInputMode.Online)
             { 
                 // Online mode compares all three ids with ordinal string equality.
                 return this.OrderID == other.OrderID && this.ArticleID == other.ArticleID && this.RollID == other.RollID;
@@ -60,7 +64,7 @@ namespace Brilato.Core.SystemSettings.QLink
             int hash = 13;
 
             // Uses the null-conditional operator because the settings lookup can yield null when
-            // the registry holds no IQLinkSettings, whereas Equals dereferences it directly.
+            // the registry holds no IQLinkSettings.
             if(m_QLinkSettings?.RollInfoInputMode == QLinkExpressionInputMode.Barcode)
             {
                 return (hash * 7) + Barcode.GetHashCode();
@@ -73,7 +77,7 @@ namespace Brilato.Core.SystemSettings.QLink
             }
 
             // In Manual mode the hash is reference-based, matching Equals never reporting two
-            // inputs as equal.
+            // distinct inputs as equal.
             return base.GetHashCode();
         }
 
