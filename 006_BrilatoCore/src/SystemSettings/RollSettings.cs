@@ -69,9 +69,9 @@ namespace Brilato.Core.SystemSettings
                     NotifyPropertyChange(nameof(MaxCameraRepeatHeight_lines));
                 }
 
-                if (!Initialized)
+                if (Initialized)
                 {
-                    // This runs on every set before Initialize, even when the maximum is
+                    // This runs on every set after Initialize, even when the maximum is
                     // unchanged. It re-clamps the current height into 2.0 to max without raising a
                     // change notification.
                     m_PhysicalRepeatHeight_mm = AuxMath.LimitValue(m_PhysicalRepeatHeight_mm, 2.0, m_MaxPhysicalRepeatHeight_mm);
