@@ -361,14 +361,14 @@ namespace Brilato.Core.TextInspection
           // This is an absolute end row, not a height, and is used as the loop bound below.
           int gridHeight = gridPosY + Math.Min( m_settings.GridSize.Height, TextZone.Bottom - gridPosY );
 
-          // Blanks the top edge of a cell only where its X offset differs from the cell to its
-          // left, or on the first column. Cells with the same shift show no seam there.
-          if( gridIdxX == 0 || m_gridInfo[gridIdxY][gridIdxX - 1].regBoxOffset.X != m_gridInfo[gridIdxY][gridIdxX].regBoxOffset.X )
+          // Blanks the top edge of a cell only where its offset differs from the cell above it,
+          // or on the first row. Cells with the same shift show no seam there.
+          if( gridIdxY == 0 || m_gridInfo[gridIdxY - 1][gridIdxX].regBoxOffset != m_gridInfo[gridIdxY][gridIdxX].regBoxOffset )
           {
             ImagingCore.Memory.memset( (byte*)pImageData.ToPointer() + gridPosY * imageScanlinePitch + gridPosX * bytesPerPixel, pixelValue, gridWidth );
           }
 
-          if( gridIdxY == 0 || m_gridInfo[gridIdxY - 1][gridIdxX].regBoxOffset.Y != m_gridInfo[gridIdxY][gridIdxX].regBoxOffset.Y )
+          if( gridIdxX == 0 || m_gridInfo[gridIdxY][gridIdxX - 1].regBoxOffset != m_gridInfo[gridIdxY][gridIdxX].regBoxOffset )
           {
             if( bytesPerPixel == 1 )
             {
@@ -534,7 +534,7 @@ namespace Brilato.Core.TextInspection
                   // decrement after the loop removes that self-vote. For example, 3 agreeing
                   // neighbours plus the cell itself give 4 increments, leaving voteCount = 3.
                   if(
-                      ( m_gridInfo[gridYIdx][gridXIdx].RegBoxAssignStatus.X == RegOffsetFirstTryAssigned ) &&
+                      ( m_gridInfo[idxY][idxX].RegBoxAssignStatus.X == RegOffsetFirstTryAssigned ) &&
                       ( Math.Abs( m_gridInfo[gridYIdx][gridXIdx].regBoxOffset.X - m_gridInfo[idxY][idxX].regBoxOffset.X ) <= maxDiffOffset ) &&
                       ( Math.Abs( m_gridInfo[gridYIdx][gridXIdx].regBoxOffset.Y - m_gridInfo[idxY][idxX].regBoxOffset.Y ) <= maxDiffOffset )
                   )
