@@ -135,6 +135,13 @@ namespace Emgu.CV
                 Buffer.MemoryCopy(Row(y), dst.Row(y), bytes, bytes);
         }
 
+        public Mat Clone()
+        {
+            Mat copy = new Mat();
+            CopyTo(copy);
+            return copy;
+        }
+
         private void ReleaseMemory()
         {
             if (m_owned != IntPtr.Zero)

@@ -178,8 +178,9 @@ namespace Brilato.Core.TextInspection
             // Colour zones are converted from BGRA to gray because the corner detector below runs
             // on a single channel.
             if (srcImage.IsGray)
-                srcMat = new Mat(zoneRoi.Height, zoneRoi.Width, DepthType.Cv8U, 1,
-                    zoneData.Scan0, zoneData.Stride);
+                using (Mat grayMat = new Mat(zoneRoi.Height, zoneRoi.Width, DepthType.Cv8U, 1,
+                    zoneData.Scan0, zoneData.Stride))
+                    srcMat = grayMat.Clone();
             else
                 using (Mat colorMat = new Mat(zoneRoi.Height, zoneRoi.Width, DepthType.Cv8U, 4,
                     zoneData.Scan0, zoneData.Stride))
@@ -187,8 +188,8 @@ namespace Brilato.Core.TextInspection
                     srcMat = new Mat(zoneRoi.Height, zoneRoi.Width, DepthType.Cv8U, 1);
                     CvInvoke.CvtColor(colorMat, srcMat, ColorConversion.Bgra2Gray, 0);
                 }
-            // The gray Mat wraps the zone bits when the image is gray, yet the zone is unlocked
-            // here before detection reads it.
+            // The gray Mat owns a copy of the zone bits, so the zone can be unlocked here
+            // before detection reads it.
             zoneImg.Unlock(zoneData);
 
             // Shi-Tomasi detector
@@ -278,8 +279,9 @@ namespace Brilato.Core.TextInspection
             Mat srcMat = null;
             BitmapData zoneData = zoneImg.Lock();
             if (srcImage.IsGray)
-                srcMat = new Mat(zoneRoi.Height, zoneRoi.Width, DepthType.Cv8U, 1, 
-                    zoneData.Scan0, zoneData.Stride);
+                using (Mat grayMat = new Mat(zoneRoi.Height, zoneRoi.Width, DepthType.Cv8U, 1, 
+                    zoneData.Scan0, zoneData.Stride))
+                    srcMat = grayMat.Clone();
             else
                 using (Mat colorMat = new Mat(zoneRoi.Height, zoneRoi.Width, DepthType.Cv8U, 4,
                     zoneData.Scan0, zoneData.Stride))
