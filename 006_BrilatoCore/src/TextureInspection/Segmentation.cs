@@ -47,6 +47,8 @@ namespace Brilato.Core.TextureInspection
 
 		private bool m_referenceImageIsGray;
 
+		private bool m_ownsReferenceImage;
+
 		/// <summary>
 		/// The number of grid cells, horizontal and vertical, independently.
 		/// </summary>
@@ -197,6 +199,7 @@ namespace Brilato.Core.TextureInspection
 			m_InspectionSettings = ZoneProcessingControl<ITextureInspectionSettings, TextureInspectionZone>.InspectionSettings;
 
 			ReferenceImage = srcImg ?? new Image(srcBuffer, processed: false);
+			m_ownsReferenceImage = srcImg == null;
 			m_referenceImageIsGray = ReferenceImage.IsGray;
 
 			TextureZone = textureRoi;
@@ -568,13 +571,13 @@ namespace Brilato.Core.TextureInspection
 					var gHeight = j + Math.Min(((IZoneInspectionSettingsGeneration0)Settings).GridSize.Height, TextureZone.Bottom - j);
 
 					// Top line
-					if (c == 0 || m_gridInfo[a][c - 1].RegBoxOffset.X != gridInfo.RegBoxOffset.X)
+					if (a == 0 || m_gridInfo[a - 1][c].RegBoxOffset.X != gridInfo.RegBoxOffset.X || m_gridInfo[a - 1][c].RegBoxOffset.Y != gridInfo.RegBoxOffset.Y)
 					{
 						ImagingCore.Memory.memset((void*)((byte*)src.ToPointer() + j * srcImageStride + b * bytesPerPixel), pixelValue, gWidth);
 					}
 
 					// Left line
-					if (a == 0 || m_gridInfo[a - 1][c].RegBoxOffset.Y != gridInfo.RegBoxOffset.Y)
+					if (c == 0 || m_gridInfo[a][c - 1].RegBoxOffset.X != gridInfo.RegBoxOffset.X || m_gridInfo[a][c - 1].RegBoxOffset.Y != gridInfo.RegBoxOffset.Y)
 					{
 						if (bytesPerPixel == 1)
 						{
@@ -1425,9 +1428,9 @@ namespace Brilato.Core.TextureInspection
 				throw new ArgumentNullException(nameof(liveImage));
 			}
 
-			// Only the Mat is disposed here. The previous DefectImage is replaced without being
-			// disposed.
+			// The previous Mat and DefectImage are disposed together before being replaced.
 			DefectImage_mat?.Dispose();
+			DefectImage?.Dispose();
 
 			DefectImage = new Image(liveImage.Width, liveImage.Height, true, "DefectImage", false, true);
 			var imageBitmapData = DefectImage.Lock();
@@ -1501,7 +1504,10 @@ namespace Brilato.Core.TextureInspection
 				GrayTextureZone?.Dispose();
 				GrayTextureZone = null;
 
-				ReferenceImage?.Dispose();
+				if (m_ownsReferenceImage)
+				{
+					ReferenceImage?.Dispose();
+				}
 				ReferenceImage = null;
 
 				TextureZoneImage?.Dispose();
