@@ -319,6 +319,7 @@ namespace TubeScan.Tests
             var memory = Brilato.Core.tsMemory.Instance;
             var production = Brilato.Core.tsProductionData.Instance;
             var writeDebugImage = Brilato.Core.ImageProcessing.ImageTask.WriteDebugImageAction;
+            var grayOnly = Brilato.Core.InspectionConfig.nqColorInspectionSettings.IsGrayScaleOnly;
             var planes = new List<IDisposable>();
             ExclusiveNativeBuffer Plane(byte value, int bpp = 4)
             {
@@ -372,10 +373,27 @@ namespace TubeScan.Tests
                         for (int x = 0; x < size; x++)
                             Assert.Equal(x == 8 && y == 7 ? 0xFF : 0, result.Row(y)[x]);
                     Assert.Equal(1, inspectionResults[0, 0]);
+
+                    // gray only, both directions: the reference mark at (5, 11) that the live print lacks
+                    // is found live-to-ref, the live spot at (8, 7) ref-to-live; both must stay flagged
+                    Brilato.Core.InspectionConfig.nqColorInspectionSettings.IsGrayScaleOnly = true;
+                    var reference = Tuple(120);
+                    reference.mGray.Row(11)[5] = 200 ^ 0x80;
+                    live.mGray.Row(7)[8] = 200 ^ 0x80;
+                    var both = Plane(0, 1);
+                    using (var filter = new TubeSpeedAlgorithms.nqBlobFilter { BlobFilterEnabled = true })
+                        new TubeAlgorithms.nqFineInspection().ProfiledDefectDetectGrRGBSigned(null, zones.Lanes, zones.Images,
+                            reference, Tuple(100), Tuple(150), live, Tuple(100), Tuple(150), true, true, true, zones,
+                            Plane(0xFF, 1), null, Plane(0, 1), 1, 0, 1, 0, filter, Plane(0, 1), both, ref inspectionResults,
+                            Plane(0, 1), Plane(0, 1), Plane(0, 1), false);
+                    for (int y = 0; y < size; y++)
+                        for (int x = 0; x < size; x++)
+                            Assert.Equal((x == 8 && y == 7) || (x == 5 && y == 11) ? 0xFF : 0, both.Row(y)[x]);
                 }
             }
             finally
             {
+                Brilato.Core.InspectionConfig.nqColorInspectionSettings.IsGrayScaleOnly = grayOnly;
                 Brilato.Core.tsProductionData.Instance?.Dispose();
                 Brilato.Core.tsProductionData.Instance = production;
                 Brilato.Core.ImageProcessing.ImageTask.WriteDebugImageAction = writeDebugImage;

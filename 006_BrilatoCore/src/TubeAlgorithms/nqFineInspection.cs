@@ -705,7 +705,7 @@ namespace TubeAlgorithms
 		{
 			if (Brilato.Core.InspectionConfig.nqColorInspectionSettings.IsGrayScaleOnly)
 			{
-				TubeSpeedAlgorithms.nqAlgorithms.fastLowerOrEqualAndGreaterOrEqualSignedByte(aAvg.mGray, aMin.mGray, aMax.mGray, aResult);
+				TubeSpeedAlgorithms.nqAlgorithms.fastLowerOrEqualAndGreaterOrEqualSignedByteOr(aAvg.mGray, aMin.mGray, aMax.mGray, aResult);
 				return;
 			}
 			TubeSpeedAlgorithms.nqAlgorithms.fastLowerOrEqualAndGreaterOrEqualSignedByteOr(aAvg.G, aMin.G, aMax.G, aResult); // computational saving
