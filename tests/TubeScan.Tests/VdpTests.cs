@@ -143,6 +143,27 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void ResultFilesAreWrittenWhenTheDatabaseHasColumnsNamedLikeResultFields()
+        {
+            // the customer's file carries its own ID column, as the result rows do
+            string file = Path.Combine(dir, "codes.csv");
+            File.WriteAllText(file, "Code;ID\nA1;7\nB2;8\n");
+            WithDatabaseService(file, (service, storage, messages) =>
+            {
+                var database = service.GetDatabase("codes");
+                Assert.Equal(VDPAddResult.Success, database.AddResult(Read("A1"), null));
+
+                var roll = new RollTicket(dir) { RollID = "R-2", RollUniqueID = "SN1_R-2" };
+                var saved = new Mock<IStorage>();
+                saved.Setup(s => s.Info).Returns(new RollStorageEventArgs(roll));
+                storage.Raise(s => s.RollSave += null, saved.Object);
+
+                Assert.Contains("A1", File.ReadAllText(Path.Combine(dir, "R-2_codes_GoodResults_VDP.csv")));
+                Assert.Contains("B2", File.ReadAllText(Path.Combine(dir, "R-2_codes_Missing_VDP.csv")));
+            });
+        }
+
+        [Fact]
         public void DatabaseThatCannotBeLoadedIsReportedAndLeftOut()
         {
             string file = Path.Combine(dir, "missing.csv");

@@ -389,16 +389,16 @@ namespace Brilato.Core.VDPValidation
           // row.
           var result = GetInput(db, input);
 
-          result.Add("ID", sub.ID);
-          result.Add("TypeName", sub.TypeName);
-          result.Add("IsEmpty", sub.IsEmpty);
-          result.Add("Repeat", sub.Repeat);
-          result.Add("RollTicket", sub.RollTicket.RollID);
-          result.Add("IsDefect", sub.IsDefect);
-          result.Add("GradingResult", sub.GradingResult);
-          result.Add("Data", sub.Data);
-          result.Add("DefectDescription", sub.DefectDescription);
-          result.Add("DatabaseResult", sub.DatabaseResult);
+          result["ID"] = sub.ID;
+          result["TypeName"] = sub.TypeName;
+          result["IsEmpty"] = sub.IsEmpty;
+          result["Repeat"] = sub.Repeat;
+          result["RollTicket"] = sub.RollTicket.RollID;
+          result["IsDefect"] = sub.IsDefect;
+          result["GradingResult"] = sub.GradingResult;
+          result["Data"] = sub.Data;
+          result["DefectDescription"] = sub.DefectDescription;
+          result["DatabaseResult"] = sub.DatabaseResult;
 
           yield return result;
         }
