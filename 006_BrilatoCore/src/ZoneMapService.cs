@@ -130,8 +130,9 @@ namespace Brilato.Core
             
             if (m_ZonePixelMap.Height != maxRepeatHeight)
             {
-                // The old buffer is replaced without being disposed here, and its contents are
+                // The old buffer is disposed and replaced here, and its contents are
                 // lost; the map has to be reloaded or redrawn.
+                m_ZonePixelMap.Dispose();
                 m_ZonePixelMap = new ExclusiveNativeBuffer("m_ZonePixelMap_RepeatHeightChanged", 
                     m_ScanModeInspectionSettings.AlignedStripeWidthTotalNumberOfUsedPixels, maxRepeatHeight, 4, false, false, true);
             }
@@ -149,6 +150,7 @@ namespace Brilato.Core
             
             if (m_ZonePixelMap.Width != width)
             {
+                m_ZonePixelMap.Dispose();
                 m_ZonePixelMap = new ExclusiveNativeBuffer("m_ZonePixelMap_WidthChanged", width, m_RollSettings.MaxCameraRepeatHeight_lines, 4, false, false, true);
             }
         }
