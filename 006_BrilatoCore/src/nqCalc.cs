@@ -354,7 +354,7 @@ namespace Brilato.Core
                     // the edge pixels stay unshifted.
                     if (x - lut[y, x] < 0)
                         lut[y, x] = 0;
-                    if (x + lut[y, x] > aWidth - 1)
+                    if (x - lut[y, x] > aWidth - 1)
                         lut[y, x] = 0;
 
                 }
@@ -819,7 +819,7 @@ namespace Brilato.Core
         }
     }
 
-    [AttributeUsage(AttributeTargets.Enum)]
+    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Enum)]
     public sealed class nqWrappedEnumAttribute : Attribute
     {
         // this attribute can be wrapped around string properties to let them behave
@@ -828,8 +828,8 @@ namespace Brilato.Core
         public nqWrappedEnumAttribute(Type enumType)
         {
             // The constructor refuses a null or non-enum type, so EnumType is always an enum when
-            // read. AttributeUsage limits placement to enum declarations, while the editor reads
-            // the attribute from a string property's descriptor.
+            // read. AttributeUsage allows placement on properties, and the editor reads the
+            // attribute from a string property's descriptor.
             if (enumType == null || !enumType.IsEnum)
                 throw new ArgumentException("enumType must of a type of enum", "enumType");
             EnumType = enumType;
