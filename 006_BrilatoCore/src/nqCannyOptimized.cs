@@ -270,6 +270,9 @@
         //detect edges and fill mEdgeMapRGB
         DetectCannyEdges(aInputBuffer, offset);
 
+        tempBuf2.ColumnsInUse = aInputBuffer.ColumnsInUse;
+        tempBuf2.RowsInUse = aInputBuffer.RowsInUse;
+
         // tempBuf1 receives the cleaned edge mask and tempBuf2 is scratch. After the AND,
         // aEdgeImageByte keeps only pixels set in both.
         FillImageMap(tempBuf1, tempBuf2);
@@ -389,7 +392,8 @@
 
         //Apply differention to obtain the magnitude (gradient)
         int[,] Kx = new int[,] { { 1, 0, -1 }, { 1, 0, -1 }, { 1, 0, -1 } };
-        // Only the sizes of Kx and Ky are used, and they fix a one-pixel border. gradientX below
+        // Only the sizes of Kx and Ky are used, and they add a one-pixel border inside the
+        // unfiltered Gaussian border. gradientX below
         // is a difference along j and gradientY along i. The suppression sectors compare
         // neighbours to match.
         int[,] Ky = new int[,] { { 1, 1, 1 }, { 0, 0, 0 }, { -1, -1, -1 } };
@@ -397,9 +401,9 @@
         int Fw = Math.Max(Kx.GetLength(0), Ky.GetLength(0));
         int Fh = Math.Max(Kx.GetLength(1), Ky.GetLength(1));
 
-        Parallel.For(Fw / 2, mUsedWidth - Fw / 2, (i) =>
+        Parallel.For(Fw / 2 + mKernelSize / 2, mUsedWidth - Fw / 2 - mKernelSize / 2, (i) =>
         {
-          for (int j = Fh / 2; j < mUsedHeight - Fh / 2; j++)
+          for (int j = Fh / 2 + mKernelSize / 2; j < mUsedHeight - Fh / 2 - mKernelSize / 2; j++)
           {
             float gradientX = mFilteredImage[i - 1, j - 1] + mFilteredImage[i, j - 1] + mFilteredImage[i + 1, j - 1] -
                               mFilteredImage[i - 1, j + 1] - mFilteredImage[i, j + 1] - mFilteredImage[i + 1, j + 1];
@@ -519,8 +523,8 @@
       }
 
       /// <summary>
-      /// Follows only the first weak neighbour found, in this fixed order, marking it before
-      /// recursing so no pixel is entered twice. Weak points exist only inside the border, so the
+      /// Follows only the first weak neighbour found, in this fixed order. Each pixel is marked
+      /// visited on entry so no pixel is entered twice. Weak points exist only inside the border, so the
       /// neighbour reads stay in the array.
       /// </summary>
       private void Travers(byte[,] mEdgeMap, int X, int Y)
@@ -529,58 +533,59 @@
         {
           return;
         }
+        mVisitedMap[X, Y] = 255;
         if (mEdgePoints[X + 1, Y] == 2)
         {
-          mEdgeMap[X + 1, Y] = mVisitedMap[X + 1, Y] = 255;
+          mEdgeMap[X + 1, Y] = 255;
           Travers(mEdgeMap, X + 1, Y);
           return;
         }
 
         if (mEdgePoints[X + 1, Y - 1] == 2)
         {
-          mEdgeMap[X + 1, Y - 1] = mVisitedMap[X + 1, Y - 1] = 255;
+          mEdgeMap[X + 1, Y - 1] = 255;
           Travers(mEdgeMap, X + 1, Y - 1);
           return;
         }
 
         if (mEdgePoints[X, Y - 1] == 2)
         {
-          mEdgeMap[X, Y - 1] = mVisitedMap[X, Y - 1] = 255;
+          mEdgeMap[X, Y - 1] = 255;
           Travers(mEdgeMap, X, Y - 1);
           return;
         }
 
         if (mEdgePoints[X - 1, Y - 1] == 2)
         {
-          mEdgeMap[X - 1, Y - 1] = mVisitedMap[X - 1, Y - 1] = 255;
+          mEdgeMap[X - 1, Y - 1] = 255;
           Travers(mEdgeMap, X - 1, Y - 1);
           return;
         }
 
         if (mEdgePoints[X - 1, Y] == 2)
         {
-          mEdgeMap[X - 1, Y] = mVisitedMap[X - 1, Y] = 255;
+          mEdgeMap[X - 1, Y] = 255;
           Travers(mEdgeMap, X - 1, Y);
           return;
         }
 
         if (mEdgePoints[X - 1, Y + 1] == 2)
         {
-          mEdgeMap[X - 1, Y + 1] = mVisitedMap[X - 1, Y + 1] = 255;
+          mEdgeMap[X - 1, Y + 1] = 255;
           Travers(mEdgeMap, X - 1, Y + 1);
           return;
         }
 
         if (mEdgePoints[X, Y + 1] == 2)
         {
-          mEdgeMap[X, Y + 1] = mVisitedMap[X, Y + 1] = 255;
+          mEdgeMap[X, Y + 1] = 255;
           Travers(mEdgeMap, X, Y + 1);
           return;
         }
 
         if (mEdgePoints[X + 1, Y + 1] == 2)
         {
-          mEdgeMap[X + 1, Y + 1] = mVisitedMap[X + 1, Y + 1] = 255;
+          mEdgeMap[X + 1, Y + 1] = 255;
           Travers(mEdgeMap, X + 1, Y + 1);
         }
       }
