@@ -18,6 +18,7 @@ namespace Brilato.Core
 		public readonly Size Size;
 		public readonly Int32Rect Int32Rect;
 
+		private readonly Bitmap bitmap; // kept alive so the locked pixel data stays valid
 		private readonly BitmapData bmpData;
 		public readonly int DataSize;
 		public IntPtr DataPtr
@@ -47,7 +48,8 @@ namespace Brilato.Core
 				// Rounded up so fractional extents fit, e.g. 7.2 by 15.6 becomes 8 by 16.
 				Size = new Size((int)Math.Ceiling(SizeF.Width), (int)Math.Ceiling(SizeF.Height));
 
-				using (Bitmap bmp = new Bitmap(Size.Width, Size.Height, g0))
+				Bitmap bmp = new Bitmap(Size.Width, Size.Height, g0);
+				bitmap = bmp;
 				{
           g0.Clear(Color.White);
           g0.FillRectangle(Brushes.Green, new Rectangle(0, 0, Size.Width, Size.Height));
