@@ -149,23 +149,25 @@ namespace TubeScan.Tests
         [Fact]
         public void StabilisationWindowIsTheMostTexturedPartOfTheImage()
         {
-            // a flat print with a textured band from column 450 to 705
+            // a flat print with a textured band from column 450 to 705: grey, and a yellow pattern
+            // on a grey print where only the blue channel varies
             const int w = 800, h = 400;
-            using (var image = new ExclusiveNativeBuffer("camera", w, h) { ColumnsInUse = w, RowsInUse = h })
-            {
-                for (int y = 0; y < h; y++)
-                    for (int x = 0; x < w; x++)
-                    {
-                        uint v = x >= 450 && x < 706 ? (uint)(((x * 73856093) ^ (y * 19349663)) >> 4 & 0xFF) : 128u;
-                        ((uint*)image.Row(y))[x] = 0xFF000000u | v * 0x010101u;
-                    }
-                var t = nqEdgeDetect.nqEdgeMathTemplate.Instance;
-                t.SetParams(w, h, 256, 10, 10, 10, 10, 0.25, 0.75);
-                nqEdgeDetect.EdgeMath.MakeLogFromGrayscale2SSE2_DiffOfLogOfShrink_double(image, t.MorphBuffers, t.ChannelBuffers, t.TempBuffer, 256,
-                    10, 10, 10, 10, out double duration, t.Ysums, t.Xsums, nqEdgeDetect.nqEdgeMathTemplate.Lookup, t.Weight_x, t.Weight_y,
-                    out int x0, out int y0);
-                Assert.InRange(x0, 440, 460);
-            }
+            foreach (Func<uint, uint> colour in new Func<uint, uint>[] { v => v * 0x010101u, v => 0x787800u | v })
+                using (var image = new ExclusiveNativeBuffer("camera", w, h) { ColumnsInUse = w, RowsInUse = h })
+                {
+                    for (int y = 0; y < h; y++)
+                        for (int x = 0; x < w; x++)
+                        {
+                            uint v = x >= 450 && x < 706 ? (uint)(((x * 73856093) ^ (y * 19349663)) >> 4 & 0xFF) : 128u;
+                            ((uint*)image.Row(y))[x] = 0xFF000000u | colour(v);
+                        }
+                    var t = nqEdgeDetect.nqEdgeMathTemplate.Instance;
+                    t.SetParams(w, h, 256, 10, 10, 10, 10, 0.25, 0.75);
+                    nqEdgeDetect.EdgeMath.MakeLogFromGrayscale2SSE2_DiffOfLogOfShrink_double(image, t.MorphBuffers, t.ChannelBuffers, t.TempBuffer, 256,
+                        10, 10, 10, 10, out double duration, t.Ysums, t.Xsums, nqEdgeDetect.nqEdgeMathTemplate.Lookup, t.Weight_x, t.Weight_y,
+                        out int x0, out int y0);
+                    Assert.InRange(x0, 440, 460);
+                }
         }
 
         [Fact]

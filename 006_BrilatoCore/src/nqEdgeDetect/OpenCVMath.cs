@@ -109,7 +109,7 @@ namespace nqEdgeDetect
 
             nqAlgorithms.fastShrinkNof8(aChannelBufers.R, aMorphBufferrs.R, aTempBuffer, 1, 2);
             nqAlgorithms.fastShrinkNof8(aChannelBufers.G, aMorphBufferrs.G, aTempBuffer, 1, 2);
-            nqAlgorithms.fastShrinkNof8(aChannelBufers.R, aMorphBufferrs.G, aTempBuffer, 1, 2);
+            nqAlgorithms.fastShrinkNof8(aChannelBufers.B, aMorphBufferrs.B, aTempBuffer, 1, 2);
 
             int new_pad_left = pad_left;
             int new_pad_right = pad_right;
@@ -252,16 +252,16 @@ namespace nqEdgeDetect
         static int FindMaxWindow_double(double[] sums, int window, int length, int pad_left, int pad_right)
         {
             int real_length = length - pad_left - pad_right;
-            double[] s_sums = new double[real_length - window];
+            double[] s_sums = new double[real_length - window + 1];
             double max_value = 0;
 
             //init the algo
             for (int ai = 0; ai < window; ai++)
                 s_sums[0] += sums[ai];
 
-            for (int l = window + 1; l < real_length; l++)
+            for (int l = window + 1; l <= real_length; l++)
             {
-                s_sums[l - window] = s_sums[l - window - 1] - sums[l - window] + sums[l];
+                s_sums[l - window] = s_sums[l - window - 1] - sums[l - window - 1] + sums[l - 1];
             }
 
             max_value = double.MinValue;
@@ -315,16 +315,16 @@ namespace nqEdgeDetect
         static int FindMaxWindowReverse_double(double[] sums, int window, int length, int pad_left, int pad_right)
         {
             int real_length = length - pad_left - pad_right;
-            double[] s_sums = new double[real_length - window];
+            double[] s_sums = new double[real_length - window + 1];
             double max_value = 0;
 
             //init the algo
             for (int ai = 0; ai < window; ai++)
                 s_sums[0] += sums[real_length - ai - 1];
 
-            for (int l = window + 1; l < real_length; l++)
+            for (int l = window + 1; l <= real_length; l++)
             {
-                s_sums[l - window] = s_sums[l - window - 1] - sums[real_length - 1 - (l - window)] + sums[real_length - 1 - l];
+                s_sums[l - window] = s_sums[l - window - 1] - sums[real_length - (l - window)] + sums[real_length - l];
             }
 
             max_value = double.MinValue;
