@@ -577,7 +577,7 @@ namespace nqEdgeDetect
 
 			nqAlgorithms.fastShrinkNof8(channelBuffers.R, morphBuffers.R, channelBuffer3, logCropShrink, logCrop);
 			nqAlgorithms.fastShrinkNof8(channelBuffers.G, morphBuffers.G, channelBuffer3, logCropShrink, logCrop);
-			nqAlgorithms.fastShrinkNof8(channelBuffers.R, morphBuffers.G, channelBuffer3, logCropShrink, logCrop);
+			nqAlgorithms.fastShrinkNof8(channelBuffers.B, morphBuffers.B, channelBuffer3, logCropShrink, logCrop);
 			ExclusiveNativeBufferRGBTuple.CreateInt32GrayscaleFromChannelsSignedByte(outputNativeBuffer, morphBuffers.R.ColumnsInUse, morphBuffers.R.RowsInUse, 0, morphBuffers.R, morphBuffers.G, morphBuffers.B);
 
 			outputNativeBuffer.Lock();
@@ -715,7 +715,7 @@ namespace nqEdgeDetect
 
 			nqAlgorithms.fastShrinkNof8(aChannelBufers.R, aMorphBufferrs.R, aTempBuffer, logCropShrink, logCrop);
 			nqAlgorithms.fastShrinkNof8(aChannelBufers.G, aMorphBufferrs.G, aTempBuffer, logCropShrink, logCrop);
-			nqAlgorithms.fastShrinkNof8(aChannelBufers.R, aMorphBufferrs.G, aTempBuffer, logCropShrink, logCrop);
+			nqAlgorithms.fastShrinkNof8(aChannelBufers.B, aMorphBufferrs.B, aTempBuffer, logCropShrink, logCrop);
 			// aTempBuffer is used as scratch by the shrink step and then reused as the gray
 			// output, so its earlier contents are overwritten.
 			var outputNativeBuffer = aTempBuffer;
@@ -861,7 +861,7 @@ namespace nqEdgeDetect
 
 			nqAlgorithms.fastShrinkNof8(aChannelBufers.R, aMorphBufferrs.R, aTempBuffer, logCropShrink, logCrop);
 			nqAlgorithms.fastShrinkNof8(aChannelBufers.G, aMorphBufferrs.G, aTempBuffer, logCropShrink, logCrop);
-			nqAlgorithms.fastShrinkNof8(aChannelBufers.R, aMorphBufferrs.G, aTempBuffer, logCropShrink, logCrop);
+			nqAlgorithms.fastShrinkNof8(aChannelBufers.B, aMorphBufferrs.B, aTempBuffer, logCropShrink, logCrop);
 			var outputNativeBuffer = aTempBuffer;
 			ExclusiveNativeBufferRGBTuple.CreateInt32GrayscaleFromChannelsSignedByte(outputNativeBuffer, aMorphBufferrs.R.ColumnsInUse, aMorphBufferrs.R.RowsInUse, 0, aMorphBufferrs.R, aMorphBufferrs.G, aMorphBufferrs.B);
 
@@ -1387,7 +1387,7 @@ namespace nqEdgeDetect
 			for (int x = 0; x < window; ++x)
 				localSums[0] += sums[x];
 			for (int x = window + 1; x < calcLength; ++x)
-				localSums[x - window] = localSums[x - window - 1] - sums[x - window] + sums[x];
+				localSums[x - window] = localSums[x - window - 1] - sums[x - window - 1] + sums[x - 1];
 
 			int localMaximum = 0;
 			int localMaximumIndex = 0;
@@ -1415,7 +1415,7 @@ namespace nqEdgeDetect
 			for (int x = 0; x < window; ++x)
 				localSums[0] += sums[x];
 			for (int x = window + 1; x < calcLength; ++x)
-				localSums[x - window] = localSums[x - window - 1] - sums[x - window] + sums[x];
+				localSums[x - window] = localSums[x - window - 1] - sums[x - window - 1] + sums[x - 1];
 
 			double localMaximum = double.MinValue;
 			int localMaximumIndex = 0;
@@ -1442,7 +1442,7 @@ namespace nqEdgeDetect
 			for (int x = 0; x < window; ++x)
 				localSums[0] += sums[calcLength - (x) - 1];
 			for (int x = window + 1; x < calcLength; ++x)
-				localSums[x - window] = localSums[x - window - 1] - sums[calcLength - 1 - (x - window)] + sums[calcLength - 1 - x];
+				localSums[x - window] = localSums[x - window - 1] - sums[calcLength - 1 - (x - window - 1)] + sums[calcLength - 1 - (x - 1)];
 
 			int localMaximum = 0;
 			int localMaximumIndex = 0;
@@ -1468,7 +1468,7 @@ namespace nqEdgeDetect
 			for (int x = 0; x < window; ++x)
 				localSums[0] += sums[calcLength - (x) - 1];
 			for (int x = window + 1; x < calcLength; ++x)
-				localSums[x - window] = localSums[x - window - 1] - sums[calcLength - 1 - (x - window)] + sums[calcLength - 1 - x];
+				localSums[x - window] = localSums[x - window - 1] - sums[calcLength - 1 - (x - window - 1)] + sums[calcLength - 1 - (x - 1)];
 
 			double localMaximum = double.MinValue;
 			int localMaximumIndex = 0;
