@@ -70,9 +70,9 @@ namespace Brilato.Core
                     nRet++;
                     pixel = aSrc.GetPixel(x + aMaskOffX, y + aMaskOffY);
                     A = pixel.A;
-                    R = (byte)(pixel.R * r);
-                    G = (byte)(pixel.G * g);
-                    B = (byte)(pixel.B * b);
+                    R = (byte)System.Math.Min(255.0, pixel.R * r);
+                    G = (byte)System.Math.Min(255.0, pixel.G * g);
+                    B = (byte)System.Math.Min(255.0, pixel.B * b);
                     aSrc.SetPixel(x + aMaskOffX, y + aMaskOffY, Color.FromArgb(A, R, G, B));
                 }
             }
