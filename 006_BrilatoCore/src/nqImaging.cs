@@ -167,7 +167,7 @@ namespace Brilato.Core
 			for (var i = 0; i < aInputDatas.Length; i++)
 			{
 				var StripeFixedWidth = m_StripeCameraSettings.StripeCameraSensorWidthPX;
-				l_FilteringSettings.Run(aInputDatas[i], IntPtr.Zero, StripeFixedWidth, StripeFixedWidth, 400);
+				l_FilteringSettings.Run(aInputDatas[i], IntPtr.Zero, StripeFixedWidth, StripeFixedWidth, m_ScanModeInspectionSettings.CameraStripeHeight_lines);
 			}
 
 			CopyStripes(aOutBuffer, aTopLines, aInputDatas, stripeWidths);
