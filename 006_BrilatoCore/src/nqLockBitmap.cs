@@ -17,6 +17,7 @@ namespace Brilato.Core
 		private ExclusiveNativeBuffer bufferSource = null;
 		BitmapData bitmapData = null;
 		private byte[] m_Pixels;
+		private int m_Stride;
 		private static Logger log = LogManager.GetCurrentClassLogger();
 		public int Depth
 		{
@@ -81,14 +82,13 @@ namespace Brilato.Core
 					Iptr = bufferSource.MemoryPtr;
 				}
 
-				// Copy size assumes rows are tightly packed at Width * bytes per pixel, with no
-				// row padding counted; for example a 10-pixel-wide 24 bpp image gives a 30-byte
-				// row.
+				// Copy size uses the source's row stride, padding included.
 				int pixels = Width * Height;
 				int bitsNeeded = Depth / 8;
+				m_Stride = bitmapSource != null ? bitmapData.Stride : bufferSource.Stride;
 
 				// Create byte array to copy pixel values
-				m_Pixels = new byte[pixels*bitsNeeded];
+				m_Pixels = new byte[m_Stride * Height];
 				Marshal.Copy(Iptr, m_Pixels, 0, m_Pixels.Length);
 			}
 			catch (Exception ex)
@@ -127,7 +127,7 @@ namespace Brilato.Core
 			int cCount = (Depth / 8);
 
 			// Get start index of the specified pixel
-			int i = ((y * Width) + x) * cCount;
+			int i = (y * m_Stride) + x * cCount;
 
 			// Only the end of the array is checked; a negative or out-of-row x can still land on
 			// another pixel or throw from the array.
@@ -165,7 +165,7 @@ namespace Brilato.Core
 			int cCount = Depth / 8;
 
 			// Get start index of the specified pixel
-			int i = ((y * Width) + x) * cCount;
+			int i = (y * m_Stride) + x * cCount;
 
             if (Depth == 32) // For 32 bpp set Red, Green, Blue and Alpha
 			{

@@ -73,5 +73,26 @@ namespace TubeScan.Tests
             Assert.Equal(6, master.RowsInUse);
             Assert.Equal(new[] { 11, 22, 11, 22, 11, 22 }, Enumerable.Range(0, 6).Select(y => master.Int32[3, y]).ToArray());
         }
+
+        [Fact]
+        public void MaskedColourFilterReachesEveryRowOfA24BitBitmap()
+        {
+            // 3 pixels of 24 bits: 9 bytes a row, padded to a 12-byte stride
+            using (var source = new System.Drawing.Bitmap(3, 2, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
+            using (var mask = new System.Drawing.Bitmap(3, 2, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
+            {
+                for (int y = 0; y < 2; y++)
+                    for (int x = 0; x < 3; x++)
+                    {
+                        source.SetPixel(x, y, System.Drawing.Color.FromArgb(200, 100, 50));
+                        mask.SetPixel(x, y, System.Drawing.Color.White);
+                    }
+
+                Assert.Equal(6, nqFastBitmapFilter.MaskedRGBMultColorFilter(source, mask, 0, 0, 0.0, 1.0, 1.0));
+                for (int y = 0; y < 2; y++)
+                    for (int x = 0; x < 3; x++)
+                        Assert.Equal(System.Drawing.Color.FromArgb(0, 100, 50).ToArgb(), source.GetPixel(x, y).ToArgb());
+            }
+        }
     }
 }
