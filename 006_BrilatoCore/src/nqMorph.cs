@@ -1431,30 +1431,35 @@ namespace Brilato.Core
             int RealRowIndex = (int)aInBuffer.CircularRowsMask;
             long TopLine = aInBuffer.TopLine;
             uint* rowPixel;
+            uint* upRow;
+            uint* downRow;
             uint* InPixels = (uint*)InMem.ToPointer();
             uint* OutPixels = (uint*)OutMem.ToPointer();
             int i;
             int j;
             for (i = 1; i < RowsInUse - 1; i++)
             {
-                // Only the centre row is wrapped through the mask. The rows above and below are
-                // reached by ±InStride from the row pointer, which assumes they sit next to it in
-                // memory.
+                // The centre row and the rows above and below are each wrapped through the mask,
+                // so neighbours stay correct when the region crosses the end of the buffer.
                 rowPixel = (uint*)InPixels + (InStride * ((i + TopLine) & RealRowIndex) + aRegX);
+                uint* rowAbove = (uint*)InPixels + (InStride * ((i - 1 + TopLine) & RealRowIndex) + aRegX);
+                uint* rowBelow = (uint*)InPixels + (InStride * ((i + 1 + TopLine) & RealRowIndex) + aRegX);
                 for (j = 1; j < ColumnsInUse - 1; j++)
                 {
                     /* Assigning relevant pointers for current block		 */
                     uint* row0Pixel = rowPixel + j;
+                    uint* rowUpPixel = rowAbove + j;
+                    uint* rowDownPixel = rowBelow + j;
                     /* Central pixel */
                     uint center9 = *row0Pixel;
-                    uint block00 = *(row0Pixel - InStride - 1);
-                    uint block01 = *(row0Pixel - InStride);
-                    uint block02 = *(row0Pixel - InStride + 1);
+                    uint block00 = *(rowUpPixel - 1);
+                    uint block01 = *(rowUpPixel);
+                    uint block02 = *(rowUpPixel + 1);
                     uint block10 = *(row0Pixel - 1);
                     uint block12 = *(row0Pixel + 1);
-                    uint block20 = *(row0Pixel + InStride - 1);
-                    uint block21 = *(row0Pixel + InStride);
-                    uint block22 = *(row0Pixel + InStride + 1);
+                    uint block20 = *(rowDownPixel - 1);
+                    uint block21 = *(rowDownPixel);
+                    uint block22 = *(rowDownPixel + 1);
                     /* Calculating average */
                     uint outValue = SeparatedAverage9u(center9, block00, block01, block02,
                           block10, block12, block20, block22, block21);
@@ -1463,15 +1468,16 @@ namespace Brilato.Core
             }
             /* upper line */
             rowPixel = (uint*)InPixels + (InStride * ((TopLine) & RealRowIndex) + aRegX);
+            downRow = (uint*)InPixels + (InStride * ((1 + TopLine) & RealRowIndex) + aRegX);
             for (j = 1; j < ColumnsInUse - 1; j++)
             {
                 uint* row0Pixel = rowPixel + j;
                 uint center9 = *row0Pixel;
                 uint block00 = *(row0Pixel - 1);
                 uint block02 = *(row0Pixel + 1);
-                uint block10 = *(row0Pixel + InStride - 1);
-                uint block11 = *(row0Pixel + InStride);
-                uint block12 = *(row0Pixel + InStride + 1);
+                uint block10 = *(downRow + j - 1);
+                uint block11 = *(downRow + j);
+                uint block12 = *(downRow + j + 1);
                 /* Calculating average */
                 uint outValue = SeparatedAverage6u(center9, block00, block02,
                        block10, block12, block11);
@@ -1479,13 +1485,14 @@ namespace Brilato.Core
             }
             /* Bottom line */
             rowPixel = (uint*)InPixels + (InStride * ((RowsInUse - 1 + TopLine) & RealRowIndex) + aRegX);
+            upRow = (uint*)InPixels + (InStride * ((RowsInUse - 2 + TopLine) & RealRowIndex) + aRegX);
             for (j = 1; j < ColumnsInUse - 1; j++)
             {
                 uint* row0Pixel = rowPixel + j;
                 uint center9 = *row0Pixel;
-                uint block00 = *(row0Pixel - InStride - 1);
-                uint block01 = *(row0Pixel - InStride);
-                uint block02 = *(row0Pixel - InStride + 1);
+                uint block00 = *(upRow + j - 1);
+                uint block01 = *(upRow + j);
+                uint block02 = *(upRow + j + 1);
                 uint block10 = *(row0Pixel - 1);
                 uint block11 = *(row0Pixel + 1);
                 /* Calculating average */
@@ -1500,13 +1507,15 @@ namespace Brilato.Core
                 // Each row pointer is recomputed through the mask because consecutive logical rows
                 // may wrap to the start of the circular buffer.
                 rowPixel = (uint*)InPixels + (InStride * ((i + TopLine) & RealRowIndex) + aRegX);
+                upRow = (uint*)InPixels + (InStride * ((i - 1 + TopLine) & RealRowIndex) + aRegX);
+                downRow = (uint*)InPixels + (InStride * ((i + 1 + TopLine) & RealRowIndex) + aRegX);
                 uint* row0Pixel = rowPixel;
                 uint center9 = *row0Pixel;
-                uint block00 = *(row0Pixel - InStride);
-                uint block01 = *(row0Pixel - InStride + 1);
+                uint block00 = *(upRow);
+                uint block01 = *(upRow + 1);
                 uint block10 = *(row0Pixel + 1);
-                uint block20 = *(row0Pixel + InStride);
-                uint block21 = *(row0Pixel + InStride + 1);
+                uint block20 = *(downRow);
+                uint block21 = *(downRow + 1);
                 /* Calculating average */
                 uint outValue = SeparatedAverage6u(center9, block00, block01,
                       block10, block20, block21);
@@ -1516,13 +1525,15 @@ namespace Brilato.Core
             for (i = 1; i < RowsInUse - 1; i++)
             {
                 rowPixel = (uint*)InPixels + (InStride * ((i + TopLine) & RealRowIndex) + aRegX);
+                upRow = (uint*)InPixels + (InStride * ((i - 1 + TopLine) & RealRowIndex) + aRegX);
+                downRow = (uint*)InPixels + (InStride * ((i + 1 + TopLine) & RealRowIndex) + aRegX);
                 uint* row0Pixel = rowPixel + (ColumnsInUse - 1);
                 uint center9 = *row0Pixel;
-                uint block00 = *(row0Pixel - InStride - 1);
-                uint block01 = *(row0Pixel - InStride);
+                uint block00 = *(upRow + ColumnsInUse - 2);
+                uint block01 = *(upRow + ColumnsInUse - 1);
                 uint block10 = *(row0Pixel - 1);
-                uint block20 = *(row0Pixel + InStride - 1);
-                uint block21 = *(row0Pixel + InStride);
+                uint block20 = *(downRow + ColumnsInUse - 2);
+                uint block21 = *(downRow + ColumnsInUse - 1);
                 /* Calculating average */
                 uint outValue = SeparatedAverage6u(center9, block00, block01,
                       block10, block20, block21);
@@ -1530,25 +1541,25 @@ namespace Brilato.Core
             }
             /* Upper left corner pixel */
             {
-                // The upper corners use the wrapped top row. The row below is reached at
-                // +InStride.
+                // The upper corners use the wrapped top row and the wrapped row below it.
                 rowPixel = (uint*)InPixels + (InStride * ((TopLine) & RealRowIndex) + aRegX);
+                downRow = (uint*)InPixels + (InStride * ((1 + TopLine) & RealRowIndex) + aRegX);
                 uint center9 = *rowPixel;
                 uint block01 = *(rowPixel + 1);
-                uint block10 = *(rowPixel + InStride);
-                uint block11 = *(rowPixel + InStride + 1);
+                uint block10 = *(downRow);
+                uint block11 = *(downRow + 1);
                 /* Calculating average */
                 uint outValue = SeparatedAverage4u(center9, block01, block10, block11);
                 OutPixels[0] = outValue;
             }
             /* Lower left corner pixel */
             {
-                // The lower corners use the wrapped last row. The row above is reached at
-                // -InStride.
+                // The lower corners use the wrapped last row and the wrapped row above it.
                 rowPixel = (uint*)InPixels + (InStride * ((RowsInUse - 1 + TopLine) & RealRowIndex) + aRegX);
+                upRow = (uint*)InPixels + (InStride * ((RowsInUse - 2 + TopLine) & RealRowIndex) + aRegX);
                 uint center9 = *rowPixel;
-                uint block00 = *(rowPixel - InStride);
-                uint block01 = *(rowPixel - InStride + 1);
+                uint block00 = *(upRow);
+                uint block01 = *(upRow + 1);
                 uint block10 = *(rowPixel + 1);
                 /* Calculating average */
                 uint outValue = SeparatedAverage4u(center9, block00, block01, block10);
@@ -1562,8 +1573,8 @@ namespace Brilato.Core
                 uint* row0Pixel = rowPixel + ColumnsInUse - 1;
                 uint center9 = *row0Pixel;
                 uint block00 = *(row0Pixel - 1);
-                uint block10 = *(row0Pixel + InStride - 1);
-                uint block11 = *(row0Pixel + InStride);
+                uint block10 = *(downRow + ColumnsInUse - 2);
+                uint block11 = *(downRow + ColumnsInUse - 1);
                 /* Calculating average */
                 uint outValue = SeparatedAverage4u(center9, block00, block10, block11);
                 OutPixels[ColumnsInUse - 1] = outValue;
@@ -1572,8 +1583,8 @@ namespace Brilato.Core
                 rowPixel = (uint*)InPixels + (InStride * ((RowsInUse - 1 + TopLine) & RealRowIndex) + aRegX);
                 uint* row0Pixel = rowPixel + ColumnsInUse - 1;
                 uint center9 = *row0Pixel;
-                uint block00 = *(row0Pixel - InStride - 1);
-                uint block01 = *(row0Pixel - InStride);
+                uint block00 = *(upRow + ColumnsInUse - 2);
+                uint block01 = *(upRow + ColumnsInUse - 1);
                 uint block10 = *(row0Pixel - 1);
                 /* Calculating average */
                 uint outValue = SeparatedAverage4u(center9, block00, block01, block10);
