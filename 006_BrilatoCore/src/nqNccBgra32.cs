@@ -223,7 +223,7 @@ namespace Brilato.Core
         
                         // Template
         
-                        offsetLive = (ulong)(aLive.Width * (yTemplOffset + y) + (xTemplOffset + x));
+                        offsetLive = (ulong)(aTempl.Width * (yTemplOffset + y) + (xTemplOffset + x));
         
                         greenblue = tbluepix[offsetLive];
                         blue = (greenblue >> 0) & 0xff;
