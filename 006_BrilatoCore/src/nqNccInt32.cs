@@ -94,9 +94,8 @@ namespace Brilato.Core
 
                         int val = pix[offsetLive];
 
-                        // val * val is computed in int arithmetic before being widened to long, so
-                        // values whose magnitude exceeds 46340 wrap around.
-                        sum += val * val;
+                        // val is widened to long before squaring, so large magnitudes do not wrap around.
+                        sum += (long) val * val;
                     }
                 }
             }
@@ -294,8 +293,9 @@ namespace Brilato.Core
         {
             long count = xWindow * yWindow;
 
-            // The live sums are fixed at 1 here, and only the correlation sum is measured.
-            long SumI = 1, SumSqI = 1;
+            // The live sums and the correlation sum are measured here.
+            long SumI = I16Sum(aLive, xOffset, yOffset, xWindow, yWindow);
+            long SumSqI = I16SumSq(aLive, xOffset, yOffset, xWindow, yWindow);
 
             long SumIT = TubeSpeedBaseAlgorithms.nqBaseAlgorithms.fastCalculateSumCorrI16(
                 aLive, xOffset, yOffset, aTempl, xTemplOffset, yTemplOffset, xWindow, yWindow);
