@@ -289,7 +289,7 @@ namespace Brilato.Core
             var result = new List<nqShape>();
             result.Add(Copy());
             // With no reference image or no lane width, no repetition is possible.
-            if (riri.IsEmpty || Double.IsNaN(width))
+            if (riri.IsEmpty || Double.IsNaN(width) || width == 0)
             {
                 return result;
             }
