@@ -39,6 +39,7 @@ namespace Brilato.Core
         private Native.ExclusiveNativeBuffer externalBufferToUse;
         private static Logger log = LogManager.GetCurrentClassLogger();
         private AutoResetEvent _queueNotifier = new AutoResetEvent(false);
+        private readonly SynchronizationContext creatorContext = SynchronizationContext.Current;
         private long currentSnapshotLine;
         private int currentRapportNumber;
         private string jobName;
@@ -248,11 +249,11 @@ namespace Brilato.Core
             catch (Exception ex)
             {
                 // Any error ends the thread. Here it is logged, and then handed to the global
-                // handler through the synchronization context captured on this thread.
+                // handler through the synchronization context captured when the object was created.
                 log.Error(ex, "Snapshot recording thread body error");
 
                 var threadName = System.Threading.Thread.CurrentThread.Name;
-                System.Threading.SynchronizationContext.Current.Post(state => nqExceptionHandler.HandleExceptionWithID(threadName, ex, threadID), null);
+                (creatorContext ?? new System.Threading.SynchronizationContext()).Post(state => nqExceptionHandler.HandleExceptionWithID(threadName, ex, threadID), null);
                 return;
             }
         }
