@@ -161,7 +161,7 @@ namespace Brilato.Core
 
             // Records the lag after the check above, so it takes in the lines added by this
             // stripe.
-            m_lineLagCounter.AddMeasure(LineLag);
+            m_lineLagCounter?.AddMeasure(LineLag);
 
             // Timestamps are queued only after the line counters are updated. Each queue keeps its
             // own window: 16 entries for the long averages and 4 for the short hardware average.
