@@ -107,9 +107,9 @@ namespace Brilato.Core
         {
             get
             {
-                // The running minimum is used here too, not a maximum, so this bound scales from
-                // the smallest stored value; the result is rounded up to a whole number.
-                double maxStorageValueWithCorr = (int)Math.Ceiling((GetRunningMinimumValue() * _mUnifiedMaxCorr1pp) + 0.5);
+                // This bound scales from the largest stored value; the result is rounded up to a
+                // whole number.
+                double maxStorageValueWithCorr = (int)Math.Ceiling((GetRunningMaximumValue() * _mUnifiedMaxCorr1pp) + 0.5);
 
                 //maximum value could be acceptable maximum value or acceptable value from region if region has been switched
                 double aAcceptableMaxValue = RegionOrAveragedAcceptableMaxValue;
