@@ -209,8 +209,10 @@ namespace Brilato.Core
             double tolerance = 0.25;
             double centerVal = _mStartValue;
             // This hard limit applies on every push, even in range. Example: start 100 accepts
-            // only 75 to 125.
-            if (aNewValue < (centerVal * (1 - tolerance)) || aNewValue > (centerVal * (1 + tolerance)))  //allow +-25 % deviation from start value
+            // 75 to 125, widened to cover the start interval.
+            double lowLimit = Math.Min(centerVal - Math.Abs(centerVal) * tolerance, _mMinStartAcceptableValue);
+            double highLimit = Math.Max(centerVal + Math.Abs(centerVal) * tolerance, _mMaxStartAcceptableValue);
+            if (aNewValue < lowLimit || aNewValue > highLimit)  //allow +-25 % deviation from start value
                 return false;
             
 
