@@ -999,7 +999,7 @@ namespace Brilato.Core
                 {
                     // Outer lane areas are suppressed here because the overlay rect already
                     // excludes them.
-                    this.DisabledLanesToTarget(overlayBitmap.BackBuffer, size.Width, size.Width, size.Height, 0, 0,new AssignWithTransparencyUint(), ZoneProcessingSettings.MaskColor, true);
+                    this.DisabledLanesToTarget(overlayBitmap.BackBuffer, overlayBitmap.BackBufferStride, size.Width, size.Height, 0, 0,new AssignWithTransparencyUint(), ZoneProcessingSettings.MaskColor, true);
                 }
                 
                 overlayBitmap.AddDirtyRect(new Int32Rect(overlayRect.X, overlayRect.Y, overlayRect.Width, overlayRect.Height));
@@ -1268,6 +1268,7 @@ namespace Brilato.Core
                     ColorsToSet = new List<Color> { settings.MatrixColor, settings.SecondaryZoneColor, settings.MaskColor }
                 }.Execute(zoneBitmapData.Scan0, overlayBitmapData.Scan0, zoneBitmapData.Stride, zoneBitmapData.Width, zoneBitmapData.Height);
                 zoneBitmapTemp.Unlock(zoneBitmapData);
+                zoneBitmapTemp.Dispose();
 
                 m_debugImageSaver.SaveFromImage(targetImage, "DynamicDataToMainWindow.targetImage_0-initial.bmp");
                 m_debugImageSaver.SaveFromBuffer(this.contourByteBuffer.Buffer, "DynamicDataToMainWindow.contourByteBuffer.bmp", true);
@@ -1617,7 +1618,7 @@ namespace Brilato.Core
             });
             
             // Task to clear matrix and secondary zones at current repeat in the ZoneMap used for teh screen display
-            parallelClearMatrixAndSecondaryInZoneMap = new ParallelTaskManager<ColorReplace>(3, 3, this.fullWidth / InspectionSettings.SubsamplingHorizontal, (this.repeatHeight / InspectionSettings.SubsamplingVertical));
+            parallelClearMatrixAndSecondaryInZoneMap = new ParallelTaskManager<ColorReplace>(3, 3, this.fullWidth, this.repeatHeight);
             parallelClearMatrixAndSecondaryInZoneMap.Tasks.ForEach(x =>
             {
                 x.AddColor(DrawPenCommand.PenColorMatrix, System.Drawing.Color.White);
