@@ -265,9 +265,10 @@ namespace Brilato.Core
         {
             #region dispose native buffers
             // The downsampled buffers exist only if subsampling was enabled at allocation time.
-            // This check reads the setting at dispose time, so it relies on the recipe flag being
-            // the same as when the buffers were created.
-            if (m_InspectionSettings.SubsamplingIsEnabled)
+            // This check looks at the buffers themselves, so it does not depend on the recipe flag
+            // at dispose time.
+            if (mCurrentLiveImageDownsampled != null || mFeatureMapByteDownsampled != null
+                || mFeatureMapByteShadowDownsampled != null || mReferenceAveragingCloneDownsampled != null)
             {
                 Termination.SafeDispose(ref mCurrentLiveImageDownsampled);
                 Termination.SafeDispose(ref mFeatureMapByteDownsampled);

@@ -198,5 +198,43 @@ namespace TubeScan.Tests
                 Brilato.Core.tsMemory.Instance = memory;
             }
         }
+
+        [Fact]
+        public void MainMemoryRebuiltAfterSubsamplingWasTurnedOffFreesTheDownsampledBuffers()
+        {
+            int subsampling = 2;
+            var inspection = new Moq.Mock<TubeContracts.Configuration.IInspectionSettings>();
+            inspection.Setup(i => i.SubsamplingHorizontal).Returns(() => subsampling);
+            inspection.Setup(i => i.SubsamplingVertical).Returns(() => subsampling);
+            inspection.Setup(i => i.SubsamplingIsEnabled).Returns(() => subsampling != 1);
+            inspection.Setup(i => i.RepeatsInReferenceImage).Returns(1);
+            inspection.Setup(i => i.StripedBitmapRingBufferLines).Returns(16);
+            inspection.As<JalbeNix.ServiceRegistry.ISettings>().Setup(i => i.Types).Returns(new[] { JalbeNix.ServiceRegistry.SettingsType.Inspection });
+            var eagleView = new JalbeNix.EagleView.Settings.CameraImage.EagleViewCameraImageSettings { ImageWidth = 8, ImageHeight = 8 };
+            var memory = Brilato.Core.tsMemory.Instance;
+            try
+            {
+                using (new SettingsIsolation())
+                {
+                    JalbeNix.ServiceRegistry.ServiceExtensions.Settings.Add((JalbeNix.ServiceRegistry.ISettings)inspection.Object);
+                    JalbeNix.ServiceRegistry.ServiceExtensions.Settings.Add(eagleView);
+                    Brilato.Core.tsMemory.Instance = null;
+                    Brilato.Core.tsMemory.ReinitMainMemory(64, 32, 2, 32, 8, 16, 4);
+                    var first = Brilato.Core.tsMemory.Instance;
+                    Assert.NotNull(first.mCurrentLiveImageDownsampled);
+                    // The recipe turns subsampling off; the next rebuild frees the old memory, downsampled buffers included.
+                    subsampling = 1;
+                    Brilato.Core.tsMemory.ReinitMainMemory(64, 32, 2, 32, 8, 16, 3);
+                    Assert.NotSame(first, Brilato.Core.tsMemory.Instance);
+                    Assert.Null(first.mCurrentLiveImageDownsampled);
+                    Assert.Null(first.mReferenceAveragingCloneDownsampled);
+                    Brilato.Core.tsMemory.Instance.Dispose();
+                }
+            }
+            finally
+            {
+                Brilato.Core.tsMemory.Instance = memory;
+            }
+        }
     }
 }
