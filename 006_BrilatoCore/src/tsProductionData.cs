@@ -463,7 +463,7 @@ public class tsProductionData : IDisposable
         if (aoiCalculators == null)
         {
 
-            AuxiliaryFunctions.Hardware.CameraUtils.ComputeStripeStartAndStripeHeight(leftRightMirror, m_StripeCameraSettings.CameraHShift, upDownMirror, m_StripeCameraSettings.CameraHShift, m_StripeCameraSettings.HiddenCameraAoiExtensionBottom, sensorHeight,
+            AuxiliaryFunctions.Hardware.CameraUtils.ComputeStripeStartAndStripeHeight(leftRightMirror, m_StripeCameraSettings.CameraHShift, upDownMirror, m_StripeCameraSettings.CameraVShift, m_StripeCameraSettings.HiddenCameraAoiExtensionBottom, sensorHeight,
                 requestedStripeHeight, globalStripeOffset + cameraStripeOffsets[0], correctionOffset, correctionExpansion, out _, out int camstart, out int camstop, out int expansion);
 
             // Example, mirrored: camstart 100, requested height 50, camstop 180, expansion 10
