@@ -177,8 +177,8 @@ namespace JalbeNix.WaitScreen
     {
         private static Logger log = LogManager.GetCurrentClassLogger();
         /// <summary>
-        /// MaxValue until the first progress or attention call, so a screen that never reports
-        /// never times out; Subtract gives a negative span.
+        /// MaxValue until the first progress or attention call or an early Close, so a screen that
+        /// never reports never times out; Subtract gives a negative span.
         /// </summary>
         private DateTime m_LastAction = DateTime.MaxValue;
         private readonly TimeSpan m_MaxIdleTime = TimeSpan.FromSeconds(15);
@@ -195,7 +195,8 @@ namespace JalbeNix.WaitScreen
         public WaitScreenThread(string message)
         {
             // The window is assigned from the new thread, so m_Splash stays null until that thread
-            // has built it; calls before then are skipped.
+            // has built it; calls before then are skipped, and a Close before then is retried by
+            // the timer.
             m_Thread = new Thread(() => CreateSplashInNewThread(ref m_Splash, message));
             // WPF windows need an STA thread.
             m_Thread.SetApartmentState(ApartmentState.STA);
@@ -240,6 +241,10 @@ namespace JalbeNix.WaitScreen
         {
             if (!m_Closed)
             {
+                // The window does not exist yet; mark the screen as timed out so the next tick
+                // calls Close again.
+                if (m_Splash == null) m_LastAction = DateTime.MinValue;
+
                 // Window close and dispatcher shutdown must run on the splash's own thread;
                 // shutting down ends Dispatcher.Run and lets the thread exit.
                 m_Splash?.Dispatcher.Invoke(m_Prio, new ThreadStart(() =>
