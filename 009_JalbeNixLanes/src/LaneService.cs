@@ -127,7 +127,7 @@ namespace JalbeNix.Lanes
         {
             get
             {
-                return LaneServiceExtensions.GetRightInspectionLaneBoundary(GetWebLanes());
+                return LaneServiceExtensions.GetRightScreenLaneBoundary(GetWebLanes());
             }
         }
 
