@@ -38,6 +38,7 @@ namespace JalbeNix.CameraLogic.I2c
                 for (var x = 0; x < m_lastPayload.Length; x++)
                 {
                     m_lastPayload[x] = 0;
+                    m_payload[x] = 0;
                 }
 
                 m_i2c.Write(m_lastPayload);
