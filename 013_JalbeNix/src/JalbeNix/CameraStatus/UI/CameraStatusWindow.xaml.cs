@@ -116,7 +116,7 @@ namespace JalbeNix.CameraStatus.UI
         private void SelectCamera(int index = 0)
         {
             // Without serials there is nothing to index, so selection is ignored.
-            if (!HasCamera) return;
+            if (!HasCamera || index < 0) return;
 
             UpdateViewModel(m_serials[index]);
         }
