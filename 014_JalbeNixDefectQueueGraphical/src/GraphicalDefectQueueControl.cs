@@ -26,7 +26,7 @@ namespace JalbeNix.DefectQueue.Graphical
     public partial class GraphicalDefectQueueControl : NotifyingUserControl
     {
         public static readonly DependencyProperty OrientationProperty =
-            DependencyProperty.Register("Orientation", typeof(double), typeof(GraphicalDefectQueueWindow), new PropertyMetadata(1d));
+            DependencyProperty.Register("Orientation", typeof(double), typeof(GraphicalDefectQueueControl), new PropertyMetadata(1d));
 
         private List<IDefect> m_Defects = new List<IDefect>();
         private int _UIRepeatElementsCount = 0;
