@@ -53,7 +53,7 @@ namespace HotFolderExtension
                         log.Warn(ex, "Couldn't start server. Try to create UserACL");
                         var user = WindowsIdentity.GetCurrent().Name;
 
-                        var ss = Processes.RunAndWait(@"c:\Windows\system32\netsh.exe", new string[] { s_server.UseHttps ? "https" : "http", "add", "urlacl", $"url=" + s_server.ListenerPrefix, $"user=" + user, "listen=yes" }, true);
+                        var ss = Processes.RunAndWait(@"c:\Windows\system32\netsh.exe", new string[] { "http", "add", "urlacl", $"url=" + s_server.ListenerPrefix, $"user=" + user, "listen=yes" }, true);
 
                         if (ss != 0)
                             log.Warn("Couldn't execute netsh: ExitCode={0}", ss);
