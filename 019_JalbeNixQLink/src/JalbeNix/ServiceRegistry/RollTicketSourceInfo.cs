@@ -14,6 +14,7 @@ namespace JalbeNix.ServiceRegistry
         public bool IsPress => SourceKind == SourceKind.ConnectedPress;
         public bool IsLocalPress { get; private set; }
         private NetworkNode m_NetworkNode;
+        private Task<NetworkNode> m_NodeTask;
 
         public string UNCPath
         {
@@ -23,7 +24,7 @@ namespace JalbeNix.ServiceRegistry
                 if (m_Path != value)
                 {
                     m_Path = value;
-                    Task.Run(() => m_NetworkNode = new NetworkNode(value));
+                    m_NodeTask = Task.Run(() => m_NetworkNode = new NetworkNode(value));
                 }
             }
         }
@@ -32,10 +33,11 @@ namespace JalbeNix.ServiceRegistry
         {
             get
             {
-                while (m_NetworkNode == null)
-                    System.Threading.Thread.Sleep(20);
+                var nodeTask = m_NodeTask;
+                if (nodeTask == null)
+                    return m_Path;
 
-                return m_NetworkNode.UNCIPPath;
+                return nodeTask.GetAwaiter().GetResult().UNCIPPath;
             }
         }
 
