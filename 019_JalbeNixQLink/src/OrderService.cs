@@ -182,7 +182,7 @@ namespace JalbeNix.QLink
             {
                 order.UpdateWorkflowCounters(workflowCounters);
                 var currentWorkflowRoll = workflowCounters.RollInfo as IRollTicket;
-                if (currentWorkflowRoll != null && CurrentRollTicket.IsSameRollAs(currentWorkflowRoll))
+                if (currentWorkflowRoll != null && CurrentRollTicket != null && CurrentRollTicket.IsSameRollAs(currentWorkflowRoll))
                 {
                     // The lane arrays may differ in length, so only the shared lanes are copied;
                     // for local 8 and remote 6, lanes 0 to 5 change and 6 and 7 keep their state.
