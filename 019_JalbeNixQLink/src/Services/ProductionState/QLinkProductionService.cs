@@ -127,8 +127,8 @@ namespace JalbeNix.QLink.Services.ProductionState
             if (!m_WindowDispatcher.CheckAccess())
             {
                 // Hands the call to the window thread, then waits for the Set inside PrepareWindow
-                // or after Show. If the input mode is None or show is false, nothing calls Set and
-                // this wait never returns.
+                // or after Show. If the input mode is None or show is false, the Set comes from
+                // the branch that skips the window.
                 m_WindowDispatcher.InvokeAsync(new Action(() => { RenameRoll(show, rollInfo, flags); }));
                 m_DispatcherReadyEvent.WaitOne();
                 return;
@@ -144,6 +144,11 @@ namespace JalbeNix.QLink.Services.ProductionState
                 m_DispatcherReadyEvent.Set();
                 // Set then Reset releases the thread that is waiting now, and re-arms the event
                 // for the next call.
+                m_DispatcherReadyEvent.Reset();
+            }
+            else
+            {
+                m_DispatcherReadyEvent.Set();
                 m_DispatcherReadyEvent.Reset();
             }
         }
