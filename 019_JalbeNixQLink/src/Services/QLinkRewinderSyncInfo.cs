@@ -19,8 +19,8 @@ namespace JalbeNix.QLink.Services
       TubeScanRepeatIndex = repeatCounterTotal;
       m_AvgRepeatHeight_lines = currentAvgRepeatHeight_lines;
       // A non-zero configured offset, in lines, moves an automatic sync position forward by whole
-      // repeats, rounded up.
-      if (manual || m_RewinderConfiguration.SynchronizationOffset==0)
+      // repeats, rounded up, once an average repeat height is known.
+      if (manual || m_RewinderConfiguration.SynchronizationOffset==0 || m_AvgRepeatHeight_lines==0)
         SyncPosition = syncPositon;
       else
         SyncPosition = syncPositon +GetRepeats(m_RewinderConfiguration.SynchronizationOffset);
@@ -32,8 +32,7 @@ namespace JalbeNix.QLink.Services
 
     private int GetRepeats(long distance_lines)
     {
-      // For example, 2500 lines at 1000 lines per repeat gives 3. An average height of 0 gives
-      // infinity before the int cast.
+      // For example, 2500 lines at 1000 lines per repeat gives 3.
       return (int)Math.Ceiling(((double)distance_lines) / m_AvgRepeatHeight_lines);
     }
     /// <summary>
