@@ -182,6 +182,8 @@ namespace JalbeNix.QLink.Services
             s_FinishedworkItemCount = 0;
           }
 
+          try
+          {
           // At most 8 rolls are archived in parallel per batch, and the next batch waits for all
           // of them.
           foreach (var batch in rolls.Batch(8))
@@ -197,7 +199,15 @@ namespace JalbeNix.QLink.Services
             });
           }
 
-          m_WaitScreenService.CloseWaitScreen(waitScreenHandle);
+          }
+          catch (Exception ex)
+          {
+            log.Error(ex, "Could not export the roll(s).");
+          }
+          finally
+          {
+            m_WaitScreenService.CloseWaitScreen(waitScreenHandle);
+          }
         });
       }
     }
