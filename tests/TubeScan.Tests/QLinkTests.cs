@@ -75,10 +75,12 @@ namespace TubeScan.Tests
         public void RewinderSignalsAreBuiltAtTheDefectPositions()
         {
             var created = new List<(int repeat, SignalTypes types)>();
+            var added = new List<ISignal>();
             var signalQueue = new Mock<ISignalQueue>();
             signalQueue.As<IService>().Setup(q => q.ServiceType).Returns(ServiceType.SignalQueue);
             signalQueue.Setup(q => q.CreateSignal(It.IsAny<int>(), It.IsAny<int>(), It.IsAny<SignalTypes>()))
                 .Returns((int repeat, int image, SignalTypes types) => { created.Add((repeat, types)); return Mock.Of<ISignal>(); });
+            signalQueue.Setup(q => q.Add(It.IsAny<ISignal>())).Callback<ISignal>(added.Add);
             var rewinder = new Mock<IQLinkRewinderSettings>();
             rewinder.As<ISettings>().Setup(s => s.Types).Returns(new[] { SettingsType.QLinkRewindSettings });
             var roll = new Mock<IRollSettings>();
@@ -101,6 +103,8 @@ namespace TubeScan.Tests
                 // The accepted defect gives no signal, the one behind the rewinder's position none to the queue.
                 Assert.Equal(new[] { (40, SignalTypes.StopAndWaste | SignalTypes.SevereFlagged) }, created);
                 signalQueue.Verify(q => q.Add(It.IsAny<ISignal>()), Times.Once);
+                // The signal stops only the defect's lane.
+                Assert.Equal(LaneType.Get(1), Assert.Single(added).LaneMask);
             }
             finally
             {

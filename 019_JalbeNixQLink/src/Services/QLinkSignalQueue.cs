@@ -271,7 +271,7 @@ namespace JalbeNix.QLink.Services
 
         public void EnqueueWorkflowSignal(double repeatIndex, SignalTypes signalType, LaneType laneMask)
         {
-            QLinkSignal rc = new QLinkSignal((int)repeatIndex, uint.MaxValue, signalType);
+            QLinkSignal rc = new QLinkSignal((int)repeatIndex, (uint)laneMask, signalType);
             if (m_Signals.ContainsKey(rc.Repeat))
             {
                 IQLinkSignal linkSignal = m_Signals[rc.Repeat];
