@@ -272,10 +272,8 @@ namespace JalbeNix.QLink.Services
                     Rectangle r = defTask.MinDefectRectangle.Value;
                     rect = new Rect(r.X, r.Y, r.Width, r.Height);
                   }
-                  // Read on this thread and then passed to the UI call, which runs later through
-                  // the dispatcher.
-                  bool parentVisible = m_Parent.IsVisible;
-                  m_Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action( () => m_Controller.ShowDefectImage(m_ImageBuffers, wasteInfo, m_Rotated ^ m_Inverted, rect, parentVisible) ));
+                  // Read inside the UI call, which runs later through the dispatcher.
+                  m_Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action( () => m_Controller.ShowDefectImage(m_ImageBuffers, wasteInfo, m_Rotated ^ m_Inverted, rect, m_Parent.IsVisible) ));
                 }
               }
             }
