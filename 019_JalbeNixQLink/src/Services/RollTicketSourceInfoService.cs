@@ -30,6 +30,8 @@ namespace JalbeNix.QLink.Services
 
         List<IRollTicketSourceInfo> m_Infos = new List<IRollTicketSourceInfo>();
 
+        private readonly Dispatcher m_Dispatcher = Dispatcher.CurrentDispatcher;
+
         public RollTicketSourceInfoService()
         {
             // Maps the interface to the concrete type so serialized sources can be read back as
@@ -49,10 +51,9 @@ namespace JalbeNix.QLink.Services
 
         public bool Add(IRollTicketSourceInfo info)
         {
-            // Dispatcher.CurrentDispatcher creates a dispatcher for the calling thread if it has
-            // none, so this check can pass on any thread; callers must still add from the owning
-            // thread.
-            if (!Dispatcher.CurrentDispatcher.CheckAccess())
+            // The dispatcher is captured on the thread that created the service, so the check
+            // passes on that thread and blocks calls from any other thread.
+            if (!m_Dispatcher.CheckAccess())
             {
                 logger.Warn("RollTicketSourceInfoService: Prevented adding a source from another thread.");
                 return false;
@@ -100,15 +101,32 @@ namespace JalbeNix.QLink.Services
 
         public bool Edit(IRollTicketSourceInfo oldInfo, IRollTicketSourceInfo newInfo)
         {
-            // The check runs against the list as it stands, which still holds oldInfo, so an edit
-            // that keeps the old name or path returns false.
+            // The check runs against the list without oldInfo, so an edit that keeps the old name
+            // or path is allowed; on success newInfo takes oldInfo's place in the list.
+            int index = m_Infos.IndexOf(oldInfo);
+            bool hadLocalPress = this.HasLocalPress;
+            if (index >= 0)
+            {
+                m_Infos.RemoveAt(index);
+                if (oldInfo.IsLocalPress && oldInfo.SourceKind == SourceKind.Press)
+                    this.HasLocalPress = false;
+            }
             if (CanAdd(newInfo))
             {
+                if (index >= 0)
+                    m_Infos.Insert(index, newInfo);
+                if (newInfo.IsLocalPress && newInfo.SourceKind == SourceKind.Press)
+                    this.HasLocalPress = true;
                 Edited?.Invoke(oldInfo, newInfo);
                 return true;
             }
             else
+            {
+                if (index >= 0)
+                    m_Infos.Insert(index, oldInfo);
+                this.HasLocalPress = hadLocalPress;
                 return false;
+            }
         }
 
         public void Remove(IRollTicketSourceInfo info)
@@ -117,8 +135,8 @@ namespace JalbeNix.QLink.Services
                 return;
 
             m_Infos.Remove(info);
-            // Clears the flag for any local source, including a local non-press.
-            if (info.IsLocalPress)
+            // Clears the flag only when the local press itself is removed.
+            if (info.IsLocalPress && info.SourceKind == SourceKind.Press)
                 this.HasLocalPress = false;
             Removed?.Invoke(info);
         }
