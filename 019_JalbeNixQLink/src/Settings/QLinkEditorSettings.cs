@@ -347,8 +347,9 @@ namespace JalbeNix.QLink.Settings
                 if (assigned != null)
                 {
                     // Goes through the property setters so that each changed value raises
-                    // PropertyChanged. ShowFileSize and StartInvisible are not copied.
+                    // PropertyChanged. StartInvisible is not copied.
                     AutoUpdateInterval_ms = assigned.AutoUpdateInterval_ms;
+                    ShowFileSize = assigned.ShowFileSize;
                     ShowTabIfHidden = assigned.ShowTabIfHidden;
                     EditorWindowBounds = assigned.EditorWindowBounds;
                     DefectImageWindowBounds = assigned.DefectImageWindowBounds;
