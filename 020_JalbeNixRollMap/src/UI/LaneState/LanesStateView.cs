@@ -147,6 +147,10 @@ namespace JalbeNix.RollMap.UI.LaneState
                     laneViewModel.StateChanged -= Lanes_StateChanged;
                 }
                 Lanes.Clear();
+                if (@new == null)
+                {
+                    return;
+                }
                 var laneCount = Math.Min(@new.RepeatConfig.LaneCount, @new.LaneStates.Length);
                 for (int i = 0; i < laneCount; i++)
                 {
