@@ -458,6 +458,7 @@ namespace JalbeNix.RollMap
 				}
 				else
 				{
+					sizeChanged = false;
 					this.InvalidateArrange();
 					return;
 				}
@@ -694,12 +695,13 @@ namespace JalbeNix.RollMap
 		{
 			// While the window is shown as an icon, the first click only restores it. It does not
 			// freeze the view or select anything.
-			if (VisualMinimized || CurrentlyRestored)
+			if (VisualMinimized)
 			{
 				VisualRestore();
-				CurrentlyRestored = false;
+				CurrentlyRestored = true;
 				return;
 			}
+			CurrentlyRestored = false;
 			// Any other click on the map freezes the view, so the operator can inspect it while
 			// new data arrives.
 			this.rollMap.Freeze(true, false);
