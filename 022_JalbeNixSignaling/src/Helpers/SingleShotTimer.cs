@@ -31,8 +31,8 @@ namespace JalbeNix.Signaling.Helpers
         internal void OnTimer(object sender, ElapsedEventArgs e)
         {
             // If Fire is called again before the old tick runs, a late tick from the earlier
-            // interval sees the new deadline still ahead and is ignored.
-            if (m_timerPendingTill <= DateTime.Now)
+            // interval sees the new deadline still ahead and the timer restarted, and is ignored.
+            if (m_timerPendingTill <= DateTime.Now || !m_timer.Enabled)
             {
 
                 Elapsed(this, e);
