@@ -185,9 +185,9 @@ namespace TubeContracts.Inspection
             }
             set
             {
-                // Compared against m_Database even in default mode, where m_Database stays null.
-                // Because of that, setting a non-null value again is not filtered out there.
-                if (value != m_Database)
+                // Compared against the current value, which in default mode comes from the weak
+                // reference.
+                if (value != DatabaseConnection)
                 {
                     if (m_IsDefault)
                     {
