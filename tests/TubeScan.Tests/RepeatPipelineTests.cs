@@ -253,5 +253,49 @@ namespace TubeScan.Tests
                 services.ForEach(ServiceExtensions.Register);
             }
         }
+
+        /// <summary>
+        /// A ring-buffer length or subsampling change rebuilds the result masks at the subsampled
+        /// size (as Initialize makes them) and the upsampled ring at the full size.
+        /// </summary>
+        [Fact]
+        public void TheResultMasksFollowRingBufferLinesAndSubsamplingChanges()
+        {
+            var fields = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            var inspection = new Mock<IInspectionSettings>();
+            int subsampling = 2;
+            inspection.Setup(i => i.SubsamplingIsEnabled).Returns(true);
+            inspection.Setup(i => i.SubsamplingHorizontal).Returns(() => subsampling);
+            inspection.Setup(i => i.SubsamplingVertical).Returns(() => subsampling);
+            inspection.Setup(i => i.StripedBitmapRingBufferLines).Returns(512);
+            var service = (InspectionService)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(InspectionService));
+            typeof(InspectionService).GetField("m_InspectionSettings", fields).SetValue(service, inspection.Object);
+            typeof(InspectionService).GetField("m_Width", fields).SetValue(service, 64);
+            typeof(InspectionService).GetField("m_Height", fields).SetValue(service, 32);
+            typeof(InspectionService).GetField("m_BufferLines", fields).SetValue(service, 256L);
+            // as Initialize made them for 256 lines
+            typeof(InspectionService).GetField("m_ResultMask", fields).SetValue(service, new ExclusiveNativeBuffer("m_ResultMask", 32, 16, false));
+            typeof(InspectionService).GetField("m_ResultMaskRingBuffer", fields).SetValue(service, new ExclusiveNativeBuffer("m_ResultMaskRingBuffer", 32, 128, true));
+            typeof(InspectionService).GetField("m_UpsampledResultMaskRingBuffer", fields).SetValue(service, new ExclusiveNativeBuffer("m_UpsampledResultMaskRingBuffer", 64, 256, true));
+            var changed = typeof(InspectionService).GetMethod("OnInspectionSettingsChanged", fields);
+            var buffers = new List<ExclusiveNativeBuffer> { service.ResultMask, service.ResultMaskRingBuffer, service.UpsampledResultMaskRingBuffer };
+            (int, int, int, int, int, int) Sizes(string property)
+            {
+                changed.Invoke(service, new object[] { inspection.Object, new System.ComponentModel.PropertyChangedEventArgs(property) });
+                buffers.AddRange(new[] { service.ResultMask, service.ResultMaskRingBuffer, service.UpsampledResultMaskRingBuffer });
+                return (service.ResultMask.Width, service.ResultMask.Height, service.ResultMaskRingBuffer.Width, service.ResultMaskRingBuffer.Height,
+                    service.UpsampledResultMaskRingBuffer.Width, service.UpsampledResultMaskRingBuffer.Height);
+            }
+            try
+            {
+                Assert.Equal((32, 16, 32, 256, 64, 512), Sizes(nameof(IInspectionSettings.StripedBitmapRingBufferLines)));
+                subsampling = 4;
+                Assert.Equal((16, 8, 16, 128, 64, 512), Sizes(nameof(IInspectionSettings.SubsamplingHorizontal)));
+            }
+            finally
+            {
+                buffers.Distinct().ToList().ForEach(b => b.Dispose());
+            }
+        }
     }
 }

@@ -388,8 +388,8 @@ namespace Brilato.Core
 				{
 					m_Width = (int) newWidth;
 
-					// A width change rebuilds the result mask, the mask ring buffer and the blob
-					// ring buffer, since all three are sized from m_Width.
+					// A width change rebuilds the result mask, the mask ring buffers and the blob
+					// ring buffer, since all of them are sized from m_Width.
 					m_ResultMask = new ExclusiveNativeBuffer(
 						"m_ResultMask.width_changed",
 						m_Width / m_InspectionSettings.SubsamplingHorizontal,
@@ -398,9 +398,12 @@ namespace Brilato.Core
 
 					m_ResultMaskRingBuffer = new ExclusiveNativeBuffer(
 						"m_ResultMaskRingBuffer.width_changed",
-						m_Width,
-						(int)m_BufferLines,
+						m_Width / m_InspectionSettings.SubsamplingHorizontal,
+						(int)(m_BufferLines / m_InspectionSettings.SubsamplingVertical),
 						true);
+
+					m_UpsampledResultMaskRingBuffer = m_InspectionSettings.SubsamplingIsEnabled ?
+						new ExclusiveNativeBuffer("m_UpsampledResultMaskRingBuffer.width_changed", m_Width, (int) m_BufferLines, true) : m_ResultMaskRingBuffer;
 					
 					m_BlobResultsRingBuffer = new ByteRingBuffer(3 * m_Width * m_BufferLines);
 				}
@@ -409,21 +412,39 @@ namespace Brilato.Core
 
 		private void OnInspectionSettingsChanged(object sender, PropertyChangedEventArgs e)
 		{
-			if (e.PropertyName == nameof(IInspectionSettings.StripedBitmapRingBufferLines))
+			if (e.PropertyName == nameof(IInspectionSettings.StripedBitmapRingBufferLines)
+				|| e.PropertyName == nameof(IInspectionSettings.SubsamplingHorizontal)
+				|| e.PropertyName == nameof(IInspectionSettings.SubsamplingVertical)
+				|| e.PropertyName == nameof(IInspectionSettings.SubsamplingIsEnabled))
 			{
 				var newLines = m_InspectionSettings.StripedBitmapRingBufferLines;
+				var linesChanged = e.PropertyName == nameof(IInspectionSettings.StripedBitmapRingBufferLines);
 
-				if (newLines != m_BufferLines)
+				if (newLines != m_BufferLines || !linesChanged)
 				{
 					m_BufferLines = newLines;
 
 					// A ring-buffer length change leaves the single result mask alone, since that
-					// mask is sized from repeat height.
+					// mask is sized from repeat height; a subsampling change rebuilds it.
+					if (!linesChanged)
+					{
+						m_ResultMask?.Dispose();
+
+						m_ResultMask = new ExclusiveNativeBuffer(
+							"m_ResultMask.subsampling_changed",
+							m_Width / m_InspectionSettings.SubsamplingHorizontal,
+							m_Height / m_InspectionSettings.SubsamplingVertical,
+							false);
+					}
+
 					m_ResultMaskRingBuffer = new ExclusiveNativeBuffer(
 						"m_ResultMaskRingBuffer.ringbufferlines_changed",
-						m_Width,
-						(int) m_BufferLines,
+						m_Width / m_InspectionSettings.SubsamplingHorizontal,
+						(int)(m_BufferLines / m_InspectionSettings.SubsamplingVertical),
 						true);
+
+					m_UpsampledResultMaskRingBuffer = m_InspectionSettings.SubsamplingIsEnabled ?
+						new ExclusiveNativeBuffer("m_UpsampledResultMaskRingBuffer.ringbufferlines_changed", m_Width, (int) m_BufferLines, true) : m_ResultMaskRingBuffer;
 
 					m_BlobResultsRingBuffer = new ByteRingBuffer(3 * m_Width * m_BufferLines);
 				}
