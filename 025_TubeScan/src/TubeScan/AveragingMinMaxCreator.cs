@@ -797,7 +797,15 @@ namespace TubeScan
                 GetMaxDefectDiff(m_GrRGBMin.Gray, tsMemory.Instance.MinRefGrRGB.Gray, m_Tmp);
             }
 
-            return Upsample(Colorize(m_AveragingSettings.MinOverlayColor.ToArgb()));
+            Native.ExclusiveNativeBuffer colorized = Colorize(m_AveragingSettings.MinOverlayColor.ToArgb());
+            try
+            {
+                return Upsample(colorized);
+            }
+            finally
+            {
+                colorized.Dispose();
+            }
         }
 
         public Bitmap CalculateMaxDiff()
@@ -820,7 +828,15 @@ namespace TubeScan
                 GetMaxDefectDiff(tsMemory.Instance.MaxRefGrRGB.Gray, m_GrRGBMax.Gray, m_Tmp);
             }
 
-            return Upsample(Colorize(m_AveragingSettings.MaxOverlayColor.ToArgb()));
+            Native.ExclusiveNativeBuffer colorized = Colorize(m_AveragingSettings.MaxOverlayColor.ToArgb());
+            try
+            {
+                return Upsample(colorized);
+            }
+            finally
+            {
+                colorized.Dispose();
+            }
         }
 
         public Native.ExclusiveNativeBuffer DrawAveragingOverlay(bool drawBackground, bool min, bool max, Rectangle? area = null)
@@ -833,11 +849,12 @@ namespace TubeScan
                 //----------------------------------------------------------
                 // #665: recreate #719: InvalidateMinMaxImages causes exception that is unreproducible
                 Rectangle region = new Rectangle(0, 0, refBuf.ColumnsInUse, refBuf.RowsInUse);
+                Bitmap bmp = null;
                 try
                 {
                     // The reference image is converted into a bitmap, and the overlays are drawn
                     // onto it.
-                    Bitmap bmp = refBuf.ToBitmap(false); // ensure 32bpp
+                    bmp = refBuf.ToBitmap(false); // ensure 32bpp
                     using (Graphics gfx = Graphics.FromImage(bmp))
                     {
                         if (drawBackground && (min || max))
@@ -848,14 +865,16 @@ namespace TubeScan
                         {
                             // The diff bitmap is cropped to the reference's used region, so a
                             // larger native buffer does not draw outside it.
-                            using (Bitmap tmp = CalculateMaxDiff().Clone(region, PixelFormat.Format32bppArgb))
+                            using (Bitmap diff = CalculateMaxDiff())
+                            using (Bitmap tmp = diff.Clone(region, PixelFormat.Format32bppArgb))
                             {
                                 gfx.DrawImage(tmp, region.Location);
                             }
                         }
                         if (min)
                         {
-                            using (Bitmap tmp = CalculateMinDiff().Clone(region, PixelFormat.Format32bppArgb))
+                            using (Bitmap diff = CalculateMinDiff())
+                            using (Bitmap tmp = diff.Clone(region, PixelFormat.Format32bppArgb))
                             {
                                 gfx.DrawImage(tmp, region.Location);
                             }
@@ -875,6 +894,10 @@ namespace TubeScan
                 {
                     log.Warn(ex, "Issue #665 catched here, since not reproducible. Width={0}, Height={1}", region.Width, region.Height);
                 }
+                finally
+                {
+                    bmp?.Dispose();
+                }
             }
             // Returns null when there is no reference or averaging is not ready or not active, and
             // also after a caught drawing error.
@@ -892,9 +915,16 @@ namespace TubeScan
             {
                 Native.ExclusiveNativeBuffer upsampled =
                     new Native.ExclusiveNativeBuffer("Upsample", m_OriginalSize.Width, m_OriginalSize.Height, false, 4);
-                upsampled.UpsampleNN(buf, 0,
-                    m_InspectionSettings.SubsamplingHorizontal, m_InspectionSettings.SubsamplingVertical);
-                return upsampled.ToBitmap(false, applyMask: true);
+                try
+                {
+                    upsampled.UpsampleNN(buf, 0,
+                        m_InspectionSettings.SubsamplingHorizontal, m_InspectionSettings.SubsamplingVertical);
+                    return upsampled.ToBitmap(false, applyMask: true);
+                }
+                finally
+                {
+                    upsampled.Dispose();
+                }
             }
             else
             {
