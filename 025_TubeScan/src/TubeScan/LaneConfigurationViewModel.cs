@@ -394,6 +394,11 @@ namespace TubeScan
                     value = m_LaneService.MinLaneWidthMM;
                     NotifyPropertyChange();
                 }
+                if (value > MaxWidth)
+                {
+                    value = MaxWidth;
+                    NotifyPropertyChange();
+                }
                 if (m_LaneWidth != value)
                 {
                     m_LaneWidth = value;
@@ -526,6 +531,7 @@ namespace TubeScan
                     // applies the settings without renewing the lanes.
                     if (m_AutoLane)
                     {
+                        m_delayedAutoMatrixTimer.Start();
                         RequestUpdate();
                     }
                     else
