@@ -157,6 +157,54 @@ namespace TubeScan.Tests
             Assert.True(info.HasStripeInfos(0, camera.StripeLines, StripeInfoType.CameraWasPaused));
         }
 
+        /// <summary>
+        /// A stripe stored before the one ahead of it is not post processed then; the next stripe
+        /// that carries a stripe info (sent at once) post processes it, in order, before itself.
+        /// </summary>
+        [Fact]
+        public void AnImmediateStripePostProcessesTheStripesLeftUnnotifiedBeforeIt()
+        {
+            var production = tsProductionData.Instance;
+            using var services = new RegisteredServices();
+            try
+            {
+                if (production == null)
+                {
+                    if (!(ServiceExtensions.Services[ServiceType.StorageService] is TubeContracts.IO.IStorageService))
+                        services.Add(new Mock<TubeContracts.IO.IStorageService>(), ServiceType.StorageService);
+                    tsProductionData.Instance = new tsProductionData();
+                }
+                var zero = new CamLineCounters(1);
+                var a = new CamLineCounters(zero, new[] { 0 }, new ISimpleCameraStripe[1], new List<StripeInfo>(), 100, 1);
+                var b = new CamLineCounters(a, new[] { 0 }, new ISimpleCameraStripe[1], new List<StripeInfo>(), 100, 2);
+                var c = new CamLineCounters(b, new[] { 0 }, new ISimpleCameraStripe[1], new List<StripeInfo> { new StripeInfo() }, 100, 3);
+                var postProcessed = new List<CamLineCounters>();
+                LineCounterQueue queue = null;
+                // b is queued and stored while a is still being stored, so b finishes first
+                queue = new LineCounterQueue(ThreadPriority.Normal, 1, 1,
+                    (lines, stripes) => { if (lines[0] == a.Counters[0].CopyStart) queue.Add(b); }, task => { }, postProcessed.Add);
+                var reference = new Mock<IReferenceImageService>();
+                reference.Setup(r => r.ReferenceImageInfo.IsEmpty).Returns(true);
+                var fields = BindingFlags.NonPublic | BindingFlags.Instance;
+                typeof(LineCounterQueue).GetField("m_Concurrent", fields).SetValue(queue, false);
+                typeof(LineCounterQueue).GetField("m_ReferenceImageService", fields).SetValue(queue, reference.Object);
+                typeof(LineCounterQueue).GetField("m_StatisticsService", fields).SetValue(queue, new Mock<IStatisticsInputService>().Object);
+
+                queue.Add(a);
+                Assert.Equal(new[] { a }, postProcessed);
+                queue.Add(c);
+                Assert.Equal(new[] { a, b, c }, postProcessed);
+            }
+            finally
+            {
+                if (production == null)
+                {
+                    tsProductionData.Instance?.Dispose();
+                    tsProductionData.Instance = null;
+                }
+            }
+        }
+
         private static T[] Take<T>(BlockingCollection<T> collection, int count) =>
             Enumerable.Range(0, count).Select(i => collection.TryTake(out var item, 5000) ? item : default).ToArray();
 

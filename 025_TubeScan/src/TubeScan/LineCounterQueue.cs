@@ -59,7 +59,11 @@ namespace TubeScan
                 StoreAndLog(info.GetCopyLines(), info.GetStripes());
                 info.Unlock();
                 WaitForQueue();
-                PostProcess(info);
+                lock (m_Lock)
+                {
+                    m_UnnotifiedLines.Add(info);
+                    PostProcessStripes(info);
+                }
                 FlushAndSend(info);
             }
             else
