@@ -147,7 +147,7 @@ namespace TubeScan
 
             // The grid rows are images within a repeat and the columns are lane indexes.
             m_InspectionResults      = new int[8, 64]; //The results of this Inspection is stored in a topdown, left to right manner.
-            m_ImageLineDefectDetected = new bool[4];
+            m_ImageLineDefectDetected = new bool[8];
 
             // Changes to images per lane, repeat height, line count or camera resolution alter the
             // repeat geometry, so the defect accumulation restarts.
@@ -964,8 +964,8 @@ namespace TubeScan
                 {
                     if (m_ImageLineDefectDetected[i])
                     {
-                        // Image numbers in signals are one-based. m_ImageLineDefectDetected has 4
-                        // entries, so repeatLength must not exceed 4 here.
+                        // Image numbers in signals are one-based. m_ImageLineDefectDetected has 8
+                        // entries, matching the result grid rows, so repeatLength must not exceed 8 here.
                         ISignal signal = m_SignalQueue.CreateSignal(repeatID, i + 1, TubeContracts.Enums.SignalTypes.TextureDefect);
                         signal.LaneMask = m_RecurringDefectsInfo.DefectiveLanes;
                         m_SignalQueue.Add(signal);
