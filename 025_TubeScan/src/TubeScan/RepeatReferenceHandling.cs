@@ -256,7 +256,7 @@ namespace TubeScan
                         Rotated = webViewingSettings.RotateLiveImage
                     };
                     detectionResult = tsProductionData.Instance.ZoneProcessing.AutoMatrixDetectionCore(arguments);
-                    hasAutoMatrix = detectionResult.HasAutoMatrix;
+                    hasAutoMatrix = detectionResult?.HasAutoMatrix ?? false;
                 }
                 else
                     hasAutoMatrix = detectionResult.HasAutoMatrix;
