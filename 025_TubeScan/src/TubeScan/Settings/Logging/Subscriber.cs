@@ -16,7 +16,7 @@ namespace TubeScan.Settings.Logging
         /// <summary>
         /// Each subscriber type must define equality.
         /// </summary>
-        public abstract bool Equals(object obj);
+        public abstract override bool Equals(object obj);
 
         /// <summary>
         /// The handler is attached here and never detached in this class, so the notifying object
