@@ -55,5 +55,23 @@ namespace TubeScan.Tests
                 File.Delete(file);
             }
         }
+
+        [Fact]
+        public void SettingsLogEndsItsHeaderBeforeTheStartComment()
+        {
+            string file = Path.GetTempFileName();
+            File.Delete(file);
+            try
+            {
+                new CSVFile(file).Dispose();
+                var lines = File.ReadAllLines(file);
+                Assert.EndsWith("\"Description\"", lines[0]);
+                Assert.StartsWith("#Settings log started", lines[1]);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
     }
 }

@@ -124,6 +124,7 @@ namespace TubeScan
             if (!alreadyExists)
             {
                 m_SettingsCSVWriter.WriteHeader<Record>();
+                m_SettingsCSVWriter.NextRecord();
                 m_SettingsCSVWriter.WriteComment(
                     $"Settings log started at {DateTime.Now} with version {nqTubeScanVersion.TubeScanVersion}"
                 );
