@@ -525,7 +525,7 @@ namespace TubeScan
 
         private Record GetRecord(ISettings newSettings, ISettings oldSettings, PropertyInfo propInfo, bool logChange)
         {
-            if (propInfo.CanWrite && propInfo.CanRead && propInfo.GetIndexParameters().GetLength(0) == 0)
+            if ((propInfo.CanWrite || propInfo.GetCustomAttribute<ForceLoggingAttribute>() != null) && propInfo.CanRead && propInfo.GetIndexParameters().GetLength(0) == 0)
             {
                 if (logChange)
                 {
