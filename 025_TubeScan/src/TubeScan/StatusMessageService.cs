@@ -193,11 +193,16 @@ namespace TubeScan
         {
             if (sender is InteractionWindow w)
             {
-                // The entry may already be gone, so the lookup guards the removal.
-                if (m_Windows.TryGetValue((MessageHandle)w.Tag, out _))
+                // The entry may already be gone, so the lookup guards the removal. The dictionary
+                // is only changed on the service's thread.
+                var handle = (MessageHandle)w.Tag;
+                DoThreadSafe(() =>
                 {
-                    m_Windows.Remove((MessageHandle)w.Tag);
-                }
+                    if (m_Windows.TryGetValue(handle, out _))
+                    {
+                        m_Windows.Remove(handle);
+                    }
+                });
                 // Unsubscribing on the window's dispatcher, which may be a popup thread rather
                 // than the service's thread.
                 w.Dispatcher.Invoke(()=>w.Closed -= Wnd_Closed);
