@@ -548,6 +548,7 @@ namespace TubeScan
                 // without calling base.WndProc, so the message is not passed on to the default
                 // handler.
                 TubeScanMain_FormClosing(this, new FormClosingEventArgs(CloseReason.WindowsShutDown, false));
+                m.Result = (IntPtr)1;
                 return;
             }
 
