@@ -617,7 +617,7 @@ namespace TubeScan
             // store old settings to know if VDP reference need to be rerun.
             var oldLanes = m_SnapshotLaneService.SnapshotWebLanes;
             m_LaneService.SetLanes(leftLaneOffset, lanes);
-            if(oldLanes.Moved(oldLanes))
+            if(oldLanes.Moved(m_SnapshotLaneService.SnapshotWebLanes))
             {
                 DeactivateInspection(false);
                 RepeatCountResetEventHandler(false, false);
