@@ -57,6 +57,8 @@ namespace TubeScan
 
         private NumberRecognitionZoneSettings NumberRecognitionZoneSettings =>
             Settings[SettingsType.NumberRecognitionZone] as NumberRecognitionZoneSettings;
+
+        private bool m_machineStopPending;
         #endregion
 
         private Native.ExclusiveNativeSnapshotBuffer ProcessStripedBitmapRingBufferSnapshot
@@ -134,12 +136,13 @@ namespace TubeScan
                 stripeInfos
             );
 
-            bool machineStopped = false;
+            bool machineStopped = m_machineStopPending;
 
             if (stripeInfos.Length > 0)
             {
                 double notInspectableRepeats;
-                EvaluateStripeInfos(repeatSettings, repeatCounterTotal, stripeInfos, out machineStopped, out notInspectableRepeats);
+                EvaluateStripeInfos(repeatSettings, repeatCounterTotal, stripeInfos, out var stopInStripes, out notInspectableRepeats);
+                machineStopped = machineStopped || stopInStripes;
 
                 // One repeat of loss is covered by the current repeat itself; only when the lost
                 // length spans more than one repeat are extra repeats booked as not inspected.
@@ -170,6 +173,7 @@ namespace TubeScan
             // Runs even with no stripe infos, because a stop seen on an earlier repeat keeps later
             // repeats unprocessible until the resume count has passed.
             repeatIsProcessible = VerifyMachineStop(repeatSettings, repeatCounterTotal, repeatIsProcessible, stripeInfos, ref machineStopped);
+            m_machineStopPending = machineStopped;
 
             var regSettings = repeatSettings[SettingsType.RegistrationSettings] as IRegistrationSettings;
             Debug.Assert(regSettings != null);
