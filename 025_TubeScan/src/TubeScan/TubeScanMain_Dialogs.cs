@@ -327,8 +327,11 @@ namespace TubeScan
         {
             // The current value is preset with InvariantCulture, so the decimal separator is a
             // point whatever the regional settings are.
+            double presetHeight = m_UserIOSettings.Metric
+                ? m_RollSettings.PhysicalRepeatHeight_mm
+                : Length.From_mm_To_inch(m_RollSettings.PhysicalRepeatHeight_mm);
             double? newCylinderHeightFromKeyboard =
-                nqNumKeyboard.GetDoubleFromNumericalKeyboard(m_RollSettings.PhysicalRepeatHeight_mm.ToString("", CultureInfo.InvariantCulture));
+                nqNumKeyboard.GetDoubleFromNumericalKeyboard(presetHeight.ToString("", CultureInfo.InvariantCulture));
 
             if (newCylinderHeightFromKeyboard == null)
             {
