@@ -793,6 +793,7 @@ namespace TubeScan
 		private PerformanceMonitoring.IMeasure m_CameraStripeCount;
 
 		private int syncLedsState;
+		private int m_LastValidSyncLedsState;
 		private bool syncLedsStateError;
 		private AverageBuilder m_syncLedOffset;
 		private int m_WrongLEDCodeCounter=0;
@@ -886,9 +887,11 @@ namespace TubeScan
 						}
 						if (warningMessage != null)
 							log.Error(warningMessage);
+						syncLedsState = m_LastValidSyncLedsState;
 					}
 					else
 					{
+						m_LastValidSyncLedsState = syncLedsState;
 						log.Trace("uEyeThread.ReadTraversingCameraSyncLedsState: syncLedsState = {0}.", syncLedsState);
 					}
 				}
