@@ -57,6 +57,17 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void TicketCopyKeepsTemplateAndLostMeters()
+        {
+            var roll = NewRoll(dir);
+            roll.LostMeters = 12.5;
+
+            var copy = roll.Clone();
+
+            Assert.Equal(("JobA", 12.5), (copy.TemplateName, copy.LostMeters));
+        }
+
+        [Fact]
         public void TicketMovedThroughTheQueuesEndsInTheRightFolders()
         {
             var queues = new EditorRollTicketQueues(dir, "Editor");

@@ -628,6 +628,11 @@ namespace TubeSystem.Objects.Orders
             FileNameWithoutExt = other.FileNameWithoutExt;
             LastAutoCreatedUserWasteIndex = other.LastAutoCreatedUserWasteIndex;
             CountNotInsepctedAsBad = other.CountNotInsepctedAsBad;
+            if (other is RollTicket otherTicket)
+            {
+                TemplateName = otherTicket.TemplateName;
+                LostMeters = otherTicket.LostMeters;
+            }
             var n = Math.Min(other.LaneStates.Length, LaneStates.Length);
             for (var i = 0; i < n; i++)
             {
