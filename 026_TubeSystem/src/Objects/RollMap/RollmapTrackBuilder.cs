@@ -90,22 +90,22 @@ namespace TubeSystem.Objects.RollMap
 
             if (set.Measurement)
             {
-                MeasurementTrackId = NumberOfTracks++;
+                MeasurementTrackId = numberOfTracks++;
                 trackNames.Add("M");
             }
             if (set.DeltaE)
             {
-                DeltaETrackId = NumberOfTracks++;
+                DeltaETrackId = numberOfTracks++;
                 trackNames.Add("∆E");
             }
             if (set.Barcode)
             {
-                BarcodeTrackId = NumberOfTracks++;
+                BarcodeTrackId = numberOfTracks++;
                 trackNames.Add("B");
             }
             if (set.OCR)
             {
-                NumberRecognitionTrackId = NumberOfTracks++;
+                NumberRecognitionTrackId = numberOfTracks++;
                 trackNames.Add("N");
             }
 
