@@ -88,11 +88,14 @@ namespace TubeSystem.Objects
 
         public void AddNewInspectionOnEntry(double onBookmarkPosition)
         {
-            // This runs without OffOnBookmarksLock, unlike the off entry. It closes the latest
+            // This runs under OffOnBookmarksLock, like the off entry. It closes the latest
             // range and overwrites its On value.
-            if (InspectionOffOnCollection.Count > 0)
+            lock (this.OffOnBookmarksLock)
             {
-                InspectionOffOnCollection[InspectionOffOnCollection.Count - 1].On = onBookmarkPosition;
+                if (InspectionOffOnCollection.Count > 0)
+                {
+                    InspectionOffOnCollection[InspectionOffOnCollection.Count - 1].On = onBookmarkPosition;
+                }
             }
         }
 
