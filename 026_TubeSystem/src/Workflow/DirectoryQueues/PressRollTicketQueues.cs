@@ -153,6 +153,8 @@ namespace TubeSystem.Workflow.DirectoryQueues
                 //NOTE:we need to restore all tickets which aren't finished to pending on startup
                 Task.Run(() => 
                 {
+                    try
+                    {
                     while (!productionQueue.IsReady
                         || !pending.IsReady
                         || !finished.IsReady)
@@ -170,7 +172,15 @@ namespace TubeSystem.Workflow.DirectoryQueues
                             log.Warn("Finishing unfinished production roll on startup {0}. ", inProductionTicket);
                             FinishRoll(inProductionTicket, true, archiveOnly);
                         }
-                    cleaned = true;
+                    }
+                    catch (Exception ex)
+                    {
+                        log.Error(ex, "Error restoring production rolls on startup");
+                    }
+                    finally
+                    {
+                        cleaned = true;
+                    }
                 });
         }
 
