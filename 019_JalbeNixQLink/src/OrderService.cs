@@ -415,7 +415,23 @@ namespace JalbeNix.QLink
 
                         lock (m_lock)
                         {
-                            m_Orders.Add(order);
+                            // An order made by Change while loading is replaced by the restored one.
+                            var index = m_Orders.FindIndex(p => order.OrderID.Equals(p.OrderID));
+                            if (index < 0)
+                            {
+                                m_Orders.Add(order);
+                            }
+                            else if (currentOrder == m_Orders[index])
+                            {
+                                m_Orders[index] = order;
+                                currentOrder = order;
+                                OrderChanged(currentOrder);
+                                m_StorageService.OrderChanged(currentOrder);
+                            }
+                            else
+                            {
+                                m_Orders[index] = order;
+                            }
                         }
                     }
                 }

@@ -220,7 +220,22 @@ namespace TubeSystem.Workflow
 
                     lock (m_lock)
                     {
-                        m_Orders.Add(order);
+                        var index = m_Orders.FindIndex(p => order.OrderID.Equals(p.OrderID));
+
+                        if (index < 0)
+                        {
+                            m_Orders.Add(order);
+                        }
+                        else if (this.currentOrder == m_Orders[index])
+                        {
+                            m_Orders[index] = order;
+                            this.currentOrder = order;
+                            OrderChanged(this.currentOrder); // notify subscribers
+                        }
+                        else
+                        {
+                            m_Orders[index] = order;
+                        }
                     }
                 }
                 catch (Exception ex)
