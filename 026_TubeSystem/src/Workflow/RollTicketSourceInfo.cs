@@ -21,6 +21,7 @@ namespace TubeSystem.Workflow
         public string Name { get; private set; }
         private string m_Path = string.Empty;
         private NetworkNode m_NetworkNode = null;
+        private Task<NetworkNode> m_NodeTask;
         public SourceKind SourceKind { get; private set; }
         public bool IsPress => SourceKind == SourceKind.Press;
         public bool IsLocalPress { get; private set; }
@@ -36,7 +37,7 @@ namespace TubeSystem.Workflow
                 this.m_Path = value;
 
                 // The network node is built on a worker thread; until it exists, UNCIPPath blocks.
-                Task.Run(() => m_NetworkNode = new NetworkNode(value));
+                m_NodeTask = Task.Run(() => m_NetworkNode = new NetworkNode(value));
             }
         }
 
@@ -44,12 +45,14 @@ namespace TubeSystem.Workflow
         {
             get
             {
-                // This polls every 20 ms with no timeout, so if no path was ever set (for example,
-                // after the empty constructor) any read of UNCIPPath blocks forever.
-                while (m_NetworkNode == null)
-                    System.Threading.Thread.Sleep(20);
+                // This waits until the node of the last path exists, and throws what building it threw;
+                // if no path was ever set (for example, after the empty constructor) no node is built
+                // and an empty string is returned.
+                var nodeTask = m_NodeTask;
+                if (nodeTask == null)
+                    return string.Empty;
 
-                return m_NetworkNode.UNCIPPath;
+                return nodeTask.GetAwaiter().GetResult().UNCIPPath;
             }
         }
         /// <summary>
@@ -76,6 +79,8 @@ namespace TubeSystem.Workflow
         #region private
 
         private List<IRollTicketSourceInfo> m_Infos = new List<IRollTicketSourceInfo>();
+
+        private readonly Dispatcher m_Dispatcher = Dispatcher.CurrentDispatcher;
 
         #endregion private
 
@@ -108,9 +113,9 @@ namespace TubeSystem.Workflow
         /// <returns></returns>
         public bool Add(IRollTicketSourceInfo info)
         {
-            // CurrentDispatcher creates a dispatcher for a thread that has none, so the check
-            // passes on the first thread that calls here and blocks calls from any other thread.
-            if (!Dispatcher.CurrentDispatcher.CheckAccess())
+            // The dispatcher is captured on the thread that created the service, so the check
+            // passes on that thread and blocks calls from any other thread.
+            if (!m_Dispatcher.CheckAccess())
             {
                 logger.Warn("RollTicketSourceInfoService: Prevented adding a source from another thread.");
                 return false;
@@ -177,16 +182,33 @@ namespace TubeSystem.Workflow
 
         public bool Edit(IRollTicketSourceInfo oldInfo, IRollTicketSourceInfo newInfo)
         {
-            // Edited is raised without changing m_Infos, so the list is left for subscribers to
-            // update. The check also compares against the old entry, so keeping the same name or
-            // path fails.
-            if (CanAdd(newInfo))
+            // newInfo takes oldInfo's place in m_Infos before Edited is raised. The check skips the
+            // old entry, so keeping the same name or path is allowed.
+            if (CanReplace(oldInfo, newInfo))
             {
+                int index = m_Infos.IndexOf(oldInfo);
+                if (index >= 0)
+                {
+                    m_Infos[index] = newInfo;
+                    if (oldInfo.IsLocalPress && oldInfo.SourceKind == SourceKind.Press)
+                        this.HasLocalPress = false;
+                    if (newInfo.IsLocalPress && newInfo.SourceKind == SourceKind.Press)
+                        this.HasLocalPress = true;
+                }
                 this.Edited(oldInfo, newInfo);
                 return true;
             }
 
             return false;
+        }
+
+        private bool CanReplace(IRollTicketSourceInfo oldInfo, IRollTicketSourceInfo newInfo)
+        {
+            bool oldIsLocalPress = oldInfo.IsLocalPress && oldInfo.SourceKind == SourceKind.Press;
+            if (newInfo.SourceKind == SourceKind.Press && newInfo.IsLocalPress && HasLocalPress && !oldIsLocalPress)
+                return false;
+
+            return !m_Infos.Any(p => !ReferenceEquals(p, oldInfo) && (p.UNCPath.Equals(newInfo.UNCPath, StringComparison.InvariantCultureIgnoreCase) || p.UNCIPPath.Equals(newInfo.UNCPath, StringComparison.InvariantCultureIgnoreCase) || p.Name.Equals(newInfo.Name, StringComparison.InvariantCultureIgnoreCase)));
         }
 
         public void Remove(IRollTicketSourceInfo info)
@@ -196,9 +218,8 @@ namespace TubeSystem.Workflow
 
             m_Infos.Remove(info);
 
-            // Removing any source flagged as a local press clears the flag, even when its kind is
-            // not Press.
-            if (info.IsLocalPress)
+            // Only removing the local press itself clears the flag.
+            if (info.IsLocalPress && info.SourceKind == SourceKind.Press)
                 HasLocalPress = false;
 
             this.Removed(info);
