@@ -66,6 +66,8 @@ namespace PerformanceMonitoring
 		{
 			// Registering the counter in settings comes first, so a counter not yet installed
 			// marks settings for recreation on the next start.
+			if ( !Initialized )
+				return new NullMeasure() ;
 			MeasureInfo mi = m_settings.GetCounter( type, name, unit, scaling, help, parent ) ;
 
 			// If something goes wrong we return a null measure so we can gur safely.
@@ -201,6 +203,8 @@ namespace PerformanceMonitoring
 						Thread.Sleep( 20000 ) ;
 						// We are already running as administrator.... great
 						Recreate( ) ;
+						m_settings.Recreate = false ;
+						Storage.SystemStorage.Save( m_settings ) ;
 					}
 					else
 					{
