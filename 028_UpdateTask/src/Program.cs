@@ -79,6 +79,7 @@ namespace UpdateTask
                     while (process.HasExited == false && process.Responding == false)
                     {
                         Thread.Sleep(300);
+                        process.Refresh();
                     }
                     Console.WriteLine(String.Format("{0} running.", startInfo.FileName));
                 }
