@@ -129,8 +129,8 @@ namespace JalbeNix.Vision
                     m_Queue.Enqueue((byte[])data.Clone());
                 }
 
-                // Called even when nothing is sent, so the timer is started for the queue; this
-                // also restarts the stopwatch.
+                // Called even when nothing is sent, so the timer is started for the queue; the
+                // stopwatch is restarted only when something is sent.
                 Flush(toSend);
             }
         }
@@ -167,8 +167,8 @@ namespace JalbeNix.Vision
             : true;
 
         /// <summary>
-        /// Must be called under m_Lock. It restarts the stopwatch even when toSend is null, so an
-        /// empty flush pushes the next allowed write back too.
+        /// Must be called under m_Lock. It restarts the stopwatch only when toSend is not null, so
+        /// an empty flush does not push the next allowed write back.
         /// </summary>
         private void Flush(byte[] toSend)
         {
@@ -194,7 +194,10 @@ namespace JalbeNix.Vision
             }
 
             // Marks the time of the last flush; CanFlush measures the spacing from here.
-            m_Stopwatch.Restart();
+            if (toSend != null)
+            {
+                m_Stopwatch.Restart();
+            }
         }
     }
 }
