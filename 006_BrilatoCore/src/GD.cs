@@ -12,7 +12,7 @@ public static partial class GD
     /// <summary>The registered services.</summary>
     public static ServiceCollection Services => ServiceExtensions.Services;
 
-    /// <summary>The application events (the built SystemProvider, PLAN §3).</summary>
+    /// <summary>The application events (the built SystemProvider).</summary>
     public static Brilato.Core.SystemProvider SystemProvider => Brilato.Core.SystemProvider.Instance;
 
     /// <summary>The production data of the loaded job; null until a job is loaded.</summary>

@@ -96,7 +96,7 @@ namespace Brilato.Core
 
         /// <summary>
         /// Starts with an empty handler, so it is never null and its raiser invokes it directly
-        /// (taken over from nqSystemProvider, PLAN §3).
+        /// (taken over from nqSystemProvider).
         /// </summary>
         public event BoolSenderHandler ReadyForInspectionEvent = (bool a) => { };
 

@@ -9,7 +9,7 @@ namespace JalbeNix.ServiceRegistry
         Saving = 1,
         Recording = 2,
 
-        // Other names callers use (PLAN §3).
+        // Other names callers use.
         Store = Saving,
         RollRunning = Recording
     }

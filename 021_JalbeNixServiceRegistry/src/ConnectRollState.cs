@@ -22,7 +22,7 @@ namespace JalbeNix.ServiceRegistry
         /// </summary>
         BACKUP = 7,
 
-        // Other names callers use for the same states (PLAN §3).
+        // Other names callers use for the same states.
         NONE = None,
         ACTIVE = InProduction,
         IN_USE = Pending,

@@ -24,7 +24,7 @@ namespace JalbeNix.ServiceRegistry
         /// </summary>
         None,
 
-        // Other names callers use (PLAN §3).
+        // Other names callers use.
         Started = RunningAutomatrix,
         Running = RunningAutomatrix,
         Completed = Done,

@@ -140,7 +140,7 @@ namespace JalbeNix.ServiceRegistry
         /// </summary>
         None = 0,
 
-        // Other names callers use for the same settings (PLAN §3).
+        // Other names callers use for the same settings.
         AutoMatrix = AutoMatrixDetection,
         AutoMatrixDetectionSetting = AutoMatrixDetection,
         AutoMatrixDetectionSettings = AutoMatrixDetection,

@@ -10,7 +10,7 @@ namespace JalbeNix.ServiceRegistry
     {
         None = 0,
 
-        // Other name callers use (PLAN §3).
+        // Other name callers use.
         Null = None,
     }
 
@@ -26,7 +26,7 @@ namespace JalbeNix.ServiceRegistry
         Cancel = 2,
         YesNoCancel = Ok | Cancel,
 
-        // Other names callers use (PLAN §3).
+        // Other names callers use.
         All = Unspecified,
         OK = Ok,
     }

@@ -72,7 +72,7 @@ namespace JalbeNix.ServiceRegistry
         Factory,
         BrilatoCore,
 
-        // Other names callers use for the same services (PLAN §3).
+        // Other names callers use for the same services.
         AsyncEventQueueService = AsyncEventQueue,
         BarcodeService = Barcode,
         CAMERAINFO = CameraInfo,

@@ -10,7 +10,7 @@ namespace TubeContracts.Enums
         Medium = 2,
         Large = 3,
 
-        // Other names callers use (PLAN §3).
+        // Other names callers use.
         NoneOrNotSet = None,
         Undefined = None,
         S = Small,

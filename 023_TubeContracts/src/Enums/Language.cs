@@ -62,7 +62,7 @@ public enum Language
     [Description("Czech")]
     nqCzech,
 
-    // Other names callers use for the same languages (PLAN §3).
+    // Other names callers use for the same languages.
     German = nqGerman,
     DE = nqGerman,
     English = nqEnglish,

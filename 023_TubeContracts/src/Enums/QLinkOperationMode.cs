@@ -12,6 +12,6 @@ public enum QLinkOperationMode
     Deferred = 3,
     Packaging = 4,
 
-    // Other names callers use (PLAN §3).
+    // Other names callers use.
     QLink = Editor,
 }

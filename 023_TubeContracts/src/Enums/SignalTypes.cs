@@ -36,7 +36,7 @@ public enum SignalTypes
     RepeatStop = 0x40000,
     RequestInspectionSequenceReset = 0x80000,
 
-    // Other names callers use for the same signals (PLAN §3).
+    // Other names callers use for the same signals.
     Undefined = None,
     Unknown = None,
     Defect = Inspection,

@@ -11,7 +11,7 @@ public enum SourceKind
     File = 3,
     DbQuery = 4,
 
-    // Other names callers use for the same kinds (PLAN §3).
+    // Other names callers use for the same kinds.
     ConnectedPress = Press,
     LocalOrder = Press,
     Rewind = Rewinder,

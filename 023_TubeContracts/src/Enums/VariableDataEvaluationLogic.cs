@@ -11,7 +11,7 @@ public enum VariableDataEvaluationLogic
     Decrement = 3,
     Database = 4,
     /// <summary>
-    /// The name the VDP database service uses for Database (PLAN §3).
+    /// The name the VDP database service uses for Database.
     /// </summary>
     VariableDataLookup = Database,
     /// <summary>

@@ -22,7 +22,7 @@ public enum WasteState
 
     SampleComing =       0b_10_0000,
 
-    // The auto-waste states the repeat inspection and the roll-map writer use (issue 17): each its
+    // The auto-waste states the repeat inspection and the roll-map writer use: each its
     // own bit above the ones above (Start stays 4; the web waste is IsWebWaste).
     TodBottom =          1 << 6,
     IsExternal =         1 << 7,

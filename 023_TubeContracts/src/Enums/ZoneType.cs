@@ -17,7 +17,7 @@ public enum ZoneType
     /// </summary>
     None = -1,
 
-    // Other names callers use (PLAN §3).
+    // Other names callers use.
     Fail = None,
     TraditionalMatrixCodeZone = Matrix,
 }

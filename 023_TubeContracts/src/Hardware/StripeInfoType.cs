@@ -22,7 +22,7 @@ public enum StripeInfoType
     [Description("Missed camera trigger")]
     MissedTrigger,
 
-    // Other names callers use (PLAN §3).
+    // Other names callers use.
     MachineStop = MachineWasStopped,
     CameraEmergencyError = Error,
 }

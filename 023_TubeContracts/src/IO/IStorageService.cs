@@ -25,7 +25,7 @@ public enum StoreIn
     /// </summary>
     Both = Job | System,
 
-    // Other names callers give the job level (PLAN §3); Job storage is the user part (SaveAs ".User.xml").
+    // Other names callers give the job level; Job storage is the user part (SaveAs ".User.xml").
     User = Job,
     Users = Job,
     UserSettings = Job,
@@ -44,7 +44,7 @@ public enum StoreIn
     Options = Job,
     Compare = Job,
 
-    // Other names callers give the system level (PLAN §3).
+    // Other names callers give the system level.
     Site = System,
     Machine = System,
     MachineSettings = System,
@@ -85,7 +85,7 @@ public enum SerializationState
     Order = 3,
     Roll = 4,
 
-    // Other names callers use (PLAN §3).
+    // Other names callers use.
     None = No,
     NotDeserializing = No,
 }

@@ -19,7 +19,7 @@ namespace TubeContracts.Inspection
         [LocalizedDescription("DATABASELOAD_ZONECREATION", typeof(Translations))]
         ZoneCreation,
 
-        // Other names the database service uses for the same moments (PLAN §3), with the
+        // Other names the database service uses for the same moments, with the
         // descriptions of their values: the production state Loaded is the production start;
         // a new connection loads with its zones; the zone-change load (Both) loads every alias.
         [LocalizedDescription("DATABASELOAD_PRODUCTIONSTART", typeof(Translations))]

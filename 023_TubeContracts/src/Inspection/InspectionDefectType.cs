@@ -43,7 +43,7 @@ namespace TubeContracts.Inspection
     /// </summary>
     WebInspection = 1 << 11,
 
-    // Other names callers use for the same flags (PLAN §3).
+    // Other names callers use for the same flags.
     NoError = NoDefect,
     None = NoDefect,
     OK = NoDefect,

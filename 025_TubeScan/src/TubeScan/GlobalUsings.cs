@@ -1,5 +1,5 @@
 // Names that stand in both JalbeNix.ServiceRegistry (021) and TubeContracts (023): one copy is built,
-// and these aliases point every caller at it (PLAN §3).
+// and these aliases point every caller at it.
 global using ServiceType = JalbeNix.ServiceRegistry.ServiceType;
 global using IService = JalbeNix.ServiceRegistry.IService;
 global using IInitializableService = JalbeNix.ServiceRegistry.IInitializableService;

@@ -33,7 +33,7 @@ public enum QLinkRollInfoSelectionFlags
     ContinueProduction = RollID,
     QLinkOrderScreen = OrderID | ArticleID,
 
-    // Other names callers use (PLAN §3).
+    // Other names callers use.
     NONE = None,
     ROLL = RollID,
     ORDER = OrderID,

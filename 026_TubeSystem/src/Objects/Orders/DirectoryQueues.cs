@@ -94,7 +94,7 @@ namespace TubeSystem.Objects.Orders
         /// </summary>
         BackedUp,//state of backedup rolls only available in mobile view
 
-        // Other names callers use for the same states (PLAN §3), as in ConnectRollState; they
+        // Other names callers use for the same states, as in ConnectRollState; they
         // carry the descriptions of their states, because ToString may return any name of a value.
         [TubeContracts.Localization.LocalizedDescription("ROLL_STATE_NONE", typeof(TubeResources.UserMessages))]
         NONE = None,

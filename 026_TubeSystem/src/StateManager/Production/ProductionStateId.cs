@@ -11,7 +11,7 @@ namespace TubeSystem.StateManager.Production
         NoWorkflow,
 
         /// <summary>
-        /// The name the VDP database service uses for the start of production (PLAN §3), when
+        /// The name the VDP database service uses for the start of production, when
         /// it loads the databases set to load on production start.
         /// </summary>
         Loaded = InProduction,
