@@ -285,19 +285,19 @@ namespace Brilato.Core
                     int maxg = (int)(avgG * (1 + aColorToleranceGreen)) + ltg;
                     int maxr = (int)(avgR * (1 + aColorToleranceRed)) + ltr;
 
-                    int* minrowR = minReferencedataptrR + ((ypadding + (int)(ysize / aGridSizeY)) * buffer_width);
-                    int* minrowG = minReferencedataptrG + ((ypadding + (int)(ysize / aGridSizeY)) * buffer_width);
-                    int* minrowB = minReferencedataptrB + ((ypadding + (int)(ysize / aGridSizeY)) * buffer_width);
-                    int* maxrowR = maxReferencedataptrR + ((ypadding + (int)(ysize / aGridSizeY)) * buffer_width);
-                    int* maxrowG = maxReferencedataptrG + ((ypadding + (int)(ysize / aGridSizeY)) * buffer_width);
-                    int* maxrowB = maxReferencedataptrB + ((ypadding + (int)(ysize / aGridSizeY)) * buffer_width);
+                    int* minrowR = minReferencedataptrR + ((ypadding + (ysize / aGridSizeY)) * buffer_width);
+                    int* minrowG = minReferencedataptrG + ((ypadding + (ysize / aGridSizeY)) * buffer_width);
+                    int* minrowB = minReferencedataptrB + ((ypadding + (ysize / aGridSizeY)) * buffer_width);
+                    int* maxrowR = maxReferencedataptrR + ((ypadding + (ysize / aGridSizeY)) * buffer_width);
+                    int* maxrowG = maxReferencedataptrG + ((ypadding + (ysize / aGridSizeY)) * buffer_width);
+                    int* maxrowB = maxReferencedataptrB + ((ypadding + (ysize / aGridSizeY)) * buffer_width);
 
-                    minrowR[xpadding + (int)(xsize / aGridSizeX)] = minr;
-                    minrowG[xpadding + (int)(xsize / aGridSizeX)] = ming;
-                    minrowB[xpadding + (int)(xsize / aGridSizeX)] = minb;
-                    maxrowR[xpadding + (int)(xsize / aGridSizeX)] = maxr;
-                    maxrowG[xpadding + (int)(xsize / aGridSizeX)] = maxg;
-                    maxrowB[xpadding + (int)(xsize / aGridSizeX)] = maxb;
+                    minrowR[xpadding + (xsize / aGridSizeX)] = minr;
+                    minrowG[xpadding + (xsize / aGridSizeX)] = ming;
+                    minrowB[xpadding + (xsize / aGridSizeX)] = minb;
+                    maxrowR[xpadding + (xsize / aGridSizeX)] = maxr;
+                    maxrowG[xpadding + (xsize / aGridSizeX)] = maxg;
+                    maxrowB[xpadding + (xsize / aGridSizeX)] = maxb;
 
                     xsize_w++;
                 }

@@ -218,9 +218,9 @@ namespace Brilato.Core
                         {
                             long srcIndex = srcBmpRowWeight * v + u;
                             long DstIndex = dstBufRowWeight * v + u;
-                            var lPix = *(uint*)((long)lBmpBegin + (long)(srcIndex * pixelSize));
+                            var lPix = *(uint*)((long)lBmpBegin + (srcIndex * pixelSize));
                             lPix = lPix & cleanup;
-                            *(uint*)((long)lBufferBegin + (long)(DstIndex * pixelSize)) = lPix;
+                            *(uint*)((long)lBufferBegin + (DstIndex * pixelSize)) = lPix;
                         }
                     }
                 }

@@ -120,12 +120,12 @@ namespace Brilato.Core
                     if (currentBlob.Version == 0)
                     //v0
                     {
-                        refBuffer.ReconstructByteMaskDefectStream((IntPtr)pBlobData + (int)currentBlob.VisualDataOffset,
+                        refBuffer.ReconstructByteMaskDefectStream((IntPtr)pBlobData + currentBlob.VisualDataOffset,
                             rect.Left, rect.Top, rect.Width + 1, rect.Height + 1, currentBlob.NumberOfRleBlocks, GetDefectMaskGrayValue(currentBlob, showBlobsInZoneColorsAfterSelectionOfRollmapDefect));
                     }
                     else
                     {
-                        refBuffer.ReconstructByteMaskCompressedDefectStream((IntPtr)pBlobData + (int)currentBlob.VisualDataOffset,
+                        refBuffer.ReconstructByteMaskCompressedDefectStream((IntPtr)pBlobData + currentBlob.VisualDataOffset,
                             rect.Left, rect.Top, rect.Width, rect.Height, currentBlob.NumberOfRleBlocks, GetDefectMaskGrayValue(currentBlob, showBlobsInZoneColorsAfterSelectionOfRollmapDefect));
                     }
                 }
@@ -235,10 +235,10 @@ namespace Brilato.Core
                     // width and height, and later versions also pass the RLE size.
                     if (currentBlob.Version == 0)
                         //v0
-                        refBuffer.ReconstructBgrDefectStream((IntPtr)pBlobData + (int)currentBlob.VisualDataOffset,
+                        refBuffer.ReconstructBgrDefectStream((IntPtr)pBlobData + currentBlob.VisualDataOffset,
                             (int)currentBlob.Left, (int)currentBlob.Top, currentBlob.Width + 1, currentBlob.Height + 1, currentBlob.NumberOfRleBlocks);
                     else
-                        refBuffer.ReconstructBgrCompressedDefectStream((IntPtr)pBlobData + (int)currentBlob.VisualDataOffset,
+                        refBuffer.ReconstructBgrCompressedDefectStream((IntPtr)pBlobData + currentBlob.VisualDataOffset,
                             (int)currentBlob.Left, (int)currentBlob.Top, currentBlob.Width, currentBlob.Height,
                             currentBlob.NumberOfRleBlocks, currentBlob.RLESize);
                 }

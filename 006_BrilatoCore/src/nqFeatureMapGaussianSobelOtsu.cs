@@ -23,12 +23,12 @@ namespace Brilato.Core
         {
             // A full-frame rectangle is passed, and TopLine with CircularRowsMask lets a ring
             // buffer input be read in place.
-            mGSO.Process(((IntPtr)aInputBuffer.MemoryPtr).ToPointer(), aInputBuffer.Stride,
+            mGSO.Process(aInputBuffer.MemoryPtr.ToPointer(), aInputBuffer.Stride,
                 new Size(aInputBuffer.ColumnsInUse, aInputBuffer.RowsInUse),
                 new Rectangle(0, 0, aInputBuffer.ColumnsInUse, aInputBuffer.RowsInUse), offset,
                 aInputBuffer.TopLine, aInputBuffer.CircularRowsMask,
-                ((IntPtr)aEdgeImageByte.MemoryPtr).ToPointer(),
-                ((IntPtr)aEdgeImageDWord.MemoryPtr).ToPointer(),
+                aEdgeImageByte.MemoryPtr.ToPointer(),
+                aEdgeImageDWord.MemoryPtr.ToPointer(),
                 null);
             // The output buffers take the input's in-use size, so later readers see the region
             // that was just processed.
@@ -42,12 +42,12 @@ namespace Brilato.Core
         {
             // The scratch buffers take the intermediate results, and the byte edge image is passed
             // as the final target.
-            mGSO.Process(((IntPtr)aInputBuffer.MemoryPtr).ToPointer(), aInputBuffer.Stride,
+            mGSO.Process(aInputBuffer.MemoryPtr.ToPointer(), aInputBuffer.Stride,
                 new Size(aInputBuffer.ColumnsInUse, aInputBuffer.RowsInUse),
                 new Rectangle(0, 0, aInputBuffer.ColumnsInUse, aInputBuffer.RowsInUse), offset,
                 aInputBuffer.TopLine, aInputBuffer.CircularRowsMask,
-                ((IntPtr)tempBuf1.MemoryPtr).ToPointer(), ((IntPtr)tempBuf2.MemoryPtr).ToPointer(),
-                ((IntPtr)aEdgeImageByte.MemoryPtr).ToPointer());
+                tempBuf1.MemoryPtr.ToPointer(), tempBuf2.MemoryPtr.ToPointer(),
+                aEdgeImageByte.MemoryPtr.ToPointer());
             aEdgeImageByte.ColumnsInUse = aInputBuffer.ColumnsInUse;
             aEdgeImageByte.RowsInUse = aInputBuffer.RowsInUse;
         }

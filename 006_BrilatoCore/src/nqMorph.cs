@@ -1441,9 +1441,9 @@ namespace Brilato.Core
             {
                 // The centre row and the rows above and below are each wrapped through the mask,
                 // so neighbours stay correct when the region crosses the end of the buffer.
-                rowPixel = (uint*)InPixels + (InStride * ((i + TopLine) & RealRowIndex) + aRegX);
-                uint* rowAbove = (uint*)InPixels + (InStride * ((i - 1 + TopLine) & RealRowIndex) + aRegX);
-                uint* rowBelow = (uint*)InPixels + (InStride * ((i + 1 + TopLine) & RealRowIndex) + aRegX);
+                rowPixel = InPixels + (InStride * ((i + TopLine) & RealRowIndex) + aRegX);
+                uint* rowAbove = InPixels + (InStride * ((i - 1 + TopLine) & RealRowIndex) + aRegX);
+                uint* rowBelow = InPixels + (InStride * ((i + 1 + TopLine) & RealRowIndex) + aRegX);
                 for (j = 1; j < ColumnsInUse - 1; j++)
                 {
                     /* Assigning relevant pointers for current block		 */
@@ -1467,8 +1467,8 @@ namespace Brilato.Core
                 }
             }
             /* upper line */
-            rowPixel = (uint*)InPixels + (InStride * ((TopLine) & RealRowIndex) + aRegX);
-            downRow = (uint*)InPixels + (InStride * ((1 + TopLine) & RealRowIndex) + aRegX);
+            rowPixel = InPixels + (InStride * ((TopLine) & RealRowIndex) + aRegX);
+            downRow = InPixels + (InStride * ((1 + TopLine) & RealRowIndex) + aRegX);
             for (j = 1; j < ColumnsInUse - 1; j++)
             {
                 uint* row0Pixel = rowPixel + j;
@@ -1484,8 +1484,8 @@ namespace Brilato.Core
                 OutPixels[j] = outValue;
             }
             /* Bottom line */
-            rowPixel = (uint*)InPixels + (InStride * ((RowsInUse - 1 + TopLine) & RealRowIndex) + aRegX);
-            upRow = (uint*)InPixels + (InStride * ((RowsInUse - 2 + TopLine) & RealRowIndex) + aRegX);
+            rowPixel = InPixels + (InStride * ((RowsInUse - 1 + TopLine) & RealRowIndex) + aRegX);
+            upRow = InPixels + (InStride * ((RowsInUse - 2 + TopLine) & RealRowIndex) + aRegX);
             for (j = 1; j < ColumnsInUse - 1; j++)
             {
                 uint* row0Pixel = rowPixel + j;
@@ -1506,9 +1506,9 @@ namespace Brilato.Core
             {
                 // Each row pointer is recomputed through the mask because consecutive logical rows
                 // may wrap to the start of the circular buffer.
-                rowPixel = (uint*)InPixels + (InStride * ((i + TopLine) & RealRowIndex) + aRegX);
-                upRow = (uint*)InPixels + (InStride * ((i - 1 + TopLine) & RealRowIndex) + aRegX);
-                downRow = (uint*)InPixels + (InStride * ((i + 1 + TopLine) & RealRowIndex) + aRegX);
+                rowPixel = InPixels + (InStride * ((i + TopLine) & RealRowIndex) + aRegX);
+                upRow = InPixels + (InStride * ((i - 1 + TopLine) & RealRowIndex) + aRegX);
+                downRow = InPixels + (InStride * ((i + 1 + TopLine) & RealRowIndex) + aRegX);
                 uint* row0Pixel = rowPixel;
                 uint center9 = *row0Pixel;
                 uint block00 = *(upRow);
@@ -1524,9 +1524,9 @@ namespace Brilato.Core
             /* Right column */
             for (i = 1; i < RowsInUse - 1; i++)
             {
-                rowPixel = (uint*)InPixels + (InStride * ((i + TopLine) & RealRowIndex) + aRegX);
-                upRow = (uint*)InPixels + (InStride * ((i - 1 + TopLine) & RealRowIndex) + aRegX);
-                downRow = (uint*)InPixels + (InStride * ((i + 1 + TopLine) & RealRowIndex) + aRegX);
+                rowPixel = InPixels + (InStride * ((i + TopLine) & RealRowIndex) + aRegX);
+                upRow = InPixels + (InStride * ((i - 1 + TopLine) & RealRowIndex) + aRegX);
+                downRow = InPixels + (InStride * ((i + 1 + TopLine) & RealRowIndex) + aRegX);
                 uint* row0Pixel = rowPixel + (ColumnsInUse - 1);
                 uint center9 = *row0Pixel;
                 uint block00 = *(upRow + ColumnsInUse - 2);
@@ -1542,8 +1542,8 @@ namespace Brilato.Core
             /* Upper left corner pixel */
             {
                 // The upper corners use the wrapped top row and the wrapped row below it.
-                rowPixel = (uint*)InPixels + (InStride * ((TopLine) & RealRowIndex) + aRegX);
-                downRow = (uint*)InPixels + (InStride * ((1 + TopLine) & RealRowIndex) + aRegX);
+                rowPixel = InPixels + (InStride * ((TopLine) & RealRowIndex) + aRegX);
+                downRow = InPixels + (InStride * ((1 + TopLine) & RealRowIndex) + aRegX);
                 uint center9 = *rowPixel;
                 uint block01 = *(rowPixel + 1);
                 uint block10 = *(downRow);
@@ -1555,8 +1555,8 @@ namespace Brilato.Core
             /* Lower left corner pixel */
             {
                 // The lower corners use the wrapped last row and the wrapped row above it.
-                rowPixel = (uint*)InPixels + (InStride * ((RowsInUse - 1 + TopLine) & RealRowIndex) + aRegX);
-                upRow = (uint*)InPixels + (InStride * ((RowsInUse - 2 + TopLine) & RealRowIndex) + aRegX);
+                rowPixel = InPixels + (InStride * ((RowsInUse - 1 + TopLine) & RealRowIndex) + aRegX);
+                upRow = InPixels + (InStride * ((RowsInUse - 2 + TopLine) & RealRowIndex) + aRegX);
                 uint center9 = *rowPixel;
                 uint block00 = *(upRow);
                 uint block01 = *(upRow + 1);
@@ -1569,7 +1569,7 @@ namespace Brilato.Core
             }
             /* Upper right corner pixel */
             {
-                rowPixel = (uint*)InPixels + (InStride * ((TopLine) & RealRowIndex) + aRegX);
+                rowPixel = InPixels + (InStride * ((TopLine) & RealRowIndex) + aRegX);
                 uint* row0Pixel = rowPixel + ColumnsInUse - 1;
                 uint center9 = *row0Pixel;
                 uint block00 = *(row0Pixel - 1);
@@ -1580,7 +1580,7 @@ namespace Brilato.Core
                 OutPixels[ColumnsInUse - 1] = outValue;
             } /* lower right corner pixel */
             {
-                rowPixel = (uint*)InPixels + (InStride * ((RowsInUse - 1 + TopLine) & RealRowIndex) + aRegX);
+                rowPixel = InPixels + (InStride * ((RowsInUse - 1 + TopLine) & RealRowIndex) + aRegX);
                 uint* row0Pixel = rowPixel + ColumnsInUse - 1;
                 uint center9 = *row0Pixel;
                 uint block00 = *(upRow + ColumnsInUse - 2);

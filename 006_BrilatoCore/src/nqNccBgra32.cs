@@ -20,7 +20,7 @@ namespace Brilato.Core
 
             long sum = 0;
             int width = aLive.Width;
-            IntPtr ptr = (IntPtr) aLive.MemoryPtr;
+            IntPtr ptr = aLive.MemoryPtr;
 
             int* bluepix = (int*) ptr.ToPointer();
 
@@ -65,7 +65,7 @@ namespace Brilato.Core
 
             long sum = 0;
             int width = aLive.Width;
-            IntPtr ptr = (IntPtr) aLive.MemoryPtr;
+            IntPtr ptr = aLive.MemoryPtr;
 
             int* bluepix = (int*) ptr.ToPointer();
             long topLine = aLive.TopLine;
@@ -111,7 +111,7 @@ namespace Brilato.Core
         
             long sum = 0;
             int width = aLive.Width;
-            IntPtr ptr = (IntPtr) aLive.MemoryPtr;
+            IntPtr ptr = aLive.MemoryPtr;
             
             int* bluepix = (int*) ptr.ToPointer();
             
@@ -151,7 +151,7 @@ namespace Brilato.Core
         
             long sum = 0;
             int width = aLive.Width;
-            IntPtr ptr = (IntPtr) aLive.MemoryPtr;
+            IntPtr ptr = aLive.MemoryPtr;
             int* bluepix = (int*) ptr.ToPointer();
             long topLine = aLive.TopLine;
             long mask = aLive.CircularRowsMask;
@@ -196,8 +196,8 @@ namespace Brilato.Core
         
             long sum = 0;
             int width = aLive.Width;
-            IntPtr ptr = (IntPtr) aLive.MemoryPtr;
-            IntPtr tptr = (IntPtr) aTempl.MemoryPtr;
+            IntPtr ptr = aLive.MemoryPtr;
+            IntPtr tptr = aTempl.MemoryPtr;
             
             int* bluepix = (int*) ptr.ToPointer();
             int* tbluepix = (int*) tptr.ToPointer();
@@ -252,8 +252,8 @@ namespace Brilato.Core
         
             long sum = 0;
             int width = aLive.Width;
-            IntPtr ptr = (IntPtr) aLive.MemoryPtr;
-            IntPtr tptr = (IntPtr) aTempl.MemoryPtr;
+            IntPtr ptr = aLive.MemoryPtr;
+            IntPtr tptr = aTempl.MemoryPtr;
             
             int* bluepix = (int*) ptr.ToPointer();
             int* tbluepix = (int*) tptr.ToPointer();

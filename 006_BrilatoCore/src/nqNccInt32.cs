@@ -14,7 +14,7 @@ namespace Brilato.Core
 
             long sum = 0;
             int width = aLive.Width;
-            IntPtr ptr = (IntPtr) aLive.MemoryPtr;
+            IntPtr ptr = aLive.MemoryPtr;
 
             int* pix = (int*) ptr.ToPointer();
 
@@ -45,7 +45,7 @@ namespace Brilato.Core
 
             long sum = 0;
             int width = aLive.Width;
-            IntPtr ptr = (IntPtr) aLive.MemoryPtr;
+            IntPtr ptr = aLive.MemoryPtr;
 
             // Width counts 32-bit units, so a row holds Width*2 shorts. This is the stride used
             // when the buffer is read as 16-bit values.
@@ -78,7 +78,7 @@ namespace Brilato.Core
 
             long sum = 0;
             int width = aLive.Width;
-            IntPtr ptr = (IntPtr) aLive.MemoryPtr;
+            IntPtr ptr = aLive.MemoryPtr;
 
             int* pix = (int*) ptr.ToPointer();
 
@@ -111,7 +111,7 @@ namespace Brilato.Core
 
             long sum = 0;
             int width = aLive.Width;
-            IntPtr ptr = (IntPtr) aLive.MemoryPtr;
+            IntPtr ptr = aLive.MemoryPtr;
 
             int width16 = aLive.Width * 2;
 
@@ -144,8 +144,8 @@ namespace Brilato.Core
 
             long sum = 0;
             int width = aLive.Width;
-            IntPtr ptr = (IntPtr) aLive.MemoryPtr;
-            IntPtr tptr = (IntPtr) aTempl.MemoryPtr;
+            IntPtr ptr = aLive.MemoryPtr;
+            IntPtr tptr = aTempl.MemoryPtr;
 
             int width16 = aLive.Width * 2;
 
@@ -188,8 +188,8 @@ namespace Brilato.Core
             ISumSq = 1;
 
             int width = aLive.Width;
-            IntPtr ptr = (IntPtr) aLive.MemoryPtr;
-            IntPtr tptr = (IntPtr) aTempl.MemoryPtr;
+            IntPtr ptr = aLive.MemoryPtr;
+            IntPtr tptr = aTempl.MemoryPtr;
 
             int width16 = aLive.Width * 2;
 
@@ -233,8 +233,8 @@ namespace Brilato.Core
         {
             long sum = 0;
             int width = aLive.Width;
-            IntPtr ptr = (IntPtr) aLive.MemoryPtr;
-            IntPtr tptr = (IntPtr) aTempl.MemoryPtr;
+            IntPtr ptr = aLive.MemoryPtr;
+            IntPtr tptr = aTempl.MemoryPtr;
 
             int* pix = (int*) ptr.ToPointer();
             int* tpix = (int*) tptr.ToPointer();

@@ -52,9 +52,9 @@ namespace Brilato.Core.GrayValueProfile
                     // Weighted luma, truncated. Pure white (255,255,255) gives 254, because the
                     // weights sum to 0.9999.
                     gray[x] = (int)(0.2989 * r + 0.587 * g + 0.114 * b);
-                    red[x] = (int)r;
-                    green[x] = (int)g;
-                    blue[x] = (int)b;
+                    red[x] = r;
+                    green[x] = g;
+                    blue[x] = b;
                     ++srcPixels;
                 }
 

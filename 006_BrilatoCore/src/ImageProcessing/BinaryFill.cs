@@ -40,11 +40,11 @@ namespace Brilato.Core.ImageProcessing
 			Stack stack = new Stack();
 			// When suppressed, pixels already 0 in the target from earlier runs count as visited
 			// and are not filled again.
-			if(!SuppressFillTargetWithBackground) unsafe { ImageTask.FillImageData((IntPtr)((byte*)(IntPtr)targetImagePointer + Roi.Top * stride + Roi.Left), 255, stride, Roi.Height, Roi.Width); }
+			if(!SuppressFillTargetWithBackground) unsafe { ImageTask.FillImageData((IntPtr)((byte*)targetImagePointer + Roi.Top * stride + Roi.Left), 255, stride, Roi.Height, Roi.Width); }
 			unsafe
 			{
-				byte* ptrLineSrc = (byte*)(IntPtr)sourceImagePointer;
-				byte* ptrLineDst = (byte*)(IntPtr)targetImagePointer;
+				byte* ptrLineSrc = (byte*)sourceImagePointer;
+				byte* ptrLineDst = (byte*)targetImagePointer;
 				Point currentPoint = Seed;
 				stack.Push(currentPoint);
 				// Marking the seed before the loop keeps it from being pushed a second time; the

@@ -27,7 +27,7 @@ namespace Brilato.Core.ImageProcessing
 			pointsFound.Clear();
 			unsafe
 			{
-				byte* lineData = executionInfo.GetStartPointer((byte*)(IntPtr)sourceImagePointer, stride);
+				byte* lineData = executionInfo.GetStartPointer((byte*)sourceImagePointer, stride);
 				for(int y = Roi.Top; y < Roi.Bottom; y++)
 				{
 					byte* data = lineData;

@@ -31,8 +31,8 @@ namespace Brilato.Core.ImageProcessing
 			ImageTask.FillImageData(targetImagePointer, 255, stride * (long)height);
 			unsafe
 			{
-				byte* ptrLineSrc = (byte*)(IntPtr)sourceImagePointer;
-				byte* ptrLineDst = (byte*)(IntPtr)targetImagePointer;
+				byte* ptrLineSrc = (byte*)sourceImagePointer;
+				byte* ptrLineDst = (byte*)targetImagePointer;
 				Point currentPoint = Seed;
 				stack.Push(currentPoint);
 				int index = currentPoint.Y * stride + currentPoint.X;

@@ -57,8 +57,8 @@ namespace Brilato.Core.ImageProcessing
 			ImageTask.FillImageData(targetImagePointer, 255, BufferSize);
 			unsafe
 			{
-				byte* ptrLineSrc = (byte*)(IntPtr)sourceImagePointer;
-				byte* ptrLineDst = (byte*)(IntPtr)targetImagePointer;
+				byte* ptrLineSrc = (byte*)sourceImagePointer;
+				byte* ptrLineDst = (byte*)targetImagePointer;
 				byte* lineSrc = ptrLineSrc, lineDst = ptrLineDst;
 				for(int i = 0; i < height; i++)
 				{
@@ -145,8 +145,8 @@ namespace Brilato.Core.ImageProcessing
 			ImageTask.FillImageData(targetImagePointer, 255, BufferSize);
 			unsafe
 			{
-				byte* ptrLineSrc = (byte*)(IntPtr)sourceImagePointer;
-				byte* ptrLineDst = (byte*)(IntPtr)targetImagePointer;
+				byte* ptrLineSrc = (byte*)sourceImagePointer;
+				byte* ptrLineDst = (byte*)targetImagePointer;
 				byte* lineSrc = ptrLineSrc, lineDst = ptrLineDst;
 				for(int i = 0; i < height; i++)
 				{
@@ -217,9 +217,9 @@ namespace Brilato.Core.ImageProcessing
 			// The temporary buffer serves as a per-component mask here and must start as
 			// background.
 			ImageTask.FillImageData(temporaryImagePointer, 255, BufferSize);
-			byte* ptrLineSrc = (byte*)(IntPtr)sourceImagePointer;
-			byte* ptrLineDst = (byte*)(IntPtr)targetImagePointer;
-			byte* tempSrc = (byte*)(IntPtr)temporaryImagePointer;
+			byte* ptrLineSrc = (byte*)sourceImagePointer;
+			byte* ptrLineDst = (byte*)targetImagePointer;
+			byte* tempSrc = (byte*)temporaryImagePointer;
 			byte* lineSrc = ptrLineSrc, lineDst = ptrLineDst;
 			for(int i = 0; i < height; i++)
 			{

@@ -56,8 +56,8 @@ namespace Brilato.Core.ImageProcessing
 			int label = 0;
 			long BufferSize = stride * (long)height;
 			ImageTask.FillImageData(targetImagePointer, 255, BufferSize);
-			byte* ptrLineDst = (byte*)(IntPtr)targetImagePointer + roi.Top * stride + roi.Left;
-			int* ptrLineLabel = (int*)(IntPtr)LabelImage32bpp + roi.Top * width + roi.Left;
+			byte* ptrLineDst = (byte*)targetImagePointer + roi.Top * stride + roi.Left;
+			int* ptrLineLabel = (int*)LabelImage32bpp + roi.Top * width + roi.Left;
 			ImageTask.FillImageData((IntPtr)ptrLineDst, 255, stride, roi.Height, roi.Width);
 			// Filling the bytes with 255 makes every int -1, the value for "unlabelled" checked
 			// below.
@@ -65,8 +65,8 @@ namespace Brilato.Core.ImageProcessing
 			ImageTask.WriteDebugImageAction?.Invoke("ccl32_source", sourceImagePointer, stride, width, height);
 			ImageTask.WriteDebugImageAction?.Invoke("ccl32_label_init", LabelImage32bpp, stride * 4, width, height);
 			ImageTask.WriteDebugImageAction?.Invoke("ccl32_target_init", targetImagePointer, stride, width, height);
-			byte* ptrSrcBase = (byte*)(IntPtr)sourceImagePointer;
-			int* ptrIdxBase = (int*)(IntPtr)LabelImage32bpp;
+			byte* ptrSrcBase = (byte*)sourceImagePointer;
+			int* ptrIdxBase = (int*)LabelImage32bpp;
 			byte* ptrLineSrc = ptrSrcBase + roi.Top * stride;
 			int* ptrLineIdx = ptrIdxBase + roi.Top * width;
 			for(int i = roi.Top; i < roi.Bottom; i++)
@@ -105,7 +105,7 @@ namespace Brilato.Core.ImageProcessing
 									{
 										var idx = index2 + currentX;
 										var key = ptrIdxBase[idx];
-										if(key == unchecked((int)-1))
+										if(key == -1)
 										{
 											ptrIdxBase[idx] = label;
 											var newPoint = new Point(currentX, currentY);
@@ -128,11 +128,11 @@ namespace Brilato.Core.ImageProcessing
 				ptrLineIdx += width;
 			}
 			// the source buffer is reset to background, if the task is inverted
-			if(Inverted) ImageTask.FillImageData((IntPtr)((byte*)(IntPtr)sourceImagePointer + roi.Top * stride + roi.Left), 255, stride, roi.Height, roi.Width);
+			if(Inverted) ImageTask.FillImageData((IntPtr)((byte*)sourceImagePointer + roi.Top * stride + roi.Left), 255, stride, roi.Height, roi.Width);
 			if(anyComponentFound)
 			{
-				byte* ptrLineDst2 = (byte*)(Inverted ? (IntPtr)sourceImagePointer : (IntPtr)targetImagePointer);
-				int* ptrLineLabel2 = (int*)(IntPtr)LabelImage32bpp;
+				byte* ptrLineDst2 = (byte*)(Inverted ? sourceImagePointer : targetImagePointer);
+				int* ptrLineLabel2 = (int*)LabelImage32bpp;
 				ptrLineDst2 += roi.Top * stride;
 				ptrLineLabel2 += roi.Top * width;
 				// Rows are independent, and validLabelsFlag is only read here, so the partitions
@@ -160,7 +160,7 @@ namespace Brilato.Core.ImageProcessing
 			IntPtr toPointer = Inverted ? sourceImagePointer : targetImagePointer;
 			// The fill target must be background inside the ROI, because BinaryFill is told to
 			// suppress the fill only by its flag, and here the buffer is cleared beforehand.
-			ImageTask.FillImageData((IntPtr)((byte*)(IntPtr)fromPointer + roi.Top * stride + roi.Left), 255, stride, roi.Height, roi.Width);
+			ImageTask.FillImageData((IntPtr)((byte*)fromPointer + roi.Top * stride + roi.Left), 255, stride, roi.Height, roi.Width);
 			taskFill.Execute(toPointer, fromPointer, stride, width, height);
 
 			ImageTask.WriteDebugImageAction?.Invoke("ccl32_filled", fromPointer, stride, width, height);

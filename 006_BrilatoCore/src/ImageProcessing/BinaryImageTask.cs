@@ -192,7 +192,7 @@ namespace Brilato.Core.ImageProcessing
             // For a kernel with Size 5 and Radius 2, each marked pixel spreads 2 cells to each
             // side. For Size 4 and Radius 2 it spreads 2 cells one way and 1 cell the other.
             int radiusLeftTop = kernel.Radius;
-            int radiusRightBottom = (int)kernel.Size - kernel.Radius - 1;
+            int radiusRightBottom = kernel.Size - kernel.Radius - 1;
 
             // Copy all image data from original image to target.
             CopyImageData(sourceImagePointer, targetImagePointer, stride * height);

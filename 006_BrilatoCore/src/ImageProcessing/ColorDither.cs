@@ -37,7 +37,7 @@ namespace Brilato.Core.ImageProcessing
             Rectangle roi = executionInfo.Roi;
             uint* source = (uint*)executionInfo.GetStartPointer((int*)sourceImagePointer, width);
             // Passing IntPtr.Zero as the destination dithers in place.
-            uint* destArray = destImagePointer == IntPtr.Zero ? (uint*)source : (uint*)executionInfo.GetStartPointer((int*)destImagePointer, width);
+            uint* destArray = destImagePointer == IntPtr.Zero ? source : (uint*)executionInfo.GetStartPointer((int*)destImagePointer, width);
             uint* sourcePtr;
             uint* dest;
 

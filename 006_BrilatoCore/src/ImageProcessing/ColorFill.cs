@@ -56,7 +56,7 @@ namespace Brilato.Core.ImageProcessing
             }
 
             uint* source = (uint*)executionInfo.GetStartPointer((int*)sourceImagePointer, width);
-            uint* destArray = destImagePointer == IntPtr.Zero ? (uint*)source : (uint*)executionInfo.GetStartPointer((int*)destImagePointer, width);
+            uint* destArray = destImagePointer == IntPtr.Zero ? source : (uint*)executionInfo.GetStartPointer((int*)destImagePointer, width);
             // The mask is a one-byte-per-pixel image with its own MaskStride; it must cover the
             // same ROI as the source.
             byte* mask = GetExecutionInfo(width, height).GetStartPointer((byte*)MaskImagePtr, MaskStride);

@@ -22,7 +22,7 @@ namespace Brilato.Core.ImageProcessing
             Rectangle roi = executionInfo.Roi;
             uint* source = (uint*)executionInfo.GetStartPointer((int*)sourceImagePointer, width);
             // IntPtr.Zero as the destination replaces colors in place.
-            uint* destArray = destImagePointer == IntPtr.Zero ? (uint*)source : (uint*)executionInfo.GetStartPointer((int*)destImagePointer, width);
+            uint* destArray = destImagePointer == IntPtr.Zero ? source : (uint*)executionInfo.GetStartPointer((int*)destImagePointer, width);
             uint* sourcePtr;
             uint* dest;
 

@@ -107,7 +107,7 @@ namespace Brilato.Core.PatternMatching
             int mad;
 
             //	calculates max possible MAD (Mean of Absolute Difference) value for normalization
-            int maxMAD = patternArea.Width * patternArea.Height * 3 * (int)255;
+            int maxMAD = patternArea.Width * patternArea.Height * 3 * 255;
             int minMAD = maxMAD;
 
             int bestX = 0;
@@ -207,7 +207,7 @@ namespace Brilato.Core.PatternMatching
             int liSad;
 
             //	calculates max possible SAD (Sum of Absolute Difference) value for normalization
-            int maxSAD = patternArea.Width * patternArea.Height * 3 * (int)255;
+            int maxSAD = patternArea.Width * patternArea.Height * 3 * 255;
             int minSAD = maxSAD;
 
             int bestX = 0;
@@ -281,7 +281,7 @@ namespace Brilato.Core.PatternMatching
             int liSad;
 
             //	computes max possible SAD
-            int maxSad = patternArea.Width * patternArea.Height * 3 * (int)255;
+            int maxSad = patternArea.Width * patternArea.Height * 3 * 255;
             int minSad = maxSad;
 
             int bestX = 0;

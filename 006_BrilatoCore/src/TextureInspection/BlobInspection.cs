@@ -244,11 +244,11 @@ namespace Brilato.Core.TextureInspection
 
                         for (int r = Settings.GridSize.Height; r < TextureZone.Height; r += Settings.GridSize.Height)
                         {
-                            CvInvoke.Line(imgMat_roi, new System.Drawing.Point(0, r), new System.Drawing.Point(TextureZone.Width, r), lineColor, (int)Segmentation.GridLineThickness);
+                            CvInvoke.Line(imgMat_roi, new System.Drawing.Point(0, r), new System.Drawing.Point(TextureZone.Width, r), lineColor, Segmentation.GridLineThickness);
                         }
                         for (int c = Settings.GridSize.Width; c < TextureZone.Width; c += Settings.GridSize.Width)
                         {
-                            CvInvoke.Line(imgMat_roi, new System.Drawing.Point(c, 0), new System.Drawing.Point(c, TextureZone.Height), lineColor, (int)Segmentation.GridLineThickness);
+                            CvInvoke.Line(imgMat_roi, new System.Drawing.Point(c, 0), new System.Drawing.Point(c, TextureZone.Height), lineColor, Segmentation.GridLineThickness);
                         }
 
                         System.Drawing.Size regBoxSize = Settings.RegistrationBoxSize.ToGdiSize();
@@ -260,12 +260,12 @@ namespace Brilato.Core.TextureInspection
                                 if (m_gridInfo[r][c].RegBoxRect.X > -1)
                                 {
                                     // remember that the feature point is at top-left corner of the registration rect
-                                    CvInvoke.Rectangle(imgMat_roi, new System.Drawing.Rectangle(m_gridInfo[r][c].RegBoxRect, regBoxSize), lineColor_def, (int)Segmentation.GridLineThickness);
+                                    CvInvoke.Rectangle(imgMat_roi, new System.Drawing.Rectangle(m_gridInfo[r][c].RegBoxRect, regBoxSize), lineColor_def, Segmentation.GridLineThickness);
                                 }
                                 else
                                 {
                                     CvInvoke.Rectangle(imgMat_roi, new System.Drawing.Rectangle(c * Settings.GridSize.Width, r * Settings.GridSize.Height, Settings.GridSize.Width, Settings.GridSize.Height),
-                                                        lineColor2, (int)Segmentation.GridLineThickness);
+                                                        lineColor2, Segmentation.GridLineThickness);
                                 }
                             }
                         }

@@ -1352,13 +1352,13 @@ namespace Brilato.Core.TextureInspection
 					// adjacent cells still meet at the same boundary.
 					if (isSubSampled == true)
 					{
-						left = (int)(left / subSampleX);
-						right = (int)(right / subSampleX);
-						top = (int)(top / subSampleY);
-						bottom = (int)(bottom / subSampleY);
+						left = left / subSampleX;
+						right = right / subSampleX;
+						top = top / subSampleY;
+						bottom = bottom / subSampleY;
 
-						xOffset = (int)(xOffset / subSampleX);
-						yOffset = (int)(yOffset / subSampleY);
+						xOffset = xOffset / subSampleX;
+						yOffset = yOffset / subSampleY;
 					}
 
 					// For the destination this width is a byte count, while the destination
