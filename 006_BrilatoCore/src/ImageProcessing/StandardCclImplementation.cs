@@ -24,50 +24,50 @@ namespace Brilato.Core.ImageProcessing
             byte* row_source = source;
             int* row_target = target;
 
-            for (var yyy = 0; yyy < height; yyy++)
+            for (var y = 0; y < height; y++)
             {
-                for (var xxx = 0; xxx < width; xxx++)
+                for (var x = 0; x < width; x++)
                 {
-                    byte* pressed = &row_source[xxx];
-                    int* labeledpressed = &row_target[xxx];
+                    byte* sourcePixel = &row_source[x];
+                    int* label = &row_target[x];
                     
-                    if (*pressed == 0 && *labeledpressed == -1)
+                    if (*sourcePixel == 0 && *label == -1)
                     {
-                        *labeledpressed = ++count;
+                        *label = ++count;
 
                         // An explicit stack is used instead of recursion, so large blobs cannot
                         // overflow the call stack.
-                        pointStack.Push(new Point(xxx, yyy));
+                        pointStack.Push(new Point(x, y));
                         while (pointStack.Count > 0)
                         {
                             var point = (Point)pointStack.Pop();
 
-                            var xx = point.Y * stride + point.X;
-                            var xxr= point.Y * width + point.X;
+                            var sourceOffset = point.Y * stride + point.X;
+                            var targetIndex = point.Y * width + point.X;
 
                             // Boundary handling is delegated to the kernel. Neighbours that would
                             // lie outside the image are presumably reported as background, so idx
                             // stays in range.
-                            Kernel.FillBackgroundOnBoundary(new IntPtr(source + xx), 1, point.X, point.Y, stride, width, height);
+                            Kernel.FillBackgroundOnBoundary(new IntPtr(source + sourceOffset), 1, point.X, point.Y, stride, width, height);
 
-                            var modes = Kernel.GetData();
-                            for (int li = 0; li < modes.Length; li++)
+                            var neighbours = Kernel.GetData();
+                            for (int li = 0; li < neighbours.Length; li++)
                             {
-                                if (modes[li] == 0)
+                                if (neighbours[li] == 0)
                                 {
                                     // The kernel index li in 0 to 8 maps to offsets -1 to 1. For
                                     // example, li 5 gives the neighbour at dx=+1, dy=0. This is
                                     // 8-connectivity.
-                                    var newX = li % 3 - 1;
-                                    var newY = (li / 3) - 1;
+                                    var dx = li % 3 - 1;
+                                    var dy = (li / 3) - 1;
 
-                                    var idx = xxr + newY * width + newX;
+                                    var idx = targetIndex + dy * width + dx;
                                     // A label is set before the push, so each pixel is pushed at
                                     // most once.
                                     if (target[idx] == -1)
                                     {
                                         target[idx] = count;
-                                        pointStack.Push(new Point(point.X + newX, point.Y + newY));
+                                        pointStack.Push(new Point(point.X + dx, point.Y + dy));
                                     }
                                 }
                             }
