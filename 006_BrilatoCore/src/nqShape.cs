@@ -284,18 +284,18 @@ namespace Brilato.Core
             {
                 width = webLanes[1].WidthMM;
             }
-            var riri = referenceImageService.ReferenceImageInfo;
+            var referenceImageInfo = referenceImageService.ReferenceImageInfo;
 
             var result = new List<nqShape>();
             result.Add(Copy());
             // With no reference image or no lane width, no repetition is possible.
-            if (riri.IsEmpty || Double.IsNaN(width) || width == 0)
+            if (referenceImageInfo.IsEmpty || Double.IsNaN(width) || width == 0)
             {
                 return result;
             }
 
             IDistortionService distortionService = ((IDistortionService)ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.DistortionManager]);
-            double max = distortionService.GetAbsolutePositionOutsideMM(riri.ColumnsInUse);
+            double max = distortionService.GetAbsolutePositionOutsideMM(referenceImageInfo.ColumnsInUse);
             double min = distortionService.GetAbsolutePositionOutsideMM(0);
             // The pixel-to-mm mapping may decrease, so min and max are put in order before range
             // tests.
