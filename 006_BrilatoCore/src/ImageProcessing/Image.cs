@@ -14,7 +14,7 @@ namespace Brilato.Core.ImageProcessing
     public partial class Image : IDisposable, TubeContracts.Imaging.IImage
     {
         #region members
-        private const int NumPar = 4;
+        private const int BytesPerPixel32bpp = 4;
         #endregion
 
         #region enums
@@ -62,9 +62,9 @@ namespace Brilato.Core.ImageProcessing
                 byte* ptr = (byte*)bitmapData.Scan0;
 
                 fs.Seek(0, System.IO.SeekOrigin.Begin);
-                // Raw files hold NumPar (4) bytes per pixel with no row padding. Example: 100 x 50
+                // Raw files hold BytesPerPixel32bpp (4) bytes per pixel with no row padding. Example: 100 x 50
                 // pixels is 20000 bytes. ReadByte returns -1 at end of file, which becomes 255.
-                long iNumBytes = width * height * NumPar;
+                long iNumBytes = width * height * BytesPerPixel32bpp;
                 for (int i = 0; i < iNumBytes; i++)
                 {
                     *ptr = (byte)fs.ReadByte();
@@ -719,7 +719,7 @@ namespace Brilato.Core.ImageProcessing
 
         public unsafe void SaveAsRawFile(string filename)
         {
-            int numberOfBytes = Width * Height * NumPar;
+            int numberOfBytes = Width * Height * BytesPerPixel32bpp;
             var bitmapData = Lock();
             if (IsGray)
             {
@@ -1450,7 +1450,7 @@ namespace Brilato.Core.ImageProcessing
             byte* ptr = (byte*)imagePointer;
             // Byte 3 of each 4-byte pixel is alpha, because GDI+ stores 32bpp pixels as B, G, R, A
             // in memory. numberOfBytes should be stride * height of a 32bpp buffer.
-            for (int i = 3; i < numberOfBytes; i +=NumPar)
+            for (int i = 3; i < numberOfBytes; i +=BytesPerPixel32bpp)
             {
                 ptr[i] = alpha; 
             }
@@ -1756,19 +1756,19 @@ namespace Brilato.Core.ImageProcessing
             }
             else
             {
-                // For 32bpp, x walks bytes in steps of NumPar. Only the first three bytes of each
+                // For 32bpp, x walks bytes in steps of BytesPerPixel32bpp. Only the first three bytes of each
                 // pixel (the colour channels) are filtered, so the alpha byte is never written by
                 // this method.
-                int offsetX = borderSize * NumPar;
-                int bitmapWidth = bitmapDataSrc.Width * NumPar; 
+                int offsetX = borderSize * BytesPerPixel32bpp;
+                int bitmapWidth = bitmapDataSrc.Width * BytesPerPixel32bpp; 
                 for (int y = borderSize; y < src.Height - borderSize; y++)
                 {
-                    for (int x = offsetX; x < bitmapWidth - offsetX; x+= NumPar)
+                    for (int x = offsetX; x < bitmapWidth - offsetX; x+= BytesPerPixel32bpp)
                     {
                         for (int offs = 0; offs < 3; offs++)
                         {
                             int pox = x + offs; 
-                            byte[] kernel = GetKernel(&ptrSrcImg[pox], kernelSize, bitmapDataSrc.Stride, NumPar);
+                            byte[] kernel = GetKernel(&ptrSrcImg[pox], kernelSize, bitmapDataSrc.Stride, BytesPerPixel32bpp);
                             ptrDstImg[pox] = (byte)pixelProcessing(kernel);
                         }
                     }
@@ -1792,12 +1792,12 @@ namespace Brilato.Core.ImageProcessing
                         {
                             int pox = x + offs; 
                             byte[] kernel = GetKernelMirrorOnBoundary(&ptrSrcImg[pox], kernelSize,
-                                                                      bitmapDataSrc.Stride, NumPar,
+                                                                      bitmapDataSrc.Stride, BytesPerPixel32bpp,
                                                                       scol, y, 
                                                                       bitmapDataSrc.Width, bitmapDataSrc.Height);
                             ptrDstImg[pox] = (byte)pixelProcessing(kernel);
                         }
-                        x += NumPar; 
+                        x += BytesPerPixel32bpp; 
                         scol++; 
                     }
                     ptrSrcImg += sourceStride;
@@ -1818,12 +1818,12 @@ namespace Brilato.Core.ImageProcessing
                         {
                             int pox = x + offs;
                             byte[] kernel = GetKernelMirrorOnBoundary(&ptrSrcImg[pox], kernelSize, 
-                                                                      bitmapDataSrc.Stride, NumPar,
+                                                                      bitmapDataSrc.Stride, BytesPerPixel32bpp,
                                                                       srow, y, 
                                                                       bitmapDataSrc.Width, bitmapDataSrc.Height);
                             ptrDstImg[pox] = (byte)pixelProcessing(kernel);
                         }
-                        x += NumPar;
+                        x += BytesPerPixel32bpp;
                         srow++; 
                     }
                     ptrSrcImg += sourceStride;
@@ -1844,12 +1844,12 @@ namespace Brilato.Core.ImageProcessing
                         {
                             int pox = x + offs;
                             byte[] kernel = GetKernelMirrorOnBoundary(&ptrSrcImg[pox], kernelSize,
-                                                                      bitmapDataSrc.Stride, NumPar,
+                                                                      bitmapDataSrc.Stride, BytesPerPixel32bpp,
                                                                       col, y, 
                                                                       bitmapDataSrc.Width, bitmapDataSrc.Height);
                             ptrDstImg[pox] = (byte)pixelProcessing(kernel);
                         }
-                        x += NumPar;
+                        x += BytesPerPixel32bpp;
                         col++; 
                     }
                     ptrSrcImg += sourceStride;
@@ -1870,12 +1870,12 @@ namespace Brilato.Core.ImageProcessing
                         {
                             int pox = x + offs;
                             byte[] kernel = GetKernelMirrorOnBoundary(&ptrSrcImg[pox], kernelSize,
-                                                                      bitmapDataSrc.Stride, NumPar,
+                                                                      bitmapDataSrc.Stride, BytesPerPixel32bpp,
                                                                       col, y, 
                                                                       bitmapDataSrc.Width, bitmapDataSrc.Height);
                             ptrDstImg[pox] = (byte)pixelProcessing(kernel);
                         }
-                        x += NumPar;
+                        x += BytesPerPixel32bpp;
                         col++; 
                     }
                     ptrSrcImg += sourceStride;
@@ -1923,7 +1923,7 @@ namespace Brilato.Core.ImageProcessing
        
         /// <summary>
         /// Gathers a size x size neighbourhood around center, in row order. byteOffset is the byte
-        /// step between horizontally adjacent samples: 1 for 8bpp and NumPar for one channel of
+        /// step between horizontally adjacent samples: 1 for 8bpp and BytesPerPixel32bpp for one channel of
         /// 32bpp. centerX and centerY are pixel coordinates, not byte offsets.
         /// </summary>
         private static unsafe byte[] GetKernelMirrorOnBoundary(byte* center, int size, int stride, int byteOffset,
@@ -2206,8 +2206,8 @@ namespace Brilato.Core.ImageProcessing
 
             // Strides are converted to element counts for the pointer type: bytes for 8bpp, 32-bit
             // pixels for color and for the destination.
-            int strideSrc = isGray ? bitmapDataSource.Stride : bitmapDataSource.Stride / NumPar;
-            int strideDst = bitmapDataDestination.Stride / NumPar; 
+            int strideSrc = isGray ? bitmapDataSource.Stride : bitmapDataSource.Stride / BytesPerPixel32bpp;
+            int strideDst = bitmapDataDestination.Stride / BytesPerPixel32bpp; 
             uint* ptrDst = (uint*)bitmapDataDestination.Scan0;
 
             if (IsGray)
@@ -2679,9 +2679,9 @@ namespace Brilato.Core.ImageProcessing
         {
             Rectangle domain = Domain; 
             BitmapData bitmapData = Bitmap.LockBits(domain, ImageLockMode.ReadWrite, Bitmap.PixelFormat);
-            // The stride is divided by NumPar because ptr steps whole 32-bit pixels. The bitmap
+            // The stride is divided by BytesPerPixel32bpp because ptr steps whole 32-bit pixels. The bitmap
             // must be 32bpp.
-            int stride = bitmapData.Stride / NumPar;
+            int stride = bitmapData.Stride / BytesPerPixel32bpp;
             uint* ptr = (uint*)bitmapData.Scan0;
             for (int row = 0; row < domain.Height; row++)
             {
