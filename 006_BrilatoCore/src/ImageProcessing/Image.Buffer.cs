@@ -47,7 +47,7 @@ namespace Brilato.Core.ImageProcessing
         }
 
         internal static unsafe double GrayAt(byte* p, int bytesPerPixel)
-            => bytesPerPixel == 1 ? p[0] : 0.114 * p[0] + 0.587 * p[1] + 0.299 * p[2];
+            => bytesPerPixel == 1 ? p[0] : nqConst.RGB_to_Grayscale_WeightForBlueChannel * p[0] + nqConst.RGB_to_Grayscale_WeightForGreenChannel * p[1] + nqConst.RGB_to_Grayscale_WeightForRedChannel * p[2];
 
         internal static unsafe void Upsample(Func<int, int, double> gray, int width, int height, Rectangle roi, Size scale, Image dst)
         {
