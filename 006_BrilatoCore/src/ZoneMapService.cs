@@ -157,7 +157,7 @@ namespace Brilato.Core
 
         public void LoadZonePixelMap(string directory)
         {
-            string text = CreatePixelMapFilename(directory);
+            string fileName = CreatePixelMapFilename(directory);
             ExclusiveNativeBuffer zonePixelMap = m_ZonePixelMap;
             // The buffer is filled with 255 before loading, so a missing or rejected file leaves
             // the whole map at 255.
@@ -166,23 +166,23 @@ namespace Brilato.Core
             IReferenceRepeatInfo referenceRepeatInfo = m_ReferenceImageService.ReferenceImageInfo;
             // Expected height is the reference image rows in use, or the live snapshot height when
             // there is no reference.
-            int num = referenceRepeatInfo.IsEmpty ? m_AcquisitionSettings.LiveSnapshotHeight : referenceRepeatInfo.RowsInUse;
+            int expectedHeight = referenceRepeatInfo.IsEmpty ? m_AcquisitionSettings.LiveSnapshotHeight : referenceRepeatInfo.RowsInUse;
 
-            if (File.Exists(text))
+            if (File.Exists(fileName))
             {
                 try
                 {
-                    var image = new Image(text);
+                    var image = new Image(fileName);
                     // A size mismatch, e.g. a 1024×600 file against an expected 1024×800, clears
                     // the map instead of loading part of it.
-                    if (image.Width == zonePixelMap.Width && image.Height == num)
+                    if (image.Width == zonePixelMap.Width && image.Height == expectedHeight)
                     {
                         zonePixelMap.FromBitmap(image.Bitmap, true);
                     }
                     else
                     {
                         log.Warn("Clearing zone pixel map '{0}' due to mismatch between expected (w = {1}, h = {2}) and loaded image dimensions (w = {3}, h = {4}).",
-                            text, zonePixelMap.Width, num, image.Width, image.Height);
+                            fileName, zonePixelMap.Width, expectedHeight, image.Width, image.Height);
                         ClearZonePixelMap();
                     }
 
@@ -197,7 +197,7 @@ namespace Brilato.Core
                     ClearZonePixelMap();
                 }
             }
-            m_ZonePixelMap.RowsInUse = num;
+            m_ZonePixelMap.RowsInUse = expectedHeight;
             m_ZonePixelMap.ColumnsInUse = zonePixelMap.Width;
         }
 

@@ -126,10 +126,10 @@ namespace Brilato.Core.Lanes
             // Divider disabled
             if (lanes.Count < 1)
             {
-                double aa = DistortionService.GetAbsolutePositionOutsideMM(0);
-                double bb = DistortionService.GetAbsolutePositionOutsideMM(me.StripeWidthTotalNumberOfUsedPixels);
-                double width = Math.Abs(aa - bb);
-                left = Math.Min(aa, bb);
+                double zeroCamPos = DistortionService.GetAbsolutePositionOutsideMM(0);
+                double maxCamPos = DistortionService.GetAbsolutePositionOutsideMM(me.StripeWidthTotalNumberOfUsedPixels);
+                double width = Math.Abs(zeroCamPos - maxCamPos);
+                left = Math.Min(zeroCamPos, maxCamPos);
                 lanes.Add(width);
             }
 

@@ -190,25 +190,25 @@ namespace Brilato.Core.Services
             Load(obj, StoreIn.Options);
         }
 
-        private void Save(IStorage sve, StoreIn storeAs)
+        private void Save(IStorage storage, StoreIn storeAs)
         {
             foreach (var it in this.GetStoreableSettings(storeAs))
             {
-                sve.Save(it);
+                storage.Save(it);
             }
         }
 
-        private void Load(IStorage ld, StoreIn storeAs)
+        private void Load(IStorage storage, StoreIn storeAs)
         {
             foreach (var it in this.GetStoreableSettings(storeAs))
             {
-                LoadSetting(ld, it, storeAs);
+                LoadSetting(storage, it, storeAs);
             }
         }
 
-        private static void LoadSetting(IStorage ld, ISettings setting, StoreIn storeAs)
+        private static void LoadSetting(IStorage storage, ISettings setting, StoreIn storeAs)
         {
-            Object obj = ld.Load(setting.GetType());
+            Object obj = storage.Load(setting.GetType());
             // With no file yet, the setting keeps its values. A splitable setting takes its user
             // part from the job and the rest from the system; others take every stored member.
             if (obj != null && setting is IAssignableSetting assignable)

@@ -156,9 +156,9 @@ namespace Brilato.Core.VDPValidation
 
       // Every loop over m_Connections walks backwards so that RemoveAt on a collected reference
       // does not shift entries still to be visited.
-      for (var qq = m_Connections.Count - 1; qq >= 0; qq--)
+      for (var i = m_Connections.Count - 1; i >= 0; i--)
       {
-        if (m_Connections[qq].TryGetTarget(out var configuration))
+        if (m_Connections[i].TryGetTarget(out var configuration))
         {
           // The last registered live connection with this alias wins, since the scan starts from
           // the end.
@@ -169,7 +169,7 @@ namespace Brilato.Core.VDPValidation
         }
         else
         {
-          m_Connections.RemoveAt(qq);
+          m_Connections.RemoveAt(i);
         }
       }
 
@@ -184,9 +184,9 @@ namespace Brilato.Core.VDPValidation
     /// <param name="property">The name of the properyt</param>
     public void UpdateOthers(DatabaseConnection connection, string property)
     {
-      for (var qq = m_Connections.Count - 1; qq >= 0; qq--)
+      for (var i = m_Connections.Count - 1; i >= 0; i--)
       {
-        if (m_Connections[qq].TryGetTarget(out var config))
+        if (m_Connections[i].TryGetTarget(out var config))
         {
           if (config.DatabaseAlias == connection.DatabaseAlias)
           {
@@ -197,7 +197,7 @@ namespace Brilato.Core.VDPValidation
         }
         else
         {
-          m_Connections.RemoveAt(qq);
+          m_Connections.RemoveAt(i);
         }
       }
     }
@@ -218,9 +218,9 @@ namespace Brilato.Core.VDPValidation
         return false;
       }
 
-      for (var qq = m_Connections.Count - 1; qq >= 0; qq--)
+      for (var i = m_Connections.Count - 1; i >= 0; i--)
       {
-        if (m_Connections[qq].TryGetTarget(out var zone))
+        if (m_Connections[i].TryGetTarget(out var zone))
         {
           if (zone.DatabaseAlias == old)
           {
@@ -231,7 +231,7 @@ namespace Brilato.Core.VDPValidation
         }
         else
         {
-          m_Connections.RemoveAt(qq);
+          m_Connections.RemoveAt(i);
         }
       }
       return true;
@@ -244,9 +244,9 @@ namespace Brilato.Core.VDPValidation
     public HashSet<string> ListAliases()
     {
       var list = new HashSet<string>();
-      for (var qq = m_Connections.Count - 1; qq >= 0; qq--)
+      for (var i = m_Connections.Count - 1; i >= 0; i--)
       {
-        if (m_Connections[qq].TryGetTarget(out var connection))
+        if (m_Connections[i].TryGetTarget(out var connection))
         {
           // Blank or whitespace aliases are left out, so connections without an alias never get a
           // database.
@@ -257,7 +257,7 @@ namespace Brilato.Core.VDPValidation
         }
         else
         {
-          m_Connections.RemoveAt(qq);
+          m_Connections.RemoveAt(i);
         }
       }
       return list;
@@ -279,9 +279,9 @@ namespace Brilato.Core.VDPValidation
     /// <param name="zone">The connection object.</param>
     public void Add(IDatabaseZoneSetting zone)
     {
-      for (var qq = m_Connections.Count - 1; qq >= 0; qq--)
+      for (var i = m_Connections.Count - 1; i >= 0; i--)
       {
-        if (m_Connections[qq].TryGetTarget(out var connection))
+        if (m_Connections[i].TryGetTarget(out var connection))
         {
           // Compared by reference, so each connection object is held once even when several zones
           // share an alias.
@@ -292,7 +292,7 @@ namespace Brilato.Core.VDPValidation
         }
         else
         {
-          m_Connections.RemoveAt(qq);
+          m_Connections.RemoveAt(i);
         }
       }
       // Held weakly so that zone settings discarded by the settings objects drop out of the

@@ -223,15 +223,15 @@ namespace Brilato.Core.Services.Lanes
             if (m_UseTrimKnifes)
             {
                 message.Append(UserMessages.TRIM_KNIFE);
-                message.Append(" " + ij(webLanes[0].LeftMM) + "; ");
-                message.AppendLine(ij(webLanes.Last().RightMM));
+                message.Append(" " + FormatWithUnit(webLanes[0].LeftMM) + "; ");
+                message.AppendLine(FormatWithUnit(webLanes.Last().RightMM));
                 message.AppendLine();
             }
             message.Append(UserMessages.KNIFE);
             // Only inner knives are listed, separated by ";" with none after the last; with 3
             // lanes this prints the left edges of lane 1 only.
             for (int i = 1; i < webLanes.Length - 1; i++)
-                message.Append(" " + ij(webLanes[i].LeftMM) + (i == webLanes.Length - 2 ? "" : ";"));
+                message.Append(" " + FormatWithUnit(webLanes[i].LeftMM) + (i == webLanes.Length - 2 ? "" : ";"));
 
             m_messageService.PopupMessage(message.ToString(), () => LanesConfirmed2(), ContinueWaiting);
         }
@@ -296,7 +296,7 @@ namespace Brilato.Core.Services.Lanes
         /// <summary>
         /// Formats a millimetre value in the user unit, followed by the unit label.
         /// </summary>
-        private string ij(double measure)
+        private string FormatWithUnit(double measure)
         {
             return m_UserConversionService.MMToUser(measure) + " " + m_UserConversionService.UserUnitMM;
         }
