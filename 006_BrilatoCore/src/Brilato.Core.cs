@@ -580,7 +580,7 @@ namespace Brilato.Core
 										// Window pixels per camera pixel. Example: a 1000 px wide
 										// window over 4000 camera pixels gives a ratio of 0.25.
 										double ratio = (double)userControlScaleService.UserControlWindowWidth / totalPixels;
-										List<(double min, double max, bool enabled)> enabledRanges1m = new List<(double min, double max, bool enabled)>();
+										List<(double min, double max, bool enabled)> laneRangesMM = new List<(double min, double max, bool enabled)>();
 										// Lanes are read in stored order. The loop stops at the
 										// first lane whose left edge lies at or beyond the window
 										// width, and later lanes are not examined.
@@ -611,13 +611,13 @@ namespace Brilato.Core
 											// Each range is stored as (smaller, larger) so it
 											// stays ordered after mirroring. The lane's enabled
 											// flag is kept with it.
-											enabledRanges1m.Add((Math.Min(p1, p2), Math.Max(p1, p2), Lanes[r].enabled));
+											laneRangesMM.Add((Math.Min(p1, p2), Math.Max(p1, p2), Lanes[r].enabled));
 										}
 
 										// Sorting by the lower edge restores left-to-right order
 										// in millimetres. Mirroring can reverse the original
 										// order.
-										enabledRanges1m = new List<(double min, double max, bool enabled)>(enabledRanges1m.OrderBy(x => x.min));
+										laneRangesMM = new List<(double min, double max, bool enabled)>(laneRangesMM.OrderBy(x => x.min));
 
 										// n sorted ranges produce n + 1 boundaries: every range's
 										// lower edge plus the last range's upper edge. Example:
@@ -626,19 +626,19 @@ namespace Brilato.Core
 										// because only lower edges are taken.
 										List<double> positions = new List<double>();
 										List<int> disabledLanes = new List<int>();
-										for (int i = 0, n = enabledRanges1m.Count; i < n; i++)
+										for (int i = 0, n = laneRangesMM.Count; i < n; i++)
 										{
-											positions.Add(enabledRanges1m[i].min);
-											if (!enabledRanges1m[i].enabled)
+											positions.Add(laneRangesMM[i].min);
+											if (!laneRangesMM[i].enabled)
 											{
 												// Disabled lane indices refer to the sorted order,
 												// not to the order of the legacy Lanes array.
 												disabledLanes.Add(i);
 											}
 										}
-										if (enabledRanges1m.Count > 0)
+										if (laneRangesMM.Count > 0)
 										{
-											positions.Add(enabledRanges1m[enabledRanges1m.Count - 1].max);
+											positions.Add(laneRangesMM[laneRangesMM.Count - 1].max);
 
 											laneDividerSettings.DisabledLanes = disabledLanes.ToArray();
 											laneDividerSettings.PositionsMM = positions.ToArray();

@@ -38,12 +38,12 @@ namespace Brilato.Core
         {
 			if (CropLanes == null || CropLanes.Length == 0 || full == null)
 				return full;
-            var lane = CropLanes.GetLeftInspectionLaneBoundary();
+            var left = CropLanes.GetLeftInspectionLaneBoundary();
             var right = CropLanes.GetRightInspectionLaneBoundary();
             // The snapshot keeps all rows and starts at the left inspection boundary.
-            var result = full.CreateBasedSnapshot(0, full.RowsInUse, lane);
+            var result = full.CreateBasedSnapshot(0, full.RowsInUse, left);
             // Width is clamped to the buffer. Example: left 100, right 900, 800 columns gives 700.
-            result.ColumnsInUse = System.Math.Min(full.ColumnsInUse, right) - lane;
+            result.ColumnsInUse = System.Math.Min(full.ColumnsInUse, right) - left;
             return result;
         }
 

@@ -43,27 +43,27 @@ namespace Brilato.Core.Inspection
 			m_RegBoxOffset.Y = y;
 		}
 
-		public void SetStatusAndOffset(int xr, int yr, int xo, int yo)
+		public void SetStatusAndOffset(int xStatus, int yStatus, int xOffset, int yOffset)
 		{
-			m_RegBoxAssignStatus.X = xr;
-			m_RegBoxAssignStatus.Y = yr;
-			m_RegBoxOffset.X = xo;
-			m_RegBoxOffset.Y = yo;
+			m_RegBoxAssignStatus.X = xStatus;
+			m_RegBoxAssignStatus.Y = yStatus;
+			m_RegBoxOffset.X = xOffset;
+			m_RegBoxOffset.Y = yOffset;
 		}
 
 		/// <summary>
-		/// Despite its name, xRect sets the assign status and not RegBoxRect.
+		/// Sets the assign status, not RegBoxRect.
 		/// </summary>
-		public void SetX(int xRect, int xOff)
+		public void SetX(int xStatus, int xOffset)
 		{
-			m_RegBoxAssignStatus.X = xRect;
-			m_RegBoxOffset.X = xOff;
+			m_RegBoxAssignStatus.X = xStatus;
+			m_RegBoxOffset.X = xOffset;
 		}
 
-		public void SetY(int yRect, int yOff)
+		public void SetY(int yStatus, int yOffset)
 		{
-			m_RegBoxAssignStatus.Y = yRect;
-			m_RegBoxOffset.Y = yOff;
+			m_RegBoxAssignStatus.Y = yStatus;
+			m_RegBoxOffset.Y = yOffset;
 		}
 
 		public override bool Equals(object obj)

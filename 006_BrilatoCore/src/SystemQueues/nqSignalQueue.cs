@@ -331,7 +331,7 @@ namespace Brilato.Core.SystemQueues
 
                 // In Force6Lanes mode this is twice the input duration, and the lane switch
                 // happens at half of it.
-                int presetDurationmsecs = context.GetActualSignalDurationInStripes(aSignalDuration_stripes);
+                int actualSignalDuration_stripes = context.GetActualSignalDurationInStripes(aSignalDuration_stripes);
               
                 // The preset (for example slow-down before final stop) fires once the top signal
                 // is within the preset distance. A position of 0 or less means the queue is empty.
@@ -392,7 +392,7 @@ namespace Brilato.Core.SystemQueues
                         {
                             // even if the top position push is disabled we still need timer counter as we rely on that for this 
                             // SIG_SYS_1287: Wrong behavior with log header Time information and SignalBox 
-                            SignalDurationCounter = presetDurationmsecs;
+                            SignalDurationCounter = actualSignalDuration_stripes;
                         }
                         else
                         {
@@ -460,7 +460,7 @@ namespace Brilato.Core.SystemQueues
                             log.Info($"SignalQueue: SignalDurationCounter > 0 -> SignalDurationCounter == 0 && !mUseDurationTimer; ResetRefresh = {lIoImageChangedReset}");
                         }
                     }
-                    else if(m_IOControlSettings.DefectControlMethod == DefectSignalOutputMethod.Force6Lanes && SignalDurationCounter == presetDurationmsecs / 2)
+                    else if(m_IOControlSettings.DefectControlMethod == DefectSignalOutputMethod.Force6Lanes && SignalDurationCounter == actualSignalDuration_stripes / 2)
                     {
                         lIoImageChangedReset |= SwitchIO(laneMaskSavedForSwitch);
                     }
