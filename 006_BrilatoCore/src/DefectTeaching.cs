@@ -122,17 +122,17 @@ namespace Brilato.Core
             }
             unsafe private void TeachMask(int x, int y)
             {
-                byte* num = (byte*)(void*)this.maskPointer;
+                byte* maskBytes = (byte*)(void*)this.maskPointer;
                 // Zero in the mask marks the pixel as taught. Rows are addressed by Stride, since
                 // mask rows may be padded.
-                num[(int)y * (int)this.mask.Stride + x] = (byte)0;
+                maskBytes[y * this.mask.Stride + x] = (byte)0;
             }
             unsafe private void TeachZones(int x, int y)
             {
-                int* num = (int*)(void*)this.masterPointer;
+                int* zonePixels = (int*)(void*)this.masterPointer;
                 // Zone map rows are addressed by Width with no stride, so they are assumed to be
                 // packed 32-bit pixels.
-                num[(int)y * this.zonesMaster.Width + x] = this.zoneColor;
+                zonePixels[y * this.zonesMaster.Width + x] = this.zoneColor;
             }
         }
         #endregion
@@ -207,7 +207,7 @@ namespace Brilato.Core
                 int width = rect.Width;
                 int height = rect.Height;
                 // Each RLE block is a pair of lengths: pixels to skip, then pixels to teach.
-                int u = blob.NumberOfRleBlocks;
+                int blocksLeft = blob.NumberOfRleBlocks;
                 int regX = entry.RegX;
                 int regY = entry.RegY;
 
@@ -222,15 +222,15 @@ namespace Brilato.Core
                 // left 100 and a rect width of 11 give width 11 and right 110.
                 int right = left + width - 1;
                 // Decoding
-                while (u > 0)
+                while (blocksLeft > 0)
                 {
-                    int b = ExclusiveNativeBuffer.UncompressRLELength(ref rlePtr);
-                    int l = ExclusiveNativeBuffer.UncompressRLELength(ref rlePtr);
-                    u--;
+                    int skipLength = ExclusiveNativeBuffer.UncompressRLELength(ref rlePtr);
+                    int teachLength = ExclusiveNativeBuffer.UncompressRLELength(ref rlePtr);
+                    blocksLeft--;
 
                     // A skip only wraps once here, so skip lengths are expected not to span more
                     // than one row.
-                    left += b;
+                    left += skipLength;
                     if (left > right)
                     {
                         left -= width;
@@ -238,7 +238,7 @@ namespace Brilato.Core
                     }
                     // Each taught pixel advances the cursor and wraps to the next row at the right
                     // edge.
-                    for (; l > 0; l--)
+                    for (; teachLength > 0; teachLength--)
                     {
                         buffers.DilatedTeach(left, top, dilation);
                         left++;
