@@ -84,8 +84,8 @@ namespace Brilato.Core
 
         IRepeatConfig m_config;
         Size m_zoomSize;
-        IDefectViewEnhancementSettings m_dve = JalbeNix.ServiceRegistry.ServiceExtensions.Settings[(JalbeNix.ServiceRegistry.SettingsType)19] as IDefectViewEnhancementSettings;
-        IDefectViewSettings m_DefectViewSettings = JalbeNix.ServiceRegistry.ServiceExtensions.Settings[(JalbeNix.ServiceRegistry.SettingsType)95] as IDefectViewSettings;
+        IDefectViewEnhancementSettings m_dve = JalbeNix.ServiceRegistry.ServiceExtensions.Settings[JalbeNix.ServiceRegistry.SettingsType.DefectViewEnhancement] as IDefectViewEnhancementSettings;
+        IDefectViewSettings m_DefectViewSettings = JalbeNix.ServiceRegistry.ServiceExtensions.Settings[JalbeNix.ServiceRegistry.SettingsType.DefectView] as IDefectViewSettings;
 
         /// <summary>
         /// Creates an empty extractor for the given repeat configuration.
@@ -142,7 +142,7 @@ namespace Brilato.Core
         {
             var result = new BlobInfoExtractor(roll.RepeatConfig);
 
-            _ = JalbeNix.ServiceRegistry.ServiceExtensions.Settings[(JalbeNix.ServiceRegistry.SettingsType)19];
+            _ = JalbeNix.ServiceRegistry.ServiceExtensions.Settings[JalbeNix.ServiceRegistry.SettingsType.DefectViewEnhancement];
 
             foreach (var filter in blobs)
             {

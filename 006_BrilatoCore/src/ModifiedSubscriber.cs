@@ -22,7 +22,7 @@ namespace Brilato.Core
         /// Also reflects the modification state of the settings.
         /// </summary>
         public bool Modified { get => m_Modified || JalbeNix.ServiceRegistry.ServiceExtensions.Settings.IsModified; set { if (m_Modified != value) { m_Modified = value; JobModifiedChanged(m_Modified); } } }
-        IStorageService m_StorageService = JalbeNix.ServiceRegistry.ServiceExtensions.Services[(JalbeNix.ServiceRegistry.ServiceType)41] as IStorageService;
+        IStorageService m_StorageService = JalbeNix.ServiceRegistry.ServiceExtensions.Services[JalbeNix.ServiceRegistry.ServiceType.Storage] as IStorageService;
 
         /// <summary>
         /// Create a new subscriber object tagged to follow most modification events.

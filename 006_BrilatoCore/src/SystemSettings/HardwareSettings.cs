@@ -601,9 +601,9 @@ namespace Brilato.Core.SystemSettings
         /// The order in which relay outputs are assigned. RelaysCount is capped at this length.
         /// </summary>
         internal static readonly IOPins[] s_SolderingOrder = {
-            (IOPins)1, (IOPins)16, (IOPins)2, (IOPins)4,
-            (IOPins)64, (IOPins)128, (IOPins)256, (IOPins)512,
-            (IOPins)1024, (IOPins)2048};
+            IOPins.Output1, IOPins.Output5, IOPins.Output2, IOPins.Output3,
+            IOPins.Relay6, IOPins.Relay7, IOPins.Relay8, IOPins.Relay9,
+            IOPins.Relay10, IOPins.Relay11};
 
         #region INotifyPropertyChanged Members
 
