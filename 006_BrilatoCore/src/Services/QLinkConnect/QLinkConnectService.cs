@@ -253,8 +253,7 @@ namespace Brilato.Core.Services.QLinkConnect
                         ChangeSystemState(state);
                         try
                         {
-                            var preresponse = PreNameRoll(request);
-                            response = preresponse;
+                            response = PreNameRoll(request);
                         }
                         finally
                         {
