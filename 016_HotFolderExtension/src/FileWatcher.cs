@@ -63,24 +63,24 @@ namespace HotFolderExtension
                     return;
                 }
 
-                var cachedDate = new DirectoryInfo(m_path);
+                var directory = new DirectoryInfo(m_path);
 
-                cachedDate.Refresh();
+                directory.Refresh();
 
                 var originalList = m_fileList;
 
-                var cacheList = UpdateFileList();
+                var currentList = UpdateFileList();
 
                 // Files that are new or have a changed write time compared with the previous scan.
-                var fileStepPre1 = cacheList.Except(originalList, fileComparer);
+                var newOrChanged = currentList.Except(originalList, fileComparer);
                 // Files from the previous scan that are gone or whose write time changed.
-                var fileStepPre2 = originalList.Except(cacheList, fileComparer);
+                var goneOrChanged = originalList.Except(currentList, fileComparer);
 
                 // Removing by name drops files whose write time changed, so only names absent from
                 // the previous scan are reported.
-                var fileStep = fileStepPre1.Except(fileStepPre2, fileNameComparer);
+                var newFiles = newOrChanged.Except(goneOrChanged, fileNameComparer);
 
-                foreach (var f in fileStep)
+                foreach (var f in newFiles)
                 {
                     try
                     {
