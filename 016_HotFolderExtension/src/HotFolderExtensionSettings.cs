@@ -75,23 +75,23 @@ namespace HotFolderExtension
         /// </summary>
         public void Assign(object other)
         {
-            var ee = other as HotFolderExtensionSettings;
+            var otherSettings = other as HotFolderExtensionSettings;
 
-            if (ee != null)
+            if (otherSettings != null)
             {
-                Folder = ee.Folder;
-                BackupFolder = ee.BackupFolder;
-                StoreCommunicationBackup = ee.StoreCommunicationBackup;
-                CleanHotFolderOnStartup = ee.CleanHotFolderOnStartup;
-                ClientFolders = ee.ClientFolders;
-                RunAsMaster = ee.RunAsMaster;
-                SynchronizeClients = ee.SynchronizeClients;
-                SynchronizationTimeoutSeconds = ee.SynchronizationTimeoutSeconds;
-                CommunicationMode = ee.CommunicationMode;
-                HostName = ee.HostName;
-                Port = ee.Port;
-                EnableRestConsoleLogging = ee.EnableRestConsoleLogging;
-                ApiKey = ee.ApiKey;
+                Folder = otherSettings.Folder;
+                BackupFolder = otherSettings.BackupFolder;
+                StoreCommunicationBackup = otherSettings.StoreCommunicationBackup;
+                CleanHotFolderOnStartup = otherSettings.CleanHotFolderOnStartup;
+                ClientFolders = otherSettings.ClientFolders;
+                RunAsMaster = otherSettings.RunAsMaster;
+                SynchronizeClients = otherSettings.SynchronizeClients;
+                SynchronizationTimeoutSeconds = otherSettings.SynchronizationTimeoutSeconds;
+                CommunicationMode = otherSettings.CommunicationMode;
+                HostName = otherSettings.HostName;
+                Port = otherSettings.Port;
+                EnableRestConsoleLogging = otherSettings.EnableRestConsoleLogging;
+                ApiKey = otherSettings.ApiKey;
             }
         }
     }

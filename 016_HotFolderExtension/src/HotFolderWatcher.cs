@@ -53,10 +53,10 @@ namespace HotFolderExtension
                         log.Warn(ex, "Couldn't start server. Try to create UserACL");
                         var user = WindowsIdentity.GetCurrent().Name;
 
-                        var ss = Processes.RunAndWait(@"c:\Windows\system32\netsh.exe", new string[] { "http", "add", "urlacl", $"url=" + s_server.ListenerPrefix, $"user=" + user, "listen=yes" }, true);
+                        var exitCode = Processes.RunAndWait(@"c:\Windows\system32\netsh.exe", new string[] { "http", "add", "urlacl", $"url=" + s_server.ListenerPrefix, $"user=" + user, "listen=yes" }, true);
 
-                        if (ss != 0)
-                            log.Warn("Couldn't execute netsh: ExitCode={0}", ss);
+                        if (exitCode != 0)
+                            log.Warn("Couldn't execute netsh: ExitCode={0}", exitCode);
 
                         // A failure on this second attempt propagates out of Initialize.
                         StartServer();
