@@ -271,16 +271,16 @@ namespace JalbeNix.QLink.Services
 
         public void EnqueueWorkflowSignal(double repeatIndex, SignalTypes signalType, LaneType laneMask)
         {
-            QLinkSignal rc = new QLinkSignal((int)repeatIndex, (uint)laneMask, signalType);
-            if (m_Signals.ContainsKey(rc.Repeat))
+            QLinkSignal signal = new QLinkSignal((int)repeatIndex, (uint)laneMask, signalType);
+            if (m_Signals.ContainsKey(signal.Repeat))
             {
-                IQLinkSignal linkSignal = m_Signals[rc.Repeat];
+                IQLinkSignal linkSignal = m_Signals[signal.Repeat];
                 signalType |= linkSignal.SignalType;
-                rc.SignalType = signalType;
-                rc.LaneMask |= linkSignal.LaneMask;
-                m_Signals.Remove(rc.Repeat);
+                signal.SignalType = signalType;
+                signal.LaneMask |= linkSignal.LaneMask;
+                m_Signals.Remove(signal.Repeat);
             }
-            m_Signals.Add(rc.Repeat, rc);
+            m_Signals.Add(signal.Repeat, signal);
         }
 
         public void EnqueueWorkflowSignal(double repeatIndex, SignalTypes signalType)
