@@ -44,8 +44,7 @@ namespace JalbeNix.MV.BlueFox
                 // The selector must be set to "DigitalAll" before each read or write, because
                 // blackLevel acts on whichever channel is selected.
                 camera.AnalogControl.blackLevelSelector.writeS("DigitalAll");
-                var offset = camera.AnalogControl.blackLevel.read();
-                return offset;
+                return camera.AnalogControl.blackLevel.read();
             }
 
             set
@@ -74,8 +73,7 @@ namespace JalbeNix.MV.BlueFox
         private (double, double) GetValueRange()
         {
             camera.AnalogControl.blackLevelSelector.writeS("DigitalAll");
-            var result = (camera.AnalogControl.blackLevel.minValue, camera.AnalogControl.blackLevel.maxValue);
-            return result;
+            return (camera.AnalogControl.blackLevel.minValue, camera.AnalogControl.blackLevel.maxValue);
         }
     }
 }

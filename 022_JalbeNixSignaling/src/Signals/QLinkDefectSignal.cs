@@ -18,8 +18,7 @@ namespace JalbeNix.Signaling.Signals
             {
                 // Disabled when none of the signal's lanes is among the enabled signal lanes; an
                 // empty LaneMask is always disabled.
-                bool disabled = (LaneMask & (LaneType)Settings.EnabledQLinkSignalLanes) == LaneType.None;
-                return disabled;
+                return (LaneMask & (LaneType)Settings.EnabledQLinkSignalLanes) == LaneType.None;
             }
         }
     }
