@@ -1100,9 +1100,9 @@ namespace TubeScan
         /// </summary>
         private static uint Min(uint src, uint dest)
         {
-            return (uint)((src & 0xFF) < (dest & 0xFF) ? src : dest) & 0xFF
-                | (uint)((src & 0xFF00) < (dest & 0xFF00) ? src : dest) & 0xFF00
-                | (uint)((src & 0xFF0000) < (dest & 0xFF0000) ? src : dest) & 0xFF0000
+            return ((src & 0xFF) < (dest & 0xFF) ? src : dest) & 0xFF
+                | ((src & 0xFF00) < (dest & 0xFF00) ? src : dest) & 0xFF00
+                | ((src & 0xFF0000) < (dest & 0xFF0000) ? src : dest) & 0xFF0000
                 | 0xFF000000;
         }
 
@@ -1112,9 +1112,9 @@ namespace TubeScan
         /// </summary>
         private static uint Max(uint src, uint dest)
         {
-            return (uint)((src & 0xFF) > (dest & 0xFF) ? src : dest) & 0xFF
-                | (uint)((src & 0xFF00) > (dest & 0xFF00) ? src : dest) & 0xFF00
-                | (uint)((src & 0xFF0000) > (dest & 0xFF0000) ? src : dest) & 0xFF0000
+            return ((src & 0xFF) > (dest & 0xFF) ? src : dest) & 0xFF
+                | ((src & 0xFF00) > (dest & 0xFF00) ? src : dest) & 0xFF00
+                | ((src & 0xFF0000) > (dest & 0xFF0000) ? src : dest) & 0xFF0000
                 | 0xFF000000;
         }
 

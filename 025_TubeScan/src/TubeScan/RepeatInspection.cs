@@ -297,7 +297,7 @@ namespace TubeScan
                     else
                     {
                         m_FineCoarseProcessing.StartMeasure();
-                        if (RunCoarseInspection(inspectionResult, registeredRepeat.RepeatIndex, registeredRepeat.Line, registeredRepeat.RepeatSettings.ReferenceImageInfo.CurrentSelection, (ExclusiveNativeSnapshotBuffer)registeredRepeat.Snapshot, (ExclusiveNativeBuffer)inspectionResult.SubSampledResultMask, registeredRepeat.RegistrationInfo.RegX / inspectionSettings.SubsamplingHorizontal, registeredRepeat.RegistrationInfo.RegY / inspectionSettings.SubsamplingVertical))
+                        if (RunCoarseInspection(inspectionResult, registeredRepeat.RepeatIndex, registeredRepeat.Line, registeredRepeat.RepeatSettings.ReferenceImageInfo.CurrentSelection, (ExclusiveNativeSnapshotBuffer)registeredRepeat.Snapshot, inspectionResult.SubSampledResultMask, registeredRepeat.RegistrationInfo.RegX / inspectionSettings.SubsamplingHorizontal, registeredRepeat.RegistrationInfo.RegY / inspectionSettings.SubsamplingVertical))
                         {
                             inspectionResult.AddInspectionDefectType(InspectionDefectType.CoarseInspection);
                         }

@@ -116,7 +116,7 @@ namespace TubeScan
             if (((IReferenceImageService)m_ReferenceImageService).TakeNewReference && processThisRepeat)
             {
                 CrashDiagnostic.Add("NewReference", string.Format("RepeatCounter: {0}", repeatCounterTotal));
-                (m_ReferenceImageService as IReferenceImageProvider).FireAutoMatrixChange(AutoMatrixState.Started);
+                m_ReferenceImageService.FireAutoMatrixChange(AutoMatrixState.Started);
 
                 try
                 {
@@ -142,7 +142,7 @@ namespace TubeScan
                 }
                 finally
                 {
-                    (m_ReferenceImageService as IReferenceImageProvider).FireAutoMatrixChange(AutoMatrixState.Completed);
+                    m_ReferenceImageService.FireAutoMatrixChange(AutoMatrixState.Completed);
                 }
             }
             else

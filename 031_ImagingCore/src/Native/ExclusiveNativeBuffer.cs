@@ -396,7 +396,7 @@ namespace Native
                         d[x * bpp + c] = s[x / factorH * bpp + c];
             }
             ColumnsInUse = columns;
-            RowsInUse = (int)Math.Min(rows, Height);
+            RowsInUse = Math.Min(rows, Height);
         }
 
         #endregion

@@ -304,7 +304,7 @@ namespace Brilato.Core
 				// measured distances arrive.
 				m_RepeatLengthAverager.Current = m_ImageAcquisitionSettings.CameraRepeatHeightCorrected_lines;
 				m_Width = m_StripeCameraSettings.AlignedStripeWidthTotalNumberOfUsedPixels;
-				m_Height = (int) m_RollSettings.MaxCameraRepeatHeight_lines;
+				m_Height = m_RollSettings.MaxCameraRepeatHeight_lines;
 				m_BufferLines = m_InspectionSettings.StripedBitmapRingBufferLines;
 
 				// Mask sizes are integer-divided by the subsampling factors, e.g. width 4096 and
@@ -365,7 +365,7 @@ namespace Brilato.Core
 				// by ring-buffer lines and keep their size.
 				if (newHeight != m_Height)
 				{
-					m_Height = (int) newHeight;
+					m_Height = newHeight;
 
 					m_ResultMask?.Dispose();
 
@@ -386,7 +386,7 @@ namespace Brilato.Core
 
 				if (newWidth != m_Width)
 				{
-					m_Width = (int) newWidth;
+					m_Width = newWidth;
 
 					// A width change rebuilds the result mask, the mask ring buffers and the blob
 					// ring buffer, since all of them are sized from m_Width.

@@ -123,7 +123,7 @@ namespace TubeSystem.Workflow.DirectoryQueues
         /// <summary>A copy of the ticket with that ID, or null.</summary>
         public Task<RollTicket> GetRollAsync(string id)
         {
-            return Task.Run(() => (RollTicket)this[id]?.Clone());
+            return Task.Run(() => this[id]?.Clone());
         }
 
         public bool Contains(RollTicket roll)
