@@ -273,13 +273,13 @@ namespace TubeScan
         {
 			TubeContracts.Configuration.IInspectionSettings inspectionSettings = repeatSettings[SettingsType.InspectionData] as TubeContracts.Configuration.IInspectionSettings;
 
-			Native.ExclusiveNativeBuffer iaX = inspectionSettings.SubsamplingIsEnabled ? tsMemory.Instance.mReferenceAveragingCloneDownsampled : aaInBuffer;
+			Native.ExclusiveNativeBuffer inBuffer = inspectionSettings.SubsamplingIsEnabled ? tsMemory.Instance.mReferenceAveragingCloneDownsampled : aaInBuffer;
             if (inspectionSettings.SubsamplingIsEnabled)
             {
-                Native.ExclusiveNativeBuffer.CloneData(aaInBuffer, iaX, inspectionSettings.SubsamplingHorizontal, inspectionSettings.SubsamplingVertical);
+                Native.ExclusiveNativeBuffer.CloneData(aaInBuffer, inBuffer, inspectionSettings.SubsamplingHorizontal, inspectionSettings.SubsamplingVertical);
             }
             
-            if (BufferSizeChanged(iaX))
+            if (BufferSizeChanged(inBuffer))
             {
                 Reset(true);
             }
@@ -293,7 +293,7 @@ namespace TubeScan
                     return true;
                 }
 
-                InitBuffers(iaX, new Size(aaInBuffer.ColumnsInUse, aaInBuffer.RowsInUse));
+                InitBuffers(inBuffer, new Size(aaInBuffer.ColumnsInUse, aaInBuffer.RowsInUse));
 
                 // The first image of a run prefills the accumulators and records the starting
                 // repeat, which is used in the log and in the debug folder name.
@@ -320,7 +320,7 @@ namespace TubeScan
                         }
 
                         Directory.CreateDirectory(dbgAveragingPath);
-                        iaX.ToBitmap(false).Save(Path.Combine(dbgAveragingPath, $"Input_{count}.bmp"));
+                        inBuffer.ToBitmap(false).Save(Path.Combine(dbgAveragingPath, $"Input_{count}.bmp"));
                     }
 
                     StatusMessageService.SetText(
@@ -328,12 +328,12 @@ namespace TubeScan
                         5);
                     m_RepeatCounterStop = m_RollCounter.RepeatIndex;
 
-                    PixelOperation(iaX, m_MinBuffer, offsetVector, Min);
-                    PixelOperation(iaX, m_MaxBuffer, offsetVector, Max);
+                    PixelOperation(inBuffer, m_MinBuffer, offsetVector, Min);
+                    PixelOperation(inBuffer, m_MaxBuffer, offsetVector, Max);
                     // Unless AveragingMapAll is set, edges are learned from the first repeat only.
                     if (m_AveragingSettings.AveragingMapAll || count == 0)
                     {
-                        tsProductionData.Instance.CannyFeatureDetector.AddDetectedCannyEdges(iaX, m_FeatureMapByte, m_FeatureMapDWord, m_FeatureMapBuffer, offsetVector);
+                        tsProductionData.Instance.CannyFeatureDetector.AddDetectedCannyEdges(inBuffer, m_FeatureMapByte, m_FeatureMapDWord, m_FeatureMapBuffer, offsetVector);
                     }
 
                     // The count moves on only if no Reset changed it in the meantime. If it did,
@@ -358,7 +358,7 @@ namespace TubeScan
             catch (Exception ex)
             {
                 log.Error(ex, "Averaging Exception: InBuffer: Stride={0} TopLine={1}, Rows={2}, {3}; FeatureMap: Stride={4}, {5}, Offset=({6},{7})",
-                    iaX.Stride, iaX.TopLine, iaX.CircularRowsMask+1, iaX.ToString(), m_FeatureMapByte.Stride, m_FeatureMapByte.ToString(), offsetVector.X, offsetVector.Y);
+                    inBuffer.Stride, inBuffer.TopLine, inBuffer.CircularRowsMask+1, inBuffer.ToString(), m_FeatureMapByte.Stride, m_FeatureMapByte.ToString(), offsetVector.X, offsetVector.Y);
                 throw;
             }
             finally

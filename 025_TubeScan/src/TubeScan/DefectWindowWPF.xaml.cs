@@ -118,27 +118,27 @@ namespace TubeScan
 
 		public void ShowDefectImage()
 		{
-			var bugImage = GD.Memory.mDefectResult;
+			var defectImage = GD.Memory.mDefectResult;
 
 			// Zero timeout: if the buffer is busy this frame is skipped instead of blocking the
 			// caller.
-			if (!bugImage.TryLock(0))
+			if (!defectImage.TryLock(0))
 				return;
 
 			// Recolors and sets alpha in place in the shared buffer, so this runs only while the
 			// lock is held.
 			if (GD.Settings.LRDefectWindowDefectImageMonoColor != null)
-				nqBaseAlgorithms.MultiColorToSpecificColor(bugImage.MemoryPtr, bugImage.MemoryPtr, bugImage.Width, bugImage.RowsInUse, (UInt32)GD.Settings.LRDefectWindowDefectImageMonoColor);
+				nqBaseAlgorithms.MultiColorToSpecificColor(defectImage.MemoryPtr, defectImage.MemoryPtr, defectImage.Width, defectImage.RowsInUse, (UInt32)GD.Settings.LRDefectWindowDefectImageMonoColor);
 
-			nqBaseAlgorithms.SetAlphaWhereColor(bugImage.MemoryPtr, bugImage.MemoryPtr, bugImage.Width, bugImage.RowsInUse);
+			nqBaseAlgorithms.SetAlphaWhereColor(defectImage.MemoryPtr, defectImage.MemoryPtr, defectImage.Width, defectImage.RowsInUse);
 
 			// The bitmap is reused while the size matches; a new one needs rebinding to the image
 			// control.
-			if (this.defectImageBitmap == null || this.defectImageBitmap.PixelWidth != bugImage.ColumnsInUse || this.defectImageBitmap.PixelHeight != bugImage.RowsInUse)
+			if (this.defectImageBitmap == null || this.defectImageBitmap.PixelWidth != defectImage.ColumnsInUse || this.defectImageBitmap.PixelHeight != defectImage.RowsInUse)
 			{
 				this.defectImageBitmap = new WriteableBitmap(
-					bugImage.ColumnsInUse,
-					bugImage.RowsInUse,
+					defectImage.ColumnsInUse,
+					defectImage.RowsInUse,
 					this.DPI_X,
 					this.DPI_Y,
 					PixelFormats.Bgra32,
@@ -146,32 +146,32 @@ namespace TubeScan
 				this.DefectImage.Source = this.defectImageBitmap;
 			}
 
-			var rect = new Int32Rect(0, 0 ,bugImage.ColumnsInUse, bugImage.RowsInUse);
-			this.defectImageBitmap.WritePixels(rect, bugImage.MemoryPtr, bugImage.Stride * bugImage.RowsInUse, bugImage.Stride, 0, 0);
+			var rect = new Int32Rect(0, 0 ,defectImage.ColumnsInUse, defectImage.RowsInUse);
+			this.defectImageBitmap.WritePixels(rect, defectImage.MemoryPtr, defectImage.Stride * defectImage.RowsInUse, defectImage.Stride, 0, 0);
 			// The buffer is released before the overlay work, which only needs its dimensions.
-			bugImage.Unlock();
+			defectImage.Unlock();
 
             var rotateLiveImage = this.m_WebViewingSetting.RotateLiveImage;
             // The overlay is redrawn only when size, lane positions or rotation change.
             if (this.laneOverlayBitmap == null ||
-                this.laneOverlayBitmap.PixelWidth != bugImage.ColumnsInUse ||
-                this.laneOverlayBitmap.PixelHeight != bugImage.RowsInUse ||
+                this.laneOverlayBitmap.PixelWidth != defectImage.ColumnsInUse ||
+                this.laneOverlayBitmap.PixelHeight != defectImage.RowsInUse ||
                 this.lanePositionsChanged ||
                 this.lastRotateLiveImage != rotateLiveImage)
             {
                 this.laneOverlayBitmap = new WriteableBitmap(
-                    bugImage.ColumnsInUse,
-                    bugImage.RowsInUse,
+                    defectImage.ColumnsInUse,
+                    defectImage.RowsInUse,
                     this.DPI_X,
                     this.DPI_Y,
                     PixelFormats.Indexed8,
                     this.laneOverlayBitmapBitmapPalette);
 
-                var pixels = new Byte[bugImage.ColumnsInUse * bugImage.RowsInUse];
+                var pixels = new Byte[defectImage.ColumnsInUse * defectImage.RowsInUse];
 
                 // Maps stripe pixels to defect image columns: 2048 used pixels shown in 1024
                 // columns give a scale of 0.5.
-                var scale = (Double)bugImage.ColumnsInUse / this.m_ScanModeInspectionSettings.AlignedStripeWidthTotalNumberOfUsedPixels;
+                var scale = (Double)defectImage.ColumnsInUse / this.m_ScanModeInspectionSettings.AlignedStripeWidthTotalNumberOfUsedPixels;
                 var offset = GD.Settings.LeftOffsetInReferenceImage * scale;
 
                 // Divider Screen positions are taken in units of 1/1024 of the used stripe width,
@@ -187,17 +187,17 @@ namespace TubeScan
                     {
                         xPos = 0;
                     }
-                    if (xPos >= bugImage.ColumnsInUse)
+                    if (xPos >= defectImage.ColumnsInUse)
                     {
-                        xPos = bugImage.ColumnsInUse - 1;
+                        xPos = defectImage.ColumnsInUse - 1;
                     }
-                    for (int y = 0; y < bugImage.RowsInUse; y++)
+                    for (int y = 0; y < defectImage.RowsInUse; y++)
                     {
-                        pixels[y * bugImage.ColumnsInUse + xPos] = 255;
+                        pixels[y * defectImage.ColumnsInUse + xPos] = 255;
                     }
                 }
 
-                this.laneOverlayBitmap.WritePixels(rect, pixels, bugImage.ColumnsInUse, 0, 0);
+                this.laneOverlayBitmap.WritePixels(rect, pixels, defectImage.ColumnsInUse, 0, 0);
                 this.LaneOverlayImage.Source = this.laneOverlayBitmap;
 
                 this.lanePositionsChanged = false;

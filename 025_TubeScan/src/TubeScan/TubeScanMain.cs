@@ -342,13 +342,13 @@ namespace TubeScan
         /// </summary>
         private void AddMissedRepeats(double notInspectableRepeats)
         {
-            var vopt = m_RepeatReferenceHandling.MinMaxImageLanes;
-            if (vopt != null)
+            var minMaxImageLanes = m_RepeatReferenceHandling.MinMaxImageLanes;
+            if (minMaxImageLanes != null)
             {
                 tsProductionData.Instance.InspectionHasRunOnLastRepeat = false;
                 for (var cnt = (int)Math.Ceiling(notInspectableRepeats); cnt > 1; cnt--)
                 {
-                    m_RollCounter.AddNotInspectedRepeat(vopt);
+                    m_RollCounter.AddNotInspectedRepeat(minMaxImageLanes);
                     m_DefectFileService.LivePositionIncrementToMaximum();
                 }
             }
@@ -360,8 +360,8 @@ namespace TubeScan
         /// </summary>
         private void AddMissedRepeat(RepeatSettings repeatSettings, ref int currentRepeat)
         {
-            var vopt = m_RepeatReferenceHandling.MinMaxImageLanes;
-            if (vopt != null)
+            var minMaxImageLanes = m_RepeatReferenceHandling.MinMaxImageLanes;
+            if (minMaxImageLanes != null)
             {
                 var ioSettings = repeatSettings[SettingsType.IOControlSettings] as IIOControlSettings;
                 Debug.Assert(ioSettings != null);
@@ -371,7 +371,7 @@ namespace TubeScan
                     HandleInspectionOnOff(false);
                 }
 
-                m_RollCounter.AddNotInspectedRepeat(vopt);
+                m_RollCounter.AddNotInspectedRepeat(minMaxImageLanes);
                 m_DefectFileService.LivePositionIncrementToMaximum();
                 tsProductionData.Instance.InspectionHasRunOnLastRepeat = false;
 

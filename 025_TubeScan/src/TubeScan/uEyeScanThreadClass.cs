@@ -626,17 +626,17 @@ namespace TubeScan
 									if (theReaderWriterLockSlim.TryEnterReadLock(0))
 									{
 										var inspImg = theBuffer;
-										var ppi = averagingTask.CheckSimilarity(inspImg.MemoryPtr, inspImg.Stride, inspImg.Width, m_EagleViewSettings.Stabilization.ReferencePatternHeight);
+										var similarity = averagingTask.CheckSimilarity(inspImg.MemoryPtr, inspImg.Stride, inspImg.Width, m_EagleViewSettings.Stabilization.ReferencePatternHeight);
 										// NaN means the similarity could not be evaluated. It is
 										// kept apart so it does not count toward the
 										// consecutive-failure limit below.
-										if (Double.IsNaN(ppi))
+										if (Double.IsNaN(similarity))
 										{
 											registrationQualityOkay = false;
 											averagingCheckFailed = true;
 										}
 										else
-											registrationQualityOkay = ppi >= m_EagleViewSettings.Stabilization.AveragingSimilarityThreshold;
+											registrationQualityOkay = similarity >= m_EagleViewSettings.Stabilization.AveragingSimilarityThreshold;
 									}
 								}
 								finally

@@ -815,14 +815,14 @@ namespace TubeSystem.Objects.Orders
         public void UpdateLaneStates(IRepeatConfig repeatConfig)
         {
 
-            var la = repeatConfig.LaneCount;
+            var laneCount = repeatConfig.LaneCount;
             if (LaneStates == null || LaneStates.Length == 0)
             {
-                LaneStates = new LaneProcessingState[la];
+                LaneStates = new LaneProcessingState[laneCount];
                 return;
             }
-            var updated = new LaneProcessingState[la];
-            for (int i = 0, n = Math.Min(la, LaneStates.Length); i < n; i++)
+            var updated = new LaneProcessingState[laneCount];
+            for (int i = 0, n = Math.Min(laneCount, LaneStates.Length); i < n; i++)
             {
                 updated[i] = LaneStates[i];
             }
