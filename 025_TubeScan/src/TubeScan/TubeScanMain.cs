@@ -191,7 +191,7 @@ namespace TubeScan
                 XRegistered                      = !regSettings.DisableXSynchronisation,
                 YRegistered                      = !regSettings.DisableYSynchronisation,
                 FineRegistered                   = regSettings.EnableRegistrationFineTuning,
-                FineRegistrationBad              = regSettings.EnableRegistrationFineTuning && m_RepeatRegistration.CurrentFineRegistrationPrecision <= 0.85,
+                FineRegistrationBad              = regSettings.EnableRegistrationFineTuning && m_RepeatRegistration.CurrentFineRegistrationPrecision <= RepeatRegistration.FINE_REGISTRATION_PRECISION_THRESHOLD,
                 Snapshot                         = snapshot,
                 FeatureMap                       = tsMemory.Instance.FeatureMapByte,
                 ReferenceImage                   = m_ReferenceImageService.ReferenceImage,
