@@ -59,8 +59,8 @@ namespace JalbeNix.Serialization.Xml
                     var p = inherited.DeclaringType.GetProperty(inherited.Name, flags | BindingFlags.DeclaredOnly);
                     MethodInfo get = p.GetGetMethod(true), set = p.GetSetMethod(true);
                     // The deserializer itself sets ICustomDeserializable.IsDeserializing; it is no setting.
-                    bool flag = p.Name == nameof(ICustomDeserializable.IsDeserializing) && typeof(ICustomDeserializable).IsAssignableFrom(t);
-                    if (get == null || set == null || flag || !Wanted(p, get.IsPublic && set.IsPublic, ownOnly))
+                    bool isDeserializingProperty = p.Name == nameof(ICustomDeserializable.IsDeserializing) && typeof(ICustomDeserializable).IsAssignableFrom(t);
+                    if (get == null || set == null || isDeserializingProperty || !Wanted(p, get.IsPublic && set.IsPublic, ownOnly))
                     {
                         continue;
                     }

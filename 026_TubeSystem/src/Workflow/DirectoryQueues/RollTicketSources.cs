@@ -63,31 +63,31 @@ namespace TubeSystem.Workflow.DirectoryQueues
         /// <returns></returns>
         public RollTicket GetRollTicket(string rollID, string machineName, TubeContracts.Enums.QLinkOperationMode mode)
         {
-            RollTicketSource roll = null;
+            RollTicketSource source = null;
             if (!String.IsNullOrEmpty(machineName))
             {
                 // An unknown machine name falls through to searching all Press and DbQuery
                 // sources, the same as when no name is given.
-                roll = Sources.FirstOrDefault(p => p.Name == machineName);
+                source = Sources.FirstOrDefault(p => p.Name == machineName);
             }
 
-            if (roll == null)
+            if (source == null)
             {
                 foreach (var s in Sources)
                 {
                     // checking PRESS source and DEFERRED source
                     if (s.Info.SourceKind == SourceKind.Press || s.Info.SourceKind == SourceKind.DbQuery)
                     {
-                        var rls = GetRoll(s);
-                        if (rls != null)
-                            return rls;
+                        var ticket = GetRoll(s);
+                        if (ticket != null)
+                            return ticket;
                     }
                 }
                 return null;
             }
             else
             {
-                return GetRoll(roll);
+                return GetRoll(source);
             }
 
             RollTicket GetRoll(RollTicketSource src)
