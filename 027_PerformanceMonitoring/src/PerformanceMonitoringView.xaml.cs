@@ -215,11 +215,10 @@ namespace PerformanceMonitoring
         private void Remove_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             // Copy to avoid deleting items of a list during iteration of it
-            var grd = grdReaders;
             // Grid items are turned into name strings before Toggle runs, because removing from
             // Readers changes SelectedItems during the loop.
             var tmp = new List<string>();
-            foreach (var item in grd.SelectedItems)
+            foreach (var item in grdReaders.SelectedItems)
             {
                 // Toggle looks up readers by DisplayName, so this relies on each reader's ToString
                 // giving its display name.
