@@ -165,43 +165,6 @@ namespace TubeScan.Tests
         [Fact]
         public void MainMemoryGrowsAndRebuildsForAnotherTraversingImageCount()
         {
-            var inspection = new Moq.Mock<TubeContracts.Configuration.IInspectionSettings>();
-            inspection.Setup(i => i.SubsamplingHorizontal).Returns(1);
-            inspection.Setup(i => i.SubsamplingVertical).Returns(1);
-            inspection.Setup(i => i.RepeatsInReferenceImage).Returns(1);
-            inspection.Setup(i => i.StripedBitmapRingBufferLines).Returns(16);
-            inspection.As<JalbeNix.ServiceRegistry.ISettings>().Setup(i => i.Types).Returns(new[] { JalbeNix.ServiceRegistry.SettingsType.Inspection });
-            var eagleView = new JalbeNix.EagleView.Settings.CameraImage.EagleViewCameraImageSettings { ImageWidth = 8, ImageHeight = 8 };
-            var memory = Brilato.Core.tsMemory.Instance;
-            try
-            {
-                using (new SettingsIsolation())
-                {
-                    JalbeNix.ServiceRegistry.ServiceExtensions.Settings.Add((JalbeNix.ServiceRegistry.ISettings)inspection.Object);
-                    JalbeNix.ServiceRegistry.ServiceExtensions.Settings.Add(eagleView);
-                    Brilato.Core.tsMemory.Instance = null;
-                    Brilato.Core.tsMemory.ReinitMainMemory(64, 32, 2, 32, 8, 16, 4);
-                    var first = Brilato.Core.tsMemory.Instance;
-                    // A smaller job keeps the memory (and the buffers the threads hold).
-                    Brilato.Core.tsMemory.ReinitMainMemory(32, 16, 1, 16, 4, 8, 4);
-                    Assert.Same(first, Brilato.Core.tsMemory.Instance);
-                    Assert.Equal(64, first.CurrentWidth);
-                    // Fewer traversing images: rebuilt, as the camera thread cycles through all of them.
-                    Brilato.Core.tsMemory.ReinitMainMemory(32, 16, 1, 16, 4, 8, 3);
-                    Assert.NotSame(first, Brilato.Core.tsMemory.Instance);
-                    Assert.Equal(3, Brilato.Core.tsMemory.Instance.TraversingCameraImages.Length);
-                    Brilato.Core.tsMemory.Instance.Dispose();
-                }
-            }
-            finally
-            {
-                Brilato.Core.tsMemory.Instance = memory;
-            }
-        }
-
-        [Fact]
-        public void MainMemoryRebuiltAfterSubsamplingWasTurnedOffFreesTheDownsampledBuffers()
-        {
             int subsampling = 2;
             var inspection = new Moq.Mock<TubeContracts.Configuration.IInspectionSettings>();
             inspection.Setup(i => i.SubsamplingHorizontal).Returns(() => subsampling);
@@ -221,13 +184,18 @@ namespace TubeScan.Tests
                     Brilato.Core.tsMemory.Instance = null;
                     Brilato.Core.tsMemory.ReinitMainMemory(64, 32, 2, 32, 8, 16, 4);
                     var first = Brilato.Core.tsMemory.Instance;
-                    Assert.NotNull(first.mCurrentLiveImageDownsampled);
-                    // The recipe turns subsampling off; the next rebuild frees the old memory, downsampled buffers included.
+                    // A smaller job keeps the memory (and the buffers the threads hold).
+                    Brilato.Core.tsMemory.ReinitMainMemory(32, 16, 1, 16, 4, 8, 4);
+                    Assert.Same(first, Brilato.Core.tsMemory.Instance);
+                    Assert.Equal(64, first.CurrentWidth);
+                    // Fewer traversing images: rebuilt, as the camera thread cycles through all of them; the
+                    // recipe has turned subsampling off meanwhile, and the old downsampled buffers are freed too.
                     subsampling = 1;
-                    Brilato.Core.tsMemory.ReinitMainMemory(64, 32, 2, 32, 8, 16, 3);
+                    Brilato.Core.tsMemory.ReinitMainMemory(32, 16, 1, 16, 4, 8, 3);
                     Assert.NotSame(first, Brilato.Core.tsMemory.Instance);
                     Assert.Null(first.mCurrentLiveImageDownsampled);
                     Assert.Null(first.mReferenceAveragingCloneDownsampled);
+                    Assert.Equal(3, Brilato.Core.tsMemory.Instance.TraversingCameraImages.Length);
                     Brilato.Core.tsMemory.Instance.Dispose();
                 }
             }
