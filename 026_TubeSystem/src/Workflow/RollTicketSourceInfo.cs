@@ -182,16 +182,21 @@ namespace TubeSystem.Workflow
 
         public bool Edit(IRollTicketSourceInfo oldInfo, IRollTicketSourceInfo newInfo)
         {
-            // newInfo takes oldInfo's place in m_Infos before Edited is raised. The check skips the
-            // old entry, so keeping the same name or path is allowed.
-            if (CanReplace(oldInfo, newInfo))
+            // The check runs against the list without oldInfo, so keeping the same name or path is
+            // allowed; on success newInfo takes oldInfo's place in m_Infos before Edited is raised.
+            int index = m_Infos.IndexOf(oldInfo);
+            bool hadLocalPress = this.HasLocalPress;
+            if (index >= 0)
             {
-                int index = m_Infos.IndexOf(oldInfo);
+                m_Infos.RemoveAt(index);
+                if (oldInfo.IsLocalPress && oldInfo.SourceKind == SourceKind.Press)
+                    this.HasLocalPress = false;
+            }
+            if (CanAdd(newInfo))
+            {
                 if (index >= 0)
                 {
-                    m_Infos[index] = newInfo;
-                    if (oldInfo.IsLocalPress && oldInfo.SourceKind == SourceKind.Press)
-                        this.HasLocalPress = false;
+                    m_Infos.Insert(index, newInfo);
                     if (newInfo.IsLocalPress && newInfo.SourceKind == SourceKind.Press)
                         this.HasLocalPress = true;
                 }
@@ -199,16 +204,10 @@ namespace TubeSystem.Workflow
                 return true;
             }
 
+            if (index >= 0)
+                m_Infos.Insert(index, oldInfo);
+            this.HasLocalPress = hadLocalPress;
             return false;
-        }
-
-        private bool CanReplace(IRollTicketSourceInfo oldInfo, IRollTicketSourceInfo newInfo)
-        {
-            bool oldIsLocalPress = oldInfo.IsLocalPress && oldInfo.SourceKind == SourceKind.Press;
-            if (newInfo.SourceKind == SourceKind.Press && newInfo.IsLocalPress && HasLocalPress && !oldIsLocalPress)
-                return false;
-
-            return !m_Infos.Any(p => !ReferenceEquals(p, oldInfo) && (p.UNCPath.Equals(newInfo.UNCPath, StringComparison.InvariantCultureIgnoreCase) || p.UNCIPPath.Equals(newInfo.UNCPath, StringComparison.InvariantCultureIgnoreCase) || p.Name.Equals(newInfo.Name, StringComparison.InvariantCultureIgnoreCase)));
         }
 
         public void Remove(IRollTicketSourceInfo info)
