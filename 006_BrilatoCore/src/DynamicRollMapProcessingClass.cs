@@ -78,7 +78,7 @@ namespace Brilato.Core
 
         private AutoResetEvent m_QueueNotifier = new AutoResetEvent(false);
 
-        private readonly SynchronizationContext m_CreatorContext = SynchronizationContext.Current;
+        private readonly SynchronizationContext m_CreatorContext = SynchronizationContext.Current ?? new SynchronizationContext();
 
 
         /// <summary>
@@ -322,7 +322,7 @@ namespace Brilato.Core
                     string threadName = Thread.CurrentThread.Name;
                     // The error is reported on the captured context; the loop keeps running
                     // afterwards.
-                    m_CreatorContext?.Post((state) =>
+                    m_CreatorContext.Post((state) =>
                         nqExceptionHandler.HandleExceptionWithID(threadName, ex, threadID), null);
                 }
             }
@@ -405,7 +405,7 @@ namespace Brilato.Core
             {
                 log.Error(ex, "Failed to select defect entry. Index: {0}, WasteMask: {1}, Lane: {2}", aDefectEntryIndex, wasteMask, lane);
                 string threadName = Thread.CurrentThread.Name;
-                m_CreatorContext?.Post(
+                m_CreatorContext.Post(
                     (state) => nqExceptionHandler.HandleExceptionWithID(threadName, ex, dynamicRollMapProcessingThread.uniqueSequencyID), null);
             }
         }
@@ -429,7 +429,7 @@ namespace Brilato.Core
             {
                 log.Error(ex, "Failed to select last reference entry");
                 string threadName = Thread.CurrentThread.Name;
-                m_CreatorContext?.Post(
+                m_CreatorContext.Post(
                     (state) => nqExceptionHandler.HandleExceptionWithID(threadName, ex, dynamicRollMapProcessingThread.uniqueSequencyID), null);
             }
         }
@@ -453,7 +453,7 @@ namespace Brilato.Core
             {
                 log.Error(ex, "Failed to select last reference entry");
                 string threadName = Thread.CurrentThread.Name;
-                m_CreatorContext?.Post(
+                m_CreatorContext.Post(
                     (state) => nqExceptionHandler.HandleExceptionWithID(threadName, ex, dynamicRollMapProcessingThread.uniqueSequencyID), null);
             }
         }

@@ -39,7 +39,7 @@ namespace Brilato.Core
         private Native.ExclusiveNativeBuffer externalBufferToUse;
         private static Logger log = LogManager.GetCurrentClassLogger();
         private AutoResetEvent _queueNotifier = new AutoResetEvent(false);
-        private readonly SynchronizationContext creatorContext = SynchronizationContext.Current;
+        private readonly SynchronizationContext creatorContext = SynchronizationContext.Current ?? new SynchronizationContext();
         private long currentSnapshotLine;
         private int currentRapportNumber;
         private string jobName;
@@ -253,7 +253,7 @@ namespace Brilato.Core
                 log.Error(ex, "Snapshot recording thread body error");
 
                 var threadName = System.Threading.Thread.CurrentThread.Name;
-                (creatorContext ?? new System.Threading.SynchronizationContext()).Post(state => nqExceptionHandler.HandleExceptionWithID(threadName, ex, threadID), null);
+                creatorContext.Post(state => nqExceptionHandler.HandleExceptionWithID(threadName, ex, threadID), null);
                 return;
             }
         }
