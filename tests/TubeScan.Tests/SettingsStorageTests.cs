@@ -42,6 +42,17 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void AFolderNotMadeYetIsMadeAndSavedInto()
+        {
+            var storage = new Storage(new StorageEventArgs(File("new"), StoreIn.System));
+
+            storage.Save(new Gains { Gain = 3 });
+
+            Assert.True(System.IO.File.Exists(File("new/Gains.xml")));
+            Assert.Equal(3, ((Gains)storage.Load(typeof(Gains))).Gain);
+        }
+
+        [Fact]
         public void ObsoleteFileIsTakenUnderTheCurrentNameOnLoad()
         {
             var storage = new Storage(new StorageEventArgs(dir, StoreIn.System));

@@ -95,7 +95,7 @@ namespace Brilato.Core.Services
                     options = MemberSerializationOptions.SplitableReadOnly;
                 }
 
-                nqSafeSerializationWrapper.SerializeToFile(toStore, Path.Combine(info.Directory, fileName), 1, rootTag, CreateBackup,
+                nqSafeSerializationWrapper.SerializeToFile(toStore, Path.Combine(Info.Directory, fileName), 1, rootTag, CreateBackup,
                     options);
             }
         }
@@ -107,7 +107,7 @@ namespace Brilato.Core.Services
             // used as given.
             if (string.IsNullOrEmpty((Path.GetDirectoryName(fileName))))
             {
-                nqSafeSerializationWrapper.SerializeToFile(toStore, Path.Combine(info.Directory, fileName), 1, rootTag, CreateBackup,
+                nqSafeSerializationWrapper.SerializeToFile(toStore, Path.Combine(Info.Directory, fileName), 1, rootTag, CreateBackup,
                    MemberSerializationOptions.None);
             }
             else

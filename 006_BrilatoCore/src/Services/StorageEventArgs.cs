@@ -11,8 +11,7 @@ namespace Brilato.Core.Services
     public class StorageEventArgs : IStorageEventArgs
     {
         /// <summary>
-        /// The path is stored as given; whether it exists is checked again on every read of
-        /// Directory.
+        /// The path is stored as given; it need not exist yet.
         /// </summary>
         public StorageEventArgs(string path, StoreIn storageType)
         {
@@ -24,11 +23,11 @@ namespace Brilato.Core.Services
 
         public string Directory
         {
-            // Falls back to the assembly directory whenever the stored path is missing or does not
-            // exist, so callers always get an existing folder.
+            // Falls back to the assembly directory only when no path is stored; a path that does
+            // not exist yet is kept, so the storage creates it there.
             get
             {
-                if (System.IO.Directory.Exists(m_directory))
+                if (!string.IsNullOrEmpty(m_directory))
                 {
                     return m_directory;
                 }
@@ -87,10 +86,6 @@ namespace Brilato.Core.Services
 
     public class RollStorageEventArgs : ArticleStorageEventArgs
     {
-        /// <summary>
-        /// The base constructor runs first, so Directory would fall back to the assembly directory
-        /// if the creation below fails.
-        /// </summary>
         public RollStorageEventArgs(IRollTicket rollTicket) : base(rollTicket.AbsoluteDirectory, rollTicket.ArticleID, StoreIn.Roll)
         {
             // A failure to create the folder is only logged; construction still succeeds.
