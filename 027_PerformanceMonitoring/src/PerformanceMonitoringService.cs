@@ -204,7 +204,7 @@ namespace PerformanceMonitoring
 						// We are already running as administrator.... great
 						Recreate( ) ;
 						m_settings.Recreate = false ;
-						Storage.SystemStorage.Save( m_settings ) ;
+						Storage.JobStorage.Save( m_settings ) ;
 					}
 					else
 					{
@@ -220,7 +220,7 @@ namespace PerformanceMonitoring
 							// The flag is cleared and saved only after the elevated run succeeds,
 							// so a failure retries on the next start.
 							m_settings.Recreate = false ;
-							Storage.SystemStorage.Save( m_settings ) ;
+							Storage.JobStorage.Save( m_settings ) ;
 						}
 					}
 				}

@@ -62,7 +62,7 @@ namespace PerformanceMonitoring
 			// Any new or changed definition requests counter recreation and saves at once, which
 			// happens on each first call with a differing definition.
 			Recreate = true ;
-			Storage.SystemStorage.Save( this ) ;
+			Storage.JobStorage.Save( this ) ;
 
 			// done.
 			return counter ;
