@@ -2,8 +2,11 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using JalbeNix.ServiceRegistry;
+using TubeContracts.Enums;
 using TubeContracts.QLink;
 using TubeSystem.Objects.Orders;
+using TubeSystem.Workflow;
 using TubeSystem.Workflow.DirectoryQueues;
 using TubeSystem.Workflow.NetCounters;
 using Xunit;
@@ -90,6 +93,26 @@ namespace TubeScan.Tests
             Assert.True(stored.ForceUpdate());
             Assert.Equal(RollState.Finished, stored[roll.RollUniqueID].State);
             Assert.NotEqual(default(DateTime), stored[roll.RollUniqueID].PendingTime);
+        }
+
+        [Fact]
+        public void PressSourceOffersTheFirstPendingRoll()
+        {
+            var roll = NewRoll(dir);
+            var pending = Path.Combine(dir, AuxiliaryFunctions.IO.Directories.PathTicketQueuePending);
+            Directory.CreateDirectory(pending);
+            roll.StoreTicket(Path.Combine(pending, roll.FileNameWithoutExt + RollTicket.FileExtension));
+            using (var services = new RegisteredServices())
+            {
+                var infos = services.Create(ServiceType.RollTicketSourceInfo, () => new RollTicketSourceInfoService());
+                var sources = new EditorRollTicketSources();
+
+                Assert.True(infos.Add(new RollTicketSourceInfo("Press 1", dir, SourceKind.Press, true)));
+                Assert.True(sources.HasLocalPress);
+                Assert.True(SpinWait.SpinUntil(() => sources.GetFirstPending() != null, 10000));
+                Assert.Equal(roll.RollUniqueID, sources.GetFirstPending().RollUniqueID);
+                sources.EventsEnabled = false;
+            }
         }
 
         [Fact]

@@ -42,8 +42,7 @@ namespace TubeSystem.Workflow.DirectoryQueues
                 var source = Sources.FirstOrDefault(p => p.Name == info.Name);
                 if (source != null)
                 {
-                    // The cast assumes the matching source built an editor queue; a press-kind
-                    // source holds a WatchingDirectoryQueue and the cast would throw.
+                    // A press-kind source holds the editor queues of its folder.
                     LocalPress = (EditorRollTicketQueues)source.Queue;
                 }
             }

@@ -58,8 +58,9 @@ namespace TubeSystem.Workflow.DirectoryQueues
             Info = info;
             switch (info.SourceKind)
             {
-                case SourceKind.Editor: Queue = new EditorRollTicketQueues(info.UNCIPPath, info.Name); break;
-                case SourceKind.Press: Queue = new WatchingDirectoryQueue(info.UNCIPPath, true, info.Name); break;
+                case SourceKind.Editor:
+                case SourceKind.Press: Queue = new EditorRollTicketQueues(info.UNCIPPath, info.Name); break;
+                case SourceKind.File: Queue = new WatchingDirectoryQueue(info.UNCIPPath, true, info.Name); break;
                 case SourceKind.Rewinder: Queue = new RewinderRollTicketQueues(info.UNCIPPath, info.Name); break;
             }
         }
