@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Brilato.Core.SystemSettings.QLink;
 using JalbeNix.QLink.Services;
 using JalbeNix.QLink.UI;
 using JalbeNix.Signaling.Interface;
@@ -56,6 +57,26 @@ namespace TubeScan.Tests
             Assert.Equal("Cream50", results["ArticleID"]);
             Assert.Equal("4711.Cream50-03", results["RollID"]);
             Assert.Empty(QLinkInputParser.Parse("no roll", expression, new[] { "OrderID", "ArticleID", "RollID" }));
+        }
+
+        [Fact]
+        public void SampleRollInputIsKeptInTheQLinkSettingsFile()
+        {
+            var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "QLinkTests_" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(dir);
+            try
+            {
+                var settings = new QLinkConfiguration { LastSampleRollInput = new RollInfoInput("4711", "Cream50", "03", "BC 4711") };
+                Brilato.Core.nqSafeSerializationWrapper.SerializeToFile(settings, System.IO.Path.Combine(dir, "QLinkConfiguration.xml"), 1, "settings", false);
+
+                var read = Brilato.Core.nqSafeSerializationWrapper.DeserializeFromFile<QLinkConfiguration>(dir, "QLinkConfiguration.xml", 1).LastSampleRollInput;
+
+                Assert.Equal(("4711", "Cream50", "03", "BC 4711"), (read.OrderID, read.ArticleID, read.RollID, read.Barcode));
+            }
+            finally
+            {
+                System.IO.Directory.Delete(dir, true);
+            }
         }
 
         [Fact]

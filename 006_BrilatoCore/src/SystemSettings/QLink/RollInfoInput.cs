@@ -83,10 +83,10 @@ namespace Brilato.Core.SystemSettings.QLink
 
         [XmlIgnore]
         public bool AllowChanges { get; private set; } = true;
-        public string OrderID { get; private set; } = String.Empty;
-        public string ArticleID { get; private set; } = String.Empty;
-        public string RollID { get; private set; } = String.Empty;
-        public string Barcode { get; private set; } = String.Empty;
+        [XmlSerializeNonPublic] public string OrderID { get; private set; } = String.Empty;
+        [XmlSerializeNonPublic] public string ArticleID { get; private set; } = String.Empty;
+        [XmlSerializeNonPublic] public string RollID { get; private set; } = String.Empty;
+        [XmlSerializeNonPublic] public string Barcode { get; private set; } = String.Empty;
 
         /// <summary>
         /// Matches text such as "123.456-7" and splits it into order, article and roll number; \w
