@@ -610,7 +610,7 @@ namespace JalbeNix.Lanes
                 if (lanes.Count == 2)
                 {
                     // Ignore and merge
-                    CreateLanes(2, lanes[0].LeftMM, lanes[0].RightMM + lanes[0].WidthMM);
+                    CreateLanes(2, lanes[0].LeftMM, lanes[0].RightMM + lanes[1].WidthMM);
                     return;
                 }
                 if (HasIdenticalLanesWithoutBounds(lanes))

@@ -134,6 +134,16 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void TwoDetectedLanesWithBoundaryDetectionShareTheSpanEqually()
+        {
+            Mock.Get((IZoneProcessingAutoMatrixDetectionSystemSettings)ServiceExtensions.Settings[SettingsType.AutoMatrixDetection]).Setup(s => s.BoundaryDetectionEnabled).Returns(true);
+
+            m_Lanes.SetLanes(new[] { 100, 300, 900 });
+
+            Assert.Equal("100-500 500-900", Edges(m_Lanes.GetWebLanes()));
+        }
+
+        [Fact]
         public void ADividerMovedAndOneRemoved()
         {
             m_Lanes.SetLanes(4);

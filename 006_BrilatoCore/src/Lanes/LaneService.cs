@@ -506,9 +506,8 @@ namespace Brilato.Core.Lanes
             {
                 if (lanes.Count == 2)
                 {
-                    // With two detected lanes, the span is doubled from the first lane's width and
-                    // split into two equal lanes.
-                    CreateLanes(2, lanes[0].LeftMM, lanes[0].RightMM + lanes[0].WidthMM);
+                    // With two detected lanes, their whole span is split into two equal lanes.
+                    CreateLanes(2, lanes[0].LeftMM, lanes[0].RightMM + lanes[1].WidthMM);
                 }
                 else
                 {
