@@ -38,6 +38,8 @@ namespace TubeScan.Tests
                 Assert.Equal("40-360 0-100, 360-680 100-200", string.Join(", ", lanes.GetWebLanes().Select(l => $"{l.LeftCam}-{l.RightCam} {l.LeftMM}-{l.RightMM}")));
                 // The right lane edge measured from the opposite (inside) reference point.
                 Assert.Equal(112.5, ImageCorrectionControl.Instance.UncalibratedXToMillimeter(lanes.GetWebLanes()[1].RightCam));
+                // 1.5 mm are 4.8 pixels: the nearest odd count is 5.
+                Assert.Equal(5, Brilato.Core.Converter.DistortionPixelToMillimeterConverter.Instance.ConvertBackNearestOdd(1.5));
             }
             finally
             {

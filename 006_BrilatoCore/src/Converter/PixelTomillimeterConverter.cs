@@ -25,11 +25,11 @@ namespace Brilato.Core.Converter
         }
 
         /// <summary>
-        /// The value is treated as a number as given, without dividing by the resolution.
+        /// Divides by Resolution.Value as ConvertBack does, then takes NearestOdd of the pixels.
         /// </summary>
         public int ConvertBackNearestOdd(double millimeter)
         {
-            return NearestOdd(millimeter);
+            return NearestOdd(millimeter / Resolution.Value);
         }
     }
 }
