@@ -90,6 +90,17 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void BooleanOrWritesTheResultIntoTheTargetAndLeavesTheSourceAlone()
+        {
+            // 4 pixels of 32 bits a row: 16 bytes of stride
+            uint[] source = Enumerable.Repeat(0x0F0F0F0Fu, 8).ToArray(), target = Enumerable.Repeat(0xF0F0F000u, 8).ToArray();
+            fixed (uint* s = source, t = target)
+                new Brilato.Core.ImageProcessing.BooleanOr().Execute((IntPtr)s, (IntPtr)t, 16, 4, 2);
+            Assert.All(target, v => Assert.Equal(0xFFFFFF0Fu, v));
+            Assert.All(source, v => Assert.Equal(0x0F0F0F0Fu, v));
+        }
+
+        [Fact]
         public void AveragingAreaIsTheGridElementWithTheStrongestChangeDownTheWeb()
         {
             // a uniform print with one bright 20x20 element at grid position (6, 3)

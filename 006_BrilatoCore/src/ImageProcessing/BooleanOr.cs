@@ -23,7 +23,7 @@ namespace Brilato.Core.ImageProcessing
         target = targetArray;
         for (int x = roi.Left; x < roi.Right;x++, sourcePtr++, target++)
         {
-          *sourcePtr = *sourcePtr | *target;
+          *target = *sourcePtr | *target;
         }
         source += columnsInUse;
         targetArray += columnsInUse;
