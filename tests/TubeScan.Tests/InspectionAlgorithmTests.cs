@@ -101,6 +101,23 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void RingBufferImageReadsFromItsTopLineAndLeavesTheRingAlone()
+        {
+            // 4 rows of 2 pixels; the image starts at row 1 and wraps to row 0
+            int[] ring = { 10, 10, 11, 11, 12, 12, 13, 13 };
+            fixed (int* r = ring)
+            using (var image = new Image((IntPtr)r, 2, 4, 1, 3))
+            {
+                var data = image.Lock();
+                int[] pixels = new int[8];
+                System.Runtime.InteropServices.Marshal.Copy(data.Scan0, pixels, 0, 8);
+                image.Unlock(data);
+                Assert.Equal(new[] { 11, 11, 12, 12, 13, 13, 10, 10 }, pixels);
+            }
+            Assert.Equal(new[] { 10, 10, 11, 11, 12, 12, 13, 13 }, ring);
+        }
+
+        [Fact]
         public void AveragingAreaIsTheGridElementWithTheStrongestChangeDownTheWeb()
         {
             // a uniform print with one bright 20x20 element at grid position (6, 3)

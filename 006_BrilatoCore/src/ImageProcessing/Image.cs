@@ -90,7 +90,7 @@ namespace Brilato.Core.ImageProcessing
         /// wrap around cylinder image buffer
         /// </summary>
         public unsafe Image(nint scan0, int width, int height, long topLine, long rowMask, string name = "ringBufferImage")
-            : this(scan0, width, height, false)
+            : this(width, height, false, name, false)
         {
             Name = name; 
             var bitmapData = Lock();
