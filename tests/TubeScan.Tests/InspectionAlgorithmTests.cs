@@ -101,6 +101,22 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void FillOuterFillsEachBorderBackgroundButNoForegroundNorHole()
+        {
+            // 0 is foreground, 255 background: a wall in column 3 parts two border regions; right of
+            // it a ring with a hole at (6, 2)
+            string[] rows = { "...#.....", "...#.###.", "...#.#.#.", "...#.###.", "...#.....", "...#.....", "...#....." };
+            const int w = 9, h = 7;
+            byte[] source = string.Concat(rows).Select(c => c == '#' ? (byte)0 : (byte)255).ToArray();
+            byte[] target = new byte[w * h], temporary = new byte[w * h];
+            fixed (byte* s = source, t = target, tmp = temporary)
+                new Brilato.Core.ImageProcessing.BinaryFillOuter((IntPtr)tmp).Execute((IntPtr)s, (IntPtr)t, w, w, h);
+            // filled is 0: every background pixel but the hole
+            for (int i = 0; i < w * h; i++)
+                Assert.Equal(source[i] == 0 || i == 2 * w + 6 ? 255 : 0, target[i]);
+        }
+
+        [Fact]
         public void RingBufferImageReadsFromItsTopLineAndLeavesTheRingAlone()
         {
             // 4 rows of 2 pixels; the image starts at row 1 and wraps to row 0

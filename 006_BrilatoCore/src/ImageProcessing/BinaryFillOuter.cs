@@ -10,7 +10,7 @@ namespace Brilato.Core.ImageProcessing
 	public class BinaryFillOuter : BinaryImageTask
 	{
 		/// <summary>
-		/// Must hold stride*height bytes, because each pass copies the whole target into it.
+		/// Must hold stride*height bytes, because each pass writes a snapshot of the whole target into it.
 		/// </summary>
 		private IntPtr temporaryBuffer;
 
@@ -26,14 +26,15 @@ namespace Brilato.Core.ImageProcessing
 			binaryFill.Execute(sourceImagePointer, targetImagePointer, stride, width, height);
 			while(seed.HasValue)
 			{
-				// Each pass searches the filled target for border background left over, so the
-				// loop ends once all border regions are filled.
-				seed = FindBackgroundPixelOnBorder(targetImagePointer, stride, width, height);
+				// Each pass takes a snapshot of the filled target with the source foreground put
+				// back and searches it for border background left over, so the loop ends once all
+				// border regions are filled.
+				((ImageTask)new And { SourceImagePointer2 = sourceImagePointer }).Execute(targetImagePointer, temporaryBuffer, stride, width, height);
+				seed = FindBackgroundPixelOnBorder(temporaryBuffer, stride, width, height);
 				if(seed.HasValue)
 				{
-					// The fill needs a separate source, so it reads a snapshot of the target and
-					// writes back into the target.
-					ImageTask.CopyImageData(targetImagePointer, temporaryBuffer, stride * height);
+					// The fill needs a separate source, so it reads the snapshot and writes back
+					// into the target.
 					binaryFill.Seed = seed.Value;
 					binaryFill.Execute(temporaryBuffer, targetImagePointer, stride, width, height);
 				}
