@@ -117,6 +117,24 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void StentifordThinningGoesOnUntilAPassRemovesNothing()
+        {
+            // a 7x7 foreground square (0) on background (255); a square makes two scans of a pass count alike
+            const int size = 11;
+            byte[] source = new byte[size * size], target = new byte[size * size], again = new byte[size * size];
+            for (int i = 0; i < source.Length; i++)
+                source[i] = (byte)(i / size >= 2 && i / size < 9 && i % size >= 2 && i % size < 9 ? 0 : 255);
+            fixed (byte* s = source, t = target, a = again)
+            {
+                new Brilato.Core.ImageProcessing.BinaryThinningStentiford().Execute((IntPtr)s, (IntPtr)t, size, size, size);
+                // thinning the result once more removes nothing
+                new Brilato.Core.ImageProcessing.BinaryThinningStentiford().Execute((IntPtr)s, (IntPtr)a, size, size, size);
+            }
+            Assert.Equal(target, again);
+            Assert.Contains((byte)0, target);
+        }
+
+        [Fact]
         public void RingBufferImageReadsFromItsTopLineAndLeavesTheRingAlone()
         {
             // 4 rows of 2 pixels; the image starts at row 1 and wraps to row 0

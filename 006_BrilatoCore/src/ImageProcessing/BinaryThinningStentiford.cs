@@ -6,7 +6,7 @@ namespace Brilato.Core.ImageProcessing
     /// <summary>
     /// Thinning by repeated passes. Each outer pass runs four scans in different directions and
     /// sets matching foreground pixels to background in the target. The passes stop once two
-    /// consecutive scans report the same count.
+    /// consecutive passes report the same count.
     /// </summary>
     public class BinaryThinningStentiford : BinaryImageTask
     {
@@ -57,12 +57,12 @@ namespace Brilato.Core.ImageProcessing
             // pass, every scan decides from the same source data.
             while (pixelsRemoved != pixelsRemovedNow)
             {
+                // The counters are reset for each pass and add up its four scans, so the exit test
+                // compares the last two passes.
+                pixelsRemoved = pixelsRemovedNow;
+                pixelsRemovedNow = 0;
                 for (int kernelRotation = 0; kernelRotation < 4; kernelRotation++)
                 {
-                    // The counters are reset for each scan, so the exit test compares the last two
-                    // scans.
-                    pixelsRemoved = pixelsRemovedNow;
-                    pixelsRemovedNow = 0;
                     byte* sourcePointer = (byte*)sourceImagePointer.ToPointer();
                     byte* targetPointer = (byte*)targetImagePointer.ToPointer();
                     // Scan order by rotation: 0 runs left to right and top to bottom, 1 runs left
