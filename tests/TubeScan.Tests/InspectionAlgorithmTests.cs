@@ -135,6 +135,29 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void ColourMatchingFindsTheMarkAndNotAClippedWindowAtTheBorder()
+        {
+            // 20x10 pixels: gray 100 with a 4x4 mark of 200 at (6, 3); the live image is 2 brighter on
+            // the background and 1 on the mark
+            const int w = 20, h = 10;
+            uint[] pattern = new uint[w * h], live = new uint[w * h];
+            for (int i = 0; i < w * h; i++)
+            {
+                bool mark = i % w >= 6 && i % w < 10 && i / w >= 3 && i / w < 7;
+                pattern[i] = 0xFF000000u | (mark ? 200u : 100u) * 0x010101u;
+                live[i] = 0xFF000000u | (mark ? 201u : 102u) * 0x010101u;
+            }
+            // search 3 columns and 2 rows each way: windows at the right and bottom are clipped
+            var matching = new Brilato.Core.ImageProcessing.MatchingSADColor(3, 2, new Rectangle(4, 2, 8, 6), new Size(w, h));
+            fixed (uint* p = pattern, l = live)
+                ((Brilato.Core.ImageProcessing.ImageTask)matching).Execute((IntPtr)p, (IntPtr)l, w * 4, w, h);
+            Assert.Equal(0, matching.Result.OffsetX);
+            Assert.Equal(0, matching.Result.OffsetY);
+            // 16 mark pixels differ by 3, 32 background pixels by 6, of 48 * 765 at worst
+            Assert.Equal(1.0 - 240.0 / (48 * 765), matching.Result.Quality, 9);
+        }
+
+        [Fact]
         public void RingBufferImageReadsFromItsTopLineAndLeavesTheRingAlone()
         {
             // 4 rows of 2 pixels; the image starts at row 1 and wraps to row 0

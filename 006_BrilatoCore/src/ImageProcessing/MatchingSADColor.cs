@@ -53,14 +53,12 @@ namespace Brilato.Core.ImageProcessing
 
                     resultSum = 0;
 
-                    // Clips the rows compared so a candidate near the bottom does not read past
-                    // the image height.
+                    // Clips the rows and columns compared so a candidate near the bottom or the
+                    // right does not read past the image.
                     int rowCount = roi.Height - System.Math.Max(0, yP + roi.Height - height);
+                    int colCount = roi.Width - System.Math.Max(0, xP + roi.Width - width);
                     for (int row = 0; row < rowCount; row++)
                     {
-                        // Clipped candidates compare fewer pixels and so get smaller sums, which
-                        // can favour positions near the edges.
-                        int colCount = roi.Width - System.Math.Max(0, xP + roi.Width - width);
                         for (int col = 0; col < colCount; col++)
                         {
                             resultSum +=
@@ -74,6 +72,10 @@ namespace Brilato.Core.ImageProcessing
                         pattern += remainingOffset + (roi.Width - colCount);
                         search2 += remainingOffsetP + (roi.Width - colCount);
                     }
+
+                    // Clipped candidates compare fewer pixels, so their sum is scaled up to the
+                    // whole pattern; otherwise positions near the edges would win on smaller sums.
+                    resultSum = resultSum * roi.Width * roi.Height / (rowCount * colCount);
 
                     // Strictly less keeps the first position found when several share the lowest
                     // sum.
