@@ -175,6 +175,20 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void OpaqueGrayImageWithoutFillIsNotStriped()
+        {
+            // as the difference image is made: 8bpp, no fill, opaque
+            using (var image = new Image(8, 2, true, "Difference", false, false))
+            {
+                var data = image.Lock();
+                byte[] pixels = new byte[data.Stride * 2];
+                System.Runtime.InteropServices.Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
+                image.Unlock(data);
+                Assert.DoesNotContain((byte)255, pixels);
+            }
+        }
+
+        [Fact]
         public void AveragingAreaIsTheGridElementWithTheStrongestChangeDownTheWeb()
         {
             // a uniform print with one bright 20x20 element at grid position (6, 3)

@@ -348,9 +348,9 @@ namespace Brilato.Core.ImageProcessing
                 byte* ptrDest = (byte*)bmData.Scan0;
     
                 // Writes 255 into byte 3 of every 4-byte group, the alpha byte of a 32bpp pixel.
-                // For an 8bpp image it hits every fourth pixel instead.
+                // An 8bpp image has no alpha byte and is left as it is.
                 int n = 3;
-                while (n < bmData.Stride * bmData.Height)
+                while (pixelFormat != PixelFormat.Format8bppIndexed && n < bmData.Stride * bmData.Height)
                 {
                     ptrDest[n] = 255;
                     n += 4;
