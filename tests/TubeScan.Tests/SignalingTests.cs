@@ -209,6 +209,23 @@ namespace TubeScan.Tests
             Assert.Equal(-600, placement.CameraToDefect);
         }
 
+        /// <summary>
+        /// Four relays give Output2, Output3 and Output1 as lane pins (Output5 is inspection active);
+        /// the rewinder of the new rewind handling takes Output2 and Output3 off them.
+        /// </summary>
+        [Fact]
+        public void TheRewinderPinsOfTheNewRewindHandlingLeaveTheLanePins()
+        {
+            using var isolation = new SettingsIsolation();
+            new HardwareSettings().Register();
+            var io = new IOControlSettings { RewinderControlPharmaEnabled = true };
+            io.Initialize();
+            Assert.Equal(new[] { IOPins.Output2, IOPins.Output3, IOPins.Output1 }, io.AvailableLaneIOPins);
+
+            io.RewindHandling = RewindHandling.Angle60;
+            Assert.Equal(new[] { IOPins.Output1 }, io.AvailableLaneIOPins);
+        }
+
         [Fact]
         public void PharmaReverseStepsFromFirstDefectThroughSlowDownAndReverseBackToWaiting()
         {

@@ -542,9 +542,10 @@ namespace Brilato.Core.SystemSettings
                     }
 
                     // Changing the mode changes the per-mode values only when the two stored flags
-                    // differ, so listeners are notified only then.
+                    // differ, so the rewinder pins are recomputed and listeners notified only then.
                     if (RewinderControlEnabled != RewinderControlPharmaEnabled)
                     {
+                        UpdateAvailablePins();
                         NotifyPropertyChange(nameof(RewinderControlForCurrentModeEnabled));
                     }
 
