@@ -1,7 +1,11 @@
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using Brilato.Core;
 using Brilato.Core.Inspection;
 using JalbeNix.ServiceRegistry;
+using TubeContracts.Enums;
 using Xunit;
 
 namespace TubeScan.Tests
@@ -30,6 +34,25 @@ namespace TubeScan.Tests
             {
                 Directory.Delete(folder, true);
             }
+        }
+
+        /// <summary>
+        /// Of 100 results without defect, the percentage settings log that many.
+        /// </summary>
+        [Theory]
+        [InlineData(InspectionResultFileEntryFrequency.Log20PercentOfAllResults, 20)]
+        [InlineData(InspectionResultFileEntryFrequency.Log10PercentOfAllResults, 10)]
+        [InlineData(InspectionResultFileEntryFrequency.Log5PercentOfAllResults, 5)]
+        [InlineData(InspectionResultFileEntryFrequency.Log2PercentOfAllResults, 2)]
+        [InlineData(InspectionResultFileEntryFrequency.Log1PercentOfAllResults, 1)]
+        public void PercentageSamplingLogsThatShareOfTheResults(InspectionResultFileEntryFrequency frequency, int logged)
+        {
+            // The writer's file needs the production services; the sampling is tested on its own.
+            var writer = (CsvFileWriter)FormatterServices.GetUninitializedObject(typeof(CsvFileWriter));
+            typeof(CsvFileWriter).GetField("m_CurrentFrequency", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(writer, frequency);
+            var skipEntry = typeof(CsvFileWriter).GetMethod("SkipEntry", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            Assert.Equal(logged, Enumerable.Range(0, 100).Count(i => !(bool)skipEntry.Invoke(writer, new object[] { false })));
         }
     }
 }

@@ -277,25 +277,24 @@ namespace Brilato.Core.Inspection
 
 				case InspectionResultFileEntryFrequency.Log20PercentOfAllResults:
 					// logInterval is the number of results skipped after each one logged. Example:
-					// 1 logs one in 2 (50%) and 9 logs one in 10; the enum names do not match
-					// these rates.
-					logInterval = 1;
-					break;
-
-				case InspectionResultFileEntryFrequency.Log10PercentOfAllResults:
-					logInterval = 2;
-					break;
-
-				case InspectionResultFileEntryFrequency.Log5PercentOfAllResults:
-					logInterval = 3;
-					break;
-
-				case InspectionResultFileEntryFrequency.Log2PercentOfAllResults:
+					// 4 logs one in 5 (20%) and 99 logs one in 100 (1%).
 					logInterval = 4;
 					break;
 
-				case InspectionResultFileEntryFrequency.Log1PercentOfAllResults:
+				case InspectionResultFileEntryFrequency.Log10PercentOfAllResults:
 					logInterval = 9;
+					break;
+
+				case InspectionResultFileEntryFrequency.Log5PercentOfAllResults:
+					logInterval = 19;
+					break;
+
+				case InspectionResultFileEntryFrequency.Log2PercentOfAllResults:
+					logInterval = 49;
+					break;
+
+				case InspectionResultFileEntryFrequency.Log1PercentOfAllResults:
+					logInterval = 99;
 					break;
 
 				case InspectionResultFileEntryFrequency.LogAllResults:
