@@ -68,6 +68,22 @@ namespace TubeScan.Tests
             Assert.False(System.IO.File.Exists(File("OlderGains.xml")));
         }
 
+        /// <summary>
+        /// A file from before the rewind handling has only the pharma mode flag; taken over, it
+        /// makes the double winder.
+        /// </summary>
+        [Fact]
+        public void AnOldIOControlFileInPharmaModeIsTakenOverAsTheDoubleWinder()
+        {
+            System.IO.File.WriteAllText(File("Core_Placement_IOControlSettings.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n" +
+                "<settings ver=\"1\" type=\"Brilato.Core.SystemSettings.IOControlSettings\" id=\"1\">\n  <PharmaMode>True</PharmaMode>\n</settings>");
+            var io = new Brilato.Core.SystemSettings.IOControlSettings();
+
+            io.Assign(new Storage(new StorageEventArgs(dir, StoreIn.Job)).Load(typeof(Brilato.Core.SystemSettings.IOControlSettings)));
+
+            Assert.Equal(TubeContracts.Enums.RewindHandling.Angle60DoubleWinder, io.RewindHandling);
+        }
+
         [Fact]
         public void BrokenMainFileIsReadFromBackupAndRestored()
         {

@@ -586,12 +586,12 @@ namespace Brilato.Core.SystemSettings
         {
             if (src is IOControlSettings settings)
             {
-                // PharmaMode is skipped during the copy and applied afterwards, because its getter
-                // only reflects RewindHandling. Setting RewindHandling last also keeps the double
-                // winder from blocking the other copied values.
+                // PharmaMode is skipped during the copy and its stored flag applied afterwards,
+                // because its getter only reflects RewindHandling. Setting RewindHandling last also
+                // keeps the double winder from blocking the other copied values.
                 Reflection.AssignFromOther(settings, this, nameof(PharmaMode));
 
-                if (settings.PharmaMode && RewindHandling != RewindHandling.Angle60DoubleWinder)
+                if (settings.m_PharmaMode && RewindHandling != RewindHandling.Angle60DoubleWinder)
                 {
                     RewindHandling = RewindHandling.Angle60DoubleWinder;
                 }
