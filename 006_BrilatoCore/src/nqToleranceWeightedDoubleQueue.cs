@@ -162,12 +162,20 @@ namespace Brilato.Core
             if ( aNewValue < AcceptableMinValue || aNewValue > AcceptableMaxValue )
             {
                 double curMaxWeight = this.GetRunningMaximumWeight();
-                // An out-of-range value still passes if its weight is below 105% of the running
-                // maximum weight. Only a heavier value is refused.
-                if (aNewWeight >= (curMaxWeight * 1.05)) //allow 5% from running max weight
+                // An out-of-range value still passes if its weight is below 75% of the running
+                // maximum weight, as in Push. A heavier value is refused.
+                if (aNewWeight >= (curMaxWeight * 0.75)) //allow weights below 75% of running max weight
                     //do not accept and push
                     return false;
             }
+
+            // The same hard limit around the start value as in Push.
+            double tolerance = 0.25;
+            double centerVal = _mStartValue;
+            double lowLimit = Math.Min(centerVal - Math.Abs(centerVal) * tolerance, _mMinStartAcceptableValue);
+            double highLimit = Math.Max(centerVal + Math.Abs(centerVal) * tolerance, _mMaxStartAcceptableValue);
+            if (aNewValue < lowLimit || aNewValue > highLimit)  //allow +-25 % deviation from start value
+                return false;
 
             //successfull
             return true;
@@ -199,8 +207,7 @@ namespace Brilato.Core
             {
                 double curMaxWeight = this.GetRunningMaximumWeight();
                 // An out-of-range value is kept only if its weight is under 75% of the running
-                // maximum weight. This is stricter than Probe's 105%, so Probe can pass a value
-                // that Push then refuses.
+                // maximum weight.
                 if (aNewWeight >= (curMaxWeight * 0.75)) //allow weights below 75% of running max weight
                 //do not accept and push
                     return false;

@@ -110,5 +110,20 @@ namespace TubeScan.Tests
                 }
             }
         }
+
+        /// <summary>
+        /// The weighted tolerance queue of the web movement answers Probe as Push takes the item:
+        /// outside 90..110 a weight of 80% of the heaviest is refused, and 130 lies beyond 25%
+        /// around the start value.
+        /// </summary>
+        [Fact]
+        public void TheWeightedToleranceQueueProbesAsItPushes()
+        {
+            var queue = new Brilato.Core.nqToleranceWeightedDoubleQueue(5, 100, 90, 110, 0, 10);
+            Assert.True(queue.Push(100, 10));
+
+            foreach (var (value, weight) in new[] { (120.0, 8.0), (130.0, 5.0), (120.0, 5.0) })
+                Assert.Equal(queue.Probe(value, weight), queue.Push(value, weight));
+        }
     }
 }
