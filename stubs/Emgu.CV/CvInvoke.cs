@@ -203,9 +203,12 @@ namespace Emgu.CV
             return threshold;
         }
 
-        /// <summary>Sum (or average, max, min) of each column into one row.</summary>
+        /// <summary>Sum (or average, max, min) of each column into one row. As in OpenCV, the result
+        /// has the depth dtype (Default: the source's), which an int vector takes only as Cv32S.</summary>
         public static void Reduce(Mat src, VectorOfInt dst, ReduceDimension dim, ReduceType type, DepthType dtype = DepthType.Default)
         {
+            if ((dtype == DepthType.Default ? src.Depth : dtype) != DepthType.Cv32S)
+                throw new ArgumentException("Reduce into an int vector needs the depth Cv32S", nameof(dtype));
             dst.Items.Clear();
             for (int x = 0; x < src.Width; x++)
             {

@@ -332,7 +332,7 @@ namespace Brilato.Core.TextInspection
                         // Each column sum equals 255 times the number of edge pixels in that
                         // column.
                         CvInvoke.Reduce(threshMat, sumVec, ReduceDimension.SingleRow,
-                            ReduceType.ReduceSum, DepthType.Default);
+                            ReduceType.ReduceSum, DepthType.Cv32S);
 
                         // Find left/right union boundaries
                         int gripTipSensitivity = 2;
