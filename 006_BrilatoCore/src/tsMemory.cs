@@ -134,13 +134,15 @@ namespace Brilato.Core
                 // The traversing image count, width and height must match exactly, so any change
                 // there, up or down, forces a rebuild. Example: current width 8192 and a request
                 // for 4096 reuses memory, but a current count of 4 and a request for 3
-                // reallocates.
+                // reallocates. A recipe that enables subsampling also rebuilds memory that was
+                // allocated without the downsampled buffers.
                 needToReinitMemory = (Instance.CurrentWidth < aRequiredWidth || Instance.CurrentHeight < aRequiredHeight
                     || Instance.CurrentNumberOfCameras < aNumberOfStripeCamerasExpected || Instance.CurrentStripeWidthPerCamera < aStripeWidthPerCamera
                     || Instance.CurrentCameraSensorHeightOfStripeCameras < aCameraSensorHeightOfStripeCameras
                     || Instance.CurrentMaxDistanceBetweenTraversingCameraImages_StripeCameraLines < maxDistanceBetweenTraversingCameraImages_StripeCameraLines
                     || Instance.CurrentTraversingCameraImagesLength != traversingCameraImagesLength
-                    || Instance.CurrentTraversingCameraImageWidth != traversingCameraImageWidth || Instance.CurrentTraversingCameraImageHeight != traversingCameraImageHeight);
+                    || Instance.CurrentTraversingCameraImageWidth != traversingCameraImageWidth || Instance.CurrentTraversingCameraImageHeight != traversingCameraImageHeight
+                    || (m_InspectionSettings.SubsamplingIsEnabled && Instance.mCurrentLiveImageDownsampled == null));
                 if (needToReinitMemory)
                 {
                     //We have to dispose the MainMemory buffers before reinit!! They are non-owning pointers!

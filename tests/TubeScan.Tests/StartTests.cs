@@ -196,6 +196,11 @@ namespace TubeScan.Tests
                     Assert.Null(first.mCurrentLiveImageDownsampled);
                     Assert.Null(first.mReferenceAveragingCloneDownsampled);
                     Assert.Equal(3, Brilato.Core.tsMemory.Instance.TraversingCameraImages.Length);
+                    // A job of the same sizes turns subsampling on again: rebuilt with the downsampled buffers.
+                    subsampling = 2;
+                    Brilato.Core.tsMemory.ReinitMainMemory(32, 16, 1, 16, 4, 8, 3);
+                    Assert.NotNull(Brilato.Core.tsMemory.Instance.FeatureMapByteDownsampled);
+                    Assert.NotNull(Brilato.Core.tsMemory.Instance.mCurrentLiveImageDownsampled);
                     Brilato.Core.tsMemory.Instance.Dispose();
                 }
             }
