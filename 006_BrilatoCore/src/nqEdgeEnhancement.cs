@@ -16,6 +16,12 @@ namespace Brilato.Core
         #endregion
 
         #region Variables
+        // The lookup tables come before the instances: static initializers run in textual order,
+        // and the constructor registers each instance in them.
+        private static readonly List<string> GUINamesList = new List<string>();
+        private static readonly Dictionary<string, nqEdgeEnhancement> instanceName = new Dictionary<string, nqEdgeEnhancement>();
+        private static readonly Dictionary<string, nqEdgeEnhancement> instanceGUI = new Dictionary<string, nqEdgeEnhancement>();
+        private static readonly Dictionary<int, nqEdgeEnhancement> instanceValue = new Dictionary<int, nqEdgeEnhancement>();
         /// <summary>
         /// Weak, Medium and Strong all share value 1, so an int cast of 1 returns the last one
         /// registered under that key, Strong. Only 0 and 1 resolve through the int cast.
@@ -28,10 +34,6 @@ namespace Brilato.Core
         /// Default is the same instance as None, so reference comparisons against either one match.
         /// </summary>
         public static readonly nqEdgeEnhancement Default = None;
-        private static readonly List<string> GUINamesList = new List<string>();
-        private static readonly Dictionary<string, nqEdgeEnhancement> instanceName = new Dictionary<string, nqEdgeEnhancement>();
-        private static readonly Dictionary<string, nqEdgeEnhancement> instanceGUI = new Dictionary<string, nqEdgeEnhancement>();
-        private static readonly Dictionary<int, nqEdgeEnhancement> instanceValue = new Dictionary<int, nqEdgeEnhancement>();
 
         #endregion Variables
 

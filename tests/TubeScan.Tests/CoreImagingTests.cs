@@ -75,6 +75,13 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void EdgeEnhancementPresetsAreFoundByNameAndListedForTheGui()
+        {
+            Assert.Same(nqEdgeEnhancement.Medium, new nqEdgeEnhancementConverter().ConvertFrom("medium"));
+            Assert.Equal(new[] { "None", "Weak", "Medium", "Strong" }, nqEdgeEnhancement.GUINames());
+        }
+
+        [Fact]
         public void MaskedColourFilterReachesEveryRowOfA24BitBitmap()
         {
             // 3 pixels of 24 bits: 9 bytes a row, padded to a 12-byte stride
