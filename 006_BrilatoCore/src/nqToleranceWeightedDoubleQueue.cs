@@ -163,15 +163,16 @@ namespace Brilato.Core
             {
                 double curMaxWeight = this.GetRunningMaximumWeight();
                 // An out-of-range value still passes if its weight is below 75% of the running
-                // maximum weight, as in Push. A heavier value is refused.
+                // maximum weight. A heavier value is refused.
                 if (aNewWeight >= (curMaxWeight * 0.75)) //allow weights below 75% of running max weight
                     //do not accept and push
                     return false;
             }
 
-            // The same hard limit around the start value as in Push.
             double tolerance = 0.25;
             double centerVal = _mStartValue;
+            // This hard limit applies to every item, even in range. Example: start 100 accepts
+            // 75 to 125, widened to cover the start interval.
             double lowLimit = Math.Min(centerVal - Math.Abs(centerVal) * tolerance, _mMinStartAcceptableValue);
             double highLimit = Math.Max(centerVal + Math.Abs(centerVal) * tolerance, _mMaxStartAcceptableValue);
             if (aNewValue < lowLimit || aNewValue > highLimit)  //allow +-25 % deviation from start value
@@ -202,26 +203,9 @@ namespace Brilato.Core
         /// <returns>true if item has been added. Otherwise false</returns>
         public bool Push(double aNewValue, double aNewWeight)
         {
-            //push only if inside acceptable range
-            if (aNewValue < AcceptableMinValue || aNewValue > AcceptableMaxValue)
-            {
-                double curMaxWeight = this.GetRunningMaximumWeight();
-                // An out-of-range value is kept only if its weight is under 75% of the running
-                // maximum weight.
-                if (aNewWeight >= (curMaxWeight * 0.75)) //allow weights below 75% of running max weight
-                //do not accept and push
-                    return false;
-            }
-
-            double tolerance = 0.25;
-            double centerVal = _mStartValue;
-            // This hard limit applies on every push, even in range. Example: start 100 accepts
-            // 75 to 125, widened to cover the start interval.
-            double lowLimit = Math.Min(centerVal - Math.Abs(centerVal) * tolerance, _mMinStartAcceptableValue);
-            double highLimit = Math.Max(centerVal + Math.Abs(centerVal) * tolerance, _mMaxStartAcceptableValue);
-            if (aNewValue < lowLimit || aNewValue > highLimit)  //allow +-25 % deviation from start value
+            //push only if inside acceptable range and start limit
+            if (!Probe(aNewValue, aNewWeight))
                 return false;
-            
 
             //first frames, skip them
             if ((_mSwitchCountLoop > 0) && _mSkipValuesBevoreSwitch)
