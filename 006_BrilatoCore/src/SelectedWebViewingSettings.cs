@@ -11,7 +11,7 @@ namespace Brilato.Core
     {
         /// <summary>
         /// Returns true whenever the old file exists, even if it could not be read; the file is
-        /// deleted only when it was read.
+        /// deleted only when it was read and taken over into the registered web viewing settings.
         /// </summary>
         internal static bool HandleObsolete(string jobFolder)
         {
@@ -26,8 +26,8 @@ namespace Brilato.Core
                     {
                         // Only the selected set name is carried over from the old file.
                         webViewingSettings.SelectedSettingsKey = obsolete.CurrentSettingsSet;
+                        File.Delete(fileName);
                     }
-                    File.Delete(fileName);
                 }
                 return true;
             }

@@ -15,8 +15,8 @@ namespace Brilato.Core
         private bool m_AllowAlt1WebViewing;
 
         /// <summary>
-        /// Returns true only when the old file was read and migrated; an unreadable file is left in
-        /// place and false is returned.
+        /// Returns true only when the old file was read and migrated; an unreadable file, or one read
+        /// while no web viewing settings are registered, is left in place and false is returned.
         /// </summary>
         internal static bool HandleObsolete()
         {
@@ -45,11 +45,11 @@ namespace Brilato.Core
                             AuxiliaryFunctions.Reflection.AssignFromOther(alt1, webViewingSettings["ALT1"]);
                         }
                         webViewingSettings.AllowAlt1WebViewing = obsolete.AllowAlt1WebViewing;
+                        // The file is deleted only after migration, so the next start does not migrate
+                        // again.
+                        File.Delete(fileName);
+                        return true;
                     }
-                    // The file is deleted only after migration, so the next start does not migrate
-                    // again.
-                    File.Delete(fileName);
-                    return true;
                 }
             }
             return false;

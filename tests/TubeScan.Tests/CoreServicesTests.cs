@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using AuxiliaryFunctions.IO;
 using Brilato.Core;
 using Brilato.Core.InspectionConfig;
 using Brilato.Core.Services;
@@ -79,14 +80,17 @@ namespace TubeScan.Tests
         [Fact]
         public void OldSelectedWebViewingFileIsMigratedIntoTheWebViewingSettingsAndDeleted()
         {
+            using var isolation = new SettingsIsolation();
             string job = Path.Combine(Path.GetTempPath(), "CoreServicesTests_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(job);
             try
             {
-                var webViewing = new WebViewingSettings();
-                webViewing.Register();
 #pragma warning disable CS0618 // the old settings class is what the old file holds
                 nqSafeSerializationWrapper.SerializeToFile(new SelectedWebViewingSettings { CurrentSettingsSet = "ALT1" }, Path.Combine(job, "SelectedWebViewingSettings.xml"), 1, "settings", false);
+                Assert.True(SelectedWebViewingSettings.HandleObsolete(job));
+                Assert.True(File.Exists(Path.Combine(job, "SelectedWebViewingSettings.xml")));
+                var webViewing = new WebViewingSettings();
+                webViewing.Register();
 
                 Assert.True(SelectedWebViewingSettings.HandleObsolete(job));
 #pragma warning restore CS0618
@@ -96,6 +100,36 @@ namespace TubeScan.Tests
             finally
             {
                 Directory.Delete(job, true);
+            }
+        }
+
+        [Fact]
+        public void OldWebViewingSystemFileWaitsForTheWebViewingSettingsAndIsThenMigratedAndDeleted()
+        {
+            using var isolation = new SettingsIsolation();
+            string file = Path.Combine(Directories.PathConfig, "WebViewingSystemSettings.xml");
+            Directory.CreateDirectory(Directories.PathConfig);
+            try
+            {
+#pragma warning disable CS0618 // the old settings class is what the old file holds
+                var old = new WebViewingSystemSettings { AllowAlt1WebViewing = true };
+                old.Settings.Add("NORMAL", new nqWebViewingSetting());
+                old.Settings.Add("ALT1", new nqWebViewingSetting { MirrorLeftRight = true });
+                nqSafeSerializationWrapper.SerializeToFile(old, file, 1, "settings", false);
+
+                Assert.False(WebViewingSystemSettings.HandleObsolete());
+                Assert.True(File.Exists(file));
+                var webViewing = new WebViewingSettings { { "NORMAL", new nqWebViewingSetting() }, { "ALT1", new nqWebViewingSetting() } };
+                webViewing.Register();
+                Assert.True(WebViewingSystemSettings.HandleObsolete());
+#pragma warning restore CS0618
+                Assert.True(webViewing.AllowAlt1WebViewing);
+                Assert.True(webViewing["ALT1"].MirrorLeftRight);
+                Assert.False(File.Exists(file));
+            }
+            finally
+            {
+                File.Delete(file);
             }
         }
 
