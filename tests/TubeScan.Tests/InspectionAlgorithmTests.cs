@@ -507,6 +507,18 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void CompressToByteWithMirrorXPacksTheRowInReverse()
+        {
+            uint[] source = { 0, 1, 2, 3, 4, 5, 6, 7 };
+            uint[] target = new uint[8];
+            var compressor = new Brilato.Core.ImageProcessing.ColorChannelCompressToByte { MirrorX = true };
+            fixed (uint* s = source)
+            fixed (uint* t = target)
+                compressor.Execute((IntPtr)s, (IntPtr)t, 8, 8, 1);
+            Assert.Equal(new uint[] { 0x04050607, 0x00010203 }, target.Take(2));
+        }
+
+        [Fact]
         public void RawFilmIsWrittenAndItsFileNameCarriesTheMetadata()
         {
             var services = new RegisteredServices();

@@ -15,9 +15,13 @@ namespace Brilato.Core.ImageProcessing
     public void Compress(uint* sourceImagePointer, uint* targetImagePointer)
     {
 
-      // C# evaluates arguments left to right, so the post-increments pass pixels 0, 1, 2 and 3 in
-      // order.
-      Compress(*sourceImagePointer++, *sourceImagePointer++, *sourceImagePointer++, *sourceImagePointer, targetImagePointer);
+      // ByteOrderInverse passes the pixels in reverse, so pixel 3 goes to the lowest byte.
+      if (ByteOrderInverse)
+        Compress(sourceImagePointer[3], sourceImagePointer[2], sourceImagePointer[1], sourceImagePointer[0], targetImagePointer);
+      else
+        // C# evaluates arguments left to right, so the post-increments pass pixels 0, 1, 2 and 3 in
+        // order.
+        Compress(*sourceImagePointer++, *sourceImagePointer++, *sourceImagePointer++, *sourceImagePointer, targetImagePointer);
     }
   }
 
