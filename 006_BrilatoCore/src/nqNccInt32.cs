@@ -206,16 +206,10 @@ namespace Brilato.Core
 
                         long val = pix[offsetLive];
 
-                        // Masking with 0xff keeps only the low byte of each short, so the products
-                        // use 0..255 values on both sides.
-                        val &= 0xff;
-
                         // Template
 
                         offsetLive = (ulong)(width16 * (yTemplOffset + y) + (xTemplOffset + x));
                         long tval = tpix[offsetLive];
-
-                        tval &= 0xff;
 
                         sum += val * tval;
                     }
