@@ -175,6 +175,17 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void SignedColorImageShiftsItsChannelsAndStaysOpaque()
+        {
+            using (var image = new Image(1, 1, false, "color", false, false))
+            {
+                image.Bitmap.SetPixel(0, 0, Color.FromArgb(255, 200, 0, 128));
+                image.ToSigned();
+                Assert.Equal(Color.FromArgb(255, 72, 128, 0).ToArgb(), image.Bitmap.GetPixel(0, 0).ToArgb());
+            }
+        }
+
+        [Fact]
         public void OpaqueGrayImageWithoutFillIsNotStriped()
         {
             // as the difference image is made: 8bpp, no fill, opaque

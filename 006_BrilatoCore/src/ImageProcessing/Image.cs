@@ -571,8 +571,8 @@ namespace Brilato.Core.ImageProcessing
             {
                 return; 
             }
-            // Shifts every byte by 128, wrapping modulo 256, which flips the meaning of the top
-            // bit. Example: ToSigned maps 200 to 72 and 0 to 128.
+            // Shifts every gray byte and color channel (not alpha) by 128, wrapping modulo 256, which
+            // flips the meaning of the top bit. Example: ToSigned maps 200 to 72 and 0 to 128.
             int delta = isSigned ? -128 : 128;
           
             var ownData = Lock();
@@ -604,7 +604,7 @@ namespace Brilato.Core.ImageProcessing
                         int rs = r + delta;
                         int gs = g + delta;
                         int bs = b + delta;
-                        *ownPtr = (((Byte)rs) << 16) + (((Byte)gs) << 8) + (Byte)bs;
+                        *ownPtr = (*ownPtr & unchecked((int)0xFF000000)) + (((Byte)rs) << 16) + (((Byte)gs) << 8) + (Byte)bs;
                         ownPtr++;
                     }
                 }
