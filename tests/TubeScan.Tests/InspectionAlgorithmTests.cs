@@ -186,6 +186,21 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void ColorImageRotatedByAQuarterTurnKeepsItsPixelsWhole()
+        {
+            using (var image = new Image(2, 1, false, "color", false, false))
+            {
+                image.Bitmap.SetPixel(0, 0, Color.FromArgb(255, 10, 20, 30));
+                image.Bitmap.SetPixel(1, 0, Color.FromArgb(255, 40, 50, 60));
+                using (var rotated = image.Rotate2(RotateFlipType.Rotate90FlipNone, out _))
+                {
+                    Assert.Equal(Color.FromArgb(255, 10, 20, 30).ToArgb(), rotated.Bitmap.GetPixel(0, 0).ToArgb());
+                    Assert.Equal(Color.FromArgb(255, 40, 50, 60).ToArgb(), rotated.Bitmap.GetPixel(0, 1).ToArgb());
+                }
+            }
+        }
+
+        [Fact]
         public void OpaqueGrayImageWithoutFillIsNotStriped()
         {
             // as the difference image is made: 8bpp, no fill, opaque

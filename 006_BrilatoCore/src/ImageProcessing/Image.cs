@@ -221,6 +221,7 @@ namespace Brilato.Core.ImageProcessing
             int height = Height;
             int sourceStride = bitmapData.Stride;
             int targetStride = rotatedData.Stride;
+            int bytesPerPixel = IsGray ? 1 : BytesPerPixel32bpp;
 
             int maxHeight = height - 1;
             int maxWidth = width - 1;
@@ -230,9 +231,10 @@ namespace Brilato.Core.ImageProcessing
                 {
                     for (int sc = 0; sc < width; sc++)
                     { 
-                        // Byte-wise indexing moves one byte per pixel, so this loop only rotates
-                        // 8bpp images correctly.
-                        target[sc * targetStride + maxHeight  - sr] = source[sr * sourceStride + sc];
+                        for (int b = 0; b < bytesPerPixel; b++)
+                        {
+                            target[sc * targetStride + (maxHeight  - sr) * bytesPerPixel + b] = source[sr * sourceStride + sc * bytesPerPixel + b];
+                        }
                     }
                 }
             }
@@ -242,7 +244,10 @@ namespace Brilato.Core.ImageProcessing
                 {
                     for (int sc = 0; sc < width; sc++)
                     {
-                        target[(maxHeight - sr) * targetStride + maxWidth - sc] = source[sr * sourceStride + sc];
+                        for (int b = 0; b < bytesPerPixel; b++)
+                        {
+                            target[(maxHeight - sr) * targetStride + (maxWidth - sc) * bytesPerPixel + b] = source[sr * sourceStride + sc * bytesPerPixel + b];
+                        }
                     }
                 }
             }
@@ -252,7 +257,10 @@ namespace Brilato.Core.ImageProcessing
                 {
                     for (int c = 0; c < width; c++)
                     {
-                        target[(maxWidth - c) * targetStride + r] = source[r * sourceStride + c];
+                        for (int b = 0; b < bytesPerPixel; b++)
+                        {
+                            target[(maxWidth - c) * targetStride + r * bytesPerPixel + b] = source[r * sourceStride + c * bytesPerPixel + b];
+                        }
                     }
                 }
             }
