@@ -215,6 +215,17 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void KernelImageOfAColorImageStaysOpaque()
+        {
+            using (var image = new Image(6, 6, false, "color", true, false))
+            using (var result = image.ProcessImageKernel(kernel => kernel[4], 3, "copy"))
+            {
+                Assert.Equal(Color.White.ToArgb(), result.Bitmap.GetPixel(0, 0).ToArgb());
+                Assert.Equal(Color.White.ToArgb(), result.Bitmap.GetPixel(3, 3).ToArgb());
+            }
+        }
+
+        [Fact]
         public void AveragingAreaIsTheGridElementWithTheStrongestChangeDownTheWeb()
         {
             // a uniform print with one bright 20x20 element at grid position (6, 3)

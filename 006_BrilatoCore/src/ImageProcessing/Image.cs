@@ -1570,6 +1570,11 @@ namespace Brilato.Core.ImageProcessing
             task.IsGray = isGray;
             task.KernelProcessor = processor;
             task.KernelSize = kernelSize;
+            if (!isGray)
+            {
+                // KernelProcessing writes only the colour bytes, so the alpha is set to 255 here.
+                SetAlpha(bitmapDataDestination.Scan0, bitmapDataDestination.Stride * bitmapDataDestination.Height, 255);
+            }
 
             Stopwatch sw = new Stopwatch();
             sw.Start();
@@ -1765,8 +1770,7 @@ namespace Brilato.Core.ImageProcessing
             else
             {
                 // For 32bpp, x walks bytes in steps of BytesPerPixel32bpp. Only the first three bytes of each
-                // pixel (the colour channels) are filtered, so the alpha byte is never written by
-                // this method.
+                // pixel (the colour channels) are filtered. The alpha byte is set to 255 at the end.
                 int offsetX = borderSize * BytesPerPixel32bpp;
                 int bitmapWidth = bitmapDataSrc.Width * BytesPerPixel32bpp; 
                 for (int y = borderSize; y < src.Height - borderSize; y++)
@@ -1889,6 +1893,7 @@ namespace Brilato.Core.ImageProcessing
                     ptrSrcImg += sourceStride;
                     ptrDstImg += sourceStride;
                 }
+                SetAlpha(bitmapDataDst.Scan0, bitmapDataDst.Stride * bitmapDataDst.Height, 255);
             }
             Bitmap.UnlockBits(bitmapDataSrc);
             dst.UnlockBits(bitmapDataDst);
