@@ -226,6 +226,27 @@ namespace TubeScan.Tests
         }
 
         [Fact]
+        public void SavingOverALargerFileLeavesOnlyTheNewImage()
+        {
+            string path = System.IO.Path.GetTempFileName();
+            try
+            {
+                System.IO.File.WriteAllBytes(path, new byte[100000]);
+                using (var image = new Image(4, 4, false, "small", true, false))
+                using (var expected = new System.IO.MemoryStream())
+                {
+                    image.Bitmap.Save(expected, System.Drawing.Imaging.ImageFormat.Png);
+                    image.SaveViaMemoryStream(path, System.Drawing.Imaging.ImageFormat.Png);
+                    Assert.Equal(expected.ToArray(), System.IO.File.ReadAllBytes(path));
+                }
+            }
+            finally
+            {
+                System.IO.File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void AveragingAreaIsTheGridElementWithTheStrongestChangeDownTheWeb()
         {
             // a uniform print with one bright 20x20 element at grid position (6, 3)

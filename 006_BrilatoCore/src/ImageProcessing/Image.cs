@@ -752,12 +752,12 @@ namespace Brilato.Core.ImageProcessing
         {
             using (MemoryStream memoryStream = new MemoryStream())
             {
-                // OpenOrCreate does not truncate an existing file. Encoding into memory first
-                // means an encoder failure leaves the file untouched.
-                using (FileStream fileStream = File.Open(filename, FileMode.OpenOrCreate))
+                // Encoding into memory first means an encoder failure leaves the file untouched.
+                // Create then truncates an existing file before the new image is written.
+                Bitmap.Save(memoryStream, format);
+                byte[] buffer = memoryStream.ToArray();
+                using (FileStream fileStream = File.Open(filename, FileMode.Create))
                 {
-                    Bitmap.Save(memoryStream, format);
-                    byte[] buffer = memoryStream.ToArray();
                     fileStream.Write(buffer, 0, buffer.Length);
                 }
             } 
