@@ -340,7 +340,7 @@ namespace Brilato.Core.ImageProcessing
                 return; 
             }
             BitmapData bmData = Bitmap.LockBits(Domain,
-                                                ImageLockMode.WriteOnly, pixelFormat);
+                                                ImageLockMode.ReadWrite, pixelFormat);
             try
             {
                 if (fillWithBackground)
@@ -1371,7 +1371,7 @@ namespace Brilato.Core.ImageProcessing
             {
                 return; 
             }
-            BitmapData bitmapData = Bitmap.LockBits(Domain, ImageLockMode.WriteOnly, Bitmap.PixelFormat);
+            BitmapData bitmapData = Bitmap.LockBits(Domain, ImageLockMode.ReadWrite, Bitmap.PixelFormat);
             try
             {
                 SetAlpha(bitmapData.Scan0, bitmapData.Stride * bitmapData.Height, 255); 
@@ -1389,7 +1389,7 @@ namespace Brilato.Core.ImageProcessing
             {
                 return ret; 
             }
-            BitmapData bitmapData = Bitmap.LockBits(Domain, ImageLockMode.WriteOnly, Bitmap.PixelFormat);
+            BitmapData bitmapData = Bitmap.LockBits(Domain, ImageLockMode.ReadOnly, Bitmap.PixelFormat);
             try
             {
                 if (IsGray)
