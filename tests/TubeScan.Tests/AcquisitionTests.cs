@@ -271,12 +271,13 @@ namespace TubeScan.Tests
             public void Queue(params uint[] colours)
             {
                 int rows = StripeLines + tsProductionData.Instance.NumberOfLinesToSkipFromTopDuringCopyStripe.Max();
+                // All stripes are made before the first is queued: a gap while one is filled would
+                // be taken for a machine stop.
+                int first = m_Stripes.Count;
                 foreach (var colour in colours)
-                {
-                    var stripe = new Stripe(rows * Width, colour, m_Stripes.Count + 1);
-                    m_Stripes.Add(stripe);
+                    m_Stripes.Add(new Stripe(rows * Width, colour, m_Stripes.Count + 1));
+                foreach (var stripe in m_Stripes.Skip(first))
                     m_Queued.Add(stripe);
-                }
             }
 
             /// <summary>The first pixel of the ring buffer's row for the line.</summary>
